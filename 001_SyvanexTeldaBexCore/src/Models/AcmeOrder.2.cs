@@ -1,0 +1,17 @@
+/*
+ * Values are implicit ordinals, so default(AcmeOrderStatus) is Pending.
+ */
+namespace Syvanex.TeldaBex.Core.Models;
+
+public enum AcmeChallengeType { Http01, Dns01 }
+
+public enum AcmeOrderStatus
+{
+    Pending,
+    WaitingForDnsPropagation,
+    WaitingForValidation,
+    Processing,
+    Valid,
+    Invalid,
+    Cancelled,
+}

@@ -1,0 +1,28 @@
+/*
+ * Rollout job and per-host enums; defaults are Pending for both statuses and Preflight for the
+ * mode.
+ */
+namespace Syvanex.TeldaBex.Core.Models;
+
+public enum AgentRolloutHostStatus
+{
+    Pending,
+    Running,
+    Succeeded,
+    Failed,
+    Cancelled
+}
+
+public enum AgentRolloutJobMode
+{
+    Preflight,
+    Install
+}
+
+public enum AgentRolloutJobStatus
+{
+    Pending,
+    Running,
+    Completed,
+    Cancelled
+}

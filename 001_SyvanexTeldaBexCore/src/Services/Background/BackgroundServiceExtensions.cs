@@ -1,0 +1,118 @@
+/*
+ * Registers every scheduled background job on one IServiceCollection: each job's options class is
+ * bound to its own configuration section, and the job is added as a hosted service. It also sets
+ * up notification delivery, with a scoped mail sender factory and a typed webhook HttpClient. The
+ * syslog forwarder is a single instance that serves as both ISyslogForwarder and a hosted service.
+ * Call this once at startup with the application configuration. It returns the same collection so
+ * calls can be chained.
+ */
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+
+using Syvanex.TeldaBex.Core.Abstractions;
+using Syvanex.TeldaBex.Core.Services.Notifications;
+using Syvanex.TeldaBex.Core.Services.Syslog;
+
+namespace Syvanex.TeldaBex.Core.Services.Background;
+
+public static class BackgroundServiceExtensions
+{
+    public static IServiceCollection AddTeldaBexBackgroundServices(
+        this IServiceCollection services,
+        IConfiguration configuration)
+    {
+        // Each job's options are bound to its section, so its IOptions reads those values. If a
+        // section is missing, the options keep their property defaults.
+        services.Configure<HeartbeatMonitorOptions>(
+            configuration.GetSection("TeldaBex:Background:HeartbeatMonitor"));
+        services.AddHostedService<HeartbeatMonitorService>();
+
+        services.Configure<HeartbeatRetentionOptions>(
+            configuration.GetSection("TeldaBex:Background:HeartbeatRetention"));
+        services.AddHostedService<HeartbeatRetentionService>();
+
+        services.Configure<PortalCsrExpiryOptions>(
+            configuration.GetSection("TeldaBex:Background:PortalCsrExpiry"));
+        services.AddHostedService<PortalCsrExpiryService>();
+
+        services.Configure<ExpiredCredentialPurgeOptions>(
+            configuration.GetSection("TeldaBex:Background:ExpiredCredentialPurge"));
+        services.AddHostedService<ExpiredCredentialPurgeService>();
+
+        services.Configure<DeviceCleanupOptions>(
+            configuration.GetSection("TeldaBex:Background:DeviceCleanup"));
+        services.AddHostedService<DeviceCleanupService>();
+
+        services.Configure<UserLifecycleOptions>(
+            configuration.GetSection("TeldaBex:Background:UserLifecycle"));
+        services.AddHostedService<UserLifecycleService>();
+
+        // Agent revocation cache refresh.
+        services.Configure<AgentRevocationCacheRefreshOptions>(
+            configuration.GetSection("TeldaBex:Background:AgentRevocationCacheRefresh"));
+        services.AddHostedService<AgentRevocationCacheRefreshService>();
+
+        services.Configure<DeploymentJobRunnerOptions>(
+            configuration.GetSection("TeldaBex:Background:DeploymentJobRunner"));
+        services.AddHostedService<DeploymentJobRunnerService>();
+
+        services.Configure<ScheduledDeploymentOptions>(
+            configuration.GetSection("TeldaBex:Background:ScheduledDeployment"));
+        services.AddHostedService<ScheduledDeploymentService>();
+
+        services.Configure<ScepProvisionedObjectReaperOptions>(
+            configuration.GetSection("TeldaBex:Background:ScepProvisionedObjectReaper"));
+        services.AddHostedService<ScepProvisionedObjectReaperService>();
+
+        services.Configure<LicenseExpiryWarningOptions>(
+            configuration.GetSection("TeldaBex:Background:LicenseExpiryWarning"));
+        services.AddHostedService<LicenseExpiryWarningService>();
+
+        services.Configure<RenewalCheckOptions>(
+            configuration.GetSection("TeldaBex:Background:RenewalCheck"));
+        services.AddHostedService<RenewalCheckService>();
+
+        // Private cert renewal trigger
+        services.Configure<PrivateCertRenewalOptions>(
+            configuration.GetSection("TeldaBex:Background:PrivateCertRenewal"));
+        services.AddHostedService<PrivateCertRenewalService>();
+
+        services.Configure<CaExpiryWarningOptions>(
+            configuration.GetSection("TeldaBex:Background:CaExpiryWarning"));
+        services.AddHostedService<CaExpiryWarningService>();
+
+        // Section names do not always follow the class names: the revocation and approval rule
+        // engines read RuleEngine and ApprovalRuleEngine.
+        services.Configure<RevocationRuleEngineOptions>(
+            configuration.GetSection("TeldaBex:Background:RuleEngine"));
+        services.AddHostedService<RevocationRuleEngineService>();
+
+        services.Configure<EnrollmentApprovalRuleEngineOptions>(
+            configuration.GetSection("TeldaBex:Background:ApprovalRuleEngine"));
+        services.AddHostedService<EnrollmentApprovalRuleEngineService>();
+
+        // Notification delivery pipeline
+        services.Configure<NotificationDeliveryOptions>(
+            configuration.GetSection("TeldaBex:Notifications:Delivery"));
+        // The sender factory is scoped; the webhook sender uses a typed HttpClient.
+        services.AddScoped<IEmailSenderFactory, MailSenderFactory>();
+        // Registers HttpWebhookSender as IWebhookSender, with an HttpClient supplied by the client
+        // factory. The 30-second timeout caps each webhook call.
+        services.AddHttpClient<IWebhookSender, HttpWebhookSender>(client =>
+        {
+            client.Timeout = TimeSpan.FromSeconds(30);
+        });
+        services.AddHostedService<NotificationDeliveryService>();
+
+        // Syslog forwarder — one singleton serves both as ISyslogForwarder and
+        // as a hosted service.
+        services.AddSingleton<SyslogForwarder>();
+        // Both registrations resolve the one SyslogForwarder singleton, so callers of
+        // ISyslogForwarder and the hosted loop share one instance and its state. Registering the
+        // interface straight to the class would build a second instance.
+        services.AddSingleton<ISyslogForwarder>(sp => sp.GetRequiredService<SyslogForwarder>());
+        services.AddHostedService(sp => sp.GetRequiredService<SyslogForwarder>());
+
+        return services;
+    }
+}

@@ -1,0 +1,9 @@
+namespace Syvanex.TeldaBex.Core.Services.Scep;
+
+/// <summary>
+/// The outcome of <see cref="IScepService.EnrollAsync"/>.
+/// </summary>
+public sealed record ScepEnrollResult(
+    ScepEnrollOutcome Outcome,
+    byte[]? SignedResponseDer = null,
+    string? ErrorDescription = null);

@@ -1,0 +1,122 @@
+/*
+ * Keeps the license settings in the database and builds the options the license client uses. Each
+ * read opens a fresh DI scope to get the settings repository, seeds a default row on first use,
+ * forces the server URL to the fixed constant, and refreshes a volatile copy of the
+ * AllowUntrustedTls flag. Saves go through the same repository and then refresh that flag.
+ * GetEffectiveAsync combines the database values with the product id and public key from the
+ * startup options, so every effective read also refreshes the flag.
+ */
+using Microsoft.Extensions.Options;
+using Syvanex.TeldaBex.Core.Abstractions;
+using Syvanex.TeldaBex.Core.Licensing;
+
+namespace Syvanex.TeldaBex.Web.Licensing;
+
+/// <summary>Tracks the <c>AllowUntrustedTls</c> boolean for the HttpClient handler resolver
+/// and persists all license settings to the database. The Server URL is fixed and is
+/// not a user-configurable option.</summary>
+public interface ILicenseConfigProvider
+{
+    /// <summary>Reads the current DB settings; seeds the AllowUntrustedTls default (false) when none exist.</summary>
+    Task<LicensingSettings> GetSettingsAsync(CancellationToken ct = default);
+
+    /// <summary>Full resolved view: Enabled=true and the fixed ServerUrl; ProductId and
+    /// ServerPublicKeyPem from the startup LicensingOptions; HeartbeatIntervalHours and
+    /// AllowUntrustedTls from GetSettingsAsync.</summary>
+    Task<LicensingOptions> GetEffectiveAsync(CancellationToken ct = default);
+
+    /// <summary>Persists the settings and updates the thread-safe AllowUntrustedTls cache.</summary>
+    Task SaveSettingsAsync(LicensingSettings settings, string updatedBy, CancellationToken ct = default);
+
+    /// <summary>Thread-safe synchronous read of the current AllowUntrustedTls flag, used by the
+    /// HttpClient handler resolver on every call.</summary>
+    bool AllowUntrustedTlsSnapshot { get; }
+}
+
+/// <summary>Reads the license settings via a scoped <see cref="ISystemSettingsRepository"/>,
+/// seeding defaults (heartbeat interval from <see cref="LicensingOptions"/>) when none exist.
+/// Keeps a thread-safe <c>_allowUntrustedTls</c> snapshot so the HttpClient pipeline can read
+/// it rather than awaiting the DB on every request.</summary>
+public sealed class LicenseConfigProvider : ILicenseConfigProvider
+{
+    /// <summary>
+    /// Every settings object and effective options object returned here gets this value, whatever
+    /// the database row holds.
+    /// </summary>
+    private const string LicensingServerUrl = "https://licensegate.vendor.example";
+
+    private readonly IServiceScopeFactory _scopes;
+    /// <summary>
+    /// Startup options; after construction only HeartbeatIntervalHours (for the seed), ProductId
+    /// and ServerPublicKeyPem are read from them.
+    /// </summary>
+    private readonly LicensingOptions _fileOpts;
+    // Updated on every GetSettingsAsync / SaveSettingsAsync call so the HttpClient handler
+    // resolver can read it synchronously on the hot path without a DB await.
+    private volatile bool _allowUntrustedTls;
+
+    public LicenseConfigProvider(IServiceScopeFactory scopes, IOptions<LicensingOptions> fileOpts)
+    {
+        _scopes = scopes;
+        _fileOpts = fileOpts.Value;
+        // Until the first database read or save, the snapshot holds the startup value rather than
+        // the stored one.
+        _allowUntrustedTls = fileOpts.Value.AllowUntrustedTls;
+    }
+
+    /// <summary>Thread-safe synchronous read of the current AllowUntrustedTls flag.</summary>
+    public bool AllowUntrustedTlsSnapshot => _allowUntrustedTls;
+
+    public async Task<LicensingSettings> GetSettingsAsync(CancellationToken ct = default)
+    {
+        // The repository comes from a scope created per call and disposed when the method returns,
+        // so no repository instance outlives a single call.
+        using var scope = _scopes.CreateScope();
+        var repo = scope.ServiceProvider.GetRequiredService<ISystemSettingsRepository>();
+        var db = await repo.GetLicensingSettingsAsync(ct);
+        // A non-positive heartbeat in the startup options falls back to 12 hours: 0 seeds 12,
+        // while 6 seeds 6.
+        if (db is null)
+        {
+            // Seed defaults when no settings exist yet.
+            db = new LicensingSettings
+            {
+                Enabled = true,
+                ServerUrl = LicensingServerUrl,
+                AllowUntrustedTls = false,
+                HeartbeatIntervalHours = _fileOpts.HeartbeatIntervalHours > 0 ? _fileOpts.HeartbeatIntervalHours : 12,
+            };
+            // The seeded row is saved under the updater name system:seed, so later calls find it
+            // and skip this branch.
+            await repo.SaveLicensingSettingsAsync(db, "system:seed", ct);
+        }
+        // Always stamp the hardcoded URL — any stale DB row from a prior version is overwritten.
+        db.ServerUrl = LicensingServerUrl;
+        _allowUntrustedTls = db.AllowUntrustedTls;
+        return db;
+    }
+
+    public async Task<LicensingOptions> GetEffectiveAsync(CancellationToken ct = default)
+    {
+        var s = await GetSettingsAsync(ct);
+        return new LicensingOptions
+        {
+            Enabled = true,
+            ServerUrl = LicensingServerUrl,
+            AllowUntrustedTls = s.AllowUntrustedTls,
+            HeartbeatIntervalHours = s.HeartbeatIntervalHours,
+            ProductId = _fileOpts.ProductId,
+            ServerPublicKeyPem = _fileOpts.ServerPublicKeyPem,
+        };
+    }
+
+    public async Task SaveSettingsAsync(LicensingSettings settings, string updatedBy, CancellationToken ct = default)
+    {
+        using var scope = _scopes.CreateScope();
+        var repo = scope.ServiceProvider.GetRequiredService<ISystemSettingsRepository>();
+        await repo.SaveLicensingSettingsAsync(settings, updatedBy, ct);
+        // The snapshot changes only after the repository save completes, so a save that throws
+        // leaves the previous flag in place.
+        _allowUntrustedTls = settings.AllowUntrustedTls;
+    }
+}
