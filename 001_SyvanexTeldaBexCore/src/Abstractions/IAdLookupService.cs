@@ -4,8 +4,8 @@
  * optional searchBaseDn narrows where they search. The placeholder computer lifecycle spans
  * several calls. CreateComputerObjectAsync comes first, and its Dn is then fed to
  * SetComputerObjectEnabledAsync and later to DeleteComputerObjectAsync. Expected misses come back
- * as values rather than exceptions: null from the SID finders, Found=false in AdUpnMatch, and
- * Success/Error in AdComputerProvisionResult.
+ * as values rather than exceptions: null from the SID finders and from FindByUpnAsync, and
+ * GroupAddError in AdComputerProvisionResult.
  */
 using Syvanex.TeldaBex.Core.Models;
 
@@ -65,10 +65,10 @@ public interface IAdLookupService
     /// <summary>
     /// Resolve a directory object by its userPrincipalName across the domain. Users AND
     /// computers are bindable AD accounts, so the lookup crosses objectClass user|computer.
-    /// Returns a found=false AdUpnMatch rather than throwing when nothing's found —
+    /// Returns null rather than throwing when nothing's found —
     /// Unlinked is a normal state, and UPNs aren't guaranteed unique across AD.
     /// </summary>
-    Task<AdUpnMatch> FindByUpnAsync(
+    Task<AdUpnMatch?> FindByUpnAsync(
         AdDomain domain, string userPrincipalName,
         string? searchBaseDn = null, CancellationToken ct = default);
 
@@ -115,39 +115,13 @@ public interface IAdLookupService
     Task<string?> GetDomainSidAsync(AdDomain domain, CancellationToken ct = default);
 
     /// <summary>
-    /// Reports reachability as a tuple. ok gives the outcome, and message carries text describing
+    /// Reports reachability as a tuple. Ok gives the outcome, and Message carries text describing
     /// it in either case.
     /// </summary>
-    Task<(bool ok, string message)> TestConnectionAsync(AdDomain domain, CancellationToken ct = default);
+    Task<(bool Ok, string? Message)> TestConnectionAsync(AdDomain domain, CancellationToken ct = default);
     /// <summary>
     /// This method is synchronous, unlike every directory call here, and returns the protected form
     /// of the given plaintext.
     /// </summary>
     string ProtectPassword(string plaintext);
 }
-
-/// <summary>
-/// Result of resolving a userPrincipalName against AD. Default (not found) means no
-/// enabled-or-disabled user or computer carries that UPN in the search scope.
-/// </summary>
-/// <param name="SamAccountName">AD's sAMAccountName for the matched object. Null when the
-/// matched object has no sAMAccountName on file.</param>
-public record AdUpnMatch(
-    bool Found,
-    string? SamAccountName,
-    string? Upn,
-    string? Display,
-    string? DistinguishedName,
-    string? Sid);
-
-/// <summary>
-/// Success with AlreadyExisted true means the sAMAccountName was already present and nothing was
-/// created. Dn, Sid and Error are all nullable, so callers should test Success before relying on Dn
-/// or Sid.
-/// </summary>
-public sealed record AdComputerProvisionResult(
-    bool Success,
-    bool AlreadyExisted,
-    string? Dn,
-    string? Sid,
-    string? Error);

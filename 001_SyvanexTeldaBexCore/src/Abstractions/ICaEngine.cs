@@ -127,7 +127,7 @@ public interface ICaEngine
     /// result (which carries KeyPem tied to the issued cert) plus the CSR PEM
     /// for optional persistence.
     /// </summary>
-    Task<(CertificateIssuanceResult Result, string CsrPem)> GenerateAndIssueAsync(
+    Task<(CertificateIssuanceResult Result, string PrivateKeyPem)> GenerateAndIssueAsync(
         Guid templateId, string subjectDn, List<SubjectAlternativeName> sans,
         Dictionary<string, string?> metadata,
         Guid? issuingCaId = null,

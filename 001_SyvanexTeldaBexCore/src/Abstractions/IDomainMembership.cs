@@ -1,15 +1,7 @@
 /*
- * A single synchronous query that classifies the host as domain-joined, in a workgroup, or
- * undetermined.
+ * A single synchronous query that reports whether the host is domain-joined, and to which domain.
  */
 namespace Syvanex.TeldaBex.Core.Abstractions;
-
-public enum DomainMembershipState
-{
-    Joined,
-    InWorkgroup,
-    Unknown
-}
 
 /// <summary>
 /// Reports whether this PRIMARY server's host machine is currently joined to an

@@ -13,7 +13,7 @@ public interface IMfaService
     bool VerifyCode(string base32Secret, string code);
 
     /// <summary>n random plaintext codes + the same n BCrypt-hashed.</summary>
-    (IReadOnlyList<string> Plaintext, IReadOnlyList<string> Hashes) GenerateRecoveryCodes(int n = 10);
+    (IReadOnlyList<string> PlainCodes, IReadOnlyList<string> Hashes) GenerateRecoveryCodes(int n = 10);
 
     /// <summary>
     /// Matches <paramref name="code"/> against <paramref name="hashes"/>. On the first

@@ -10,8 +10,11 @@ public enum AcmeOrderStatus
     Pending,
     WaitingForDnsPropagation,
     WaitingForValidation,
+    Ready,
     Processing,
     Valid,
+    /// <summary>The certificate has been downloaded; nothing is left to poll.</summary>
+    Completed,
     Invalid,
     Cancelled,
 }

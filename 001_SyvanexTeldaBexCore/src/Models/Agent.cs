@@ -12,7 +12,8 @@ public enum AgentStatus
     Offline,
     Disabled,
     PendingReenroll,
-    PendingDelete
+    PendingDelete,
+    Unreachable
 }
 
 public enum AgentCommand

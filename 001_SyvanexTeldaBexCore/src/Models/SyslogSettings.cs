@@ -85,7 +85,7 @@ public sealed class SyslogSettings
     /// <summary>
     /// Optional PEM-encoded CA certificate (or full chain) used to validate the
     /// syslog server's certificate when <see cref="Transport"/> is
-    /// <see cref="SyslogTransport.Tls"/>. Leave empty to fall back to the host's
+    /// <see cref="SyslogTransport.TcpTls"/>. Leave empty to fall back to the host's
     /// built-in trust roots.
     /// </summary>
     public string? TlsCaCertificatePem { get; set; }

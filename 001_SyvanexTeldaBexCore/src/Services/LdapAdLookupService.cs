@@ -625,6 +625,7 @@ public sealed class LdapAdLookupService : IAdLookupService
 
             // Best-effort post-steps, each isolated so a refusal of one keeps the object created
             // above intact instead of failing the whole call.
+            string? upnSet = null;
             if (!string.IsNullOrWhiteSpace(userPrincipalName))
             {
                 try
@@ -636,6 +637,7 @@ public sealed class LdapAdLookupService : IAdLookupService
                         System.DirectoryServices.Protocols.DirectoryAttributeOperation.Replace,
                         "userPrincipalName",
                         [userPrincipalName!]));
+                    upnSet = userPrincipalName;
                 }
                 catch (Exception ex)
                 {
@@ -646,6 +648,7 @@ public sealed class LdapAdLookupService : IAdLookupService
                 }
             }
 
+            string? groupAddError = null;
             var groupDn = addToGroupDn;
             if (!string.IsNullOrWhiteSpace(groupDn))
             {
@@ -665,12 +668,19 @@ public sealed class LdapAdLookupService : IAdLookupService
                         "AD computer object '{Dn}' created but could not be added to group '{GroupDn}' " +
                         "(the bind account lacks write rights on the group, or the member is already " +
                         "there) — the group is granted in one of the next steps.", dn, groupDn);
+                    groupAddError = ex.Message;
                 }
             }
 
+            // The SID is read back from the object, which AD assigned on create.
+            var sidResp = (System.DirectoryServices.Protocols.SearchResponse)connection.SendRequest(
+                new System.DirectoryServices.Protocols.SearchRequest(
+                    dn, "(objectClass=computer)", System.DirectoryServices.Protocols.SearchScope.Base, "objectSid"));
+            var sid = sidResp.Entries.Count > 0 ? ReadObjectSid(sidResp.Entries[0]) : null;
+
             // The DN is returned whether the object was created now or already existed, and
             // whether or not the post-steps succeeded.
-            return new AdComputerProvisionResult(dn);
+            return new AdComputerProvisionResult(sid ?? "", dn, samField, upnSet, groupAddError);
         }, ct);
     }
 

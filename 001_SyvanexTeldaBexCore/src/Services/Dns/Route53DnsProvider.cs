@@ -105,7 +105,7 @@ public sealed class Route53DnsProvider : IDnsProvider
     /// Never throws; a DnsProviderException message, such as a missing key setting, is returned as
     /// is, and any other exception is prefixed with "Connection error:".
     /// </summary>
-    public async Task<(bool ok, string detail)> TestConnectionAsync(CancellationToken ct = default)
+    public async Task<(bool Success, string Message)> TestConnectionAsync(CancellationToken ct = default)
     {
         try
         {

@@ -1,7 +1,7 @@
 namespace Syvanex.TeldaBex.Core.Services.Scep;
 
 /// <summary>
-/// The outcome of <see cref="IScepService.EnrollAsync"/>.
+/// The outcome of <see cref="IScepService.ProcessEnrollAsync"/>.
 /// </summary>
 public sealed record ScepEnrollResult(
     ScepEnrollOutcome Outcome,

@@ -1,7 +1,7 @@
 namespace Syvanex.TeldaBex.Core.Services.Scep;
 
 /// <summary>
-/// The outcome of <see cref="IScepService.MintChallengeAsync"/>: the minted challenge
+/// The outcome of <see cref="IScepService.MintDynamicChallengeAsync"/>: the minted challenge
 /// token, its expiry and, optionally, the CA thumbprint to show alongside it.
 /// </summary>
 /// <remarks>

@@ -780,7 +780,7 @@ public sealed class ScepService : IScepService
         var provision = ScepProvisionResult.None;
         // Skipped when provisioning is not registered or the endpoint is in Prestage mode. In that
         // case provision stays ScepProvisionResult.None, and no rollback can occur later.
-        if (_adProvisioning is not null && ep.AdProvisioningMode != AdProvisioningMode.Prestage)
+        if (_adProvisioning is not null && ep.AdProvisioningMode != ScepAdProvisioningMode.Prestage)
         {
             var csr = _caEngine.ParseCsr(csrPem);
             // Runs before EnrollAsync. A ScepProvisioningException thrown here propagates to

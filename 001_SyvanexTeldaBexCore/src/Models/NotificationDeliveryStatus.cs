@@ -1,0 +1,8 @@
+namespace Syvanex.TeldaBex.Core.Models;
+
+public enum NotificationDeliveryStatus
+{
+    Pending,
+    Sent,
+    Failed
+}

@@ -1,0 +1,10 @@
+namespace Syvanex.TeldaBex.Core.Models;
+
+public enum PortalCsrStatus
+{
+    Pending,
+    Completed,
+    Abandoned,
+    Failed,
+    Expired
+}

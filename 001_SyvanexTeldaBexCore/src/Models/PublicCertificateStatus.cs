@@ -1,0 +1,9 @@
+namespace Syvanex.TeldaBex.Core.Models;
+
+public enum PublicCertificateStatus
+{
+    Pending,
+    Processing,
+    Valid,
+    Failed
+}

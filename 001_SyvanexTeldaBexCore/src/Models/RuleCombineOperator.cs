@@ -1,0 +1,7 @@
+namespace Syvanex.TeldaBex.Core.Models;
+
+public enum RuleCombineOperator
+{
+    And,
+    Or
+}

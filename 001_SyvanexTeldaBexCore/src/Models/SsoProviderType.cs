@@ -1,0 +1,6 @@
+namespace Syvanex.TeldaBex.Core.Models;
+
+public enum SsoProviderType
+{
+    GenericOidc
+}

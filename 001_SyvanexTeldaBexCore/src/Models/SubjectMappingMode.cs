@@ -1,0 +1,9 @@
+namespace Syvanex.TeldaBex.Core.Models;
+
+public enum SubjectMappingMode
+{
+    Manual,
+    Upn,
+    Fqdn,
+    Custom
+}
