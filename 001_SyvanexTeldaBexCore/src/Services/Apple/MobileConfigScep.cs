@@ -61,7 +61,7 @@ public sealed record MobileConfigPkcs12(string DisplayName, byte[] Pkcs12, strin
 
 public enum MobileConfigNetworkKind
 {
-    Wifi,
+    WiFi,
     WiredEthernet,
 }
 
@@ -72,6 +72,15 @@ public enum MobileConfigWifiAuthMode
 
     /// <summary>EAP-TLS wired to a certificate payload.</summary>
     EapTls,
+
+    /// <summary>EAP-TLS in the logged-in user's session.</summary>
+    User,
+
+    /// <summary>EAP-TLS as the machine (System mode).</summary>
+    Machine,
+
+    /// <summary>EAP-TLS as the machine, also at the login window.</summary>
+    MachineAndLoginWindow,
 }
 
 /// <summary>A Wi-Fi or Ethernet client profile to embed in the same PayloadContent.</summary>
