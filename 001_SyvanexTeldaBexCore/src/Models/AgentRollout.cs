@@ -10,13 +10,18 @@ public enum AgentRolloutHostStatus
     Running,
     Succeeded,
     Failed,
-    Cancelled
+    Cancelled,
+    Probing = Running,
+    InProgress = Running,
+    Completed = Succeeded,
+    Skipped = Cancelled
 }
 
 public enum AgentRolloutJobMode
 {
     Preflight,
-    Install
+    Install,
+    Onboard = Install
 }
 
 public enum AgentRolloutJobStatus
@@ -24,5 +29,6 @@ public enum AgentRolloutJobStatus
     Pending,
     Running,
     Completed,
-    Cancelled
+    Cancelled,
+    Queued = Pending
 }

@@ -9,5 +9,6 @@ public enum CertificateStatus
     Revoked,
     Suspended,
     Expired,
-    Pending
+    Pending,
+    Issued = Active
 }

@@ -5,7 +5,6 @@
  * domains receive the VPN certificate, using its domain list, its VPN flag and its main domain.
  */
 using System.Text.Json;
-using Syvanex.TeldaBex.Core.Enums;
 
 namespace Syvanex.TeldaBex.Core.Models;
 

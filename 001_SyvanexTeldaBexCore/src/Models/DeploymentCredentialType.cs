@@ -8,5 +8,6 @@ public enum DeploymentCredentialType
     Windows,
     Ssh,
     ApiToken,
-    TlsClientCert
+    TlsClientCert,
+    WindowsAdmin = Windows
 }

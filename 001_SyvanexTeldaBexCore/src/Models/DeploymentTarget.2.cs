@@ -32,6 +32,14 @@ public enum DeploymentTargetType
     FortiAdc,
     SophosFirewall,
     SplunkServer,
+    // Other names the web layer and data layer use for the kinds above.
+    Kemp = KempLoadMaster,
+    Splunk = SplunkServer,
+    RdsGateway = RdGateway,
+    RdsBroker = RdConnectionBroker,
+    RdsSessionHost = RdWebAccess,
+    SophosXg = SophosFirewall,
+    LocalMachine = TeldaBexServer,
 }
 
 public enum DeploymentTrigger
@@ -53,4 +61,9 @@ public enum DeploymentTargetResultStatus
     /// In-flight marker for a Deployment Target currently running through deployment.
     /// </summary>
     Deploying,
+    // Other names callers use for the outcomes above.
+    VerifyFailed = VerificationFailed,
+    Failed = DeploymentFailed,
+    AlreadyCorrect = Verified,
+    AssertionFailed = VerificationFailed,
 }

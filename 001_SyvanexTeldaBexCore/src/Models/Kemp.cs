@@ -13,12 +13,14 @@ public enum KempAuthMode
 public enum KempDeploymentStrategy
 {
     RotateAndRebind,
-    InPlace
+    InPlace,
+    AddNewRekeyHttpEnableAdd = RotateAndRebind
 }
 
 public enum KempTlsMode
 {
     Pinned,
     SystemTrust,
-    Insecure
+    Insecure,
+    SystemCaBundle = SystemTrust
 }

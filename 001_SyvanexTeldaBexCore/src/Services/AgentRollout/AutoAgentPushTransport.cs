@@ -207,7 +207,7 @@ public sealed class AutoAgentPushTransport : IAgentPushTransport
 
         try
         {
-            var addresses = await Dns.GetHostAddressesAsync(host);
+            var addresses = await System.Net.Dns.GetHostAddressesAsync(host);
             return addresses.Length > 0;
         }
         catch

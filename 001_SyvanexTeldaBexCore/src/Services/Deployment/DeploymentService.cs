@@ -143,7 +143,7 @@ internal sealed class DeploymentService : IDeploymentService
     {
         // Any source other than PublicCert queries issued-certificate targets. Disabled targets
         // are dropped before the deferral check, so they count neither as deferred nor as enabled.
-        var enabled = (source == CertSource.PublicCert
+        var enabled = (source == CertSource.PublicCertificate
                 ? await _targets.GetByPublicCertAsync(certId, ct)
                 : await _targets.GetByIssuedCertAsync(certId, ct))
             .Where(t => t.IsEnabled)
@@ -177,7 +177,7 @@ internal sealed class DeploymentService : IDeploymentService
             // issued certificate could vanish from the deployment history.
             var deferredRun = new DeploymentRun
             {
-                PublicCertificateId  = source == CertSource.PublicCert ? certId : null,
+                PublicCertificateId  = source == CertSource.PublicCertificate ? certId : null,
                 IssuedCertificateId  = source == CertSource.IssuedCertificate ? certId : null,
                 Trigger              = trigger,
                 CertificateThumbprint = string.Empty,
@@ -195,7 +195,7 @@ internal sealed class DeploymentService : IDeploymentService
             _logger.LogDebug("No enabled deployment targets for cert {CertId} ({Source})", certId, source);
             var emptyRun = new DeploymentRun
             {
-                PublicCertificateId  = source == CertSource.PublicCert     ? certId : null,
+                PublicCertificateId  = source == CertSource.PublicCertificate     ? certId : null,
                 IssuedCertificateId  = source == CertSource.IssuedCertificate ? certId : null,
                 Trigger              = trigger,
                 CertificateThumbprint = string.Empty,
@@ -215,7 +215,7 @@ internal sealed class DeploymentService : IDeploymentService
 
         var run = new DeploymentRun
         {
-            PublicCertificateId   = source == CertSource.PublicCert     ? certId : null,
+            PublicCertificateId   = source == CertSource.PublicCertificate     ? certId : null,
             IssuedCertificateId   = source == CertSource.IssuedCertificate ? certId : null,
             Trigger               = trigger,
             CertificateThumbprint = material.Thumbprint,
@@ -311,7 +311,7 @@ internal sealed class DeploymentService : IDeploymentService
         DeploymentTrigger trigger = DeploymentTrigger.Manual,
         CancellationToken ct = default)
     {
-        var enabled = (source == CertSource.PublicCert
+        var enabled = (source == CertSource.PublicCertificate
                 ? await _targets.GetByPublicCertAsync(certId, ct)
                 : await _targets.GetByIssuedCertAsync(certId, ct))
             .Where(t => t.IsEnabled)
@@ -321,7 +321,7 @@ internal sealed class DeploymentService : IDeploymentService
         {
             var emptyRun = new DeploymentRun
             {
-                PublicCertificateId   = source == CertSource.PublicCert     ? certId : null,
+                PublicCertificateId   = source == CertSource.PublicCertificate     ? certId : null,
                 IssuedCertificateId   = source == CertSource.IssuedCertificate ? certId : null,
                 Trigger               = trigger,
                 CertificateThumbprint = string.Empty,
@@ -341,7 +341,7 @@ internal sealed class DeploymentService : IDeploymentService
 
         var run = new DeploymentRun
         {
-            PublicCertificateId   = source == CertSource.PublicCert     ? certId : null,
+            PublicCertificateId   = source == CertSource.PublicCertificate     ? certId : null,
             IssuedCertificateId   = source == CertSource.IssuedCertificate ? certId : null,
             Trigger               = trigger,
             CertificateThumbprint = material.Thumbprint,
@@ -894,14 +894,14 @@ internal sealed class DeploymentService : IDeploymentService
             // The thumbprint comes from the stored row, not from the decrypted PFX. A missing
             // NotAfter becomes DateTime.MinValue.
             return new CertMaterial(
-                CertPemLeaf:      leafPem,
-                CertPemChain:     chainPem,
-                CertPemFull:      fullChainPem,
+                CertPem:          leafPem,
+                ChainPem:         chainPem,
+                FullChainPem:     fullChainPem,
                 KeyPem:           keyPem,
                 PfxBytes:         pfxBytes,
                 PfxPassword:      pfxPassword,
                 Thumbprint:       cert.Thumbprint,
-                SubjectDn:        cert.CommonName,
+                CommonName:       cert.CommonName,
                 NotAfter:         cert.NotAfter ?? DateTime.MinValue);
         }
 
@@ -956,14 +956,14 @@ internal sealed class DeploymentService : IDeploymentService
             var (leafPem, chainPem, fullChainPem) = ExtractLeafAndChainPem(pfxBytes, string.Empty);
 
             return new CertMaterial(
-                CertPemLeaf:  leafPem,
-                CertPemChain: chainPem,
-                CertPemFull:  fullChainPem,
+                CertPem:      leafPem,
+                ChainPem:     chainPem,
+                FullChainPem: fullChainPem,
                 KeyPem:       keyPem,
                 PfxBytes:     pfxBytes,
                 PfxPassword:  string.Empty,
                 Thumbprint:   cert.Thumbprint,
-                SubjectDn:    cert.SubjectDn,
+                CommonName:   cert.SubjectDn,
                 NotAfter:     cert.NotAfter);
         }
 

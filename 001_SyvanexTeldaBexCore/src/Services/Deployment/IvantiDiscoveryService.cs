@@ -28,6 +28,12 @@ public sealed record IvantiDiscoveryResult(
     string? Model,
     IReadOnlyList<IvantiInterfaceInfo> Interfaces);
 
+/// <summary>Read-only discovery of an Ivanti appliance's interfaces.</summary>
+public interface IIvantiDiscoveryService
+{
+    Task<IvantiDiscoveryResult> DiscoverAsync(string configJson, CancellationToken ct = default);
+}
+
 /// <summary>Connects to an Ivanti appliance's REST API to discover its interfaces and virtual ports.</summary>
 internal sealed class IvantiDiscoveryService : IIvantiDiscoveryService
 {

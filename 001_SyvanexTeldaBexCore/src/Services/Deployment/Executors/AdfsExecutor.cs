@@ -558,8 +558,8 @@ Write-Output ""OK:$thumb""
             // The output message is fixed text and does not echo the remote output. It describes
             // only the steps that the presence of OK: implies, and it says nothing about whether
             // the old certificate was removed.
-            return new ExecutorResult(Success: true, ErrorMessage: null,
-                OutputMessage: $"Deployed to AD FS on {cfg.Host}: all AD FS SSL bindings rebound and verified, Service-Communications certificate updated and read back, adfssrv restarted (CA chain installed).");
+            return new ExecutorResult(Succeeded: true, ErrorMessage: null,
+                Notes: $"Deployed to AD FS on {cfg.Host}: all AD FS SSL bindings rebound and verified, Service-Communications certificate updated and read back, adfssrv restarted (CA chain installed).");
         }
         catch (Exception ex)
         {
@@ -576,7 +576,7 @@ Write-Output ""OK:$thumb""
     /// Every failure carries a message and no output text, which keeps the two result fields
     /// mutually exclusive across all the return paths above.
     /// </summary>
-    private static ExecutorResult Fail(string msg) => new(Success: false, ErrorMessage: msg, OutputMessage: null);
+    private static ExecutorResult Fail(string msg) => new(Succeeded: false, ErrorMessage: msg, Notes: null);
 
     /// <summary>Escapes single quotes for embedding a value inside a single-quoted PowerShell string literal.</summary>
     internal static string EscapeSingleQuotes(string s) => s.Replace("'", "''");

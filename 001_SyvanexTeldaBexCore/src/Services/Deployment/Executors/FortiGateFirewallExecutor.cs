@@ -163,7 +163,7 @@ internal sealed class FortiGateFirewallExecutor : IDeploymentExecutor
                        $"incomplete chain): {string.Join("; ", run.CaFailures)}.";
             }
 
-            return new ExecutorResult(true, Message: msg);
+            return new ExecutorResult(true, Notes: msg);
         }
         catch (Exception ex)
         {

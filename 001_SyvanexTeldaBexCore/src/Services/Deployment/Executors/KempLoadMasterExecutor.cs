@@ -75,7 +75,7 @@ internal sealed class KempLoadMasterExecutor : IDeploymentExecutor
         // This combination is refused before connecting: replacing the admin certificate changes
         // the certificate the pinned API connection expects, so every later run against this
         // target would fail.
-        if (cfg.ApplyToManagement && cfg.TlsMode == DeploymentTlsMode.Pinned)
+        if (cfg.ApplyToManagement && cfg.TlsMode == KempTlsMode.Pinned)
             return Fail("The management (WUI/API) scope cannot be combined with certificate pinning: replacing the admin certificate is what invalidates the "
                 + "pinned thumbprint, and the API shares the management port, so the next deployment would fail. Use 'Skip validation' for the first management "
                 + "deployment — the appliance is still serving its untrusted factory certificate at that point, so system trust cannot connect yet, and the "

@@ -278,7 +278,7 @@ internal sealed class SplunkServerExecutor : IDeploymentExecutor
             "web-cert.pem", "web-key.pem", cfg.SplunkHome, cfg.Platform);
         return new SurfaceDeployPlan(
             "web", confFile, "settings",
-            resolved.CertPath, resolved.KeyPath, UsePassphraseEntry: false,
+            resolved.CertPath, resolved.KeyPath, CombinedFile: false,
             new[] { ("enableSplunkWebSSL", "true"), SslPasswordBlank }, null);
     }
 
@@ -294,7 +294,7 @@ internal sealed class SplunkServerExecutor : IDeploymentExecutor
             "hec-cert.pem", null, cfg.SplunkHome, cfg.Platform);
         return new SurfaceDeployPlan(
             "hec", confFile, "http",
-            resolved.CertPath, null, UsePassphraseEntry: true,
+            resolved.CertPath, null, CombinedFile: true,
             new[] { ("disabled", "0"), ("enableSSL", "1"), SslPasswordBlank },
             new[] { "privKeyPath" });
     }
@@ -311,7 +311,7 @@ internal sealed class SplunkServerExecutor : IDeploymentExecutor
             "mgmt-cert.pem", null, cfg.SplunkHome, cfg.Platform);
         return new SurfaceDeployPlan(
             "mgmt", confFile, "sslConfig",
-            resolved.CertPath, null, UsePassphraseEntry: true,
+            resolved.CertPath, null, CombinedFile: true,
             new[] { SslPasswordBlank }, null);
     }
 

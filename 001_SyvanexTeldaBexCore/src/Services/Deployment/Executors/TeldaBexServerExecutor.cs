@@ -34,9 +34,9 @@ internal sealed class TeldaBexServerExecutor(
         if (material.PfxBytes.Length == 0)
         {
             return new ExecutorResult(
-                Success: false,
+                Succeeded: false,
                 ErrorMessage: "No PFX material available for the selected certificate.",
-                OutputSummary: null);
+                Notes: null);
         }
 
         try
@@ -54,9 +54,9 @@ internal sealed class TeldaBexServerExecutor(
                 // A failed install falls back to a generic message when the installer supplies
                 // none.
                 return new ExecutorResult(
-                    Success: false,
+                    Succeeded: false,
                     ErrorMessage: result.ErrorMessage ?? "Failed to set the server's own TLS certificate.",
-                    OutputSummary: null);
+                    Notes: null);
             }
 
             _logger.LogInformation(
@@ -76,7 +76,7 @@ internal sealed class TeldaBexServerExecutor(
             // shows at most 12 thumbprint characters: a 40-character thumbprint shows its first 12
             // followed by an ellipsis, while a shorter one is shown whole without the slice going
             // out of range.
-            return new ExecutorResult(Success: result.Succeeded, ErrorMessage: null, OutputSummary: summary);
+            return new ExecutorResult(Succeeded: result.Succeeded, ErrorMessage: null, Notes: summary);
         }
         catch (Exception ex)
         {
@@ -84,9 +84,9 @@ internal sealed class TeldaBexServerExecutor(
             // of propagating.
             _logger.LogError(ex, "TeldaBexServer deployment threw unexpectedly");
             return new ExecutorResult(
-                Success: false,
+                Succeeded: false,
                 ErrorMessage: $"Failed to set the server's own TLS certificate: {ex.Message}",
-                OutputSummary: null);
+                Notes: null);
         }
     }
 }

@@ -171,7 +171,7 @@ internal sealed class WindowsCertStoreExecutor : IDeploymentExecutor
                 password,
                 script,
                 timeout: TimeSpan.FromSeconds(120),
-                cancellationToken: ct);
+                ct: ct);
 
             // Without the OK: marker, the run counts as failed even though the call returned
             // normally. The search ignores case, and the CA: lines printed earlier do not contain

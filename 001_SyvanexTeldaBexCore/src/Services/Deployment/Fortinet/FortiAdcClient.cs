@@ -160,10 +160,10 @@ public sealed class FortiAdcClient : IDisposable
         // Str renders booleans as "1"/"0" and numbers as their JSON text, so _nondeletable matches
         // whether it arrives as "1", 1 or true.
         return rows.Select(n => new FortiAdcClientSslProfile(
-                name: Str(n, "mkey"),
-                certificateGroup: Str(n, "local_certificate_group"),
+                Name: Str(n, "mkey"),
+                CertificateGroup: Str(n, "local_certificate_group"),
                 // Non-deletable profiles are the appliance's built-in ones.
-                builtIn: Str(n, "_nondeletable") == "1"))
+                Builtin: Str(n, "_nondeletable") == "1"))
             .Where(p => p.Name.Length > 0)
             .ToList();
     }
@@ -175,12 +175,12 @@ public sealed class FortiAdcClient : IDisposable
         // Str renders a numeric port such as 443 as "443", so the port is always a string and is
         // empty when absent.
         return rows.Select(n => new FortiAdcVirtualServer(
-                name: Str(n, "mkey"),
-                address: Str(n, "address"),
-                port: Str(n, "port"),
-                sslProfile: Str(n, "client_ssl_profile"),
+                Name: Str(n, "mkey"),
+                Address: Str(n, "address"),
+                Port: Str(n, "port"),
+                ClientSslProfile: Str(n, "client_ssl_profile"),
                 // A missing status counts as enabled; any value other than "enable" parks the server.
-                enabled: Str(n, "status") is "enable" or ""))
+                Enabled: Str(n, "status") is "enable" or ""))
             .Where(v => v.Name.Length > 0)
             .ToList();
     }

@@ -18,6 +18,11 @@ public sealed record FortiAdcDiscoveryResult(string Hostname, string ManagementC
 public sealed record FortiAdcDiscoveredCertGroup(string GroupName, string MemberId, string CurrentCertificate, string UsedBy, bool Builtin);
 public sealed record FortiAdcDiscoveredVirtualServer(string Name, string Address, string Port, string ClientSslProfile, string CertificateGroup, bool Enabled);
 
+public interface IFortiAdcDiscoveryService
+{
+    Task<FortiAdcDiscoveryResult> DiscoverAsync(string configJson, CancellationToken ct = default);
+}
+
 internal sealed class FortiAdcDiscoveryService : IFortiAdcDiscoveryService
 {
     private readonly IDataProtector _protector;

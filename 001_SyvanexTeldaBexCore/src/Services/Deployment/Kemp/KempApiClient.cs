@@ -4,7 +4,6 @@
  */
 using Microsoft.AspNetCore.DataProtection;
 using Syvanex.TeldaBex.Core.Models;
-using CoreCert = Syvanex.TeldaBex.Core.Certificate.Certificate;
 
 namespace Syvanex.TeldaBex.Core.Services.Deployment.Kemp;
 

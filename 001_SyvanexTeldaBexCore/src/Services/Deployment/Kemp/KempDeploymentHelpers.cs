@@ -35,7 +35,7 @@ public static class KempDeploymentHelpers
     /// sanitise limit and the fallback cert.
     /// </summary>
     public static string GenerateIdentifier(KempLoadMasterDeploymentConfig cfg, CertMaterial material) =>
-        CertificateIdentifierTemplate.Generate(cfg.IdentifierTemplate, cfg.IdentifierAlias, material.CommonName, material.NotAfter, sanitizeMax: 32, fallback: "cert");
+        CertificateIdentifierTemplate.Generate(cfg.IdentifierTemplate, cfg.IdentifierAlias, material.CommonName, material.NotAfter, maxLength: 32, fallback: "cert");
 
     public static string NormalizeSan(string san) => CertificateIdentifierTemplate.NormalizeSan(san);
 

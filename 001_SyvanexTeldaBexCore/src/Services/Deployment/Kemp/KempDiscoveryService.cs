@@ -16,6 +16,12 @@ using Syvanex.TeldaBex.Core.Models;
 
 namespace Syvanex.TeldaBex.Core.Services.Deployment.Kemp;
 
+/// <summary>Read-only LoadMaster discovery for the setup wizard.</summary>
+public interface IKempDiscoveryService
+{
+    Task<KempDiscoveryResult> DiscoverAsync(string configJson, CancellationToken ct = default);
+}
+
 /// <summary>
 /// Queries a LoadMaster for the wizard's target picker: version, serial number, hostname,
 /// virtual services and certificate identifiers.
