@@ -52,7 +52,7 @@ public interface ILicenseService
 
 public sealed record CallHomeAuthorization(
     CallHomeVerdict Verdict,
-    DateTime? AuthoritativeExpiresAt,
+    DateTime? AuthoritativeExpiresAt = null,
     int? MaxCertificates = null,
     int? MaxDeploymentTargets = null,
     string? SiteId = null)

@@ -24,5 +24,6 @@ public enum LicenseStatus
     Revoked,
     Suspended,
     CallHomeOverdue,
-    ActivationRequired
+    ActivationRequired,
+    UnconfirmedActivation = ActivationRequired
 }

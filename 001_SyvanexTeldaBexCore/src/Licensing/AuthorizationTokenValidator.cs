@@ -111,7 +111,7 @@ public static class AuthorizationTokenValidator
             NextCheckAfter:    DateTimeOffset.FromUnixTimeSeconds(Num("nextCheckAfter")),
             ToleranceDays:     (int)Num("toleranceDays"),
             Nonce:             Str("nonce"),
-            RawToken:          jwt);
+            RawJwt:            jwt);
     }
 
     // ---- Helpers ------------------------------------------------------------

@@ -56,12 +56,12 @@ public static class CallHome
             return null;
         }
 
-        // with { } makes a shallow copy, so the two assignments below leave the caller's auth
-        // unchanged.
-        var next = auth with { };
-        next.MaxCertificates      = Cap("maxCertificates")      ?? auth.MaxCertificates;
-        next.MaxDeploymentTargets = Cap("maxDeploymentTargets") ?? auth.MaxDeploymentTargets;
-        return next;
+        // with { } makes a shallow copy, so the caller's auth is left unchanged.
+        return auth with
+        {
+            MaxCertificates      = Cap("maxCertificates")      ?? auth.MaxCertificates,
+            MaxDeploymentTargets = Cap("maxDeploymentTargets") ?? auth.MaxDeploymentTargets,
+        };
     }
 
     /// <summary>
@@ -168,39 +168,39 @@ public static class CallHome
     /// Decide what a CACHED authorization means RIGHT NOW, with no network call.
     ///
     ///   • A revoked or suspended cached status is never honoured.
-    ///   • Otherwise the grant is bounded by <c>authoritativeExpiresAt + toleranceDays</c>.
+    ///   • Otherwise the grant is bounded by <c>licenseExpiresAt + toleranceDays</c>.
     ///     Once NOW is past that window, the verdict is Overdue.
     ///
     /// Pure function: fully unit-testable with arbitrary inputs.
     /// </summary>
-    /// <param name="hasCachedAuthorization">Is there a prior authorization at all?</param>
-    /// <param name="lastStatus">Status recorded at the last call-home.</param>
-    /// <param name="authoritativeExpiresAt">
+    /// <param name="cachedVerdictIsServerIssued">Is there a prior authorization at all?</param>
+    /// <param name="cachedVerdictCode">Status recorded at the last call-home.</param>
+    /// <param name="licenseExpiresAt">
     /// Authoritative expiry — UTC expiry of the cached authorization.
     /// </param>
-    /// <param name="lastCallHomeUtc">When the authorization was last fetched.</param>
+    /// <param name="lastCheckUtc">When the authorization was last fetched.</param>
     /// <param name="installedAt">When the agent was installed.</param>
     /// <param name="toleranceDays">
     /// The offline tolerance, in days; zero or less selects <see cref="DefaultToleranceDays"/>.
     /// </param>
-    /// <param name="now">"Now" in UTC (injectable for tests).</param>
+    /// <param name="nowUtc">"Now" in UTC (injectable for tests).</param>
     public static CallHomeAuthorization EvaluateCached(
-        bool hasCachedAuthorization,
-        string? lastStatus,
-        DateTime? authoritativeExpiresAt,
-        DateTime? lastCallHomeUtc,
+        bool cachedVerdictIsServerIssued,
+        string? cachedVerdictCode,
+        DateTime? licenseExpiresAt,
+        DateTime? lastCheckUtc,
         DateTime installedAt,
         int toleranceDays,
-        DateTime now)
+        DateTime nowUtc)
     {
         // Having no cached grant is checked first, so every other argument is ignored in that
         // case.
-        if (!hasCachedAuthorization)
+        if (!cachedVerdictIsServerIssued)
             return new CallHomeAuthorization(CallHomeVerdict.NotActivated);
 
         // The stored status is mapped once here, and the same verdict is either refused outright
         // or handed back at the end.
-        var verdict = VerdictFromStatus(lastStatus);
+        var verdict = VerdictFromStatus(cachedVerdictCode);
 
         // Hard-revoked grant ⇒ never act, regardless of tolerance/offline status.
         if (verdict is CallHomeVerdict.Revoked or CallHomeVerdict.Suspended)
@@ -212,21 +212,21 @@ public static class CallHome
             ? DefaultToleranceDays : toleranceDays);
 
         // This branch returns None whatever the cached status was, Active included.
-        if (authoritativeExpiresAt is null)
+        if (licenseExpiresAt is null)
         {
             // No declared expiry: no tolerance window can be applied.
             return new CallHomeAuthorization(
                 CallHomeVerdict.None,
-                authoritativeExpiresAt: null);
+                AuthoritativeExpiresAt: null);
         }
 
         // Lapsed beyond tolerance.
-        if (now > authoritativeExpiresAt.Value + tolerance)
+        if (nowUtc > licenseExpiresAt.Value + tolerance)
             return new CallHomeAuthorization(CallHomeVerdict.Overdue);
 
         // Cached authorization still inside the tolerance window. Honour it offline.
         return new CallHomeAuthorization(
             verdict,
-            authoritativeExpiresAt: authoritativeExpiresAt);
+            AuthoritativeExpiresAt: licenseExpiresAt);
     }
 }

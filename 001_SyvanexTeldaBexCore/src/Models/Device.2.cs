@@ -29,6 +29,9 @@ public enum AdLookupResult
     /// <summary>NetBIOS name given but the connecting account's own domain context
     /// didn't match it.</summary>
     WrongDomain,
+
+    /// <summary>Found with the AccountDisabled bit clear (the same value as Found).</summary>
+    Enabled = Found,
 }
 
 /// <summary>
@@ -42,7 +45,9 @@ public enum AdDirectoryObjectClass
     /// </summary>
     Unknown,
     User,
-    Computer
+    Computer,
+    /// <summary>Found, but neither a user nor a computer (for example a group).</summary>
+    Other
 }
 
 /// <summary>

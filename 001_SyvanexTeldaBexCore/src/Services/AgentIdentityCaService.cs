@@ -453,13 +453,13 @@ public sealed class AgentIdentityCaService(
         // revocation sets.
         IReadOnlyList<CertificateAuthority> all = await caRepo.GetAgentIdentityCasAsync(true, ct);
 
-        // One entry per stored generation. TransitionalNotAfter comes from parsing that
+        // One entry per stored generation. ScepRaNotAfter comes from parsing that
         // generation's ScepRaCertPem and is null when that PEM is missing or unreadable.
         List<AgentIdentityCaGeneration> gens = all.Select(g => new AgentIdentityCaGeneration(
             g.Id, g.Name, g.Thumbprint, g.NotBefore, g.NotAfter,
             IsIssuing: issuing is not null && g.Id == issuing.Id,
             IsRetired: g.AgentIdentityCaRetiredAt is not null,
-            TransitionalNotAfter: TryParseNotAfter(g.ScepRaCertPem)))
+            ScepRaNotAfter: TryParseNotAfter(g.ScepRaCertPem)))
             .ToList();
 
         // Counts unretired generations: issuing plus one predecessor gives 2, so true. After
@@ -545,12 +545,12 @@ public sealed class AgentIdentityCaService(
 
             (CertificateIssuanceResult issuanceResult, string keyPem) = await caEngine.GenerateAndIssueAsync(
                 templateId: BuiltInTemplates.WebServerId,
-                subject: $"CN={serverHostname}",
+                subjectDn: $"CN={serverHostname}",
                 sans: sans,
-                metadata: new Dictionary<string, string> { ["Purpose"] = "AgentPortTls" },
-                overrideCaId: _cachedCa!.Id,
+                metadata: new Dictionary<string, string?> { ["Purpose"] = "AgentPortTls" },
+                issuingCaId: _cachedCa!.Id,
                 ct: ct,
-                isServerTlsCert: true);
+                allowAgentIdentityCa: true);
 
             // Extract the leaf cert PEM from the chain PEM.
             // The chain may contain multiple certs; the leaf is always first.

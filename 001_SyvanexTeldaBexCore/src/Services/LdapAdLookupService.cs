@@ -156,7 +156,7 @@ public sealed class LdapAdLookupService : IAdLookupService
             // Sid echoes the caller's input string rather than a value reread from the entry.
             return new AdDirectoryObject(
                 Sid: sid,
-                Kind: kind,
+                Class: kind,
                 UserPrincipalName: entry.Attributes["userPrincipalName"]?[0]?.ToString(),
                 SamAccountName: entry.Attributes["sAMAccountName"]?[0]?.ToString(),
                 Enabled: enabled,

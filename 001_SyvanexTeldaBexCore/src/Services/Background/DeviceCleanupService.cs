@@ -159,7 +159,7 @@ public sealed class DeviceCleanupService : PeriodicBackgroundServiceBase<DeviceC
                     await enrollment.RevokeAsync(
                         cert.SerialNumber,
                         RevocationReason.CessationOfOperation,
-                        actorIdentity: "system:device-cleanup",
+                        actor: "system:device-cleanup",
                         comment: $"Device '{device.Fqdn}' auto-cleaned after {days} days offline.",
                         ct: ct);
                     // Counted across all devices, including ones whose later delete or audit step

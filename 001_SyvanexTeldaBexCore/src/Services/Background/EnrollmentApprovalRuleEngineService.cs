@@ -93,7 +93,7 @@ public sealed class EnrollmentApprovalRuleEngineService : PeriodicBackgroundServ
                         // change, the run record and the audit entry; the rule's IssuingCaId is
                         // passed through to the approval.
                         await enrollment.ApproveAsync(request.Id, $"system:rule:{rule.Name}",
-                            issuingCaId: rule.IssuingCaId, ct: ct);
+                            ruleIssuingCaId: rule.IssuingCaId, ct: ct);
                         // Counted as soon as the approval call returns, before the run and audit
                         // writes; if one of those writes throws, the request still counts as
                         // approved and the error is logged as an approval failure.

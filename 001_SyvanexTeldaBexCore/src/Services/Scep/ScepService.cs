@@ -956,7 +956,7 @@ public sealed class ScepService : IScepService
         if (cert is null) return null; // serial not one this CA issued
         // Only a live issuance is renewable this way; anything else re-enrolls through the normal
         // challenge/approval flow.
-        if (cert.Status != IssuedCertificateStatus.Active) return null;
+        if (cert.Status != CertificateStatus.Active) return null;
         // The presented certificate must be exactly the one on record for that serial, not merely
         // one that carries the same serial number.
         if (!MatchesStoredCertificate(signerCert, cert.CertificatePem)) return null;

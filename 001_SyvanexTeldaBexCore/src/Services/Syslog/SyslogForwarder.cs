@@ -194,7 +194,7 @@ public sealed class SyslogForwarder :
         return new SyslogForwarderStatus(
             Enabled : settings.Enabled,
             Endpoint: settings.Enabled ? DescribeEndpoint( settings ) : null,
-            QueueDepth: this._queue.Reader.Count,
+            Queued  : this._queue.Reader.Count,
             Sent    : Interlocked.Read( ref this._sent ),
             Dropped : Interlocked.Read( ref this._dropped ),
             Failed  : Interlocked.Read( ref this._failed ),
