@@ -131,6 +131,218 @@ public sealed class EnrollmentService
     public static bool IsAdLinkedIdentityRefusal(CaOperationException ex)
         => ex.Data[AdLinkedIdentityRefusalKey] is true;
 
+    /// <summary>
+    /// Takes one submission from any protocol through template and CSR policy, the directory
+    /// identity of AD-linked templates and the approval routing, and either issues at once, queues
+    /// the request for review, or rejects it. Routing: <paramref name="autoIssue"/> issues without
+    /// consulting approval (the caller has already authorised the request, e.g. an endpoint that
+    /// pins its CA); a template that requires approval queues every request for manual review;
+    /// otherwise the first enabled approval rule that matches decides, and a request no rule
+    /// matches is issued. An issuance first checks the licence's certificate cap.
+    /// </summary>
+    /// <exception cref="EnrollmentValidationException">The template is missing or inactive.</exception>
+    /// <exception cref="CsrValidationException">The CSR does not meet the template's policy.</exception>
+    /// <exception cref="LicenseCapExceededException">Issuing would exceed the licensed certificate count.</exception>
+    /// <exception cref="CaOperationException">The CA failed to issue; the request stays Pending.</exception>
+    public async Task<EnrollmentOutcome> EnrollAsync(
+        EnrollmentSubmission submission,
+        bool autoIssue = false,
+        CancellationToken ct = default)
+    {
+        ArgumentNullException.ThrowIfNull(submission);
+
+        var template = await _templates.GetByIdAsync(submission.TemplateId, ct)
+            ?? throw new EnrollmentValidationException($"Template '{submission.TemplateId}' not found.");
+        if (!template.IsActive)
+            throw new EnrollmentValidationException($"Template '{template.Name}' is not active.");
+
+        var metadata = submission.Metadata ?? [];
+        var request = new EnrollmentRequest
+        {
+            TemplateId               = template.Id,
+            OverrideCaId             = submission.OverrideCaId,
+            CsrPem                   = submission.CsrPem,
+            DeviceId                 = submission.DeviceId,
+            MetadataJson             = metadata.Count > 0 ? JsonSerializer.Serialize(metadata) : null,
+            Protocol                 = submission.Protocol,
+            Status                   = EnrollmentRequestStatus.Pending,
+            RequestedBy              = submission.RequestedBy,
+            ApiKeyId                 = submission.ApiKeyId,
+            RequestorIpAddress       = submission.RequestorIpAddress,
+            ServerGeneratedKeyRef    = submission.ServerGeneratedKeyRef,
+            AdSecurityIdentifier     = submission.AdSecurityIdentifier,
+            AdUserPrincipalName      = submission.AdUserPrincipalName,
+            PreserveRequestedSubject = submission.PreserveRequestedSubject,
+            AuthenticatedUserSid     = submission.AuthenticatedUserSid,
+            AuthenticatedUserAccount = submission.AuthenticatedUserAccount,
+        };
+
+        // A CSR that cannot be read or whose signature fails is the client's fault: it is kept as
+        // a rejected request and reported as invalid content. A readable CSR that breaks the
+        // template's policy throws CsrValidationException before anything is stored.
+        ParsedCsr csr;
+        try
+        {
+            csr = _ca.ParseCsr(submission.CsrPem);
+        }
+        catch (CaOperationException ex) when (ex.IsInvalidRequest)
+        {
+            await _requests.SaveAsync(request, ct);
+            await RejectAtSubmissionAsync(request, "system:csr-validation", ex.Message, ct);
+            return new EnrollmentOutcome
+            {
+                RequestId = request.Id,
+                Status = EnrollmentOutcome.OutcomeStatus.Rejected,
+                Reason = ex.Message,
+                IsRequestContentInvalid = true,
+            };
+        }
+        _ca.ValidateCsrAgainstTemplate(csr, template);
+
+        // An AD-linked template speaks for a directory account: find and check it now, so the
+        // request carries the SID that the issuance-time re-check looks up again.
+        CaOperationException? identityRefusal = null;
+        if (AdLinkedIdentityResolver.IsAdLinked(template) && _adIdentity is not null)
+        {
+            try
+            {
+                var identity = await _adIdentity.ResolveAsync(template, submission, ct);
+                request.AdSecurityIdentifier = identity.Sid;
+                request.AdUserPrincipalName = identity.UserPrincipalName;
+            }
+            catch (EnrollmentValidationException ex)
+            {
+                identityRefusal = new CaOperationException(
+                    $"Template '{template.Name}' is linked to Active Directory and this request cannot be " +
+                    $"issued: {ex.Message}", ex)
+                {
+                    Data = { [AdLinkedIdentityRefusalKey] = true },
+                };
+            }
+        }
+
+        if (identityRefusal is not null)
+        {
+            await _requests.SaveAsync(request, ct);
+            return await RejectAdLinkedIssuanceRefusalAsync(request, submission.RequestedBy, identityRefusal, ct);
+        }
+
+        // Routing decision.
+        EnrollmentApprovalRule? decidingRule = null;
+        bool issueNow;
+        string decidedBy;
+        if (autoIssue)
+        {
+            issueNow = true;
+            decidedBy = "system:auto-issue";
+        }
+        else if (template.RequiresApproval)
+        {
+            issueNow = false;
+            decidedBy = "manual review";
+        }
+        else
+        {
+            var rules = await _approvalRules.GetEnabledAsync(ct);
+            decidingRule = rules
+                .OrderBy(r => r.Priority)
+                .FirstOrDefault(r => ApprovalRuleMatches(r, request, csr.SubjectDn));
+            issueNow = decidingRule is null || decidingRule.Action == ApprovalRuleAction.AutoApprove;
+            decidedBy = decidingRule is null ? "system:auto-enroll" : $"system:rule:{decidingRule.Name}";
+        }
+
+        // Nothing is stored for a request the licence refuses.
+        if (issueNow)
+            await EnsureCertificateCapAsync(ct);
+
+        await _requests.SaveAsync(request, ct);
+
+        if (decidingRule is not null)
+        {
+            await _approvalRules.AddRunAsync(new EnrollmentApprovalRuleRun
+            {
+                RuleId              = decidingRule.Id,
+                EnrollmentRequestId = request.Id,
+                ActionTaken         = decidingRule.Action,
+                Notes               = $"{(issueNow ? "Auto-approved" : "Auto-rejected")} by rule '{decidingRule.Name}' at submission.",
+            }, ct);
+        }
+
+        if (!issueNow && decidingRule is not null)
+        {
+            var reason = $"Auto-rejected by rule '{decidingRule.Name}'.";
+            await RejectAtSubmissionAsync(request, decidedBy, reason, ct);
+            return new EnrollmentOutcome
+            {
+                RequestId = request.Id,
+                Status = EnrollmentOutcome.OutcomeStatus.Rejected,
+                Reason = reason,
+            };
+        }
+
+        if (!issueNow)
+        {
+            await _audit.AddAsync(new AuditLogEntry
+            {
+                EventType = "Certificate.EnrollmentSubmitted",
+                ActorIdentity = submission.RequestedBy ?? "system",
+                ActorIpAddress = submission.RequestorIpAddress,
+                ResourceId = request.Id,
+                ResourceType = "EnrollmentRequest",
+                Description = $"Enrollment request ({submission.Protocol}) for template '{template.Name}' queued for approval."
+            }, ct);
+            return new EnrollmentOutcome
+            {
+                RequestId = request.Id,
+                Status = EnrollmentOutcome.OutcomeStatus.PendingApproval,
+                Reason = $"Template '{template.Name}' requires approval.",
+            };
+        }
+
+        // Issue as ApproveAsync does. A matching rule's CA only fills an empty override.
+        if (decidingRule?.IssuingCaId is { } ruleCaId && request.OverrideCaId is null)
+            request.OverrideCaId = ruleCaId;
+
+        CertificateIssuanceResult result;
+        try
+        {
+            result = await IssueFromRequestAsync(request, template, metadata, ct);
+        }
+        catch (CaOperationException ex) when (IsAdLinkedIdentityRefusal(ex))
+        {
+            return await RejectAdLinkedIssuanceRefusalAsync(request, submission.RequestedBy, ex, ct);
+        }
+
+        var hadServerGeneratedKey = !string.IsNullOrEmpty(request.ServerGeneratedKeyRef);
+        await FinalizeServerGeneratedKeyAsync(request, result, ct);
+
+        request.Status = EnrollmentRequestStatus.Approved;
+        request.ReviewedAt = DateTime.UtcNow;
+        request.ReviewedBy = decidedBy;
+        request.IssuedCertificateSerial = result.SerialNumber;
+        await _requests.UpdateAsync(request, ct);
+
+        await _audit.AddAsync(new AuditLogEntry
+        {
+            EventType = "Certificate.Issued",
+            ActorIdentity = submission.RequestedBy ?? "system",
+            ActorIpAddress = submission.RequestorIpAddress,
+            ResourceId = result.Certificate.Id,
+            ResourceType = "IssuedCertificate",
+            Description = $"Certificate {result.SerialNumber} issued from template '{template.Name}' ({submission.Protocol}, {decidedBy})." +
+                          (hadServerGeneratedKey ? " (server-generated key)" : "")
+        }, ct);
+
+        await TriggerDeploymentAsync(result.Certificate.Id, ct);
+
+        return new EnrollmentOutcome
+        {
+            RequestId = request.Id,
+            Status = EnrollmentOutcome.OutcomeStatus.Issued,
+            Certificate = result,
+        };
+    }
+
     // ── Manual approval ───────────────────────────────────────────────────────
 
     public async Task<CertificateIssuanceResult> ApproveAsync(
@@ -169,6 +381,8 @@ public sealed class EnrollmentService
 
         var template = await _templates.GetByIdAsync(request.TemplateId, ct)
             ?? throw new CaOperationException($"Template '{request.TemplateId}' not found.");
+
+        await EnsureCertificateCapAsync(ct);
 
         // A null MetadataJson and the JSON literal null both give an empty dictionary; malformed
         // JSON throws from the serializer before anything is issued.
@@ -446,6 +660,41 @@ public sealed class EnrollmentService
     }
 
     // ── Private helpers ───────────────────────────────────────────────────────
+
+    /// <summary>
+    /// Refuses an issuance once the licensed certificate count (active plus suspended) has
+    /// reached the licence's cap: with MaxCertificates 10 and 10 counted, the next one is refused.
+    /// </summary>
+    private async Task EnsureCertificateCapAsync(CancellationToken ct)
+    {
+        var constraints = _license.GetConstraints();
+        if (await _licenseUsage.CountLicensedCertificatesAsync(ct) >= constraints.MaxCertificates)
+        {
+            throw new LicenseCapExceededException(
+                $"This installation allows {constraints.MaxCertificates} licensed certificates " +
+                $"({constraints.Tier} edition). Upgrade your license or revoke unused certificates to continue.");
+        }
+    }
+
+    /// <summary>Rejects a request at submission and audits it as RejectAsync does.</summary>
+    private async Task RejectAtSubmissionAsync(
+        EnrollmentRequest request, string decidedBy, string reason, CancellationToken ct)
+    {
+        request.Status = EnrollmentRequestStatus.Rejected;
+        request.ReviewedAt = DateTime.UtcNow;
+        request.ReviewedBy = decidedBy;
+        request.ReviewComment = reason;
+        await _requests.UpdateAsync(request, ct);
+
+        await _audit.AddAsync(new AuditLogEntry
+        {
+            EventType = "Certificate.EnrollmentRejected",
+            ActorIdentity = decidedBy,
+            ResourceId = request.Id,
+            ResourceType = "EnrollmentRequest",
+            Description = $"Enrollment request rejected by '{decidedBy}'. Reason: {reason}"
+        }, ct);
+    }
 
     /// <summary>
     /// Finalises a server-generated key after a successful CA issuance.
