@@ -17,6 +17,10 @@ public interface ILicenseService
     /// <summary>Returns the current parsed constraints.</summary>
     LicenseConstraints GetConstraints();
 
+    /// <summary>The current constraints, for async callers.</summary>
+    Task<LicenseConstraints> GetConstraintsAsync(CancellationToken ct = default)
+        => Task.FromResult(GetConstraints());
+
     /// <summary>Validates the installed key and returns the current
     /// constraints.</summary>
     Task<LicenseConstraints> ValidateAsync(CancellationToken ct = default);

@@ -34,4 +34,18 @@ public sealed class LicenseUsageService : ILicenseUsageService
 
     public Task<int> CountLicensedDeploymentTargetsAsync(CancellationToken ct = default)
         => _targets.CountLicensedAsync(ct);
+
+    public bool Allows(LicenseUsageBucket bucket, int existing, LicenseConstraints constraints, out string? upsell)
+    {
+        // The comparison is >=, so the cap itself is refused: with 3 allowed and 3 existing, a
+        // fourth target is refused.
+        if (existing >= constraints.MaxDeploymentTargets)
+        {
+            upsell = $"This installation allows {constraints.MaxDeploymentTargets} deployment targets " +
+                     $"({constraints.Tier} edition). Upgrade your license or remove unused targets to continue.";
+            return false;
+        }
+        upsell = null;
+        return true;
+    }
 }
