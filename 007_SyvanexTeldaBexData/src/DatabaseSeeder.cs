@@ -5,7 +5,7 @@
  * to exist. Each seeding step looks up each default by its key, adds only what is missing and
  * saves once at the end. Running it on every startup is therefore repeatable and leaves
  * operator-edited rows alone. The one exception is templates, where only IsBuiltIn is forced back
- * to true.
+ * to true. The first console user, the built-in admin, is added only while no admins user exists.
  */
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
@@ -40,6 +40,7 @@ public sealed class DatabaseSeeder
         await SeedBuiltInTemplatesAsync(ct);
         await SeedRevocationRulesAsync(ct);
         await SeedAlertConfigsAsync(ct);
+        await SeedDefaultAdminAsync(ct);
         _logger.LogInformation("Database seeding complete.");
     }
 
@@ -137,25 +138,21 @@ public sealed class DatabaseSeeder
     private async Task SeedAlertConfigsAsync(CancellationToken ct)
     {
         // Some event types have two defaults that differ only in severity. For example,
-        // CertificateExpiring has one row with threshold 30 and Warning and another with threshold
+        // CertExpiryWarning has one row with threshold 30 and Warning and another with threshold
         // 7 and Critical. ThresholdValue is stored as given and is not interpreted here.
         var defaults = new[]
         {
-            new AlertConfig { EventType = AlertEventType.CertificateExpiring,       ThresholdValue = 30, Severity = AlertSeverity.Warning,  SendEmail = true, IsEnabled = true },
-            new AlertConfig { EventType = AlertEventType.CertificateExpiring,       ThresholdValue = 7,  Severity = AlertSeverity.Critical, SendEmail = true, IsEnabled = true },
-            new AlertConfig { EventType = AlertEventType.CertificateExpired,        ThresholdValue = 0,  Severity = AlertSeverity.Warning,  SendEmail = true, IsEnabled = true },
-            new AlertConfig { EventType = AlertEventType.CrlExpiring,               ThresholdValue = 48, Severity = AlertSeverity.Warning,  SendEmail = true, IsEnabled = true },
-            new AlertConfig { EventType = AlertEventType.CaCertExpiring,            ThresholdValue = 365, Severity = AlertSeverity.Critical, SendEmail = true, IsEnabled = true },
-            new AlertConfig { EventType = AlertEventType.NotificationDeliveryFailed, ThresholdValue = 72, Severity = AlertSeverity.Warning,  SendEmail = true, IsEnabled = true },
-            new AlertConfig { EventType = AlertEventType.AgentHeartbeatMissed,      ThresholdValue = 30, Severity = AlertSeverity.Warning,  SendEmail = true, IsEnabled = true },
-            new AlertConfig { EventType = AlertEventType.AgentHeartbeatMissed,      ThresholdValue = 7,  Severity = AlertSeverity.Critical, SendEmail = true, IsEnabled = true },
-            new AlertConfig { EventType = AlertEventType.SecurityAccessViolation,   ThresholdValue = 0,  Severity = AlertSeverity.Critical, SendEmail = true, IsEnabled = true },
+            new AlertConfig { EventType = AlertEventType.CertExpiryWarning, ThresholdValue = 30,  Severity = AlertSeverity.Warning,  SendEmail = true, IsEnabled = true },
+            new AlertConfig { EventType = AlertEventType.CertExpiryWarning, ThresholdValue = 7,   Severity = AlertSeverity.Critical, SendEmail = true, IsEnabled = true },
+            new AlertConfig { EventType = AlertEventType.CaExpiryWarning,   ThresholdValue = 365, Severity = AlertSeverity.Critical, SendEmail = true, IsEnabled = true },
+            new AlertConfig { EventType = AlertEventType.AgentNotSeen,      ThresholdValue = 30,  Severity = AlertSeverity.Warning,  SendEmail = true, IsEnabled = true },
+            new AlertConfig { EventType = AlertEventType.AgentNotSeen,      ThresholdValue = 7,   Severity = AlertSeverity.Critical, SendEmail = true, IsEnabled = true },
         };
 
         foreach (var alert in defaults)
         {
             // The existence check matches on EventType and Severity, not ThresholdValue. If an
-            // operator changed the Warning threshold of CertificateExpiring from 30 to 14, no new
+            // operator changed the Warning threshold of CertExpiryWarning from 30 to 14, no new
             // row with 30 is added. The query reads only saved rows, so two defaults with the same
             // pair would both be inserted.
             var exists = await _db.AlertConfigs.AnyAsync(a => a.EventType == alert.EventType && a.Severity == alert.Severity, ct);
@@ -167,6 +164,30 @@ public sealed class DatabaseSeeder
         }
 
         // One save inserts all the missing alert settings.
+        await _db.SaveChangesAsync(ct);
+    }
+
+    /// <summary>
+    /// The built-in 'admin' account signs in with the default password and must change it at the
+    /// first sign-in. It is added only when no account holds the admins role.
+    /// </summary>
+    private async Task SeedDefaultAdminAsync(CancellationToken ct)
+    {
+        if (await _db.AdminUsers.AnyAsync(u => u.Role == "admins", ct))
+        {
+            return;
+        }
+
+        _logger.LogWarning("No admin user found; seeding built-in 'admin' with the default password, which must be changed at first sign-in.");
+        _db.AdminUsers.Add(new AdminUser
+        {
+            Username = "admin",
+            PasswordHash = BCrypt.Net.BCrypt.HashPassword("TeldaBex-Change-Me!", 12),
+            DisplayName = "Administrator",
+            Role = "admins",
+            AuthSource = "Local",
+            MustChangePassword = true
+        });
         await _db.SaveChangesAsync(ct);
     }
 }

@@ -23,9 +23,9 @@ internal sealed class DeviceConfiguration : IEntityTypeConfiguration<Device>
         b.Property(e => e.HardwareUuid).HasMaxLength(200);
         b.Property(e => e.Domain).HasMaxLength(500);
         b.Property(e => e.GroupAssignmentMode).HasConversion<string>();
-        // The column gets Unverified as its database default, and the stored enum names are capped
+        // The column gets Claimed as its database default, and the stored enum names are capped
         // at 20 characters.
-        b.Property(e => e.IdentityAssurance).HasDefaultValue(IdentityAssurance.Unverified).HasConversion<string>().HasMaxLength(20);
+        b.Property(e => e.IdentityAssurance).HasDefaultValue(IdentityAssurance.Claimed).HasConversion<string>().HasMaxLength(20);
         b.Property(e => e.AdSecurityIdentifier).HasMaxLength(64);
 
         // When a group is deleted, its devices are not deleted; their GroupId is set to null

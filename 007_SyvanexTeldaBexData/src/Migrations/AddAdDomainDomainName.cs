@@ -2,6 +2,7 @@
  * Registers a migration whose Up and Down issue no schema operations, so applying or rolling it
  * back only adds or removes its entry in the migrations history.
  */
+using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Migrations;
 

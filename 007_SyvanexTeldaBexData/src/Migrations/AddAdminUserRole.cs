@@ -2,6 +2,7 @@
  * Adds a required Role column, bounded to 50 characters, to AdminUsers; Down drops it, so rolling
  * back loses every role that was assigned, including ones other than the default.
  */
+using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Migrations;
 

@@ -2,6 +2,7 @@
  * Adds a nullable jsonb AgentDefaultsJson column to SystemSettings; existing rows get null, so
  * readers must handle a missing value, and Down drops the column with any stored JSON.
  */
+using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Migrations;
 

@@ -3,6 +3,7 @@
  * remain valid rows; Down drops all three, discarding any revocation state and descriptions.
  */
 using System;
+using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Migrations;
 

@@ -2,6 +2,7 @@
  * Adds a non-null boolean IsSystemDefault column to CertificateAuthorities and indexes it; Up and
  * Down are exact inverses, and Down removes the index before the column it covers.
  */
+using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Migrations;
 

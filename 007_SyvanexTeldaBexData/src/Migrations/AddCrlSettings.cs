@@ -3,6 +3,7 @@
  * the agent and server settings columns; existing rows hold null, and Down removes the column with
  * its data.
  */
+using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Migrations;
 

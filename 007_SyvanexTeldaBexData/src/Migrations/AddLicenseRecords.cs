@@ -6,7 +6,6 @@
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Migrations;
-using Syvanex.TeldaBex.Data.Context;
 
 #nullable disable
 

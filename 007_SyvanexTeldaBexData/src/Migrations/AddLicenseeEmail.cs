@@ -2,6 +2,7 @@
  * Adds a required LicenseeEmail column of up to 320 characters to LicenseRecords and drops it
  * again on rollback.
  */
+using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Migrations;
 

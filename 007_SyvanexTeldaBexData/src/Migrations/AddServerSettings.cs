@@ -2,6 +2,7 @@
  * Adds a nullable jsonb ServerSettingsJson column to SystemSettings; rows existing before the
  * migration hold null until written, and rolling back drops the column and its contents.
  */
+using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Migrations;
 

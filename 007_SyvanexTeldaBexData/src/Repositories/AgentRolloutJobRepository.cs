@@ -32,8 +32,8 @@ public sealed class AgentRolloutJobRepository(TeldaBexDbContext db) : IAgentRoll
     public async Task<IReadOnlyList<AgentRolloutJob>> GetActiveAsync(CancellationToken ct = default)
         => await db.AgentRolloutJobs
             .Include(j => j.Hosts)
-            .Where(j => j.Status == RolloutJobStatus.Pending
-                     || j.Status == RolloutJobStatus.Running)
+            .Where(j => j.Status == AgentRolloutJobStatus.Pending
+                     || j.Status == AgentRolloutJobStatus.Running)
             .OrderBy(j => j.CreatedAt)
             .ToListAsync(ct);
 

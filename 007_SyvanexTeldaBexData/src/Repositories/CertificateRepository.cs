@@ -276,7 +276,7 @@ public sealed class CertificateRepository : ICertificateRepository
     /// The base query always hides the agent mTLS template and agent-identity authorities. Each
     /// filter that is set is then joined with AND.
     /// </summary>
-    public async Task<(IReadOnlyList<IssuedCertificate> Certs, int Total)> QueryPagedAsync(
+    public async Task<(IReadOnlyList<IssuedCertificate> Items, int TotalCount)> QueryPagedAsync(
         CertificateListFilter filter, CancellationToken ct = default)
     {
         var query = _db.IssuedCertificates

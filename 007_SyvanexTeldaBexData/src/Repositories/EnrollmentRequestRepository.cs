@@ -26,7 +26,7 @@ public sealed class EnrollmentRequestRepository(TeldaBexDbContext db) : IEnrollm
     public async Task<IReadOnlyList<EnrollmentRequest>> GetPendingAsync(CancellationToken ct = default)
         => await db.EnrollmentRequests
             .Include(r => r.Template)
-            .Where(r => r.Status == RequestStatus.Pending)
+            .Where(r => r.Status == EnrollmentRequestStatus.Pending)
             .OrderBy(r => r.RequestedAt)
             .ToListAsync(ct);
 

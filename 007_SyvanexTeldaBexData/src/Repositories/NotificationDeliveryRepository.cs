@@ -21,7 +21,7 @@ public sealed class NotificationDeliveryRepository(TeldaBexDbContext db) : INoti
     public async Task<IReadOnlyList<NotificationDelivery>> GetDueAsync(
         DateTime asOf, int take, CancellationToken ct = default)
         => await db.NotificationDeliveries
-            .Where(d => d.Status == DeliveryStatus.Pending && d.NextAttemptAt <= asOf)
+            .Where(d => d.Status == NotificationDeliveryStatus.Pending && d.NextAttemptAt <= asOf)
             .OrderBy(d => d.NextAttemptAt)
             .Take(take)
             .ToListAsync(ct);

@@ -138,7 +138,7 @@ public sealed class PublicCertificateRepository(TeldaBexDbContext db) : IPublicC
     /// The database narrows the rows to Http01 orders in Processing or Pending that carry challenge
     /// JSON. The token itself is matched in memory because it sits inside that JSON text.
     /// </summary>
-    public async Task<(string KeyAuthorization, Guid CertificateId)?> GetHttp01ChallengeAsync(
+    public async Task<(string KeyAuthorization, Guid OrderId)?> GetHttp01ChallengeAsync(
         string token, CancellationToken ct = default)
     {
         // Find the active order that has this token in its challenge JSON
@@ -146,7 +146,7 @@ public sealed class PublicCertificateRepository(TeldaBexDbContext db) : IPublicC
             .Where(o => o.ChallengeType == AcmeChallengeType.Http01 &&
                        o.HttpChallengeTokensJson != null &&
                        (o.Status == AcmeOrderStatus.Processing || o.Status == AcmeOrderStatus.Pending))
-            .Select(o => new { o.PublicCertificateId, o.HttpChallengeTokensJson })
+            .Select(o => new { o.Id, o.HttpChallengeTokensJson })
             .ToListAsync(ct);
 
         foreach (var order in orders)
@@ -175,7 +175,7 @@ public sealed class PublicCertificateRepository(TeldaBexDbContext db) : IPublicC
                 // order in which orders are scanned is not fixed because the query has no sort.
                 if (tkn == token && ka is not null)
                 {
-                    return (ka, order.PublicCertificateId);
+                    return (ka, order.Id);
                 }
             }
         }
