@@ -52,7 +52,7 @@ public sealed class AgentInstallTokenRepository(TeldaBexDbContext db) : IAgentIn
     /// cases apart.
     /// </summary>
     public async Task<bool> TryConsumeAsync(Guid id, DateTime nowUtc,
-        string fqdn, string ipAddress, CancellationToken ct = default)
+        string? fqdn, string? ipAddress, CancellationToken ct = default)
     {
         // Single-statement conditional UPDATE. Postgres serialises the
         // row lock around this predicate, so two concurrent callers

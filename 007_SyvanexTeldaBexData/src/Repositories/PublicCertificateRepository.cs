@@ -113,7 +113,8 @@ public sealed class PublicCertificateRepository(TeldaBexDbContext db) : IPublicC
             .FirstOrDefaultAsync(ct);
 
     /// <summary>
-    /// This status set includes Ready and leaves out Pending, unlike the certificate count.
+    /// This status set includes Ready and the two waiting states the poller acts on, and leaves
+    /// out Pending, unlike the certificate count.
     /// </summary>
     public async Task<IReadOnlyList<AcmeOrder>> GetActiveOrdersAsync(CancellationToken ct = default) =>
         await db.AcmeOrders
@@ -121,7 +122,9 @@ public sealed class PublicCertificateRepository(TeldaBexDbContext db) : IPublicC
             .Include(o => o.AcmeAccount)
             .Where(o => o.Status == AcmeOrderStatus.Valid ||
                        o.Status == AcmeOrderStatus.Processing ||
-                       o.Status == AcmeOrderStatus.Ready)
+                       o.Status == AcmeOrderStatus.Ready ||
+                       o.Status == AcmeOrderStatus.WaitingForDnsPropagation ||
+                       o.Status == AcmeOrderStatus.WaitingForValidation)
             .ToListAsync(ct);
 
     /// <summary>
