@@ -33,9 +33,9 @@ public sealed class PublicCertificateRepository(TeldaBexDbContext db) : IPublicC
     public async Task<int> CountActivePublicCertificatesAsync(CancellationToken ct = default) =>
         await db.PublicCertificates
             .CountAsync(c => c.IsActive &&
-                (c.Status == AcmeOrderStatus.Valid ||
-                    c.Status == AcmeOrderStatus.Processing ||
-                    c.Status == AcmeOrderStatus.Pending),
+                (c.Status == PublicCertificateStatus.Valid ||
+                    c.Status == PublicCertificateStatus.Processing ||
+                    c.Status == PublicCertificateStatus.Pending),
                 ct);
 
     /// <summary>
@@ -59,7 +59,7 @@ public sealed class PublicCertificateRepository(TeldaBexDbContext db) : IPublicC
         return await db.PublicCertificates
             .Include(c => c.AcmeAccount)
             .Where(c => c.IsActive &&
-                       c.Status == AcmeOrderStatus.Valid &&
+                       c.Status == PublicCertificateStatus.Valid &&
                        c.NotAfter.HasValue &&
                        c.NotAfter.Value <= now.AddDays(c.RenewalTriggerDays))
             .ToListAsync(ct);
