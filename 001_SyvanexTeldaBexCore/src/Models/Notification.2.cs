@@ -68,16 +68,6 @@ public enum AlertEventType
     /// One or more SCEP-provisioned objects could not be removed.
     /// </summary>
     ScepProvisionedObjectDeleteFailing,
-
-    CertificateExpired,
-    CrlExpiring,
-    NotificationDeliveryFailed,
-    SecurityAccessViolation,
-
-    /// <summary>Names the seeded alert defaults use for the types above.</summary>
-    CertificateExpiring = CertExpiryWarning,
-    CaCertExpiring = CaExpiryWarning,
-    AgentHeartbeatMissed = AgentNotSeen,
 }
 
 /// <summary>
