@@ -37,5 +37,7 @@ public sealed class EnrollmentOutcome
         Issued,
         PendingApproval,
         Rejected,
+        /// <summary>Rejected by template or approval-rule policy (the same value as Rejected).</summary>
+        PolicyRejected = Rejected,
     }
 }
