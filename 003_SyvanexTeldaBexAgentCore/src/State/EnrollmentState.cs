@@ -4,8 +4,6 @@
  * defaults: Lifecycle as the enum's zero value, TemplateId as Guid.Empty and all other fields as
  * null.
  */
-using Syvanex.TeldaBex.Agent.Core.Enrollment;
-
 namespace Syvanex.TeldaBex.Agent.Core.State;
 
 /// <summary>

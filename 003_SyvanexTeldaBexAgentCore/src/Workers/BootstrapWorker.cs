@@ -199,12 +199,12 @@ public sealed class BootstrapWorker : BackgroundService
                 return;
             }
 
-            if (result.Outcome == BootstrapOutcome.Success)
+            if (result.Outcome == BootstrapOutcome.Issued)
             {
                 break;
             }
 
-            // Any outcome other than Success or TokenInvalid counts as transient; for example, a
+            // Any outcome other than Issued or TokenInvalid counts as transient; for example, a
             // failed attempt 3 waits 2^3 = 8 seconds.
             var delay = TimeSpan.FromSeconds(Math.Pow(2, attempt));
             _logger.LogWarning("Bootstrap attempt {Attempt}/{Max} failed (transient); retrying in {Delay}s.",
@@ -214,7 +214,7 @@ public sealed class BootstrapWorker : BackgroundService
             catch (OperationCanceledException) { return; }
         }
 
-        if (result is null || result.Outcome != BootstrapOutcome.Success)
+        if (result is null || result.Outcome != BootstrapOutcome.Issued)
         {
             _logger.LogError("Bootstrap failed after {Max} attempts; agent will appear offline until next restart.",
                 MaxRetries);

@@ -199,7 +199,7 @@ public sealed class HeartbeatWorker : BackgroundService
 
         var registration = new DeviceRegistration(
             Fqdn: _hardware.Fqdn,
-            DeviceType: _hardware.Platform,
+            Platform: _hardware.Platform,
             OsVersion: _hardware.OsVersion,
             HardwareUuid: _hardware.HardwareUuid,
             Domain: _hardware.Domain,
@@ -218,7 +218,7 @@ public sealed class HeartbeatWorker : BackgroundService
         HeartbeatResponse result = await _client.SendHeartbeatAsync(
             deviceId: deviceId,
             agentVersion: _hardware.AgentVersion,
-            currentHostname: _hardware.Fqdn,
+            fqdn: _hardware.Fqdn,
             ct: ct);
 
         switch (result.Status)

@@ -165,7 +165,7 @@ internal sealed class WorkerArtifacts
             "No persisted device id found; registering with Syvanex TeldaBex before {WorkerName}.", workerName);
         var reg = new DeviceRegistration(
             Fqdn: _hardware.Fqdn,
-            Os: _hardware.Platform,
+            Platform: _hardware.Platform,
             OsVersion: _hardware.OsVersion,
             HardwareUuid: _hardware.HardwareUuid,
             Domain: _hardware.Domain,

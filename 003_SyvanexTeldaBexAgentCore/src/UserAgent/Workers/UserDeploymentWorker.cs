@@ -454,7 +454,7 @@ public sealed class UserDeploymentWorker : BackgroundService
         // The same password seals the PFX and then unlocks it for import, so it only has to live
         // in memory between these two calls.
         var pfx = _pfxBuilder.Build(certPem, keyPem, password);
-        _store.Install(pfx, password, userStoreOnly: false);
+        _store.Install(pfx, password, exportable: false);
         // The logged thumbprint is derived from the PEM the same way as the one ReconcileAsync
         // passes to Contains.
         var thumb = ExtractThumbprint(certPem);
