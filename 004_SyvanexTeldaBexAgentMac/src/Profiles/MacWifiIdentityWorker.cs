@@ -127,9 +127,9 @@ public sealed partial class MacWifiIdentityWorker : BackgroundService
         }
         // Bind only once enrollment is active and a certificate file is on disk.
         var state = await _enrollment.ReadAsync(ct);
-        // The pattern requires a non-null state with Lifecycle Active and a non-empty
+        // The pattern requires a non-null state with Lifecycle Issued or Renewing and a non-empty
         // CertFilePath, and captures that path as cert.
-        if (state is not { Lifecycle: EnrollmentLifecycle.Active, CertFilePath: { Length: > 0 } cert })
+        if (state is not { Lifecycle: EnrollmentLifecycle.Issued or EnrollmentLifecycle.Renewing, CertFilePath: { Length: > 0 } cert })
         {
             return;
         }
