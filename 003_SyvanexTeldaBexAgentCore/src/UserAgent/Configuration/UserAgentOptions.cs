@@ -9,8 +9,6 @@ namespace Syvanex.TeldaBex.Agent.Core.UserAgent.Configuration;
 
 public sealed class UserAgentOptions
 {
-    public const string SectionName = "TeldaBex";
-
     public UserServerOptions Server { get; set; } = new();
     public UserHeartbeatOptions Heartbeat { get; set; } = new();
     public UserEnrollmentOptions Enrollment { get; set; } = new();

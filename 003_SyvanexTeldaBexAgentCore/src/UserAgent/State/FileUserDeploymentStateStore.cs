@@ -29,8 +29,6 @@ public sealed class FileUserDeploymentStateStore : IUserDeploymentStateStore
         _path = UserAgentPaths.Resolve(options.Value.Deployment.StateFilePath);
     }
 
-    public string FilePath => _path;
-
     public async Task<UserDeploymentState?> ReadAsync(CancellationToken ct = default)
     {
         if (!File.Exists(_path))

@@ -29,8 +29,6 @@ public sealed class FileUserEnrollmentStateStore : IUserEnrollmentStateStore
         _path = UserAgentPaths.Resolve(options.Value.Enrollment.StateFilePath);
     }
 
-    public string FilePath => _path;
-
     public async Task<UserEnrollmentState?> ReadAsync(CancellationToken ct = default)
     {
         if (!File.Exists(_path))
