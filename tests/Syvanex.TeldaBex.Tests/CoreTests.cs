@@ -69,8 +69,8 @@ public class CoreTests
                 RequestedBy = "test",
             }, autoIssue: true);
             Assert.Equal(EnrollmentOutcome.OutcomeStatus.Issued, outcome.Status);
-            var leaf = new X509CertificateParser().ReadCertificate(Convert.FromBase64String(
-                outcome.Certificate!.CertificatePem.Split("-----")[2]));
+            var leaf = new X509CertificateParser().ReadCertificate(
+                System.Text.Encoding.ASCII.GetBytes(outcome.Certificate!.Certificate.CertificatePem));
             Assert.Equal("CN=web.test", leaf.SubjectDN.ToString());
 
             await enrollment.RevokeAsync(outcome.Certificate.SerialNumber, RevocationReason.KeyCompromise, "test");
