@@ -177,15 +177,16 @@ public sealed class EnrollmentService
             AuthenticatedUserAccount = submission.AuthenticatedUserAccount,
         };
 
-        // A CSR that cannot be read or whose signature fails is the client's fault: it is kept as
-        // a rejected request and reported as invalid content. A readable CSR that breaks the
-        // template's policy throws CsrValidationException before anything is stored.
+        // A CSR that cannot be read or whose signature fails is the client's fault (parsing needs
+        // nothing from the server): it is kept as a rejected request and reported as invalid
+        // content. A readable CSR that breaks the template's policy throws CsrValidationException
+        // before anything is stored.
         ParsedCsr csr;
         try
         {
             csr = _ca.ParseCsr(submission.CsrPem);
         }
-        catch (CaOperationException ex) when (ex.IsInvalidRequest)
+        catch (CaOperationException ex)
         {
             await _requests.SaveAsync(request, ct);
             await RejectAtSubmissionAsync(request, "system:csr-validation", ex.Message, ct);
