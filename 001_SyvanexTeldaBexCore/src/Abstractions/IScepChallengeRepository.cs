@@ -4,6 +4,7 @@
  * row, which is why revoking goes through the conditional RevokeAsync rather than UpdateAsync.
  */
 using Syvanex.TeldaBex.Core.Models;
+using Syvanex.TeldaBex.Core.Services.Scep;
 
 namespace Syvanex.TeldaBex.Core.Abstractions;
 
@@ -28,4 +29,27 @@ public interface IScepChallengeRepository
     /// consumed or revoked.
     /// </summary>
     Task<bool> RevokeAsync(Guid id, DateTime nowUtc, CancellationToken ct = default);
+
+    /// <summary>
+    /// Mints a one-time challenge on the endpoint, optionally bound to an expected CSR identity,
+    /// and saves only its hash. The plaintext password is returned once, here.
+    /// </summary>
+    async Task<(Guid Id, string Password, DateTime ExpiresAt)> CreateOneTimeAsync(
+        ScepEndpoint endpoint, string? deviceHint, DateTime expiresAt,
+        ScepIdentityField? expectedIdentityField, string? expectedIdentityValue, CancellationToken ct = default)
+    {
+        var password = ScepTokenGenerator.Generate();
+        var challenge = new ScepChallenge
+        {
+            TemplateId = endpoint.TemplateId,
+            ScepEndpointId = endpoint.Id,
+            TokenHash = ScepTokenHasher.Hash(password),
+            DeviceHint = deviceHint,
+            ExpiresAt = expiresAt,
+            ExpectedIdentityField = expectedIdentityField,
+            ExpectedIdentityValue = expectedIdentityValue,
+        };
+        await SaveAsync(challenge, ct);
+        return (challenge.Id, password, expiresAt);
+    }
 }
