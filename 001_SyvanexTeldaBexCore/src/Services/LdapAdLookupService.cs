@@ -672,7 +672,8 @@ public sealed class LdapAdLookupService : IAdLookupService
                 }
             }
 
-            // The SID is read back from the object, which AD assigned on create.
+            // The SID is read back from the object, which AD assigned on create. A directory that
+            // keeps no objectSid gives an empty SID, and the certificate then carries no SID extension.
             var sidResp = (System.DirectoryServices.Protocols.SearchResponse)connection.SendRequest(
                 new System.DirectoryServices.Protocols.SearchRequest(
                     dn, "(objectClass=computer)", System.DirectoryServices.Protocols.SearchScope.Base, "objectSid"));
