@@ -12,6 +12,7 @@ using Syvanex.TeldaBex.Core.KeyStorage;
 using Syvanex.TeldaBex.Core.Licensing;
 using Syvanex.TeldaBex.Core.Models;
 using Syvanex.TeldaBex.Core.Services;
+using Syvanex.TeldaBex.Core.Services.Syslog;
 using Syvanex.TeldaBex.Core.Templates;
 using Syvanex.TeldaBex.Data;
 
@@ -101,6 +102,31 @@ public class CoreTests
         Assert.Equal(CallHomeVerdict.Active, Evaluate(true, "active", 29));
         Assert.Equal(CallHomeVerdict.Overdue, Evaluate(true, "active", 31));
         Assert.Equal(CallHomeVerdict.Revoked, CallHome.VerdictFromError("site_mismatch"));
+    }
+
+    [Fact]
+    public async Task Syslog_event_goes_out_as_rfc5424_with_octet_counted_tcp_framing()
+    {
+        using var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        listener.Start();
+        var settings = new SyslogSettings
+        {
+            Enabled = true, Host = "127.0.0.1", Port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port,
+            Transport = SyslogTransport.Tcp, TcpFraming = SyslogTcpFraming.OctetCounting,
+        };
+        var message = SyslogFormatter.Format(settings,
+            new SyslogEvent(DateTimeOffset.UtcNow, SyslogSeverity.Warning, SyslogStream.Audit, "Cert.Revoked", "revoked é"), "srv", 42);
+        Assert.StartsWith("<108>1 ", message);   // facility 13 (audit) × 8 + warning 4
+
+        await using (var transport = await SyslogTransportFactory.ConnectAsync(settings, default))
+        {
+            using var peer = await listener.AcceptTcpClientAsync();
+            await transport.SendAsync(message, default);
+            var expected = System.Text.Encoding.UTF8.GetBytes($"{System.Text.Encoding.UTF8.GetByteCount(message)} {message}");
+            var received = new byte[expected.Length];
+            await peer.GetStream().ReadExactlyAsync(received);
+            Assert.Equal(expected, received);
+        }
     }
 
     private static async Task ExecAsync(string connectionString, string sql)
