@@ -4,6 +4,7 @@ using System.Reflection;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
+using Microsoft.AspNetCore.DataProtection;
 using Microsoft.Extensions.Logging.Abstractions;
 using Microsoft.Extensions.Options;
 using Syvanex.TeldaBex.Core.Abstractions;
@@ -176,6 +177,92 @@ public class CoreLogicTests
         using var back = X509Certificate2.CreateFromPem(pem, pem);
         Assert.Equal((cert.Thumbprint, true), (back.Thumbprint, back.HasPrivateKey));
         Assert.Throws<CertConversionException>(() => converter.Convert(pfx.Data, null, null, "wrong", CertConversionFormat.Pem, ""));
+    }
+
+    [Fact]
+    public async Task AcmeServiceIssuesThroughPebbleWithHttp01()
+    {
+        // Pebble (Debian package) is the ACME CA; its HTTP-01 validations come back to this test's
+        // listener on loopback.
+        var dir = Directory.CreateTempSubdirectory().FullName;
+        using (var tlsKey = ECDsa.Create(ECCurve.NamedCurves.nistP256))
+        {
+            var tlsRequest = new CertificateRequest("CN=localhost", tlsKey, HashAlgorithmName.SHA256);
+            var names = new SubjectAlternativeNameBuilder();
+            names.AddIpAddress(IPAddress.Loopback);
+            tlsRequest.CertificateExtensions.Add(names.Build());
+            using var tls = tlsRequest.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(1));
+            File.WriteAllText(Path.Combine(dir, "cert.pem"), tls.ExportCertificatePem());
+            File.WriteAllText(Path.Combine(dir, "key.pem"), tlsKey.ExportPkcs8PrivateKeyPem());
+        }
+        int apiPort = FreePort(), httpPort = FreePort();
+        File.WriteAllText(Path.Combine(dir, "pebble.json"), $$$"""
+            {"pebble":{"listenAddress":"127.0.0.1:{{{apiPort}}}","managementListenAddress":"127.0.0.1:{{{FreePort()}}}",
+             "certificate":"{{{dir}}}/cert.pem","privateKey":"{{{dir}}}/key.pem","httpPort":{{{httpPort}}},"tlsPort":{{{FreePort()}}},
+             "ocspResponderURL":"","externalAccountBindingRequired":false}}
+            """);
+        var start = new System.Diagnostics.ProcessStartInfo("pebble", $"-config {dir}/pebble.json") { RedirectStandardOutput = true, RedirectStandardError = true };
+        start.Environment["PEBBLE_VA_NOSLEEP"] = "1";
+        start.Environment["PEBBLE_WFE_NONCEREJECT"] = "0";
+        using var pebble = System.Diagnostics.Process.Start(start)!;
+        try
+        {
+            var orders = new List<AcmeOrder>();
+            using var challenges = new HttpListener();
+            challenges.Prefixes.Add($"http://localhost:{httpPort}/");
+            challenges.Start();
+            _ = Task.Run(async () =>
+            {
+                while (challenges.IsListening)
+                {
+                    var ctx = await challenges.GetContextAsync();
+                    var token = ctx.Request.Url!.AbsolutePath.Split('/').Last();
+                    var answer = orders.Select(o => System.Text.Json.JsonDocument.Parse(o.HttpChallengeTokensJson!).RootElement)
+                        .SelectMany(e => e.EnumerateObject()).Select(p => p.Value)
+                        .FirstOrDefault(v => v.GetProperty("token").GetString() == token);
+                    var bytes = Encoding.ASCII.GetBytes(answer.ValueKind == System.Text.Json.JsonValueKind.Object ? answer.GetProperty("keyAuthorization").GetString()! : "");
+                    ctx.Response.StatusCode = bytes.Length > 0 ? 200 : 404;
+                    ctx.Response.OutputStream.Write(bytes);
+                    ctx.Response.Close();
+                }
+            });
+
+            var http = new HttpClient(new HttpClientHandler { ServerCertificateCustomValidationCallback = (_, _, _, _) => true });
+            var httpFactory = Fake<IHttpClientFactory>.With(("CreateClient", _ => http));
+            var protection = new EphemeralDataProtectionProvider();
+            var acme = new AcmeService(
+                Fake<IPublicCertificateRepository>.With(("SaveOrderAsync", a => { orders.Add((AcmeOrder)a[0]!); return null; })),
+                Fake<IAcmeAccountRepository>.With(), Fake<IDnsProviderRepository>.With(), Fake<IFieldEncryptor>.With(),
+                new Syvanex.TeldaBex.Core.Services.Dns.DnsProviderFactory(httpFactory, NullLoggerFactory.Instance),
+                protection, httpFactory, NullLogger<AcmeService>.Instance);
+            var account = new AcmeAccount { Name = "test", ContactEmail = "ops@corp.test", DirectoryUrl = $"https://127.0.0.1:{apiPort}/dir" };
+            for (var i = 0; i < 50 && account.AccountUrl is null; i++)
+            {
+                try { await acme.RegisterAccountAsync(account, acceptTos: true); }
+                catch (AcmeException) when (i < 49) { await Task.Delay(100); }
+            }
+            var cert = new PublicCertificate { CommonName = "localhost", ChallengeType = AcmeChallengeType.Http01 };
+
+            var order = await acme.CreateOrderAsync(cert, account);
+            await acme.TriggerChallengesAsync(order, account);
+            var issued = false;
+            for (var i = 0; i < 40 && !issued; i++)
+            {
+                issued = await acme.PollOrderAsync(order, cert, account);
+                if (!issued) await Task.Delay(250);
+            }
+
+            Assert.True(issued, order.ErrorMessage);
+            Assert.Equal((AcmeOrderStatus.Completed, PublicCertificateStatus.Valid), (order.Status, cert.Status));
+            var pfx = Convert.FromBase64String(protection.CreateProtector("Syvanex.TeldaBex.Acme.Keys").Unprotect(cert.EncryptedPfxBase64!));
+            using var leaf = X509CertificateLoader.LoadPkcs12(pfx, string.Empty);
+            Assert.Equal((cert.Thumbprint, true), (leaf.Thumbprint, leaf.HasPrivateKey));
+            challenges.Stop();
+        }
+        finally
+        {
+            pebble.Kill();
+        }
     }
 
     private static async Task<(string Rcpt, string Data)> ReceiveOneMailAsync(TcpListener listener)
