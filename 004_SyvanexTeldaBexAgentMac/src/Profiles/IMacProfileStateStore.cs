@@ -5,7 +5,7 @@ namespace Syvanex.TeldaBex.Agent.Mac.Profiles;
 /// </summary>
 public interface IMacProfileStateStore
 {
-    Task<MacProfilePromptState> ReadAsync(CancellationToken ct = default);
+    Task<MacProfilePromptState?> ReadAsync(CancellationToken ct = default);
 
     Task WriteAsync(MacProfilePromptState state, CancellationToken ct = default);
 
