@@ -1,0 +1,141 @@
+using System.Diagnostics;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Logging.Abstractions;
+using Syvanex.TeldaBex.Agent.Core.Crypto;
+using Syvanex.TeldaBex.Agent.Core.Platform;
+using Syvanex.TeldaBex.Agent.Core.Workers;
+using Syvanex.TeldaBex.Agent.Mac.Crypto;
+using Syvanex.TeldaBex.Agent.Mac.Deployment;
+using Syvanex.TeldaBex.Agent.Mac.Profiles;
+using Syvanex.TeldaBex.Agent.Mac.Relay;
+using Syvanex.TeldaBex.Agent.Windows.Relay;
+
+namespace Syvanex.TeldaBex.Tests;
+
+public class AgentProgramTests
+{
+    private static readonly Type[] CoreWorkers =
+    [
+        typeof(BootstrapWorker), typeof(HeartbeatWorker), typeof(EnrollmentWorker),
+        typeof(RenewalWorker), typeof(MtlsRenewalWorker), typeof(DeploymentWorker),
+    ];
+
+    private static readonly string[] Server = ["--TeldaBex:Server:BaseUrl=https://127.0.0.1:5010/"];
+
+    [Fact]
+    public async Task MacAgentProgramResolvesEveryWorker()
+    {
+        // The Mac Program creates its log folder under /Library; remove it again if it was not there.
+        var hadLibrary = Directory.Exists("/Library");
+        try
+        {
+            using var host = await HostCapture.FromMainAsync(() => Agent.Mac.Program.Main(Server));
+            var workers = host.Services.GetServices<IHostedService>().Select(s => s.GetType()).ToList();
+            Assert.Superset(CoreWorkers.Concat([typeof(MacProfileWorker), typeof(MacWifiIdentityWorker), typeof(UserAgentRelayService)]).ToHashSet(), workers.ToHashSet());
+        }
+        finally
+        {
+            if (!hadLibrary && Directory.Exists("/Library")) Directory.Delete("/Library", recursive: true);
+        }
+    }
+
+    [Fact]
+    public async Task WindowsAgentProgramResolvesEveryWorker()
+    {
+        using var host = await HostCapture.FromMainAsync(() => Agent.Windows.Program.Main(Server));
+        var workers = host.Services.GetServices<IHostedService>().Select(s => s.GetType()).ToHashSet();
+        Assert.Superset(CoreWorkers.Append(typeof(NamedPipeRelayService)).ToHashSet(), workers);
+    }
+
+    [Fact]
+    public void MacKeychainStoreInstallsAndRemovesThroughTheSecurityStandIn()
+    {
+        using var mac = new MacStandIns();
+        var store = new KeychainCertificateStore(mac, NullLogger<KeychainCertificateStore>.Instance);
+        using var rsa = RSA.Create(2048);
+        using var cert = new CertificateRequest("CN=mac01.corp.example", rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
+            .CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(30));
+        var pfx = new BouncyCastlePfxBuilder().Build(cert.ExportCertificatePem(), rsa.ExportPkcs8PrivateKeyPem(), "pw");
+
+        store.Install(pfx, "pw", exportable: false);
+        Assert.True(store.Contains(cert.Thumbprint));
+        Assert.True(File.Exists(mac.Keychain("keys", cert.Thumbprint + ".pem")));
+        Assert.Throws<InvalidOperationException>(() => store.Install(pfx, "wrong", exportable: false));
+
+        // A root is reported as new only the first time.
+        Assert.True(store.InstallCaCertificate(cert, asRoot: true));
+        Assert.False(store.InstallCaCertificate(cert, asRoot: true));
+
+        store.Uninstall(cert.Thumbprint);
+        Assert.False(store.Contains(cert.Thumbprint));
+    }
+
+    [Fact]
+    public void MacKeyProtectorKeepsItsMasterKeyInTheSystemKeychain()
+    {
+        using var mac = new MacStandIns();
+        var blob = new KeychainKeyProtector(mac, NullLogger<KeychainKeyProtector>.Instance).Protect([1, 2, 3]);
+
+        // A new instance (the next agent start) finds the key again through find-generic-password.
+        Assert.Equal([1, 2, 3], new KeychainKeyProtector(mac, NullLogger<KeychainKeyProtector>.Instance).Unprotect(blob));
+        Assert.True(File.Exists(mac.Keychain("generic", "teldabex-key-protector@teldabex-agent")));
+    }
+
+    /// <summary>Runs the macOS programs the agent names by absolute path from stubs/macos, over a temporary Mac disk.</summary>
+    private sealed class MacStandIns : IProcessRunner, IDisposable
+    {
+        private static readonly string Stubs = FindStubs(AppContext.BaseDirectory);
+        private readonly string _root = Directory.CreateTempSubdirectory("mac-").FullName;
+        private readonly ProcessRunner _inner = new();
+
+        public MacStandIns() => Environment.SetEnvironmentVariable("MACOS_ROOT", _root);
+
+        public string Keychain(params string[] parts) =>
+            Path.Combine([_root, "Library", "Keychains", "System.keychain", .. parts]);
+
+        public Task<ProcessResult> RunAsync(string fileName, IReadOnlyList<string> args, string? stdin = null, CancellationToken ct = default) =>
+            _inner.RunAsync(Path.Combine(Stubs, Path.GetFileName(fileName)), args, stdin, ct);
+
+        public void Dispose() => Directory.Delete(_root, recursive: true);
+
+        private static string FindStubs(string dir) =>
+            Directory.Exists(Path.Combine(dir, "stubs", "macos")) ? Path.Combine(dir, "stubs", "macos") : FindStubs(Path.GetDirectoryName(dir)!);
+    }
+
+    /// <summary>
+    /// Catches the host a Program's Main builds (the "HostBuilt" hosting event) and stops Main
+    /// there, so the program's own DI is inspected without running it.
+    /// </summary>
+    private sealed class HostCapture : IObserver<DiagnosticListener>, IObserver<KeyValuePair<string, object?>>
+    {
+        private static readonly AsyncLocal<HostCapture?> Active = new();
+        private IHost? _host;
+
+        public static async Task<IHost> FromMainAsync(Func<Task> main)
+        {
+            var capture = new HostCapture();
+            Active.Value = capture;
+            using (DiagnosticListener.AllListeners.Subscribe(capture))
+                await Assert.ThrowsAsync<OperationCanceledException>(main);
+            return capture._host!;
+        }
+
+        public void OnNext(DiagnosticListener listener)
+        {
+            if (listener.Name == "Microsoft.Extensions.Hosting") listener.Subscribe(this);
+        }
+
+        public void OnNext(KeyValuePair<string, object?> e)
+        {
+            if (e.Key != "HostBuilt" || Active.Value != this || _host is not null) return;
+            _host = (IHost)e.Value!;
+            throw new OperationCanceledException("host captured");
+        }
+
+        public void OnCompleted() { }
+        public void OnError(Exception error) { }
+    }
+}
