@@ -65,12 +65,12 @@ public class AgentProgramTests
         Assert.True(File.Exists(mac.Keychain("keys", cert.Thumbprint + ".pem")));
         Assert.Throws<InvalidOperationException>(() => store.Install(pfx, "wrong", exportable: false));
 
+        store.Uninstall(cert.Thumbprint);
+        Assert.False(store.Contains(cert.Thumbprint));
+
         // A root is reported as new only the first time.
         Assert.True(store.InstallCaCertificate(cert, asRoot: true));
         Assert.False(store.InstallCaCertificate(cert, asRoot: true));
-
-        store.Uninstall(cert.Thumbprint);
-        Assert.False(store.Contains(cert.Thumbprint));
     }
 
     [Fact]
