@@ -6,6 +6,7 @@ using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging.Abstractions;
 using Syvanex.TeldaBex.Agent.Core.Crypto;
 using Syvanex.TeldaBex.Agent.Core.Platform;
+using Syvanex.TeldaBex.Agent.Core.UserAgent.Workers;
 using Syvanex.TeldaBex.Agent.Core.Workers;
 using Syvanex.TeldaBex.Agent.Mac.Crypto;
 using Syvanex.TeldaBex.Agent.Mac.Deployment;
@@ -15,8 +16,17 @@ using Syvanex.TeldaBex.Agent.Windows.Relay;
 
 namespace Syvanex.TeldaBex.Tests;
 
-public class AgentProgramTests
+public class AgentProgramTests : IDisposable
 {
+    // Log folders the programs create on their way to Build (the Mac one under /Library) are removed again.
+    private readonly string[] _newDirs = new[] { "/Library", Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Syvanex") }
+        .Where(d => !Directory.Exists(d)).ToArray();
+
+    public void Dispose()
+    {
+        foreach (var dir in _newDirs.Where(Directory.Exists)) Directory.Delete(dir, recursive: true);
+    }
+
     private static readonly Type[] CoreWorkers =
     [
         typeof(BootstrapWorker), typeof(HeartbeatWorker), typeof(EnrollmentWorker),
@@ -28,18 +38,9 @@ public class AgentProgramTests
     [Fact]
     public async Task MacAgentProgramResolvesEveryWorker()
     {
-        // The Mac Program creates its log folder under /Library; remove it again if it was not there.
-        var hadLibrary = Directory.Exists("/Library");
-        try
-        {
-            using var host = await HostCapture.FromMainAsync(() => Agent.Mac.Program.Main(Server));
-            var workers = host.Services.GetServices<IHostedService>().Select(s => s.GetType()).ToList();
-            Assert.Superset(CoreWorkers.Concat([typeof(MacProfileWorker), typeof(MacWifiIdentityWorker), typeof(UserAgentRelayService)]).ToHashSet(), workers.ToHashSet());
-        }
-        finally
-        {
-            if (!hadLibrary && Directory.Exists("/Library")) Directory.Delete("/Library", recursive: true);
-        }
+        using var host = await HostCapture.FromMainAsync(() => Agent.Mac.Program.Main(Server));
+        var workers = host.Services.GetServices<IHostedService>().Select(s => s.GetType()).ToHashSet();
+        Assert.Superset(CoreWorkers.Concat([typeof(MacProfileWorker), typeof(MacWifiIdentityWorker), typeof(UserAgentRelayService)]).ToHashSet(), workers);
     }
 
     [Fact]
@@ -48,6 +49,14 @@ public class AgentProgramTests
         using var host = await HostCapture.FromMainAsync(() => Agent.Windows.Program.Main(Server));
         var workers = host.Services.GetServices<IHostedService>().Select(s => s.GetType()).ToHashSet();
         Assert.Superset(CoreWorkers.Append(typeof(NamedPipeRelayService)).ToHashSet(), workers);
+    }
+
+    [Fact]
+    public async Task WindowsUserAgentProgramResolvesEveryWorker()
+    {
+        using var host = await HostCapture.FromMainAsync(() => UserAgent.Windows.Program.Main(Server));
+        var workers = host.Services.GetServices<IHostedService>().Select(s => s.GetType()).ToHashSet();
+        Assert.Superset(new HashSet<Type> { typeof(UserHeartbeatWorker), typeof(UserEnrollmentWorker), typeof(UserRenewalWorker), typeof(UserDeploymentWorker) }, workers);
     }
 
     [Fact]
