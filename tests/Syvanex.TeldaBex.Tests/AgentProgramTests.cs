@@ -18,9 +18,14 @@ namespace Syvanex.TeldaBex.Tests;
 
 public class AgentProgramTests : IDisposable
 {
-    // Log folders the programs create on their way to Build (the Mac one under /Library) are removed again.
-    private readonly string[] _newDirs = new[] { "/Library", Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Syvanex") }
-        .Where(d => !Directory.Exists(d)).ToArray();
+    // Log folders the programs create (the Mac one under /Library, the Windows ones under the
+    // application-data folders) are removed again.
+    private readonly string[] _newDirs = new[]
+    {
+        "/Library",
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Syvanex"),
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Syvanex"),
+    }.Where(d => !Directory.Exists(d)).ToArray();
 
     public void Dispose()
     {
