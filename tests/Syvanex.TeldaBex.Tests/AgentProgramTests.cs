@@ -4,8 +4,12 @@ using System.Security.Cryptography.X509Certificates;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging.Abstractions;
+using Microsoft.Extensions.Options;
+using Syvanex.TeldaBex.Agent.Core.Configuration;
 using Syvanex.TeldaBex.Agent.Core.Crypto;
+using Syvanex.TeldaBex.Agent.Core.Http;
 using Syvanex.TeldaBex.Agent.Core.Platform;
+using Syvanex.TeldaBex.Agent.Core.State;
 using Syvanex.TeldaBex.Agent.Core.UserAgent.Workers;
 using Syvanex.TeldaBex.Agent.Core.Workers;
 using Syvanex.TeldaBex.Agent.Mac.Crypto;
@@ -69,10 +73,7 @@ public class AgentProgramTests : IDisposable
     {
         using var mac = new MacStandIns();
         var store = new KeychainCertificateStore(mac, NullLogger<KeychainCertificateStore>.Instance);
-        using var rsa = RSA.Create(2048);
-        using var cert = new CertificateRequest("CN=mac01.corp.example", rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
-            .CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(30));
-        var pfx = new BouncyCastlePfxBuilder().Build(cert.ExportCertificatePem(), rsa.ExportPkcs8PrivateKeyPem(), "pw");
+        var (cert, pfx) = Identity();
 
         store.Install(pfx, "pw", exportable: false);
         Assert.True(store.Contains(cert.Thumbprint));
@@ -85,6 +86,34 @@ public class AgentProgramTests : IDisposable
         // A root is reported as new only the first time.
         Assert.True(store.InstallCaCertificate(cert, asRoot: true));
         Assert.False(store.InstallCaCertificate(cert, asRoot: true));
+    }
+
+    [Fact]
+    public async Task MacWifiIdentityWorkerBindsTheMachineCertificateToTheAnnouncedSsid()
+    {
+        using var mac = new MacStandIns();
+        var (cert, pfx) = Identity();
+        new KeychainCertificateStore(mac, NullLogger<KeychainCertificateStore>.Instance).Install(pfx, "pw", exportable: false);
+        var certPath = mac.File("enrolled.cert.pem", cert.ExportCertificatePem());
+        var enrollment = new FileEnrollmentStateStore(
+            Options.Create(new AgentOptions { Enrollment = { StateFilePath = mac.File("enrollment.json", "") } }),
+            NullLogger<FileEnrollmentStateStore>.Instance);
+        await enrollment.WriteAsync(new EnrollmentState { Lifecycle = EnrollmentLifecycle.Issued, CertFilePath = certPath });
+        var settings = new AgentSettingsProvider();
+        settings.Apply(new AgentSettingsPayload { MacProfile = new MacProfileAnnouncement("com.corp.wifi", "U1", "Corp WiFi") });
+
+        await new MacWifiIdentityWorker(settings, enrollment, mac, Options.Create(new MacProfileOptions()),
+            NullLogger<MacWifiIdentityWorker>.Instance).TickAsync(default);
+
+        Assert.Equal(cert.Thumbprint, File.ReadAllText(mac.Keychain("prefs", MacWifiIdentityWorker.PreferenceName("Corp WiFi"))).Trim());
+    }
+
+    private static (X509Certificate2 Cert, byte[] Pfx) Identity()
+    {
+        using var rsa = RSA.Create(2048);
+        var cert = new CertificateRequest("CN=mac01.corp.example", rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
+            .CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(30));
+        return (cert, new BouncyCastlePfxBuilder().Build(cert.ExportCertificatePem(), rsa.ExportPkcs8PrivateKeyPem(), "pw"));
     }
 
     [Fact]
@@ -106,6 +135,12 @@ public class AgentProgramTests : IDisposable
         private readonly ProcessRunner _inner = new();
 
         public MacStandIns() => Environment.SetEnvironmentVariable("MACOS_ROOT", _root);
+
+        public string File(string name, string content)
+        {
+            System.IO.File.WriteAllText(Path.Combine(_root, name), content);
+            return Path.Combine(_root, name);
+        }
 
         public string Keychain(params string[] parts) =>
             Path.Combine([_root, "Library", "Keychains", "System.keychain", .. parts]);
