@@ -8,7 +8,8 @@
 # the profile prompt /usr/bin/stat -f, /usr/bin/sudo, /usr/bin/open) and keeps its files under
 # /Library. Linux has none of these, and this script adds nothing to the machine for them. Instead
 # the agent runs in its own mount namespace (unshare -m) under a root of its own:
-#   - an overlay of / whose writable layer is a tmpfs: whatever the agent writes outside the two
+#   - an overlay of / whose writable layer is a tmpfs (on $STATE/.root, seen only in the namespace):
+#     whatever the agent writes outside the two
 #     folders below (/var/run/...pid, the relay socket, /tmp) is gone when it stops;
 #   - the real /proc, /sys and /dev bind-mounted in;
 #   - each stand-in from stubs/macos/ bind-mounted at its macOS path. In this root only, stat
@@ -70,7 +71,8 @@ JSON
 fi
 
 # ── inside the namespace ──────────────────────────────────────────────────────
-R=$(mktemp -d /tmp/teldabex-mac-root.XXXXXX)
+R="$STATE/.root"
+mkdir -p "$R"
 mount -t tmpfs tmpfs "$R"
 mkdir -p "$R/upper" "$R/work" "$R/root"
 mount -t overlay overlay -o "lowerdir=/,upperdir=$R/upper,workdir=$R/work" "$R/root"
