@@ -9,8 +9,8 @@
 # /Library. Linux has none of these, and this script adds nothing to the machine for them. Instead
 # the agent runs in its own mount namespace (unshare -m) under a root of its own:
 #   - an overlay of / whose writable layer is a tmpfs (on $STATE/.root, seen only in the namespace):
-#     whatever the agent writes outside the two
-#     folders below (/var/run/...pid, the relay socket, /tmp) is gone when it stops;
+#     whatever the agent writes outside the two folders below (/var/run/...pid, the relay socket,
+#     /tmp) is gone when it stops;
 #   - the real /proc, /sys and /dev bind-mounted in;
 #   - each stand-in from stubs/macos/ bind-mounted at its macOS path. In this root only, stat
 #     (BSD `-f` form) and open shadow the Linux ones; sudo, security etc. do not exist on Linux;
