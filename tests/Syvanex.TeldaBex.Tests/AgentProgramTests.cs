@@ -1,3 +1,5 @@
+extern alias mac;
+
 using System.Diagnostics;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
@@ -12,10 +14,10 @@ using Syvanex.TeldaBex.Agent.Core.Platform;
 using Syvanex.TeldaBex.Agent.Core.State;
 using Syvanex.TeldaBex.Agent.Core.UserAgent.Workers;
 using Syvanex.TeldaBex.Agent.Core.Workers;
-using Syvanex.TeldaBex.Agent.Mac.Crypto;
-using Syvanex.TeldaBex.Agent.Mac.Deployment;
-using Syvanex.TeldaBex.Agent.Mac.Profiles;
-using Syvanex.TeldaBex.Agent.Mac.Relay;
+using mac::Syvanex.TeldaBex.Agent.Mac.Crypto;
+using mac::Syvanex.TeldaBex.Agent.Mac.Deployment;
+using mac::Syvanex.TeldaBex.Agent.Mac.Profiles;
+using mac::Syvanex.TeldaBex.Agent.Mac.Relay;
 using Syvanex.TeldaBex.Agent.Windows.Relay;
 
 namespace Syvanex.TeldaBex.Tests;
@@ -47,7 +49,7 @@ public class AgentProgramTests : IDisposable
     [Fact]
     public async Task MacAgentProgramResolvesEveryWorker()
     {
-        using var host = await HostCapture.FromMainAsync(() => Agent.Mac.Program.Main(Server));
+        using var host = await HostCapture.FromMainAsync(() => mac::Syvanex.TeldaBex.Agent.Mac.Program.Main(Server));
         var workers = host.Services.GetServices<IHostedService>().Select(s => s.GetType()).ToHashSet();
         Assert.Superset(CoreWorkers.Concat([typeof(MacProfileWorker), typeof(MacWifiIdentityWorker), typeof(UserAgentRelayService)]).ToHashSet(), workers);
     }
