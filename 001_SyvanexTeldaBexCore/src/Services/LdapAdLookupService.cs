@@ -156,7 +156,7 @@ public sealed class LdapAdLookupService : IAdLookupService
             // Sid echoes the caller's input string rather than a value reread from the entry.
             return new AdDirectoryObject(
                 Sid: sid,
-                Kind: kind,
+                Class: kind,
                 UserPrincipalName: entry.Attributes["userPrincipalName"]?[0]?.ToString(),
                 SamAccountName: entry.Attributes["sAMAccountName"]?[0]?.ToString(),
                 Enabled: enabled,
@@ -672,7 +672,8 @@ public sealed class LdapAdLookupService : IAdLookupService
                 }
             }
 
-            // The SID is read back from the object, which AD assigned on create.
+            // The SID is read back from the object, which AD assigned on create. A directory that
+            // keeps no objectSid gives an empty SID, and the certificate then carries no SID extension.
             var sidResp = (System.DirectoryServices.Protocols.SearchResponse)connection.SendRequest(
                 new System.DirectoryServices.Protocols.SearchRequest(
                     dn, "(objectClass=computer)", System.DirectoryServices.Protocols.SearchScope.Base, "objectSid"));

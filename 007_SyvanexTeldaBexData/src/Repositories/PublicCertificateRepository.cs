@@ -33,9 +33,9 @@ public sealed class PublicCertificateRepository(TeldaBexDbContext db) : IPublicC
     public async Task<int> CountActivePublicCertificatesAsync(CancellationToken ct = default) =>
         await db.PublicCertificates
             .CountAsync(c => c.IsActive &&
-                (c.Status == AcmeOrderStatus.Valid ||
-                    c.Status == AcmeOrderStatus.Processing ||
-                    c.Status == AcmeOrderStatus.Pending),
+                (c.Status == PublicCertificateStatus.Valid ||
+                    c.Status == PublicCertificateStatus.Processing ||
+                    c.Status == PublicCertificateStatus.Pending),
                 ct);
 
     /// <summary>
@@ -59,7 +59,7 @@ public sealed class PublicCertificateRepository(TeldaBexDbContext db) : IPublicC
         return await db.PublicCertificates
             .Include(c => c.AcmeAccount)
             .Where(c => c.IsActive &&
-                       c.Status == AcmeOrderStatus.Valid &&
+                       c.Status == PublicCertificateStatus.Valid &&
                        c.NotAfter.HasValue &&
                        c.NotAfter.Value <= now.AddDays(c.RenewalTriggerDays))
             .ToListAsync(ct);
@@ -113,7 +113,8 @@ public sealed class PublicCertificateRepository(TeldaBexDbContext db) : IPublicC
             .FirstOrDefaultAsync(ct);
 
     /// <summary>
-    /// This status set includes Ready and leaves out Pending, unlike the certificate count.
+    /// This status set includes Ready and the two waiting states the poller acts on, and leaves
+    /// out Pending, unlike the certificate count.
     /// </summary>
     public async Task<IReadOnlyList<AcmeOrder>> GetActiveOrdersAsync(CancellationToken ct = default) =>
         await db.AcmeOrders
@@ -121,7 +122,9 @@ public sealed class PublicCertificateRepository(TeldaBexDbContext db) : IPublicC
             .Include(o => o.AcmeAccount)
             .Where(o => o.Status == AcmeOrderStatus.Valid ||
                        o.Status == AcmeOrderStatus.Processing ||
-                       o.Status == AcmeOrderStatus.Ready)
+                       o.Status == AcmeOrderStatus.Ready ||
+                       o.Status == AcmeOrderStatus.WaitingForDnsPropagation ||
+                       o.Status == AcmeOrderStatus.WaitingForValidation)
             .ToListAsync(ct);
 
     /// <summary>
@@ -138,7 +141,7 @@ public sealed class PublicCertificateRepository(TeldaBexDbContext db) : IPublicC
     /// The database narrows the rows to Http01 orders in Processing or Pending that carry challenge
     /// JSON. The token itself is matched in memory because it sits inside that JSON text.
     /// </summary>
-    public async Task<(string KeyAuthorization, Guid CertificateId)?> GetHttp01ChallengeAsync(
+    public async Task<(string KeyAuthorization, Guid OrderId)?> GetHttp01ChallengeAsync(
         string token, CancellationToken ct = default)
     {
         // Find the active order that has this token in its challenge JSON
@@ -146,7 +149,7 @@ public sealed class PublicCertificateRepository(TeldaBexDbContext db) : IPublicC
             .Where(o => o.ChallengeType == AcmeChallengeType.Http01 &&
                        o.HttpChallengeTokensJson != null &&
                        (o.Status == AcmeOrderStatus.Processing || o.Status == AcmeOrderStatus.Pending))
-            .Select(o => new { o.PublicCertificateId, o.HttpChallengeTokensJson })
+            .Select(o => new { o.Id, o.HttpChallengeTokensJson })
             .ToListAsync(ct);
 
         foreach (var order in orders)
@@ -175,7 +178,7 @@ public sealed class PublicCertificateRepository(TeldaBexDbContext db) : IPublicC
                 // order in which orders are scanned is not fixed because the query has no sort.
                 if (tkn == token && ka is not null)
                 {
-                    return (ka, order.PublicCertificateId);
+                    return (ka, order.Id);
                 }
             }
         }
