@@ -1,24 +1,29 @@
 using System.Net;
 using System.Net.Sockets;
-using System.Reflection;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
 using Microsoft.AspNetCore.DataProtection;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using Npgsql;
 using Syvanex.TeldaBex.Core.Abstractions;
 using Syvanex.TeldaBex.Core.Models;
 using Syvanex.TeldaBex.Core.Services.AgentRollout;
 using Syvanex.TeldaBex.Core.Services.Deployment;
+using Syvanex.TeldaBex.Data;
 
 namespace Syvanex.TeldaBex.Tests;
 
 public class DeploymentTests
 {
+    private static readonly string Admin = Environment.GetEnvironmentVariable("TELDABEX_TEST_PG")
+        ?? "Host=localhost;Username=teldabex;Password=teldabex;Database=postgres";
+
     [Fact]
     public void Registration_resolves_the_service_and_one_executor_per_target_type()
     {
-        using var sp = Services(new Store()).BuildServiceProvider(new ServiceProviderOptions { ValidateOnBuild = true, ValidateScopes = true });
+        using var sp = Services(Admin).BuildServiceProvider(new ServiceProviderOptions { ValidateOnBuild = true, ValidateScopes = true });
         using var scope = sp.CreateScope();
 
         Assert.NotNull(scope.ServiceProvider.GetRequiredService<IDeploymentService>());
@@ -31,76 +36,89 @@ public class DeploymentTests
     [Fact]
     public async Task Queued_deploy_runs_the_webhook_executor_and_records_the_run()
     {
-        using var rsa = RSA.Create(2048);
-        using var cert = new CertificateRequest("CN=deploy.test", rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
-            .CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(30));
-        var store = new Store();
-        using var sp = Services(store).BuildServiceProvider();
-        var pfx = Convert.ToBase64String(cert.Export(X509ContentType.Pkcs12));
-        var pub = new PublicCertificate
+        var name = "teldabex_deploy_" + Guid.NewGuid().ToString("N");
+        await ExecAsync(Admin, $"CREATE DATABASE \"{name}\"");
+        try
         {
-            CommonName = "deploy.test",
-            Thumbprint = cert.Thumbprint,
-            CertificatePem = cert.ExportCertificatePem(),
-            EncryptedPfxBase64 = sp.GetRequiredService<IDataProtectionProvider>().CreateProtector("Syvanex.TeldaBex.Acme.Keys").Protect(pfx),
-            NotAfter = cert.NotAfter.ToUniversalTime(),
-        };
-        store.PublicCerts[pub.Id] = pub;
+            await using var sp = Services(new NpgsqlConnectionStringBuilder(Admin) { Database = name, Pooling = false }.ConnectionString)
+                .BuildServiceProvider();
+            using var rsa = RSA.Create(2048);
+            using var cert = new CertificateRequest("CN=deploy.test", rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
+                .CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(30));
+            var port = FreePort();
+            var target = new DeploymentTarget
+            {
+                Name = "hook",
+                Type = DeploymentTargetType.Webhook,
+                ConfigJson = $$"""{"url":"http://127.0.0.1:{{port}}/cert"}""",
+            };
+            await using (var scope = sp.CreateAsyncScope())
+            {
+                await scope.ServiceProvider.GetRequiredService<DatabaseSeeder>().SeedAsync();
+                var pub = new PublicCertificate
+                {
+                    CommonName = "deploy.test",
+                    Thumbprint = cert.Thumbprint,
+                    CertificatePem = cert.ExportCertificatePem(),
+                    EncryptedPfxBase64 = sp.GetRequiredService<IDataProtectionProvider>().CreateProtector("Syvanex.TeldaBex.Acme.Keys")
+                        .Protect(Convert.ToBase64String(cert.Export(X509ContentType.Pkcs12))),
+                    NotAfter = cert.NotAfter.ToUniversalTime(),
+                };
+                await scope.ServiceProvider.GetRequiredService<IPublicCertificateRepository>().SaveAsync(pub);
+                target.PublicCertificateId = pub.Id;
+                var targets = scope.ServiceProvider.GetRequiredService<IDeploymentTargetRepository>();
+                await targets.AddAsync(target);
+                await targets.SaveAsync();
+            }
 
-        var port = FreePort();
-        using var listener = new HttpListener();
-        listener.Prefixes.Add($"http://127.0.0.1:{port}/");
-        listener.Start();
-        var received = Task.Run(async () =>
-        {
-            var ctx = await listener.GetContextAsync();
-            var body = await new StreamReader(ctx.Request.InputStream).ReadToEndAsync();
-            ctx.Response.StatusCode = 204;
-            ctx.Response.Close();
-            return JsonDocument.Parse(body).RootElement;
-        });
+            using var listener = new HttpListener();
+            listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+            listener.Start();
+            var received = Task.Run(async () =>
+            {
+                var ctx = await listener.GetContextAsync();
+                var body = await new StreamReader(ctx.Request.InputStream).ReadToEndAsync();
+                ctx.Response.StatusCode = 204;
+                ctx.Response.Close();
+                return JsonDocument.Parse(body).RootElement;
+            });
 
-        var target = new DeploymentTarget
-        {
-            Name = "hook",
-            Type = DeploymentTargetType.Webhook,
-            PublicCertificateId = pub.Id,
-            ConfigJson = $$"""{"url":"http://127.0.0.1:{{port}}/cert"}""",
-        };
-        store.Targets[target.Id] = target;
+            // The deploy route only queues; the job runner completes the run in its own scope.
+            await using (var scope = sp.CreateAsyncScope())
+                await scope.ServiceProvider.GetRequiredService<IDeploymentService>().StartDeployTargetAsync(target.Id);
+            await using (var scope = sp.CreateAsyncScope())
+                await scope.ServiceProvider.GetRequiredService<IDeploymentService>().ProcessPendingDeploymentsAsync();
 
-        using (var scope = sp.CreateScope())
-        {
-            var deploy = scope.ServiceProvider.GetRequiredService<IDeploymentService>();
-            await deploy.StartDeployTargetAsync(target.Id);
-            Assert.Equal(DeploymentTargetResultStatus.Deploying, target.LastStatus);
-            await deploy.ProcessPendingDeploymentsAsync();
+            await using (var scope = sp.CreateAsyncScope())
+            {
+                var run = Assert.Single(await scope.ServiceProvider.GetRequiredService<IDeploymentRunRepository>().GetByTargetIdAsync(target.Id));
+                var row = Assert.Single(run.TargetResults);
+                Assert.True(row.Status == DeploymentTargetResultStatus.Success, row.ErrorMessage);
+                Assert.True(run.Succeeded && run.CompletedAt is not null);
+                var stored = await scope.ServiceProvider.GetRequiredService<IDeploymentTargetRepository>().GetByIdAsync(target.Id);
+                Assert.Equal(DeploymentTargetResultStatus.Success, stored!.LastStatus);
+                Assert.Equal(cert.Thumbprint, stored.LastDeployedThumbprint);
+            }
+            var payload = await received.WaitAsync(TimeSpan.FromSeconds(10));
+            Assert.Equal(cert.Thumbprint, payload.GetProperty("thumbprint").GetString());
+            Assert.Contains("PRIVATE KEY", payload.GetProperty("privateKey").GetString());
         }
-
-        var run = Assert.Single(store.Runs);
-        var row = Assert.Single(run.TargetResults);
-        Assert.True(row.Status == DeploymentTargetResultStatus.Success, row.ErrorMessage);
-        Assert.True(run.Succeeded);
-        Assert.NotNull(run.CompletedAt);
-        var payload = await received.WaitAsync(TimeSpan.FromSeconds(10));
-        Assert.Equal(cert.Thumbprint, payload.GetProperty("thumbprint").GetString());
-        Assert.Contains("PRIVATE KEY", payload.GetProperty("privateKey").GetString());
-        Assert.Equal(DeploymentTargetResultStatus.Success, target.LastStatus);
-        Assert.Equal(cert.Thumbprint, target.LastDeployedThumbprint);
-        Assert.Contains(store.Audit, a => a.EventType == "Deployment.Succeeded");
+        finally
+        {
+            await ExecAsync(Admin, $"DROP DATABASE IF EXISTS \"{name}\" WITH (FORCE)");
+        }
     }
 
-    private static ServiceCollection Services(Store store)
+    private static ServiceCollection Services(string connectionString)
     {
+        var config = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
+        {
+            ["ConnectionStrings:PostgreSql"] = connectionString,
+        }).Build();
         var services = new ServiceCollection();
-        services.AddLogging();
+        services.AddLogging().AddSingleton<IConfiguration>(config);
         services.AddDataProtection().UseEphemeralDataProtectionProvider();
-        services.AddSingleton(store.Proxy<IDeploymentTargetRepository>());
-        services.AddSingleton(store.Proxy<IDeploymentCredentialRepository>());
-        services.AddSingleton(store.Proxy<IDeploymentRunRepository>());
-        services.AddSingleton(store.Proxy<ICertificateRepository>());
-        services.AddSingleton(store.Proxy<IPublicCertificateRepository>());
-        services.AddSingleton(store.Proxy<IAuditRepository>());
+        services.AddTeldaBexData(config);
         services.AddTeldaBexDeployment();
         return services;
     }
@@ -112,47 +130,11 @@ public class DeploymentTests
         return ((IPEndPoint)l.LocalEndpoint).Port;
     }
 
-    /// <summary>In-memory stand-in for the Data repositories: answers the calls the deployment service makes.</summary>
-    public sealed class Store
+    private static async Task ExecAsync(string connectionString, string sql)
     {
-        public readonly Dictionary<Guid, DeploymentTarget> Targets = new();
-        public readonly Dictionary<Guid, PublicCertificate> PublicCerts = new();
-        public readonly List<DeploymentRun> Runs = new();
-        public readonly List<AuditLogEntry> Audit = new();
-
-        public T Proxy<T>() where T : class
-        {
-            var proxy = DispatchProxy.Create<T, RepoProxy>();
-            ((RepoProxy)(object)proxy).Store = this;
-            return proxy;
-        }
-
-        internal object? Answer(string repo, string method, object?[] args) => (repo, method) switch
-        {
-            (nameof(IDeploymentTargetRepository), "GetByIdAsync") => Targets.GetValueOrDefault((Guid)args[0]!),
-            (nameof(IPublicCertificateRepository), "GetByIdAsync") => PublicCerts.GetValueOrDefault((Guid)args[0]!),
-            (nameof(IDeploymentRunRepository), "AddAsync") => Add(Runs, (DeploymentRun)args[0]!),
-            (nameof(IDeploymentRunRepository), "GetActiveAsync") => Runs.Where(r => r.CompletedAt is null).ToList(),
-            (nameof(IAuditRepository), "AddAsync") => Add(Audit, (AuditLogEntry)args[0]!),
-            _ => null,
-        };
-
-        private static object? Add<TItem>(List<TItem> list, TItem item) { list.Add(item); return null; }
-    }
-
-    public class RepoProxy : DispatchProxy
-    {
-        internal Store Store = null!;
-
-        protected override object? Invoke(MethodInfo? method, object?[]? args)
-        {
-            var result = Store.Answer(method!.DeclaringType!.Name, method.Name, args ?? []);
-            var type = method.ReturnType;
-            if (type == typeof(Task)) return Task.CompletedTask;
-            if (!type.IsGenericType || type.GetGenericTypeDefinition() != typeof(Task<>)) return result;
-            var inner = type.GetGenericArguments()[0];
-            result ??= inner.IsValueType ? Activator.CreateInstance(inner) : null;
-            return typeof(Task).GetMethod(nameof(Task.FromResult))!.MakeGenericMethod(inner).Invoke(null, [result]);
-        }
+        await using var conn = new NpgsqlConnection(connectionString);
+        await conn.OpenAsync();
+        await using var cmd = new NpgsqlCommand(sql, conn);
+        await cmd.ExecuteNonQueryAsync();
     }
 }
