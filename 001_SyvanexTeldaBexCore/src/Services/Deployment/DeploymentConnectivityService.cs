@@ -836,14 +836,16 @@ internal sealed class DeploymentConnectivityService : IDeploymentConnectivitySer
         var cfg      = DeploymentConfigSerializer.Deserialize<LinuxFileDeploymentConfig>(configJson);
         var connInfo = BuildSshConnectionInfo(
             cfg.Host, cfg.SshPort, cfg.Username, cfg.CredentialType, cfg.EncryptedPassword, cfg.EncryptedPrivateKey);
-        // sed drops everything up to '=' and all colons, so "sha256 Fingerprint=AB:CD:..." becomes
-        // "ABCD...", and tr lowercases both sides so case never affects the match. If openssl
-        // cannot parse the file, FP is empty and the script prints MISMATCH with nothing after the
-        // colon.
+        // The digest follows the stored thumbprint: 64 hex characters are SHA-256, anything else
+        // SHA-1. sed drops everything up to '=' and all colons, so "sha1 Fingerprint=AB:CD:..."
+        // becomes "ABCD...", and tr lowercases both sides so case never affects the match. If
+        // openssl cannot parse the file, FP is empty and the script prints MISMATCH with nothing
+        // after the colon.
         var script   = $"""
             if [ -f {ShellQuote(cfg.CertPath)} ]; then
-              FP=$(openssl x509 -noout -fingerprint -sha256 -in {ShellQuote(cfg.CertPath)} 2>/dev/null | sed 's/.*=//;s/://g' | tr '[:upper:]' '[:lower:]')
               WANT=$(echo {ShellQuote(thumbprint)} | tr '[:upper:]' '[:lower:]')
+              if [ "$(printf %s "$WANT" | wc -c)" -eq 64 ]; then ALG=-sha256; else ALG=-sha1; fi
+              FP=$(openssl x509 -noout -fingerprint $ALG -in {ShellQuote(cfg.CertPath)} 2>/dev/null | sed 's/.*=//;s/://g' | tr '[:upper:]' '[:lower:]')
               if [ "$FP" = "$WANT" ]; then echo "VERIFIED"; else echo "MISMATCH:$FP"; fi
             else
               echo "MISSING"
