@@ -18,11 +18,8 @@ using Microsoft.AspNetCore.Http.HttpResults;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Npgsql;
-using Syvanex.TeldaBex.Core.Configuration;
-using Syvanex.TeldaBex.Core.Controls;
 using System.IO.Compression;
 using Syvanex.TeldaBex.Data;
-using Syvanex.TeldaBex.Web.Services;
 
 namespace Syvanex.TeldaBex.Web.Endpoints;
 

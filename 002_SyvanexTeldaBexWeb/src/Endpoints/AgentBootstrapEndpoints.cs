@@ -3,7 +3,6 @@
  * defaults may be left out by the caller.
  */
 using Syvanex.TeldaBex.Core;
-using Syvanex.TeldaBex.Web.ApiAdmin;
 
 namespace Syvanex.TeldaBex.Web.Endpoints;
 

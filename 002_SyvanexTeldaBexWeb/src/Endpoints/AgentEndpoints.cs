@@ -872,7 +872,7 @@ public static class AgentEndpoints
         var wireStatus = request.Status switch
         {
             EnrollmentRequestStatus.Pending   => nameof(EnrollmentRequestStatus.Pending),
-            EnrollmentRequestStatus.Issued    => nameof(EnrollmentRequestStatus.Issued),
+            EnrollmentRequestStatus.Approved  => "Issued",
             EnrollmentRequestStatus.Rejected  => nameof(EnrollmentRequestStatus.Rejected),
             EnrollmentRequestStatus.Cancelled => nameof(EnrollmentRequestStatus.Cancelled),
             _                                 => request.Status.ToString(),

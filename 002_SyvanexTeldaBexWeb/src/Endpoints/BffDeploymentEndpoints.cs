@@ -20,7 +20,7 @@ using Syvanex.TeldaBex.Core.Services.Certificates;
 using Syvanex.TeldaBex.Core.Services.Deployment;
 using Syvanex.TeldaBex.Core.Services.Deployment.Fortinet;
 using Syvanex.TeldaBex.Core.Services.Deployment.Kemp;
-using Syvanex.TeldaBex.Core.Services.Deployment.WindowsTargetDiscovery;
+using static Syvanex.TeldaBex.Core.Services.Deployment.WindowsTargetDiscovery;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 

@@ -7,9 +7,7 @@ using System.Security.Claims;
 using System.Text.Json;
 using Microsoft.EntityFrameworkCore;
 using Syvanex.TeldaBex.Core.Crypto;
-using Syvanex.TeldaBex.Core.DnsProviders;
 using Syvanex.TeldaBex.Data;
-using Syvanex.TeldaBex.Data.Entities;
 
 namespace Syvanex.TeldaBex.Web.Endpoints;
 

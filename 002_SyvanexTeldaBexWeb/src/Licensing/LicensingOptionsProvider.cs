@@ -1,10 +1,10 @@
 /*
  * Keeps the license settings in the database and builds the options the license client uses. Each
  * read opens a fresh DI scope to get the settings repository, seeds a default row on first use,
- * forces the server URL to the fixed constant, and refreshes a volatile copy of the
- * AllowUntrustedTls flag. Saves go through the same repository and then refresh that flag.
- * GetEffectiveAsync combines the database values with the product id and public key from the
- * startup options, so every effective read also refreshes the flag.
+ * forces the server URL to the configured one (Licensing:ServerUrl, else the fixed constant), and
+ * refreshes a volatile copy of the AllowUntrustedTls flag. Saves go through the same repository
+ * and then refresh that flag. GetEffectiveAsync combines the database values with the product id
+ * and public key from the startup options, so every effective read also refreshes the flag.
  */
 using Microsoft.Extensions.Options;
 using Syvanex.TeldaBex.Core.Abstractions;
@@ -13,14 +13,14 @@ using Syvanex.TeldaBex.Core.Licensing;
 namespace Syvanex.TeldaBex.Web.Licensing;
 
 /// <summary>Tracks the <c>AllowUntrustedTls</c> boolean for the HttpClient handler resolver
-/// and persists all license settings to the database. The Server URL is fixed and is
-/// not a user-configurable option.</summary>
+/// and persists all license settings to the database. The Server URL comes from the
+/// <c>Licensing:ServerUrl</c> setting and is not a user-configurable option.</summary>
 public interface ILicenseConfigProvider
 {
     /// <summary>Reads the current DB settings; seeds the AllowUntrustedTls default (false) when none exist.</summary>
     Task<LicensingSettings> GetSettingsAsync(CancellationToken ct = default);
 
-    /// <summary>Full resolved view: Enabled=true and the fixed ServerUrl; ProductId and
+    /// <summary>Full resolved view: Enabled=true and the configured ServerUrl; ProductId and
     /// ServerPublicKeyPem from the startup LicensingOptions; HeartbeatIntervalHours and
     /// AllowUntrustedTls from GetSettingsAsync.</summary>
     Task<LicensingOptions> GetEffectiveAsync(CancellationToken ct = default);
@@ -40,10 +40,12 @@ public interface ILicenseConfigProvider
 public sealed class LicenseConfigProvider : ILicenseConfigProvider
 {
     /// <summary>
-    /// Every settings object and effective options object returned here gets this value, whatever
-    /// the database row holds.
+    /// Default for <c>Licensing:ServerUrl</c>. Every settings object and effective options object
+    /// returned here gets the resolved URL, whatever the database row holds.
     /// </summary>
-    private const string LicensingServerUrl = "https://licensegate.vendor.example";
+    private const string DefaultLicensingServerUrl = "https://licensegate.vendor.example";
+
+    private readonly string _serverUrl;
 
     private readonly IServiceScopeFactory _scopes;
     /// <summary>
@@ -55,8 +57,9 @@ public sealed class LicenseConfigProvider : ILicenseConfigProvider
     // resolver can read it synchronously on the hot path without a DB await.
     private volatile bool _allowUntrustedTls;
 
-    public LicenseConfigProvider(IServiceScopeFactory scopes, IOptions<LicensingOptions> fileOpts)
+    public LicenseConfigProvider(IServiceScopeFactory scopes, IOptions<LicensingOptions> fileOpts, IConfiguration config)
     {
+        _serverUrl = config["Licensing:ServerUrl"] is { Length: > 0 } url ? url : DefaultLicensingServerUrl;
         _scopes = scopes;
         _fileOpts = fileOpts.Value;
         // Until the first database read or save, the snapshot holds the startup value rather than
@@ -82,7 +85,7 @@ public sealed class LicenseConfigProvider : ILicenseConfigProvider
             db = new LicensingSettings
             {
                 Enabled = true,
-                ServerUrl = LicensingServerUrl,
+                ServerUrl = _serverUrl,
                 AllowUntrustedTls = false,
                 HeartbeatIntervalHours = _fileOpts.HeartbeatIntervalHours > 0 ? _fileOpts.HeartbeatIntervalHours : 12,
             };
@@ -90,8 +93,8 @@ public sealed class LicenseConfigProvider : ILicenseConfigProvider
             // and skip this branch.
             await repo.SaveLicensingSettingsAsync(db, "system:seed", ct);
         }
-        // Always stamp the hardcoded URL — any stale DB row from a prior version is overwritten.
-        db.ServerUrl = LicensingServerUrl;
+        // Always stamp the configured URL — any stale DB row from a prior version is overwritten.
+        db.ServerUrl = _serverUrl;
         _allowUntrustedTls = db.AllowUntrustedTls;
         return db;
     }
@@ -102,7 +105,7 @@ public sealed class LicenseConfigProvider : ILicenseConfigProvider
         return new LicensingOptions
         {
             Enabled = true,
-            ServerUrl = LicensingServerUrl,
+            ServerUrl = _serverUrl,
             AllowUntrustedTls = s.AllowUntrustedTls,
             HeartbeatIntervalHours = s.HeartbeatIntervalHours,
             ProductId = _fileOpts.ProductId,

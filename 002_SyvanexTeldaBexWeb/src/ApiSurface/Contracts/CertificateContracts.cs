@@ -3,7 +3,6 @@
  * summary plus its PEM text, revoke and suspend bodies carry an optional comment, and paged lists
  * wrap any item type with its offset and size.
  */
-using Syvanex.TeldaBex.Data.Entities;
 
 namespace Syvanex.TeldaBex.Web.ApiSurface.Contracts;
 

@@ -3,8 +3,6 @@
  * with no logic of their own. Enrolling from a signing request or from a subject name both return
  * an issued certificate body, either inside a status-bearing response or alongside key material.
  */
-using Syvanex.TeldaBex.Core.CertificateRequests;
-using Syvanex.TeldaBex.Core.Policies;
 using System.ComponentModel.DataAnnotations;
 
 namespace Syvanex.TeldaBex.Web.ApiSurface.Contracts;
