@@ -1,6 +1,6 @@
 /*
  * Creates and restores full backups through a temporary work directory. A backup runs pg_dump into
- * it, exports the keys of every CA stored with the PEM provider, copies the Data Protection key
+ * it, exports the keys of every CA stored with the DPAPI file provider, copies the Data Protection key
  * directory, writes a manifest, zips the directory and encrypts the zip with the passphrase. A
  * restore reverses this in a fixed order: decrypt, unzip, check the manifest, run pg_restore,
  * import each key file, then replace the Data Protection keys. Both paths use the same entry-name
@@ -16,6 +16,7 @@ using Microsoft.Extensions.Options;
 using Npgsql;
 using Syvanex.TeldaBex.Core.Abstractions;
 using Syvanex.TeldaBex.Core.Crypto;
+using Syvanex.TeldaBex.Core.KeyStorage;
 using Syvanex.TeldaBex.Core.Models;
 using Syvanex.TeldaBex.Data;
 
@@ -91,7 +92,7 @@ public sealed class BackupService : IBackupService
                 "--no-owner", "--no-privileges"
             }, ct);
 
-            // 2) Export every PEM-resident CA key.
+            // 2) Export every file-resident CA key as PEM.
             var keysDir = Directory.CreateDirectory(Path.Combine(work.FullName, KeysDir));
             // Both lists go into the manifest, so it records which references made it into the
             // archive.
@@ -302,14 +303,14 @@ public sealed class BackupService : IBackupService
     }
 
     /// <summary>
-    /// Gathers the main, OCSP-signing and SCEP RA key references of every CA whose provider is Pem,
+    /// Gathers the main, OCSP-signing and SCEP RA key references of every CA whose provider is DpapiFile,
     /// skipping blank ones. The ordinal set drops exact duplicates but keeps references that differ
     /// only in case.
     /// </summary>
     private async Task<IReadOnlyList<string>> CollectCaKeyReferencesAsync(CancellationToken ct)
     {
         var cas = await _db.CertificateAuthorities.AsNoTracking()
-            .Where(c => c.KeyStorageProvider == KeyStorageProviderType.Pem)
+            .Where(c => c.KeyStorageProvider == KeyStorageProvider.DpapiFile)
             .ToListAsync(ct);
         var set = new HashSet<string>(StringComparer.Ordinal);
         foreach (var c in cas)
