@@ -3,6 +3,7 @@
  * summary plus its PEM text, revoke and suspend bodies carry an optional comment, and paged lists
  * wrap any item type with its offset and size.
  */
+using Syvanex.TeldaBex.Core.Models;
 
 namespace Syvanex.TeldaBex.Web.ApiSurface.Contracts;
 
