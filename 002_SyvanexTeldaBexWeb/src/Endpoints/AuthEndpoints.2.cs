@@ -14,11 +14,7 @@ using Microsoft.AspNetCore.Authentication.OpenIdConnect;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Options;
 using Syvanex.TeldaBex.Core.Abstractions;
-using Syvanex.TeldaBex.Core.Configuration;
-using Syvanex.TeldaBex.Core.Diagnostics;
 using Syvanex.TeldaBex.Core.Models;
-using Syvanex.TeldaBex.Core.Paths;
-using Syvanex.TeldaBex.Core.Security;
 using Syvanex.TeldaBex.Core.Services;
 using Syvanex.TeldaBex.Data;
 using Syvanex.TeldaBex.Web.Infrastructure.Auth;
@@ -74,42 +70,42 @@ public static partial class AuthEndpoints
             .RequireRateLimiting("auth");
 
         // Sign-in-page login-method hints (anonymous, rate-limited).
-        group.MapGet("/login-hints", GetLoginHintsAsync)
+        group.MapGet("/login-hints", GetSsoProviders)
             .AllowAnonymous()
             .RequireRateLimiting("auth");
 
         // OIDC authorization-code initiation for the provider identified by slug.
-        group.MapGet("/oidc/challenge/{slug}", ChallengeOidcAsync).AllowAnonymous();
+        group.MapGet("/oidc/challenge/{slug}", SsoChallenge).AllowAnonymous();
 
         // A bare RequireAuthorization applies the default policy, which in practice means any
         // authenticated principal.
-        group.MapPost("/logout", LogoutAsync)
+        group.MapPost("/logout", Logout)
             .RequireAuthorization();
 
         // Who am I. Any authenticated principal may read their own claims.
-        group.MapGet("/me", GetCurrentUserAsync)
+        group.MapGet("/me", Me)
             .RequireAuthorization();
 
         // Gated by a dedicated policy rather than plain authentication, so not every signed-in
         // principal can reach it.
-        group.MapPost("/change-password", ChangePasswordAsync)
+        group.MapPost("/change-password", ChangePassword)
             .RequireAuthorization("teldabex:pwd-change");
 
         // Self-service profile for the signed-in user.
-        group.MapGet("/profile", GetProfileAsync)
+        group.MapGet("/profile", GetMe)
             .RequireAuthorization();
 
         // Self-service email update.
-        group.MapPost("/profile/email", SetUserEmailAsync)
+        group.MapPost("/profile/email", SetUserEmail)
             .RequireAuthorization();
 
         // MFA. Enrollment requires the teldabex:mfa-enroll policy.
         var mfa = app.MapGroup("/auth/mfa");
         // Setup and confirm share the enrollment policy, so a principal allowed to start
         // enrollment can also finish it.
-        mfa.MapPost("/setup", SetupMfaAsync)
+        mfa.MapPost("/setup", BeginMfaSetupAsync)
             .RequireAuthorization("teldabex:mfa-enroll");
-        mfa.MapPost("/confirm", ConfirmMfaAsync)
+        mfa.MapPost("/confirm", ConfirmMfaSetupAsync)
             .RequireAuthorization("teldabex:mfa-enroll");
         // MFA disable; requires an authenticated principal.
         mfa.MapPost("/disable", DisableMfaAsync)
@@ -126,16 +122,16 @@ public static partial class AuthEndpoints
         // `/auth/mfa/setup`; list/delete are authenticated; the assertion
         // endpoints are anonymous and rate-limited.
         var passkey = app.MapGroup("/auth/mfa/passkey");
-        passkey.MapPost("/register/options", StartWebauthnRegistrationAsync)
+        passkey.MapPost("/register/options", BeginPasskeyRegistrationAsync)
             .RequireAuthorization("teldabex:mfa-enroll");
-        passkey.MapPost("/register/verify", FinalizeWebauthnRegistrationAsync)
+        passkey.MapPost("/register/verify", CompletePasskeyRegistrationAsync)
             .RequireAuthorization("teldabex:mfa-enroll");
         // Listing and revoking passkeys need only authentication, unlike registration.
         passkey.MapGet("/list", ListPasskeysAsync)
             .RequireAuthorization();
         // The `{id:guid}` constraint keeps the static `/assertion/...` paths
         // from matching this pattern.
-        passkey.MapDelete("/{id:guid}", RevokePasskeyAsync)
+        passkey.MapDelete("/{id:guid}", DeletePasskeyAsync)
             .RequireAuthorization();
         // The assertion endpoints take no session, so the rate limit is their only request gate.
         passkey.MapPost("/assertion/options", StartWebauthnAssertionAsync)
@@ -180,7 +176,7 @@ public static partial class AuthEndpoints
             });
 
         // Both the group policy and the filter above apply to every route in this group.
-        admin.MapGet("/", ListUsersAsync);
+        admin.MapGet("/", ListAdminUsersAsync);
         admin.MapPost("/", CreateAdminUserAsync);
         // Admin-side email update for the target user.
         admin.MapPost("/{id:guid}/email", SetAdminUserEmailAsync);
@@ -241,11 +237,4 @@ public static partial class AuthEndpoints
             u.SsoProviderId,
             providerName);
     }
-
-    private sealed partial record LoginRequest(
-        string Username,
-        string Password,
-        bool RememberMe = false,
-        string? Code = null,
-        bool TrustBrowser = false);
 }

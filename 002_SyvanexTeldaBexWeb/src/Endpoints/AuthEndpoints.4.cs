@@ -6,7 +6,18 @@ namespace Syvanex.TeldaBex.Web.Endpoints;
 
 public static partial class AuthEndpoints
 {
-    private sealed record PasskeyAssertionOptionsRequest(string Username);
+    // Request bodies of the sign-in, account and admin handlers. The three that public handlers
+    // bind must be public themselves.
+    public sealed record ChangePasswordRequest(string CurrentPassword, string NewPassword);
+    private sealed record CreateAdminUserRequest(string Username, string Password, string DisplayName, string? Role = null, string? Email = null);
+    public sealed record SetUserEmailRequest(string? Email);
+    private sealed record ForgotPasswordRequest(string Identifier);
+    public sealed record ResetPasswordRequest(string Token, string NewPassword);
+    private sealed record SetRoleRequest(string Role);
+    private sealed record MfaConfirmRequest(string Code);
+    private sealed record MfaDisableRequest(string Password);
+    private sealed record PasskeyRegisterVerifyRequest(Guid CeremonyId, System.Text.Json.JsonElement AttestationResponse, string? DeviceLabel);
+    private sealed record PasskeyAssertionOptionsRequest(string? Username);
     /// <summary>
     /// RememberMe and TrustBrowser default to false, so bodies that omit them bind as false;
     /// AssertionResponse stays a raw JsonElement.

@@ -504,4 +504,123 @@ public static partial class AuthEndpoints
         logger.LogInformation("Passkey removed for user id '{UserId}'", adminId);
         return Results.NoContent();
     }
+
+    // ─── Passkey sign-in (WebAuthn assertion) ──────────────────────────────
+
+    /// <summary>
+    /// First step of passkey sign-in. An unknown user still gets options, with an empty allow
+    /// list, so the response shape does not reveal which usernames exist.
+    /// </summary>
+    private static async Task<IResult> StartWebauthnAssertionAsync(
+        PasskeyAssertionOptionsRequest req,
+        TeldaBexDbContext db,
+        HttpContext ctx,
+        PasskeyCeremonyStore ceremonies,
+        CancellationToken ct)
+    {
+        var username = req.Username?.Trim().ToLowerInvariant() ?? "";
+        var user = await db.AdminUsers.AsNoTracking().FirstOrDefaultAsync(u => u.Username == username && u.IsActive, ct);
+
+        var passkeys = user is null
+            ? new List<AdminUserPasskey>()
+            : await db.AdminUserPasskeys.Where(p => p.AdminUserId == user.Id).ToListAsync(ct);
+        var fido2 = Fido2ConfigFactory.Create(ctx);
+        var options = fido2.GetAssertionOptions(new GetAssertionOptionsParams
+        {
+            AllowedCredentials = passkeys.Select(p => new PublicKeyCredentialDescriptor(p.CredentialId)).ToList(),
+            UserVerification = UserVerificationRequirement.Preferred,
+        });
+
+        // With no matching user the ceremony is bound to Guid.Empty, which no account can complete.
+        return Results.Ok(new { ceremonyId = ceremonies.Begin(user?.Id ?? Guid.Empty, options), options = ToWireJson(options) });
+    }
+
+    /// <summary>
+    /// Second step of passkey sign-in: the password is checked again and the passkey serves as the
+    /// second factor. Ceremony, credential and signature failures count toward the MFA lockout.
+    /// </summary>
+    private static async Task<IResult> FinalizeWebauthnAssertionAsync(
+        PasskeyAssertionVerifyRequest req,
+        TeldaBexDbContext db,
+        HttpContext ctx,
+        PasskeyCeremonyStore ceremonies,
+        ISystemSettingsRepository settingsRepo,
+        ILogger<Program> logger,
+        CancellationToken ct)
+    {
+        if (string.IsNullOrWhiteSpace(req.Username) || string.IsNullOrWhiteSpace(req.Password))
+            return Results.BadRequest(new { error = "Username and password are required." });
+
+        var username = req.Username.Trim().ToLowerInvariant();
+        var user = await db.AdminUsers.FirstOrDefaultAsync(u => u.Username == username && u.IsActive, ct);
+
+        // A miss still pays for a BCrypt check, so timing does not reveal unknown usernames.
+        var hash = user?.PasswordHash ?? BCrypt.Net.BCrypt.HashPassword("dummy", 12);
+        var passwordOk = BCrypt.Net.BCrypt.Verify(req.Password, hash);
+        if (user is null || !passwordOk || !user.MfaEnabled)
+        {
+            logger.LogWarning("Failed passkey login attempt for username '{Username}'", username);
+            return Results.Unauthorized();
+        }
+
+        if (IsMfaLockedOut(user))
+        {
+            logger.LogWarning("MFA locked out for user '{Username}'", username);
+            return Results.Json(new { error = "Too many failed authentication attempts. Try again later." }, statusCode: StatusCodes.Status429TooManyRequests);
+        }
+
+        if (!ceremonies.TryComplete<AssertionOptions>(req.CeremonyId, user.Id, out var options))
+        {
+            RecordMfaFailure(user);
+            await db.SaveChangesAsync(ct);
+            return Results.BadRequest(new { error = "This passkey sign-in request has expired or is invalid. Please try again." });
+        }
+
+        var assertionResponse = JsonSerializer.Deserialize<AuthenticatorAssertionRawResponse>(
+            req.AssertionResponse.GetRawText(),
+            JsonSerializerOptions.Default)!;
+        var rawId = assertionResponse.RawId;
+
+        // Only a credential registered to this same user is accepted.
+        var passkey = await db.AdminUserPasskeys.FirstOrDefaultAsync(p => p.AdminUserId == user.Id && p.CredentialId == rawId, ct);
+        if (passkey is null)
+        {
+            RecordMfaFailure(user);
+            await db.SaveChangesAsync(ct);
+            logger.LogWarning("Passkey assertion referenced an unknown credential for user '{Username}'", username);
+            return Results.Json(new { error = "Invalid authentication code." }, statusCode: StatusCodes.Status401Unauthorized);
+        }
+
+        var fido2 = Fido2ConfigFactory.Create(ctx);
+        try
+        {
+            // The user handle must be the account GUID bytes that registration stored as Fido2User.Id.
+            var result = await fido2.MakeAssertionAsync(new MakeAssertionParams
+            {
+                AssertionResponse = assertionResponse,
+                OriginalOptions = options,
+                StoredPublicKey = passkey.PublicKeyCbor,
+                StoredSignatureCounter = (uint)passkey.SignCount,
+                IsUserHandleOwnerOfCredentialIdCallback = (p, _) =>
+                    Task.FromResult(p.UserHandle is not null && p.UserHandle.AsSpan().SequenceEqual(user.Id.ToByteArray())),
+            }, ct);
+
+            passkey.SignCount = result.SignCount;
+            passkey.LastUsedAt = DateTime.UtcNow;
+            ClearMfaFailures(user);
+            logger.LogInformation("User '{Username}' logged in using a passkey", username);
+
+            if (req.TrustBrowser && (await settingsRepo.GetAsync(ct)).MfaTrustBrowserEnabled)
+                MfaTrustedBrowser.Grant(ctx, user);
+            // IssueSessionAfterAuthAsync saves the passkey counter together with LastLoginAt.
+            return await IssueSessionAfterAuthAsync(user, db, ctx, req.RememberMe, logger, "passkey", ct);
+        }
+        catch (Fido2VerificationException ex)
+        {
+            RecordMfaFailure(user);
+            await db.SaveChangesAsync(ct);
+            logger.LogWarning(ex, "Passkey assertion failed for user '{Username}'", username);
+            return Results.Json(new { error = "Invalid authentication code." }, statusCode: StatusCodes.Status401Unauthorized);
+        }
+    }
 }
