@@ -325,13 +325,13 @@ public static partial class BffEndpoints
         // keyFile and chainFile are optional at this layer -- whether they are required
         // depends on the chosen input format and is validated in the converter. Only a
         // missing certificate or an unknown output format is rejected up here.
-        var certBytes = await ReadUploadAsync(form.Files["certFile"], ct);
+        var certBytes = await ReadFormFileBytesAsync(form.Files["certFile"], ct);
         // The optional uploads are read the same way as the certificate; a missing part reaches
-        // the converter as whatever ReadUploadAsync returns for it.
-        var keyBytes = await ReadUploadAsync(form.Files["keyFile"], ct);
-        var chainBytes = await ReadUploadAsync(form.Files["chainFile"], ct);
+        // the converter as whatever ReadFormFileBytesAsync returns for it.
+        var keyBytes = await ReadFormFileBytesAsync(form.Files["keyFile"], ct);
+        var chainBytes = await ReadFormFileBytesAsync(form.Files["chainFile"], ct);
 
-        // A null result from ReadUploadAsync is treated as the certificate file being absent.
+        // A null result from ReadFormFileBytesAsync is treated as the certificate file being absent.
         if (certBytes is null)
             return Results.Problem("No certificate file was uploaded.", statusCode: 400);
 

@@ -16,7 +16,6 @@ using Syvanex.TeldaBex.Core.Abstractions;
 using Syvanex.TeldaBex.Core.Models;
 using Syvanex.TeldaBex.Core.Services;
 using Syvanex.TeldaBex.Data;
-using Syvanex.TeldaBex.Web.Clients;
 using Syvanex.TeldaBex.Web.Infrastructure;
 namespace Syvanex.TeldaBex.Web.Endpoints;
 

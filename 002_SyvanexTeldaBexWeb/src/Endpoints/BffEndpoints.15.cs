@@ -26,8 +26,6 @@ using Syvanex.TeldaBex.Core.Crypto;
 using Syvanex.TeldaBex.Core.Licensing;
 using Syvanex.TeldaBex.Core.Models;
 using Syvanex.TeldaBex.Core.Services;
-using Syvanex.TeldaBex.Web.Endpoints.Dtos;
-using Syvanex.TeldaBex.Web.Security;
 
 namespace Syvanex.TeldaBex.Web.Endpoints;
 

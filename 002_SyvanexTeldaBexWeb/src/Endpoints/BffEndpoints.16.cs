@@ -12,7 +12,6 @@ using Syvanex.TeldaBex.Core.Models;
 using Syvanex.TeldaBex.Core.Services.Deployment;
 using Syvanex.TeldaBex.Core.Templates;
 using Syvanex.TeldaBex.Data;
-using Syvanex.TeldaBex.Web.Mapping;
 
 namespace Syvanex.TeldaBex.Web.Endpoints;
 

@@ -13,14 +13,8 @@ using Microsoft.AspNetCore.Http.HttpResults;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.OpenApi;
-using Syvanex.TeldaBex.Core.Acme;
-using Syvanex.TeldaBex.Core.Adcs;
 using Syvanex.TeldaBex.Core.Services;
 using Syvanex.TeldaBex.Data;
-using Syvanex.TeldaBex.Data.Entities;
-using Syvanex.TeldaBex.Web.Audit;
-using Syvanex.TeldaBex.Web.Auth;
-using Syvanex.TeldaBex.Web.Services;
 
 namespace Syvanex.TeldaBex.Web.Endpoints;
 

@@ -10,12 +10,10 @@
 using Syvanex.TeldaBex.Core.Abstractions;
 using Syvanex.TeldaBex.Core.Services;
 using Syvanex.TeldaBex.Core.Models;
-using Syvanex.TeldaBex.Core.Services.RevocationPublication;
 using Syvanex.TeldaBex.Core.Services.Deployment;
 using Syvanex.TeldaBex.Core.Templates;
-using Syvanex.TeldaBex.Core.Services.ServiceAccounts;
 using Syvanex.TeldaBex.Data;
-using Syvanex.TeldaBex.Web.Auth;
+using static Syvanex.TeldaBex.Web.ApiSurface.Contracts.ContractMappers;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;

@@ -8,18 +8,13 @@ using Microsoft.AspNetCore.RateLimiting;
 using Microsoft.EntityFrameworkCore;
 using Serilog;
 using Syvanex.TeldaBex.Core.Abstractions;
-using Syvanex.TeldaBex.Core.Cryptography;
 using Syvanex.TeldaBex.Core.Models;
 using Syvanex.TeldaBex.Core.Services.Ad;
-using Syvanex.TeldaBex.Core.Services.Pki;
 using Syvanex.TeldaBex.Core.Services.Scep;
-using Syvanex.TeldaBex.Core.Services.SelfService;
 using Syvanex.TeldaBex.Core.Templates;
-using Syvanex.TeldaBex.Core.Utils;
-using Syvanex.TeldaBex.Core.Services.Csr;
 using Syvanex.TeldaBex.Data.Repositories;
 using Syvanex.TeldaBex.Web.Authentication;
-using Syvanex.TeldaBex.Web.Middleware;
+using static Syvanex.TeldaBex.Web.ApiSurface.Contracts.ContractMappers;
 using System.Diagnostics;
 using System.Management;
 using System.Net.Security;
@@ -32,7 +27,7 @@ namespace Syvanex.TeldaBex.Web.Endpoints;
 
 public static partial class BffEndpoints
 {
-    public static void MapBffEndpoints(this WebApplication app, RateLimitOptions rateLimits, bool isDevelopment)
+    public static void MapBffEndpoints(this WebApplication app, RateLimiterOptions rateLimits, bool isDevelopment)
     {
         var api = app.MapGroup("/api/v2");
 

@@ -19,14 +19,8 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Syvanex.TeldaBex.Core.Abstractions;
 using Syvanex.TeldaBex.Core.Models;
-using Syvanex.TeldaBex.Core.Options;
-using Syvanex.TeldaBex.Core.Security;
 using Syvanex.TeldaBex.Core.Services;
 using Syvanex.TeldaBex.Core.Services.Apple;
-using Syvanex.TeldaBex.Core.Services.Bootstrap;
-using Syvanex.TeldaBex.Core.Services.Discovery;
-using Syvanex.TeldaBex.Core.Utilities;
-using Syvanex.TeldaBex.Web.Auth;
 
 namespace Syvanex.TeldaBex.Web.Endpoints;
 
@@ -628,9 +622,4 @@ public static partial class BffEndpoints
             return Results.NoContent();
         });
     }
-
-    // Trimmed string, or null when blank — keeps optional group fields tidy.
-    private static string? Blank(string? value) =>
-        string.IsNullOrWhiteSpace(value) ? null : value.Trim();
-
 }

@@ -27,22 +27,12 @@ using Microsoft.Extensions.Diagnostics.HealthChecks;
 using Microsoft.Extensions.Hosting.WindowsServices;
 using Microsoft.IdentityModel.Protocols;
 using Microsoft.IdentityModel.Protocols.OpenIdConnect;
-using Syvanex.TeldaBex.Api.Entra;
-using Syvanex.TeldaBex.Backup.Configuration;
-using Syvanex.TeldaBex.Backup.HostedServices;
-using Syvanex.TeldaBex.Backup.Models;
-using Syvanex.TeldaBex.Backup.Services;
 using Syvanex.TeldaBex.Core.Abstractions;
 using Syvanex.TeldaBex.Core.Models;
-using Syvanex.TeldaBex.Core.Security;
 using Syvanex.TeldaBex.Core.Services;
 using Syvanex.TeldaBex.Core.Services.Background;
-using Syvanex.TeldaBex.Data.Db;
 using Syvanex.TeldaBex.Data.Repositories;
-using Syvanex.TeldaBex.Web.Acme;
 using Syvanex.TeldaBex.Web.Infrastructure;
-using Syvanex.TeldaBex.Web.Security;
-using Syvanex.TeldaBex.Web.Services;
 
 
 namespace Syvanex.TeldaBex.Web.Endpoints
@@ -227,7 +217,7 @@ private static async Task<IResult> UpdateServerSettings(UpdateServerSettingsRequ
 
 	// The override file is written after the certificate step, so it reflects the final settings;
 	// the listeners change only after the service restarts.
-	WriteKestrelOverrides(settings, serverFqdn, ResolveKestrelOverridesPath(env, config));
+	KestrelOverridesWriter.Write(settings, serverFqdn, ResolveKestrelOverridesPath(env, config));
 	return Results.Ok(MapServerSettings(await repo.GetServerSettingsAsync(ct), tls.GetCurrentInfo()));
 }
 
@@ -259,7 +249,7 @@ private static async Task<IResult> RegenerateSelfSignedCertificate(ISystemSettin
 		await repo.SaveServerSettingsAsync(settings, actor, ct);
 	}
 
-	WriteKestrelOverrides(settings, serverFqdn, ResolveKestrelOverridesPath(env, config));
+	KestrelOverridesWriter.Write(settings, serverFqdn, ResolveKestrelOverridesPath(env, config));
 	return Results.Ok(MapServerSettings(settings, tls.GetCurrentInfo()));
 }
 
@@ -305,7 +295,7 @@ private static async Task<IResult> UploadServerPfx(UploadPfxRequest req, ISystem
 		await repo.SaveServerSettingsAsync(settings, actor, ct);
 	}
 
-	WriteKestrelOverrides(settings, serverFqdn, ResolveKestrelOverridesPath(env, config));
+	KestrelOverridesWriter.Write(settings, serverFqdn, ResolveKestrelOverridesPath(env, config));
 	return Results.Ok(MapServerSettings(settings, tls.GetCurrentInfo()));
 }
 
