@@ -16,7 +16,7 @@ namespace Syvanex.TeldaBex.Web.Endpoints;
 
 public static partial class BffEndpoints
 {
-    public static async Task<IResult> SendTestEmail(
+    internal static async Task<IResult> SendTestEmail(
         MailTestRequest req,
         ISystemSettingsRepository repo,
         IEmailSenderFactory senderFactory,
@@ -47,7 +47,7 @@ public static partial class BffEndpoints
             : Results.UnprocessableEntity(new { error = $"Send failed: {result.ErrorMessage}" });
     }
 
-    public static async Task<IResult> CreatePublicCertificate(
+    internal static async Task<IResult> CreatePublicCertificate(
         CreatePublicCertRequest req,
         ILicenseService license,
         Syvanex.TeldaBex.Core.Licensing.ILicenseUsageService licenseUsage,
