@@ -213,7 +213,7 @@ public static partial class BffEndpoints
                 IpBlockDurationMinutes = req.IpBlockDurationMinutes,
                 ManagementIpAllowlistEnabled = req.ManagementIpAllowlistEnabled,
                 ManagementIpAllowlist = normalizedAllowlist,
-            }, sessionTimeoutMinutes: req.SessionTimeoutMinutes, modifiedBy: http.User.Identity?.Name, ct);
+            }, sessionTimeoutMinutes: req.SessionTimeoutMinutes, updatedBy: http.User.Identity?.Name, ct);
 
             // The two provider refreshes and the session validator reset run only after the save
             // completes, so whatever they reload reflects the row just written. The audit entry is
@@ -331,7 +331,7 @@ public static partial class BffEndpoints
                 ForwardLimit = req.ForwardLimit,
                 TrustAllProxies = req.TrustAllProxies,
                 UseForwardedHost = req.UseForwardedHost,
-            }, modifiedBy: http.User.Identity?.Name, ct);
+            }, updatedBy: http.User.Identity?.Name, ct);
 
             // Awaited after the save so the provider reloads the new row before the audit entry is
             // written and the response is sent.

@@ -496,12 +496,12 @@ public static partial class BffEndpoints
                 StaticPasswordProtected = staticEncrypted,
                 TokenExpiryMinutes = body.TokenExpiryMinutes ?? 60,
                 MaxTokenUses = body.MaxTokenUses ?? 1,
-                IsEnabled = body.IsEnabled ?? true,
+                IsEnabled = body.IsEnabled,
                 DynamicChallengeUsername = NullIfBlank(body.DynamicChallengeUsername),
                 DynamicChallengePasswordProtected = string.IsNullOrWhiteSpace(body.DynamicChallengePassword)
                     ? null
                     : enc.Protect(body.DynamicChallengePassword),
-                DynamicChallengeNdesFormat = body.DynamicChallengeNdesFormat,
+                DynamicChallengeNdesFormat = body.DynamicChallengeNdesFormat ?? true,
                 AdProvisioningMode = ParseEnum<ScepAdProvisioningMode>(body.AdProvisioningMode),
                 ProvisioningAdDomainId = body.ProvisioningAdDomainId == Guid.Empty ? null : body.ProvisioningAdDomainId,
                 ProvisioningOuDn = NullIfBlank(body.ProvisioningOuDn),

@@ -464,7 +464,7 @@ public static partial class BffEndpoints
                 {
                     SanType.IpAddress => new GeneralName(GeneralName.IPAddress, s),
                     SanType.Uri       => new GeneralName(GeneralName.UniformResourceIdentifier, s),
-                    SanType.Email     => new GeneralName(GeneralName.Rfc822Name, s),
+                    SanType.Rfc822Name => new GeneralName(GeneralName.Rfc822Name, s),
                     _ => new GeneralName(GeneralName.DnsName, s),
                 };
             }).ToArray();

@@ -42,7 +42,7 @@ public static partial class BffEndpoints
         var unread  = await notifRepo.CountUnreadAsync(ct);
         // Read and unread alerts are both included, capped at five from offset zero, and their
         // order is whatever the repository returns.
-        var notifs  = await notifRepo.GetAllAsync(filterUnread: false, skip: 0, take: 5, ct);
+        var notifs  = await notifRepo.GetAllAsync(unreadOnly: false, skip: 0, take: 5, ct);
         var cas     = await caRepo.GetAllAsync(ct);
         var settings = await settingsRepo.GetAsync(ct);
         // Online and offline come from this summary, while the device total and the decommissioned

@@ -122,25 +122,25 @@ public static partial class BffEndpoints
         registeredAt = d.RegisteredAt
     };
 
-    // The derived agent status: decommissioned, revoked and enrolling devices
-    // keep their stored value; any other device is shown as enrolled while it
-    // has been heard from within DeviceStatusRules.OnlineWindow, else Unknown.
+    // The derived agent status: devices pending delete, disabled or pending
+    // re-enrolment keep their stored value; any other device is shown as online
+    // while it has been heard from within DeviceStatusRules.OnlineWindow, else offline.
     private static AgentStatus DeriveAgentStatus(Device d)
     {
         // These three states are terminal or in-progress states set on purpose, so a fresh or
         // stale heartbeat must not override them.
         var stored = d.AgentStatus;
-        if (stored is AgentStatus.Decommissioned or AgentStatus.Revoked or AgentStatus.Enrolling)
+        if (stored is AgentStatus.PendingDelete or AgentStatus.Disabled or AgentStatus.PendingReenroll)
         {
             // Returns the stored value unchanged, the same as stored.
             return d.AgentStatus;
         }
 
         // The comparison is inclusive: a heartbeat exactly OnlineWindow ago still counts as heard.
-        // A device that has never sent a heartbeat (null) is always Unknown.
+        // A device that has never sent a heartbeat (null) is always Offline.
         var heard = d.LastHeartbeatAt.HasValue
             && DateTime.UtcNow - d.LastHeartbeatAt.Value <= DeviceStatusRules.OnlineWindow;
-        return heard ? AgentStatus.Enrolled : AgentStatus.Unknown;
+        return heard ? AgentStatus.Online : AgentStatus.Offline;
     }
 
     // Agent-registry view of a device (the console drill-down).

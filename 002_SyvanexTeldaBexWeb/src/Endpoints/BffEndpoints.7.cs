@@ -264,10 +264,10 @@ public static partial class BffEndpoints
             if (device is null)
                 return Results.NotFound();
 
-            // Deletion is a soft delete: the device row is updated, not removed, with the Delete
+            // Deletion is a soft delete: the device row is updated, not removed, with the Uninstall
             // command queued, status PendingDelete, the decommission flag set and a UTC
             // decommission time; the response is 204 with no body.
-            device.PendingCommand   = AgentCommand.Delete;
+            device.PendingCommand   = AgentCommand.Uninstall;
             device.PendingCommandAt = DateTime.UtcNow;
             device.AgentStatus      = AgentStatus.PendingDelete;
             device.IsDecommissioned = true;

@@ -19,7 +19,6 @@ public static partial class BffEndpoints
 
         // Dashboard and alerts
         bff.MapGet("/dashboard", GetDashboardAsync);
-        bff.MapGet("/summary", GetSummary);
         bff.MapGet("/alerts", GetNotifications);
         bff.MapPost("/alerts/{id:guid}/read", MarkNotificationRead);
 

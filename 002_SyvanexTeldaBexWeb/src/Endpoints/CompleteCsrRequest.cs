@@ -4,8 +4,6 @@
  */
 using Syvanex.TeldaBex.Core;
 using Syvanex.TeldaBex.Data;
-using Syvanex.TeldaBex.Data.Entities;
-using Syvanex.TeldaBex.Web.Services;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.AspNetCore.RateLimiting;
 

@@ -4,7 +4,6 @@
  */
 using Syvanex.TeldaBex.Core;
 using Syvanex.TeldaBex.Data;
-using Syvanex.TeldaBex.Data.Entities;
 using Microsoft.EntityFrameworkCore;
 
 namespace Syvanex.TeldaBex.Web.Endpoints;

@@ -1,7 +1,4 @@
 using System.Security.Claims;
-using Syvanex.TeldaBex.Core.Entities;
-using Syvanex.TeldaBex.Core.Enums;
-using Syvanex.TeldaBex.Core.Interfaces;
 
 namespace Syvanex.TeldaBex.Web.Endpoints;
 

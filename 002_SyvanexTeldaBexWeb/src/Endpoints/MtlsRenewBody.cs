@@ -5,10 +5,7 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using Microsoft.AspNetCore.Identity;
 using Syvanex.TeldaBex.Core;
-using Syvanex.TeldaBex.Core.Audit;
-using Syvanex.TeldaBex.Core.Pki;
 using Syvanex.TeldaBex.Data;
-using Syvanex.TeldaBex.Web.DeviceApi;
 
 namespace Syvanex.TeldaBex.Web.Endpoints;
 

@@ -15,6 +15,6 @@ public static class ClaimsPrincipalExtensions
     public static bool IsApiKey(this ClaimsPrincipal principal) =>
         principal.Identities.Any(i => i.IsAuthenticated && i.AuthenticationType == ApiKeyAuthenticationOptions.SchemeName);
 
-    /// <summary>True when the principal carries the "admin" scope claim.</summary>
-    public static bool IsAdminScopeOwner(this ClaimsPrincipal principal) => principal.HasClaim("scope", "admin");
+    /// <summary>True when the principal carries the "teldabex:admin" scope claim.</summary>
+    public static bool IsAdminScopeOwner(this ClaimsPrincipal principal) => principal.HasClaim("scope", "teldabex:admin");
 }
