@@ -5,8 +5,8 @@ namespace Syvanex.TeldaBex.Web.Endpoints;
 /// <summary>
 /// Request payload for creating a new deployment target.
 /// </summary>
-/// <param name="PublicCertificateId">Optional public certificate identifier.</param>
-/// <param name="IssuedCertificateId">Optional issued certificate identifier.</param>
+/// <param name="CertId">Optional issued certificate identifier, looked up before it is bound.</param>
+/// <param name="InternalCertId">Optional issued certificate identifier, bound as given; wins over CertId.</param>
 /// <param name="Name">Friendly name for the target.</param>
 /// <param name="Type">Target type key.</param>
 /// <param name="ConfigJson">JSON configuration payload for the target type.</param>
@@ -16,13 +16,13 @@ namespace Syvanex.TeldaBex.Web.Endpoints;
 /// <param name="Schedule">Optional schedule definition for scheduled runs.</param>
 /// <param name="LastDiscoveryJson">Optional cached discovery JSON captured at creation.</param>
 internal sealed record CreateDeploymentTargetRequest(
-    Guid? PublicCertificateId,
-    Guid? IssuedCertificateId,
+    Guid? CertId,
+    Guid? InternalCertId,
     string Name,
     string Type,
     string ConfigJson,
-    bool? IsEnabled,
-    bool? RemoveOldCertFromStore,
+    bool IsEnabled = true,
+    bool RemoveOldCertFromStore = false,
     Guid? CredentialId = null,
     DeploymentScheduleRequest? Schedule = null,
     string? LastDiscoveryJson = null);
