@@ -544,19 +544,19 @@ public static class AgentEndpoints
         device.AgentVersion = body.AgentVersion ?? device.AgentVersion;
         device.LastIpAddress = heartbeatCallerIp ?? device.LastIpAddress;
         device.IsServerOs = body.IsServerOs ?? device.IsServerOs;
-        if (device.AgentStatus == AgentStatus.Pending)
-            device.AgentStatus = AgentStatus.Active;
+        if (device.AgentStatus == AgentStatus.Offline)
+            device.AgentStatus = AgentStatus.Online;
 
         // Re-evaluate rules with the heartbeat data filling in FQDN info that enrollment itself doesn't
         // always carry. Manual assignments stay put.
-        if (device.GroupAssignmentMode == GroupAssignmentMode.Automatic)
+        if (device.GroupAssignmentMode == GroupAssignmentMode.Auto)
         {
             var allGroups = await groups.GetAllWithRulesAsync(ct);
             var matched = ruleEngine.Evaluate(allGroups, device);
             if (matched is not null)
             {
                 device.GroupId = matched.Id;
-                device.GroupAssignmentMode = GroupAssignmentMode.Automatic;
+                device.GroupAssignmentMode = GroupAssignmentMode.Auto;
             }
         }
 
@@ -796,7 +796,7 @@ public static class AgentEndpoints
             TemplateId   = body.TemplateId,
             DeviceId     = body.DeviceId,
             Metadata     = body.Metadata ?? new Dictionary<string, string>(),
-            Protocol     = EnrollmentProtocol.TeldaBexNative,
+            Protocol     = EnrollmentProtocol.Agent,
             RequestedBy  = $"agent:{callerFqdn}",
 
             RequestorIpAddress     = http.Connection.RemoteIpAddress?.ToString(),

@@ -15,8 +15,6 @@ using Microsoft.Extensions.Logging;
 using Syvanex.TeldaBex.Core.Abstractions;
 using Syvanex.TeldaBex.Core.Licensing;
 using Syvanex.TeldaBex.Core.Models;
-using Syvanex.TeldaBex.Core.Models.Licensing;
-using Syvanex.TeldaBex.Core.Services.Certificates;
 using Syvanex.TeldaBex.Core.Services.Deployment;
 using Syvanex.TeldaBex.Core.Services.Deployment.Fortinet;
 using Syvanex.TeldaBex.Core.Services.Deployment.Kemp;
@@ -1351,6 +1349,17 @@ public static class BffDeploymentEndpoints
         // should be there.
         return (currentThumbprint, pending);
     }
+
+    /// <summary>
+    /// The 402 answer for a create refused by a licence cap, carrying the upgrade message from
+    /// ILicenseUsageService.Allows.
+    /// </summary>
+    private static IResult UpsellResult(string? upsell) =>
+        Results.Problem(
+            upsell,
+            statusCode: StatusCodes.Status402PaymentRequired,
+            title: "License limit reached",
+            type: "https://product.example/errors/feature-not-licensed");
 
     /// <summary>
     /// Shortens a thumbprint for messages. Null or blank gives "(none)", more than 12 characters

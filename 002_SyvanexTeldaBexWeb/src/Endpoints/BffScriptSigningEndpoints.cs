@@ -62,7 +62,7 @@ public static class BffScriptSigningEndpoints
             {
                 CsrPem = csrPem,
                 TemplateId = template.Id,
-                Protocol = EnrollmentProtocol.SignToolCsr,
+                Protocol = EnrollmentProtocol.Manual,
                 RequestedBy = username,
                 RequestorIpAddress = ctx.Connection.RemoteIpAddress?.ToString(),
                 Metadata = new Dictionary<string, string> { ["tool"] = "script-signing", ["fileName"] = req.FileName! },
@@ -158,7 +158,7 @@ public static class BffScriptSigningEndpoints
         var er = await enrollRepo.GetByIdAsync(ssr.EnrollmentRequestId.Value, ct);
         if (er == null) return;
 
-        if (er.Status == EnrollmentRequestStatus.Rejected || er.Status == EnrollmentRequestStatus.Failed)
+        if (er.Status == EnrollmentRequestStatus.Rejected || er.Status == EnrollmentRequestStatus.Cancelled)
         {
             ssr.Status = ScriptSigningStatus.Rejected;
             ssr.ErrorMessage = er.ReviewComment ?? "The signing request was rejected.";

@@ -199,13 +199,13 @@ public sealed class ServerTlsCertificateService : IServerTlsCertificateService
         var leaf = _holder.Leaf;
         if (leaf is null) return null;
         // Times are converted to UTC, the thumbprint is stripped of spaces and uppercased, and
-        // SelfSigned compares subject with issuer.
+        // IsSelfSigned compares subject with issuer.
         return new TlsLeafInfo(
             leaf.Subject,
             leaf.Issuer,
             leaf.NotBefore.ToUniversalTime(),
             leaf.NotAfter.ToUniversalTime(),
-            SelfSigned: leaf.Subject.Equals(leaf.Issuer, StringComparison.OrdinalIgnoreCase),
+            IsSelfSigned: leaf.Subject.Equals(leaf.Issuer, StringComparison.OrdinalIgnoreCase),
             Thumbprint: (leaf.Thumbprint ?? string.Empty).Replace(" ", "").ToUpperInvariant());
     }
 }

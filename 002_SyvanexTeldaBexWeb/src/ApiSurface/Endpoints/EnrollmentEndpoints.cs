@@ -83,7 +83,7 @@ public static class EnrollmentEndpoints
             TemplateId = body.TemplateId,
             DeviceId = body.DeviceId,
             Metadata = body.Metadata,
-            Protocol = EnrollmentProtocol.Api,
+            Protocol = EnrollmentProtocol.RestApi,
             RequestedBy = caller.Identity,
             RequestorIpAddress = caller.IpAddress,
             ApiKeyId = caller.ApiKeyId
@@ -194,7 +194,7 @@ public static class EnrollmentEndpoints
                 CsrPem = pendingCsrPem,
                 TemplateId = body.TemplateId,
                 Metadata = body.Metadata,
-                Protocol = EnrollmentProtocol.Api,
+                Protocol = EnrollmentProtocol.RestApi,
                 RequestedBy = caller.Identity,
                 RequestorIpAddress = caller.IpAddress,
                 ApiKeyId = caller.ApiKeyId
@@ -230,7 +230,7 @@ public static class EnrollmentEndpoints
             CsrPem = csrPem,
             TemplateId = body.TemplateId,
             Metadata = body.Metadata,
-            Protocol = EnrollmentProtocol.Api,
+            Protocol = EnrollmentProtocol.RestApi,
             RequestedBy = caller.Identity,
             RequestorIpAddress = caller.IpAddress,
             ApiKeyId = caller.ApiKeyId
@@ -330,7 +330,7 @@ public static class EnrollmentEndpoints
         var wireStatus = request.Status switch
         {
             EnrollmentRequestStatus.Pending => "Pending",
-            EnrollmentRequestStatus.Issued => "Issued",
+            EnrollmentRequestStatus.Approved => "Issued",
             EnrollmentRequestStatus.Rejected => "Rejected",
             EnrollmentRequestStatus.Cancelled => "Cancelled",
             _ => request.Status.ToString()
@@ -363,7 +363,7 @@ public static class EnrollmentEndpoints
         // Only on an Issued request, and only when ServerGeneratedKeyRef starts with "-----BEGIN"
         // (ordinal, case-sensitive), is the value treated as a PEM and returned. A plain storage
         // reference such as "pending-…" is neither returned nor cleared.
-        if (request.Status == EnrollmentRequestStatus.Issued
+        if (request.Status == EnrollmentRequestStatus.Approved
             && !string.IsNullOrEmpty(request.ServerGeneratedKeyRef)
             && request.ServerGeneratedKeyRef.StartsWith("-----BEGIN", StringComparison.Ordinal))
         {
@@ -408,7 +408,7 @@ public static class EnrollmentEndpoints
     {
         // A request from any protocol other than Api, or a caller without an API key id, is always
         // refused, even if the identities match.
-        if (request.Protocol != EnrollmentProtocol.Api || caller.ApiKeyId is null)
+        if (request.Protocol != EnrollmentProtocol.RestApi || caller.ApiKeyId is null)
         {
             return false;
         }
