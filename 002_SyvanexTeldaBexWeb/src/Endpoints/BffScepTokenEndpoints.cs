@@ -9,6 +9,7 @@
  */
 using Syvanex.TeldaBex.Core.Abstractions;
 using Syvanex.TeldaBex.Core.Models;
+using Syvanex.TeldaBex.Core.Services.Scep;
 
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
@@ -91,7 +92,7 @@ public static class BffScepTokenEndpoints
                     ActorIpAddress = http.Connection.RemoteIpAddress?.ToString(),
                     ResourceId = id,
                     ResourceType = "ScepEndpoint",
-                    Description = $"Issued {body.Count} SCEP enrollment token(s){(deviceHint is null ? "" : $" for hint '{deviceHint}'")} on endpoint '{endpoint.FriendlyName}' (Id={id}), expiring in {body.ExpiryMinutes} minute(s).",
+                    Description = $"Issued {body.Count} SCEP enrollment token(s){(deviceHint is null ? "" : $" for hint '{deviceHint}'")} on endpoint '{endpoint.Name}' (Id={id}), expiring in {body.ExpiryMinutes} minute(s).",
                 }, ct);
 
                 // This response is the only place the plaintext token values are returned; the
@@ -143,6 +144,30 @@ public static class BffScepTokenEndpoints
                 }, ct);
                 return Results.NoContent();
             });
+    }
+
+    /// <summary>
+    /// Mints one token for the endpoint: a fresh NDES-shaped password whose hash is stored as an
+    /// endpoint-scoped challenge, so the SCEP service finds it by the CSR's challengePassword.
+    /// Returns the plaintext, which is not stored.
+    /// </summary>
+    private static async Task<(Guid Id, string Password, DateTime ExpiresAt)> CreateOneTimeAsync(
+        this IScepChallengeRepository challenges, ScepEndpoint endpoint, string? deviceHint, DateTime expiresAt,
+        ScepIdentityField? expectedIdentityField, string? expectedIdentityValue, CancellationToken ct)
+    {
+        var password = ScepTokenGenerator.Generate();
+        var challenge = new ScepChallenge
+        {
+            TemplateId = endpoint.TemplateId,
+            ScepEndpointId = endpoint.Id,
+            TokenHash = ScepTokenHasher.Hash(password),
+            DeviceHint = deviceHint,
+            ExpiresAt = expiresAt,
+            ExpectedIdentityField = expectedIdentityField,
+            ExpectedIdentityValue = expectedIdentityValue,
+        };
+        await challenges.SaveAsync(challenge, ct);
+        return (challenge.Id, password, challenge.ExpiresAt);
     }
 
     /// <summary>
