@@ -133,6 +133,8 @@ public static partial class AuthEndpoints
         // from matching this pattern.
         passkey.MapDelete("/{id:guid}", DeletePasskeyAsync)
             .RequireAuthorization();
+        passkey.MapPost("/{id:guid}/rename", RenamePasskeyAsync)
+            .RequireAuthorization();
         // The assertion endpoints take no session, so the rate limit is their only request gate.
         passkey.MapPost("/assertion/options", StartWebauthnAssertionAsync)
             .AllowAnonymous()

@@ -18,6 +18,7 @@ public static partial class AuthEndpoints
     private sealed record MfaDisableRequest(string Password);
     private sealed record PasskeyRegisterVerifyRequest(Guid CeremonyId, System.Text.Json.JsonElement AttestationResponse, string? DeviceLabel);
     private sealed record PasskeyAssertionOptionsRequest(string? Username);
+    private sealed record PasskeyRenameRequest(string Label);
     /// <summary>
     /// RememberMe and TrustBrowser default to false, so bodies that omit them bind as false;
     /// AssertionResponse stays a raw JsonElement.

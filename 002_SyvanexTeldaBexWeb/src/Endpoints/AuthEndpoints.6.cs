@@ -505,6 +505,26 @@ public static partial class AuthEndpoints
         return Results.NoContent();
     }
 
+    /// <summary>
+    /// Renames one of the caller's own passkeys; a blank label is refused.
+    /// </summary>
+    private static async Task<IResult> RenamePasskeyAsync(Guid id, PasskeyRenameRequest req, TeldaBexDbContext db, HttpContext ctx, CancellationToken ct)
+    {
+        if (!Guid.TryParse(ctx.User.FindFirstValue(ClaimTypes.NameIdentifier), out var adminId))
+            return Results.Unauthorized();
+        if (string.IsNullOrWhiteSpace(req.Label))
+            return Results.BadRequest(new { message = "Label is required." });
+
+        // Scoped to the caller, as for deletion.
+        var passkey = await db.AdminUserPasskeys
+            .FirstOrDefaultAsync(p => p.Id == id && p.AdminUserId == adminId, ct);
+        if (passkey is null) return Results.NotFound();
+
+        passkey.DeviceLabel = req.Label.Trim();
+        await db.SaveChangesAsync(ct);
+        return Results.Ok(new { id = passkey.Id, deviceLabel = passkey.DeviceLabel });
+    }
+
     // ─── Passkey sign-in (WebAuthn assertion) ──────────────────────────────
 
     /// <summary>
