@@ -119,10 +119,11 @@ public static partial class BffEndpoints
     /// <summary>
     /// AD provisioning needs an enabled AD domain; Create mode also needs a target OU and a
     /// non-negative object cap (the rules ScepAdProvisioningService applies at enrolment).
+    /// Prestaged objects are not provisioned at enrolment, so that mode needs none of them.
     /// </summary>
     private static async Task<string?> ValidateScepProvisioningAsync(ScepEndpoint ep, IAdDomainRepository adDomains, CancellationToken ct)
     {
-        if (ep.AdProvisioningMode == ScepAdProvisioningMode.None) return null;
+        if (ep.AdProvisioningMode is ScepAdProvisioningMode.None or ScepAdProvisioningMode.Prestage) return null;
         if (ep.ProvisioningAdDomainId is not { } domainId)
             return "AD provisioning needs an AD domain.";
         var domain = await adDomains.GetByIdAsync(domainId, ct);
