@@ -4,8 +4,10 @@
  * endpoints, self-service portal and tools, public ACME certificates) on their /bff routes. The
  * console group requires the teldabex:console policy; the self-service group only an
  * authenticated user. The ACME order actions sit beside the public-certificate routes that
- * MapAppsBffEndpoints adds under /bff/apps, and the HTTP-01 answer is anonymous.
+ * MapAppsBffEndpoints adds under /bff/apps (console-only except the portal's own /csrs routes),
+ * and the HTTP-01 answer is anonymous.
  */
+using Microsoft.AspNetCore.Authorization;
 using Syvanex.TeldaBex.Core.Abstractions;
 
 namespace Syvanex.TeldaBex.Web.Endpoints;
@@ -101,8 +103,15 @@ public static partial class BffEndpoints
         bffSelf.MapPost("/tools/csr", GenerateCsrAsync);
         bffSelf.MapDelete("/tools/csr/{id:guid}", DiscardPendingCsrAsync);
 
-        // Public (ACME) certificates, ACME and DNS connections, portal CSR completion
-        var apps = app.MapGroup("/bff/apps").RequireAuthorization("teldabex:console");
+        // Public (ACME) certificates, ACME and DNS connections, portal CSR completion. Portal users
+        // complete and package their own CSRs (the handlers check the owner), so only the
+        // /csrs routes stay open to any signed-in user; the rest is console-only.
+        var apps = app.MapGroup("/bff/apps").RequireAuthorization();
+        ((IEndpointConventionBuilder)apps).Add(b =>
+        {
+            if (b is RouteEndpointBuilder { RoutePattern.RawText: { } path } && !path.Contains("/csrs/"))
+                b.Metadata.Add(new AuthorizeAttribute("teldabex:console"));
+        });
         apps.MapAppsBffEndpoints();
         apps.MapPost("/certificates", CreatePublicCertificate);
         apps.MapPost("/certificates/{id:guid}/export-pfx", ExportPfx);
