@@ -9,7 +9,6 @@
  */
 using Syvanex.TeldaBex.Core.Abstractions;
 using Syvanex.TeldaBex.Core.Models;
-using Syvanex.TeldaBex.Core.Services.Scep;
 
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
@@ -144,30 +143,6 @@ public static class BffScepTokenEndpoints
                 }, ct);
                 return Results.NoContent();
             });
-    }
-
-    /// <summary>
-    /// Mints one token for the endpoint: a fresh NDES-shaped password whose hash is stored as an
-    /// endpoint-scoped challenge, so the SCEP service finds it by the CSR's challengePassword.
-    /// Returns the plaintext, which is not stored.
-    /// </summary>
-    private static async Task<(Guid Id, string Password, DateTime ExpiresAt)> CreateOneTimeAsync(
-        this IScepChallengeRepository challenges, ScepEndpoint endpoint, string? deviceHint, DateTime expiresAt,
-        ScepIdentityField? expectedIdentityField, string? expectedIdentityValue, CancellationToken ct)
-    {
-        var password = ScepTokenGenerator.Generate();
-        var challenge = new ScepChallenge
-        {
-            TemplateId = endpoint.TemplateId,
-            ScepEndpointId = endpoint.Id,
-            TokenHash = ScepTokenHasher.Hash(password),
-            DeviceHint = deviceHint,
-            ExpiresAt = expiresAt,
-            ExpectedIdentityField = expectedIdentityField,
-            ExpectedIdentityValue = expectedIdentityValue,
-        };
-        await challenges.SaveAsync(challenge, ct);
-        return (challenge.Id, password, challenge.ExpiresAt);
     }
 
     /// <summary>
