@@ -89,7 +89,7 @@ public sealed class BackupService : IBackupService
             await RunPgToolAsync(FindPgTool("pg_dump"), conn, new[]
             {
                 "-Fc", "-f", Path.Combine(work.FullName, DbDumpEntry),
-                "--no-owner", "--no-privileges"
+                "--no-owner", "--no-privileges", conn.Database
             }, ct);
 
             // 2) Export every file-resident CA key as PEM.
