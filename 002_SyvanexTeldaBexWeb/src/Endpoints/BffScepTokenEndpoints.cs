@@ -91,7 +91,7 @@ public static class BffScepTokenEndpoints
                     ActorIpAddress = http.Connection.RemoteIpAddress?.ToString(),
                     ResourceId = id,
                     ResourceType = "ScepEndpoint",
-                    Description = $"Issued {body.Count} SCEP enrollment token(s){(deviceHint is null ? "" : $" for hint '{deviceHint}'")} on endpoint '{endpoint.FriendlyName}' (Id={id}), expiring in {body.ExpiryMinutes} minute(s).",
+                    Description = $"Issued {body.Count} SCEP enrollment token(s){(deviceHint is null ? "" : $" for hint '{deviceHint}'")} on endpoint '{endpoint.Name}' (Id={id}), expiring in {body.ExpiryMinutes} minute(s).",
                 }, ct);
 
                 // This response is the only place the plaintext token values are returned; the
