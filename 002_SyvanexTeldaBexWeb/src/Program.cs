@@ -127,6 +127,7 @@ builder.Services.AddHttpClient("Route53");
 builder.Services.AddScoped<ICaEngine, BouncyCastleCaEngine>();
 builder.Services.AddScoped<IEstService, EstService>();
 builder.Services.AddScoped<IScepService, ScepService>();
+builder.Services.AddScoped<ScepAdProvisioningService>();
 builder.Services.AddScoped<EnrollmentService>();
 builder.Services.AddScoped<PrivateCertificateService>();
 builder.Services.AddScoped<AgentGroupProfileService>();
