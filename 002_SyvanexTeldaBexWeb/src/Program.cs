@@ -198,7 +198,7 @@ builder.Services.AddRateLimiter(o =>
     o.RejectionStatusCode = StatusCodes.Status429TooManyRequests;
     o.AddPolicy("auth", http => PerMinute(http, Security(http).LoginRateLimitPerMinute ?? config.GetValue("TeldaBex:Web:AuthLoginRateLimitPerMinute", 10)));
     o.AddPolicy("scep", http => PerMinute(http, Security(http).ScepRateLimitPerMinute ?? config.GetValue("TeldaBex:Web:ScepRateLimitPerMinute", 120)));
-    o.AddPolicy(PortalRateLimits.Write, http => PerMinute(http, config.GetValue("TeldaBex:Web:PortalWriteRateLimitPerMinute", 30)));
+    o.AddPolicy(PortalRateLimits.Write, http => PerMinute(http, 30));
 });
 
 // ── Kestrel ──────────────────────────────────────────────────────────────────
