@@ -181,8 +181,12 @@ public class AuthJobTests : IClassFixture<AuthJobTests.AuthServer>
         var second = Client();
         Assert.True((await Json(await Login(second, name, Pw))).GetProperty("mfaRequired").GetBoolean());
         Assert.Equal(HttpStatusCode.Unauthorized, (await second.GetAsync("/auth/me")).StatusCode);
-        Assert.Equal(HttpStatusCode.OK, (await Login(second, name, Pw, totp.ComputeTotp())).StatusCode);
+        Assert.Equal(HttpStatusCode.OK, (await second.PostAsJsonAsync("/auth/login", new { username = name, password = Pw, code = totp.ComputeTotp(), trustBrowser = true })).StatusCode);
         Assert.Equal(HttpStatusCode.OK, (await second.GetAsync("/bff/dashboard")).StatusCode);
+        // The trusted browser skips the code until the user forgets trusted browsers (from any browser).
+        Assert.Equal(name, (await Json(await Login(second, name, Pw))).GetProperty("username").GetString());
+        Assert.Equal(HttpStatusCode.OK, (await c.PostAsync("/auth/mfa/trusted-browsers/forget", null)).StatusCode);
+        Assert.True((await Json(await Login(second, name, Pw))).GetProperty("mfaRequired").GetBoolean());
         // A recovery code stands in for the app once.
         var recovery = confirm.GetProperty("recoveryCodes")[0].GetString();
         Assert.Equal(HttpStatusCode.OK, (await Login(Client(), name, Pw, recovery)).StatusCode);
@@ -334,6 +338,7 @@ public class AuthJobTests : IClassFixture<AuthJobTests.AuthServer>
                 "/.well-known/openid-configuration" => new Dictionary<string, object>
                 {
                     ["issuer"] = Issuer, ["authorization_endpoint"] = Issuer + "/authorize", ["token_endpoint"] = Issuer + "/token",
+                    ["end_session_endpoint"] = Issuer + "/logout",
                     ["jwks_uri"] = Issuer + "/jwks", ["response_types_supported"] = new[] { "code" },
                     ["id_token_signing_alg_values_supported"] = new[] { "RS256" },
                 },
@@ -366,22 +371,35 @@ public class AuthJobTests : IClassFixture<AuthJobTests.AuthServer>
         Assert.Equal(HttpStatusCode.OK, create.StatusCode);
 
         var browser = Client();
-        var challenge = await browser.GetAsync($"/auth/oidc/challenge/{slug}");
-        Assert.Equal(HttpStatusCode.Redirect, challenge.StatusCode);
-        var query = Microsoft.AspNetCore.WebUtilities.QueryHelpers.ParseQuery(challenge.Headers.Location!.Query);
-        Assert.StartsWith("https://idp.example.test/authorize", challenge.Headers.Location.ToString());
-        Idp.Nonce = query["nonce"];
+        Assert.Contains((await Json(await browser.GetAsync("/auth/login-hints"))).GetProperty("ssoProviders").EnumerateArray(), p => p.GetProperty("slug").GetString() == slug);
         Idp.Subject = "sub-" + slug;
         Idp.Email = slug + "@example.test";
-
-        var callback = await browser.PostAsync(query["redirect_uri"].ToString(), new FormUrlEncodedContent(new Dictionary<string, string>
-        {
-            ["code"] = "code", ["state"] = query["state"]!,
-        }));
-        Assert.Equal("/", callback.Headers.Location?.ToString());
+        Assert.Equal("/", (await OidcSignIn(browser, slug)).Headers.Location?.ToString());
         var me = await Json(await browser.GetAsync("/auth/me"));
         Assert.Equal(Idp.Email, me.GetProperty("username").GetString());
         Assert.Equal("approvers", me.GetProperty("role").GetString());
+        // Logout hands back the provider's end-session address.
+        var logout = await Json(await browser.PostAsync("/auth/logout", null));
+        Assert.StartsWith("https://idp.example.test/logout?client_id=teldabex", logout.GetProperty("endSessionUrl").GetString());
+
+        // An account disabled here is refused even though the identity provider vouches for it.
+        var admin = await Admin();
+        var id = (await Json(await admin.GetAsync("/auth/admin/users"))).EnumerateArray().First(u => u.GetProperty("username").GetString() == Idp.Email).GetProperty("id").GetGuid();
+        await admin.PostAsync($"/auth/admin/users/{id}/deactivate", null);
+        Assert.Equal("/login?ssoError=disabled", (await OidcSignIn(Client(), slug)).Headers.Location?.ToString());
+    }
+
+    /// <summary>Challenge, then the provider's form post back to the callback with a code.</summary>
+    static async Task<HttpResponseMessage> OidcSignIn(HttpClient browser, string slug)
+    {
+        var challenge = await browser.GetAsync($"/auth/oidc/challenge/{slug}");
+        Assert.StartsWith("https://idp.example.test/authorize", challenge.Headers.Location!.ToString());
+        var query = Microsoft.AspNetCore.WebUtilities.QueryHelpers.ParseQuery(challenge.Headers.Location.Query);
+        Idp.Nonce = query["nonce"];
+        return await browser.PostAsync(query["redirect_uri"].ToString(), new FormUrlEncodedContent(new Dictionary<string, string>
+        {
+            ["code"] = "code", ["state"] = query["state"]!,
+        }));
     }
 
     [Fact]
