@@ -201,7 +201,7 @@ public class AuthJobTests : IClassFixture<AuthJobTests.AuthServer>
     sealed class Authenticator
     {
         readonly ECDsa _key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-        public readonly byte[] CredentialId = RandomNumberGenerator.GetBytes(16);
+        public byte[] CredentialId = RandomNumberGenerator.GetBytes(16);
         uint _count;
 
         static readonly byte[] RpIdHash = SHA256.HashData("localhost"u8.ToArray());
@@ -318,7 +318,7 @@ public class AuthJobTests : IClassFixture<AuthJobTests.AuthServer>
         Assert.Equal(HttpStatusCode.OK, (await PasskeyLogin(browser, name, id, key)).StatusCode);
         Assert.Equal(name, (await Json(await browser.GetAsync("/auth/me"))).GetProperty("username").GetString());
         // Another authenticator's signature over the same credential id is refused.
-        Assert.Equal(HttpStatusCode.Unauthorized, (await PasskeyLogin(Client(), name, id, new Authenticator())).StatusCode);
+        Assert.Equal(HttpStatusCode.Unauthorized, (await PasskeyLogin(Client(), name, id, new Authenticator { CredentialId = key.CredentialId })).StatusCode);
     }
 
     // ── OIDC: an identity provider answering in-process (discovery, JWKS, token endpoint) ──
