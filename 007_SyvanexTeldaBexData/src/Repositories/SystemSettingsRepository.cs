@@ -131,8 +131,8 @@ public sealed class SystemSettingsRepository(TeldaBexDbContext db) : ISystemSett
         if (row is null)
         {
             // No enrolment token is generated on this path, so a row created by EULA acceptance
-            // has no token hash until a later rotation.
-            row = new SystemSettings { ServerUrl = string.Empty };
+            // has an empty token hash (the column's default) until a later rotation.
+            row = new SystemSettings { ServerUrl = string.Empty, EnrolmentTokenHash = string.Empty };
             _db.SystemSettings.Add(row);
         }
         row.EulaAcceptedVersion = version;
