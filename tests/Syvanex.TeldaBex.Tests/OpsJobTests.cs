@@ -19,6 +19,7 @@ using Syvanex.TeldaBex.Core.Services.Syslog;
 using Syvanex.TeldaBex.Data;
 using Syvanex.TeldaBex.Web;
 using Syvanex.TeldaBex.Web.Infrastructure;
+using Syvanex.TeldaBex.Web.Licensing;
 
 namespace Syvanex.TeldaBex.Tests;
 
@@ -213,7 +214,7 @@ public class OpsJobTests : IClassFixture<ServerStartTests.Server>
     }
 
     [Fact]
-    public async Task LicenseExpiryWarning_ScepReaper_and_UserLifecycle_ticks()
+    public async Task LicenseCallHome_LicenseExpiryWarning_ScepReaper_and_UserLifecycle_ticks()
     {
         var providerId = Guid.NewGuid();
         var idle = new AdminUser { Username = "sso-idle", PasswordHash = "-", AuthSource = "Sso", SsoProviderId = providerId, LastLoginAt = DateTime.UtcNow.AddDays(-60) };
@@ -224,7 +225,9 @@ public class OpsJobTests : IClassFixture<ServerStartTests.Server>
             return Task.FromResult(0);
         });
 
-        // Free tier: no expiry, so no warning; no SCEP-provisioned objects, so nothing to reap.
+        // Free tier: no licence to check online, no expiry to warn of; no SCEP-provisioned objects to reap.
+        var sync = await Ticks.Services.GetServices<IHostedService>().OfType<LicenseCallHomeService>().Single().SyncNowAsync(default);
+        Assert.Equal(LicenseSyncOutcome.NotAttempted, sync.Outcome);
         await TickAsync<LicenseExpiryWarningService>();
         await TickAsync<ScepProvisionedObjectReaperService>();
         await TickAsync<UserLifecycleService>();
