@@ -9,6 +9,7 @@ root="$(cd "$(dirname "$0")/.." && pwd)"
 out="$root/002_SyvanexTeldaBexWeb/bin/Release/net10.0"
 
 bash "$root/scripts/ensure-postgres.sh"
+command -v curl >/dev/null || { apt-get update && DEBIAN_FRONTEND=noninteractive apt-get install -y curl; }
 dotnet build "$root/002_SyvanexTeldaBexWeb" -c Release -v q -clp:NoSummary
 
 python3 "$root/stubs/licence-server/server.py" 5099 &
