@@ -132,8 +132,11 @@ public class OpsJobTests : IClassFixture<ServerStartTests.Server>
         Assert.Equal(HttpStatusCode.OK, response.StatusCode);
         Assert.EndsWith(".teldabexb", response.Content.Headers.ContentDisposition?.FileName?.Trim('"'));
 
+        var encrypted = await response.Content.ReadAsByteArrayAsync();
+        await Assert.ThrowsAsync<BackupArchiveCipher.InvalidPassphraseOrCorruptException>(() =>
+            BackupArchiveCipher.DecryptAsync(new MemoryStream(encrypted), Stream.Null, "Wrong-Passphrase-1"));
         using var zip = new MemoryStream();
-        await BackupArchiveCipher.DecryptAsync(await response.Content.ReadAsStreamAsync(), zip, "Backup-Passphrase-1");
+        await BackupArchiveCipher.DecryptAsync(new MemoryStream(encrypted), zip, "Backup-Passphrase-1");
         using var archive = new ZipArchive(zip);
         using var dump = archive.GetEntry("database.dump")!.Open();
         var magic = new byte[5];
@@ -164,6 +167,7 @@ public class OpsJobTests : IClassFixture<ServerStartTests.Server>
             ["TeldaBex:LogDirectory"] = Path.Combine(TickDir, "logs"),
             ["TeldaBex:Backup:Passphrase"] = "Scheduled-Passphrase-1",
             ["TeldaBex:Backup:OutputDirectory"] = Path.Combine(TickDir, "backups"),
+            ["TeldaBex:Backup:RetainCount"] = "1",
             ["TeldaBex:Notifications:Delivery:Enabled"] = "false",
             ["TeldaBex:Notifications:Delivery:MaxAttempts"] = "2",
             ["TeldaBex:Notifications:Delivery:InitialBackoffSeconds"] = "1",
@@ -206,11 +210,15 @@ public class OpsJobTests : IClassFixture<ServerStartTests.Server>
     }
 
     [Fact]
-    public async Task ScheduledBackupService_writes_an_encrypted_backup_to_the_output_directory()
+    public async Task ScheduledBackupService_writes_an_encrypted_backup_and_keeps_the_newest()
     {
+        var dir = Directory.CreateDirectory(Path.Combine(TickDir, "backups")).FullName;
+        File.WriteAllText(Path.Combine(dir, "teldabex-backup-20000101-000000.teldabexb"), "old");
+
         await TickAsync<ScheduledBackupService>();
 
-        Assert.Single(Directory.GetFiles(Path.Combine(TickDir, "backups"), "teldabex-backup-*.teldabexb"));
+        var kept = Assert.Single(Directory.GetFiles(dir, "teldabex-backup-*.teldabexb"));
+        Assert.NotEqual("old", File.ReadAllText(kept));
     }
 
     [Fact]
