@@ -156,7 +156,7 @@ public class OpsJobTests : IClassFixture<ServerStartTests.Server>
         Assert.Empty(all.Where(t => !registered.Contains(t)).Select(t => t.Name));
     }
 
-    // ── Background services: one tick each, in a server whose own loops for these are off ──
+    // ── Background services: one tick each, in a second server whose notification loop is off ──
 
     static WebApplicationFactory<Program>? _ticks;
     static readonly string TickDir = Directory.CreateTempSubdirectory("teldabex-ops-").FullName;
