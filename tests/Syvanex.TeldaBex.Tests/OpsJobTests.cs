@@ -27,22 +27,49 @@ namespace Syvanex.TeldaBex.Tests;
 /// Licence, EULA and backup jobs over HTTP through the real Program, and one tick of each
 /// background service as Program registers it.
 /// </summary>
-public class OpsJobTests : IClassFixture<ServerStartTests.Server>
+public class OpsJobTests : IClassFixture<OpsJobTests.Server>
 {
-    readonly ServerStartTests.Server _server;
-    static HttpClient? _admin;
+    /// <summary>
+    /// ServerStartTests' server with the settings the ticks below need; its own notification loop
+    /// is off, so the deliveries are the test's own ticks.
+    /// </summary>
+    public sealed class Server : IDisposable
+    {
+        readonly ServerStartTests.Server _base = new();
+        public readonly string Dir = Directory.CreateTempSubdirectory("teldabex-ops-").FullName;
+        public readonly WebApplicationFactory<Program> Factory;
+        public HttpClient? Admin;
 
-    public OpsJobTests(ServerStartTests.Server server) => _server = server;
+        public Server() => Factory = _base.WithWebHostBuilder(b => b.ConfigureAppConfiguration((_, c) =>
+            c.AddInMemoryCollection(new Dictionary<string, string?>
+            {
+                ["TeldaBex:LogDirectory"] = Path.Combine(Dir, "logs"),
+                ["TeldaBex:Backup:Passphrase"] = "Scheduled-Passphrase-1",
+                ["TeldaBex:Backup:OutputDirectory"] = Path.Combine(Dir, "backups"),
+                ["TeldaBex:Backup:RetainCount"] = "1",
+                ["TeldaBex:Notifications:Delivery:Enabled"] = "false",
+                ["TeldaBex:Notifications:Delivery:MaxAttempts"] = "2",
+                ["TeldaBex:Notifications:Delivery:InitialBackoffSeconds"] = "1",
+            })));
+
+        public void Dispose() => _base.Dispose();
+    }
+
+    readonly Server _fixture;
+    readonly WebApplicationFactory<Program> _server;
+    string TickDir => _fixture.Dir;
+
+    public OpsJobTests(Server server) => (_fixture, _server) = (server, server.Factory);
 
     async Task<HttpClient> AdminAsync()
     {
-        if (_admin is not null) return _admin;
+        if (_fixture.Admin is not null) return _fixture.Admin;
         var client = _server.CreateClient(new WebApplicationFactoryClientOptions { BaseAddress = new Uri("https://localhost") });
         await client.PostAsJsonAsync("/auth/login", new { username = "admin", password = "TeldaBex-Change-Me!" });
         var change = await client.PostAsJsonAsync("/auth/change-password",
             new { currentPassword = "TeldaBex-Change-Me!", newPassword = "Ops-Test-Passw0rd!" });
         Assert.Equal(HttpStatusCode.OK, change.StatusCode);
-        return _admin = client;
+        return _fixture.Admin = client;
     }
 
     static async Task<JsonElement> JsonAsync(HttpResponseMessage response)
@@ -156,34 +183,19 @@ public class OpsJobTests : IClassFixture<ServerStartTests.Server>
         Assert.Empty(all.Where(t => !registered.Contains(t)).Select(t => t.Name));
     }
 
-    // ── Background services: one tick each, in a second server whose notification loop is off ──
-
-    static WebApplicationFactory<Program>? _ticks;
-    static readonly string TickDir = Directory.CreateTempSubdirectory("teldabex-ops-").FullName;
-
-    WebApplicationFactory<Program> Ticks => _ticks ??= _server.WithWebHostBuilder(b => b.ConfigureAppConfiguration((_, c) =>
-        c.AddInMemoryCollection(new Dictionary<string, string?>
-        {
-            ["TeldaBex:LogDirectory"] = Path.Combine(TickDir, "logs"),
-            ["TeldaBex:Backup:Passphrase"] = "Scheduled-Passphrase-1",
-            ["TeldaBex:Backup:OutputDirectory"] = Path.Combine(TickDir, "backups"),
-            ["TeldaBex:Backup:RetainCount"] = "1",
-            ["TeldaBex:Notifications:Delivery:Enabled"] = "false",
-            ["TeldaBex:Notifications:Delivery:MaxAttempts"] = "2",
-            ["TeldaBex:Notifications:Delivery:InitialBackoffSeconds"] = "1",
-        })));
+    // ── Background services: one tick each, as Program registers them ──
 
     async Task TickAsync<T>() where T : class, IHostedService
     {
-        var service = Ticks.Services.GetServices<IHostedService>().OfType<T>().Single();
-        await using var scope = Ticks.Services.CreateAsyncScope();
+        var service = _server.Services.GetServices<IHostedService>().OfType<T>().Single();
+        await using var scope = _server.Services.CreateAsyncScope();
         var run = typeof(T).GetMethod("RunOnceForTestAsync", BindingFlags.Instance | BindingFlags.NonPublic, [typeof(IServiceProvider), typeof(CancellationToken)]);
         await (Task)run!.Invoke(service, [scope.ServiceProvider, CancellationToken.None])!;
     }
 
     async Task<TResult> DbAsync<TResult>(Func<TeldaBexDbContext, Task<TResult>> work)
     {
-        await using var scope = Ticks.Services.CreateAsyncScope();
+        await using var scope = _server.Services.CreateAsyncScope();
         var db = scope.ServiceProvider.GetRequiredService<TeldaBexDbContext>();
         var result = await work(db);
         await db.SaveChangesAsync();
@@ -193,7 +205,7 @@ public class OpsJobTests : IClassFixture<ServerStartTests.Server>
     [Fact]
     public async Task LogCleanupService_deletes_log_files_past_retention()
     {
-        var service = Ticks.Services.GetServices<IHostedService>().OfType<LogCleanupService>().Single();
+        var service = _server.Services.GetServices<IHostedService>().OfType<LogCleanupService>().Single();
         var dir = Path.Combine(TickDir, "logs");
         Directory.CreateDirectory(dir);
         var old = Path.Combine(dir, "old.log");
@@ -234,7 +246,7 @@ public class OpsJobTests : IClassFixture<ServerStartTests.Server>
         });
 
         // Free tier: no licence to check online, no expiry to warn of; no SCEP-provisioned objects to reap.
-        var sync = await Ticks.Services.GetServices<IHostedService>().OfType<LicenseCallHomeService>().Single().SyncNowAsync(default);
+        var sync = await _server.Services.GetServices<IHostedService>().OfType<LicenseCallHomeService>().Single().SyncNowAsync(default);
         Assert.Equal(LicenseSyncOutcome.NotAttempted, sync.Outcome);
         await TickAsync<LicenseExpiryWarningService>();
         await TickAsync<ScepProvisionedObjectReaperService>();
@@ -259,7 +271,7 @@ public class OpsJobTests : IClassFixture<ServerStartTests.Server>
         var hookBody = HookOneAsync(hook);
         var deadPort = FreePort();
 
-        await using (var scope = Ticks.Services.CreateAsyncScope())
+        await using (var scope = _server.Services.CreateAsyncScope())
         {
             var settings = scope.ServiceProvider.GetRequiredService<ISystemSettingsRepository>();
             await settings.SaveMailSettingsAsync(new MailSettings
@@ -297,13 +309,13 @@ public class OpsJobTests : IClassFixture<ServerStartTests.Server>
     public async Task SyslogForwarder_sends_an_audit_event_to_the_collector()
     {
         using var udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
-        await using (var scope = Ticks.Services.CreateAsyncScope())
+        await using (var scope = _server.Services.CreateAsyncScope())
         {
             await scope.ServiceProvider.GetRequiredService<ISystemSettingsRepository>().SaveSyslogSettingsAsync(new SyslogSettings
             {
                 Enabled = true, Host = "127.0.0.1", Port = ((IPEndPoint)udp.Client.LocalEndPoint!).Port, Transport = SyslogTransport.Udp, ForwardAuditLog = true,
             }, "test");
-            await Ticks.Services.GetRequiredService<SyslogForwarder>().ReloadAsync();
+            await _server.Services.GetRequiredService<SyslogForwarder>().ReloadAsync();
             await scope.ServiceProvider.GetRequiredService<IAuditRepository>().AddAsync(
                 new AuditLogEntry { EventType = "Ops.SyslogProbe", Description = "syslog probe" });
         }
