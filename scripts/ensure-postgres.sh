@@ -33,3 +33,9 @@ fi
 if [ "$(psql_admin -c "SELECT 1 FROM pg_database WHERE datname = 'teldabex'")" != "1" ]; then
     psql_admin -c "CREATE DATABASE teldabex OWNER teldabex"
 fi
+
+# The test suite boots the server many times at once, each with its own connection pool.
+if [ "$(psql_admin -c 'SHOW max_connections')" -lt 500 ]; then
+    psql_admin -c 'ALTER SYSTEM SET max_connections = 500'
+    pg_ctlcluster "$version" main restart
+fi
