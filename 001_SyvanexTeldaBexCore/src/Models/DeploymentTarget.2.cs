@@ -35,9 +35,7 @@ public enum DeploymentTargetType
     // Other names the web layer and data layer use for the kinds above.
     Kemp = KempLoadMaster,
     Splunk = SplunkServer,
-    RdsGateway = RdGateway,
     RdsBroker = RdConnectionBroker,
-    RdsSessionHost = RdWebAccess,
     SophosXg = SophosFirewall,
     LocalMachine = TeldaBexServer,
 }

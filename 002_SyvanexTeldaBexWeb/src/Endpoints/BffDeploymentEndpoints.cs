@@ -509,7 +509,7 @@ public static class BffDeploymentEndpoints
             // authentication can succeed.
             if (type is DeploymentTargetType.Iis or DeploymentTargetType.WindowsCertStore
                         or DeploymentTargetType.PowerShell or DeploymentTargetType.Adfs or DeploymentTargetType.AdfsWebProxy
-                        or DeploymentTargetType.RdsSessionHost or DeploymentTargetType.RdsGateway or DeploymentTargetType.RdsBroker
+                        or DeploymentTargetType.RdWebAccess or DeploymentTargetType.RdGateway or DeploymentTargetType.RdsBroker
                         or DeploymentTargetType.SqlServer or DeploymentTargetType.RdSessionHost)
             {
                 // Host and port come from the encrypted config. An unparseable config yields ("",
@@ -720,10 +720,10 @@ public static class BffDeploymentEndpoints
         {
             // This parse is case-sensitive, unlike the others in this file, and any value that
             // parses is used as it is. A missing or unrecognised value falls back to
-            // RdsSessionHost.
+            // RdWebAccess.
             var targetType = Enum.TryParse<DeploymentTargetType>(req.Type, out var t)
                 ? t
-                : DeploymentTargetType.RdsSessionHost;
+                : DeploymentTargetType.RdWebAccess;
 
             var (configJson, configError) = await ResolveDiscoverConfigAsync(
                 req.ConfigJson, req.CredentialId, targetType, dp, credRepo, ct);
@@ -1018,6 +1018,7 @@ public static class BffDeploymentEndpoints
             IDeploymentTargetRepository repo,
             IPublicCertificateRepository publicCerts,
             IDeploymentConnectivityService connectivity,
+            IDeploymentCredentialRepository credRepo,
             CancellationToken ct) =>
         {
             // Verifies that the target is serving the expected certificate, and records Verified
@@ -1042,10 +1043,12 @@ public static class BffDeploymentEndpoints
                 target.LastDeployedThumbprint, target.LastDeployedAt,
                 publicCert?.Thumbprint, publicCert?.CommonName);
 
-            // The stored, encrypted ConfigJson is used as it is. No credential overlay happens in
-            // this handler.
+            // The stored, encrypted ConfigJson is used with the shared credential's secrets laid
+            // over it, as a deployment does.
+            var configJson = target.CredentialId is { } credId && await credRepo.GetByIdAsync(credId, ct) is { } cred
+                ? DeploymentCredentialOverlay.Apply(target.ConfigJson, cred.ConfigJson) : target.ConfigJson;
             var (ok, message) = await connectivity.VerifyDeploymentAsync(
-                target.Type, target.ConfigJson, certThumbprint, ct);
+                target.Type, configJson, certThumbprint, ct);
 
             if (pendingNote is not null)
             {
@@ -1193,8 +1196,8 @@ public static class BffDeploymentEndpoints
                     Username = @"DOMAIN\svc-teldabex",
                     EncryptedPassword = "",
                 },
-                DeploymentTargetType.RdsSessionHost
-                or DeploymentTargetType.RdsGateway
+                DeploymentTargetType.RdWebAccess
+                or DeploymentTargetType.RdGateway
                 or DeploymentTargetType.RdsBroker => new RdsDeploymentConfig
                 {
                     Host = "rds.example.com",
@@ -1512,8 +1515,8 @@ public static class BffDeploymentEndpoints
                     : adfsWap.EncryptedPassword;
                 return DeploymentConfigSerializer.Serialize(adfsWap with { EncryptedPassword = adfsWapE });
 
-            case DeploymentTargetType.RdsSessionHost:
-            case DeploymentTargetType.RdsGateway:
+            case DeploymentTargetType.RdWebAccess:
+            case DeploymentTargetType.RdGateway:
             case DeploymentTargetType.RdsBroker:
                 var rds = DeploymentConfigSerializer.Deserialize<RdsDeploymentConfig>(configJson);
                 if (!credentialSupplied && string.IsNullOrWhiteSpace(rds.EncryptedPassword))
@@ -1810,8 +1813,8 @@ if ($hosts -notcontains 'WINRM_HOST') {
                 var cfg = DeploymentConfigSerializer.Deserialize<AdfsWebProxyDeploymentConfig>(configJson);
                 return (cfg.Host, cfg.WinRmPort);
             }
-            if (type == DeploymentTargetType.RdsSessionHost ||
-                type == DeploymentTargetType.RdsGateway ||
+            if (type == DeploymentTargetType.RdWebAccess ||
+                type == DeploymentTargetType.RdGateway ||
                 type == DeploymentTargetType.RdsBroker)
             {
                 var cfg = DeploymentConfigSerializer.Deserialize<RdsDeploymentConfig>(configJson);
