@@ -9,8 +9,10 @@ using Microsoft.AspNetCore.DataProtection;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
 using Syvanex.TeldaBex.Core.Abstractions;
 using Syvanex.TeldaBex.Core.Models;
+using Syvanex.TeldaBex.Core.Services.Background;
 
 namespace Syvanex.TeldaBex.Tests;
 
@@ -41,6 +43,9 @@ public class DeploymentJobTests : IClassFixture<DeploymentJobTests.KestrelServer
             builder.UseSetting("Kestrel:Endpoints:Https:Url", $"https://127.0.0.1:{HttpsPort}");
             builder.UseSetting("TeldaBex:AgentPort", FreePort().ToString());
             builder.UseSetting("TeldaBex:AgentAuthPort", FreePort().ToString());
+            // These two are ticked by the tests themselves.
+            builder.UseSetting("TeldaBex:Background:AcmePolling:Enabled", "false");
+            builder.UseSetting("TeldaBex:Background:ScheduledDeployment:Enabled", "false");
             // Pebble's API runs on a self-signed test certificate.
             builder.ConfigureServices(s => s.AddHttpClient("AcmeService").ConfigurePrimaryHttpMessageHandler(
                 () => new HttpClientHandler { ServerCertificateCustomValidationCallback = (_, _, _, _) => true }));
@@ -293,11 +298,75 @@ public class DeploymentJobTests : IClassFixture<DeploymentJobTests.KestrelServer
         Assert.Equal(HttpStatusCode.NotFound, (await client.PostAsync($"/bff/deployment-targets/{Guid.NewGuid()}/verify", null)).StatusCode);
     }
 
-    async Task<Guid> SavePublicCertificateAsync(string cn)
+    [Fact]
+    public async Task Scheduled_deployment_tick_deploys_a_target_whose_window_is_open()
+    {
+        var client = await _server.Client;
+        var certId = await SavePublicCertificateAsync("scheduled.corp.test");
+        var port = FreePort();
+        var berlin = TimeZoneInfo.ConvertTimeFromUtc(DateTime.UtcNow, TimeZoneInfo.FindSystemTimeZoneById("Europe/Berlin"));
+        var created = await Json(await client.PostAsJsonAsync("/bff/deployment-targets", new
+        {
+            name = "hook", type = "Webhook", configJson = $$"""{"url":"http://127.0.0.1:{{port}}/cert"}""",
+            schedule = new { enabled = true, daysOfWeekMask = 127, timeOfDayMinutes = ((int)berlin.TimeOfDay.TotalMinutes + 1435) % 1440, timeZoneId = "Europe/Berlin", catchUpHours = 2 },
+        }));
+        var id = created.GetProperty("id").GetGuid();
+        await Json(await client.PutAsJsonAsync($"/bff/deployment-targets/{id}", new { publicCertId = certId.ToString() }));
+        using var listener = new HttpListener();
+        listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+        listener.Start();
+        var received = listener.GetContextAsync().ContinueWith(t => { t.Result.Response.Close(); return t.Result.Request.HttpMethod; });
+
+        await TickAsync<ScheduledDeploymentService>();
+
+        Assert.Equal("POST", await received.WaitAsync(TimeSpan.FromSeconds(10)));
+        var target = await Json(await client.GetAsync($"/bff/deployment-targets/{id}"));
+        Assert.Equal("Success", target.GetProperty("lastStatus").GetString());
+    }
+
+    [Fact]
+    public async Task Acme_polling_tick_renews_a_due_certificate_over_http01()
+    {
+        var client = await _server.Client;
+        using var pebble = Pebble.Start(_server.HttpPort);
+        var account = await Json(await pebble.RetryAsync(() => client.PostAsJsonAsync("/bff/apps/connections", new
+        {
+            name = "renew", email = "ops@corp.test", provider = "Custom", customDirectoryUrl = pebble.DirectoryUrl, registerNow = true,
+        })));
+        var certId = await SavePublicCertificateAsync("localhost", notAfterDays: 5, account.GetProperty("id").GetGuid());
+        var old = (await Json(await client.GetAsync($"/bff/apps/certificates/{certId}"))).GetProperty("thumbprint").GetString();
+
+        // The first tick orders the renewal and triggers HTTP-01; later ticks poll it to issuance.
+        string? renewed = old;
+        for (var i = 0; i < 30 && renewed == old; i++)
+        {
+            await TickAsync<AcmePollingService>();
+            renewed = (await Json(await client.GetAsync($"/bff/apps/certificates/{certId}"))).GetProperty("thumbprint").GetString();
+            if (renewed == old) await Task.Delay(500);
+        }
+        Assert.NotEqual(old, renewed);
+        using var leaf = X509Certificate2.CreateFromPem(await client.GetStringAsync($"/bff/apps/certificates/{certId}/download"));
+        Assert.True(leaf.NotAfter > DateTime.Now.AddDays(30));
+    }
+
+    // One tick of the program's own hosted service, in its own scope.
+    async Task TickAsync<T>() where T : IHostedService
+    {
+        var service = _server.Services.GetServices<IHostedService>().OfType<T>().Single();
+        await using var scope = _server.Services.CreateAsyncScope();
+        await (service switch
+        {
+            ScheduledDeploymentService s => s.RunOnceForTestAsync(scope.ServiceProvider),
+            AcmePollingService a => a.RunOnceForTestAsync(scope.ServiceProvider),
+            _ => throw new ArgumentException(typeof(T).Name),
+        });
+    }
+
+    async Task<Guid> SavePublicCertificateAsync(string cn, int notAfterDays = 90, Guid? acmeAccountId = null)
     {
         using var rsa = RSA.Create(2048);
         using var cert = new CertificateRequest("CN=" + cn, rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
-            .CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(30));
+            .CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(notAfterDays));
         using var scope = _server.Services.CreateScope();
         var pub = new PublicCertificate
         {
@@ -306,8 +375,11 @@ public class DeploymentJobTests : IClassFixture<DeploymentJobTests.KestrelServer
             CertificatePem = cert.ExportCertificatePem(),
             EncryptedPfxBase64 = scope.ServiceProvider.GetRequiredService<IDataProtectionProvider>().CreateProtector("Syvanex.TeldaBex.Acme.Keys")
                 .Protect(Convert.ToBase64String(cert.Export(X509ContentType.Pkcs12))),
+            NotBefore = cert.NotBefore.ToUniversalTime(),
             NotAfter = cert.NotAfter.ToUniversalTime(),
             Status = PublicCertificateStatus.Valid,
+            AcmeAccountId = acmeAccountId,
+            ChallengeType = AcmeChallengeType.Http01,
         };
         await scope.ServiceProvider.GetRequiredService<IPublicCertificateRepository>().SaveAsync(pub);
         return pub.Id;
