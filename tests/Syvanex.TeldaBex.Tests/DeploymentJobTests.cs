@@ -189,10 +189,31 @@ public class DeploymentJobTests : IClassFixture<DeploymentJobTests.KestrelServer
 
         var one = await Json(await client.GetAsync($"/bff/deployment-targets/{ids[0]}"));
         Assert.DoesNotContain("\"p\"", one.GetProperty("configJson").GetString());
-        Assert.Equal(HttpStatusCode.OK, (await client.GetAsync("/bff/deployment-targets/config-schema/Webhook")).StatusCode);
+        foreach (var type in Enum.GetNames<DeploymentTargetType>())
+            Assert.Equal(HttpStatusCode.OK, (await client.GetAsync($"/bff/deployment-targets/config-schema/{type}")).StatusCode);
         Assert.Equal(HttpStatusCode.OK, (await client.GetAsync("/bff/deployment-timezones")).StatusCode);
         foreach (var id in ids)
             Assert.Equal(HttpStatusCode.NoContent, (await client.DeleteAsync($"/bff/deployment-targets/{id}")).StatusCode);
+    }
+
+    [Fact]
+    public async Task Target_create_refuses_unusable_windows_and_deploy_of_unknown_targets()
+    {
+        var client = await _server.Client;
+        foreach (var schedule in new object[]
+        {
+            new { enabled = true, daysOfWeekMask = 0, timeOfDayMinutes = 60, timeZoneId = "UTC", catchUpHours = 1 },
+            new { enabled = true, daysOfWeekMask = 127, timeOfDayMinutes = 1440, timeZoneId = "UTC", catchUpHours = 1 },
+            new { enabled = true, daysOfWeekMask = 127, timeOfDayMinutes = 60, timeZoneId = "Mars/Olympus", catchUpHours = 1 },
+        })
+        {
+            var created = await client.PostAsJsonAsync("/bff/deployment-targets", new
+            {
+                name = "hook", type = "Webhook", configJson = """{"url":"http://127.0.0.1:9/x"}""", schedule,
+            });
+            Assert.Equal(HttpStatusCode.BadRequest, created.StatusCode);
+        }
+        Assert.Equal(HttpStatusCode.UnprocessableEntity, (await client.PostAsync($"/bff/deployment-targets/{Guid.NewGuid()}/deploy", null)).StatusCode);
     }
 
     [Fact]
