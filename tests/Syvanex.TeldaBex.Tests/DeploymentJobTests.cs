@@ -270,6 +270,15 @@ public class DeploymentJobTests : IClassFixture<DeploymentJobTests.KestrelServer
             type = "LinuxFile", configJson = sshd.Config(new { certPath = "/tmp/x.pem", keyPath = "/tmp/x.key" }, port: FreePort()),
         }));
         Assert.False(refused.GetProperty("ok").GetBoolean());
+
+        // Product discovery reaches Windows hosts and appliances that are not here: each route
+        // resolves its services and answers a missing shared credential in its body.
+        foreach (var product in new[] { "iis", "splunk", "sql", "adfs", "rds", "fortinet", "kemp", "ivanti", "fortigate", "fortiadc" })
+        {
+            var discovered = await Json(await client.PostAsJsonAsync($"/bff/deployment-targets/{product}/discover",
+                new { configJson = "{}", credentialId = Guid.NewGuid(), type = "RdWebAccess" }));
+            Assert.False(discovered.GetProperty("ok").GetBoolean(), product);
+        }
     }
 
     [Fact]
