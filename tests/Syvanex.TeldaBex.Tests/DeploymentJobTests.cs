@@ -429,8 +429,8 @@ public class DeploymentJobTests : IClassFixture<DeploymentJobTests.KestrelServer
         return ((IPEndPoint)l.LocalEndpoint).Port;
     }
 
-    static Process Run(string file, string args, string? dir = null) =>
-        Process.Start(new ProcessStartInfo(file, args) { RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = dir ?? "" })!;
+    static Process Run(string file, string args) =>
+        Process.Start(new ProcessStartInfo(file, args) { RedirectStandardOutput = true, RedirectStandardError = true })!;
 
     /// <summary>Pebble (Debian package) as the ACME CA; its VA validates HTTP-01 on the given port.</summary>
     sealed class Pebble : IDisposable
