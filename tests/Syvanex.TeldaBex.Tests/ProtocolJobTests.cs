@@ -1,0 +1,256 @@
+using System.Net;
+using System.Net.Http.Headers;
+using System.Net.Http.Json;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Text.Json;
+using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+using Syvanex.TeldaBex.Core.Abstractions;
+using Syvanex.TeldaBex.Core.Models;
+using Syvanex.TeldaBex.Core.Services.Background;
+using Syvanex.TeldaBex.Core.Templates;
+using Syvanex.TeldaBex.Data;
+
+namespace Syvanex.TeldaBex.Tests;
+
+/// <summary>
+/// SCEP, EST, the REST API and its keys, the self-service portal, the tools and script signing,
+/// through the real Program on the free tier: the Pro-only surfaces answer 402 behind the check.
+/// </summary>
+public class ProtocolJobTests : IClassFixture<ServerStartTests.Server>
+{
+    const string AdminPassword = "Protocol-Passw0rd!";
+    static Task<HttpClient>? _admin;
+    readonly ServerStartTests.Server _server;
+
+    public ProtocolJobTests(ServerStartTests.Server server) => _server = server;
+
+    HttpClient NewClient() => _server.CreateClient(new WebApplicationFactoryClientOptions { BaseAddress = new Uri("https://localhost") });
+
+    // One sign-in per fixture: the login route is rate-limited per address.
+    Task<HttpClient> Admin() => _admin ??= SignInAdminAsync();
+
+    async Task<HttpClient> SignInAdminAsync()
+    {
+        var client = NewClient();
+        await client.PostAsJsonAsync("/auth/login", new { username = "admin", password = "TeldaBex-Change-Me!" });
+        (await client.PostAsJsonAsync("/auth/change-password",
+            new { currentPassword = "TeldaBex-Change-Me!", newPassword = AdminPassword })).EnsureSuccessStatusCode();
+        return client;
+    }
+
+    static async Task<JsonElement> Json(HttpResponseMessage r)
+    {
+        Assert.True(r.IsSuccessStatusCode, $"{(int)r.StatusCode}: {await r.Content.ReadAsStringAsync()}");
+        return await r.Content.ReadFromJsonAsync<JsonElement>();
+    }
+
+    static string NewCsrPem(string subject)
+    {
+        using var key = RSA.Create(2048);
+        return new CertificateRequest(subject, key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1).CreateSigningRequestPem();
+    }
+
+    async Task<ScepEndpoint> SeedScepEndpointAsync(string slug)
+    {
+        // An endpoint left from a Pro period: the free tier can't create one (J23), but its tokens stay manageable.
+        using var scope = _server.Services.CreateScope();
+        var ep = new ScepEndpoint { Slug = slug, Name = slug, TemplateId = BuiltInTemplates.DeviceMachineId, IsEnabled = true, ChallengeMode = ScepChallengeMode.Otp };
+        await scope.ServiceProvider.GetRequiredService<IScepEndpointRepository>().SaveAsync(ep);
+        return ep;
+    }
+
+    [Fact]
+    public async Task J22_ScepEnrolment()
+    {
+        var client = NewClient();
+        Assert.Equal(HttpStatusCode.PaymentRequired, (await client.GetAsync("/scep/devices?operation=GetCACaps")).StatusCode);
+        Assert.Equal(HttpStatusCode.PaymentRequired, (await client.GetAsync("/scep/devices/pkiclient.exe?operation=GetCACert")).StatusCode);
+        Assert.Equal(HttpStatusCode.PaymentRequired, (await client.PostAsync("/scep/devices?operation=PKIOperation", new ByteArrayContent([0x30, 0x00]))).StatusCode);
+        Assert.Equal(HttpStatusCode.PaymentRequired, (await client.GetAsync("/scep/devices/mscep_admin")).StatusCode);
+    }
+
+    [Fact]
+    public async Task J23_ManageScepEndpoints()
+    {
+        var admin = await Admin();
+        var body = new { slug = "routers", name = "Routers", templateId = BuiltInTemplates.DeviceMachineId, challengeMode = "Static", staticPassword = "Static-Passw0rd-123!" };
+        Assert.Equal(HttpStatusCode.PaymentRequired, (await admin.PostAsJsonAsync("/bff/scep-endpoints", body)).StatusCode);
+        Assert.Equal(HttpStatusCode.PaymentRequired, (await admin.PostAsJsonAsync("/bff/api/scep-endpoints", body)).StatusCode);
+        Assert.DoesNotContain((await Json(await admin.GetAsync("/bff/scep-endpoints"))).EnumerateArray(), e => e.GetProperty("slug").GetString() == "routers");
+    }
+
+    [Fact]
+    public async Task J24_ScepEnrolmentTokens()
+    {
+        var admin = await Admin();
+        var ep = await SeedScepEndpointAsync("tokens");
+        var issued = await Json(await admin.PostAsJsonAsync($"/bff/scep-endpoints/{ep.Id}/tokens", new { count = 2, deviceHint = " pc-7 ", expiryMinutes = 60 }));
+        Assert.Equal(2, issued.GetArrayLength());
+        var first = issued[0].GetProperty("id").GetGuid();
+
+        Assert.Equal(HttpStatusCode.NoContent, (await admin.DeleteAsync($"/bff/scep-endpoints/{ep.Id}/tokens/{first}")).StatusCode);
+        var listed = (await Json(await admin.GetAsync($"/bff/scep-endpoints/{ep.Id}/tokens"))).EnumerateArray().ToList();
+        Assert.Equal(["Pending", "Revoked"], listed.Select(t => t.GetProperty("status").GetString()).Order());
+        Assert.All(listed, t => Assert.Equal("pc-7", t.GetProperty("deviceHint").GetString()));
+        Assert.False(listed[0].TryGetProperty("token", out _));
+
+        // A token is revoked only through its own endpoint; counts are bounded.
+        Assert.Equal(HttpStatusCode.NotFound, (await admin.DeleteAsync($"/bff/scep-endpoints/{Guid.NewGuid()}/tokens/{first}")).StatusCode);
+        Assert.Equal(HttpStatusCode.BadRequest, (await admin.PostAsJsonAsync($"/bff/scep-endpoints/{ep.Id}/tokens", new { count = 101, expiryMinutes = 60 })).StatusCode);
+    }
+
+    [Fact]
+    public async Task J25_EstEnrolment()
+    {
+        var client = NewClient();
+        Assert.Equal(HttpStatusCode.PaymentRequired, (await client.GetAsync("/.well-known/est/devices/cacerts")).StatusCode);
+        Assert.Equal(HttpStatusCode.PaymentRequired, (await client.PostAsync("/.well-known/est/devices/simpleenroll", new StringContent("MIIB"))).StatusCode);
+        Assert.Equal(HttpStatusCode.PaymentRequired, (await client.PostAsync("/.well-known/est/devices/simplereenroll", new StringContent("MIIB"))).StatusCode);
+    }
+
+    [Fact]
+    public async Task J26_ManageEstEndpoints()
+    {
+        var admin = await Admin();
+        Assert.Equal(HttpStatusCode.PaymentRequired, (await admin.PostAsJsonAsync("/bff/api/est-endpoints",
+            new { slug = "devices", name = "Devices", templateId = BuiltInTemplates.DeviceMachineId })).StatusCode);
+        Assert.Equal(0, (await Json(await admin.GetAsync("/bff/api/est-endpoints"))).GetArrayLength());
+    }
+
+    [Fact]
+    public async Task J27_RestApiEnrolment()
+    {
+        var admin = await Admin();
+        Assert.Equal(HttpStatusCode.PaymentRequired, (await admin.PostAsJsonAsync("/bff/api/api-keys", new { name = "mdm", scope = "Enroll" })).StatusCode);
+        // The console cookie opens no API route: the API takes only a key.
+        Assert.Equal(HttpStatusCode.Unauthorized, (await admin.PostAsJsonAsync("/api/v1/enrollment", new { csrPem = NewCsrPem("CN=api") })).StatusCode);
+        Assert.Equal(HttpStatusCode.Unauthorized, (await NewClient().GetAsync($"/api/v1/enrollment/{Guid.NewGuid()}")).StatusCode);
+    }
+
+    [Fact]
+    public async Task J28_RestApiReads()
+    {
+        var client = NewClient();
+        foreach (var path in new[] { "/api/v1/ca", "/api/v1/certificates", "/api/v1/certificates/01/pem", "/api/v1/templates" })
+            Assert.Equal(HttpStatusCode.Unauthorized, (await client.GetAsync(path)).StatusCode);
+    }
+
+    [Fact]
+    public async Task J29_RestApiDeviceRegistry()
+    {
+        var client = NewClient();
+        Assert.Equal(HttpStatusCode.Unauthorized, (await client.GetAsync("/api/v1/devices")).StatusCode);
+        Assert.Equal(HttpStatusCode.Unauthorized, (await client.PostAsJsonAsync("/api/v1/devices", new { fqdn = "pc1.example.test" })).StatusCode);
+    }
+
+    [Fact]
+    public async Task J30_ManageApiKeys()
+    {
+        var admin = await Admin();
+        Assert.Equal(HttpStatusCode.PaymentRequired, (await admin.PostAsJsonAsync("/bff/api/api-keys", new { name = "reader", scope = "Read" })).StatusCode);
+        Assert.Equal(0, (await Json(await admin.GetAsync("/bff/api/api-keys"))).GetArrayLength());
+        Assert.Equal(HttpStatusCode.NotFound, (await admin.DeleteAsync($"/bff/api/api-keys/{Guid.NewGuid()}")).StatusCode);
+    }
+
+    [Fact]
+    public async Task J45_SelfServicePortal()
+    {
+        var admin = await Admin();
+        (await admin.PutAsJsonAsync($"/api/v2/templates/{BuiltInTemplates.UserAuthId}", new { isActive = true, availableSelfService = true })).EnsureSuccessStatusCode();
+        Assert.Equal(HttpStatusCode.Created, (await admin.PostAsJsonAsync("/auth/admin/users",
+            new { username = "portal.user", password = "Portal-Passw0rd-1!", displayName = "Portal User", role = "users" })).StatusCode);
+
+        var user = NewClient();
+        await Json(await user.PostAsJsonAsync("/auth/login", new { username = "portal.user", password = "Portal-Passw0rd-1!" }));
+        Assert.Equal(HttpStatusCode.Forbidden, (await user.GetAsync("/bff/dashboard")).StatusCode);
+
+        var templates = await Json(await user.GetAsync("/bff/portal/templates"));
+        Assert.Equal(["UserAuth"], templates.EnumerateArray().Select(t => t.GetProperty("name").GetString()));
+        var enrolled = await Json(await user.PostAsJsonAsync("/bff/portal/enroll", new { templateId = BuiltInTemplates.UserAuthId, csrPem = NewCsrPem("CN=portal.user") }));
+        Assert.Equal("Pending", enrolled.GetProperty("status").GetString());
+        // A template not offered for self-service is refused.
+        Assert.Equal(HttpStatusCode.Forbidden, (await user.PostAsJsonAsync("/bff/portal/enroll", new { templateId = BuiltInTemplates.AgentMtlsId, csrPem = NewCsrPem("CN=x") })).StatusCode);
+
+        var mine = await Json(await user.GetAsync("/bff/my-enrollments"));
+        Assert.Equal(enrolled.GetProperty("id").GetGuid(), Assert.Single(mine.EnumerateArray()).GetProperty("id").GetGuid());
+        Assert.Equal(0, (await Json(await user.GetAsync("/bff/my-certificates"))).GetArrayLength());
+    }
+
+    [Fact]
+    public async Task J46_ToolsCsrPfxAndConversion()
+    {
+        var admin = await Admin();
+        var pending = await Json(await admin.PostAsJsonAsync("/bff/tools/csr", new { commonName = "web01", country = "us", sans = "web01.example.test", keySize = 2048 }));
+        var id = pending.GetProperty("id").GetGuid();
+
+        // The CA outside signs the CSR; completing returns the kept key with the certificate.
+        using var caKey = RSA.Create(2048);
+        using var ca = new CertificateRequest("CN=Outside CA", caKey, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1).CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(1));
+        var csr = CertificateRequest.LoadSigningRequestPem(pending.GetProperty("csrPem").GetString()!, HashAlgorithmName.SHA256, CertificateRequestLoadOptions.UnsafeLoadCertificateExtensions);
+        using var leaf = csr.Create(ca, DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(30), [1, 2, 3]);
+        var done = await Json(await admin.PostAsJsonAsync($"/bff/apps/csrs/{id}/complete", new { certificatePem = leaf.ExportCertificatePem() }));
+        Assert.Equal(HttpStatusCode.BadRequest, (await admin.PostAsJsonAsync($"/bff/apps/csrs/{id}/complete", new { certificatePem = leaf.ExportCertificatePem() })).StatusCode);
+
+        var pfx = await admin.PostAsJsonAsync($"/bff/apps/csrs/{id}/build-pfx",
+            new { certPem = done.GetProperty("certPem").GetString(), keyPem = done.GetProperty("privateKeyPem").GetString(), password = "pfx-pass" });
+        var pfxBytes = await pfx.Content.ReadAsByteArrayAsync();
+        using (var loaded = X509CertificateLoader.LoadPkcs12(pfxBytes, "pfx-pass"))
+            Assert.True(loaded.HasPrivateKey);
+
+        var form = new MultipartFormDataContent
+        {
+            { new ByteArrayContent(pfxBytes), "certFile", "web01.pfx" },
+            { new StringContent("pfx-pass"), "password" },
+            { new StringContent("pem"), "outputFormat" },
+        };
+        var converted = await admin.PostAsync("/bff/tools/convert", form);
+        Assert.Equal(HttpStatusCode.OK, converted.StatusCode);
+        Assert.Contains("-----BEGIN CERTIFICATE-----", await converted.Content.ReadAsStringAsync());
+        Assert.Empty((await Json(await admin.GetAsync("/bff/tools/csr"))).EnumerateArray().Where(c => c.GetProperty("status").GetString() == "Pending"));
+    }
+
+    [Fact]
+    public async Task J47_PowerShellScriptSigning()
+    {
+        var admin = await Admin();
+        await Json(await admin.PostAsJsonAsync("/bff/cas/root", new { commonName = "Protocol Root CA", keyAlgorithm = "Rsa2048", validityYears = 5 }));
+        (await admin.PutAsJsonAsync($"/api/v2/templates/{BuiltInTemplates.CodeSigningId}", new { isActive = true, requiresApproval = false })).EnsureSuccessStatusCode();
+
+        var signed = await Json(await admin.PostAsJsonAsync("/bff/tools/script-signing",
+            new { fileName = "deploy.ps1", scriptContent = "Write-Output 'hello'\n", templateId = BuiltInTemplates.CodeSigningId.ToString(), signerName = "Ops" }));
+        // Issued at once; the Authenticode step runs in Windows PowerShell, so here it reports that.
+        Assert.Equal("Failed", signed.GetProperty("status").GetString());
+        Assert.Contains("only supported on Windows", signed.GetProperty("errorMessage").GetString());
+        Assert.Equal(HttpStatusCode.Conflict, (await admin.GetAsync($"/bff/tools/script-signing/{signed.GetProperty("id")}/download")).StatusCode);
+    }
+
+    [Fact]
+    public async Task Background_PortalCsrExpiry_and_ExpiredCredentialPurge_run_one_tick()
+    {
+        var admin = await Admin();
+        var stale = (await Json(await admin.PostAsJsonAsync("/bff/tools/csr", new { commonName = "stale", keySize = 2048 }))).GetProperty("id").GetGuid();
+        var ep = await SeedScepEndpointAsync("purge");
+        using var scope = _server.Services.CreateScope();
+        var sp = scope.ServiceProvider;
+        var db = sp.GetRequiredService<TeldaBexDbContext>();
+        await db.PortalCsrRequests.Where(r => r.Id == stale).ExecuteUpdateAsync(s => s.SetProperty(r => r.CreatedAt, DateTime.UtcNow.AddDays(-8)));
+        var challenges = sp.GetRequiredService<IScepChallengeRepository>();
+        var old = await challenges.CreateOneTimeAsync(ep, null, DateTime.UtcNow.AddDays(-8), null, null);
+        var fresh = await challenges.CreateOneTimeAsync(ep, null, DateTime.UtcNow.AddDays(-1), null, null);
+
+        var hosted = _server.Services.GetServices<IHostedService>().ToList();
+        await hosted.OfType<PortalCsrExpiryService>().Single().RunOnceForTestAsync(sp);
+        await hosted.OfType<ExpiredCredentialPurgeService>().Single().RunOnceForTestAsync(sp);
+
+        using var check = _server.Services.CreateScope();
+        var csr = await check.ServiceProvider.GetRequiredService<IPortalCsrRepository>().GetByIdAsync(stale);
+        Assert.NotEqual(PortalCsrStatus.Pending, csr!.Status);
+        var repo = check.ServiceProvider.GetRequiredService<IScepChallengeRepository>();
+        Assert.Null(await repo.GetByIdAsync(old.Id));
+        Assert.NotNull(await repo.GetByIdAsync(fresh.Id));
+    }
+}
