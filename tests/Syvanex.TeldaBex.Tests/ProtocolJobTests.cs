@@ -189,8 +189,10 @@ public class ProtocolJobTests : IClassFixture<ServerStartTests.Server>
 
         // The CA outside signs the CSR; completing returns the kept key with the certificate.
         using var caKey = RSA.Create(2048);
-        using var ca = new CertificateRequest("CN=Outside CA", caKey, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1).CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(1));
-        var csr = CertificateRequest.LoadSigningRequestPem(pending.GetProperty("csrPem").GetString()!, HashAlgorithmName.SHA256, CertificateRequestLoadOptions.UnsafeLoadCertificateExtensions);
+        var caRequest = new CertificateRequest("CN=Outside CA", caKey, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+        caRequest.CertificateExtensions.Add(new X509BasicConstraintsExtension(true, false, 0, true));
+        using var ca = caRequest.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(1));
+        var csr = CertificateRequest.LoadSigningRequestPem(pending.GetProperty("csrPem").GetString()!, HashAlgorithmName.SHA256, CertificateRequestLoadOptions.UnsafeLoadCertificateExtensions, RSASignaturePadding.Pkcs1);
         using var leaf = csr.Create(ca, DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(30), [1, 2, 3]);
         var done = await Json(await admin.PostAsJsonAsync($"/bff/apps/csrs/{id}/complete", new { certificatePem = leaf.ExportCertificatePem() }));
         Assert.Equal(HttpStatusCode.BadRequest, (await admin.PostAsJsonAsync($"/bff/apps/csrs/{id}/complete", new { certificatePem = leaf.ExportCertificatePem() })).StatusCode);
@@ -217,6 +219,7 @@ public class ProtocolJobTests : IClassFixture<ServerStartTests.Server>
     public async Task J47_PowerShellScriptSigning()
     {
         var admin = await Admin();
+        (await admin.PutAsJsonAsync("/bff/settings", new { serverUrl = "localhost" })).EnsureSuccessStatusCode();
         await Json(await admin.PostAsJsonAsync("/bff/cas/root", new { commonName = "Protocol Root CA", keyAlgorithm = "Rsa2048", validityYears = 5 }));
         (await admin.PutAsJsonAsync($"/api/v2/templates/{BuiltInTemplates.CodeSigningId}", new { isActive = true, requiresApproval = false })).EnsureSuccessStatusCode();
 

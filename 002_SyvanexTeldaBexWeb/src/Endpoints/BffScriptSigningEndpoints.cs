@@ -65,6 +65,7 @@ public static class BffScriptSigningEndpoints
                 Protocol = EnrollmentProtocol.Manual,
                 RequestedBy = username,
                 RequestorIpAddress = ctx.Connection.RemoteIpAddress?.ToString(),
+                ServerGeneratedKeyRef = keyRef,
                 Metadata = new Dictionary<string, string> { ["tool"] = "script-signing", ["fileName"] = req.FileName! },
             };
 
@@ -88,7 +89,7 @@ public static class BffScriptSigningEndpoints
             }
 
             var er = await enrollRepo.GetByIdAsync(outcome.RequestId, ct);
-            if (er != null)
+            if (er != null && er.ServerGeneratedKeyRef == null)
             {
                 er.ServerGeneratedKeyRef = keyRef;
                 await enrollRepo.UpdateAsync(er, ct);
