@@ -11,7 +11,23 @@ using Microsoft.Extensions.Hosting;
 using Syvanex.TeldaBex.Core.Abstractions;
 using Syvanex.TeldaBex.Core.Models;
 using Syvanex.TeldaBex.Core.Services.Background;
+using Syvanex.TeldaBex.Core.Services.Est;
+using Syvanex.TeldaBex.Core.Services.Scep;
 using Syvanex.TeldaBex.Core.Templates;
+using Org.BouncyCastle.Asn1;
+using Org.BouncyCastle.Asn1.Cms;
+using Org.BouncyCastle.Asn1.Pkcs;
+using Org.BouncyCastle.Asn1.X509;
+using Org.BouncyCastle.Cms;
+using Org.BouncyCastle.Crypto;
+using Org.BouncyCastle.Crypto.Generators;
+using Org.BouncyCastle.Crypto.Operators;
+using Org.BouncyCastle.Math;
+using Org.BouncyCastle.Pkcs;
+using Org.BouncyCastle.Security;
+using Org.BouncyCastle.X509;
+using BcCertificate = Org.BouncyCastle.X509.X509Certificate;
+using CmsAttribute = Org.BouncyCastle.Asn1.Cms.Attribute;
 using Syvanex.TeldaBex.Data;
 
 namespace Syvanex.TeldaBex.Tests;
@@ -54,11 +70,21 @@ public class ProtocolJobTests : IClassFixture<ServerStartTests.Server>
         return new CertificateRequest(subject, key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1).CreateSigningRequestPem();
     }
 
-    async Task<ScepEndpoint> SeedScepEndpointAsync(string slug)
+    // The free tier's one root CA, made through the console, and the device template switched on.
+    async Task<Guid> CaAsync(HttpClient admin)
+    {
+        (await admin.PutAsJsonAsync($"/api/v2/templates/{BuiltInTemplates.DeviceMachineId}", new { isActive = true })).EnsureSuccessStatusCode();
+        var cas = await Json(await admin.GetAsync("/bff/cas"));
+        if (cas.GetArrayLength() > 0) return cas[0].GetProperty("id").GetGuid();
+        (await admin.PutAsJsonAsync("/bff/settings", new { serverUrl = "localhost" })).EnsureSuccessStatusCode();
+        return (await Json(await admin.PostAsJsonAsync("/bff/cas/root", new { commonName = "Protocol Root CA", keyAlgorithm = "Rsa2048", validityYears = 5 }))).GetProperty("id").GetGuid();
+    }
+
+    async Task<ScepEndpoint> SeedScepEndpointAsync(string slug, Guid? caId = null)
     {
         // An endpoint left from a Pro period: the free tier can't create one (J23), but its tokens stay manageable.
         using var scope = _server.Services.CreateScope();
-        var ep = new ScepEndpoint { Slug = slug, Name = slug, TemplateId = BuiltInTemplates.DeviceMachineId, IsEnabled = true, ChallengeMode = ScepChallengeMode.Otp };
+        var ep = new ScepEndpoint { Slug = slug, Name = slug, TemplateId = BuiltInTemplates.DeviceMachineId, IssuingCaId = caId, ChallengeMode = ScepChallengeMode.Otp };
         await scope.ServiceProvider.GetRequiredService<IScepEndpointRepository>().SaveAsync(ep);
         return ep;
     }
@@ -103,6 +129,80 @@ public class ProtocolJobTests : IClassFixture<ServerStartTests.Server>
         Assert.Equal(HttpStatusCode.BadRequest, (await admin.PostAsJsonAsync($"/bff/scep-endpoints/{ep.Id}/tokens", new { count = 101, expiryMinutes = 60 })).StatusCode);
     }
 
+    // Beneath the gate: a SCEP client's PKCSReq, signed and enveloped to the CA, redeems a one-time token once.
+    [Fact]
+    public async Task ScepService_issues_on_a_one_time_token_and_refuses_its_reuse()
+    {
+        var ep = await SeedScepEndpointAsync("scep-enrol", await CaAsync(await Admin()));
+        using var scope = _server.Services.CreateScope();
+        var scep = scope.ServiceProvider.GetRequiredService<IScepService>();
+        var token = await scope.ServiceProvider.GetRequiredService<IScepChallengeRepository>().CreateOneTimeAsync(ep, null, DateTime.UtcNow.AddHours(1), null, null);
+        var caCert = new CmsSignedData((await scep.GetCaCertAsync("scep-enrol", null, null))!.CaCertDer).GetCertificates().EnumerateMatches(null).First();
+
+        var issued = await scep.ProcessEnrollAsync("scep-enrol", PkcsReq(caCert, token.Password, "router-1"), "127.0.0.1");
+        Assert.Equal(ScepEnrollOutcome.Issued, issued.Outcome);
+        // The CertRep is signed by the CA's RA certificate and says SUCCESS (pkiStatus 0).
+        var reply = new CmsSignedData(issued.SignedResponseDer!);
+        var signer = reply.GetSignerInfos().GetSigners().Single();
+        var raCert = reply.GetCertificates().EnumerateMatches(signer.SignerID).Single();
+        Assert.True(signer.Verify(raCert));
+        raCert.Verify(caCert.GetPublicKey());
+        Assert.Equal("0", signer.SignedAttributes[new DerObjectIdentifier("2.16.840.1.113733.1.9.3")].AttrValues[0].ToString());
+        Assert.Equal(ScepEnrollOutcome.UsedChallenge, (await scep.ProcessEnrollAsync("scep-enrol", PkcsReq(caCert, token.Password, "router-2"), "127.0.0.1")).Outcome);
+        Assert.Equal(ScepEnrollOutcome.BadChallenge, (await scep.ProcessEnrollAsync("scep-enrol", PkcsReq(caCert, "guessed", "router-3"), "127.0.0.1")).Outcome);
+    }
+
+    static byte[] PkcsReq(BcCertificate caCert, string challenge, string cn)
+    {
+        var keyGen = new RsaKeyPairGenerator();
+        keyGen.Init(new KeyGenerationParameters(new SecureRandom(), 2048));
+        var keys = keyGen.GenerateKeyPair();
+        var csr = new Pkcs10CertificationRequest("SHA256WITHRSA", new X509Name("CN=" + cn), keys.Public,
+            new DerSet(new AttributePkcs(PkcsObjectIdentifiers.Pkcs9AtChallengePassword, new DerSet(new DerPrintableString(challenge)))), keys.Private);
+        var envelope = new CmsEnvelopedDataGenerator();
+        envelope.AddKeyTransRecipient(caCert);
+        var enveloped = envelope.Generate(new CmsProcessableByteArray(csr.GetEncoded()), CmsEnvelopedGenerator.Aes256Cbc);
+
+        var self = new X509V3CertificateGenerator();
+        self.SetSerialNumber(BigInteger.One);
+        self.SetIssuerDN(new X509Name("CN=" + cn));
+        self.SetSubjectDN(new X509Name("CN=" + cn));
+        self.SetNotBefore(DateTime.UtcNow.AddHours(-1));
+        self.SetNotAfter(DateTime.UtcNow.AddDays(1));
+        self.SetPublicKey(keys.Public);
+        var signerCert = self.Generate(new Asn1SignatureFactory("SHA256WITHRSA", keys.Private));
+        static CmsAttribute Attr(string oid, Asn1Encodable value) => new(new DerObjectIdentifier("2.16.840.1.113733.1.9." + oid), new DerSet(value));
+        var signed = new CmsSignedDataGenerator();
+        signed.AddSigner(keys.Private, signerCert, CmsSignedGenerator.DigestSha256, new Org.BouncyCastle.Asn1.Cms.AttributeTable(new Asn1EncodableVector(
+            Attr("2", new DerPrintableString("19")), Attr("7", new DerPrintableString(cn)), Attr("5", new DerOctetString(RandomNumberGenerator.GetBytes(16))))), null);
+        signed.AddCertificate(signerCert);
+        return signed.Generate(new CmsProcessableByteArray(enveloped.GetEncoded()), true).GetEncoded();
+    }
+
+    // Beneath the gate: EST issues from the pinned CA, answers a client's retry with the same certificate, and
+    // refuses a re-enrolment whose CSR names another subject than the certificate it renews.
+    [Fact]
+    public async Task EstService_issues_answers_a_retry_with_the_same_certificate_and_checks_reenrolment_identity()
+    {
+        var caId = await CaAsync(await Admin());
+        using var scope = _server.Services.CreateScope();
+        await scope.ServiceProvider.GetRequiredService<IEstEndpointRepository>().SaveAsync(
+            new EstEndpoint { Slug = "est-enrol", Name = "EST", TemplateId = BuiltInTemplates.DeviceMachineId, IssuingCaId = caId });
+        var est = scope.ServiceProvider.GetRequiredService<IEstService>();
+        var csr = NewCsrPem("CN=printer-1");
+
+        var first = await est.SimpleEnrollAsync("est-enrol", csr, "printer-1", "127.0.0.1");
+        Assert.Equal(EstEnrollOutcome.Issued, first.Outcome);
+        var retry = await est.SimpleEnrollAsync("est-enrol", csr, "printer-1", "127.0.0.1");
+        static string Leaf(EstEnrollResult r) => Convert.ToHexString(new CmsSignedData(r.Pkcs7Der!).GetCertificates().EnumerateMatches(null).Single().GetEncoded());
+        Assert.Equal(Leaf(first), Leaf(retry));
+
+        var cert = new CmsSignedData(first.Pkcs7Der!).GetCertificates().EnumerateMatches(null).Single();
+        var certPem = "-----BEGIN CERTIFICATE-----\n" + Convert.ToBase64String(cert.GetEncoded()) + "\n-----END CERTIFICATE-----";
+        Assert.Equal(EstEnrollOutcome.Unauthorized, (await est.SimpleReEnrollAsync("est-enrol", NewCsrPem("CN=printer-2"), certPem, "printer-1", null)).Outcome);
+        Assert.Equal(EstEnrollOutcome.EndpointNotFound, (await est.SimpleEnrollAsync("nowhere", csr, null, null)).Outcome);
+    }
+
     [Fact]
     public async Task J25_EstEnrolment()
     {
@@ -118,7 +218,7 @@ public class ProtocolJobTests : IClassFixture<ServerStartTests.Server>
         var admin = await Admin();
         Assert.Equal(HttpStatusCode.PaymentRequired, (await admin.PostAsJsonAsync("/bff/api/est-endpoints",
             new { slug = "devices", name = "Devices", templateId = BuiltInTemplates.DeviceMachineId })).StatusCode);
-        Assert.Equal(0, (await Json(await admin.GetAsync("/bff/api/est-endpoints"))).GetArrayLength());
+        Assert.DoesNotContain((await Json(await admin.GetAsync("/bff/api/est-endpoints"))).EnumerateArray(), e => e.GetProperty("slug").GetString() == "devices");
     }
 
     [Fact]
@@ -219,8 +319,7 @@ public class ProtocolJobTests : IClassFixture<ServerStartTests.Server>
     public async Task J47_PowerShellScriptSigning()
     {
         var admin = await Admin();
-        (await admin.PutAsJsonAsync("/bff/settings", new { serverUrl = "localhost" })).EnsureSuccessStatusCode();
-        await Json(await admin.PostAsJsonAsync("/bff/cas/root", new { commonName = "Protocol Root CA", keyAlgorithm = "Rsa2048", validityYears = 5 }));
+        await CaAsync(admin);
         (await admin.PutAsJsonAsync($"/api/v2/templates/{BuiltInTemplates.CodeSigningId}", new { isActive = true, requiresApproval = false })).EnsureSuccessStatusCode();
 
         var signed = await Json(await admin.PostAsJsonAsync("/bff/tools/script-signing",
