@@ -107,6 +107,13 @@ public class ProtocolJobTests : IClassFixture<ServerStartTests.Server>
         Assert.Equal(HttpStatusCode.PaymentRequired, (await admin.PostAsJsonAsync("/bff/scep-endpoints", body)).StatusCode);
         Assert.Equal(HttpStatusCode.PaymentRequired, (await admin.PostAsJsonAsync("/bff/api/scep-endpoints", body)).StatusCode);
         Assert.DoesNotContain((await Json(await admin.GetAsync("/bff/scep-endpoints"))).EnumerateArray(), e => e.GetProperty("slug").GetString() == "routers");
+
+        // An endpoint that already exists stays editable and removable, tokens and all.
+        var ep = await SeedScepEndpointAsync("legacy");
+        await Json(await admin.PostAsJsonAsync($"/bff/scep-endpoints/{ep.Id}/tokens", new { count = 1, expiryMinutes = 5 }));
+        Assert.Equal("Legacy", (await Json(await admin.PutAsJsonAsync($"/bff/api/scep-endpoints/{ep.Id}", new { name = "Legacy", enforceApprovalRules = true, isEnabled = false }))).GetProperty("name").GetString());
+        Assert.Equal(HttpStatusCode.NoContent, (await admin.DeleteAsync($"/bff/api/scep-endpoints/{ep.Id}")).StatusCode);
+        Assert.Equal(HttpStatusCode.NotFound, (await admin.GetAsync($"/bff/scep-endpoints/{ep.Id}")).StatusCode);
     }
 
     [Fact]
@@ -219,6 +226,15 @@ public class ProtocolJobTests : IClassFixture<ServerStartTests.Server>
         Assert.Equal(HttpStatusCode.PaymentRequired, (await admin.PostAsJsonAsync("/bff/api/est-endpoints",
             new { slug = "devices", name = "Devices", templateId = BuiltInTemplates.DeviceMachineId })).StatusCode);
         Assert.DoesNotContain((await Json(await admin.GetAsync("/bff/api/est-endpoints"))).EnumerateArray(), e => e.GetProperty("slug").GetString() == "devices");
+
+        // An endpoint that already exists stays editable and removable; without a CA it must enforce approval rules.
+        var ep = new EstEndpoint { Slug = "legacy-est", Name = "Legacy", TemplateId = BuiltInTemplates.DeviceMachineId, EnforceApprovalRules = true };
+        using (var scope = _server.Services.CreateScope())
+            await scope.ServiceProvider.GetRequiredService<IEstEndpointRepository>().SaveAsync(ep);
+        Assert.False((await Json(await admin.PutAsJsonAsync($"/bff/api/est-endpoints/{ep.Id}", new { isEnabled = false }))).GetProperty("isEnabled").GetBoolean());
+        Assert.Equal(HttpStatusCode.BadRequest, (await admin.PutAsJsonAsync($"/bff/api/est-endpoints/{ep.Id}", new { enforceApprovalRules = false })).StatusCode);
+        Assert.Equal(HttpStatusCode.NoContent, (await admin.DeleteAsync($"/bff/api/est-endpoints/{ep.Id}")).StatusCode);
+        Assert.Equal(HttpStatusCode.NotFound, (await admin.GetAsync($"/bff/api/est-endpoints/{ep.Id}")).StatusCode);
     }
 
     [Fact]
