@@ -294,6 +294,11 @@ public class ProtocolJobTests : IClassFixture<ServerStartTests.Server>
         var mine = await Json(await user.GetAsync("/bff/my-enrollments"));
         Assert.Equal(enrolled.GetProperty("id").GetGuid(), Assert.Single(mine.EnumerateArray()).GetProperty("id").GetGuid());
         Assert.Equal(0, (await Json(await user.GetAsync("/bff/my-certificates"))).GetArrayLength());
+
+        // Once an administrator approves it, the certificate shows among the user's own.
+        await CaAsync(admin);
+        var serial = (await Json(await admin.PostAsJsonAsync($"/bff/enrollments/{enrolled.GetProperty("id")}/approve", new { comment = "ok" }))).GetProperty("serialNumber").GetString();
+        Assert.Equal(serial, Assert.Single((await Json(await user.GetAsync("/bff/my-certificates"))).EnumerateArray()).GetProperty("serialNumber").GetString());
     }
 
     [Fact]
@@ -328,6 +333,8 @@ public class ProtocolJobTests : IClassFixture<ServerStartTests.Server>
         var converted = await admin.PostAsync("/bff/tools/convert", form);
         Assert.Equal(HttpStatusCode.OK, converted.StatusCode);
         Assert.Contains("-----BEGIN CERTIFICATE-----", await converted.Content.ReadAsStringAsync());
+        var discarded = (await Json(await admin.PostAsJsonAsync("/bff/tools/csr", new { commonName = "discard", keySize = 2048 }))).GetProperty("id");
+        Assert.Equal(HttpStatusCode.NoContent, (await admin.DeleteAsync($"/bff/tools/csr/{discarded}")).StatusCode);
         Assert.Empty((await Json(await admin.GetAsync("/bff/tools/csr"))).EnumerateArray().Where(c => c.GetProperty("status").GetString() == "Pending"));
     }
 
