@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
@@ -157,6 +156,33 @@ public class ProtocolJobTests : IClassFixture<ServerStartTests.Server>
         Assert.Equal("0", signer.SignedAttributes[new DerObjectIdentifier("2.16.840.1.113733.1.9.3")].AttrValues[0].ToString());
         Assert.Equal(ScepEnrollOutcome.UsedChallenge, (await scep.ProcessEnrollAsync("scep-enrol", PkcsReq(caCert, token.Password, "router-2"), "127.0.0.1")).Outcome);
         Assert.Equal(ScepEnrollOutcome.BadChallenge, (await scep.ProcessEnrollAsync("scep-enrol", PkcsReq(caCert, "guessed", "router-3"), "127.0.0.1")).Outcome);
+    }
+
+    // Beneath the gate: the NDES-style challenge URL mints only for the endpoint's credential (DOMAIN\user and
+    // user@domain forms name the same account), and a token bound to an identity refuses a CSR naming another.
+    [Fact]
+    public async Task ScepService_mints_for_the_endpoint_credential_and_enforces_a_token_identity()
+    {
+        var caId = await CaAsync(await Admin());
+        using var scope = _server.Services.CreateScope();
+        var sp = scope.ServiceProvider;
+        var ep = new ScepEndpoint
+        {
+            Slug = "ndes", Name = "NDES", TemplateId = BuiltInTemplates.DeviceMachineId, IssuingCaId = caId, ChallengeMode = ScepChallengeMode.DynamicAdService,
+            DynamicChallengeUsername = "ndes-svc", DynamicChallengePasswordProtected = sp.GetRequiredService<IFieldEncryptor>().Protect("Ndes-Passw0rd!"),
+        };
+        await sp.GetRequiredService<IScepEndpointRepository>().SaveAsync(ep);
+        var scep = sp.GetRequiredService<IScepService>();
+
+        Assert.Equal(ScepMintChallengeOutcome.Minted, (await scep.MintDynamicChallengeAsync("ndes", @"CORP\ndes-svc", "Ndes-Passw0rd!", null, null)).Outcome);
+        Assert.Equal(ScepMintChallengeOutcome.Minted, (await scep.MintDynamicChallengeAsync("ndes", "ndes-svc@corp.example", "Ndes-Passw0rd!", null, null)).Outcome);
+        Assert.Equal(ScepMintChallengeOutcome.BadCredentials, (await scep.MintDynamicChallengeAsync("ndes", "ndes-svc", "ndes-passw0rd!", null, null)).Outcome);
+        Assert.Equal(ScepMintChallengeOutcome.BadCredentials, (await scep.MintDynamicChallengeAsync("ndes", "other", "Ndes-Passw0rd!", null, null)).Outcome);
+
+        var bound = await sp.GetRequiredService<IScepChallengeRepository>().CreateOneTimeAsync(ep, null, DateTime.UtcNow.AddHours(1), ScepIdentityField.Cn, "router-9");
+        var caCert = new CmsSignedData((await scep.GetCaCertAsync("ndes", null, null))!.CaCertDer).GetCertificates().EnumerateMatches(null).First();
+        Assert.Equal(ScepEnrollOutcome.IdentityMismatch, (await scep.ProcessEnrollAsync("ndes", PkcsReq(caCert, bound.Password, "router-1"), null)).Outcome);
+        Assert.Equal(ScepEnrollOutcome.Issued, (await scep.ProcessEnrollAsync("ndes", PkcsReq(caCert, bound.Password, "router-9"), null)).Outcome);
     }
 
     static byte[] PkcsReq(BcCertificate caCert, string challenge, string cn)
