@@ -13,6 +13,7 @@ using Syvanex.TeldaBex.Core.Services.Background;
 using Syvanex.TeldaBex.Core.Services.Est;
 using Syvanex.TeldaBex.Core.Services.Scep;
 using Syvanex.TeldaBex.Core.Templates;
+using Syvanex.TeldaBex.Data;
 using Org.BouncyCastle.Asn1;
 using Org.BouncyCastle.Asn1.Cms;
 using Org.BouncyCastle.Asn1.Pkcs;
@@ -27,7 +28,6 @@ using Org.BouncyCastle.Security;
 using Org.BouncyCastle.X509;
 using BcCertificate = Org.BouncyCastle.X509.X509Certificate;
 using CmsAttribute = Org.BouncyCastle.Asn1.Cms.Attribute;
-using Syvanex.TeldaBex.Data;
 
 namespace Syvanex.TeldaBex.Tests;
 
