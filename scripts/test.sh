@@ -9,5 +9,6 @@ command -v pebble >/dev/null || { apt-get update && DEBIAN_FRONTEND=noninteracti
 [ -x /usr/sbin/sshd ] || { apt-get update && DEBIAN_FRONTEND=noninteractive apt-get install -y openssh-server; }
 export TELDABEX_TEST_PG="${TELDABEX_TEST_PG:-Host=localhost;Username=teldabex;Password=teldabex;Database=postgres}"
 dotnet build Security.sln -nologo -v q -clp:NoSummary
-dotnet test tests/Syvanex.TeldaBex.Tests --no-build -nologo 2>&1 | tee /tmp/teldabex-test.log
-sed -nE 's/.*Failed: +([0-9]+), Passed: +([0-9]+), Skipped: +([0-9]+).*/\2 passed, \1 failed, \3 skipped/p' /tmp/teldabex-test.log
+log="$(mktemp)"
+dotnet test tests/Syvanex.TeldaBex.Tests --no-build -nologo 2>&1 | tee "$log"
+sed -nE 's/.*Failed: +([0-9]+), Passed: +([0-9]+), Skipped: +([0-9]+).*/\2 passed, \1 failed, \3 skipped/p' "$log"
