@@ -5,10 +5,12 @@
  * console group requires the teldabex:console policy; the self-service group only an
  * authenticated user. The ACME order actions sit beside the public-certificate routes that
  * MapAppsBffEndpoints adds under /bff/apps (console-only except the portal's own /csrs routes),
- * and the HTTP-01 answer is anonymous.
+ * and the HTTP-01 answer, the CRLs and OCSP are anonymous.
  */
 using Microsoft.AspNetCore.Authorization;
+using Microsoft.Extensions.Options;
 using Syvanex.TeldaBex.Core.Abstractions;
+using Syvanex.TeldaBex.Core.Services.Background;
 
 namespace Syvanex.TeldaBex.Web.Endpoints;
 
@@ -126,6 +128,24 @@ public static partial class BffEndpoints
             await repo.GetHttp01ChallengeAsync(token, ct) is { } challenge
                 ? Results.Text(challenge.KeyAuthorization, "application/octet-stream")
                 : Results.NotFound())
+            .AllowAnonymous();
+
+        // CRL and OCSP at the paths each CA writes into its certificates (CrlPathFor, OcspPathFor);
+        // served without TLS (PlaintextHttpPaths). The CRLs are the files CrlPublisherService and
+        // publish-now write; OCSP takes a POSTed request or a base64 one in the path (RFC 6960 A.1).
+        app.MapGet("/crl/{caId:guid}/{kind:regex(^(full|delta)$)}.crl", async (Guid caId, string kind, IOptions<CrlPublisherOptions> options, CancellationToken ct) =>
+            Path.Combine(options.Value.OutputDirectory, $"{caId}-{kind}.crl") is var path && File.Exists(path)
+                ? Results.Bytes(await File.ReadAllBytesAsync(path, ct), "application/pkix-crl")
+                : Results.NotFound())
+            .AllowAnonymous();
+        app.MapPost("/ocsp/{caId:guid}", async (Guid caId, HttpRequest request, ICaEngine engine, CancellationToken ct) =>
+        {
+            using var body = new MemoryStream();
+            await request.Body.CopyToAsync(body, ct);
+            return Results.Bytes(await engine.ProcessOcspRequestAsync(caId, body.ToArray(), ct), "application/ocsp-response");
+        }).AllowAnonymous();
+        app.MapGet("/ocsp/{caId:guid}/{**encoded}", async (Guid caId, string encoded, ICaEngine engine, CancellationToken ct) =>
+            Results.Bytes(await engine.ProcessOcspRequestAsync(caId, Convert.FromBase64String(Uri.UnescapeDataString(encoded)), ct), "application/ocsp-response"))
             .AllowAnonymous();
     }
 }
