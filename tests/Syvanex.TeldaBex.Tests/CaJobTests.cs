@@ -5,7 +5,11 @@ using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.DependencyInjection;
+using Org.BouncyCastle.Asn1;
 using Org.BouncyCastle.Asn1.X509;
+using Org.BouncyCastle.Math;
+using Org.BouncyCastle.Ocsp;
+using Org.BouncyCastle.X509.Extension;
 using Org.BouncyCastle.X509;
 using Syvanex.TeldaBex.Core.Abstractions;
 using Syvanex.TeldaBex.Core.Models;
@@ -278,5 +282,92 @@ public class CaJobTests : IClassFixture<CaServer>
         var entry = Assert.Single(audit.GetProperty("items").EnumerateArray());
         Assert.Equal("admin", entry.GetProperty("actorName").GetString());
         Assert.Equal(HttpStatusCode.Unauthorized, (await _ca.App.CreateClient(new WebApplicationFactoryClientOptions { BaseAddress = new Uri("https://localhost") }).GetAsync("/bff/audit")).StatusCode);
+    }
+
+    // ── Rules beneath the jobs ────────────────────────────────────────────────
+
+    [Fact]
+    public async Task Revocation_reasons_and_hold_reach_the_crl_and_ocsp_and_unsuspend_removes_from_crl()
+    {
+        var (revoked, revokedSerial) = await _ca.IssueAsync("compromised.test.local");
+        var (held, heldSerial) = await _ca.IssueAsync("held.test.local");
+        await Admin.PostAsJsonAsync($"/bff/certificates/{revoked}/revoke", new { reason = "KeyCompromise" });
+        await Admin.PostAsJsonAsync($"/bff/certificates/{held}/suspend", new { suspend = true });
+
+        var crl = await _ca.FullCrlAsync();
+        Assert.Equal(CrlReason.KeyCompromise, Reason(crl, revokedSerial));
+        Assert.Equal(CrlReason.CertificateHold, Reason(crl, heldSerial));
+        Assert.Equal(CrlReason.KeyCompromise, (await Ocsp(revokedSerial) as RevokedStatus)?.RevocationReason);
+        Assert.Equal(CrlReason.CertificateHold, (await Ocsp(heldSerial) as RevokedStatus)?.RevocationReason);
+
+        await Admin.PostAsync($"/bff/certificates/{held}/unsuspend", null);
+        crl = await _ca.FullCrlAsync();
+        Assert.Null(Reason(crl, heldSerial));
+        Assert.Equal(CrlReason.KeyCompromise, Reason(crl, revokedSerial));
+        var delta = new X509CrlParser().ReadCrl(await _ca.App.CreateClient().GetByteArrayAsync($"/crl/{_ca.RootId}/delta.crl"));
+        Assert.Equal(CrlReason.RemoveFromCrl, Reason(delta, heldSerial));
+        Assert.Null(await Ocsp(heldSerial));
+    }
+
+    static int? Reason(X509Crl crl, string serialHex)
+    {
+        var entry = crl.GetRevokedCertificate(new BigInteger(serialHex, 16));
+        if (entry is null) return null;
+        var ext = entry.GetExtensionValue(X509Extensions.ReasonCode);
+        return ext is null ? CrlReason.Unspecified : DerEnumerated.GetInstance(X509ExtensionUtilities.FromExtensionValue(ext)).IntValueExact;
+    }
+
+    /// <summary>Asks the CA's OCSP responder (the GET form, RFC 6960 A.1) and checks its signature.</summary>
+    async Task<object?> Ocsp(string serialHex)
+    {
+        var root = new X509CertificateParser().ReadCertificate(await Admin.GetByteArrayAsync($"/bff/cas/{_ca.RootId}/cer"));
+        var request = new OcspReqGenerator();
+        request.AddRequest(new CertificateID(CertificateID.DigestSha1, root, new BigInteger(serialHex, 16)));
+        var encoded = Uri.EscapeDataString(Convert.ToBase64String(request.Generate().GetEncoded()));
+        var response = new OcspResp(await _ca.App.CreateClient().GetByteArrayAsync($"/ocsp/{_ca.RootId}/{encoded}"));
+        var basic = (BasicOcspResp)response.GetResponseObject();
+        Assert.True(basic.Verify(root.GetPublicKey()));
+        return basic.Responses.Single().GetCertStatus();
+    }
+
+    [Fact]
+    public async Task Csr_must_meet_the_template_key_size_and_san_types()
+    {
+        var webServer = await _ca.TemplateId("WebServer");
+        using var small = RSA.Create(1024);
+        var weak = new CertificateRequest("CN=weak.test.local", small, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1).CreateSigningRequestPem();
+        using var key = RSA.Create(2048);
+        var mailRequest = new CertificateRequest("CN=mail.test.local", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+        var san = new SubjectAlternativeNameBuilder();
+        san.AddEmailAddress("someone@test.local");
+        mailRequest.CertificateExtensions.Add(san.Build());
+
+        foreach (var csr in new[] { weak, mailRequest.CreateSigningRequestPem() })
+        {
+            var response = await Admin.PostAsJsonAsync("/bff/certificates/sign-csr", new { csrPem = csr, templateId = webServer, issuingCaId = _ca.RootId });
+            Assert.Equal(HttpStatusCode.BadRequest, response.StatusCode);
+            Assert.Contains("csr-validation", await response.Content.ReadAsStringAsync());
+        }
+        // An inactive template issues nothing.
+        var response2 = await Admin.PostAsJsonAsync("/bff/certificates/sign-csr",
+            new { csrPem = CaServer.Csr("x.test.local"), templateId = await _ca.TemplateId("DeviceMachine"), issuingCaId = _ca.RootId });
+        Assert.Equal(HttpStatusCode.BadRequest, response2.StatusCode);
+    }
+}
+
+/// <summary>The free tier's certificate cap (10) on a database of its own.</summary>
+public class CaLicenceCapTests : IClassFixture<CaServer>
+{
+    readonly CaServer _ca;
+
+    public CaLicenceCapTests(CaServer ca) => _ca = ca;
+
+    [Fact]
+    public async Task The_eleventh_certificate_is_refused_with_402()
+    {
+        for (var i = 0; i < 10; i++) await _ca.IssueAsync($"cap{i}.test.local");
+        var response = await _ca.Admin.PostAsJsonAsync("/bff/certificates/sign-csr",
+            new { csrPem = CaServer.Csr("cap10.test.local"), templateId = await _ca.TemplateId("WebServer"), issuingCaId = _ca.RootId });
+        Assert.Equal(HttpStatusCode.PaymentRequired, response.StatusCode);
     }
 }

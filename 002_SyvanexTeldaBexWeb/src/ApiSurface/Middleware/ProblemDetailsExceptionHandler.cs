@@ -55,6 +55,12 @@ public sealed class ProblemDetailsExceptionHandler : IExceptionHandler
                 Detail = ex.Message,
                 Extensions = { ["errors"] = ex.Errors }
             },
+            LicenseCapExceededException ex => new ProblemDetails
+            {
+                Status = StatusCodes.Status402PaymentRequired,
+                Title = "License limit reached",
+                Detail = ex.Message
+            },
             CaOperationException ex => new ProblemDetails
             {
                 Status = StatusCodes.Status400BadRequest,
