@@ -4,7 +4,9 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
 using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using Npgsql;
 using Org.BouncyCastle.Asn1;
 using Org.BouncyCastle.Asn1.X509;
 using Org.BouncyCastle.Math;
@@ -48,7 +50,13 @@ public sealed class CaServer : IAsyncLifetime
         await Json(await Admin.PutAsJsonAsync($"/api/v2/templates/{await TemplateId("CodeSigning")}", new { isActive = true, availableSelfService = true }));
     }
 
-    public async Task DisposeAsync() => await App.DisposeAsync();
+    public async Task DisposeAsync()
+    {
+        var database = App.Services.GetRequiredService<IConfiguration>().GetConnectionString("PostgreSql");
+        await App.DisposeAsync();
+        // Idle pooled connections would hold server slots the other tests need.
+        NpgsqlConnection.ClearPool(new NpgsqlConnection(database));
+    }
 
     public static async Task<JsonElement> Json(HttpResponseMessage response)
     {
@@ -110,6 +118,8 @@ public class CaJobTests : IClassFixture<CaServer>
         var root = X509Certificate2.CreateFromPem(await Admin.GetStringAsync($"/bff/cas/{_ca.RootId}/pem"));
         Assert.Equal(root.RawData, await Admin.GetByteArrayAsync($"/bff/cas/{_ca.RootId}/cer"));
         Assert.Contains((await Json(await Admin.GetAsync("/bff/cas"))).EnumerateArray(), c => c.GetProperty("id").GetGuid() == _ca.RootId);
+        Assert.Equal(root.RawData, await Admin.GetByteArrayAsync("/bff/ca/cer"));
+        Assert.Equal(HttpStatusCode.Conflict, (await Admin.PostAsJsonAsync("/bff/ca/initialise", new { commonName = "Again" })).StatusCode);
         // The free tier allows one root and one intermediate.
         Assert.Equal(HttpStatusCode.PaymentRequired, (await Admin.PostAsJsonAsync("/bff/cas/root", new { commonName = "Second Root" })).StatusCode);
         var sub = (await Json(await Admin.PostAsJsonAsync($"/bff/cas/{_ca.RootId}/intermediate",
