@@ -307,7 +307,7 @@ public class CaJobTests : IClassFixture<CaServer>
         var crl = await _ca.FullCrlAsync();
         Assert.Equal(CrlReason.KeyCompromise, Reason(crl, revokedSerial));
         Assert.Equal(CrlReason.CertificateHold, Reason(crl, heldSerial));
-        Assert.Equal(CrlReason.KeyCompromise, (await Ocsp(revokedSerial) as RevokedStatus)?.RevocationReason);
+        Assert.Equal(CrlReason.KeyCompromise, (await Ocsp(revokedSerial, post: true) as RevokedStatus)?.RevocationReason);
         Assert.Equal(CrlReason.CertificateHold, (await Ocsp(heldSerial) as RevokedStatus)?.RevocationReason);
 
         await Admin.PostAsync($"/bff/certificates/{held}/unsuspend", null);
@@ -327,14 +327,17 @@ public class CaJobTests : IClassFixture<CaServer>
         return ext is null ? CrlReason.Unspecified : DerEnumerated.GetInstance(X509ExtensionUtilities.FromExtensionValue(ext)).IntValueExact;
     }
 
-    /// <summary>Asks the CA's OCSP responder (the GET form, RFC 6960 A.1) and checks its signature.</summary>
-    async Task<object?> Ocsp(string serialHex)
+    /// <summary>Asks the CA's OCSP responder (POST, or the GET form of RFC 6960 A.1) and checks its signature.</summary>
+    async Task<object?> Ocsp(string serialHex, bool post = false)
     {
         var root = new X509CertificateParser().ReadCertificate(await Admin.GetByteArrayAsync($"/bff/cas/{_ca.RootId}/cer"));
         var request = new OcspReqGenerator();
         request.AddRequest(new CertificateID(CertificateID.DigestSha1, root, new BigInteger(serialHex, 16)));
-        var encoded = Uri.EscapeDataString(Convert.ToBase64String(request.Generate().GetEncoded()));
-        var response = new OcspResp(await _ca.App.CreateClient().GetByteArrayAsync($"/ocsp/{_ca.RootId}/{encoded}"));
+        var der = request.Generate().GetEncoded();
+        var anonymous = _ca.App.CreateClient();
+        var response = new OcspResp(post
+            ? await (await anonymous.PostAsync($"/ocsp/{_ca.RootId}", new ByteArrayContent(der))).Content.ReadAsByteArrayAsync()
+            : await anonymous.GetByteArrayAsync($"/ocsp/{_ca.RootId}/{Uri.EscapeDataString(Convert.ToBase64String(der))}"));
         var basic = (BasicOcspResp)response.GetResponseObject();
         Assert.True(basic.Verify(root.GetPublicKey()));
         return basic.Responses.Single().GetCertStatus();
