@@ -1,0 +1,231 @@
+using System.Net;
+using System.Net.Http.Json;
+using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
+using System.Text.Json;
+using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.Extensions.DependencyInjection;
+using Syvanex.TeldaBex.Web.Infrastructure;
+
+namespace Syvanex.TeldaBex.Tests;
+
+/// <summary>
+/// System settings, notification channels, SSO providers and diagnostics (J08, J48–J53) through
+/// the real Program over HTTP, signed in as the built-in admin. Outside systems are listeners on
+/// 127.0.0.1 started by the test.
+/// </summary>
+public class SettingsJobTests : IClassFixture<ServerStartTests.Server>
+{
+    static readonly string Dir = Directory.CreateTempSubdirectory("teldabex-settings-").FullName;
+    static WebApplicationFactory<Program>? _app;
+    static HttpClient? _admin;
+    readonly WebApplicationFactory<Program> _server;
+
+    // Overrides file and log folder go to a temp folder, not the project's content root.
+    public SettingsJobTests(ServerStartTests.Server server) => _server = _app ??= server.WithWebHostBuilder(b => b
+        .UseSetting("TeldaBex:KestrelOverridesPath", Path.Combine(Dir, "appsettings.Kestrel.json"))
+        .UseSetting("TeldaBex:LogDirectory", Dir));
+
+    internal static async Task<HttpClient> SignInAdminAsync(WebApplicationFactory<Program> app)
+    {
+        var client = app.CreateClient(new WebApplicationFactoryClientOptions { BaseAddress = new Uri("https://localhost") });
+        await client.PostAsJsonAsync("/auth/login", new { username = "admin", password = "TeldaBex-Change-Me!" });
+        (await client.PostAsJsonAsync("/auth/change-password",
+            new { currentPassword = "TeldaBex-Change-Me!", newPassword = "Settings-Test-Passw0rd!" })).EnsureSuccessStatusCode();
+        return client;
+    }
+
+    async Task<HttpClient> Admin() => _admin ??= await SignInAdminAsync(_server);
+
+    static async Task<JsonElement> Json(HttpResponseMessage r)
+    {
+        Assert.True(r.IsSuccessStatusCode, $"{(int)r.StatusCode}: {await r.Content.ReadAsStringAsync()}");
+        return await r.Content.ReadFromJsonAsync<JsonElement>();
+    }
+
+    [Fact]
+    public async Task J08_ManageSsoProviders()
+    {
+        var c = await Admin();
+        var created = await Json(await c.PostAsJsonAsync("/bff/sso-providers", new
+        {
+            slug = "corp-oidc", providerType = "GenericOidc", displayName = "Corp", enabled = true,
+            authority = "https://127.0.0.1:9/realms/corp", clientId = "teldabex", clientSecret = "oidc-secret",
+            scopes = "openid profile", groupClaimName = "groups", defaultRole = "users",
+            groupMappings = new[] { new { groupValue = "pki-admins", role = "admins" } }, lifecycleEnabled = false,
+        }));
+        var id = created.GetProperty("id").GetString();
+        Assert.DoesNotContain("oidc-secret", created.ToString());
+        Assert.Equal(HttpStatusCode.Conflict, (await c.PostAsJsonAsync("/bff/sso-providers", new
+        {
+            slug = "corp-oidc", providerType = "GenericOidc", displayName = "Again", authority = "https://127.0.0.1:9/", clientId = "x", clientSecret = "y",
+        })).StatusCode);
+
+        await Json(await c.PutAsJsonAsync($"/bff/sso-providers/{id}", new
+        {
+            displayName = "Corp SSO", enabled = false, authority = "https://127.0.0.1:9/realms/corp", clientId = "teldabex",
+            scopes = "openid", groupClaimName = "groups", defaultRole = "users",
+        }));
+        var read = await Json(await c.GetAsync($"/bff/sso-providers/{id}"));
+        Assert.Equal("Corp SSO", read.GetProperty("displayName").GetString());
+        Assert.False(read.GetProperty("enabled").GetBoolean());
+
+        Assert.True((await c.DeleteAsync($"/bff/sso-providers/{id}")).IsSuccessStatusCode);
+        Assert.Equal(HttpStatusCode.NotFound, (await c.GetAsync($"/bff/sso-providers/{id}")).StatusCode);
+    }
+
+    [Fact]
+    public async Task J48_GeneralSettingsServerTlsAndRestart()
+    {
+        var c = await Admin();
+        Assert.Equal("Warning", (await Json(await c.PutAsJsonAsync("/bff/settings", new { logLevel = "Warning" }))).GetProperty("logLevel").GetString());
+
+        // Both certificate routes swap the live listener certificate at once.
+        var holder = _server.Services.GetRequiredService<ServerCertificateHolder>();
+        var before = holder.Leaf?.Thumbprint;
+        await Json(await c.PostAsync("/bff/settings/server/tls/self-signed", null));
+        Assert.NotEqual(before, holder.Leaf?.Thumbprint);
+
+        using var key = RSA.Create(2048);
+        using var cert = new CertificateRequest("CN=console.test", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
+            .CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(30));
+        var pfx = Convert.ToBase64String(cert.Export(X509ContentType.Pkcs12, "pfx-pass"));
+        Assert.Equal(HttpStatusCode.BadRequest, (await c.PostAsJsonAsync("/bff/settings/server/tls/pfx", new { pfxBase64 = pfx, password = "wrong" })).StatusCode);
+        var server = await Json(await c.PostAsJsonAsync("/bff/settings/server/tls/pfx", new { pfxBase64 = pfx, password = "pfx-pass" }));
+        Assert.Equal(cert.Thumbprint, holder.Leaf?.Thumbprint);
+        Assert.Equal(cert.Thumbprint, server.GetProperty("certThumbprint").GetString(), ignoreCase: true);
+        Assert.True(File.Exists(Path.Combine(Dir, "appsettings.Kestrel.json")));
+
+        // On Linux the service cannot restart itself: the operator is told to do it.
+        var restart = await c.PostAsync("/bff/settings/server/restart", null);
+        Assert.Equal(HttpStatusCode.BadRequest, restart.StatusCode);
+        Assert.Contains("manually", await restart.Content.ReadAsStringAsync());
+    }
+
+    [Fact]
+    public async Task J49_OutgoingMailSettingsAndTestMail()
+    {
+        using var smtp = new TcpListener(IPAddress.Loopback, 0);
+        smtp.Start();
+        var received = ServeOneSmtpSessionAsync(smtp);
+
+        var c = await Admin();
+        var saved = await Json(await c.PutAsJsonAsync("/api/admin/mail", new
+        {
+            provider = "Smtp", fromName = "PKI", fromAddress = "pki@example.test", toAddresses = new[] { " ops@example.test ", "OPS@example.test" },
+            smtpHost = "127.0.0.1", smtpPort = ((IPEndPoint)smtp.LocalEndpoint).Port, smtpUseTls = false, smtpPassword = "smtp-secret",
+        }));
+        Assert.Single(saved.GetProperty("toAddresses").EnumerateArray());
+        Assert.DoesNotContain("smtp-secret", saved.ToString());
+
+        await Json(await c.PostAsJsonAsync("/bff/settings/mail/test", new { toAddress = "admin@example.test" }));
+        var session = await received.WaitAsync(TimeSpan.FromSeconds(10));
+        Assert.Contains("RCPT TO:<admin@example.test>", session);
+        Assert.Contains("Mail Settings Test", session);
+    }
+
+    // A minimal SMTP server: answers one session and returns everything the client sent.
+    static async Task<string> ServeOneSmtpSessionAsync(TcpListener listener)
+    {
+        using var tcp = await listener.AcceptTcpClientAsync();
+        using var stream = tcp.GetStream();
+        var reader = new StreamReader(stream, Encoding.ASCII);
+        var writer = new StreamWriter(stream, Encoding.ASCII) { AutoFlush = true, NewLine = "\r\n" };
+        var log = new StringBuilder();
+        await writer.WriteLineAsync("220 localhost ESMTP");
+        while (await reader.ReadLineAsync() is { } line)
+        {
+            log.AppendLine(line);
+            var verb = line.Split(' ')[0].ToUpperInvariant();
+            if (verb == "DATA")
+            {
+                await writer.WriteLineAsync("354 go ahead");
+                while (await reader.ReadLineAsync() is { } data && data != ".") log.AppendLine(data);
+                await writer.WriteLineAsync("250 queued");
+            }
+            else if (verb == "QUIT") { await writer.WriteLineAsync("221 bye"); break; }
+            else await writer.WriteLineAsync(verb == "EHLO" ? "250 localhost" : "250 ok");
+        }
+        return log.ToString();
+    }
+
+    [Fact]
+    public async Task J50_WebhookSettingsAndTest()
+    {
+        var port = FreeTcpPort();
+        using var listener = new HttpListener();
+        listener.Prefixes.Add($"http://127.0.0.1:{port}/hook/");
+        listener.Start();
+        var delivery = listener.GetContextAsync();
+
+        var c = await Admin();
+        var saved = await Json(await c.PutAsJsonAsync("/bff/settings/webhooks", new
+        {
+            destinations = new[] { new { name = "ops", url = $"http://127.0.0.1:{port}/hook/", secret = "hook-secret", enabled = true } },
+        }));
+        var id = saved.GetProperty("destinations")[0].GetProperty("id").GetGuid();
+        var test = c.PostAsJsonAsync("/bff/settings/webhooks/test", new { destinationId = id });
+
+        var ctx = await delivery.WaitAsync(TimeSpan.FromSeconds(10));
+        var body = await new StreamReader(ctx.Request.InputStream).ReadToEndAsync();
+        var signed = ctx.Request.Headers["X-TeldaBex-Timestamp"] + "." + body;
+        var signature = ctx.Request.Headers["X-TeldaBex-Signature"];
+        ctx.Response.StatusCode = 200;
+        ctx.Response.Close();
+        await Json(await test);
+
+        Assert.Contains("\"eventType\":\"Test\"", body);
+        Assert.Equal("sha256=" + Convert.ToHexStringLower(HMACSHA256.HashData(Encoding.UTF8.GetBytes("hook-secret"), Encoding.UTF8.GetBytes(signed))), signature, ignoreCase: true);
+    }
+
+    [Fact]
+    public async Task J51_SyslogForwardingAndTest()
+    {
+        using var collector = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+        var c = await Admin();
+        await Json(await c.PutAsJsonAsync("/bff/settings/syslog", new
+        {
+            enabled = true, host = "127.0.0.1", port = ((IPEndPoint)collector.Client.LocalEndPoint!).Port, transport = "Udp", format = "Rfc5424",
+        }));
+        await Json(await c.PostAsync("/bff/settings/syslog/test", null));
+        var datagram = await collector.ReceiveAsync().WaitAsync(TimeSpan.FromSeconds(10));
+        Assert.StartsWith("<", Encoding.UTF8.GetString(datagram.Buffer));
+
+        // A port out of range is refused before anything is stored.
+        Assert.Equal(HttpStatusCode.BadRequest, (await c.PutAsJsonAsync("/bff/settings/syslog", new { enabled = true, host = "127.0.0.1", port = 70000 })).StatusCode);
+    }
+
+    [Fact]
+    public async Task J52_AlertRouting()
+    {
+        var c = await Admin();
+        var row = (await Json(await c.GetAsync("/bff/settings/alerts"))).EnumerateArray().First();
+        var flipped = !row.GetProperty("sendEmail").GetBoolean();
+        await Json(await c.PutAsJsonAsync("/bff/settings/alerts", new { rows = new[] { new { id = row.GetProperty("id").GetGuid(), sendEmail = flipped } } }));
+        var after = (await Json(await c.GetAsync("/bff/settings/alerts"))).EnumerateArray().Single(r => r.GetProperty("id").GetGuid() == row.GetProperty("id").GetGuid());
+        Assert.Equal(flipped, after.GetProperty("sendEmail").GetBoolean());
+    }
+
+    [Fact]
+    public async Task J53_DiagnosticsLogViewerAndSupportBundle()
+    {
+        var c = await Admin();
+        await File.WriteAllLinesAsync(Path.Combine(Dir, "teldabex-web-20260101.log"), Enumerable.Range(1, 30).Select(i => "line " + i));
+        var tail = await Json(await c.GetAsync("/bff/settings/logs?lines=5"));
+        Assert.Equal(["line 26", "line 27", "line 28", "line 29", "line 30"], tail.GetProperty("lines").EnumerateArray().Select(l => l.GetString()));
+
+        var bundle = await c.PostAsync("/bff/support/bundle", null);
+        Assert.Equal(HttpStatusCode.OK, bundle.StatusCode);
+        using var zip = new System.IO.Compression.ZipArchive(await bundle.Content.ReadAsStreamAsync());
+        Assert.NotEmpty(zip.Entries);
+    }
+
+    internal static int FreeTcpPort()
+    {
+        using var l = new TcpListener(IPAddress.Loopback, 0);
+        l.Start();
+        return ((IPEndPoint)l.LocalEndpoint).Port;
+    }
+}
