@@ -292,7 +292,7 @@ app.MapGroup("/bff").RequireAuthorization("teldabex:console").MapBffEndpoints();
 app.MapApprovalRuleEndpoints();
 BffEndpoints.MapAgentEndpoints(app);
 app.MapAgentGroupEndpoints();
-BffEndpoints.Map(app);
+BffEndpoints.Map(app.MapGroup("").RequireAuthorization("teldabex:console"));
 AgentEndpoints.MapAgentEndpoints(app);
 app.MapAgentCaEndpoints();
 app.MapBffAgentInstallerEndpoints();

@@ -229,3 +229,63 @@ public class SettingsJobTests : IClassFixture<ServerStartTests.Server>
         return ((IPEndPoint)l.LocalEndpoint).Port;
     }
 }
+
+/// <summary>
+/// J10 and the access rules it sets: management IP allowlist with its lockout guard, which proxies
+/// are trusted for X-Forwarded-For, blocked addresses and their expiry, and host pinning. Its own
+/// server, since these settings change what every later request may do.
+/// </summary>
+public class SecurityPolicyJobTests : IClassFixture<ServerStartTests.Server>
+{
+    static HttpClient? _admin;
+    readonly ServerStartTests.Server _server;
+    public SecurityPolicyJobTests(ServerStartTests.Server server) => _server = server;
+
+    async Task<HttpClient> Admin() => _admin ??= await SettingsJobTests.SignInAdminAsync(_server);
+
+    static HttpRequestMessage From(string ip, HttpMethod method, string path, object? body = null, string? host = null)
+    {
+        var request = new HttpRequestMessage(method, path) { Content = body is null ? null : JsonContent.Create(body) };
+        request.Headers.Add("X-Forwarded-For", ip);
+        if (host is not null) request.Headers.Host = host;
+        return request;
+    }
+
+    static object Policy(bool allowlist, params string[] entries) => new
+    {
+        minPasswordLength = 12, requireUppercase = true, requireLowercase = true, requireDigit = true, requireSymbol = false,
+        managementIpAllowlistEnabled = allowlist, managementIpAllowlist = entries,
+    };
+
+    static object Forwarding(bool trustAll, params string[] proxies) => new
+    {
+        enabled = true, knownProxies = proxies, knownNetworks = Array.Empty<string>(), forwardLimit = 1, trustAllProxies = trustAll, useForwardedHost = false,
+    };
+
+    [Fact]
+    public async Task J10_SecurityPolicyForwardedHeadersAndBlockedIps()
+    {
+        var anonymous = _server.CreateClient(new WebApplicationFactoryClientOptions { BaseAddress = new Uri("https://localhost") });
+        Assert.Equal(HttpStatusCode.Unauthorized, (await anonymous.PutAsJsonAsync("/api/admin/security", Policy(false))).StatusCode);
+
+        var c = await Admin();
+        Assert.Equal(HttpStatusCode.OK, (await c.PutAsJsonAsync("/api/admin/forwarded-headers", Forwarding(trustAll: true))).StatusCode);
+        var seen = await (await c.SendAsync(From("10.20.30.40", HttpMethod.Get, "/api/admin/security"))).Content.ReadFromJsonAsync<JsonElement>();
+        Assert.Equal("10.20.30.40", seen.GetProperty("yourCurrentIp").GetString());
+
+        // Allowlist: a list that leaves out the caller is refused; once on, other addresses get 403.
+        Assert.Equal(HttpStatusCode.BadRequest, (await c.SendAsync(From("10.20.30.40", HttpMethod.Put, "/api/admin/security", Policy(true, "192.0.2.0/24")))).StatusCode);
+        Assert.Equal(HttpStatusCode.OK, (await c.SendAsync(From("10.20.30.40", HttpMethod.Put, "/api/admin/security", Policy(true, "10.20.30.0/24")))).StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, (await c.SendAsync(From("10.99.0.1", HttpMethod.Get, "/bff/dashboard"))).StatusCode);
+        Assert.Equal(HttpStatusCode.OK, (await c.SendAsync(From("10.20.30.41", HttpMethod.Get, "/bff/dashboard"))).StatusCode);
+        Assert.Equal(HttpStatusCode.OK, (await c.SendAsync(From("10.20.30.40", HttpMethod.Put, "/api/admin/security", Policy(false)))).StatusCode);
+
+        // Blocked addresses: never the caller's own; a block refuses sign-in until it is lifted.
+        Assert.Equal(HttpStatusCode.BadRequest, (await c.SendAsync(From("10.20.30.40", HttpMethod.Post, "/api/admin/blocked-ips", new { ipAddress = "10.20.30.40" }))).StatusCode);
+        var block = await (await c.SendAsync(From("10.20.30.40", HttpMethod.Post, "/api/admin/blocked-ips", new { ipAddress = "10.7.7.7", durationMinutes = 60 }))).Content.ReadFromJsonAsync<JsonElement>();
+        var login = new { username = "admin", password = "Settings-Test-Passw0rd!" };
+        Assert.Equal(HttpStatusCode.Forbidden, (await anonymous.SendAsync(From("10.7.7.7", HttpMethod.Post, "/auth/login", login))).StatusCode);
+        Assert.Equal(HttpStatusCode.OK, (await c.DeleteAsync($"/bff/settings/security/blocked-ips/{block.GetProperty("id")}")).StatusCode);
+        Assert.Equal(HttpStatusCode.OK, (await anonymous.SendAsync(From("10.7.7.7", HttpMethod.Post, "/auth/login", login))).StatusCode);
+    }
+}
