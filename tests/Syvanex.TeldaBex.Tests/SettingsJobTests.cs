@@ -5,8 +5,11 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Text.Json;
+using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.DependencyInjection;
+using Syvanex.TeldaBex.Core.Abstractions;
+using Syvanex.TeldaBex.Core.Models;
 using Syvanex.TeldaBex.Web.Infrastructure;
 
 namespace Syvanex.TeldaBex.Tests;
@@ -287,5 +290,58 @@ public class SecurityPolicyJobTests : IClassFixture<ServerStartTests.Server>
         Assert.Equal(HttpStatusCode.Forbidden, (await anonymous.SendAsync(From("10.7.7.7", HttpMethod.Post, "/auth/login", login))).StatusCode);
         Assert.Equal(HttpStatusCode.OK, (await c.DeleteAsync($"/bff/settings/security/blocked-ips/{block.GetProperty("id")}")).StatusCode);
         Assert.Equal(HttpStatusCode.OK, (await anonymous.SendAsync(From("10.7.7.7", HttpMethod.Post, "/auth/login", login))).StatusCode);
+    }
+
+    [Fact]
+    public async Task Expired_blocks_untrusted_proxies_and_other_hosts_are_handled_at_their_edges()
+    {
+        var c = await Admin();
+        var anonymous = _server.CreateClient(new WebApplicationFactoryClientOptions { BaseAddress = new Uri("https://localhost") });
+        var login = new { username = "admin", password = "Settings-Test-Passw0rd!" };
+        Assert.Equal(HttpStatusCode.OK, (await c.PutAsJsonAsync("/api/admin/forwarded-headers", Forwarding(trustAll: true))).StatusCode);
+
+        // A block whose expiry has passed neither lists as active nor refuses sign-in.
+        using (var scope = _server.Services.CreateScope())
+            await scope.ServiceProvider.GetRequiredService<IBlockedIpRepository>().AddAsync(new BlockedIpAddress
+            {
+                IpAddress = "10.8.8.8", IsManual = true, Reason = "expired", ExpiresAt = DateTime.UtcNow.AddMinutes(-1),
+            });
+        Assert.DoesNotContain("10.8.8.8", await c.GetStringAsync("/api/admin/blocked-ips"));
+        Assert.Contains("10.8.8.8", await c.GetStringAsync("/api/admin/blocked-ips?activeOnly=false"));
+        Assert.Equal(HttpStatusCode.OK, (await anonymous.SendAsync(From("10.8.8.8", HttpMethod.Post, "/auth/login", login))).StatusCode);
+
+        // X-Forwarded-For counts only from a named proxy: the blocked address it names is refused
+        // when 10.0.0.1 relays it, and is not the caller when anyone else sends it.
+        Assert.Equal(HttpStatusCode.BadRequest, (await c.PutAsJsonAsync("/api/admin/forwarded-headers", Forwarding(trustAll: false))).StatusCode);
+        Assert.Equal(HttpStatusCode.OK, (await c.PutAsJsonAsync("/api/admin/forwarded-headers", Forwarding(false, "10.0.0.1"))).StatusCode);
+        Assert.Equal(HttpStatusCode.OK, (await c.PostAsJsonAsync("/api/admin/blocked-ips", new { ipAddress = "10.7.7.8" })).StatusCode);
+        Task<HttpContext> SignInVia(string peer) => _server.Server.SendAsync(http =>
+        {
+            http.Request.Method = "POST";
+            http.Request.Scheme = "https";
+            http.Request.Path = "/auth/login";
+            http.Request.Headers["X-Forwarded-For"] = "10.7.7.8";
+            http.Request.ContentType = "application/json";
+            var body = JsonSerializer.SerializeToUtf8Bytes(login);
+            http.Request.ContentLength = body.Length;
+            http.Request.Body = new MemoryStream(body);
+            http.Features.Set<Microsoft.AspNetCore.Http.Features.IHttpRequestBodyDetectionFeature>(new HasBody());
+            http.Connection.RemoteIpAddress = IPAddress.Parse(peer);
+        });
+        Assert.Equal(StatusCodes.Status403Forbidden, (await SignInVia("10.0.0.1")).Response.StatusCode);
+        Assert.Equal(StatusCodes.Status200OK, (await SignInVia("10.0.0.2")).Response.StatusCode);
+
+        // Host pinning: the console answers only to its own name (421), paths agents use stay open.
+        Assert.Equal(HttpStatusCode.OK, (await c.PutAsJsonAsync("/bff/settings", new { serverUrl = "https://pki.example.test", enforceHostHeaderPinning = true })).StatusCode);
+        Assert.Equal(HttpStatusCode.MisdirectedRequest, (await c.GetAsync("/bff/dashboard")).StatusCode);
+        Assert.NotEqual(HttpStatusCode.MisdirectedRequest, (await c.GetAsync("/crl/none.crl")).StatusCode);
+        Assert.Equal(HttpStatusCode.OK, (await c.SendAsync(From("10.1.1.1", HttpMethod.Get, "/bff/dashboard", host: "PKI.example.test"))).StatusCode);
+        Assert.Equal(HttpStatusCode.OK, (await c.SendAsync(From("10.1.1.1", HttpMethod.Put, "/bff/settings", new { enforceHostHeaderPinning = false }, "pki.example.test"))).StatusCode);
+        Assert.Equal(HttpStatusCode.OK, (await c.GetAsync("/bff/dashboard")).StatusCode);
+    }
+
+    sealed class HasBody : Microsoft.AspNetCore.Http.Features.IHttpRequestBodyDetectionFeature
+    {
+        public bool CanHaveBody => true;
     }
 }
