@@ -5,6 +5,8 @@ cd "$(dirname "$0")/.."
 bash scripts/ensure-postgres.sh
 # pebble is the ACME CA the ACME test issues from.
 command -v pebble >/dev/null || { apt-get update && DEBIAN_FRONTEND=noninteractive apt-get install -y pebble; }
+# slapd is the LDAP directory the Active Directory domain test starts on 127.0.0.1.
+command -v slapd >/dev/null || [ -x /usr/sbin/slapd ] || { apt-get update && DEBIAN_FRONTEND=noninteractive apt-get install -y slapd; }
 export TELDABEX_TEST_PG="${TELDABEX_TEST_PG:-Host=localhost;Username=teldabex;Password=teldabex;Database=postgres}"
 dotnet build Security.sln -nologo -v q -clp:NoSummary
 dotnet test tests/Syvanex.TeldaBex.Tests --no-build -nologo 2>&1 | tee /tmp/teldabex-test.log

@@ -345,3 +345,130 @@ public class SecurityPolicyJobTests : IClassFixture<ServerStartTests.Server>
         public bool CanHaveBody => true;
     }
 }
+
+/// <summary>
+/// J37 against Debian's slapd on 127.0.0.1, with a throwaway config and database and the few
+/// Active Directory attributes the lookup code queries.
+/// </summary>
+public class AdDomainJobTests : IClassFixture<ServerStartTests.Server>, IClassFixture<AdDomainJobTests.Slapd>
+{
+    public sealed class Slapd : IDisposable
+    {
+        readonly string _dir = Directory.CreateTempSubdirectory("teldabex-slapd-").FullName;
+        readonly System.Diagnostics.Process _process;
+        public int Port { get; } = SettingsJobTests.FreeTcpPort();
+
+        public Slapd()
+        {
+            Directory.CreateDirectory(Path.Combine(_dir, "db"));
+            File.WriteAllText(Path.Combine(_dir, "ad.schema"), """
+                attributetype ( 1.2.840.113556.1.4.221 NAME 'sAMAccountName' EQUALITY caseIgnoreMatch SUBSTR caseIgnoreSubstringsMatch SYNTAX 1.3.6.1.4.1.1466.115.121.1.15 SINGLE-VALUE )
+                attributetype ( 1.2.840.113556.1.4.8 NAME 'userAccountControl' EQUALITY integerMatch SYNTAX 1.3.6.1.4.1.1466.115.121.1.27 SINGLE-VALUE )
+                attributetype ( 1.2.840.113556.1.4.619 NAME 'dNSHostName' EQUALITY caseIgnoreMatch SUBSTR caseIgnoreSubstringsMatch SYNTAX 1.3.6.1.4.1.1466.115.121.1.15 SINGLE-VALUE )
+                attributetype ( 1.2.840.113556.1.4.363 NAME 'operatingSystem' EQUALITY caseIgnoreMatch SYNTAX 1.3.6.1.4.1.1466.115.121.1.15 SINGLE-VALUE )
+                objectclass ( 1.2.840.113556.1.5.9 NAME 'user' SUP organizationalPerson STRUCTURAL MAY ( sAMAccountName $ userAccountControl ) )
+                objectclass ( 1.2.840.113556.1.3.30 NAME 'computer' SUP user STRUCTURAL MAY ( dNSHostName $ operatingSystem ) )
+                """);
+            var conf = Path.Combine(_dir, "slapd.conf");
+            File.WriteAllText(conf, $"""
+                include /etc/ldap/schema/core.schema
+                include {_dir}/ad.schema
+                pidfile {_dir}/slapd.pid
+                modulepath /usr/lib/ldap
+                moduleload back_mdb
+                database mdb
+                suffix "dc=corp,dc=test"
+                rootdn "cn=admin,dc=corp,dc=test"
+                rootpw bind-secret
+                directory {_dir}/db
+                """);
+            var data = Path.Combine(_dir, "data.ldif");
+            File.WriteAllText(data, """
+                dn: dc=corp,dc=test
+                objectClass: dcObject
+                objectClass: organization
+                dc: corp
+                o: corp
+
+                dn: ou=Servers,dc=corp,dc=test
+                objectClass: organizationalUnit
+                ou: Servers
+
+                dn: ou=Workstations,dc=corp,dc=test
+                objectClass: organizationalUnit
+                ou: Workstations
+
+                dn: cn=WEB01,ou=Servers,dc=corp,dc=test
+                objectClass: computer
+                cn: WEB01
+                sn: WEB01
+                sAMAccountName: WEB01$
+                userAccountControl: 4096
+                dNSHostName: web01.corp.test
+                operatingSystem: Debian GNU/Linux
+
+                dn: cn=OLD02,ou=Servers,dc=corp,dc=test
+                objectClass: computer
+                cn: OLD02
+                sn: OLD02
+                sAMAccountName: OLD02$
+                userAccountControl: 4098
+
+                """);
+            Run("/usr/sbin/slapadd", $"-f {conf} -l {data}").WaitForExit();
+            _process = Run("/usr/sbin/slapd", $"-d 0 -f {conf} -h ldap://127.0.0.1:{Port}/");
+            for (var i = 0; i < 100 && !Listening(); i++) Thread.Sleep(100);
+        }
+
+        bool Listening()
+        {
+            try { using var tcp = new TcpClient("127.0.0.1", Port); return true; } catch (SocketException) { return false; }
+        }
+
+        static System.Diagnostics.Process Run(string file, string args) =>
+            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(file, args) { RedirectStandardError = true, RedirectStandardOutput = true })!;
+
+        public void Dispose()
+        {
+            _process.Kill();
+            _process.WaitForExit();
+            Directory.Delete(_dir, true);
+        }
+    }
+
+    readonly ServerStartTests.Server _server;
+    readonly Slapd _ldap;
+    public AdDomainJobTests(ServerStartTests.Server server, Slapd ldap) => (_server, _ldap) = (server, ldap);
+
+    [Fact]
+    public async Task J37_ActiveDirectoryDomainsOverLdap()
+    {
+        var c = await SettingsJobTests.SignInAdminAsync(_server);
+        var domain = await (await c.PostAsJsonAsync("/bff/ad-domains", new
+        {
+            name = "corp.test", ldapHost = "127.0.0.1", ldapPort = _ldap.Port, useSsl = false, baseDn = "dc=corp,dc=test",
+            bindDn = "cn=admin,dc=corp,dc=test", bindPassword = "bind-secret",
+        })).Content.ReadFromJsonAsync<JsonElement>();
+        var id = domain.GetProperty("id").GetGuid();
+        Assert.DoesNotContain("bind-secret", domain.ToString());
+
+        var test = await (await c.PostAsync($"/bff/ad-domains/{id}/test", null)).Content.ReadFromJsonAsync<JsonElement>();
+        Assert.True(test.GetProperty("success").GetBoolean(), test.ToString());
+        Assert.Equal(["Servers", "Workstations"], (await c.GetFromJsonAsync<JsonElement>($"/bff/ad-domains/{id}/ous"))
+            .EnumerateArray().Select(o => o.GetProperty("name").GetString()));
+
+        var computers = (await c.GetFromJsonAsync<JsonElement>($"/bff/ad-domains/{id}/computers?ou=ou=Servers,dc=corp,dc=test")).EnumerateArray().ToList();
+        Assert.Equal(2, computers.Count);
+        var web = Assert.Single(computers, m => m.GetProperty("dnsHostName").GetString() == "web01.corp.test");
+        Assert.True(web.GetProperty("enabled").GetBoolean());
+        Assert.False(computers.Single(m => m.GetProperty("dnsHostName").ValueKind == JsonValueKind.Null).GetProperty("enabled").GetBoolean());
+        Assert.Single((await c.GetFromJsonAsync<JsonElement>($"/bff/ad-domains/{id}/computers?search=web")).EnumerateArray());
+
+        // A wrong bind password is reported, not thrown.
+        Assert.Equal(HttpStatusCode.OK, (await c.PutAsJsonAsync($"/bff/ad-domains/{id}", new { bindPassword = "wrong" })).StatusCode);
+        Assert.False((await (await c.PostAsync($"/bff/ad-domains/{id}/test", null)).Content.ReadFromJsonAsync<JsonElement>()).GetProperty("success").GetBoolean());
+
+        Assert.Equal(HttpStatusCode.NoContent, (await c.DeleteAsync($"/bff/ad-domains/{id}")).StatusCode);
+        Assert.Empty((await c.GetFromJsonAsync<JsonElement>("/bff/ad-domains")).EnumerateArray());
+    }
+}
