@@ -127,6 +127,13 @@ public class SettingsJobTests : IClassFixture<ServerStartTests.Server>
         var session = await received.WaitAsync(TimeSpan.FromSeconds(10));
         Assert.Contains("RCPT TO:<admin@example.test>", session);
         Assert.Contains("Mail Settings Test", session);
+        Assert.Contains("from address '' -> 'pki@example.test'", await c.GetStringAsync("/bff/audit"));
+
+        // A cloud provider without its credentials is refused with the reason, before any token request.
+        await Json(await c.PutAsJsonAsync("/api/admin/mail", new { provider = "Google", fromAddress = "pki@example.test", googleClientId = "id" }));
+        var google = await c.PostAsJsonAsync("/bff/settings/mail/test", new { toAddress = "admin@example.test" });
+        Assert.Equal(HttpStatusCode.BadRequest, google.StatusCode);
+        Assert.Contains("refresh token", await google.Content.ReadAsStringAsync());
     }
 
     // A minimal SMTP server: answers one session and returns everything the client sent.

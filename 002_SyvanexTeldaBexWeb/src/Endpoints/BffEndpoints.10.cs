@@ -32,7 +32,7 @@ public static partial class BffEndpoints
     public static void Map(IEndpointRouteBuilder app)
     {
         app.MapPut("/api/admin/mail", async (
-            UpdateMailSettingsRequest req, ISystemSettingsRepository repo, IFieldEncryptor enc, HttpContext ctx, CancellationToken ct) =>
+            UpdateMailSettingsRequest req, ISystemSettingsRepository repo, IFieldEncryptor enc, IAuditRepository audit, HttpContext ctx, CancellationToken ct) =>
         {
             // Read the existing row first so any NULL secret in the request body (blank
             // password / key / client-secret box from the form) means "keep what's
@@ -75,6 +75,15 @@ public static partial class BffEndpoints
             // Saved before the response is built; the caller's name, which may be null, is
             // recorded as the modifier.
             await repo.SaveMailSettingsAsync(settings, ctx.User.Identity?.Name, ct);
+            // A change of provider or sender address is audited with its old and new value.
+            if (settings.Provider != existing.Provider || settings.FromAddress != existing.FromAddress)
+                await audit.AddAsync(new AuditLogEntry
+                {
+                    EventType = "MailSettings.Updated",
+                    ActorIdentity = ctx.User.Identity?.Name ?? "admin",
+                    ActorIpAddress = ctx.Connection.RemoteIpAddress?.ToString(),
+                    Description = $"Mail provider {existing.Provider} -> {settings.Provider}; from address '{existing.FromAddress}' -> '{settings.FromAddress}'.",
+                }, ct);
             // What the client sees is whatever MapMailSettings derives from the saved object,
             // whose secret fields hold protected or previously stored values rather than the text
             // that was submitted.
