@@ -99,7 +99,13 @@ public class SettingsJobTests : IClassFixture<ServerStartTests.Server>
         var server = await Json(await c.PostAsJsonAsync("/bff/settings/server/tls/pfx", new { pfxBase64 = pfx, password = "pfx-pass" }));
         Assert.Equal(cert.Thumbprint, holder.Leaf?.Thumbprint);
         Assert.Equal(cert.Thumbprint, server.GetProperty("certThumbprint").GetString(), ignoreCase: true);
-        Assert.True(File.Exists(Path.Combine(Dir, "appsettings.Kestrel.json")));
+
+        // Listener settings go to the overrides file the next start reads; one port for both is refused.
+        var listener = new { httpPort = 8080, httpsPort = 8080, tlsCertSource = "UploadedPfx", hstsEnabled = true, hstsMaxAgeDays = 0 };
+        Assert.Equal(HttpStatusCode.BadRequest, (await c.PutAsJsonAsync("/bff/settings/server", listener)).StatusCode);
+        var saved = await Json(await c.PutAsJsonAsync("/bff/settings/server", listener with { httpsPort = 8443 }));
+        Assert.Equal(365, saved.GetProperty("hstsMaxAgeDays").GetInt32());
+        Assert.Contains("https://0.0.0.0:8443", await File.ReadAllTextAsync(Path.Combine(Dir, "appsettings.Kestrel.json")));
 
         // On Linux the service cannot restart itself: the operator is told to do it.
         var restart = await c.PostAsync("/bff/settings/server/restart", null);
