@@ -239,7 +239,7 @@ public class CoreLogicTests
             for (var i = 0; i < 50 && account.AccountUrl is null; i++)
             {
                 try { await acme.RegisterAccountAsync(account, acceptTos: true); }
-                catch (AcmeException) when (i < 49) { await Task.Delay(100); }
+                catch (AcmeException) when (i < 49) { await Task.Delay(400); }
             }
             var cert = new PublicCertificate { CommonName = "localhost", ChallengeType = AcmeChallengeType.Http01 };
 
