@@ -61,6 +61,7 @@ public class SettingsJobTests : IClassFixture<ServerStartTests.Server>
         }));
         var id = created.GetProperty("id").GetString();
         Assert.DoesNotContain("oidc-secret", created.ToString());
+        Assert.Contains("corp-oidc", await c.GetStringAsync("/auth/login-hints"));
         Assert.Equal(HttpStatusCode.Conflict, (await c.PostAsJsonAsync("/bff/sso-providers", new
         {
             slug = "corp-oidc", providerType = "GenericOidc", displayName = "Again", authority = "https://127.0.0.1:9/", clientId = "x", clientSecret = "y",
@@ -74,6 +75,7 @@ public class SettingsJobTests : IClassFixture<ServerStartTests.Server>
         var read = await Json(await c.GetAsync($"/bff/sso-providers/{id}"));
         Assert.Equal("Corp SSO", read.GetProperty("displayName").GetString());
         Assert.False(read.GetProperty("enabled").GetBoolean());
+        Assert.DoesNotContain("corp-oidc", await c.GetStringAsync("/auth/login-hints"));
 
         Assert.True((await c.DeleteAsync($"/bff/sso-providers/{id}")).IsSuccessStatusCode);
         Assert.Equal(HttpStatusCode.NotFound, (await c.GetAsync($"/bff/sso-providers/{id}")).StatusCode);
