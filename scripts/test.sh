@@ -3,10 +3,13 @@
 set -euo pipefail
 cd "$(dirname "$0")/.."
 bash scripts/ensure-postgres.sh
-# pebble is the ACME CA the ACME test issues from.
-command -v pebble >/dev/null || { apt-get update && DEBIAN_FRONTEND=noninteractive apt-get install -y pebble; }
-# openssh-server is the SSH host the LinuxFile and SshCommand deployment tests deploy to (a private sshd on loopback).
-[ -x /usr/sbin/sshd ] || { apt-get update && DEBIAN_FRONTEND=noninteractive apt-get install -y openssh-server; }
+# The tests run these Debian servers on loopback: pebble (the ACME CA), openssh-server (the SSH
+# deployment target) and slapd (the LDAP directory of the AD-domain test).
+missing=""
+command -v pebble >/dev/null || missing+=" pebble"
+[ -x /usr/sbin/sshd ] || missing+=" openssh-server"
+[ -x /usr/sbin/slapd ] || missing+=" slapd"
+[ -z "$missing" ] || { apt-get update && DEBIAN_FRONTEND=noninteractive apt-get install -y $missing; }
 export TELDABEX_TEST_PG="${TELDABEX_TEST_PG:-Host=localhost;Username=teldabex;Password=teldabex;Database=postgres}"
 dotnet build Security.sln -nologo -v q -clp:NoSummary
 log="$(mktemp)"
