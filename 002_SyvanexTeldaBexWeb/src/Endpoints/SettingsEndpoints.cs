@@ -19,45 +19,6 @@ using Syvanex.TeldaBex.Web.Services.Crl;
 
 namespace Syvanex.TeldaBex.Web.Endpoints;
 
-/// <summary>
-/// PfxBase64 is decoded in the POST handler, where a malformed string becomes a 400 before the
-/// service is called; Password is passed on unchanged.
-/// </summary>
-internal sealed record UploadPfxRequest(string PfxBase64, string Password);
-
-/// <summary>
-/// POST /crl checks these in order: both validity hours above zero, fraction strictly between 0 and
-/// 1, and interval from 60 to 86400 seconds inclusive.
-/// </summary>
-internal sealed record UpdateCrlSettingsRequest(
-    int FullCrlValidityHours,
-    int DeltaCrlValidityHours,
-    double RegenAfterFraction,
-    int CheckIntervalSeconds);
-
-internal sealed record UpdateAlertRoutingRequest(List<AlertRoutingRow> Rows);
-
-/// <summary>
-/// SendEmail is copied onto the matching row as given, including null.
-/// </summary>
-internal sealed record AlertRoutingRow(Guid Id, bool? SendEmail);
-
-/// <summary>
-/// Only the four secrets (SMTP password, Google client secret and refresh token, Microsoft client
-/// secret) keep their stored value when null or empty; every other field overwrites, even with
-/// null.
-/// </summary>
-internal sealed record UpdateMailSettingsRequest(
-    string Provider,
-    string FromName,
-    string FromAddress,
-    List<string> ToAddresses,
-    string SmtpHost, int SmtpPort, bool SmtpUseTls, string? SmtpUsername, string? SmtpPassword,
-    string? GoogleClientId, string? GoogleClientSecret, string? GoogleRefreshToken,
-    string? MicrosoftClientId, string? MicrosoftTenantId, string? MicrosoftClientSecret);
-
-internal sealed record MailTestRequest(string ToAddress);
-
 internal static class SettingsEndpoints
 {
     /// <summary>
