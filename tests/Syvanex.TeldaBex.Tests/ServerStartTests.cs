@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.Http.Json;
+using System.Reflection;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using Microsoft.AspNetCore.Builder;
@@ -11,6 +12,7 @@ using Microsoft.AspNetCore.Routing;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Npgsql;
+using Syvanex.TeldaBex.Web.Endpoints;
 
 namespace Syvanex.TeldaBex.Tests;
 
@@ -92,14 +94,29 @@ public class ServerStartTests : IClassFixture<ServerStartTests.Server>
     }
 
     [Fact]
-    public void Program_maps_no_two_routes_on_the_same_method_and_path()
+    public void Program_maps_every_handler_once_and_no_two_routes_on_the_same_method_and_path()
     {
-        var routes = _server.Services.GetRequiredService<EndpointDataSource>().Endpoints.OfType<RouteEndpoint>()
+        var endpoints = _server.Services.GetRequiredService<EndpointDataSource>().Endpoints.OfType<RouteEndpoint>().ToList();
+        // Method + path, with route parameter names and constraints left out: two such routes
+        // would match the same requests.
+        var routes = endpoints
             .SelectMany(e => (e.Metadata.GetMetadata<HttpMethodMetadata>()?.HttpMethods ?? ["*"])
                 .Select(m => m + " " + Regex.Replace(e.RoutePattern.RawText!.TrimEnd('/'), @"\{[^}]*\}", "{}").ToLowerInvariant()))
             .ToList();
-
         Assert.Contains("GET /bff/dashboard", routes);
         Assert.Empty(routes.GroupBy(r => r).Where(g => g.Count() > 1).Select(g => g.Key));
+
+        // Every named handler method of the BFF and auth endpoint classes is the handler of
+        // exactly one endpoint.
+        var mapped = endpoints.Select(e => e.Metadata.GetMetadata<MethodInfo>()).Where(m => m is not null).ToList();
+        var handlers = new[] { typeof(BffEndpoints), typeof(AuthEndpoints) }
+            .SelectMany(t => t.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+            .Where(m => !m.Name.Contains('<') && (m.ReturnType == typeof(IResult) || m.ReturnType == typeof(Task<IResult>)))
+            // Shared result helpers, not handlers.
+            .Where(m => m.Name is not ("IssueSessionAfterAuthAsync" or "RefuseAdLinkedTemplate" or "AdLinkConflict"
+                or "RefuseAdLinkageOnNonJoinedServer" or "ValidateApprovalRuleInputAsync"))
+            .ToList();
+        Assert.Empty(handlers.Where(h => mapped.Count(m => m == h) != 1)
+            .Select(h => $"{h.DeclaringType!.Name}.{h.Name} x{mapped.Count(m => m == h)}"));
     }
 }
