@@ -1,6 +1,6 @@
 /*
  * Brings the database up to the latest migration and then inserts default rows, so the service
- * starts with built-in certificate templates, revocation rules and alert settings. SeedAsync runs
+ * starts with built-in certificate templates, revocation rules, alert settings and agent defaults. SeedAsync runs
  * the steps in a fixed order. Migration comes first because every seeding query needs the tables
  * to exist. Each seeding step looks up each default by its key, adds only what is missing and
  * saves once at the end. Running it on every startup is therefore repeatable and leaves
@@ -40,6 +40,7 @@ public sealed class DatabaseSeeder
         await SeedBuiltInTemplatesAsync(ct);
         await SeedRevocationRulesAsync(ct);
         await SeedAlertConfigsAsync(ct);
+        await SeedAgentDefaultsAsync(ct);
         await SeedDefaultAdminAsync(ct);
         _logger.LogInformation("Database seeding complete.");
     }
@@ -165,6 +166,34 @@ public sealed class DatabaseSeeder
 
         // One save inserts all the missing alert settings.
         await _db.SaveChangesAsync(ct);
+    }
+
+    /// <summary>
+    /// Agents take their intervals, key sizes, subjects and SANs from these defaults on every
+    /// heartbeat, so a database that never saved them would hand out zeros and no templates. Those of
+    /// the agent's own configuration (and the console's built-in templates) are written once.
+    /// </summary>
+    private async Task SeedAgentDefaultsAsync(CancellationToken ct)
+    {
+        var row = await _db.SystemSettings.AsNoTracking().FirstOrDefaultAsync(s => s.Id == SystemSettings.SingletonId, ct);
+        if (row?.AgentDefaultsJson is not null) return;
+        _logger.LogInformation("Seeding agent defaults");
+        await new Repositories.SystemSettingsRepository(_db).SaveAgentDefaultsAsync(new AgentDefaultSettings
+        {
+            HeartbeatIntervalSeconds = 300,
+            EnrollmentPollIntervalSeconds = 300,
+            RenewalCheckIntervalSeconds = 3600,
+            RequestTimeoutSeconds = 30,
+            RejectedRetrySeconds = 3600,
+            MachineSubjectTemplate = "CN={fqdn}",
+            MachineSanTemplates = ["DNS:{fqdn}"],
+            MachineKeySize = 2048,
+            MachineTemplateId = new Guid("11111111-0000-0000-0000-000000000002"),
+            UserSubjectTemplate = "CN={upn}",
+            UserSanTemplates = ["UPN:{upn}"],
+            UserKeySize = 2048,
+            UserTemplateId = new Guid("11111111-0000-0000-0000-000000000001"),
+        }, "system", ct);
     }
 
     /// <summary>

@@ -22,6 +22,7 @@ using Syvanex.TeldaBex.Agent.Windows.Relay;
 
 namespace Syvanex.TeldaBex.Tests;
 
+[Collection("MacStandIns")]
 public class AgentProgramTests : IDisposable
 {
     // Log folders the programs create (the Mac one under /Library, the Windows ones under the
@@ -130,7 +131,7 @@ public class AgentProgramTests : IDisposable
     }
 
     /// <summary>Runs the macOS programs the agent names by absolute path from stubs/macos, over a temporary Mac disk.</summary>
-    private sealed class MacStandIns : IProcessRunner, IDisposable
+    internal sealed class MacStandIns : IProcessRunner, IDisposable
     {
         private static readonly string Stubs = FindStubs(AppContext.BaseDirectory);
         private readonly string _root = Directory.CreateTempSubdirectory("mac-").FullName;
@@ -148,7 +149,7 @@ public class AgentProgramTests : IDisposable
             Path.Combine([_root, "Library", "Keychains", "System.keychain", .. parts]);
 
         public Task<ProcessResult> RunAsync(string fileName, IReadOnlyList<string> args, string? stdin = null, CancellationToken ct = default) =>
-            _inner.RunAsync(Path.Combine(Stubs, Path.GetFileName(fileName)), args, stdin, ct);
+            _inner.RunAsync(System.IO.File.Exists(Path.Combine(Stubs, Path.GetFileName(fileName))) ? Path.Combine(Stubs, Path.GetFileName(fileName)) : fileName, args, stdin, ct);
 
         public void Dispose() => Directory.Delete(_root, recursive: true);
 
@@ -160,14 +161,16 @@ public class AgentProgramTests : IDisposable
     /// Catches the host a Program's Main builds (the "HostBuilt" hosting event) and stops Main
     /// there, so the program's own DI is inspected without running it.
     /// </summary>
-    private sealed class HostCapture : IObserver<DiagnosticListener>, IObserver<KeyValuePair<string, object?>>
+    internal sealed class HostCapture : IObserver<DiagnosticListener>, IObserver<KeyValuePair<string, object?>>
     {
         private static readonly AsyncLocal<HostCapture?> Active = new();
         private IHost? _host;
+        private Action<IServiceCollection>? _configure;
 
-        public static async Task<IHost> FromMainAsync(Func<Task> main)
+        /// <param name="configure">Runs on the program's services just before its host is built (e.g. the stand-ins).</param>
+        public static async Task<IHost> FromMainAsync(Func<Task> main, Action<IServiceCollection>? configure = null)
         {
-            var capture = new HostCapture();
+            var capture = new HostCapture { _configure = configure };
             Active.Value = capture;
             using (DiagnosticListener.AllListeners.Subscribe(capture))
                 await Assert.ThrowsAsync<OperationCanceledException>(main);
@@ -181,6 +184,8 @@ public class AgentProgramTests : IDisposable
 
         public void OnNext(KeyValuePair<string, object?> e)
         {
+            if (e.Key == "HostBuilding" && Active.Value == this && _configure is { } configure)
+                ((IHostBuilder)e.Value!).ConfigureServices((_, s) => configure(s));
             if (e.Key != "HostBuilt" || Active.Value != this || _host is not null) return;
             _host = (IHost)e.Value!;
             throw new OperationCanceledException("host captured");

@@ -20,7 +20,7 @@ namespace Syvanex.TeldaBex.Tests;
 /// </summary>
 public class ServerStartTests : IClassFixture<ServerStartTests.Server>
 {
-    public sealed class Server : WebApplicationFactory<Program>
+    public class Server : WebApplicationFactory<Program>
     {
         protected override void ConfigureWebHost(IWebHostBuilder builder)
         {

@@ -549,7 +549,7 @@ public static class AgentEndpoints
 
         // Re-evaluate rules with the heartbeat data filling in FQDN info that enrollment itself doesn't
         // always carry. Manual assignments stay put.
-        if (device.GroupAssignmentMode == GroupAssignmentMode.Auto)
+        if (device.GroupAssignmentMode != GroupAssignmentMode.Manual)
         {
             var allGroups = await groups.GetAllWithRulesAsync(ct);
             var matched = ruleEngine.Evaluate(allGroups, device);
