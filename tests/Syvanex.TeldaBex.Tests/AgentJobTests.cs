@@ -121,8 +121,9 @@ public class AgentJobTests(AgentJobTests.AgentServer server) : IClassFixture<Age
         return await response.Content.ReadFromJsonAsync<JsonElement>();
     }
 
-    static Task<HttpResponseMessage> Heartbeat(HttpClient mtls, Guid id) =>
-        mtls.PostAsJsonAsync($"agent/devices/{id}/heartbeat", new { agentVersion = "1.0.0" });
+    /// <summary>The machine agent's heartbeat reports its name; one relayed for a user (fqdn null) does not.</summary>
+    static Task<HttpResponseMessage> Heartbeat(HttpClient mtls, Guid id, string? fqdn = null) =>
+        mtls.PostAsJsonAsync($"agent/devices/{id}/heartbeat", new { agentVersion = "1.0.0", fqdn });
 
     [Fact]
     public async Task J31_AgentBootstrapHeartbeatEnrolmentAndMtlsRenewal()
@@ -162,7 +163,10 @@ public class AgentJobTests(AgentJobTests.AgentServer server) : IClassFixture<Age
 
         Assert.Equal("j32.corp.example", (await Json(console.GetAsync($"/bff/agents/{id}"))).GetProperty("fqdn").GetString());
         await Json(console.PostAsync($"/bff/agents/{id}/disable", null));
+        // A relayed user heartbeat sees the command but leaves it for the machine agent, which takes it.
         Assert.Equal("Disable", (await Json(Heartbeat(mtls, id))).GetProperty("pendingCommand").GetString());
+        Assert.Equal("Disable", (await Json(Heartbeat(mtls, id, "j32.corp.example"))).GetProperty("pendingCommand").GetString());
+        Assert.Equal("None", (await Json(Heartbeat(mtls, id, "j32.corp.example"))).GetProperty("pendingCommand").GetString());
 
         Assert.True((await console.DeleteAsync($"/bff/agents/{id}")).IsSuccessStatusCode);
         Assert.False((await Heartbeat(mtls, id)).IsSuccessStatusCode);

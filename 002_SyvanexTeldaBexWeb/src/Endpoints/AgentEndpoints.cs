@@ -561,7 +561,9 @@ public static class AgentEndpoints
         }
 
         var commandString = device.PendingCommand != AgentCommand.None ? device.PendingCommand.ToString() : "None";
-        if (device.PendingCommand != AgentCommand.None)
+        // Only the machine agent, which reports its name, consumes the command: a user heartbeat
+        // relayed over the machine's certificate (no fqdn) leaves it for the machine agent.
+        if (device.PendingCommand != AgentCommand.None && !string.IsNullOrWhiteSpace(body.Fqdn))
         {
             device.PendingCommand = AgentCommand.None;
             device.PendingCommandAt = null;
