@@ -168,8 +168,10 @@ public class AgentJobTests(AgentJobTests.AgentServer server) : IClassFixture<Age
         Assert.Equal("Disable", (await Json(Heartbeat(mtls, id, "j32.corp.example"))).GetProperty("pendingCommand").GetString());
         Assert.Equal("None", (await Json(Heartbeat(mtls, id, "j32.corp.example"))).GetProperty("pendingCommand").GetString());
 
+        // Deleting queues the Uninstall; the agent collects it, and is refused after that.
         Assert.True((await console.DeleteAsync($"/bff/agents/{id}")).IsSuccessStatusCode);
-        Assert.False((await Heartbeat(mtls, id)).IsSuccessStatusCode);
+        Assert.Equal("Uninstall", (await Json(Heartbeat(mtls, id, "j32.corp.example"))).GetProperty("pendingCommand").GetString());
+        Assert.Equal(HttpStatusCode.Forbidden, (await Heartbeat(mtls, id, "j32.corp.example")).StatusCode);
     }
 
     [Fact]

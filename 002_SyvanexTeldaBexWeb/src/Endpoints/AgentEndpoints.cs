@@ -179,6 +179,8 @@ public static class AgentEndpoints
             device.IsServerOs     = body.IsServerOs ?? device.IsServerOs;
             device.SiteId         = settingsRecord.SiteId;
             device.IsActive       = true;
+            // A deleted device coming back is a new install: the Uninstall its deletion queued was for the old one.
+            if (device.IsDecommissioned) device.PendingCommand = AgentCommand.None;
             device.IsDecommissioned = false;
             device.DecommissionedAt = null;
             // Same subject, so a device that lost its ownership proof stops carrying the assurance,
@@ -347,6 +349,7 @@ public static class AgentEndpoints
             // Re-registration also brings a device back: heartbeats and renewal key off IsActive and
             // IsDecommissioned, so clearing one without the other still locks the agent out.
             existingDevice.IsActive = true;
+            if (existingDevice.IsDecommissioned) existingDevice.PendingCommand = AgentCommand.None;
             existingDevice.IsDecommissioned = false;
             existingDevice.DecommissionedAt = null;
 
@@ -510,7 +513,8 @@ public static class AgentEndpoints
     {
         var device = await devices.GetByIdAsync(id, ct);
         if (device is null) return Results.NotFound();
-        if (device.IsDecommissioned)
+        // A deleted device's agent still collects the Uninstall its deletion queued; after that it is refused.
+        if (device.IsDecommissioned && device.PendingCommand != AgentCommand.Uninstall)
             return Results.Problem("Device is decommissioned.", statusCode: 403);
 
         // Ownership is established from the certificate the agent authenticated with on the mTLS port,
