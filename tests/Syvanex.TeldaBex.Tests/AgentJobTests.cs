@@ -27,9 +27,17 @@ namespace Syvanex.TeldaBex.Tests;
 /// on the agent port, everything else under /agent with a client certificate on the mTLS port.
 /// </summary>
 [Collection("MacStandIns")]
-public class AgentJobTests(AgentJobTests.AgentServer server) : IClassFixture<AgentJobTests.AgentServer>
+public class AgentJobTests(AgentJobTests.AgentServer server) : IClassFixture<AgentJobTests.AgentServer>, IDisposable
 {
     const string DeviceMachine = "11111111-0000-0000-0000-000000000002";
+
+    // The Mac agent program makes its log folder under /Library.
+    readonly bool _hadLibrary = Directory.Exists("/Library");
+
+    public void Dispose()
+    {
+        if (!_hadLibrary && Directory.Exists("/Library")) Directory.Delete("/Library", recursive: true);
+    }
 
     public sealed class AgentServer : ServerStartTests.Server
     {
@@ -252,7 +260,6 @@ public class AgentJobTests(AgentJobTests.AgentServer server) : IClassFixture<Age
         var (wrapped, site, _) = await server.InstallTokenAsync();
         using var mac = new AgentProgramTests.MacStandIns();
         var dir = Directory.CreateTempSubdirectory("mac-agent-").FullName;
-        var hadLibrary = Directory.Exists("/Library");   // the program's log folder
         Directory.CreateDirectory(Path.GetFullPath(Path.Combine(mac.Keychain(), "../../../etc")));
         mac.File("etc/machine-id", Guid.NewGuid().ToString("N"));
         string[] args =
@@ -285,7 +292,6 @@ public class AgentJobTests(AgentJobTests.AgentServer server) : IClassFixture<Age
         var state = await host.Services.GetRequiredService<IEnrollmentStateStore>().ReadAsync(default);
         Assert.Equal(EnrollmentLifecycle.Issued, state!.Lifecycle);
         Assert.Equal(1, (await Json(console.GetAsync($"/bff/agents/{id}"))).GetProperty("activeCertCount").GetInt32());
-        if (!hadLibrary) Directory.Delete("/Library", recursive: true);
     }
 
     // ── Background jobs, one tick each on the server's database ────────────────
