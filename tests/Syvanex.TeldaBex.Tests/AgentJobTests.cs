@@ -3,7 +3,6 @@ extern alias mac;
 using System.IO.Compression;
 using System.Net;
 using System.Net.Http.Json;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
@@ -46,13 +45,6 @@ public class AgentJobTests(AgentJobTests.AgentServer server) : IClassFixture<Age
         HttpClient? _console;
 
         public AgentServer() => UseKestrel();
-
-        static int FreePort()
-        {
-            using var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            return ((IPEndPoint)l.LocalEndpoint).Port;
-        }
 
         protected override void ConfigureWebHost(IWebHostBuilder builder)
         {

@@ -422,13 +422,6 @@ public class DeploymentJobTests : IClassFixture<DeploymentJobTests.KestrelServer
         return JsonDocument.Parse(body).RootElement;
     }
 
-    static int FreePort()
-    {
-        using var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        return ((IPEndPoint)l.LocalEndpoint).Port;
-    }
-
     static Process Run(string file, string args) =>
         Process.Start(new ProcessStartInfo(file, args) { RedirectStandardOutput = true, RedirectStandardError = true })!;
 

@@ -324,15 +324,6 @@ public class OpsJobTests : IClassFixture<OpsJobTests.Server>
         Assert.Contains("Ops.SyslogProbe", Encoding.UTF8.GetString(datagram.Buffer));
     }
 
-    static int FreePort()
-    {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        return port;
-    }
-
     // A minimal SMTP server for one message: it answers each command and returns the DATA text.
     static async Task<string> SmtpOneMessageAsync(TcpListener listener)
     {
