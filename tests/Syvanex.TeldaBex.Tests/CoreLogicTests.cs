@@ -184,27 +184,8 @@ public class CoreLogicTests
     {
         // Pebble (Debian package) is the ACME CA; its HTTP-01 validations come back to this test's
         // listener on loopback.
-        var dir = Directory.CreateTempSubdirectory().FullName;
-        using (var tlsKey = ECDsa.Create(ECCurve.NamedCurves.nistP256))
-        {
-            var tlsRequest = new CertificateRequest("CN=localhost", tlsKey, HashAlgorithmName.SHA256);
-            var names = new SubjectAlternativeNameBuilder();
-            names.AddIpAddress(IPAddress.Loopback);
-            tlsRequest.CertificateExtensions.Add(names.Build());
-            using var tls = tlsRequest.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(1));
-            File.WriteAllText(Path.Combine(dir, "cert.pem"), tls.ExportCertificatePem());
-            File.WriteAllText(Path.Combine(dir, "key.pem"), tlsKey.ExportPkcs8PrivateKeyPem());
-        }
-        int apiPort = FreePort(), httpPort = FreePort();
-        File.WriteAllText(Path.Combine(dir, "pebble.json"), $$$"""
-            {"pebble":{"listenAddress":"127.0.0.1:{{{apiPort}}}","managementListenAddress":"127.0.0.1:{{{FreePort()}}}",
-             "certificate":"{{{dir}}}/cert.pem","privateKey":"{{{dir}}}/key.pem","httpPort":{{{httpPort}}},"tlsPort":{{{FreePort()}}},
-             "ocspResponderURL":"","externalAccountBindingRequired":false}}
-            """);
-        var start = new System.Diagnostics.ProcessStartInfo("pebble", $"-config {dir}/pebble.json") { RedirectStandardOutput = true, RedirectStandardError = true };
-        start.Environment["PEBBLE_VA_NOSLEEP"] = "1";
-        start.Environment["PEBBLE_WFE_NONCEREJECT"] = "0";
-        using var pebble = System.Diagnostics.Process.Start(start)!;
+        var httpPort = FreePort();
+        var pebble = Pebble.Start(httpPort);
         try
         {
             var orders = new List<AcmeOrder>();
@@ -235,7 +216,7 @@ public class CoreLogicTests
                 Fake<IAcmeAccountRepository>.With(), Fake<IDnsProviderRepository>.With(), Fake<IFieldEncryptor>.With(),
                 new Syvanex.TeldaBex.Core.Services.Dns.DnsProviderFactory(httpFactory, NullLoggerFactory.Instance),
                 protection, httpFactory, NullLogger<AcmeService>.Instance);
-            var account = new AcmeAccount { Name = "test", ContactEmail = "ops@corp.test", DirectoryUrl = $"https://127.0.0.1:{apiPort}/dir" };
+            var account = new AcmeAccount { Name = "test", ContactEmail = "ops@corp.test", DirectoryUrl = pebble.DirectoryUrl };
             for (var i = 0; i < 50 && account.AccountUrl is null; i++)
             {
                 try { await acme.RegisterAccountAsync(account, acceptTos: true); }
@@ -261,7 +242,7 @@ public class CoreLogicTests
         }
         finally
         {
-            pebble.Kill();
+            pebble.Dispose();
         }
     }
 

@@ -1,6 +1,9 @@
 global using static Syvanex.TeldaBex.Tests.Loopback;
+using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 
 namespace Syvanex.TeldaBex.Tests;
 
@@ -13,4 +16,51 @@ static class Loopback
         l.Start();
         return ((IPEndPoint)l.LocalEndpoint).Port;
     }
+}
+
+/// <summary>Pebble (Debian package) as the ACME CA; its VA validates HTTP-01 on the given port.</summary>
+sealed class Pebble : IDisposable
+{
+    readonly Process _process;
+    public readonly string DirectoryUrl;
+
+    Pebble(Process process, int apiPort) => (_process, DirectoryUrl) = (process, $"https://127.0.0.1:{apiPort}/dir");
+
+    public static Pebble Start(int httpPort)
+    {
+        var dir = Directory.CreateTempSubdirectory().FullName;
+        using (var key = ECDsa.Create(ECCurve.NamedCurves.nistP256))
+        {
+            var request = new CertificateRequest("CN=localhost", key, HashAlgorithmName.SHA256);
+            var names = new SubjectAlternativeNameBuilder();
+            names.AddIpAddress(IPAddress.Loopback);
+            request.CertificateExtensions.Add(names.Build());
+            using var tls = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(1));
+            File.WriteAllText(Path.Combine(dir, "cert.pem"), tls.ExportCertificatePem());
+            File.WriteAllText(Path.Combine(dir, "key.pem"), key.ExportPkcs8PrivateKeyPem());
+        }
+        var apiPort = FreePort();
+        File.WriteAllText(Path.Combine(dir, "pebble.json"), $$$"""
+            {"pebble":{"listenAddress":"127.0.0.1:{{{apiPort}}}","managementListenAddress":"127.0.0.1:{{{FreePort()}}}",
+             "certificate":"{{{dir}}}/cert.pem","privateKey":"{{{dir}}}/key.pem","httpPort":{{{httpPort}}},"tlsPort":{{{FreePort()}}},
+             "ocspResponderURL":"","externalAccountBindingRequired":false}}
+            """);
+        var start = new ProcessStartInfo("pebble", $"-config {dir}/pebble.json") { RedirectStandardOutput = true, RedirectStandardError = true };
+        start.Environment["PEBBLE_VA_NOSLEEP"] = "1";
+        start.Environment["PEBBLE_WFE_NONCEREJECT"] = "0";
+        return new Pebble(Process.Start(start)!, apiPort);
+    }
+
+    // Pebble takes a moment to listen: the first call is retried while the CA is unreachable (502).
+    public async Task<HttpResponseMessage> RetryAsync(Func<Task<HttpResponseMessage>> call)
+    {
+        for (var i = 0; ; i++)
+        {
+            var response = await call();
+            if (response.StatusCode != HttpStatusCode.BadGateway || i == 50) return response;
+            await Task.Delay(100);
+        }
+    }
+
+    public void Dispose() => _process.Kill();
 }
