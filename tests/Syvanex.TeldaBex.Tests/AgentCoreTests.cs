@@ -1,6 +1,5 @@
 using System.IO.Pipes;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using Microsoft.Extensions.Logging.Abstractions;
 using Syvanex.TeldaBex.Agent.Core.Http;
@@ -114,10 +113,7 @@ public class AgentCoreTests
 
         public StubServer(Func<HttpListenerRequest, (int Status, string Body)> handler)
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            var port = FreePort();
             _base = new Uri($"http://127.0.0.1:{port}/");
             _listener.Prefixes.Add(_base.ToString());
             _listener.Start();

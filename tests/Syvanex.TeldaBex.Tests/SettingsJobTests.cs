@@ -172,7 +172,7 @@ public class SettingsJobTests : IClassFixture<ServerStartTests.Server>
     [Fact]
     public async Task J50_WebhookSettingsAndTest()
     {
-        var port = FreeTcpPort();
+        var port = FreePort();
         using var listener = new HttpListener();
         listener.Prefixes.Add($"http://127.0.0.1:{port}/hook/");
         listener.Start();
@@ -238,13 +238,6 @@ public class SettingsJobTests : IClassFixture<ServerStartTests.Server>
         Assert.Equal(HttpStatusCode.OK, bundle.StatusCode);
         using var zip = new System.IO.Compression.ZipArchive(await bundle.Content.ReadAsStreamAsync());
         Assert.NotEmpty(zip.Entries);
-    }
-
-    internal static int FreeTcpPort()
-    {
-        using var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        return ((IPEndPoint)l.LocalEndpoint).Port;
     }
 }
 
@@ -371,7 +364,7 @@ public class AdDomainJobTests : IClassFixture<ServerStartTests.Server>, IClassFi
     {
         readonly string _dir = Directory.CreateTempSubdirectory("teldabex-slapd-").FullName;
         readonly System.Diagnostics.Process _process;
-        public int Port { get; } = SettingsJobTests.FreeTcpPort();
+        public int Port { get; } = FreePort();
 
         public Slapd()
         {

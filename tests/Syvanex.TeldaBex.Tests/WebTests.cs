@@ -21,10 +21,7 @@ public class WebTests
     {
         var root = AppContext.BaseDirectory;
         while (!File.Exists(Path.Combine(root, "stubs/licence-server/server.py"))) root = Path.GetDirectoryName(root)!;
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
+        var port = FreePort();
         using var stub = Process.Start("python3", $"{Path.Combine(root, "stubs/licence-server/server.py")} {port}");
         try
         {
