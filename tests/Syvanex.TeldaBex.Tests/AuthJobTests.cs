@@ -541,33 +541,13 @@ public class AuthJobTests : IClassFixture<AuthJobTests.AuthServer>
     sealed class SmtpListener : IDisposable
     {
         readonly TcpListener _listener = new(IPAddress.Loopback, 0);
-        readonly TaskCompletionSource<string> _message = new();
         public int Port => ((IPEndPoint)_listener.LocalEndpoint).Port;
-        public Task<string> Message => _message.Task;
+        public Task<string> Message { get; }
 
         public SmtpListener()
         {
             _listener.Start();
-            _ = Task.Run(async () =>
-            {
-                using var client = await _listener.AcceptTcpClientAsync();
-                using var stream = client.GetStream();
-                using var reader = new StreamReader(stream);
-                var writer = new StreamWriter(stream) { AutoFlush = true, NewLine = "\r\n" };
-                var text = new StringBuilder();
-                await writer.WriteLineAsync("220 localhost ESMTP");
-                var data = false;
-                while (await reader.ReadLineAsync() is { } line)
-                {
-                    text.AppendLine(line);
-                    if (data) { if (line == ".") { data = false; await writer.WriteLineAsync("250 queued"); } continue; }
-                    var verb = line.Split(' ')[0].ToUpperInvariant();
-                    if (verb == "DATA") { data = true; await writer.WriteLineAsync("354 go on"); }
-                    else if (verb == "QUIT") { await writer.WriteLineAsync("221 bye"); break; }
-                    else await writer.WriteLineAsync(verb == "EHLO" ? "250 localhost" : "250 ok");
-                }
-                _message.TrySetResult(text.ToString());
-            });
+            Message = ServeOneSmtpSessionAsync(_listener);
         }
 
         public void Dispose() => _listener.Stop();

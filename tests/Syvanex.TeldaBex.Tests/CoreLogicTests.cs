@@ -96,7 +96,7 @@ public class CoreLogicTests
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
-        var received = ReceiveOneMailAsync(listener);
+        var received = ServeOneSmtpSessionAsync(listener);
         var settings = new MailSettings
         {
             Provider = MailProvider.Smtp, SmtpHost = "127.0.0.1", SmtpPort = ((IPEndPoint)listener.LocalEndpoint).Port,
@@ -109,9 +109,9 @@ public class CoreLogicTests
         var result = await sender!.SendAsync("ops@corp.test", "Expiry warning", "plain", "<p>html</p>");
 
         Assert.True(result.Success, result.ErrorMessage);
-        var (rcpt, data) = await received;
-        Assert.Contains("ops@corp.test", rcpt);
-        Assert.Contains("Subject: Expiry warning", data);
+        var session = await received;
+        Assert.Contains("RCPT TO:<ops@corp.test>", session);
+        Assert.Contains("Subject: Expiry warning", session);
         Assert.Null(factory.Create(new MailSettings(), out reason));
         listener.Stop();
     }
@@ -244,33 +244,6 @@ public class CoreLogicTests
         {
             pebble.Dispose();
         }
-    }
-
-    private static async Task<(string Rcpt, string Data)> ReceiveOneMailAsync(TcpListener listener)
-    {
-        using var client = await listener.AcceptTcpClientAsync();
-        using var stream = client.GetStream();
-        using var reader = new StreamReader(stream, Encoding.ASCII);
-        using var writer = new StreamWriter(stream, Encoding.ASCII) { NewLine = "\r\n", AutoFlush = true };
-        string rcpt = "", data = "";
-        await writer.WriteLineAsync("220 localhost ESMTP");
-        while (await reader.ReadLineAsync() is { } line)
-        {
-            var verb = line.Split(' ')[0].ToUpperInvariant();
-            if (verb == "DATA")
-            {
-                await writer.WriteLineAsync("354 go ahead");
-                var sb = new StringBuilder();
-                while (await reader.ReadLineAsync() is { } l && l != ".") sb.AppendLine(l);
-                data = sb.ToString();
-                await writer.WriteLineAsync("250 queued");
-                continue;
-            }
-            if (verb == "RCPT") rcpt = line;
-            await writer.WriteLineAsync(verb switch { "EHLO" => "250 localhost", "QUIT" => "221 bye", _ => "250 ok" });
-            if (verb == "QUIT") break;
-        }
-        return (rcpt, data);
     }
 }
 

@@ -4,6 +4,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
+using System.Text;
 
 namespace Syvanex.TeldaBex.Tests;
 
@@ -15,6 +16,31 @@ static class Loopback
         using var l = new TcpListener(IPAddress.Loopback, 0);
         l.Start();
         return ((IPEndPoint)l.LocalEndpoint).Port;
+    }
+
+    // A minimal SMTP server: answers one session and returns everything the client sent.
+    public static async Task<string> ServeOneSmtpSessionAsync(TcpListener listener)
+    {
+        using var tcp = await listener.AcceptTcpClientAsync();
+        using var stream = tcp.GetStream();
+        var reader = new StreamReader(stream, Encoding.ASCII);
+        var writer = new StreamWriter(stream, Encoding.ASCII) { AutoFlush = true, NewLine = "\r\n" };
+        var log = new StringBuilder();
+        await writer.WriteLineAsync("220 localhost ESMTP");
+        while (await reader.ReadLineAsync() is { } line)
+        {
+            log.AppendLine(line);
+            var verb = line.Split(' ')[0].ToUpperInvariant();
+            if (verb == "DATA")
+            {
+                await writer.WriteLineAsync("354 go ahead");
+                while (await reader.ReadLineAsync() is { } data && data != ".") log.AppendLine(data);
+                await writer.WriteLineAsync("250 queued");
+            }
+            else if (verb == "QUIT") { await writer.WriteLineAsync("221 bye"); break; }
+            else await writer.WriteLineAsync(verb == "EHLO" ? "250 localhost" : "250 ok");
+        }
+        return log.ToString();
     }
 }
 

@@ -263,7 +263,7 @@ public class OpsJobTests : IClassFixture<OpsJobTests.Server>
     {
         using var smtp = new TcpListener(IPAddress.Loopback, 0);
         smtp.Start();
-        var mails = SmtpOneMessageAsync(smtp);
+        var mails = ServeOneSmtpSessionAsync(smtp);
         using var hook = new HttpListener();
         var hookPort = FreePort();
         hook.Prefixes.Add($"http://127.0.0.1:{hookPort}/");
@@ -322,31 +322,6 @@ public class OpsJobTests : IClassFixture<OpsJobTests.Server>
 
         var datagram = await udp.ReceiveAsync().WaitAsync(TimeSpan.FromSeconds(10));
         Assert.Contains("Ops.SyslogProbe", Encoding.UTF8.GetString(datagram.Buffer));
-    }
-
-    // A minimal SMTP server for one message: it answers each command and returns the DATA text.
-    static async Task<string> SmtpOneMessageAsync(TcpListener listener)
-    {
-        using var socket = await listener.AcceptTcpClientAsync();
-        var stream = socket.GetStream();
-        var reader = new StreamReader(stream, Encoding.ASCII);
-        var writer = new StreamWriter(stream, Encoding.ASCII) { AutoFlush = true, NewLine = "\r\n" };
-        await writer.WriteLineAsync("220 localhost ESMTP");
-        var data = new StringBuilder();
-        while (await reader.ReadLineAsync() is { } line)
-        {
-            var verb = line.Split(' ')[0].ToUpperInvariant();
-            if (verb is "EHLO" or "HELO") await writer.WriteLineAsync("250 localhost");
-            else if (verb == "DATA")
-            {
-                await writer.WriteLineAsync("354 go ahead");
-                while (await reader.ReadLineAsync() is { } body && body != ".") data.AppendLine(body);
-                await writer.WriteLineAsync("250 queued");
-            }
-            else if (verb == "QUIT") { await writer.WriteLineAsync("221 bye"); break; }
-            else await writer.WriteLineAsync("250 ok");
-        }
-        return data.ToString();
     }
 
     static async Task<string> HookOneAsync(HttpListener listener)
