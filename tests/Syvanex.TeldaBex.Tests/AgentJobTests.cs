@@ -74,8 +74,7 @@ public class AgentJobTests(AgentJobTests.AgentServer server) : IClassFixture<Age
             if (_console is not null) return _console;
             StartServer();
             var c = Client(HttpsPort);
-            await c.PostAsJsonAsync("/auth/login", new { username = "admin", password = "TeldaBex-Change-Me!" });
-            (await c.PostAsJsonAsync("/auth/change-password", new { currentPassword = "TeldaBex-Change-Me!", newPassword = "Agent-Test-Passw0rd!" })).EnsureSuccessStatusCode();
+            await FirstSignInAsync(c, "Agent-Test-Passw0rd!");
             (await c.PutAsJsonAsync("/bff/settings/", new { serverUrl = "127.0.0.1" })).EnsureSuccessStatusCode();
             (await c.PostAsJsonAsync("/bff/cas/root", new { commonName = "Agent Test Root" })).EnsureSuccessStatusCode();
             (await c.PutAsJsonAsync($"/api/v2/templates/{DeviceMachine}", new { isActive = true })).EnsureSuccessStatusCode();

@@ -84,8 +84,7 @@ public class AuthJobTests : IClassFixture<AuthJobTests.AuthServer>
         var c = Client();
         if (!_server.AdminReady)
         {
-            await Login(c, "admin", "TeldaBex-Change-Me!");
-            await c.PostAsJsonAsync("/auth/change-password", new { currentPassword = "TeldaBex-Change-Me!", newPassword = Pw });
+            await ServerStartTests.Server.FirstSignInAsync(c, Pw);
             _server.AdminReady = true;
         }
         Assert.Equal(HttpStatusCode.OK, (await Login(c, "admin", Pw)).StatusCode);

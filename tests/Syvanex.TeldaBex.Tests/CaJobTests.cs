@@ -34,8 +34,7 @@ public sealed class CaServer : IAsyncLifetime
         App = new ServerStartTests.Server().WithWebHostBuilder(b =>
             b.UseSetting("TeldaBex:Background:CrlPublisher:OutputDirectory", CrlDirectory));
         Admin = App.CreateClient(new WebApplicationFactoryClientOptions { BaseAddress = new Uri("https://localhost") });
-        await Admin.PostAsJsonAsync("/auth/login", new { username = "admin", password = "TeldaBex-Change-Me!" });
-        await Admin.PostAsJsonAsync("/auth/change-password", new { currentPassword = "TeldaBex-Change-Me!", newPassword = "Ca-Test-Passw0rd!" });
+        await ServerStartTests.Server.FirstSignInAsync(Admin, "Ca-Test-Passw0rd!");
         await using (var scope = App.Services.CreateAsyncScope())
         {
             var settings = scope.ServiceProvider.GetRequiredService<ISystemSettingsRepository>();

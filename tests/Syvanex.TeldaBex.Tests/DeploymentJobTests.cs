@@ -58,10 +58,7 @@ public class DeploymentJobTests : IClassFixture<DeploymentJobTests.KestrelServer
             {
                 BaseAddress = new Uri($"https://127.0.0.1:{HttpsPort}"),
             };
-            await client.PostAsJsonAsync("/auth/login", new { username = "admin", password = "TeldaBex-Change-Me!" });
-            var change = await client.PostAsJsonAsync("/auth/change-password",
-                new { currentPassword = "TeldaBex-Change-Me!", newPassword = "Deploy-Test-Passw0rd!" });
-            Assert.Equal(HttpStatusCode.OK, change.StatusCode);
+            await FirstSignInAsync(client, "Deploy-Test-Passw0rd!");
             return client;
         }
     }

@@ -65,10 +65,7 @@ public class OpsJobTests : IClassFixture<OpsJobTests.Server>
     {
         if (_fixture.Admin is not null) return _fixture.Admin;
         var client = _server.CreateClient(new WebApplicationFactoryClientOptions { BaseAddress = new Uri("https://localhost") });
-        await client.PostAsJsonAsync("/auth/login", new { username = "admin", password = "TeldaBex-Change-Me!" });
-        var change = await client.PostAsJsonAsync("/auth/change-password",
-            new { currentPassword = "TeldaBex-Change-Me!", newPassword = "Ops-Test-Passw0rd!" });
-        Assert.Equal(HttpStatusCode.OK, change.StatusCode);
+        await ServerStartTests.Server.FirstSignInAsync(client, "Ops-Test-Passw0rd!");
         return _fixture.Admin = client;
     }
 

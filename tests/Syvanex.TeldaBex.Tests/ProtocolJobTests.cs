@@ -51,9 +51,7 @@ public class ProtocolJobTests : IClassFixture<ServerStartTests.Server>
     async Task<HttpClient> SignInAdminAsync()
     {
         var client = NewClient();
-        await client.PostAsJsonAsync("/auth/login", new { username = "admin", password = "TeldaBex-Change-Me!" });
-        (await client.PostAsJsonAsync("/auth/change-password",
-            new { currentPassword = "TeldaBex-Change-Me!", newPassword = AdminPassword })).EnsureSuccessStatusCode();
+        await ServerStartTests.Server.FirstSignInAsync(client, AdminPassword);
         return client;
     }
 

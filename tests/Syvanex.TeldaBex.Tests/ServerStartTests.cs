@@ -42,6 +42,14 @@ public class ServerStartTests : IClassFixture<ServerStartTests.Server>
             // The Negotiate handler needs the per-connection items Kestrel has and the test server lacks.
             builder.ConfigureServices(s => s.AddSingleton<IStartupFilter, ConnectionItems>());
         }
+
+        /// <summary>The built-in admin's first sign-in: the default password, changed to <paramref name="newPassword"/>.</summary>
+        public static async Task FirstSignInAsync(HttpClient client, string newPassword)
+        {
+            await client.PostAsJsonAsync("/auth/login", new { username = "admin", password = "TeldaBex-Change-Me!" });
+            var change = await client.PostAsJsonAsync("/auth/change-password", new { currentPassword = "TeldaBex-Change-Me!", newPassword });
+            Assert.Equal(HttpStatusCode.OK, change.StatusCode);
+        }
     }
 
     sealed class ConnectionItems : IStartupFilter, IConnectionItemsFeature

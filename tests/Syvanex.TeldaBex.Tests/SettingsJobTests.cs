@@ -34,9 +34,7 @@ public class SettingsJobTests : IClassFixture<ServerStartTests.Server>
     internal static async Task<HttpClient> SignInAdminAsync(WebApplicationFactory<Program> app)
     {
         var client = app.CreateClient(new WebApplicationFactoryClientOptions { BaseAddress = new Uri("https://localhost") });
-        await client.PostAsJsonAsync("/auth/login", new { username = "admin", password = "TeldaBex-Change-Me!" });
-        (await client.PostAsJsonAsync("/auth/change-password",
-            new { currentPassword = "TeldaBex-Change-Me!", newPassword = "Settings-Test-Passw0rd!" })).EnsureSuccessStatusCode();
+        await ServerStartTests.Server.FirstSignInAsync(client, "Settings-Test-Passw0rd!");
         return client;
     }
 
