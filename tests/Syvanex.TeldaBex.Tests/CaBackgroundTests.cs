@@ -1,5 +1,4 @@
 using System.Net.Http.Json;
-using System.Text.Json;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Syvanex.TeldaBex.Core.Abstractions;
@@ -34,7 +33,7 @@ public class CaBackgroundTests : IAsyncLifetime
     }
 
     /// <summary>A short-lived WebServer-like template: certificates from it are due at once.</summary>
-    async Task<Guid> ShortTemplateAsync() => (await CaServer.Json(await _ca.Admin.PostAsJsonAsync("/api/v2/templates", new
+    async Task<Guid> ShortTemplateAsync() => (await Json(await _ca.Admin.PostAsJsonAsync("/api/v2/templates", new
     {
         name = "Short", validityDays = 5, minimumKeySizeBits = 2048, extendedKeyUsageOids = new[] { "1.3.6.1.5.5.7.3.1" },
         allowedSanTypes = new[] { "DnsName" }, renewalThresholdDays = 30, validityWarningThresholdDays = 14, availableSelfService = true,
@@ -57,7 +56,7 @@ public class CaBackgroundTests : IAsyncLifetime
     public async Task RenewalCheck_raises_an_expiry_alert_for_a_certificate_near_its_end()
     {
         var template = await ShortTemplateAsync();
-        await CaServer.Json(await _ca.Admin.PostAsJsonAsync("/bff/certificates/sign-csr",
+        await Json(await _ca.Admin.PostAsJsonAsync("/bff/certificates/sign-csr",
             new { csrPem = CaServer.Csr("soon.test.local", "soon.test.local"), templateId = template, issuingCaId = _ca.RootId }));
         await TickAsync(Service<RenewalCheckService>());
         var alerts = await In(sp => sp.GetRequiredService<INotificationRepository>().GetAllAsync(false, 0, 50));
@@ -67,7 +66,7 @@ public class CaBackgroundTests : IAsyncLifetime
     [Fact]
     public async Task CaExpiryWarning_alerts_on_a_ca_inside_the_window()
     {
-        await CaServer.Json(await _ca.Admin.PostAsJsonAsync($"/bff/cas/{_ca.RootId}/intermediate",
+        await Json(await _ca.Admin.PostAsJsonAsync($"/bff/cas/{_ca.RootId}/intermediate",
             new { commonName = "One Year", keyAlgorithm = "EcdsaP256", validityYears = 1 }));
         await TickAsync(Service<CaExpiryWarningService>());
         var alerts = await In(sp => sp.GetRequiredService<INotificationRepository>().GetAllAsync(false, 0, 50));
@@ -77,13 +76,13 @@ public class CaBackgroundTests : IAsyncLifetime
     [Fact]
     public async Task PrivateCertRenewal_renews_an_auto_renew_certificate_that_is_due()
     {
-        var created = await CaServer.Json(await _ca.Admin.PostAsJsonAsync("/bff/private-certs", new
+        var created = await Json(await _ca.Admin.PostAsJsonAsync("/bff/private-certs", new
         {
             name = "due", templateId = await ShortTemplateAsync(), commonName = "due.test.local",
             subjectAlternativeNames = new[] { "due.test.local" }, overrideCaId = _ca.RootId, autoRenew = true,
         }));
         await TickAsync(Service<PrivateCertRenewalService>());
-        var after = await CaServer.Json(await _ca.Admin.GetAsync($"/bff/private-certs/{created.GetProperty("id").GetGuid()}"));
+        var after = await Json(await _ca.Admin.GetAsync($"/bff/private-certs/{created.GetProperty("id").GetGuid()}"));
         Assert.NotEqual(created.GetProperty("serialNumber").GetString(), after.GetProperty("serialNumber").GetString());
     }
 
@@ -112,9 +111,9 @@ public class CaBackgroundTests : IAsyncLifetime
     {
         var template = await ShortTemplateAsync();
         foreach (var (name, action, priority, pattern) in new[] { ("block", "AutoReject", 1, @"^CN=.*\.blocked\.test$"), ("allow", "AutoApprove", 10, ".*") })
-            await CaServer.Json(await _ca.Admin.PostAsJsonAsync("/api/v2/approval-rules",
+            await Json(await _ca.Admin.PostAsJsonAsync("/api/v2/approval-rules",
                 new { name, templateId = template, subjectPattern = pattern, action, priority }));
-        async Task<Guid> Submit(string cn) => (await CaServer.Json(await _ca.Admin.PostAsJsonAsync("/bff/portal/enroll",
+        async Task<Guid> Submit(string cn) => (await Json(await _ca.Admin.PostAsJsonAsync("/bff/portal/enroll",
             new { templateId = template, csrPem = CaServer.Csr(cn, cn) }))).GetProperty("id").GetGuid();
         var blocked = await Submit("a.blocked.test");
         var allowed = await Submit("b.test.local");

@@ -57,13 +57,6 @@ public sealed class CaServer : IAsyncLifetime
         NpgsqlConnection.ClearPool(new NpgsqlConnection(database));
     }
 
-    public static async Task<JsonElement> Json(HttpResponseMessage response)
-    {
-        var text = await response.Content.ReadAsStringAsync();
-        Assert.True(response.IsSuccessStatusCode, $"{(int)response.StatusCode} {response.RequestMessage?.RequestUri}: {text}");
-        return JsonDocument.Parse(text).RootElement.Clone();
-    }
-
     public async Task<JsonElement> TemplateJson(string name) =>
         (await Json(await Admin.GetAsync("/api/v2/templates"))).EnumerateArray().Single(t => t.GetProperty("name").GetString() == name);
 
@@ -108,8 +101,6 @@ public class CaJobTests : IClassFixture<CaServer>
     HttpClient Admin => _ca.Admin;
 
     public CaJobTests(CaServer ca) => _ca = ca;
-
-    static Task<JsonElement> Json(HttpResponseMessage response) => CaServer.Json(response);
 
     [Fact]
     public async Task J11_ManageCaHierarchy()

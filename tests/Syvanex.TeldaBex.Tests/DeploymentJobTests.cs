@@ -412,13 +412,6 @@ public class DeploymentJobTests : IClassFixture<DeploymentJobTests.KestrelServer
         return pub.Id;
     }
 
-    static async Task<JsonElement> Json(HttpResponseMessage response)
-    {
-        var body = await response.Content.ReadAsStringAsync();
-        Assert.True(response.IsSuccessStatusCode, $"{(int)response.StatusCode} {body}");
-        return JsonDocument.Parse(body).RootElement;
-    }
-
     static Process Run(string file, string args) =>
         Process.Start(new ProcessStartInfo(file, args) { RedirectStandardOutput = true, RedirectStandardError = true })!;
 

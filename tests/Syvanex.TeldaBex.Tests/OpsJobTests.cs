@@ -4,7 +4,6 @@ using System.Net.Http.Json;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
-using System.Text.Json;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
@@ -69,25 +68,19 @@ public class OpsJobTests : IClassFixture<OpsJobTests.Server>
         return _fixture.Admin = client;
     }
 
-    static async Task<JsonElement> JsonAsync(HttpResponseMessage response)
-    {
-        Assert.True(response.IsSuccessStatusCode, $"{(int)response.StatusCode}: {await response.Content.ReadAsStringAsync()}");
-        return await response.Content.ReadFromJsonAsync<JsonElement>();
-    }
-
     [Fact]
     public async Task J54_ManageLicence()
     {
         var client = await AdminAsync();
 
-        var status = await JsonAsync(await client.GetAsync("/bff/license"));
+        var status = await Json(await client.GetAsync("/bff/license"));
         Assert.Equal("Free", status.GetProperty("tier").GetString());
         Assert.False(status.GetProperty("scepEnabled").GetBoolean());
 
-        var saved = await JsonAsync(await client.PutAsJsonAsync("/bff/license/settings",
+        var saved = await Json(await client.PutAsJsonAsync("/bff/license/settings",
             new { enabled = true, allowUntrustedTls = false, heartbeatIntervalHours = 6 }));
         Assert.Equal(6, saved.GetProperty("heartbeatIntervalHours").GetInt32());
-        Assert.Equal(6, (await JsonAsync(await client.GetAsync("/bff/license/settings"))).GetProperty("heartbeatIntervalHours").GetInt32());
+        Assert.Equal(6, (await Json(await client.GetAsync("/bff/license/settings"))).GetProperty("heartbeatIntervalHours").GetInt32());
 
         // No licence installed: sync is refused before any call to the licence server.
         Assert.Equal(HttpStatusCode.BadRequest, (await client.PostAsync("/bff/license/sync", null)).StatusCode);
@@ -95,8 +88,8 @@ public class OpsJobTests : IClassFixture<OpsJobTests.Server>
         // No key is valid: the install is refused, nothing is stored and the tier stays Free.
         var install = await client.PostAsJsonAsync("/bff/license", new { licenseKey = "eyJhbGciOiJSUzI1NiJ9.eyJ0aWVyIjoiUHJvIn0.c2ln" });
         Assert.False(install.IsSuccessStatusCode);
-        Assert.Equal(0, (await JsonAsync(await client.GetAsync("/bff/license/history"))).GetArrayLength());
-        Assert.Equal("Free", (await JsonAsync(await client.GetAsync("/bff/license"))).GetProperty("tier").GetString());
+        Assert.Equal(0, (await Json(await client.GetAsync("/bff/license/history"))).GetArrayLength());
+        Assert.Equal("Free", (await Json(await client.GetAsync("/bff/license"))).GetProperty("tier").GetString());
 
         Assert.Equal(HttpStatusCode.OK, (await client.DeleteAsync("/bff/license")).StatusCode);
     }
@@ -106,12 +99,12 @@ public class OpsJobTests : IClassFixture<OpsJobTests.Server>
     {
         var client = await AdminAsync();
 
-        var eula = await JsonAsync(await client.GetAsync("/bff/eula"));
+        var eula = await Json(await client.GetAsync("/bff/eula"));
         Assert.Equal("1.4", eula.GetProperty("version").GetString());
         Assert.StartsWith("# End-User Licence Agreement", eula.GetProperty("text").GetString());
 
         Assert.Equal(HttpStatusCode.Conflict, (await client.PostAsJsonAsync("/bff/eula/accept", new { version = "1.3" })).StatusCode);
-        await JsonAsync(await client.PostAsJsonAsync("/bff/eula/accept", new { version = "1.4" }));
+        await Json(await client.PostAsJsonAsync("/bff/eula/accept", new { version = "1.4" }));
 
         using var scope = _server.Services.CreateScope();
         var settings = await scope.ServiceProvider.GetRequiredService<ISystemSettingsRepository>().GetAsync();

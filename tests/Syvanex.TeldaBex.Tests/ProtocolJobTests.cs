@@ -2,7 +2,6 @@ using System.Net;
 using System.Net.Http.Json;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
-using System.Text.Json;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
@@ -53,12 +52,6 @@ public class ProtocolJobTests : IClassFixture<ServerStartTests.Server>
         var client = NewClient();
         await ServerStartTests.Server.FirstSignInAsync(client, AdminPassword);
         return client;
-    }
-
-    static async Task<JsonElement> Json(HttpResponseMessage r)
-    {
-        Assert.True(r.IsSuccessStatusCode, $"{(int)r.StatusCode}: {await r.Content.ReadAsStringAsync()}");
-        return await r.Content.ReadFromJsonAsync<JsonElement>();
     }
 
     static string NewCsrPem(string subject)

@@ -40,12 +40,6 @@ public class SettingsJobTests : IClassFixture<ServerStartTests.Server>
 
     async Task<HttpClient> Admin() => _admin ??= await SignInAdminAsync(_server);
 
-    static async Task<JsonElement> Json(HttpResponseMessage r)
-    {
-        Assert.True(r.IsSuccessStatusCode, $"{(int)r.StatusCode}: {await r.Content.ReadAsStringAsync()}");
-        return await r.Content.ReadFromJsonAsync<JsonElement>();
-    }
-
     [Fact]
     public async Task J08_ManageSsoProviders()
     {

@@ -1,16 +1,25 @@
-global using static Syvanex.TeldaBex.Tests.Loopback;
+global using static Syvanex.TeldaBex.Tests.Shared;
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
+using System.Text.Json;
 
 namespace Syvanex.TeldaBex.Tests;
 
-/// <summary>Loopback helpers the test classes share.</summary>
-static class Loopback
+/// <summary>Helpers the test classes share.</summary>
+static class Shared
 {
+    /// <summary>The JSON body of a response that must have succeeded.</summary>
+    public static async Task<JsonElement> Json(HttpResponseMessage response)
+    {
+        var text = await response.Content.ReadAsStringAsync();
+        Assert.True(response.IsSuccessStatusCode, $"{(int)response.StatusCode} {response.RequestMessage?.RequestUri}: {text}");
+        return JsonDocument.Parse(text).RootElement.Clone();
+    }
+
     public static int FreePort()
     {
         using var l = new TcpListener(IPAddress.Loopback, 0);
