@@ -128,12 +128,4 @@ public class CoreTests
             Assert.Equal(expected, received);
         }
     }
-
-    private static async Task ExecAsync(string connectionString, string sql)
-    {
-        await using var conn = new NpgsqlConnection(connectionString);
-        await conn.OpenAsync();
-        await using var cmd = new NpgsqlCommand(sql, conn);
-        await cmd.ExecuteNonQueryAsync();
-    }
 }
