@@ -23,8 +23,7 @@ public class CoreTests
     [Fact]
     public async Task Ca_issues_an_enrolled_csr_and_lists_its_revocation_in_the_crl()
     {
-        var admin = Environment.GetEnvironmentVariable("TELDABEX_TEST_PG")
-            ?? "Host=localhost;Username=teldabex;Password=teldabex;Database=postgres";
+        var admin = PgAdmin;
         var name = "teldabex_core_" + Guid.NewGuid().ToString("N");
         var keys = Directory.CreateTempSubdirectory("teldabex-keys-");
         await ExecAsync(admin, $"CREATE DATABASE \"{name}\"");

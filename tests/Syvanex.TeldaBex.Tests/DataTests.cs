@@ -15,8 +15,7 @@ public class DataTests
     [Fact]
     public async Task Seeder_builds_database_from_nothing_and_reruns_without_changes()
     {
-        var admin = Environment.GetEnvironmentVariable("TELDABEX_TEST_PG")
-            ?? "Host=localhost;Username=teldabex;Password=teldabex;Database=postgres";
+        var admin = PgAdmin;
         var name = "teldabex_data_" + Guid.NewGuid().ToString("N");
         await ExecAsync(admin, $"CREATE DATABASE \"{name}\"");
         try

@@ -16,13 +16,10 @@ namespace Syvanex.TeldaBex.Tests;
 
 public class DeploymentTests
 {
-    private static readonly string Admin = Environment.GetEnvironmentVariable("TELDABEX_TEST_PG")
-        ?? "Host=localhost;Username=teldabex;Password=teldabex;Database=postgres";
-
     [Fact]
     public void Registration_resolves_the_service_and_one_executor_per_target_type()
     {
-        using var sp = Services(Admin).BuildServiceProvider(new ServiceProviderOptions { ValidateOnBuild = true, ValidateScopes = true });
+        using var sp = Services(PgAdmin).BuildServiceProvider(new ServiceProviderOptions { ValidateOnBuild = true, ValidateScopes = true });
         using var scope = sp.CreateScope();
 
         Assert.NotNull(scope.ServiceProvider.GetRequiredService<IDeploymentService>());
@@ -36,10 +33,10 @@ public class DeploymentTests
     public async Task Queued_deploy_runs_the_webhook_executor_and_records_the_run()
     {
         var name = "teldabex_deploy_" + Guid.NewGuid().ToString("N");
-        await ExecAsync(Admin, $"CREATE DATABASE \"{name}\"");
+        await ExecAsync(PgAdmin, $"CREATE DATABASE \"{name}\"");
         try
         {
-            await using var sp = Services(new NpgsqlConnectionStringBuilder(Admin) { Database = name, Pooling = false }.ConnectionString)
+            await using var sp = Services(new NpgsqlConnectionStringBuilder(PgAdmin) { Database = name, Pooling = false }.ConnectionString)
                 .BuildServiceProvider();
             using var rsa = RSA.Create(2048);
             using var cert = new CertificateRequest("CN=deploy.test", rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
@@ -104,7 +101,7 @@ public class DeploymentTests
         }
         finally
         {
-            await ExecAsync(Admin, $"DROP DATABASE IF EXISTS \"{name}\" WITH (FORCE)");
+            await ExecAsync(PgAdmin, $"DROP DATABASE IF EXISTS \"{name}\" WITH (FORCE)");
         }
     }
 

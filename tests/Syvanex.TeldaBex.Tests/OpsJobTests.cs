@@ -115,8 +115,7 @@ public class OpsJobTests : IClassFixture<OpsJobTests.Server>
     [Fact]
     public async Task Eula_acceptance_is_the_first_write_on_a_fresh_database()
     {
-        var admin = Environment.GetEnvironmentVariable("TELDABEX_TEST_PG")
-            ?? "Host=localhost;Username=teldabex;Password=teldabex;Database=postgres";
+        var admin = PgAdmin;
         var name = "teldabex_eula_" + Guid.NewGuid().ToString("N");
         await using (var conn = new NpgsqlConnection(admin))
         {

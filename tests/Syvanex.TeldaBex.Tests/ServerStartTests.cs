@@ -26,8 +26,7 @@ public class ServerStartTests : IClassFixture<ServerStartTests.Server>
     {
         protected override void ConfigureWebHost(IWebHostBuilder builder)
         {
-            var admin = Environment.GetEnvironmentVariable("TELDABEX_TEST_PG")
-                ?? "Host=localhost;Username=teldabex;Password=teldabex;Database=postgres";
+            var admin = PgAdmin;
             var name = "teldabex_start_" + Guid.NewGuid().ToString("N");
             using (var conn = new NpgsqlConnection(admin))
             {

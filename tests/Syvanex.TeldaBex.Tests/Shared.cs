@@ -13,6 +13,10 @@ namespace Syvanex.TeldaBex.Tests;
 /// <summary>Helpers the test classes share.</summary>
 static class Shared
 {
+    /// <summary>The test PostgreSQL server as its admin role; each test makes its own database there.</summary>
+    public static readonly string PgAdmin = Environment.GetEnvironmentVariable("TELDABEX_TEST_PG")
+        ?? "Host=localhost;Username=teldabex;Password=teldabex;Database=postgres";
+
     /// <summary>The JSON body of a response that must have succeeded.</summary>
     public static async Task<JsonElement> Json(HttpResponseMessage response)
     {
