@@ -117,11 +117,7 @@ public class OpsJobTests : IClassFixture<OpsJobTests.Server>
     {
         var admin = PgAdmin;
         var name = "teldabex_eula_" + Guid.NewGuid().ToString("N");
-        await using (var conn = new NpgsqlConnection(admin))
-        {
-            await conn.OpenAsync();
-            await new NpgsqlCommand($"CREATE DATABASE \"{name}\"", conn).ExecuteNonQueryAsync();
-        }
+        await ExecAsync(admin, $"CREATE DATABASE \"{name}\"");
         var config = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
         {
             ["ConnectionStrings:PostgreSql"] = new NpgsqlConnectionStringBuilder(admin) { Database = name, Pooling = false }.ConnectionString,
