@@ -18,7 +18,6 @@ using Syvanex.TeldaBex.Core.Models;
 using Syvanex.TeldaBex.Core.Services.Deployment;
 using Syvanex.TeldaBex.Core.Services.Deployment.Fortinet;
 using Syvanex.TeldaBex.Core.Services.Deployment.Kemp;
-using static Syvanex.TeldaBex.Core.Services.Deployment.WindowsTargetDiscovery;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 
