@@ -14,7 +14,6 @@ using Syvanex.TeldaBex.Core.Services.Scep;
 using Syvanex.TeldaBex.Core.Templates;
 using Syvanex.TeldaBex.Data;
 using Org.BouncyCastle.Asn1;
-using Org.BouncyCastle.Asn1.Cms;
 using Org.BouncyCastle.Asn1.Pkcs;
 using Org.BouncyCastle.Asn1.X509;
 using Org.BouncyCastle.Cms;
