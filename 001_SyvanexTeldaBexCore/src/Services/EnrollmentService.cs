@@ -467,20 +467,7 @@ public sealed class EnrollmentService
             request.ServerGeneratedKeyRef = null;
         }
 
-        request.Status = EnrollmentRequestStatus.Rejected;
-        request.ReviewedAt = DateTime.UtcNow;
-        request.ReviewedBy = rejectedBy;
-        request.ReviewComment = comment;
-        await _requests.UpdateAsync(request, ct);
-
-        await _audit.AddAsync(new AuditLogEntry
-        {
-            EventType = "Certificate.EnrollmentRejected",
-            ActorIdentity = rejectedBy,
-            ResourceId = request.Id,
-            ResourceType = "EnrollmentRequest",
-            Description = $"Enrollment request rejected by '{rejectedBy}'. Reason: {comment}"
-        }, ct);
+        await RejectAtSubmissionAsync(request, rejectedBy, comment, ct);
     }
 
     // ── Revocation ────────────────────────────────────────────────────────────
@@ -677,9 +664,9 @@ public sealed class EnrollmentService
         }
     }
 
-    /// <summary>Rejects a request at submission and audits it as RejectAsync does.</summary>
+    /// <summary>Marks a request Rejected and audits it: a rejection at submission, and the last step of RejectAsync.</summary>
     private async Task RejectAtSubmissionAsync(
-        EnrollmentRequest request, string decidedBy, string reason, CancellationToken ct)
+        EnrollmentRequest request, string decidedBy, string? reason, CancellationToken ct)
     {
         request.Status = EnrollmentRequestStatus.Rejected;
         request.ReviewedAt = DateTime.UtcNow;
