@@ -188,11 +188,11 @@ public sealed class DatabaseSeeder
             MachineSubjectTemplate = "CN={fqdn}",
             MachineSanTemplates = ["DNS:{fqdn}"],
             MachineKeySize = 2048,
-            MachineTemplateId = new Guid("11111111-0000-0000-0000-000000000002"),
+            MachineTemplateId = BuiltInTemplates.DeviceMachineId,
             UserSubjectTemplate = "CN={upn}",
             UserSanTemplates = ["UPN:{upn}"],
             UserKeySize = 2048,
-            UserTemplateId = new Guid("11111111-0000-0000-0000-000000000001"),
+            UserTemplateId = BuiltInTemplates.UserAuthId,
         }, "system", ct);
     }
 
