@@ -34,8 +34,7 @@ public sealed class CaServer : IAsyncLifetime
         App = new ServerStartTests.Server().WithWebHostBuilder(b =>
             b.UseSetting("TeldaBex:Background:CrlPublisher:OutputDirectory", CrlDirectory));
         Admin = App.CreateClient(new WebApplicationFactoryClientOptions { BaseAddress = new Uri("https://localhost") });
-        await Admin.PostAsJsonAsync("/auth/login", new { username = "admin", password = "TeldaBex-Change-Me!" });
-        await Admin.PostAsJsonAsync("/auth/change-password", new { currentPassword = "TeldaBex-Change-Me!", newPassword = "Ca-Test-Passw0rd!" });
+        await ServerStartTests.Server.FirstSignInAsync(Admin, "Ca-Test-Passw0rd!");
         await using (var scope = App.Services.CreateAsyncScope())
         {
             var settings = scope.ServiceProvider.GetRequiredService<ISystemSettingsRepository>();
@@ -56,13 +55,6 @@ public sealed class CaServer : IAsyncLifetime
         await App.DisposeAsync();
         // Idle pooled connections would hold server slots the other tests need.
         NpgsqlConnection.ClearPool(new NpgsqlConnection(database));
-    }
-
-    public static async Task<JsonElement> Json(HttpResponseMessage response)
-    {
-        var text = await response.Content.ReadAsStringAsync();
-        Assert.True(response.IsSuccessStatusCode, $"{(int)response.StatusCode} {response.RequestMessage?.RequestUri}: {text}");
-        return JsonDocument.Parse(text).RootElement.Clone();
     }
 
     public async Task<JsonElement> TemplateJson(string name) =>
@@ -109,8 +101,6 @@ public class CaJobTests : IClassFixture<CaServer>
     HttpClient Admin => _ca.Admin;
 
     public CaJobTests(CaServer ca) => _ca = ca;
-
-    static Task<JsonElement> Json(HttpResponseMessage response) => CaServer.Json(response);
 
     [Fact]
     public async Task J11_ManageCaHierarchy()

@@ -96,7 +96,7 @@ public class CoreLogicTests
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
-        var received = ReceiveOneMailAsync(listener);
+        var received = ServeOneSmtpSessionAsync(listener);
         var settings = new MailSettings
         {
             Provider = MailProvider.Smtp, SmtpHost = "127.0.0.1", SmtpPort = ((IPEndPoint)listener.LocalEndpoint).Port,
@@ -109,9 +109,9 @@ public class CoreLogicTests
         var result = await sender!.SendAsync("ops@corp.test", "Expiry warning", "plain", "<p>html</p>");
 
         Assert.True(result.Success, result.ErrorMessage);
-        var (rcpt, data) = await received;
-        Assert.Contains("ops@corp.test", rcpt);
-        Assert.Contains("Subject: Expiry warning", data);
+        var session = await received;
+        Assert.Contains("RCPT TO:<ops@corp.test>", session);
+        Assert.Contains("Subject: Expiry warning", session);
         Assert.Null(factory.Create(new MailSettings(), out reason));
         listener.Stop();
     }
@@ -184,27 +184,8 @@ public class CoreLogicTests
     {
         // Pebble (Debian package) is the ACME CA; its HTTP-01 validations come back to this test's
         // listener on loopback.
-        var dir = Directory.CreateTempSubdirectory().FullName;
-        using (var tlsKey = ECDsa.Create(ECCurve.NamedCurves.nistP256))
-        {
-            var tlsRequest = new CertificateRequest("CN=localhost", tlsKey, HashAlgorithmName.SHA256);
-            var names = new SubjectAlternativeNameBuilder();
-            names.AddIpAddress(IPAddress.Loopback);
-            tlsRequest.CertificateExtensions.Add(names.Build());
-            using var tls = tlsRequest.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(1));
-            File.WriteAllText(Path.Combine(dir, "cert.pem"), tls.ExportCertificatePem());
-            File.WriteAllText(Path.Combine(dir, "key.pem"), tlsKey.ExportPkcs8PrivateKeyPem());
-        }
-        int apiPort = FreePort(), httpPort = FreePort();
-        File.WriteAllText(Path.Combine(dir, "pebble.json"), $$$"""
-            {"pebble":{"listenAddress":"127.0.0.1:{{{apiPort}}}","managementListenAddress":"127.0.0.1:{{{FreePort()}}}",
-             "certificate":"{{{dir}}}/cert.pem","privateKey":"{{{dir}}}/key.pem","httpPort":{{{httpPort}}},"tlsPort":{{{FreePort()}}},
-             "ocspResponderURL":"","externalAccountBindingRequired":false}}
-            """);
-        var start = new System.Diagnostics.ProcessStartInfo("pebble", $"-config {dir}/pebble.json") { RedirectStandardOutput = true, RedirectStandardError = true };
-        start.Environment["PEBBLE_VA_NOSLEEP"] = "1";
-        start.Environment["PEBBLE_WFE_NONCEREJECT"] = "0";
-        using var pebble = System.Diagnostics.Process.Start(start)!;
+        var httpPort = FreePort();
+        var pebble = Pebble.Start(httpPort);
         try
         {
             var orders = new List<AcmeOrder>();
@@ -235,7 +216,7 @@ public class CoreLogicTests
                 Fake<IAcmeAccountRepository>.With(), Fake<IDnsProviderRepository>.With(), Fake<IFieldEncryptor>.With(),
                 new Syvanex.TeldaBex.Core.Services.Dns.DnsProviderFactory(httpFactory, NullLoggerFactory.Instance),
                 protection, httpFactory, NullLogger<AcmeService>.Instance);
-            var account = new AcmeAccount { Name = "test", ContactEmail = "ops@corp.test", DirectoryUrl = $"https://127.0.0.1:{apiPort}/dir" };
+            var account = new AcmeAccount { Name = "test", ContactEmail = "ops@corp.test", DirectoryUrl = pebble.DirectoryUrl };
             for (var i = 0; i < 50 && account.AccountUrl is null; i++)
             {
                 try { await acme.RegisterAccountAsync(account, acceptTos: true); }
@@ -261,44 +242,8 @@ public class CoreLogicTests
         }
         finally
         {
-            pebble.Kill();
+            pebble.Dispose();
         }
-    }
-
-    private static async Task<(string Rcpt, string Data)> ReceiveOneMailAsync(TcpListener listener)
-    {
-        using var client = await listener.AcceptTcpClientAsync();
-        using var stream = client.GetStream();
-        using var reader = new StreamReader(stream, Encoding.ASCII);
-        using var writer = new StreamWriter(stream, Encoding.ASCII) { NewLine = "\r\n", AutoFlush = true };
-        string rcpt = "", data = "";
-        await writer.WriteLineAsync("220 localhost ESMTP");
-        while (await reader.ReadLineAsync() is { } line)
-        {
-            var verb = line.Split(' ')[0].ToUpperInvariant();
-            if (verb == "DATA")
-            {
-                await writer.WriteLineAsync("354 go ahead");
-                var sb = new StringBuilder();
-                while (await reader.ReadLineAsync() is { } l && l != ".") sb.AppendLine(l);
-                data = sb.ToString();
-                await writer.WriteLineAsync("250 queued");
-                continue;
-            }
-            if (verb == "RCPT") rcpt = line;
-            await writer.WriteLineAsync(verb switch { "EHLO" => "250 localhost", "QUIT" => "221 bye", _ => "250 ok" });
-            if (verb == "QUIT") break;
-        }
-        return (rcpt, data);
-    }
-
-    private static int FreePort()
-    {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        var port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return port;
     }
 }
 

@@ -23,8 +23,7 @@ public class CoreTests
     [Fact]
     public async Task Ca_issues_an_enrolled_csr_and_lists_its_revocation_in_the_crl()
     {
-        var admin = Environment.GetEnvironmentVariable("TELDABEX_TEST_PG")
-            ?? "Host=localhost;Username=teldabex;Password=teldabex;Database=postgres";
+        var admin = PgAdmin;
         var name = "teldabex_core_" + Guid.NewGuid().ToString("N");
         var keys = Directory.CreateTempSubdirectory("teldabex-keys-");
         await ExecAsync(admin, $"CREATE DATABASE \"{name}\"");
@@ -127,13 +126,5 @@ public class CoreTests
             await peer.GetStream().ReadExactlyAsync(received);
             Assert.Equal(expected, received);
         }
-    }
-
-    private static async Task ExecAsync(string connectionString, string sql)
-    {
-        await using var conn = new NpgsqlConnection(connectionString);
-        await conn.OpenAsync();
-        await using var cmd = new NpgsqlCommand(sql, conn);
-        await cmd.ExecuteNonQueryAsync();
     }
 }

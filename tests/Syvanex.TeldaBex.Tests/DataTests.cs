@@ -15,8 +15,7 @@ public class DataTests
     [Fact]
     public async Task Seeder_builds_database_from_nothing_and_reruns_without_changes()
     {
-        var admin = Environment.GetEnvironmentVariable("TELDABEX_TEST_PG")
-            ?? "Host=localhost;Username=teldabex;Password=teldabex;Database=postgres";
+        var admin = PgAdmin;
         var name = "teldabex_data_" + Guid.NewGuid().ToString("N");
         await ExecAsync(admin, $"CREATE DATABASE \"{name}\"");
         try
@@ -65,13 +64,5 @@ public class DataTests
         {
             await ExecAsync(admin, $"DROP DATABASE IF EXISTS \"{name}\" WITH (FORCE)");
         }
-    }
-
-    private static async Task ExecAsync(string connectionString, string sql)
-    {
-        await using var conn = new NpgsqlConnection(connectionString);
-        await conn.OpenAsync();
-        await using var cmd = new NpgsqlCommand(sql, conn);
-        await cmd.ExecuteNonQueryAsync();
     }
 }

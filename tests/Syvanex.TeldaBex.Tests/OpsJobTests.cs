@@ -4,7 +4,6 @@ using System.Net.Http.Json;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
-using System.Text.Json;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
@@ -65,17 +64,8 @@ public class OpsJobTests : IClassFixture<OpsJobTests.Server>
     {
         if (_fixture.Admin is not null) return _fixture.Admin;
         var client = _server.CreateClient(new WebApplicationFactoryClientOptions { BaseAddress = new Uri("https://localhost") });
-        await client.PostAsJsonAsync("/auth/login", new { username = "admin", password = "TeldaBex-Change-Me!" });
-        var change = await client.PostAsJsonAsync("/auth/change-password",
-            new { currentPassword = "TeldaBex-Change-Me!", newPassword = "Ops-Test-Passw0rd!" });
-        Assert.Equal(HttpStatusCode.OK, change.StatusCode);
+        await ServerStartTests.Server.FirstSignInAsync(client, "Ops-Test-Passw0rd!");
         return _fixture.Admin = client;
-    }
-
-    static async Task<JsonElement> JsonAsync(HttpResponseMessage response)
-    {
-        Assert.True(response.IsSuccessStatusCode, $"{(int)response.StatusCode}: {await response.Content.ReadAsStringAsync()}");
-        return await response.Content.ReadFromJsonAsync<JsonElement>();
     }
 
     [Fact]
@@ -83,14 +73,14 @@ public class OpsJobTests : IClassFixture<OpsJobTests.Server>
     {
         var client = await AdminAsync();
 
-        var status = await JsonAsync(await client.GetAsync("/bff/license"));
+        var status = await Json(await client.GetAsync("/bff/license"));
         Assert.Equal("Free", status.GetProperty("tier").GetString());
         Assert.False(status.GetProperty("scepEnabled").GetBoolean());
 
-        var saved = await JsonAsync(await client.PutAsJsonAsync("/bff/license/settings",
+        var saved = await Json(await client.PutAsJsonAsync("/bff/license/settings",
             new { enabled = true, allowUntrustedTls = false, heartbeatIntervalHours = 6 }));
         Assert.Equal(6, saved.GetProperty("heartbeatIntervalHours").GetInt32());
-        Assert.Equal(6, (await JsonAsync(await client.GetAsync("/bff/license/settings"))).GetProperty("heartbeatIntervalHours").GetInt32());
+        Assert.Equal(6, (await Json(await client.GetAsync("/bff/license/settings"))).GetProperty("heartbeatIntervalHours").GetInt32());
 
         // No licence installed: sync is refused before any call to the licence server.
         Assert.Equal(HttpStatusCode.BadRequest, (await client.PostAsync("/bff/license/sync", null)).StatusCode);
@@ -98,8 +88,8 @@ public class OpsJobTests : IClassFixture<OpsJobTests.Server>
         // No key is valid: the install is refused, nothing is stored and the tier stays Free.
         var install = await client.PostAsJsonAsync("/bff/license", new { licenseKey = "eyJhbGciOiJSUzI1NiJ9.eyJ0aWVyIjoiUHJvIn0.c2ln" });
         Assert.False(install.IsSuccessStatusCode);
-        Assert.Equal(0, (await JsonAsync(await client.GetAsync("/bff/license/history"))).GetArrayLength());
-        Assert.Equal("Free", (await JsonAsync(await client.GetAsync("/bff/license"))).GetProperty("tier").GetString());
+        Assert.Equal(0, (await Json(await client.GetAsync("/bff/license/history"))).GetArrayLength());
+        Assert.Equal("Free", (await Json(await client.GetAsync("/bff/license"))).GetProperty("tier").GetString());
 
         Assert.Equal(HttpStatusCode.OK, (await client.DeleteAsync("/bff/license")).StatusCode);
     }
@@ -109,12 +99,12 @@ public class OpsJobTests : IClassFixture<OpsJobTests.Server>
     {
         var client = await AdminAsync();
 
-        var eula = await JsonAsync(await client.GetAsync("/bff/eula"));
+        var eula = await Json(await client.GetAsync("/bff/eula"));
         Assert.Equal("1.4", eula.GetProperty("version").GetString());
         Assert.StartsWith("# End-User Licence Agreement", eula.GetProperty("text").GetString());
 
         Assert.Equal(HttpStatusCode.Conflict, (await client.PostAsJsonAsync("/bff/eula/accept", new { version = "1.3" })).StatusCode);
-        await JsonAsync(await client.PostAsJsonAsync("/bff/eula/accept", new { version = "1.4" }));
+        await Json(await client.PostAsJsonAsync("/bff/eula/accept", new { version = "1.4" }));
 
         using var scope = _server.Services.CreateScope();
         var settings = await scope.ServiceProvider.GetRequiredService<ISystemSettingsRepository>().GetAsync();
@@ -125,14 +115,9 @@ public class OpsJobTests : IClassFixture<OpsJobTests.Server>
     [Fact]
     public async Task Eula_acceptance_is_the_first_write_on_a_fresh_database()
     {
-        var admin = Environment.GetEnvironmentVariable("TELDABEX_TEST_PG")
-            ?? "Host=localhost;Username=teldabex;Password=teldabex;Database=postgres";
+        var admin = PgAdmin;
         var name = "teldabex_eula_" + Guid.NewGuid().ToString("N");
-        await using (var conn = new NpgsqlConnection(admin))
-        {
-            await conn.OpenAsync();
-            await new NpgsqlCommand($"CREATE DATABASE \"{name}\"", conn).ExecuteNonQueryAsync();
-        }
+        await ExecAsync(admin, $"CREATE DATABASE \"{name}\"");
         var config = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
         {
             ["ConnectionStrings:PostgreSql"] = new NpgsqlConnectionStringBuilder(admin) { Database = name, Pooling = false }.ConnectionString,
@@ -263,7 +248,7 @@ public class OpsJobTests : IClassFixture<OpsJobTests.Server>
     {
         using var smtp = new TcpListener(IPAddress.Loopback, 0);
         smtp.Start();
-        var mails = SmtpOneMessageAsync(smtp);
+        var mails = ServeOneSmtpSessionAsync(smtp);
         using var hook = new HttpListener();
         var hookPort = FreePort();
         hook.Prefixes.Add($"http://127.0.0.1:{hookPort}/");
@@ -322,40 +307,6 @@ public class OpsJobTests : IClassFixture<OpsJobTests.Server>
 
         var datagram = await udp.ReceiveAsync().WaitAsync(TimeSpan.FromSeconds(10));
         Assert.Contains("Ops.SyslogProbe", Encoding.UTF8.GetString(datagram.Buffer));
-    }
-
-    static int FreePort()
-    {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        return port;
-    }
-
-    // A minimal SMTP server for one message: it answers each command and returns the DATA text.
-    static async Task<string> SmtpOneMessageAsync(TcpListener listener)
-    {
-        using var socket = await listener.AcceptTcpClientAsync();
-        var stream = socket.GetStream();
-        var reader = new StreamReader(stream, Encoding.ASCII);
-        var writer = new StreamWriter(stream, Encoding.ASCII) { AutoFlush = true, NewLine = "\r\n" };
-        await writer.WriteLineAsync("220 localhost ESMTP");
-        var data = new StringBuilder();
-        while (await reader.ReadLineAsync() is { } line)
-        {
-            var verb = line.Split(' ')[0].ToUpperInvariant();
-            if (verb is "EHLO" or "HELO") await writer.WriteLineAsync("250 localhost");
-            else if (verb == "DATA")
-            {
-                await writer.WriteLineAsync("354 go ahead");
-                while (await reader.ReadLineAsync() is { } body && body != ".") data.AppendLine(body);
-                await writer.WriteLineAsync("250 queued");
-            }
-            else if (verb == "QUIT") { await writer.WriteLineAsync("221 bye"); break; }
-            else await writer.WriteLineAsync("250 ok");
-        }
-        return data.ToString();
     }
 
     static async Task<string> HookOneAsync(HttpListener listener)

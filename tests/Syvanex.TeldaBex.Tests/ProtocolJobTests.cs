@@ -2,7 +2,6 @@ using System.Net;
 using System.Net.Http.Json;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
-using System.Text.Json;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
@@ -15,7 +14,6 @@ using Syvanex.TeldaBex.Core.Services.Scep;
 using Syvanex.TeldaBex.Core.Templates;
 using Syvanex.TeldaBex.Data;
 using Org.BouncyCastle.Asn1;
-using Org.BouncyCastle.Asn1.Cms;
 using Org.BouncyCastle.Asn1.Pkcs;
 using Org.BouncyCastle.Asn1.X509;
 using Org.BouncyCastle.Cms;
@@ -51,16 +49,8 @@ public class ProtocolJobTests : IClassFixture<ServerStartTests.Server>
     async Task<HttpClient> SignInAdminAsync()
     {
         var client = NewClient();
-        await client.PostAsJsonAsync("/auth/login", new { username = "admin", password = "TeldaBex-Change-Me!" });
-        (await client.PostAsJsonAsync("/auth/change-password",
-            new { currentPassword = "TeldaBex-Change-Me!", newPassword = AdminPassword })).EnsureSuccessStatusCode();
+        await ServerStartTests.Server.FirstSignInAsync(client, AdminPassword);
         return client;
-    }
-
-    static async Task<JsonElement> Json(HttpResponseMessage r)
-    {
-        Assert.True(r.IsSuccessStatusCode, $"{(int)r.StatusCode}: {await r.Content.ReadAsStringAsync()}");
-        return await r.Content.ReadFromJsonAsync<JsonElement>();
     }
 
     static string NewCsrPem(string subject)

@@ -34,19 +34,11 @@ public class SettingsJobTests : IClassFixture<ServerStartTests.Server>
     internal static async Task<HttpClient> SignInAdminAsync(WebApplicationFactory<Program> app)
     {
         var client = app.CreateClient(new WebApplicationFactoryClientOptions { BaseAddress = new Uri("https://localhost") });
-        await client.PostAsJsonAsync("/auth/login", new { username = "admin", password = "TeldaBex-Change-Me!" });
-        (await client.PostAsJsonAsync("/auth/change-password",
-            new { currentPassword = "TeldaBex-Change-Me!", newPassword = "Settings-Test-Passw0rd!" })).EnsureSuccessStatusCode();
+        await ServerStartTests.Server.FirstSignInAsync(client, "Settings-Test-Passw0rd!");
         return client;
     }
 
     async Task<HttpClient> Admin() => _admin ??= await SignInAdminAsync(_server);
-
-    static async Task<JsonElement> Json(HttpResponseMessage r)
-    {
-        Assert.True(r.IsSuccessStatusCode, $"{(int)r.StatusCode}: {await r.Content.ReadAsStringAsync()}");
-        return await r.Content.ReadFromJsonAsync<JsonElement>();
-    }
 
     [Fact]
     public async Task J08_ManageSsoProviders()
@@ -144,35 +136,10 @@ public class SettingsJobTests : IClassFixture<ServerStartTests.Server>
         Assert.Contains("refresh token", await google.Content.ReadAsStringAsync());
     }
 
-    // A minimal SMTP server: answers one session and returns everything the client sent.
-    static async Task<string> ServeOneSmtpSessionAsync(TcpListener listener)
-    {
-        using var tcp = await listener.AcceptTcpClientAsync();
-        using var stream = tcp.GetStream();
-        var reader = new StreamReader(stream, Encoding.ASCII);
-        var writer = new StreamWriter(stream, Encoding.ASCII) { AutoFlush = true, NewLine = "\r\n" };
-        var log = new StringBuilder();
-        await writer.WriteLineAsync("220 localhost ESMTP");
-        while (await reader.ReadLineAsync() is { } line)
-        {
-            log.AppendLine(line);
-            var verb = line.Split(' ')[0].ToUpperInvariant();
-            if (verb == "DATA")
-            {
-                await writer.WriteLineAsync("354 go ahead");
-                while (await reader.ReadLineAsync() is { } data && data != ".") log.AppendLine(data);
-                await writer.WriteLineAsync("250 queued");
-            }
-            else if (verb == "QUIT") { await writer.WriteLineAsync("221 bye"); break; }
-            else await writer.WriteLineAsync(verb == "EHLO" ? "250 localhost" : "250 ok");
-        }
-        return log.ToString();
-    }
-
     [Fact]
     public async Task J50_WebhookSettingsAndTest()
     {
-        var port = FreeTcpPort();
+        var port = FreePort();
         using var listener = new HttpListener();
         listener.Prefixes.Add($"http://127.0.0.1:{port}/hook/");
         listener.Start();
@@ -238,13 +205,6 @@ public class SettingsJobTests : IClassFixture<ServerStartTests.Server>
         Assert.Equal(HttpStatusCode.OK, bundle.StatusCode);
         using var zip = new System.IO.Compression.ZipArchive(await bundle.Content.ReadAsStreamAsync());
         Assert.NotEmpty(zip.Entries);
-    }
-
-    internal static int FreeTcpPort()
-    {
-        using var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        return ((IPEndPoint)l.LocalEndpoint).Port;
     }
 }
 
@@ -371,7 +331,7 @@ public class AdDomainJobTests : IClassFixture<ServerStartTests.Server>, IClassFi
     {
         readonly string _dir = Directory.CreateTempSubdirectory("teldabex-slapd-").FullName;
         readonly System.Diagnostics.Process _process;
-        public int Port { get; } = SettingsJobTests.FreeTcpPort();
+        public int Port { get; } = FreePort();
 
         public Slapd()
         {

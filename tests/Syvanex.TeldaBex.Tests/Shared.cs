@@ -1,0 +1,114 @@
+global using static Syvanex.TeldaBex.Tests.Shared;
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
+using System.Text.Json;
+using Npgsql;
+
+namespace Syvanex.TeldaBex.Tests;
+
+/// <summary>Helpers the test classes share.</summary>
+static class Shared
+{
+    /// <summary>The test PostgreSQL server as its admin role; each test makes its own database there.</summary>
+    public static readonly string PgAdmin = Environment.GetEnvironmentVariable("TELDABEX_TEST_PG")
+        ?? "Host=localhost;Username=teldabex;Password=teldabex;Database=postgres";
+
+    /// <summary>The JSON body of a response that must have succeeded.</summary>
+    public static async Task<JsonElement> Json(HttpResponseMessage response)
+    {
+        var text = await response.Content.ReadAsStringAsync();
+        Assert.True(response.IsSuccessStatusCode, $"{(int)response.StatusCode} {response.RequestMessage?.RequestUri}: {text}");
+        return JsonDocument.Parse(text).RootElement.Clone();
+    }
+
+    public static int FreePort()
+    {
+        using var l = new TcpListener(IPAddress.Loopback, 0);
+        l.Start();
+        return ((IPEndPoint)l.LocalEndpoint).Port;
+    }
+
+    public static async Task ExecAsync(string connectionString, string sql)
+    {
+        await using var conn = new NpgsqlConnection(connectionString);
+        await conn.OpenAsync();
+        await using var cmd = new NpgsqlCommand(sql, conn);
+        await cmd.ExecuteNonQueryAsync();
+    }
+
+    // A minimal SMTP server: answers one session and returns everything the client sent.
+    public static async Task<string> ServeOneSmtpSessionAsync(TcpListener listener)
+    {
+        using var tcp = await listener.AcceptTcpClientAsync();
+        using var stream = tcp.GetStream();
+        var reader = new StreamReader(stream, Encoding.ASCII);
+        var writer = new StreamWriter(stream, Encoding.ASCII) { AutoFlush = true, NewLine = "\r\n" };
+        var log = new StringBuilder();
+        await writer.WriteLineAsync("220 localhost ESMTP");
+        while (await reader.ReadLineAsync() is { } line)
+        {
+            log.AppendLine(line);
+            var verb = line.Split(' ')[0].ToUpperInvariant();
+            if (verb == "DATA")
+            {
+                await writer.WriteLineAsync("354 go ahead");
+                while (await reader.ReadLineAsync() is { } data && data != ".") log.AppendLine(data);
+                await writer.WriteLineAsync("250 queued");
+            }
+            else if (verb == "QUIT") { await writer.WriteLineAsync("221 bye"); break; }
+            else await writer.WriteLineAsync(verb == "EHLO" ? "250 localhost" : "250 ok");
+        }
+        return log.ToString();
+    }
+}
+
+/// <summary>Pebble (Debian package) as the ACME CA; its VA validates HTTP-01 on the given port.</summary>
+sealed class Pebble : IDisposable
+{
+    readonly Process _process;
+    public readonly string DirectoryUrl;
+
+    Pebble(Process process, int apiPort) => (_process, DirectoryUrl) = (process, $"https://127.0.0.1:{apiPort}/dir");
+
+    public static Pebble Start(int httpPort)
+    {
+        var dir = Directory.CreateTempSubdirectory().FullName;
+        using (var key = ECDsa.Create(ECCurve.NamedCurves.nistP256))
+        {
+            var request = new CertificateRequest("CN=localhost", key, HashAlgorithmName.SHA256);
+            var names = new SubjectAlternativeNameBuilder();
+            names.AddIpAddress(IPAddress.Loopback);
+            request.CertificateExtensions.Add(names.Build());
+            using var tls = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(1));
+            File.WriteAllText(Path.Combine(dir, "cert.pem"), tls.ExportCertificatePem());
+            File.WriteAllText(Path.Combine(dir, "key.pem"), key.ExportPkcs8PrivateKeyPem());
+        }
+        var apiPort = FreePort();
+        File.WriteAllText(Path.Combine(dir, "pebble.json"), $$$"""
+            {"pebble":{"listenAddress":"127.0.0.1:{{{apiPort}}}","managementListenAddress":"127.0.0.1:{{{FreePort()}}}",
+             "certificate":"{{{dir}}}/cert.pem","privateKey":"{{{dir}}}/key.pem","httpPort":{{{httpPort}}},"tlsPort":{{{FreePort()}}},
+             "ocspResponderURL":"","externalAccountBindingRequired":false}}
+            """);
+        var start = new ProcessStartInfo("pebble", $"-config {dir}/pebble.json") { RedirectStandardOutput = true, RedirectStandardError = true };
+        start.Environment["PEBBLE_VA_NOSLEEP"] = "1";
+        start.Environment["PEBBLE_WFE_NONCEREJECT"] = "0";
+        return new Pebble(Process.Start(start)!, apiPort);
+    }
+
+    // Pebble takes a moment to listen: the first call is retried while the CA is unreachable (502).
+    public async Task<HttpResponseMessage> RetryAsync(Func<Task<HttpResponseMessage>> call)
+    {
+        for (var i = 0; ; i++)
+        {
+            var response = await call();
+            if (response.StatusCode != HttpStatusCode.BadGateway || i == 50) return response;
+            await Task.Delay(100);
+        }
+    }
+
+    public void Dispose() => _process.Kill();
+}
