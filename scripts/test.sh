@@ -9,6 +9,7 @@ missing=""
 command -v pebble >/dev/null || missing+=" pebble"
 [ -x /usr/sbin/sshd ] || missing+=" openssh-server"
 [ -x /usr/sbin/slapd ] || missing+=" slapd"
+command -v openssl >/dev/null || missing+=" openssl"
 [ -z "$missing" ] || { apt-get update && DEBIAN_FRONTEND=noninteractive apt-get install -y $missing; }
 export TELDABEX_TEST_PG="${TELDABEX_TEST_PG:-Host=localhost;Username=teldabex;Password=teldabex;Database=postgres}"
 dotnet build Security.sln -nologo -v q -clp:NoSummary

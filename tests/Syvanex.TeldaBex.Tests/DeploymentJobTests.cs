@@ -388,7 +388,7 @@ public class DeploymentJobTests : IClassFixture<DeploymentJobTests.KestrelServer
         });
     }
 
-    async Task<Guid> SavePublicCertificateAsync(string cn, int notAfterDays = 90, Guid? acmeAccountId = null)
+    internal async Task<Guid> SavePublicCertificateAsync(string cn, int notAfterDays = 90, Guid? acmeAccountId = null)
     {
         using var rsa = RSA.Create(2048);
         using var cert = new CertificateRequest("CN=" + cn, rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
