@@ -66,7 +66,10 @@ static class Shared
     }
 }
 
-/// <summary>Pebble (Debian package) as the ACME CA; its VA validates HTTP-01 on the given port.</summary>
+/// <summary>
+/// Pebble (Debian package) as the ACME CA; its VA validates HTTP-01 on the given port, and DNS-01
+/// through the given resolver (host:port).
+/// </summary>
 sealed class Pebble : IDisposable
 {
     readonly Process _process;
@@ -74,7 +77,7 @@ sealed class Pebble : IDisposable
 
     Pebble(Process process, int apiPort) => (_process, DirectoryUrl) = (process, $"https://127.0.0.1:{apiPort}/dir");
 
-    public static Pebble Start(int httpPort)
+    public static Pebble Start(int httpPort, string? dnsServer = null)
     {
         var dir = Directory.CreateTempSubdirectory().FullName;
         using (var key = ECDsa.Create(ECCurve.NamedCurves.nistP256))
@@ -93,7 +96,7 @@ sealed class Pebble : IDisposable
              "certificate":"{{{dir}}}/cert.pem","privateKey":"{{{dir}}}/key.pem","httpPort":{{{httpPort}}},"tlsPort":{{{FreePort()}}},
              "ocspResponderURL":"","externalAccountBindingRequired":false}}
             """);
-        var start = new ProcessStartInfo("pebble", $"-config {dir}/pebble.json") { RedirectStandardOutput = true, RedirectStandardError = true };
+        var start = new ProcessStartInfo("pebble", $"-config {dir}/pebble.json" + (dnsServer is null ? "" : $" -dnsserver {dnsServer}")) { RedirectStandardOutput = true, RedirectStandardError = true };
         start.Environment["PEBBLE_VA_NOSLEEP"] = "1";
         start.Environment["PEBBLE_WFE_NONCEREJECT"] = "0";
         return new Pebble(Process.Start(start)!, apiPort);
