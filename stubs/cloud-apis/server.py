@@ -11,7 +11,7 @@
 #
 #   python3 stubs/cloud-apis/server.py --dir DIR                 # makes DIR/ca.pem and DIR/bundle.pem
 #   python3 stubs/cloud-apis/server.py --dir DIR --port 8089 --config accounts.json [--challtestsrv http://127.0.0.1:8055]
-#   HTTPS_PROXY=http://127.0.0.1:8089 SSL_CERT_FILE=DIR/bundle.pem bash scripts/start-server.sh
+#   HTTPS_PROXY=http://127.0.0.1:8089 NO_PROXY=localhost,127.0.0.1 SSL_CERT_FILE=DIR/bundle.pem bash scripts/start-server.sh
 #
 # accounts.json: {"zones": {"corp.test": "Z1CORP"}, "cloudflareToken": "...",
 #   "aws": {"accessKeyId": "...", "secretAccessKey": "..."},

@@ -22,15 +22,10 @@ public class CloudApiJobTests : IClassFixture<DeploymentJobTests.KestrelServer>
 {
     static readonly string Dir = Directory.CreateTempSubdirectory("teldabex-cloud-apis-").FullName;
     static readonly int ProxyPort = FreePort();
-    static string Stub
-    {
-        get
-        {
-            var root = AppContext.BaseDirectory;
-            while (!File.Exists(Path.Combine(root, "stubs/cloud-apis/server.py"))) root = Path.GetDirectoryName(root)!;
-            return Path.Combine(root, "stubs/cloud-apis/server.py");
-        }
-    }
+    static readonly string Stub = FindStub(AppContext.BaseDirectory);
+
+    static string FindStub(string dir) => File.Exists(Path.Combine(dir, "stubs/cloud-apis/server.py"))
+        ? Path.Combine(dir, "stubs/cloud-apis/server.py") : FindStub(Path.GetDirectoryName(dir)!);
 
 #pragma warning disable CA2255 // a test assembly: the environment must be set before any HTTPS call
     [ModuleInitializer]
