@@ -388,12 +388,15 @@ public class DeploymentJobTests : IClassFixture<DeploymentJobTests.KestrelServer
         });
     }
 
-    async Task<Guid> SavePublicCertificateAsync(string cn, int notAfterDays = 90, Guid? acmeAccountId = null)
+    Task<Guid> SavePublicCertificateAsync(string cn, int notAfterDays = 90, Guid? acmeAccountId = null) =>
+        SavePublicCertificateAsync(_server.Services, cn, notAfterDays, acmeAccountId);
+
+    internal static async Task<Guid> SavePublicCertificateAsync(IServiceProvider services, string cn, int notAfterDays = 90, Guid? acmeAccountId = null)
     {
         using var rsa = RSA.Create(2048);
         using var cert = new CertificateRequest("CN=" + cn, rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
             .CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(notAfterDays));
-        using var scope = _server.Services.CreateScope();
+        using var scope = services.CreateScope();
         var pub = new PublicCertificate
         {
             CommonName = cn,
@@ -415,7 +418,7 @@ public class DeploymentJobTests : IClassFixture<DeploymentJobTests.KestrelServer
         Process.Start(new ProcessStartInfo(file, args) { RedirectStandardOutput = true, RedirectStandardError = true })!;
 
     /// <summary>A private OpenSSH server on loopback with its own host key; the test user signs in by key.</summary>
-    sealed class Sshd : IDisposable
+    internal sealed class Sshd : IDisposable
     {
         readonly Process _process;
         public readonly string Dir, PrivateKey;
@@ -424,7 +427,8 @@ public class DeploymentJobTests : IClassFixture<DeploymentJobTests.KestrelServer
         Sshd(Process process, string dir, int port) =>
             (_process, Dir, Port, PrivateKey) = (process, dir, port, File.ReadAllText(Path.Combine(dir, "id")));
 
-        public static Sshd Start()
+        // extraConfig adds sshd_config lines, e.g. a ForceCommand that makes a stand-in the login shell.
+        public static Sshd Start(string extraConfig = "")
         {
             var dir = Directory.CreateTempSubdirectory().FullName;
             Run("ssh-keygen", $"-q -t rsa -b 2048 -m PEM -N \"\" -f {dir}/id").WaitForExit();
@@ -441,6 +445,7 @@ public class DeploymentJobTests : IClassFixture<DeploymentJobTests.KestrelServer
                 UsePAM no
                 PidFile none
                 Subsystem sftp internal-sftp
+                {extraConfig}
                 """);
             Directory.CreateDirectory("/run/sshd");
             var process = Run("/usr/sbin/sshd", $"-D -e -f {dir}/sshd_config");

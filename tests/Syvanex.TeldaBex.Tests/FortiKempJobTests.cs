@@ -1,0 +1,196 @@
+using System.Diagnostics;
+using System.Net.Http.Json;
+using System.Net.Sockets;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using Microsoft.AspNetCore.Mvc.Testing;
+
+namespace Syvanex.TeldaBex.Tests;
+
+/// <summary>
+/// Appliance targets (J43, J44) through the real Program, signed in as the built-in admin: FortiGate
+/// over SSH to its FortiOS CLI, FortiADC and Kemp LoadMaster over their HTTPS APIs, each answered by
+/// its stand-in under stubs/ that the test starts on loopback. Each family runs test-connection,
+/// discovery, deploy, verify and run history, and a wrong credential that must fail.
+/// </summary>
+public class FortiKempJobTests : IClassFixture<ServerStartTests.Server>
+{
+    static Task<HttpClient>? _admin;
+    readonly ServerStartTests.Server _server;
+
+    public FortiKempJobTests(ServerStartTests.Server server) => _server = server;
+
+    Task<HttpClient> Admin() => _admin ??= SignInAsync();
+
+    async Task<HttpClient> SignInAsync()
+    {
+        var client = _server.CreateClient(new WebApplicationFactoryClientOptions { BaseAddress = new Uri("https://localhost") });
+        await ServerStartTests.Server.FirstSignInAsync(client, "Appliance-Test-Passw0rd!");
+        return client;
+    }
+
+    [Fact]
+    public async Task J44_FortiGateOverItsSshCli()
+    {
+        var client = await Admin();
+        var dir = Directory.CreateTempSubdirectory().FullName;
+        var state = Path.Combine(dir, "fortigate.json");
+        var guiPort = FreePort();
+        File.WriteAllText(state, $$$"""{"system global":{"hostname":"fgt-lab","admin-sport":"{{{guiPort}}}"},"vpn ssl settings":{},"firewall vip":{}}""");
+        using var sshd = DeploymentJobTests.Sshd.Start($"ForceCommand python3 {StandIn("fortios-cli/fortios_cli.py")} {state}");
+        using var gui = StartStandIn("fortios-cli/fortios_cli.py", $"serve {state}", guiPort);
+        var config = sshd.Config(new { certificateName = "teldabex-web" });
+        // The sshd takes keys only, so any password is refused.
+        var wrong = JsonNode.Parse(config)!.AsObject();
+        (wrong["credentialType"], wrong["encryptedPassword"]) = ("Password", "wrong");
+
+        var test = await Post(client, "/bff/deployment-targets/test-connection", new { type = "FortiGateFirewall", configJson = config });
+        Assert.True(test.GetProperty("ok").GetBoolean(), test.ToString());
+        Assert.Contains("fgt-lab", test.GetProperty("message").GetString());
+        Assert.False((await Post(client, "/bff/deployment-targets/test-connection", new { type = "FortiGateFirewall", configJson = wrong.ToJsonString() })).GetProperty("ok").GetBoolean());
+        var found = await Post(client, "/bff/deployment-targets/fortigate/discover", new { configJson = config });
+        Assert.Equal(("fgt-lab", false), (found.GetProperty("hostname").GetString(), found.GetProperty("multiVdom").GetBoolean()));
+
+        // A Fortinet target is stored as FortiGateFirewall and deployed by the FortiGate executor.
+        var id = await TargetAsync(client, "Fortinet", config, "fgt.corp.test");
+        var run = await DeployAsync(client, id);
+        Assert.True(run.GetProperty("succeeded").GetBoolean(), run.ToString());
+        Assert.Equal("FortiGateFirewall", (await Json(await client.GetAsync($"/bff/deployment-targets/{id}"))).GetProperty("type").GetString());
+        var verify = await Post(client, $"/bff/deployment-targets/{id}/verify", new { });
+        Assert.True(verify.GetProperty("ok").GetBoolean(), verify.ToString());
+        Assert.Contains("serves the deployed certificate", verify.GetProperty("message").GetString());
+        var fortinet = await Post(client, "/bff/deployment-targets/fortinet/discover", new { configJson = config });
+        Assert.Equal("teldabex-web", fortinet.GetProperty("managementCertificate").GetString());
+        Assert.Contains("teldabex-web", fortinet.GetProperty("certificateNames").EnumerateArray().Select(n => n.GetString()));
+
+        await AssertRunHistoryAndWrongCredentialAsync(client, id, "FortiGateFirewall", wrong.ToJsonString(), "fgt.corp.test");
+    }
+
+    [Fact]
+    public async Task J44_FortiAdcOverItsRestApi()
+    {
+        var client = await Admin();
+        var state = Path.Combine(Directory.CreateTempSubdirectory().FullName, "fortiadc.json");
+        File.WriteAllText(state, """
+            {"global":{"hostname":"adc-lab","https-server-cert":""},"local":[],"ca":[],"groups":{"web-group":{"1":""}},
+             "profiles":[{"mkey":"web-profile","local_certificate_group":"web-group"}],
+             "vservers":[{"mkey":"web-vs","address":"127.0.0.1","port":443,"client_ssl_profile":"web-profile","status":"enable"}]}
+            """);
+        var port = FreePort();
+        using var adc = StartStandIn("fortiadc/fortiadc.py", $"{port} {state} admin adc-secret", port);
+        string Config(string password) => JsonSerializer.Serialize(new
+        {
+            host = "127.0.0.1", port, username = "admin", encryptedPassword = password, skipTlsVerification = true, updateManagementCert = true,
+            selectedCertificateGroups = new[] { new { groupName = "web-group", memberId = "1" } },
+        });
+
+        var test = await Post(client, "/bff/deployment-targets/test-connection", new { type = "FortiAdc", configJson = Config("adc-secret") });
+        Assert.True(test.GetProperty("ok").GetBoolean(), test.ToString());
+        Assert.Contains("adc-lab", test.GetProperty("message").GetString());
+        Assert.False((await Post(client, "/bff/deployment-targets/test-connection", new { type = "FortiAdc", configJson = Config("wrong") })).GetProperty("ok").GetBoolean());
+        var found = await Post(client, "/bff/deployment-targets/fortiadc/discover", new { configJson = Config("adc-secret") });
+        Assert.Contains("web-vs", found.GetProperty("certificateGroups")[0].GetProperty("usedBy").GetString());
+
+        var id = await TargetAsync(client, "FortiAdc", Config("adc-secret"), "adc.corp.test");
+        var run = await DeployAsync(client, id);
+        Assert.True(run.GetProperty("succeeded").GetBoolean(), run.ToString());
+        var verify = await Post(client, $"/bff/deployment-targets/{id}/verify", new { });
+        Assert.True(verify.GetProperty("ok").GetBoolean(), verify.ToString());
+        found = await Post(client, "/bff/deployment-targets/fortiadc/discover", new { configJson = Config("adc-secret") });
+        Assert.Equal(found.GetProperty("managementCertificate").GetString(), found.GetProperty("certificateGroups")[0].GetProperty("currentCertificate").GetString());
+        Assert.StartsWith("adc-corp-test-", found.GetProperty("managementCertificate").GetString());
+
+        await AssertRunHistoryAndWrongCredentialAsync(client, id, "FortiAdc", Config("wrong"), "adc.corp.test");
+    }
+
+    [Fact]
+    public async Task J44_KempLoadMasterOverItsApi()
+    {
+        var client = await Admin();
+        var state = Path.Combine(Directory.CreateTempSubdirectory().FullName, "kemp.json");
+        var (port, vsPort) = (FreePort(), FreePort());
+        File.WriteAllText(state, $$"""
+            {"params":{"version":"7.2.60","serialnumber":"LM-1","hostname":"lm-lab","admincert":""},"certs":{},"intermediates":{},
+             "vs":[{"Index":1,"VSAddress":"127.0.0.1","VSPort":"{{vsPort}}","Protocol":"tcp","NickName":"web","SSLAcceleration":"Y","CertFile":"","Status":"Up","MasterVSID":"0"}]}
+            """);
+        using var kemp = StartStandIn("kemp/loadmaster.py", $"{port} {state} bal lm-secret", port);
+        string Config(string password) => JsonSerializer.Serialize(new
+        {
+            host = "127.0.0.1", port, authMode = "Basic", username = "bal", encryptedPassword = password, tlsMode = "Insecure",
+            applianceSerial = "LM-1", applyToManagement = true, pruneSupersededCertificate = true,
+            selectedVirtualServices = new[] { new { address = "127.0.0.1", port = vsPort, protocol = "tcp", nickName = "web" } },
+        });
+
+        var test = await Post(client, "/bff/deployment-targets/test-connection", new { type = "KempLoadMaster", configJson = Config("lm-secret") });
+        Assert.True(test.GetProperty("ok").GetBoolean(), test.ToString());
+        Assert.Contains("7.2.60", test.GetProperty("message").GetString());
+        Assert.False((await Post(client, "/bff/deployment-targets/test-connection", new { type = "KempLoadMaster", configJson = Config("wrong") })).GetProperty("ok").GetBoolean());
+        var found = await Post(client, "/bff/deployment-targets/kemp/discover", new { configJson = Config("lm-secret") });
+        Assert.Equal(("LM-1", vsPort), (found.GetProperty("serial").GetString(), found.GetProperty("virtualServices")[0].GetProperty("port").GetInt32()));
+
+        var id = await TargetAsync(client, "KempLoadMaster", Config("lm-secret"), "lm.corp.test");
+        var run = await DeployAsync(client, id);
+        Assert.True(run.GetProperty("succeeded").GetBoolean(), run.ToString());
+        Assert.Contains("Data-path verified on 1/1", run.ToString());
+        var verify = await Post(client, $"/bff/deployment-targets/{id}/verify", new { });
+        Assert.True(verify.GetProperty("ok").GetBoolean(), verify.ToString());
+        Assert.Contains("served on 2/2", verify.GetProperty("message").GetString());
+
+        await AssertRunHistoryAndWrongCredentialAsync(client, id, "KempLoadMaster", Config("wrong"), "lm.corp.test");
+    }
+
+    // The target's run is in its history; a second target with a wrong credential fails its run.
+    async Task AssertRunHistoryAndWrongCredentialAsync(HttpClient client, Guid id, string type, string wrongConfig, string cn)
+    {
+        Assert.Single((await Json(await client.GetAsync($"/bff/deployment-runs/by-target/{id}"))).EnumerateArray());
+        var run = await DeployAsync(client, await TargetAsync(client, type, wrongConfig, cn));
+        Assert.False(run.GetProperty("succeeded").GetBoolean(), run.ToString());
+    }
+
+    async Task<Guid> TargetAsync(HttpClient client, string type, string configJson, string cn)
+    {
+        var created = await Json(await client.PostAsJsonAsync("/bff/deployment-targets", new { name = $"{type}-{Guid.NewGuid():N}", type, configJson }));
+        var id = created.GetProperty("id").GetGuid();
+        var certId = await DeploymentJobTests.SavePublicCertificateAsync(_server.Services, cn);
+        await Json(await client.PutAsJsonAsync($"/bff/deployment-targets/{id}", new { publicCertId = certId.ToString() }));
+        return id;
+    }
+
+    // Deploy only queues the run; the program's job runner completes it.
+    static async Task<JsonElement> DeployAsync(HttpClient client, Guid id)
+    {
+        var runId = (await Post(client, $"/bff/deployment-targets/{id}/deploy", new { })).GetProperty("runId").GetGuid();
+        for (var i = 0; ; i++)
+        {
+            var run = await Json(await client.GetAsync($"/bff/deployment-runs/{runId}"));
+            if (run.GetProperty("completedAt").ValueKind != JsonValueKind.Null || i == 240) return run;
+            await Task.Delay(500);
+        }
+    }
+
+    static async Task<JsonElement> Post(HttpClient client, string path, object body) => await Json(await client.PostAsJsonAsync(path, body));
+
+    static string StandIn(string file)
+    {
+        var root = AppContext.BaseDirectory;
+        while (!File.Exists(Path.Combine(root, "stubs", file))) root = Path.GetDirectoryName(root)!;
+        return Path.Combine(root, "stubs", file);
+    }
+
+    /// <summary>A stand-in under stubs/ run by python3, once it listens on <paramref name="port"/>; disposing stops it.</summary>
+    static StandInProcess StartStandIn(string file, string args, int port)
+    {
+        var process = Process.Start("python3", $"{StandIn(file)} {args}");
+        for (var i = 0; i < 100; i++)
+        {
+            try { using var probe = new TcpClient("127.0.0.1", port); break; }
+            catch (SocketException) { Thread.Sleep(100); }
+        }
+        return new StandInProcess(process);
+    }
+
+    sealed class StandInProcess(Process process) : IDisposable
+    {
+        public void Dispose() => process.Kill();
+    }
+}
