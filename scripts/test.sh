@@ -4,11 +4,13 @@ set -euo pipefail
 cd "$(dirname "$0")/.."
 bash scripts/ensure-postgres.sh
 # The tests run these Debian servers on loopback: pebble (the ACME CA), openssh-server (the SSH
-# deployment target) and slapd (the LDAP directory of the AD-domain test).
+# deployment target) and slapd (the LDAP directory of the AD-domain test); the appliance stand-ins
+# make their certificates with openssl.
 missing=""
 command -v pebble >/dev/null || missing+=" pebble"
 [ -x /usr/sbin/sshd ] || missing+=" openssh-server"
 [ -x /usr/sbin/slapd ] || missing+=" slapd"
+command -v openssl >/dev/null || missing+=" openssl"
 [ -z "$missing" ] || { apt-get update && DEBIAN_FRONTEND=noninteractive apt-get install -y $missing; }
 export TELDABEX_TEST_PG="${TELDABEX_TEST_PG:-Host=localhost;Username=teldabex;Password=teldabex;Database=postgres}"
 dotnet build Security.sln -nologo -v q -clp:NoSummary

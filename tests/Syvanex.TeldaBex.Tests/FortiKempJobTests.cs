@@ -36,34 +36,39 @@ public class FortiKempJobTests : IClassFixture<ServerStartTests.Server>
         var dir = Directory.CreateTempSubdirectory().FullName;
         var state = Path.Combine(dir, "fortigate.json");
         var guiPort = FreePort();
-        File.WriteAllText(state, $$$"""{"system global":{"hostname":"fgt-lab","admin-sport":"{{{guiPort}}}"},"vpn ssl settings":{},"firewall vip":{}}""");
+        File.WriteAllText(state, $$$$"""
+            {"system global":{"hostname":"fgt-lab","admin-sport":"{{{{guiPort}}}}"},"vpn ssl settings":{"status":"enable"},
+             "firewall vip":{"web-vip":{"extip":"127.0.0.1","extport":"443","ssl-certificate":"factory"}}}
+            """);
         using var sshd = DeploymentJobTests.Sshd.Start($"ForceCommand python3 {StandIn("fortios-cli/fortios_cli.py")} {state}");
         using var gui = StartStandIn("fortios-cli/fortios_cli.py", $"serve {state}", guiPort);
-        var config = sshd.Config(new { certificateName = "teldabex-web" });
+        var config = sshd.Config(new { certificateName = "teldabex-web", updateSslVpnCert = true, selectedVips = new[] { new { name = "web-vip", expectedCertificate = "factory" } } });
         // The sshd takes keys only, so any password is refused.
         var wrong = JsonNode.Parse(config)!.AsObject();
         (wrong["credentialType"], wrong["encryptedPassword"]) = ("Password", "wrong");
 
-        var test = await Post(client, "/bff/deployment-targets/test-connection", new { type = "FortiGateFirewall", configJson = config });
-        Assert.True(test.GetProperty("ok").GetBoolean(), test.ToString());
-        Assert.Contains("fgt-lab", test.GetProperty("message").GetString());
+        foreach (var type in new[] { "FortiGateFirewall", "Fortinet" })
+        {
+            var test = await Post(client, "/bff/deployment-targets/test-connection", new { type, configJson = config });
+            Assert.True(test.GetProperty("ok").GetBoolean(), test.ToString());
+        }
         Assert.False((await Post(client, "/bff/deployment-targets/test-connection", new { type = "FortiGateFirewall", configJson = wrong.ToJsonString() })).GetProperty("ok").GetBoolean());
         var found = await Post(client, "/bff/deployment-targets/fortigate/discover", new { configJson = config });
-        Assert.Equal(("fgt-lab", false), (found.GetProperty("hostname").GetString(), found.GetProperty("multiVdom").GetBoolean()));
+        Assert.Equal(("fgt-lab", "factory"), (found.GetProperty("hostname").GetString(), found.GetProperty("vips")[0].GetProperty("certificate").GetString()));
 
-        // A Fortinet target is stored as FortiGateFirewall and deployed by the FortiGate executor.
-        var id = await TargetAsync(client, "Fortinet", config, "fgt.corp.test");
+        var id = await TargetAsync(client, "FortiGateFirewall", config, "fgt.corp.test");
         var run = await DeployAsync(client, id);
         Assert.True(run.GetProperty("succeeded").GetBoolean(), run.ToString());
-        Assert.Equal("FortiGateFirewall", (await Json(await client.GetAsync($"/bff/deployment-targets/{id}"))).GetProperty("type").GetString());
         var verify = await Post(client, $"/bff/deployment-targets/{id}/verify", new { });
         Assert.True(verify.GetProperty("ok").GetBoolean(), verify.ToString());
-        Assert.Contains("serves the deployed certificate", verify.GetProperty("message").GetString());
+        Assert.Contains("3 consumer(s) use certificate 'teldabex-web'; the admin GUI", verify.GetProperty("message").GetString());
         var fortinet = await Post(client, "/bff/deployment-targets/fortinet/discover", new { configJson = config });
         Assert.Equal("teldabex-web", fortinet.GetProperty("managementCertificate").GetString());
         Assert.Contains("teldabex-web", fortinet.GetProperty("certificateNames").EnumerateArray().Select(n => n.GetString()));
 
-        await AssertRunHistoryAndWrongCredentialAsync(client, id, "FortiGateFirewall", wrong.ToJsonString(), "fgt.corp.test");
+        // A Fortinet target is stored as FortiGateFirewall and deployed by the FortiGate executor.
+        var fortinetId = await AssertRunHistoryAndWrongCredentialAsync(client, id, "Fortinet", wrong.ToJsonString(), "fgt.corp.test");
+        Assert.Equal("FortiGateFirewall", (await Json(await client.GetAsync($"/bff/deployment-targets/{fortinetId}"))).GetProperty("type").GetString());
     }
 
     [Fact]
@@ -140,11 +145,13 @@ public class FortiKempJobTests : IClassFixture<ServerStartTests.Server>
     }
 
     // The target's run is in its history; a second target with a wrong credential fails its run.
-    async Task AssertRunHistoryAndWrongCredentialAsync(HttpClient client, Guid id, string type, string wrongConfig, string cn)
+    async Task<Guid> AssertRunHistoryAndWrongCredentialAsync(HttpClient client, Guid id, string type, string wrongConfig, string cn)
     {
         Assert.Single((await Json(await client.GetAsync($"/bff/deployment-runs/by-target/{id}"))).EnumerateArray());
-        var run = await DeployAsync(client, await TargetAsync(client, type, wrongConfig, cn));
+        var wrongId = await TargetAsync(client, type, wrongConfig, cn);
+        var run = await DeployAsync(client, wrongId);
         Assert.False(run.GetProperty("succeeded").GetBoolean(), run.ToString());
+        return wrongId;
     }
 
     async Task<Guid> TargetAsync(HttpClient client, string type, string configJson, string cn)
