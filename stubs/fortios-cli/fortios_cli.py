@@ -59,10 +59,9 @@ def show(state, path, name):
 
 def get(state, path):
     g = state.get("system global", {})
-    if path == "system status":
-        mode = "multiple" if g.get("vdom-mode") == "multi-vdom" else "disable"
+    if path == "system status":  # the stand-in has one VDOM
         return (f"Version: FortiGate-VM64 v7.4.3 (stand-in)\nHostname: {g.get('hostname', 'FortiGate')}\n"
-                f"Virtual domain configuration: {mode}\n")
+                "Virtual domain configuration: disable\n")
     node = state.get(path)
     if node is None:
         return "Command fail. Return code -61\n"
