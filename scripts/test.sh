@@ -4,8 +4,8 @@ set -euo pipefail
 cd "$(dirname "$0")/.."
 bash scripts/ensure-postgres.sh
 # The tests run these Debian servers on loopback: pebble (the ACME CA), openssh-server (the SSH
-# deployment target) and slapd (the LDAP directory of the AD-domain test); openssl and the system
-# CA bundle for the cloud-APIs stand-in's own CA.
+# deployment target) and slapd (the LDAP directory of the AD-domain test); openssl for the stand-ins'
+# own certificates and the system CA bundle for the cloud-APIs stand-in.
 missing=""
 command -v pebble >/dev/null || missing+=" pebble"
 [ -x /usr/sbin/sshd ] || missing+=" openssh-server"

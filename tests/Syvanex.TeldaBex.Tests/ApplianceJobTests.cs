@@ -81,7 +81,7 @@ public class ApplianceJobTests : IClassFixture<DeploymentJobTests.KestrelServer>
     // A target bound to a fresh public certificate (create binds issued certificates only).
     async Task<Guid> CreateTargetAsync(HttpClient client, string type, string configJson)
     {
-        var certId = await new DeploymentJobTests(_server).SavePublicCertificateAsync($"{type.ToLowerInvariant()}.corp.test");
+        var certId = await DeploymentJobTests.SavePublicCertificateAsync(_server.Services, $"{type.ToLowerInvariant()}.corp.test");
         var id = (await Json(await client.PostAsJsonAsync("/bff/deployment-targets", new { name = type, type, configJson }))).GetProperty("id").GetGuid();
         await Json(await client.PutAsJsonAsync($"/bff/deployment-targets/{id}", new { publicCertId = certId.ToString() }));
         return id;
