@@ -1,0 +1,263 @@
+using System.Diagnostics;
+using System.Net.Http.Json;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Text.Json;
+using Microsoft.AspNetCore.DataProtection;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.Extensions.DependencyInjection;
+using Syvanex.TeldaBex.Core.Abstractions;
+using Syvanex.TeldaBex.Core.Models;
+
+namespace Syvanex.TeldaBex.Tests;
+
+/// <summary>
+/// The Windows deployment targets, the Windows discoveries and the agent push over WinRM through
+/// the real Program, signed in as the built-in admin, against the Windows-host stand-in
+/// (stubs/windows-host) that each test starts on loopback.
+/// </summary>
+public class WindowsHostJobTests(WindowsHostJobTests.WinServer server) : IClassFixture<WindowsHostJobTests.WinServer>
+{
+    const string User = "Administrator", Password = "Win-Passw0rd!";
+
+    public sealed class WinServer : ServerStartTests.Server
+    {
+        readonly string _webRoot = Directory.CreateTempSubdirectory("teldabex-www-").FullName;
+        HttpClient? _client;
+
+        protected override void ConfigureWebHost(IWebHostBuilder builder)
+        {
+            base.ConfigureWebHost(builder);
+            // The push copies the .msi the personalised installer bundles: an OLE file of three chunks.
+            var msi = new byte[250_000];
+            Random.Shared.NextBytes(msi);
+            Convert.FromHexString("D0CF11E0A1B11AE1").CopyTo(msi, 0);
+            Directory.CreateDirectory(Path.Combine(_webRoot, "downloads"));
+            File.WriteAllBytes(Path.Combine(_webRoot, "downloads", "TeldaBexAgent-1.2.3.msi"), msi);
+            builder.UseWebRoot(_webRoot);
+        }
+
+        public async Task<HttpClient> ClientAsync()
+        {
+            if (_client is not null) return _client;
+            var client = CreateClient(new WebApplicationFactoryClientOptions { BaseAddress = new Uri("https://localhost") });
+            await FirstSignInAsync(client, "Win-Test-Passw0rd!");
+            return _client = client;
+        }
+    }
+
+    [Fact]
+    public async Task J43_J44_TestDeployAndVerifyIisStoreAndPowerShellTargets()
+    {
+        var client = await server.ClientAsync();
+        using var host = WindowsHost.Start();
+        // Every Windows type opens a shell on the host and runs the connection check.
+        foreach (var type in new[] { "Iis", "WindowsCertStore", "PowerShell", "Adfs", "AdfsWebProxy", "RdWebAccess", "RdGateway", "RdConnectionBroker", "RdSessionHost", "SqlServer" })
+        {
+            var test = await Json(await client.PostAsJsonAsync("/bff/deployment-targets/test-connection", new { type, configJson = host.Config(new { script = "x" }) }));
+            Assert.True(test.GetProperty("ok").GetBoolean(), type + ": " + test);
+        }
+
+        var (certId, thumbprint) = await SavePublicCertificateAsync("www.corp.test");
+        var ps = await CreateTargetAsync("PowerShell", host.Config(new { script = "Write-Output \"installed $Thumbprint for $CommonName\"" }), certId);
+        var run = await DeployAsync(ps);
+        Assert.Contains($"installed {thumbprint} for www.corp.test", run.GetProperty("results")[0].GetProperty("notes").GetString());
+        // The operator's script only printed: the certificate is not in LocalMachine\My yet.
+        Assert.False((await VerifyAsync(ps)).GetProperty("ok").GetBoolean());
+
+        var iis = await CreateTargetAsync("Iis", host.Config(new { sites = new[] { new { siteName = "Default Web Site", bindingIp = "*", bindingPort = 8443, sniHostHeader = "www.corp.test" } } }), certId);
+        var store = await CreateTargetAsync("WindowsCertStore", host.Config(new { storeName = "WebHosting", serviceToRestart = "W3SVC" }), certId);
+        Assert.Contains("'Default Web Site' (*:8443, SNI www.corp.test)", (await DeployAsync(iis)).GetProperty("results")[0].GetProperty("notes").GetString());
+        await DeployAsync(store);
+        // IIS imported it into My and bound the site; the store target put it in WebHosting.
+        foreach (var id in new[] { iis, store, ps })
+        {
+            var verify = await VerifyAsync(id);
+            Assert.True(verify.GetProperty("ok").GetBoolean(), verify.ToString());
+        }
+
+        // A wrong password: WinRM answers 401 and the run fails.
+        await Json(await client.PutAsJsonAsync($"/bff/deployment-targets/{ps}", new { configJson = host.Config(new { script = "x" }, "wrong") }));
+        var denied = await DeployAsync(ps, succeeded: false);
+        Assert.Contains("WinRM HTTP 401", denied.GetProperty("results")[0].GetProperty("errorMessage").GetString());
+        await RemoveTargetsAsync(iis, store, ps);
+    }
+
+    [Fact]
+    public async Task J44_DeployAndVerifyAdfsRdSessionHostAndSqlServerTargets()
+    {
+        var client = await server.ClientAsync();
+        using var host = WindowsHost.Start();
+        var (certId, thumbprint) = await SavePublicCertificateAsync("fs.corp.test");
+        var adfs = await CreateTargetAsync("Adfs", host.Config(new { adfsName = "fs.corp.test" }), certId);
+        var rdsh = await CreateTargetAsync("RdSessionHost", host.Config(new { requireTls = true }), certId);
+        var sql = await CreateTargetAsync("SqlServer", host.Config(new { instanceName = "MSSQLSERVER", forceEncryption = true }), certId);
+        foreach (var id in new[] { adfs, rdsh, sql })
+        {
+            var run = await DeployAsync(id);
+            Assert.Equal(thumbprint, run.GetProperty("certificateThumbprint").GetString());
+            var verify = await VerifyAsync(id);
+            Assert.True(verify.GetProperty("ok").GetBoolean(), verify.ToString());
+        }
+
+        // A wrong instance is reported by the host; a wrong password ends at 401.
+        await Json(await client.PutAsJsonAsync($"/bff/deployment-targets/{sql}", new { configJson = host.Config(new { instanceName = "SQLEXPRESS" }) }));
+        Assert.Contains("instance 'SQLEXPRESS' not found", (await DeployAsync(sql, succeeded: false)).GetProperty("results")[0].GetProperty("errorMessage").GetString());
+        await Json(await client.PutAsJsonAsync($"/bff/deployment-targets/{adfs}", new { configJson = host.Config(new { adfsName = "fs.corp.test" }, "wrong") }));
+        Assert.Contains("WinRM HTTP 401", (await DeployAsync(adfs, succeeded: false)).GetProperty("results")[0].GetProperty("errorMessage").GetString());
+        await RemoveTargetsAsync(adfs, rdsh, sql);
+    }
+
+    [Fact]
+    public async Task J43_DiscoverIisSqlAdfsAndRdsOnAWindowsHost()
+    {
+        var client = await server.ClientAsync();
+        using var host = WindowsHost.Start();
+        async Task<JsonElement> Discover(string kind, string configJson, string? type = null)
+        {
+            var found = await Json(await client.PostAsJsonAsync($"/bff/deployment-targets/{kind}/discover", new { configJson, type }));
+            Assert.True(found.GetProperty("ok").GetBoolean() || configJson.Contains("wrong"), found.ToString());
+            return found;
+        }
+
+        var site = (await Discover("iis", host.Config())).GetProperty("sites")[0];
+        Assert.Equal(("Default Web Site", "https", 443), (site.GetProperty("site").GetString(), site.GetProperty("protocol").GetString(), site.GetProperty("port").GetInt32()));
+        var instance = (await Discover("sql", host.Config())).GetProperty("instances")[0];
+        Assert.Equal(("MSSQLSERVER", "NT Service\\MSSQLSERVER"), (instance.GetProperty("instanceName").GetString(), instance.GetProperty("serviceAccount").GetString()));
+        var adfs = await Discover("adfs", host.Config());
+        Assert.Equal("fs.corp.test", adfs.GetProperty("federationServiceName").GetString());
+        Assert.Contains(adfs.GetProperty("sslBindings").EnumerateArray(), b => b.GetProperty("hostPort").GetString() == "fs.corp.test:443"
+            && b.GetProperty("thumbprint").GetString() == adfs.GetProperty("serviceCommsThumbprint").GetString());
+        var rds = await Discover("rds", host.Config(), "RdSessionHost");
+        Assert.Equal("RDS-RD-Server", rds.GetProperty("localRoles")[0].GetString());
+        Assert.Matches("^[0-9A-F]{40}$", rds.GetProperty("sessionHostThumbprint").GetString());
+
+        var denied = await Discover("sql", host.Config(password: "wrong"));
+        Assert.Contains("WinRM HTTP 401", denied.GetProperty("message").GetString());
+    }
+
+    [Fact]
+    public async Task J35_PushTheAgentToAWindowsHostOverWinRm()
+    {
+        var client = await server.ClientAsync();
+        // The push probes the fixed WinRM ports of the machine it is given.
+        using var host = WindowsHost.Start("127.0.0.2", 5986);
+        (await client.PutAsJsonAsync("/bff/settings/", new { serverUrl = "127.0.0.1" })).EnsureSuccessStatusCode();
+        // The agent the installer starts registers under the machine's name.
+        using (var scope = server.Services.CreateScope())
+            await scope.ServiceProvider.GetRequiredService<IDeviceRepository>().SaveAsync(new Device { Fqdn = "127.0.0.2", IsActive = true, RegisteredAt = DateTime.UtcNow });
+
+        async Task<JsonElement> Rollout(AgentRolloutJobMode mode, string password)
+        {
+            var id = (await Json(await client.PostAsJsonAsync("/bff/agent-rollout/jobs", new { mode, hosts = new[] { "127.0.0.2" }, username = User, password })))
+                .GetProperty("id").GetGuid();
+            for (var i = 0; ; i++)
+            {
+                await Task.Delay(1000);
+                var job = await Json(await client.GetAsync($"/bff/agent-rollout/jobs/{id}"));
+                if (job.GetProperty("status").GetString() == "Completed" || i == 120) return job.GetProperty("hosts")[0];
+            }
+        }
+
+        var denied = await Rollout(AgentRolloutJobMode.Preflight, "wrong");
+        Assert.Equal("AccessDenied", denied.GetProperty("preflightStatus").GetString());
+        var installed = await Rollout(AgentRolloutJobMode.Install, Password);
+        Assert.True(installed.GetProperty("enrolled").GetBoolean(), installed.ToString());
+        Assert.Equal((0, "1.2.3"), (installed.GetProperty("msiExitCode").GetInt32(), installed.GetProperty("installedVersion").GetString()));
+        // The host now has the agent: a preflight finds it.
+        Assert.Equal("AgentPresent", (await Rollout(AgentRolloutJobMode.Preflight, Password)).GetProperty("preflightStatus").GetString());
+    }
+
+    async Task<Guid> CreateTargetAsync(string type, string configJson, Guid certId)
+    {
+        var client = await server.ClientAsync();
+        var id = (await Json(await client.PostAsJsonAsync("/bff/deployment-targets", new { name = type, type, configJson }))).GetProperty("id").GetGuid();
+        await Json(await client.PutAsJsonAsync($"/bff/deployment-targets/{id}", new { publicCertId = certId.ToString() }));
+        return id;
+    }
+
+    // Deploy only queues; the program's job runner completes the run.
+    async Task<JsonElement> DeployAsync(Guid targetId, bool succeeded = true)
+    {
+        var client = await server.ClientAsync();
+        var runId = (await Json(await client.PostAsync($"/bff/deployment-targets/{targetId}/deploy", null))).GetProperty("runId").GetGuid();
+        for (var i = 0; ; i++)
+        {
+            await Task.Delay(500);
+            var run = await Json(await client.GetAsync($"/bff/deployment-runs/{runId}"));
+            if (run.GetProperty("completedAt").ValueKind == JsonValueKind.Null && i < 120) continue;
+            Assert.True(run.GetProperty("succeeded").GetBoolean() == succeeded, run.ToString());
+            return run;
+        }
+    }
+
+    async Task<JsonElement> VerifyAsync(Guid targetId) =>
+        await Json(await (await server.ClientAsync()).PostAsync($"/bff/deployment-targets/{targetId}/verify", null));
+
+    // The free tier holds three targets: each test removes its own.
+    async Task RemoveTargetsAsync(params Guid[] ids)
+    {
+        foreach (var id in ids) await (await server.ClientAsync()).DeleteAsync($"/bff/deployment-targets/{id}");
+    }
+
+    async Task<(Guid Id, string Thumbprint)> SavePublicCertificateAsync(string cn)
+    {
+        using var rsa = RSA.Create(2048);
+        using var cert = new CertificateRequest("CN=" + cn, rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
+            .CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(90));
+        using var scope = server.Services.CreateScope();
+        var pub = new PublicCertificate
+        {
+            CommonName = cn,
+            Thumbprint = cert.Thumbprint,
+            CertificatePem = cert.ExportCertificatePem(),
+            EncryptedPfxBase64 = scope.ServiceProvider.GetRequiredService<IDataProtectionProvider>().CreateProtector("Syvanex.TeldaBex.Acme.Keys")
+                .Protect(Convert.ToBase64String(cert.Export(X509ContentType.Pkcs12))),
+            NotBefore = cert.NotBefore.ToUniversalTime(),
+            NotAfter = cert.NotAfter.ToUniversalTime(),
+            Status = PublicCertificateStatus.Valid,
+            ChallengeType = AcmeChallengeType.Http01,
+        };
+        await scope.ServiceProvider.GetRequiredService<IPublicCertificateRepository>().SaveAsync(pub);
+        return (pub.Id, cert.Thumbprint);
+    }
+
+    /// <summary>The Windows-host stand-in on a loopback address; it accepts only the test's credential.</summary>
+    sealed class WindowsHost : IDisposable
+    {
+        readonly Process _process;
+        readonly int _port;
+
+        WindowsHost(Process process, int port) => (_process, _port) = (process, port);
+
+        public static WindowsHost Start(string bind = "127.0.0.1", int? port = null)
+        {
+            var root = AppContext.BaseDirectory;
+            while (!File.Exists(Path.Combine(root, "stubs/windows-host/server.py"))) root = Path.GetDirectoryName(root)!;
+            var p = port ?? FreePort();
+            var process = Process.Start(new ProcessStartInfo("python3",
+                $"{Path.Combine(root, "stubs/windows-host/server.py")} --bind {bind} --port {p} --user {User} --password {Password}") { RedirectStandardOutput = true })!;
+            process.StandardOutput.ReadLine(); // printed once it listens
+            return new WindowsHost(process, p);
+        }
+
+        /// <summary>A target config for this host over HTTPS; the console protects the password on save.</summary>
+        public string Config(object? extra = null, string password = Password)
+        {
+            var config = JsonSerializer.SerializeToNode(extra ?? new { })!.AsObject();
+            config["host"] = "127.0.0.1";
+            config["winRmPort"] = _port;
+            config["ignoreCertErrors"] = true;
+            config["username"] = User;
+            config["encryptedPassword"] = password;
+            return config.ToJsonString();
+        }
+
+        public void Dispose()
+        {
+            _process.Kill();
+            _process.WaitForExit();
+        }
+    }
+}
