@@ -4,8 +4,10 @@ set -euo pipefail
 cd "$(dirname "$0")/.."
 bash scripts/ensure-postgres.sh
 # The tests run these Debian servers on loopback: pebble (the ACME CA), openssh-server (the SSH
-# deployment target) and slapd (the LDAP directory of the AD-domain test).
+# deployment target) and slapd (the LDAP directory of the AD-domain test); the Windows-host
+# stand-in reads certificates with the openssl CLI.
 missing=""
+command -v openssl >/dev/null || missing+=" openssl"
 command -v pebble >/dev/null || missing+=" pebble"
 [ -x /usr/sbin/sshd ] || missing+=" openssh-server"
 [ -x /usr/sbin/slapd ] || missing+=" slapd"
