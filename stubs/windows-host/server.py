@@ -1,14 +1,17 @@
 #!/usr/bin/env python3
 # Stands in for a Windows Server host that the product reaches over WS-Management (WinRmHelper
 # with PlainWsmanPoster: HTTPS, Basic after a 401 challenge): the IIS, Windows-store, PowerShell,
-# AD FS, RD Session Host and SQL Server deployment targets, their verify and test-connection, the
-# iis/sql/adfs/rds discoveries, and the agent push (WinRmAgentPushTransport). It runs no PowerShell:
-# it answers the shell operations (Create, Command, Send, Receive, Signal, Delete) and, for each
-# script the product sends, recognised by its own text, prints the lines a Windows host prints for
-# it, built from the script's inputs and from what earlier scripts put on the host (certificates
-# in stores, site bindings, http.sys SSL bindings, the SQL and RDP certificate, the pushed files).
-# The host it plays: IIS with 'Default Web Site' (http *:80), SQL Server MSSQLSERVER, an AD FS farm
-# fs.corp.test with its SSL bindings, the RD Session Host role. Certificates are read with openssl.
+# AD FS, RD Session Host, RD Gateway, RD Web Access, RD Connection Broker and SQL Server deployment
+# targets, their verify and test-connection, the iis/sql/adfs/rds discoveries, and the agent push
+# (WinRmAgentPushTransport). It answers the shell operations (Create, Command, Send, Receive,
+# Signal, Delete) and runs no PowerShell: each script the product sends is recognised by its own
+# text and answered with the lines a Windows host prints for it, built from the script's inputs and
+# from what earlier scripts left on the host (certificates in stores, site and http.sys bindings,
+# the SQL, RDP and gateway certificate, the pushed files). It accepts the one account it is given.
+# The host it plays: IIS with 'Default Web Site' (http *:80, https *:443), SQL Server MSSQLSERVER, an
+# AD FS farm fs.corp.test with its SSL bindings, and all four RDS roles with this host as the broker;
+# an AD FS server cannot be a Web Application Proxy, so a proxy deployment fails as it would there.
+# Certificates are read with the openssl CLI.
 #   python3 stubs/windows-host/server.py --port 5986 [--bind 127.0.0.1] --user Administrator --password Passw0rd!
 import argparse, base64, hashlib, json, os, re, ssl, subprocess, tempfile, threading, uuid
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
@@ -25,7 +28,8 @@ HOST = {
                 **{k: {'hash': SELF_SIGNED, 'appid': ADFS_APP} for k in ('hostnameport=fs.corp.test:443', 'hostnameport=localhost:443')}},
     'adfs': {'name': 'fs.corp.test', 'port': 443, 'svccomm': SELF_SIGNED},
     'sql': {'MSSQLSERVER': {'id': 'MSSQL16.MSSQLSERVER', 'cert': '', 'force': 0, 'version': '16.0.1000.6'}},
-    'rdp': SELF_SIGNED, 'layer': 1, 'roles': ['RDS-RD-Server'],
+    'rdp': SELF_SIGNED, 'layer': 1, 'gateway': SELF_SIGNED,
+    'roles': ['RDS-RD-Server', 'RDS-WEB-ACCESS', 'RDS-GATEWAY', 'RDS-CONNECTION-BROKER'],
     'services': {'adfssrv': 'CORP\\gmsa-adfs$', 'MSSQLSERVER': 'NT Service\\MSSQLSERVER', 'TermService': 'NT AUTHORITY\\NetworkService', 'W3SVC': 'LocalSystem'},
     'files': {}, 'agent': '',
 }
@@ -104,6 +108,25 @@ def grant(service, out):
         out.append(f'KEYACL_GRANTED:{account}:{service}')
 
 
+def gateway_sync(thumb, out):
+    # Sync-TeldaBexGatewayCertificate: http.sys bindings here never displace the gateway's record.
+    out.append('RDGW_UNAFFECTED' if HOST['gateway'] == thumb.upper() else 'RDGW_INDEPENDENT:' + HOST['gateway'])
+
+
+def local_task(v, out):
+    # Invoke-TeldaBexLocalTask: Register-ScheduledTask checks the account's password.
+    if not v['TaskPassword']:
+        out.append('LOCALTASK:as=SYSTEM')
+    elif v['TaskPassword'] != PASSWORD:
+        raise Fail('Register-ScheduledTask : The user name or password is incorrect.')
+    else:
+        out.append('LOCALTASK:as=' + v['TaskUser'])
+
+
+def on_broker(name):
+    return name.split('.')[0].upper() in (NAME, 'LOCALHOST')
+
+
 def sslkey(ip, port, sni):
     return f'hostnameport={sni}:{port}' if sni else f"ipport={'0.0.0.0' if ip == '*' else ip}:{port}"
 
@@ -122,6 +145,7 @@ def iis_deploy(s, v, out):
         bindings[:] = [b for b in bindings if not (b[0] == 'https' and b[1].split(':', 2)[1:] == [port, sni])]
         bindings.append(['https', f'{ip}:{port}:{sni}'])
         HOST['sslcert'][sslkey(ip, port, sni)] = {'hash': thumb, 'appid': IIS_APP}
+        gateway_sync(thumb, out)
         out.append(f'SITE_OK:{i}')
     remove_old(v, thumb, out)
 
@@ -162,6 +186,54 @@ def rdsh_deploy(s, v, out):
     if v['RequireTls']:
         HOST['layer'] = 2
     out += ['RDPTLS:required' if v['RequireTls'] else f"RDPTLS:unchanged:{HOST['layer']}", 'OK:' + thumb]
+    remove_old(v, thumb, out)
+
+
+def wap_deploy(s, v, out):
+    import_pfx(v, out)
+    e = "The specified module 'WebApplicationProxy' was not loaded because no valid module file was found in any module directory."
+    out.append('DIAG:failed: ' + e)
+    raise Fail(e)
+
+
+def rds_server_deploy(s, v, out):
+    # RdsPerServerExecutorBase: the gateway's own record, or the https bindings of the site with /RDWeb.
+    thumb = import_pfx(v, out)
+    if 'RDGW_BEFORE:' in s:
+        out += ['RDGW_BEFORE:' + HOST['gateway'], 'RDGW_AFTER:' + thumb.upper(), 'RDGW_RESTART:ok']
+        HOST['gateway'] = thumb.upper()
+    else:
+        out.append('RDWEB_SITE:Default Web Site')
+        https = [b[1] for b in HOST['sites']['Default Web Site'] if b[0] == 'https']
+        if not https:
+            raise Fail("Site 'Default Web Site' has no https binding to rebind. Add one (or use an IIS target) first.")
+        for info in https:
+            HOST['sslcert'][sslkey(*info.split(':', 2))] = {'hash': thumb, 'appid': IIS_APP}
+            out.append('REBOUND:' + info)
+        gateway_sync(thumb, out)
+    out.append('APPLIED:' + thumb)
+    if 'DEPLOYMENT_REG:skipped' in s:
+        out.append('DEPLOYMENT_REG:skipped:no ConnectionBroker configured')
+    else:
+        try:
+            local_task(v, out)
+            out.append('DEPLOYMENT_REG:' + ('ok' if on_broker(v['regBroker']) else 'failed: The RD Connection Broker server is not available.'))
+        except Fail as e:
+            out.append(f'DEPLOYMENT_REG:{e}')
+    out.append('OK:' + thumb)
+    remove_old(v, thumb, out)
+
+
+def rds_broker_deploy(s, v, out):
+    # RdsCertificateExecutorBase: Set-RDCertificate for each role, in a local task on the broker.
+    thumb = import_pfx(v, out)
+    local_task(v, out)
+    roles = re.findall(r"'(\w+)'", re.search(r"\$RdsRoles\s*=\s*@\(([^)]*)\)", s)[1])
+    broker = on_broker(v['ConnectionBroker'] or NAME)
+    out += [f'ROLE_OK:{r}' if broker else f'ROLE_ERR:{r}:The RD Connection Broker server is not available.' for r in roles]
+    if not broker:
+        raise Fail(' | '.join(out[-len(roles):]))
+    out.append('OK:' + thumb)
     remove_old(v, thumb, out)
 
 
@@ -243,7 +315,7 @@ def rds_discover(s, v, out):
     # The RemoteDesktop module is here, but Get-RDCertificate cannot reach the broker from a WinRM
     # logon (double hop): the script's own note says so.
     out.append(compact({'deploymentBroker': NAME, 'localRoles': HOST['roles'], 'roles': [],
-                        'sessionHostThumbprint': HOST['rdp'], 'gatewayThumbprint': None,
+                        'sessionHostThumbprint': HOST['rdp'], 'gatewayThumbprint': HOST['gateway'].lower(),
                         'note': unq(re.search(r"\$note = " + Q, s)[1])}))
 
 
@@ -331,6 +403,9 @@ HANDLERS = [
     (lambda s: '$SitesJson' in s, iis_deploy),
     (lambda s: '$ProvidedAdfsName' in s, adfs_deploy),
     (lambda s: '$RequireTls' in s, rdsh_deploy),
+    (lambda s: '$RdsRoles' in s, rds_broker_deploy),
+    (lambda s: 'APPLIED:' in s, rds_server_deploy),
+    (lambda s: 'Set-WebApplicationProxySslCertificate' in s, wap_deploy),
     (lambda s: '$InstanceName' in s and 'SuperSocketNetLib' in s, sql_deploy),
     (lambda s: '$Exportable' in s, store_deploy),
     (lambda s: True, operator),
@@ -454,6 +529,7 @@ if __name__ == '__main__':
     p.add_argument('--user', required=True)
     p.add_argument('--password', required=True)
     a = p.parse_args()
+    PASSWORD = a.password
     AUTH = 'Basic ' + base64.b64encode(f'{a.user}:{a.password}'.encode()).decode()
     tls = tempfile.mkdtemp()
     subprocess.run(['openssl', 'req', '-x509', '-newkey', 'ec', '-pkeyopt', 'ec_paramgen_curve:P-256', '-nodes', '-days', '30',

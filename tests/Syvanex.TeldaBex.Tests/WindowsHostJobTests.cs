@@ -85,20 +85,22 @@ public class WindowsHostJobTests(WindowsHostJobTests.WinServer server) : IClassF
     }
 
     [Fact]
-    public async Task J44_DeployAndVerifyAdfsRdSessionHostAndSqlServerTargets()
+    public async Task J44_DeployAndVerifyAdfsRdsAndSqlServerTargets()
     {
         var client = await server.ClientAsync();
         using var host = WindowsHost.Start();
         var (certId, thumbprint) = await SavePublicCertificateAsync("fs.corp.test");
         var adfs = await CreateTargetAsync("Adfs", host.Config(new { adfsName = "fs.corp.test" }), certId);
-        var rdsh = await CreateTargetAsync("RdSessionHost", host.Config(new { requireTls = true }), certId);
         var sql = await CreateTargetAsync("SqlServer", host.Config(new { instanceName = "MSSQLSERVER", forceEncryption = true }), certId);
-        foreach (var id in new[] { adfs, rdsh, sql })
+        var rd = await CreateTargetAsync("RdSessionHost", host.Config(new { requireTls = true }), certId);
+        foreach (var (id, type) in new[] { (adfs, ""), (sql, ""), (rd, ""), (rd, "RdGateway"), (rd, "RdWebAccess"), (rd, "RdConnectionBroker") })
         {
+            // The other RD roles of the same host, the broker's deployment among them.
+            if (type != "") await Json(await client.PutAsJsonAsync($"/bff/deployment-targets/{id}", new { type, configJson = host.Config(new { connectionBroker = "winhost" }) }));
             var run = await DeployAsync(id);
             Assert.Equal(thumbprint, run.GetProperty("certificateThumbprint").GetString());
             var verify = await VerifyAsync(id);
-            Assert.True(verify.GetProperty("ok").GetBoolean(), verify.ToString());
+            Assert.True(verify.GetProperty("ok").GetBoolean(), type + verify);
         }
 
         // A wrong instance is reported by the host; a wrong password ends at 401.
@@ -106,7 +108,7 @@ public class WindowsHostJobTests(WindowsHostJobTests.WinServer server) : IClassF
         Assert.Contains("instance 'SQLEXPRESS' not found", (await DeployAsync(sql, succeeded: false)).GetProperty("results")[0].GetProperty("errorMessage").GetString());
         await Json(await client.PutAsJsonAsync($"/bff/deployment-targets/{adfs}", new { configJson = host.Config(new { adfsName = "fs.corp.test" }, "wrong") }));
         Assert.Contains("WinRM HTTP 401", (await DeployAsync(adfs, succeeded: false)).GetProperty("results")[0].GetProperty("errorMessage").GetString());
-        await RemoveTargetsAsync(adfs, rdsh, sql);
+        await RemoveTargetsAsync(adfs, rd, sql);
     }
 
     [Fact]
