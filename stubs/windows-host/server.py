@@ -13,7 +13,7 @@
 # an AD FS server cannot be a Web Application Proxy, so a proxy deployment fails as it would there.
 # Certificates are read with the openssl CLI.
 #   python3 stubs/windows-host/server.py --port 5986 [--bind 127.0.0.1] --user Administrator --password Passw0rd!
-import argparse, base64, hashlib, json, os, re, ssl, subprocess, tempfile, threading, uuid
+import argparse, base64, hashlib, json, os, re, shutil, ssl, subprocess, tempfile, threading, uuid
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 from xml.sax.saxutils import escape
 
@@ -390,7 +390,7 @@ def operator(s, v, out):
 
 
 HANDLERS = [
-    (lambda s: s.startswith('$CertPem '), operator),
+    (lambda s: s.startswith('$CertPem '), operator),  # PowerShell target: its variables, then the operator's script
     (lambda s: 'TELDABEX_PREFLIGHT|' in s, preflight),
     (lambda s: '.SetLength(' in s, push_init),
     (lambda s: '$fs.Seek(' in s, push_chunk),
@@ -536,6 +536,7 @@ if __name__ == '__main__':
                     '-subj', f'/CN={NAME}', '-keyout', f'{tls}/key.pem', '-out', f'{tls}/cert.pem'], check=True, capture_output=True)
     ctx = ssl.SSLContext(ssl.PROTOCOL_TLS_SERVER)
     ctx.load_cert_chain(f'{tls}/cert.pem', f'{tls}/key.pem')
+    shutil.rmtree(tls)
     server = ThreadingHTTPServer((a.bind, a.port), WsMan)
     server.daemon_threads = True
     server.socket = ctx.wrap_socket(server.socket, server_side=True, do_handshake_on_connect=False)
