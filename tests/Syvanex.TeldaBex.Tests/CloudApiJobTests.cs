@@ -16,7 +16,8 @@ namespace Syvanex.TeldaBex.Tests;
 /// at it and SSL_CERT_FILE at the system bundle plus its CA. HttpClient and the trust store read
 /// both once per process, so they are set as the test assembly loads, in the native environment too
 /// (the trust store reads SSL_CERT_FILE with getenv); NO_PROXY keeps the loopback calls of every
-/// other test direct (.NET's environment proxy does not skip loopback by itself).
+/// other test direct (.NET's environment proxy does not skip loopback by itself; 127.0.0.2 is the
+/// host WindowsHostJobTests pushes the agent to).
 /// </summary>
 public class CloudApiJobTests : IClassFixture<DeploymentJobTests.KestrelServer>
 {
@@ -32,7 +33,7 @@ public class CloudApiJobTests : IClassFixture<DeploymentJobTests.KestrelServer>
     internal static void UseCloudApiStandIn()
     {
         Process.Start("python3", $"{Stub} --dir {Dir}")!.WaitForExit();
-        foreach (var (name, value) in new[] { ("HTTPS_PROXY", $"http://127.0.0.1:{ProxyPort}"), ("NO_PROXY", "localhost,127.0.0.1,[::1]"),
+        foreach (var (name, value) in new[] { ("HTTPS_PROXY", $"http://127.0.0.1:{ProxyPort}"), ("NO_PROXY", "localhost,127.0.0.1,127.0.0.2,[::1]"),
             ("SSL_CERT_FILE", Path.Combine(Dir, "bundle.pem")) })
         {
             Environment.SetEnvironmentVariable(name, value);
