@@ -153,6 +153,8 @@ public class DeploymentJobTests : IClassFixture<DeploymentJobTests.KestrelServer
             if (!issued) await Task.Delay(250);
         }
         Assert.True(issued);
+        // A completed order polls as done.
+        Assert.True((await Json(await client.PostAsync($"/bff/apps/certificates/{id}/poll", null))).GetProperty("issued").GetBoolean());
 
         var pem = await client.GetStringAsync($"/bff/apps/certificates/{id}/download");
         using var leaf = X509Certificate2.CreateFromPem(pem);

@@ -246,6 +246,8 @@ public sealed class AcmeService
     /// </summary>
     public async Task<bool> PollOrderAsync(AcmeOrder order, PublicCertificate cert, AcmeAccount account, CancellationToken ct = default)
     {
+        // A completed order's certificate is already stored.
+        if (order.Status == AcmeOrderStatus.Completed) return true;
         if (order.OrderUrl is null)
             throw new AcmeException($"Order {order.Id} has no order URL.");
 
