@@ -292,7 +292,7 @@ public class DeploymentJobTests : IClassFixture<DeploymentJobTests.KestrelServer
         var linux = await Json(await client.PostAsJsonAsync("/bff/deployment-targets", new
         {
             name = "linux", type = "LinuxFile", credentialId = credential.GetProperty("id").GetGuid(),
-            configJson = JsonSerializer.Serialize(new { host = "127.0.0.1", sshPort = sshd.Port, certPath = sshd.Dir + "/site.pem", keyPath = sshd.Dir + "/site.key" }),
+            configJson = JsonSerializer.Serialize(new { host = "127.0.0.1", sshPort = sshd.Port, certPath = sshd.Dir + "/site.pem", keyPath = sshd.Dir + "/site.key", fileOwner = Environment.UserName, fileMode = "600" }),
         }));
         var script = await client.PostAsJsonAsync("/bff/deployment-targets", new
         {
@@ -316,6 +316,7 @@ public class DeploymentJobTests : IClassFixture<DeploymentJobTests.KestrelServer
         Assert.True(run.GetProperty("succeeded").GetBoolean(), run.ToString());
         Assert.Equal(2, run.GetProperty("results").GetArrayLength());
         using var deployed = X509Certificate2.CreateFromPemFile(sshd.Dir + "/site.pem", sshd.Dir + "/site.key");
+        Assert.Equal(UnixFileMode.UserRead | UnixFileMode.UserWrite, File.GetUnixFileMode(sshd.Dir + "/site.key"));
         Assert.Equal(deployed.Thumbprint, File.ReadAllText(sshd.Dir + "/thumb").Trim(), ignoreCase: true);
 
         var verify = await Json(await client.PostAsync($"/bff/deployment-targets/{linuxId}/verify", null));

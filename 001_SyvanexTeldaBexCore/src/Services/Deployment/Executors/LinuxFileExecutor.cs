@@ -1,9 +1,10 @@
 /*
  * Runs an operator's PowerShell over SSH's Linux counterpart: it parses the target's JSON config
  * and unprotects the stored password or private key into an SSH.NET ConnectionInfo. It then
- * uploads the full-chain certificate, the key and an optional chain file over SFTP, and opens a
- * second SSH session with the same ConnectionInfo to run the reload command. Each stage catches
- * its own exceptions and turns them into a failed ExecutorResult.
+ * uploads the full-chain certificate, the key and an optional chain file over SFTP with the
+ * configured mode, and opens SSH sessions with the same ConnectionInfo to set the configured owner
+ * and to run the reload command. Each stage catches its own exceptions and turns them into a
+ * failed ExecutorResult.
  */
 using System.Text;
 using Microsoft.AspNetCore.DataProtection;
@@ -69,19 +70,32 @@ internal sealed class LinuxFileExecutor : IDeploymentExecutor
                 sftp.Connect();
 
                 // Upload cert PEM (full chain for PEM deployments)
-                WriteRemoteFile(sftp, cfg.CertPath,  material.FullChainPem, cfg.FileOwner, cfg.FileMode);
+                WriteRemoteFile(sftp, cfg.CertPath,  material.FullChainPem, cfg.FileMode);
                 // The certificate path receives FullChainPem rather than the bare leaf, so a
                 // service reading only that file still presents the intermediates. Existing files
                 // at either path are overwritten.
-                WriteRemoteFile(sftp, cfg.KeyPath,   material.KeyPem,       cfg.FileOwner, cfg.FileMode);
+                WriteRemoteFile(sftp, cfg.KeyPath,   material.KeyPem,       cfg.FileMode);
 
                 // A blank or whitespace-only ChainPath skips the separate chain file.
                 if (!string.IsNullOrWhiteSpace(cfg.ChainPath))
-                    WriteRemoteFile(sftp, cfg.ChainPath, material.ChainPem, cfg.FileOwner, cfg.FileMode);
+                    WriteRemoteFile(sftp, cfg.ChainPath, material.ChainPem, cfg.FileMode);
 
                 // All files are complete before the reload runs. A failing reload is still
                 // reported as a failed deployment, although the new files are already on the host.
                 sftp.Disconnect();
+
+                // SFTP sets only numeric owners, so the configured owner (user or user:group) is
+                // applied with chown over SSH.
+                if (!string.IsNullOrWhiteSpace(cfg.FileOwner))
+                {
+                    using var ssh = new SshClient(connectionInfo);
+                    ssh.Connect();
+                    var paths = new[] { cfg.CertPath, cfg.KeyPath, cfg.ChainPath }.Where(p => !string.IsNullOrWhiteSpace(p));
+                    var chown = ssh.RunCommand($"chown -- '{cfg.FileOwner}' '{string.Join("' '", paths)}'");
+                    ssh.Disconnect();
+                    if (chown.ExitStatus != 0)
+                        throw new InvalidOperationException($"chown {cfg.FileOwner} exited with code {chown.ExitStatus}: {chown.Error}");
+                }
 
                 // Run reload command
                 if (!string.IsNullOrWhiteSpace(cfg.ReloadCommand))
@@ -113,12 +127,14 @@ internal sealed class LinuxFileExecutor : IDeploymentExecutor
 
     // ── Helpers ───────────────────────────────────────────────────────────────
 
-    private void WriteRemoteFile(SftpClient sftp, string remotePath, string content,
-        string owner, string mode)
+    private void WriteRemoteFile(SftpClient sftp, string remotePath, string content, string mode)
     {
         // The PEM text is uploaded as UTF-8 bytes from memory, so nothing is staged on local disk.
         using var ms   = new MemoryStream(Encoding.UTF8.GetBytes(content));
         sftp.UploadFile(ms, remotePath, canOverride: true);
+        // The mode is octal digits as chmod takes them (e.g. "600").
+        if (!string.IsNullOrWhiteSpace(mode))
+            sftp.ChangePermissions(remotePath, short.Parse(mode));
     }
 
     private ConnectionInfo BuildConnectionInfo(LinuxFileDeploymentConfig cfg)
