@@ -144,6 +144,9 @@ public class CaJobTests : IClassFixture<CaServer>
         var ra = RaThumbprint();
         await Json(await Admin.PostAsync($"/bff/cas/{_ca.RootId}/rotate-scep-ra", null));
         Assert.NotEqual(ra, RaThumbprint());
+        // id-kp-cmcRA (RFC 6402).
+        using var raCert = X509Certificate2.CreateFromPem(RaThumbprint());
+        Assert.Equal(["1.3.6.1.5.5.7.3.28"], raCert.Extensions.OfType<X509EnhancedKeyUsageExtension>().Single().EnhancedKeyUsages.Cast<Oid>().Select(o => o.Value));
     }
 
     [Fact]

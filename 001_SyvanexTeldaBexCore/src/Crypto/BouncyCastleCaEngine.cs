@@ -1298,7 +1298,7 @@ public sealed class BouncyCastleCaEngine : ICaEngine
     raGen.AddExtension(X509Extensions.ExtendedKeyUsage, false,
         new ExtendedKeyUsage(new[]
         {
-            DerObjectIdentifier.GetInstance(new DerObjectIdentifier("1.3.6.1.5.5.7.3.19")) // id-kp-cmcRA
+            DerObjectIdentifier.GetInstance(new DerObjectIdentifier("1.3.6.1.5.5.7.3.28")) // id-kp-cmcRA
         }));
     raGen.AddExtension(X509Extensions.AuthorityKeyIdentifier, false,
         new AuthorityKeyIdentifierStructure(caCert));
