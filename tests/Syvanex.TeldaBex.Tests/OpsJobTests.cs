@@ -269,16 +269,19 @@ public class OpsJobTests : IClassFixture<OpsJobTests.Server>
                 Destinations = [new() { Name = "ok", Url = $"http://127.0.0.1:{hookPort}/hook" }, new() { Name = "dead", Url = $"http://127.0.0.1:{deadPort}/hook" }],
             }, "test");
         }
+        // The seeded certificate-expiry row mails; the operator switches its webhook on.
+        var client = await AdminAsync();
+        var row = (await Json(await client.GetAsync("/bff/settings/alerts"))).EnumerateArray().First(r => r.GetProperty("eventType").GetString() == "CertExpiryWarning");
+        await Json(await client.PutAsJsonAsync("/bff/settings/alerts", new { rows = new[] { new { id = row.GetProperty("id").GetGuid(), sendWebhook = true } } }));
         await DbAsync(db =>
         {
-            db.AlertConfigs.Add(new AlertConfig { EventType = AlertEventType.CaExpiryWarning, SendEmail = true, SendWebhook = true, ThresholdValue = 30 });
-            db.Notifications.Add(new Notification { EventType = AlertEventType.CaExpiryWarning, Severity = AlertSeverity.Warning, Title = "CA expiring", Message = "Root CA expires soon" });
+            db.Notifications.Add(new Notification { EventType = AlertEventType.CertExpiryWarning, Severity = AlertSeverity.Warning, Title = "Certificate expiring", Message = "www.example.test expires soon" });
             return Task.FromResult(0);
         });
 
         await TickAsync<NotificationDeliveryService>();
-        Assert.Contains("CA expiring", await mails.WaitAsync(TimeSpan.FromSeconds(10)));
-        Assert.Contains("Root CA expires soon", await hookBody.WaitAsync(TimeSpan.FromSeconds(10)));
+        Assert.Contains("Certificate expiring", await mails.WaitAsync(TimeSpan.FromSeconds(10)));
+        Assert.Contains("www.example.test expires soon", await hookBody.WaitAsync(TimeSpan.FromSeconds(10)));
         var dead = await DbAsync(db => db.NotificationDeliveries.AsNoTracking().SingleAsync(d => d.Recipient.Contains(deadPort.ToString())));
         Assert.Equal((NotificationDeliveryStatus.Pending, 1), (dead.Status, dead.Attempts));
         Assert.True(dead.NextAttemptAt > dead.LastAttemptAt);

@@ -487,8 +487,7 @@ private static async Task<IResult> GetAlertRouting(IAlertConfigRepository repo, 
 }
 
 /// <summary>
-/// Only the email flag is changed here; the webhook and enabled flags in the request model are not
-/// applied.
+/// Only the email and webhook flags are changed here; the enabled flag is not applied.
 /// </summary>
 private static async Task<IResult> UpdateAlertRouting(UpdateAlertRoutingRequest req, IAlertConfigRepository repo, IAuditRepository audit, HttpContext ctx, CancellationToken ct) {
 	if (req.Rows is null || req.Rows.Count == 0)
@@ -516,6 +515,13 @@ private static async Task<IResult> UpdateAlertRouting(UpdateAlertRoutingRequest 
 			// text.
 			changed.Add($"{config.EventType}/{config.Severity}@{config.ThresholdValue}={(sendEmail ? "on" : "off")}");
 		}
+		// The webhook flag the same way, recorded as "event/severity@threshold webhook=on".
+		if (row.SendWebhook is bool sendWebhook && sendWebhook != config.SendWebhook)
+		{
+			config.SendWebhook = sendWebhook;
+			config.UpdatedAt = DateTime.UtcNow;
+			changed.Add($"{config.EventType}/{config.Severity}@{config.ThresholdValue} webhook={(sendWebhook ? "on" : "off")}");
+		}
 	}
 
 	// Nothing is saved or audited when no row changed.
@@ -528,7 +534,7 @@ private static async Task<IResult> UpdateAlertRouting(UpdateAlertRoutingRequest 
 			ActorIdentity = ctx.User?.Identity?.Name ?? "unknown",
 			ActorIpAddress = ctx.Connection.RemoteIpAddress?.ToString(),
 			ResourceType = "AlertConfig",
-			Description = "Alert email routing changed: " + string.Join(", ", changed),
+			Description = "Alert routing changed: " + string.Join(", ", changed),
 		}, ct);
 	}
 

@@ -24,9 +24,9 @@ internal sealed record UpdateCrlSettingsRequest(
 internal sealed record UpdateAlertRoutingRequest(List<AlertRoutingRow> Rows);
 
 /// <summary>
-/// SendEmail is copied onto the matching row as given, including null.
+/// SendEmail and SendWebhook are copied onto the matching row as given, including null.
 /// </summary>
-internal sealed record AlertRoutingRow(Guid Id, bool? SendEmail);
+internal sealed record AlertRoutingRow(Guid Id, bool? SendEmail, bool? SendWebhook);
 
 /// <summary>
 /// Only the four secrets (SMTP password, Google client secret and refresh token, Microsoft client
