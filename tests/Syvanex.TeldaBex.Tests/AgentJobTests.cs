@@ -282,7 +282,8 @@ public class AgentJobTests(AgentJobTests.AgentServer server) : IClassFixture<Age
         await Worker<EnrollmentWorker>().RunOnceAsync(default);
         var state = await host.Services.GetRequiredService<IEnrollmentStateStore>().ReadAsync(default);
         Assert.Equal(EnrollmentLifecycle.Issued, state!.Lifecycle);
-        Assert.Equal(1, (await Json(console.GetAsync($"/bff/agents/{id}"))).GetProperty("activeCertCount").GetInt32());
+        var agent = await Json(console.GetAsync($"/bff/agents/{id}"));
+        Assert.Equal((1, "Mac agents"), (agent.GetProperty("activeCertCount").GetInt32(), agent.GetProperty("groupName").GetString()));
     }
 
     // ── Background jobs, one tick each on the server's database ────────────────

@@ -110,9 +110,10 @@ public class CaBackgroundTests : IAsyncLifetime
     public async Task EnrollmentApprovalRuleEngine_decides_pending_requests_by_the_first_matching_rule()
     {
         var template = await ShortTemplateAsync();
+        var rules = new List<Guid>();
         foreach (var (name, action, priority, pattern) in new[] { ("block", "AutoReject", 1, @"^CN=.*\.blocked\.test$"), ("allow", "AutoApprove", 10, ".*") })
-            await Json(await _ca.Admin.PostAsJsonAsync("/api/v2/approval-rules",
-                new { name, templateId = template, subjectPattern = pattern, action, priority }));
+            rules.Add((await Json(await _ca.Admin.PostAsJsonAsync("/api/v2/approval-rules",
+                new { name, templateId = template, subjectPattern = pattern, action, priority }))).GetProperty("id").GetGuid());
         async Task<Guid> Submit(string cn) => (await Json(await _ca.Admin.PostAsJsonAsync("/bff/portal/enroll",
             new { templateId = template, csrPem = CaServer.Csr(cn, cn) }))).GetProperty("id").GetGuid();
         var blocked = await Submit("a.blocked.test");
@@ -122,5 +123,6 @@ public class CaBackgroundTests : IAsyncLifetime
         Task<EnrollmentRequest?> Request(Guid id) => In(sp => sp.GetRequiredService<IEnrollmentRequestRepository>().GetByIdAsync(id));
         Assert.Equal(EnrollmentRequestStatus.Rejected, (await Request(blocked))!.Status);
         Assert.Equal(EnrollmentRequestStatus.Approved, (await Request(allowed))!.Status);
+        Assert.Equal(1, (await Json(await _ca.Admin.GetAsync($"/api/v2/approval-rules/{rules[1]}"))).GetProperty("hitCount").GetInt32());
     }
 }

@@ -15,11 +15,10 @@ namespace Syvanex.TeldaBex.Data.Repositories;
 public sealed class DeviceRepository(TeldaBexDbContext db) : IDeviceRepository
 {
     /// <summary>
-    /// FindAsync returns an entity already tracked by this context without querying, otherwise it
-    /// loads by key, and it yields null when none exists.
+    /// Loads the device with its group (as the paged list does), or null when none exists.
     /// </summary>
     public Task<Device?> GetByIdAsync(Guid id, CancellationToken ct = default)
-        => db.Devices.FindAsync(new object[] { id }, ct).AsTask();
+        => db.Devices.Include(d => d.Group).FirstOrDefaultAsync(d => d.Id == id, ct);
 
     public Task<Device?> GetByFqdnAsync(string fqdn, CancellationToken ct = default)
         => db.Devices.FirstOrDefaultAsync(d => d.Fqdn == fqdn, ct);

@@ -38,12 +38,14 @@ public sealed class EnrollmentApprovalRuleRepository(TeldaBexDbContext db) : IEn
             .ToListAsync(ct);
 
     /// <summary>
-    /// Returns null when no rule has this id, and Runs are not loaded here.
+    /// Returns null when no rule has this id. Runs are loaded as in GetAllAsync, so the rule's hit
+    /// count reads the same here as in the list.
     /// </summary>
     public Task<EnrollmentApprovalRule?> GetByIdAsync(Guid id, CancellationToken ct = default) =>
         db.EnrollmentApprovalRules
             .Include(r => r.Template)
             .Include(r => r.IssuingCa)
+            .Include(r => r.Runs)
             .FirstOrDefaultAsync(r => r.Id == id, ct);
 
     public async Task SaveAsync(EnrollmentApprovalRule rule, CancellationToken ct = default)
