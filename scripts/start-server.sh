@@ -2,7 +2,7 @@
 # Starts the web server here: PostgreSQL (scripts/ensure-postgres.sh), the licence-server stand-in
 # (stubs/licence-server, which refuses every request, so the server runs on its free tier) and the
 # server, built in Release and run from its output folder (appsettings.json there holds the ports,
-# the connection string and the log directory). Prints the console URL and the first sign-in once
+# the connection string and the log directory). Prints the API URL and the first sign-in once
 # the server answers; Ctrl+C stops both processes.
 set -euo pipefail
 root="$(cd "$(dirname "$0")/.." && pwd)"
@@ -29,7 +29,7 @@ until curl -sk -o /dev/null "https://localhost:$port/auth/login-hints" && kill -
 done
 cat <<MSG
 
-  Console:        https://localhost:$port/   (self-signed certificate)
+  API:            https://localhost:$port/   (/auth, /bff, /api, /agent, /scep, /.well-known/est; self-signed certificate)
   First sign-in:  admin / TeldaBex-Change-Me!   (the password must be changed at first sign-in)
 
 MSG
