@@ -1,6 +1,4 @@
-using System.Diagnostics;
 using System.Net.Http.Json;
-using System.Net.Sockets;
 using System.Text.Json;
 
 namespace Syvanex.TeldaBex.Tests;
@@ -19,7 +17,7 @@ public class ApplianceJobTests : IClassFixture<DeploymentJobTests.KestrelServer>
     public async Task Ivanti_connect_secure_tests_discovers_deploys_twice_and_verifies()
     {
         var client = await _server.Client;
-        using var ivanti = StandIn.Start("ivanti", "admin", "Ivanti-Passw0rd", "Admin Users");
+        using var ivanti = StartAppliance("ivanti", "admin", "Ivanti-Passw0rd", "Admin Users");
         string Config(string password) => JsonSerializer.Serialize(new
         {
             host = "127.0.0.1", port = ivanti.Port, username = "admin", encryptedPassword = password, realm = "Admin Users", bindExternalInterface = true,
@@ -42,7 +40,7 @@ public class ApplianceJobTests : IClassFixture<DeploymentJobTests.KestrelServer>
     public async Task Sophos_firewall_tests_deploys_to_webadmin_and_verifies()
     {
         var client = await _server.Client;
-        using var sophos = StandIn.Start("sophos", "admin", "Sophos-Passw0rd");
+        using var sophos = StartAppliance("sophos", "admin", "Sophos-Passw0rd");
         string Config(string password) => JsonSerializer.Serialize(new
         {
             host = "127.0.0.1", port = sophos.Port, username = "admin", encryptedPassword = password, certificateName = "teldabex web",
@@ -61,7 +59,7 @@ public class ApplianceJobTests : IClassFixture<DeploymentJobTests.KestrelServer>
     public async Task Autologon_manager_refuses_a_wrong_admin_token_then_takes_and_serves_the_certificate()
     {
         var client = await _server.Client;
-        using var manager = StandIn.Start("autologon-manager", "Admin-Token-1");
+        using var manager = StartAppliance("autologon-manager", "Admin-Token-1");
         string Config(string token) => JsonSerializer.Serialize(new { host = "127.0.0.1", port = manager.Port, encryptedAdminToken = token });
 
         Assert.True(await TestConnectionAsync(client, "SyvanexAutologonManager", Config("Admin-Token-1")));
@@ -78,28 +76,10 @@ public class ApplianceJobTests : IClassFixture<DeploymentJobTests.KestrelServer>
         return result.GetProperty("ok").GetBoolean();
     }
 
-    // A target bound to a fresh public certificate (create binds issued certificates only).
-    async Task<Guid> CreateTargetAsync(HttpClient client, string type, string configJson)
-    {
-        var certId = await DeploymentJobTests.SavePublicCertificateAsync(_server.Services, $"{type.ToLowerInvariant()}.corp.test");
-        var id = (await Json(await client.PostAsJsonAsync("/bff/deployment-targets", new { name = type, type, configJson }))).GetProperty("id").GetGuid();
-        await Json(await client.PutAsJsonAsync($"/bff/deployment-targets/{id}", new { publicCertId = certId.ToString() }));
-        return id;
-    }
-
-    // Deploy only queues; the program's job runner completes the run.
-    static async Task<JsonElement> DeployAsync(HttpClient client, Guid id, bool succeeds = true)
-    {
-        var runId = (await Json(await client.PostAsync($"/bff/deployment-targets/{id}/deploy", null))).GetProperty("runId").GetGuid();
-        JsonElement run = default;
-        for (var i = 0; i < 120 && (run.ValueKind != JsonValueKind.Object || run.GetProperty("completedAt").ValueKind == JsonValueKind.Null); i++)
-        {
-            await Task.Delay(250);
-            run = await Json(await client.GetAsync($"/bff/deployment-runs/{runId}"));
-        }
-        Assert.True(run.GetProperty("succeeded").GetBoolean() == succeeds, run.ToString());
-        return run;
-    }
+    // A target bound to a fresh public certificate.
+    async Task<Guid> CreateTargetAsync(HttpClient client, string type, string configJson) =>
+        await Shared.CreateTargetAsync(client, type, configJson,
+            await DeploymentJobTests.SavePublicCertificateAsync(_server.Services, $"{type.ToLowerInvariant()}.corp.test"));
 
     // Verify reads the served certificate off the stand-in's TLS port.
     static async Task VerifyAsync(HttpClient client, Guid id, int runs)
@@ -109,30 +89,10 @@ public class ApplianceJobTests : IClassFixture<DeploymentJobTests.KestrelServer>
         Assert.Equal(runs, (await Json(await client.GetAsync($"/bff/deployment-runs/by-target/{id}"))).GetArrayLength());
     }
 
-    /// <summary>An appliance stand-in (stubs/{folder}/server.py) on a free loopback port.</summary>
-    sealed class StandIn : IDisposable
+    /// <summary>An appliance stand-in (stubs/{folder}/server.py PORT …) on a free loopback port.</summary>
+    static StandIn StartAppliance(string folder, params string[] args)
     {
-        readonly Process _process;
-        public readonly int Port;
-
-        StandIn(Process process, int port) => (_process, Port) = (process, port);
-
-        public static StandIn Start(string folder, params string[] args)
-        {
-            var root = AppContext.BaseDirectory;
-            while (!File.Exists(Path.Combine(root, "stubs", folder, "server.py"))) root = Path.GetDirectoryName(root)!;
-            var port = FreePort();
-            var start = new ProcessStartInfo("python3") { ArgumentList = { Path.Combine(root, "stubs", folder, "server.py"), port.ToString() } };
-            foreach (var arg in args) start.ArgumentList.Add(arg);
-            var process = Process.Start(start)!;
-            for (var i = 0; i < 100; i++)
-            {
-                try { using var probe = new TcpClient("127.0.0.1", port); break; }
-                catch (SocketException) { Thread.Sleep(100); }
-            }
-            return new StandIn(process, port);
-        }
-
-        public void Dispose() => _process.Kill();
+        var port = FreePort();
+        return StandIn.Start($"{folder}/server.py", port, [port.ToString(), .. args]);
     }
 }

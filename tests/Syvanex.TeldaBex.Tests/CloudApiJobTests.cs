@@ -1,7 +1,5 @@
 using System.Diagnostics;
-using System.Net;
 using System.Net.Http.Json;
-using System.Net.Sockets;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography.X509Certificates;
@@ -23,16 +21,12 @@ public class CloudApiJobTests : IClassFixture<DeploymentJobTests.KestrelServer>
 {
     static readonly string Dir = Directory.CreateTempSubdirectory("teldabex-cloud-apis-").FullName;
     static readonly int ProxyPort = FreePort();
-    static readonly string Stub = FindStub(AppContext.BaseDirectory);
-
-    static string FindStub(string dir) => File.Exists(Path.Combine(dir, "stubs/cloud-apis/server.py"))
-        ? Path.Combine(dir, "stubs/cloud-apis/server.py") : FindStub(Path.GetDirectoryName(dir)!);
 
 #pragma warning disable CA2255 // a test assembly: the environment must be set before any HTTPS call
     [ModuleInitializer]
     internal static void UseCloudApiStandIn()
     {
-        Process.Start("python3", $"{Stub} --dir {Dir}")!.WaitForExit();
+        Process.Start("python3", $"{StandIn.PathOf("cloud-apis/server.py")} --dir {Dir}")!.WaitForExit();
         foreach (var (name, value) in new[] { ("HTTPS_PROXY", $"http://127.0.0.1:{ProxyPort}"), ("NO_PROXY", "localhost,127.0.0.1,127.0.0.2,[::1]"),
             ("SSL_CERT_FILE", Path.Combine(Dir, "bundle.pem")) })
         {
@@ -49,25 +43,12 @@ public class CloudApiJobTests : IClassFixture<DeploymentJobTests.KestrelServer>
 
     public CloudApiJobTests(DeploymentJobTests.KestrelServer server) => _server = server;
 
-    /// <summary>Starts a loopback program and waits until it listens on the port; kill it when done.</summary>
-    static async Task<Process> StartAsync(string file, string args, int port)
-    {
-        var process = Process.Start(file, args)!;
-        for (var i = 0; i < 100; i++)
-        {
-            try { using var c = new TcpClient(); await c.ConnectAsync(IPAddress.Loopback, port); return process; }
-            catch (SocketException) { await Task.Delay(100); }
-        }
-        process.Kill();
-        throw new TimeoutException($"{file} did not listen on {port}");
-    }
-
     /// <summary>The stand-in with these provider accounts (stubs/cloud-apis/server.py names the fields).</summary>
-    static Task<Process> StartStandInAsync(object accounts, string extra = "")
+    static StandIn StartStandIn(object accounts, params string[] extra)
     {
         var config = Path.Combine(Dir, "accounts.json");
         File.WriteAllText(config, JsonSerializer.Serialize(accounts));
-        return StartAsync("python3", $"{Stub} --dir {Dir} --port {ProxyPort} --config {config} {extra}", ProxyPort);
+        return StandIn.Start("cloud-apis/server.py", ProxyPort, ["--dir", Dir, "--port", ProxyPort.ToString(), "--config", config, .. extra]);
     }
 
     static async Task<JsonElement> ReadBackAsync(string what) =>
@@ -79,70 +60,62 @@ public class CloudApiJobTests : IClassFixture<DeploymentJobTests.KestrelServer>
         var client = await _server.Client;
         // pebble-challtestsrv (Debian pebble) is pebble's resolver; the stand-in feeds it each TXT change.
         int dns = FreePort(), management = FreePort();
-        var resolver = await StartAsync("pebble-challtestsrv",
-            $"-dns01 127.0.0.1:{dns} -management 127.0.0.1:{management} -http01= -https01= -tlsalpn01=", management);
-        var stub = await StartStandInAsync(new
+        using var resolver = StandIn.Run("pebble-challtestsrv",
+            ["-dns01", $"127.0.0.1:{dns}", "-management", $"127.0.0.1:{management}", "-http01=", "-https01=", "-tlsalpn01="], management);
+        using var stub = StartStandIn(new
         {
             zones = new Dictionary<string, string> { ["corp.test"] = "Z1CORPTEST" },
             cloudflareToken = "cf-token",
             aws = new { accessKeyId = "AKIATELDABEX", secretAccessKey = "aws-secret" },
             entra = new { tenant = "tenant-1", clientId = "client-1", clientSecret = "entra-secret" },
             azure = new { subscription = "sub-1", resourceGroup = "dns-rg" },
-        }, $"--challtestsrv http://127.0.0.1:{management}");
+        }, "--challtestsrv", $"http://127.0.0.1:{management}");
         using var pebble = Pebble.Start(FreePort(), $"127.0.0.1:{dns}");
-        try
+        var account = await Json(await pebble.RetryAsync(() => client.PostAsJsonAsync("/bff/apps/connections", new
         {
-            var account = await Json(await pebble.RetryAsync(() => client.PostAsJsonAsync("/bff/apps/connections", new
-            {
-                name = "dns01", email = "ops@corp.test", provider = "Custom", customDirectoryUrl = pebble.DirectoryUrl, registerNow = true,
-            })));
-            var providers = new (string Type, Func<string, object> Fields, string Refused, string Reached)[]
-            {
-                ("Cloudflare", s => new { name = "cf", providerType = "Cloudflare", cloudflareApiToken = s, cloudflareZoneId = "Z1CORPTEST" }, "Authentication failed (401)", "write access"),
-                ("Route53", s => new { name = "r53", providerType = "Route53", route53AccessKeyId = "AKIATELDABEX", route53SecretAccessKey = s,
-                    route53HostedZoneId = "Z1CORPTEST" }, "Secret Access Key is wrong", "write access"),
-                ("AzureDns", s => new { name = "az", providerType = "AzureDns", azureTenantId = "tenant-1", azureClientId = "client-1",
-                    azureClientSecret = s, azureSubscriptionId = "sub-1", azureResourceGroup = "dns-rg", azureZoneName = "corp.test" }, "authentication failed (401)", "reachable"),
-            };
-            foreach (var (type, fields, refused, reached) in providers)
-            {
-                var id = (await Json(await client.PostAsJsonAsync("/bff/apps/connections/dns-providers", fields("wrong-secret")))).GetProperty("id").GetGuid();
-                var wrong = await Json(await client.PostAsync($"/bff/apps/connections/dns-providers/{id}/test", null));
-                Assert.False(wrong.GetProperty("success").GetBoolean(), type);
-                Assert.Contains(refused, wrong.GetProperty("message").GetString());
-                await Json(await client.PutAsJsonAsync($"/bff/apps/connections/dns-providers/{id}",
-                    fields(type switch { "Cloudflare" => "cf-token", "Route53" => "aws-secret", _ => "entra-secret" })));
-                var test = await Json(await client.PostAsync($"/bff/apps/connections/dns-providers/{id}/test", null));
-                Assert.True(test.GetProperty("success").GetBoolean(), test.ToString());
-                Assert.Contains(reached, test.GetProperty("message").GetString());
+            name = "dns01", email = "ops@corp.test", provider = "Custom", customDirectoryUrl = pebble.DirectoryUrl, registerNow = true,
+        })));
+        var providers = new (string Type, Func<string, object> Fields, string Refused, string Reached)[]
+        {
+            ("Cloudflare", s => new { name = "cf", providerType = "Cloudflare", cloudflareApiToken = s, cloudflareZoneId = "Z1CORPTEST" }, "Authentication failed (401)", "write access"),
+            ("Route53", s => new { name = "r53", providerType = "Route53", route53AccessKeyId = "AKIATELDABEX", route53SecretAccessKey = s,
+                route53HostedZoneId = "Z1CORPTEST" }, "Secret Access Key is wrong", "write access"),
+            ("AzureDns", s => new { name = "az", providerType = "AzureDns", azureTenantId = "tenant-1", azureClientId = "client-1",
+                azureClientSecret = s, azureSubscriptionId = "sub-1", azureResourceGroup = "dns-rg", azureZoneName = "corp.test" }, "authentication failed (401)", "reachable"),
+        };
+        foreach (var (type, fields, refused, reached) in providers)
+        {
+            var id = (await Json(await client.PostAsJsonAsync("/bff/apps/connections/dns-providers", fields("wrong-secret")))).GetProperty("id").GetGuid();
+            var wrong = await Json(await client.PostAsync($"/bff/apps/connections/dns-providers/{id}/test", null));
+            Assert.False(wrong.GetProperty("success").GetBoolean(), type);
+            Assert.Contains(refused, wrong.GetProperty("message").GetString());
+            await Json(await client.PutAsJsonAsync($"/bff/apps/connections/dns-providers/{id}",
+                fields(type switch { "Cloudflare" => "cf-token", "Route53" => "aws-secret", _ => "entra-secret" })));
+            var test = await Json(await client.PostAsync($"/bff/apps/connections/dns-providers/{id}/test", null));
+            Assert.True(test.GetProperty("success").GetBoolean(), test.ToString());
+            Assert.Contains(reached, test.GetProperty("message").GetString());
 
-                // The order publishes _acme-challenge through the provider, pebble reads it from its resolver.
-                var name = type.ToLowerInvariant() + ".corp.test";
-                var order = await Json(await client.PostAsJsonAsync("/bff/apps/certificates", new
-                {
-                    commonName = name, additionalDomains = Array.Empty<string>(), acmeAccountId = account.GetProperty("id").GetGuid(),
-                    challengeType = "Dns01", keyAlgorithm = "EcdsaP256", dnsProviderId = id,
-                }));
-                var certId = order.GetProperty("id").GetGuid();
-                Assert.Contains((await ReadBackAsync("records")).EnumerateArray(), r => r.GetProperty("name").GetString() == "_acme-challenge." + name);
-                await Json(await client.PostAsync($"/bff/apps/certificates/{certId}/acknowledge", null));
-                var issued = false;
-                for (var i = 0; i < 60 && !issued; i++)
-                {
-                    issued = (await Json(await client.PostAsync($"/bff/apps/certificates/{certId}/poll", null))).GetProperty("issued").GetBoolean();
-                    if (!issued) await Task.Delay(250);
-                }
-                Assert.True(issued, type);
-                using var leaf = X509Certificate2.CreateFromPem(await client.GetStringAsync($"/bff/apps/certificates/{certId}/download"));
-                Assert.Equal(name, leaf.GetNameInfo(X509NameType.DnsName, false));
-                // Issued: the challenge record is removed again.
-                Assert.Empty((await ReadBackAsync("records")).EnumerateArray());
+            // The order publishes _acme-challenge through the provider, pebble reads it from its resolver.
+            var name = type.ToLowerInvariant() + ".corp.test";
+            var order = await Json(await client.PostAsJsonAsync("/bff/apps/certificates", new
+            {
+                commonName = name, additionalDomains = Array.Empty<string>(), acmeAccountId = account.GetProperty("id").GetGuid(),
+                challengeType = "Dns01", keyAlgorithm = "EcdsaP256", dnsProviderId = id,
+            }));
+            var certId = order.GetProperty("id").GetGuid();
+            Assert.Contains((await ReadBackAsync("records")).EnumerateArray(), r => r.GetProperty("name").GetString() == "_acme-challenge." + name);
+            await Json(await client.PostAsync($"/bff/apps/certificates/{certId}/acknowledge", null));
+            var issued = false;
+            for (var i = 0; i < 60 && !issued; i++)
+            {
+                issued = (await Json(await client.PostAsync($"/bff/apps/certificates/{certId}/poll", null))).GetProperty("issued").GetBoolean();
+                if (!issued) await Task.Delay(250);
             }
-        }
-        finally
-        {
-            stub.Kill();
-            resolver.Kill();
+            Assert.True(issued, type);
+            using var leaf = X509Certificate2.CreateFromPem(await client.GetStringAsync($"/bff/apps/certificates/{certId}/download"));
+            Assert.Equal(name, leaf.GetNameInfo(X509NameType.DnsName, false));
+            // Issued: the challenge record is removed again.
+            Assert.Empty((await ReadBackAsync("records")).EnumerateArray());
         }
     }
 
@@ -150,35 +123,31 @@ public class CloudApiJobTests : IClassFixture<DeploymentJobTests.KestrelServer>
     public async Task J49_TestMailThroughGoogleAndMicrosoft()
     {
         var client = await _server.Client;
-        var stub = await StartStandInAsync(new
+        using var stub = StartStandIn(new
         {
             google = new { clientId = "google-client", clientSecret = "google-secret", refreshToken = "google-refresh" },
             entra = new { tenant = "tenant-1", clientId = "graph-client", clientSecret = "graph-secret" },
         });
-        try
+        await Json(await client.PutAsJsonAsync("/api/admin/mail", new
         {
-            await Json(await client.PutAsJsonAsync("/api/admin/mail", new
-            {
-                provider = "Google", fromName = "PKI", fromAddress = "pki@corp.test", toAddresses = Array.Empty<string>(),
-                googleClientId = "google-client", googleClientSecret = "google-secret", googleRefreshToken = "google-refresh",
-            }));
-            await Json(await client.PostAsJsonAsync("/bff/settings/mail/test", new { toAddress = "admin@corp.test" }));
-            await Json(await client.PutAsJsonAsync("/api/admin/mail", new
-            {
-                provider = "Microsoft", fromName = "PKI", fromAddress = "pki@corp.test", toAddresses = Array.Empty<string>(),
-                microsoftTenantId = "tenant-1", microsoftClientId = "graph-client", microsoftClientSecret = "graph-secret",
-            }));
-            await Json(await client.PostAsJsonAsync("/bff/settings/mail/test", new { toAddress = "ops@corp.test" }));
+            provider = "Google", fromName = "PKI", fromAddress = "pki@corp.test", toAddresses = Array.Empty<string>(),
+            googleClientId = "google-client", googleClientSecret = "google-secret", googleRefreshToken = "google-refresh",
+        }));
+        await Json(await client.PostAsJsonAsync("/bff/settings/mail/test", new { toAddress = "admin@corp.test" }));
+        await Json(await client.PutAsJsonAsync("/api/admin/mail", new
+        {
+            provider = "Microsoft", fromName = "PKI", fromAddress = "pki@corp.test", toAddresses = Array.Empty<string>(),
+            microsoftTenantId = "tenant-1", microsoftClientId = "graph-client", microsoftClientSecret = "graph-secret",
+        }));
+        await Json(await client.PostAsJsonAsync("/bff/settings/mail/test", new { toAddress = "ops@corp.test" }));
 
-            var mails = (await ReadBackAsync("mail")).EnumerateArray()
-                .Select(m => (m.GetProperty("provider").GetString(), m.GetProperty("from").GetString()!.Contains("pki@corp.test"),
-                    m.GetProperty("to")[0].GetString(), m.GetProperty("subject").GetString()));
-            Assert.Equal(new[]
-            {
-                ("google", true, "admin@corp.test", "Syvanex TeldaBex — Mail Settings Test"),
-                ("microsoft", true, "ops@corp.test", "Syvanex TeldaBex — Mail Settings Test"),
-            }, mails);
-        }
-        finally { stub.Kill(); }
+        var mails = (await ReadBackAsync("mail")).EnumerateArray()
+            .Select(m => (m.GetProperty("provider").GetString(), m.GetProperty("from").GetString()!.Contains("pki@corp.test"),
+                m.GetProperty("to")[0].GetString(), m.GetProperty("subject").GetString()));
+        Assert.Equal(new[]
+        {
+            ("google", true, "admin@corp.test", "Syvanex TeldaBex — Mail Settings Test"),
+            ("microsoft", true, "ops@corp.test", "Syvanex TeldaBex — Mail Settings Test"),
+        }, mails);
     }
 }

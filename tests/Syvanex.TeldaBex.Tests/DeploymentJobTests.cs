@@ -307,12 +307,7 @@ public class DeploymentJobTests : IClassFixture<DeploymentJobTests.KestrelServer
         // Deploy only queues; the program's job runner completes the run.
         var queued = await client.PostAsJsonAsync("/bff/deployment-targets/deploy-all-for-cert", new { certId, source = "PublicCertificate" });
         var runId = (await Json(queued)).GetProperty("runId").GetGuid();
-        JsonElement run = default;
-        for (var i = 0; i < 60 && (run.ValueKind != JsonValueKind.Object || run.GetProperty("completedAt").ValueKind == JsonValueKind.Null); i++)
-        {
-            await Task.Delay(500);
-            run = await Json(await client.GetAsync($"/bff/deployment-runs/{runId}"));
-        }
+        var run = await CompletedRunAsync(client, runId);
         Assert.True(run.GetProperty("succeeded").GetBoolean(), run.ToString());
         Assert.Equal(2, run.GetProperty("results").GetArrayLength());
         using var deployed = X509Certificate2.CreateFromPemFile(sshd.Dir + "/site.pem", sshd.Dir + "/site.key");

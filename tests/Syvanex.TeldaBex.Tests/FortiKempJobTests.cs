@@ -1,9 +1,6 @@
-using System.Diagnostics;
 using System.Net.Http.Json;
-using System.Net.Sockets;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using Microsoft.AspNetCore.Mvc.Testing;
 
 namespace Syvanex.TeldaBex.Tests;
 
@@ -13,26 +10,16 @@ namespace Syvanex.TeldaBex.Tests;
 /// its stand-in under stubs/ that the test starts on loopback. Each family runs test-connection,
 /// discovery, deploy, verify and run history, and a wrong credential that must fail.
 /// </summary>
-public class FortiKempJobTests : IClassFixture<ServerStartTests.Server>
+public class FortiKempJobTests : IClassFixture<DeploymentJobTests.KestrelServer>
 {
-    static Task<HttpClient>? _admin;
-    readonly ServerStartTests.Server _server;
+    readonly DeploymentJobTests.KestrelServer _server;
 
-    public FortiKempJobTests(ServerStartTests.Server server) => _server = server;
-
-    Task<HttpClient> Admin() => _admin ??= SignInAsync();
-
-    async Task<HttpClient> SignInAsync()
-    {
-        var client = _server.CreateClient(new WebApplicationFactoryClientOptions { BaseAddress = new Uri("https://localhost") });
-        await ServerStartTests.Server.FirstSignInAsync(client, "Appliance-Test-Passw0rd!");
-        return client;
-    }
+    public FortiKempJobTests(DeploymentJobTests.KestrelServer server) => _server = server;
 
     [Fact]
     public async Task J44_FortiGateOverItsSshCli()
     {
-        var client = await Admin();
+        var client = await _server.Client;
         var dir = Directory.CreateTempSubdirectory().FullName;
         var state = Path.Combine(dir, "fortigate.json");
         var guiPort = FreePort();
@@ -40,8 +27,8 @@ public class FortiKempJobTests : IClassFixture<ServerStartTests.Server>
             {"system global":{"hostname":"fgt-lab","admin-sport":"{{{{guiPort}}}}"},"vpn ssl settings":{"status":"enable"},
              "firewall vip":{"web-vip":{"extip":"127.0.0.1","extport":"443","ssl-certificate":"factory"}}}
             """);
-        using var sshd = DeploymentJobTests.Sshd.Start($"ForceCommand python3 {StandIn("fortios-cli/fortios_cli.py")} {state}");
-        using var gui = StartStandIn("fortios-cli/fortios_cli.py", $"serve {state}", guiPort);
+        using var sshd = DeploymentJobTests.Sshd.Start($"ForceCommand python3 {StandIn.PathOf("fortios-cli/fortios_cli.py")} {state}");
+        using var gui = StandIn.Start("fortios-cli/fortios_cli.py", guiPort, "serve", state);
         var config = sshd.Config(new { certificateName = "teldabex-web", updateSslVpnCert = true, selectedVips = new[] { new { name = "web-vip", expectedCertificate = "factory" } } });
         // The sshd takes keys only, so any password is refused.
         var wrong = JsonNode.Parse(config)!.AsObject();
@@ -57,8 +44,7 @@ public class FortiKempJobTests : IClassFixture<ServerStartTests.Server>
         Assert.Equal(("fgt-lab", "factory"), (found.GetProperty("hostname").GetString(), found.GetProperty("vips")[0].GetProperty("certificate").GetString()));
 
         var id = await TargetAsync(client, "FortiGateFirewall", config, "fgt.corp.test");
-        var run = await DeployAsync(client, id);
-        Assert.True(run.GetProperty("succeeded").GetBoolean(), run.ToString());
+        await DeployAsync(client, id, seconds: 120);
         var verify = await Post(client, $"/bff/deployment-targets/{id}/verify", new { });
         Assert.True(verify.GetProperty("ok").GetBoolean(), verify.ToString());
         Assert.Contains("3 consumer(s) use certificate 'teldabex-web'; the admin GUI", verify.GetProperty("message").GetString());
@@ -74,7 +60,7 @@ public class FortiKempJobTests : IClassFixture<ServerStartTests.Server>
     [Fact]
     public async Task J44_FortiAdcOverItsRestApi()
     {
-        var client = await Admin();
+        var client = await _server.Client;
         var state = Path.Combine(Directory.CreateTempSubdirectory().FullName, "fortiadc.json");
         File.WriteAllText(state, """
             {"global":{"hostname":"adc-lab","https-server-cert":""},"local":[],"ca":[],"groups":{"web-group":{"1":""}},
@@ -82,7 +68,7 @@ public class FortiKempJobTests : IClassFixture<ServerStartTests.Server>
              "vservers":[{"mkey":"web-vs","address":"127.0.0.1","port":443,"client_ssl_profile":"web-profile","status":"enable"}]}
             """);
         var port = FreePort();
-        using var adc = StartStandIn("fortiadc/fortiadc.py", $"{port} {state} admin adc-secret", port);
+        using var adc = StandIn.Start("fortiadc/fortiadc.py", port, port.ToString(), state, "admin", "adc-secret");
         string Config(string password) => JsonSerializer.Serialize(new
         {
             host = "127.0.0.1", port, username = "admin", encryptedPassword = password, skipTlsVerification = true, updateManagementCert = true,
@@ -97,8 +83,7 @@ public class FortiKempJobTests : IClassFixture<ServerStartTests.Server>
         Assert.Contains("web-vs", found.GetProperty("certificateGroups")[0].GetProperty("usedBy").GetString());
 
         var id = await TargetAsync(client, "FortiAdc", Config("adc-secret"), "adc.corp.test");
-        var run = await DeployAsync(client, id);
-        Assert.True(run.GetProperty("succeeded").GetBoolean(), run.ToString());
+        await DeployAsync(client, id, seconds: 120);
         var verify = await Post(client, $"/bff/deployment-targets/{id}/verify", new { });
         Assert.True(verify.GetProperty("ok").GetBoolean(), verify.ToString());
         found = await Post(client, "/bff/deployment-targets/fortiadc/discover", new { configJson = Config("adc-secret") });
@@ -111,14 +96,14 @@ public class FortiKempJobTests : IClassFixture<ServerStartTests.Server>
     [Fact]
     public async Task J44_KempLoadMasterOverItsApi()
     {
-        var client = await Admin();
+        var client = await _server.Client;
         var state = Path.Combine(Directory.CreateTempSubdirectory().FullName, "kemp.json");
         var (port, vsPort) = (FreePort(), FreePort());
         File.WriteAllText(state, $$"""
             {"params":{"version":"7.2.60","serialnumber":"LM-1","hostname":"lm-lab","admincert":""},"certs":{},"intermediates":{},
              "vs":[{"Index":1,"VSAddress":"127.0.0.1","VSPort":"{{vsPort}}","Protocol":"tcp","NickName":"web","SSLAcceleration":"Y","CertFile":"","Status":"Up","MasterVSID":"0"}]}
             """);
-        using var kemp = StartStandIn("kemp/loadmaster.py", $"{port} {state} bal lm-secret", port);
+        using var kemp = StandIn.Start("kemp/loadmaster.py", port, port.ToString(), state, "bal", "lm-secret");
         string Config(string password) => JsonSerializer.Serialize(new
         {
             host = "127.0.0.1", port, authMode = "Basic", username = "bal", encryptedPassword = password, tlsMode = "Insecure",
@@ -134,8 +119,7 @@ public class FortiKempJobTests : IClassFixture<ServerStartTests.Server>
         Assert.Equal(("LM-1", vsPort), (found.GetProperty("serial").GetString(), found.GetProperty("virtualServices")[0].GetProperty("port").GetInt32()));
 
         var id = await TargetAsync(client, "KempLoadMaster", Config("lm-secret"), "lm.corp.test");
-        var run = await DeployAsync(client, id);
-        Assert.True(run.GetProperty("succeeded").GetBoolean(), run.ToString());
+        var run = await DeployAsync(client, id, seconds: 120);
         Assert.Contains("Data-path verified on 1/1", run.ToString());
         var verify = await Post(client, $"/bff/deployment-targets/{id}/verify", new { });
         Assert.True(verify.GetProperty("ok").GetBoolean(), verify.ToString());
@@ -149,55 +133,12 @@ public class FortiKempJobTests : IClassFixture<ServerStartTests.Server>
     {
         Assert.Single((await Json(await client.GetAsync($"/bff/deployment-runs/by-target/{id}"))).EnumerateArray());
         var wrongId = await TargetAsync(client, type, wrongConfig, cn);
-        var run = await DeployAsync(client, wrongId);
-        Assert.False(run.GetProperty("succeeded").GetBoolean(), run.ToString());
+        await DeployAsync(client, wrongId, succeeds: false, seconds: 120);
         return wrongId;
     }
 
-    async Task<Guid> TargetAsync(HttpClient client, string type, string configJson, string cn)
-    {
-        var created = await Json(await client.PostAsJsonAsync("/bff/deployment-targets", new { name = $"{type}-{Guid.NewGuid():N}", type, configJson }));
-        var id = created.GetProperty("id").GetGuid();
-        var certId = await DeploymentJobTests.SavePublicCertificateAsync(_server.Services, cn);
-        await Json(await client.PutAsJsonAsync($"/bff/deployment-targets/{id}", new { publicCertId = certId.ToString() }));
-        return id;
-    }
-
-    // Deploy only queues the run; the program's job runner completes it.
-    static async Task<JsonElement> DeployAsync(HttpClient client, Guid id)
-    {
-        var runId = (await Post(client, $"/bff/deployment-targets/{id}/deploy", new { })).GetProperty("runId").GetGuid();
-        for (var i = 0; ; i++)
-        {
-            var run = await Json(await client.GetAsync($"/bff/deployment-runs/{runId}"));
-            if (run.GetProperty("completedAt").ValueKind != JsonValueKind.Null || i == 240) return run;
-            await Task.Delay(500);
-        }
-    }
+    async Task<Guid> TargetAsync(HttpClient client, string type, string configJson, string cn) =>
+        await CreateTargetAsync(client, type, configJson, await DeploymentJobTests.SavePublicCertificateAsync(_server.Services, cn));
 
     static async Task<JsonElement> Post(HttpClient client, string path, object body) => await Json(await client.PostAsJsonAsync(path, body));
-
-    static string StandIn(string file)
-    {
-        var root = AppContext.BaseDirectory;
-        while (!File.Exists(Path.Combine(root, "stubs", file))) root = Path.GetDirectoryName(root)!;
-        return Path.Combine(root, "stubs", file);
-    }
-
-    /// <summary>A stand-in under stubs/ run by python3, once it listens on <paramref name="port"/>; disposing stops it.</summary>
-    static StandInProcess StartStandIn(string file, string args, int port)
-    {
-        var process = Process.Start("python3", $"{StandIn(file)} {args}");
-        for (var i = 0; i < 100; i++)
-        {
-            try { using var probe = new TcpClient("127.0.0.1", port); break; }
-            catch (SocketException) { Thread.Sleep(100); }
-        }
-        return new StandInProcess(process);
-    }
-
-    sealed class StandInProcess(Process process) : IDisposable
-    {
-        public void Dispose() => process.Kill();
-    }
 }

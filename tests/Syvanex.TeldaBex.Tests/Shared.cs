@@ -1,6 +1,7 @@
 global using static Syvanex.TeldaBex.Tests.Shared;
 using System.Diagnostics;
 using System.Net;
+using System.Net.Http.Json;
 using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
@@ -23,6 +24,37 @@ static class Shared
         var text = await response.Content.ReadAsStringAsync();
         Assert.True(response.IsSuccessStatusCode, $"{(int)response.StatusCode} {response.RequestMessage?.RequestUri}: {text}");
         return JsonDocument.Parse(text).RootElement.Clone();
+    }
+
+    /// <summary>
+    /// A deployment target bound to a public certificate: create binds issued certificates only, so
+    /// the public one is bound on edit.
+    /// </summary>
+    public static async Task<Guid> CreateTargetAsync(HttpClient client, string type, string configJson, Guid publicCertId)
+    {
+        var id = (await Json(await client.PostAsJsonAsync("/bff/deployment-targets", new { name = $"{type}-{Guid.NewGuid():N}", type, configJson }))).GetProperty("id").GetGuid();
+        await Json(await client.PutAsJsonAsync($"/bff/deployment-targets/{id}", new { publicCertId = publicCertId.ToString() }));
+        return id;
+    }
+
+    /// <summary>Deploys a target and returns its run once it succeeded, or failed where <paramref name="succeeds"/> is false.</summary>
+    public static async Task<JsonElement> DeployAsync(HttpClient client, Guid targetId, bool succeeds = true, int seconds = 30)
+    {
+        var runId = (await Json(await client.PostAsync($"/bff/deployment-targets/{targetId}/deploy", null))).GetProperty("runId").GetGuid();
+        var run = await CompletedRunAsync(client, runId, seconds);
+        Assert.True(run.GetProperty("succeeded").GetBoolean() == succeeds, run.ToString());
+        return run;
+    }
+
+    /// <summary>A queued deployment run once the program's job runner has completed it (or the time is up).</summary>
+    public static async Task<JsonElement> CompletedRunAsync(HttpClient client, Guid runId, int seconds = 30)
+    {
+        for (var waited = 0; ; waited += 250)
+        {
+            var run = await Json(await client.GetAsync($"/bff/deployment-runs/{runId}"));
+            if (run.GetProperty("completedAt").ValueKind != JsonValueKind.Null || waited >= seconds * 1000) return run;
+            await Task.Delay(250);
+        }
     }
 
     public static int FreePort()
@@ -64,6 +96,42 @@ static class Shared
         }
         return log.ToString();
     }
+}
+
+/// <summary>A program a test starts (a stand-in under stubs/ by python3), once it listens on its port; disposing stops it.</summary>
+sealed class StandIn : IDisposable
+{
+    readonly Process _process;
+    public readonly int Port;
+
+    StandIn(Process process, int port) => (_process, Port) = (process, port);
+
+    /// <summary>The path of a file under the repository's stubs/.</summary>
+    public static string PathOf(string file)
+    {
+        var root = AppContext.BaseDirectory;
+        while (!File.Exists(Path.Combine(root, "stubs", file))) root = Path.GetDirectoryName(root)!;
+        return Path.Combine(root, "stubs", file);
+    }
+
+    /// <summary>stubs/<paramref name="file"/> run by python3 with these arguments.</summary>
+    public static StandIn Start(string file, int port, params string[] args) => Run("python3", [PathOf(file), .. args], port);
+
+    public static StandIn Run(string program, IEnumerable<string> args, int port, string host = "127.0.0.1")
+    {
+        var start = new ProcessStartInfo(program);
+        foreach (var arg in args) start.ArgumentList.Add(arg);
+        var process = Process.Start(start)!;
+        for (var i = 0; i < 100; i++)
+        {
+            try { using var probe = new TcpClient(host, port); return new StandIn(process, port); }
+            catch (SocketException) { Thread.Sleep(100); }
+        }
+        process.Kill();
+        throw new TimeoutException($"{program} did not listen on {host}:{port}");
+    }
+
+    public void Dispose() => _process.Kill();
 }
 
 /// <summary>

@@ -1,9 +1,5 @@
-using System.Diagnostics;
 using System.Net.Http.Json;
-using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
-using Microsoft.AspNetCore.DataProtection;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.DependencyInjection;
@@ -60,16 +56,16 @@ public class WindowsHostJobTests(WindowsHostJobTests.WinServer server) : IClassF
         }
 
         var (certId, thumbprint) = await SavePublicCertificateAsync("www.corp.test");
-        var ps = await CreateTargetAsync("PowerShell", host.Config(new { script = "Write-Output \"installed $Thumbprint for $CommonName\"" }), certId);
-        var run = await DeployAsync(ps);
+        var ps = await CreateTargetAsync(client, "PowerShell", host.Config(new { script = "Write-Output \"installed $Thumbprint for $CommonName\"" }), certId);
+        var run = await DeployAsync(client, ps, seconds: 60);
         Assert.Contains($"installed {thumbprint} for www.corp.test", run.GetProperty("results")[0].GetProperty("notes").GetString());
         // The operator's script only printed: the certificate is not in LocalMachine\My yet.
         Assert.False((await VerifyAsync(ps)).GetProperty("ok").GetBoolean());
 
-        var iis = await CreateTargetAsync("Iis", host.Config(new { sites = new[] { new { siteName = "Default Web Site", bindingIp = "*", bindingPort = 8443, sniHostHeader = "www.corp.test" } } }), certId);
-        var store = await CreateTargetAsync("WindowsCertStore", host.Config(new { storeName = "WebHosting", serviceToRestart = "W3SVC" }), certId);
-        Assert.Contains("'Default Web Site' (*:8443, SNI www.corp.test)", (await DeployAsync(iis)).GetProperty("results")[0].GetProperty("notes").GetString());
-        await DeployAsync(store);
+        var iis = await CreateTargetAsync(client, "Iis", host.Config(new { sites = new[] { new { siteName = "Default Web Site", bindingIp = "*", bindingPort = 8443, sniHostHeader = "www.corp.test" } } }), certId);
+        var store = await CreateTargetAsync(client, "WindowsCertStore", host.Config(new { storeName = "WebHosting", serviceToRestart = "W3SVC" }), certId);
+        Assert.Contains("'Default Web Site' (*:8443, SNI www.corp.test)", (await DeployAsync(client, iis, seconds: 60)).GetProperty("results")[0].GetProperty("notes").GetString());
+        await DeployAsync(client, store, seconds: 60);
         // IIS imported it into My and bound the site; the store target put it in WebHosting.
         foreach (var id in new[] { iis, store, ps })
         {
@@ -79,7 +75,7 @@ public class WindowsHostJobTests(WindowsHostJobTests.WinServer server) : IClassF
 
         // A wrong password: WinRM answers 401 and the run fails.
         await Json(await client.PutAsJsonAsync($"/bff/deployment-targets/{ps}", new { configJson = host.Config(new { script = "x" }, "wrong") }));
-        var denied = await DeployAsync(ps, succeeded: false);
+        var denied = await DeployAsync(client, ps, succeeds: false, seconds: 60);
         Assert.Contains("WinRM HTTP 401", denied.GetProperty("results")[0].GetProperty("errorMessage").GetString());
         await RemoveTargetsAsync(iis, store, ps);
     }
@@ -90,14 +86,14 @@ public class WindowsHostJobTests(WindowsHostJobTests.WinServer server) : IClassF
         var client = await server.ClientAsync();
         using var host = WindowsHost.Start();
         var (certId, thumbprint) = await SavePublicCertificateAsync("fs.corp.test");
-        var adfs = await CreateTargetAsync("Adfs", host.Config(new { adfsName = "fs.corp.test" }), certId);
-        var sql = await CreateTargetAsync("SqlServer", host.Config(new { instanceName = "MSSQLSERVER", forceEncryption = true }), certId);
-        var rd = await CreateTargetAsync("RdSessionHost", host.Config(new { requireTls = true }), certId);
+        var adfs = await CreateTargetAsync(client, "Adfs", host.Config(new { adfsName = "fs.corp.test" }), certId);
+        var sql = await CreateTargetAsync(client, "SqlServer", host.Config(new { instanceName = "MSSQLSERVER", forceEncryption = true }), certId);
+        var rd = await CreateTargetAsync(client, "RdSessionHost", host.Config(new { requireTls = true }), certId);
         foreach (var (id, type) in new[] { (adfs, ""), (sql, ""), (rd, ""), (rd, "RdGateway"), (rd, "RdWebAccess"), (rd, "RdConnectionBroker") })
         {
             // The other RD roles of the same host, the broker's deployment among them.
             if (type != "") await Json(await client.PutAsJsonAsync($"/bff/deployment-targets/{id}", new { type, configJson = host.Config(new { connectionBroker = "winhost" }) }));
-            var run = await DeployAsync(id);
+            var run = await DeployAsync(client, id, seconds: 60);
             Assert.Equal(thumbprint, run.GetProperty("certificateThumbprint").GetString());
             var verify = await VerifyAsync(id);
             Assert.True(verify.GetProperty("ok").GetBoolean(), type + verify);
@@ -105,9 +101,9 @@ public class WindowsHostJobTests(WindowsHostJobTests.WinServer server) : IClassF
 
         // A wrong instance is reported by the host; a wrong password ends at 401.
         await Json(await client.PutAsJsonAsync($"/bff/deployment-targets/{sql}", new { configJson = host.Config(new { instanceName = "SQLEXPRESS" }) }));
-        Assert.Contains("instance 'SQLEXPRESS' not found", (await DeployAsync(sql, succeeded: false)).GetProperty("results")[0].GetProperty("errorMessage").GetString());
+        Assert.Contains("instance 'SQLEXPRESS' not found", (await DeployAsync(client, sql, succeeds: false, seconds: 60)).GetProperty("results")[0].GetProperty("errorMessage").GetString());
         await Json(await client.PutAsJsonAsync($"/bff/deployment-targets/{adfs}", new { configJson = host.Config(new { adfsName = "fs.corp.test" }, "wrong") }));
-        Assert.Contains("WinRM HTTP 401", (await DeployAsync(adfs, succeeded: false)).GetProperty("results")[0].GetProperty("errorMessage").GetString());
+        Assert.Contains("WinRM HTTP 401", (await DeployAsync(client, adfs, succeeds: false, seconds: 60)).GetProperty("results")[0].GetProperty("errorMessage").GetString());
         await RemoveTargetsAsync(adfs, rd, sql);
     }
 
@@ -171,29 +167,6 @@ public class WindowsHostJobTests(WindowsHostJobTests.WinServer server) : IClassF
         Assert.Equal("AgentPresent", (await Rollout(AgentRolloutJobMode.Preflight, Password)).GetProperty("preflightStatus").GetString());
     }
 
-    async Task<Guid> CreateTargetAsync(string type, string configJson, Guid certId)
-    {
-        var client = await server.ClientAsync();
-        var id = (await Json(await client.PostAsJsonAsync("/bff/deployment-targets", new { name = type, type, configJson }))).GetProperty("id").GetGuid();
-        await Json(await client.PutAsJsonAsync($"/bff/deployment-targets/{id}", new { publicCertId = certId.ToString() }));
-        return id;
-    }
-
-    // Deploy only queues; the program's job runner completes the run.
-    async Task<JsonElement> DeployAsync(Guid targetId, bool succeeded = true)
-    {
-        var client = await server.ClientAsync();
-        var runId = (await Json(await client.PostAsync($"/bff/deployment-targets/{targetId}/deploy", null))).GetProperty("runId").GetGuid();
-        for (var i = 0; ; i++)
-        {
-            await Task.Delay(500);
-            var run = await Json(await client.GetAsync($"/bff/deployment-runs/{runId}"));
-            if (run.GetProperty("completedAt").ValueKind == JsonValueKind.Null && i < 120) continue;
-            Assert.True(run.GetProperty("succeeded").GetBoolean() == succeeded, run.ToString());
-            return run;
-        }
-    }
-
     async Task<JsonElement> VerifyAsync(Guid targetId) =>
         await Json(await (await server.ClientAsync()).PostAsync($"/bff/deployment-targets/{targetId}/verify", null));
 
@@ -205,43 +178,23 @@ public class WindowsHostJobTests(WindowsHostJobTests.WinServer server) : IClassF
 
     async Task<(Guid Id, string Thumbprint)> SavePublicCertificateAsync(string cn)
     {
-        using var rsa = RSA.Create(2048);
-        using var cert = new CertificateRequest("CN=" + cn, rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
-            .CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(90));
+        var id = await DeploymentJobTests.SavePublicCertificateAsync(server.Services, cn);
         using var scope = server.Services.CreateScope();
-        var pub = new PublicCertificate
-        {
-            CommonName = cn,
-            Thumbprint = cert.Thumbprint,
-            CertificatePem = cert.ExportCertificatePem(),
-            EncryptedPfxBase64 = scope.ServiceProvider.GetRequiredService<IDataProtectionProvider>().CreateProtector("Syvanex.TeldaBex.Acme.Keys")
-                .Protect(Convert.ToBase64String(cert.Export(X509ContentType.Pkcs12))),
-            NotBefore = cert.NotBefore.ToUniversalTime(),
-            NotAfter = cert.NotAfter.ToUniversalTime(),
-            Status = PublicCertificateStatus.Valid,
-            ChallengeType = AcmeChallengeType.Http01,
-        };
-        await scope.ServiceProvider.GetRequiredService<IPublicCertificateRepository>().SaveAsync(pub);
-        return (pub.Id, cert.Thumbprint);
+        return (id, (await scope.ServiceProvider.GetRequiredService<IPublicCertificateRepository>().GetByIdAsync(id))!.Thumbprint);
     }
 
     /// <summary>The Windows-host stand-in on a loopback address; it accepts only the test's credential.</summary>
     sealed class WindowsHost : IDisposable
     {
-        readonly Process _process;
-        readonly int _port;
+        readonly StandIn _standIn;
 
-        WindowsHost(Process process, int port) => (_process, _port) = (process, port);
+        WindowsHost(StandIn standIn) => _standIn = standIn;
 
         public static WindowsHost Start(string bind = "127.0.0.1", int? port = null)
         {
-            var root = AppContext.BaseDirectory;
-            while (!File.Exists(Path.Combine(root, "stubs/windows-host/server.py"))) root = Path.GetDirectoryName(root)!;
             var p = port ?? FreePort();
-            var process = Process.Start(new ProcessStartInfo("python3",
-                $"{Path.Combine(root, "stubs/windows-host/server.py")} --bind {bind} --port {p} --user {User} --password {Password}") { RedirectStandardOutput = true })!;
-            process.StandardOutput.ReadLine(); // printed once it listens
-            return new WindowsHost(process, p);
+            return new WindowsHost(StandIn.Run("python3",
+                [StandIn.PathOf("windows-host/server.py"), "--bind", bind, "--port", p.ToString(), "--user", User, "--password", Password], p, bind));
         }
 
         /// <summary>A target config for this host over HTTPS; the console protects the password on save.</summary>
@@ -249,17 +202,13 @@ public class WindowsHostJobTests(WindowsHostJobTests.WinServer server) : IClassF
         {
             var config = JsonSerializer.SerializeToNode(extra ?? new { })!.AsObject();
             config["host"] = "127.0.0.1";
-            config["winRmPort"] = _port;
+            config["winRmPort"] = _standIn.Port;
             config["ignoreCertErrors"] = true;
             config["username"] = User;
             config["encryptedPassword"] = password;
             return config.ToJsonString();
         }
 
-        public void Dispose()
-        {
-            _process.Kill();
-            _process.WaitForExit();
-        }
+        public void Dispose() => _standIn.Dispose();
     }
 }
