@@ -11,8 +11,10 @@
 # The host it plays: IIS with 'Default Web Site' (http *:80, https *:443), SQL Server MSSQLSERVER, an
 # AD FS farm fs.corp.test with its SSL bindings, and all four RDS roles with this host as the broker;
 # an AD FS server cannot be a Web Application Proxy, so a proxy deployment fails as it would there.
+# Started with --web-application-proxy it is instead a Web Application Proxy publishing fs.corp.test
+# (appproxysvc, no AD FS of its own) and takes the AD FS Web Application Proxy deployment.
 # Certificates are read with the openssl CLI.
-#   python3 stubs/windows-host/server.py --port 5986 [--bind 127.0.0.1] --user Administrator --password Passw0rd!
+#   python3 stubs/windows-host/server.py --port 5986 [--bind 127.0.0.1] --user Administrator --password Passw0rd! [--web-application-proxy]
 import argparse, base64, hashlib, json, os, re, shutil, ssl, subprocess, tempfile, threading, uuid
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 from xml.sax.saxutils import escape
@@ -190,10 +192,19 @@ def rdsh_deploy(s, v, out):
 
 
 def wap_deploy(s, v, out):
-    import_pfx(v, out)
-    e = "The specified module 'WebApplicationProxy' was not loaded because no valid module file was found in any module directory."
-    out.append('DIAG:failed: ' + e)
-    raise Fail(e)
+    thumb = import_pfx(v, out)
+    if 'appproxysvc' not in HOST['services']:
+        e = "The specified module 'WebApplicationProxy' was not loaded because no valid module file was found in any module directory."
+        out.append('DIAG:failed: ' + e)
+        raise Fail(e)
+    # Set-WebApplicationProxySslCertificate, then each binding of the AD FS application deleted and re-added.
+    for k, b in HOST['sslcert'].items():
+        if b['appid'] == ADFS_APP:
+            HOST['sslcert'][k] = {'hash': thumb, 'appid': ADFS_APP}
+            out.append('REBOUND:' + k)
+    grant('appproxysvc', out)
+    out += ['SVCRESTART:ok', 'OK:' + thumb]
+    remove_old(v, thumb, out)
 
 
 def rds_server_deploy(s, v, out):
@@ -303,11 +314,13 @@ def sql_discover(s, v, out):
 
 
 def adfs_discover(s, v, out):
-    a = HOST['adfs']
+    # A proxy host has the WebApplicationProxy module and appproxysvc, but no ADFS module to ask.
+    proxy = 'appproxysvc' in HOST['services']
+    a = dict.fromkeys(('name', 'port', 'svccomm', 'role')) if proxy else {**HOST['adfs'], 'role': 'PrimaryComputer'}
     out.append(compact({
-        'federationServiceName': a['name'], 'httpsPort': a['port'], 'serviceAccount': HOST['services']['adfssrv'],
-        'serviceState': 'Running', 'farmRole': 'PrimaryComputer', 'serviceCommsThumbprint': a['svccomm'],
-        'adfsModulePresent': True, 'proxyRoleDetected': False,
+        'federationServiceName': a['name'], 'httpsPort': a['port'], 'serviceAccount': HOST['services']['appproxysvc' if proxy else 'adfssrv'],
+        'serviceState': 'Running', 'farmRole': a['role'], 'serviceCommsThumbprint': a['svccomm'],
+        'adfsModulePresent': not proxy, 'proxyRoleDetected': proxy,
         'sslBindings': [{'hostPort': k.split('=', 1)[1], 'thumbprint': b['hash']} for k, b in HOST['sslcert'].items()]}))
 
 
@@ -528,7 +541,11 @@ if __name__ == '__main__':
     p.add_argument('--port', type=int, default=5986)
     p.add_argument('--user', required=True)
     p.add_argument('--password', required=True)
+    p.add_argument('--web-application-proxy', action='store_true', help='play a Web Application Proxy host instead of the AD FS server')
     a = p.parse_args()
+    if a.web_application_proxy:
+        del HOST['services']['adfssrv']
+        HOST['services']['appproxysvc'] = 'LocalSystem'
     PASSWORD = a.password
     AUTH = 'Basic ' + base64.b64encode(f'{a.user}:{a.password}'.encode()).decode()
     tls = tempfile.mkdtemp()

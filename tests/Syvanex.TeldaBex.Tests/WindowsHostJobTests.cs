@@ -85,14 +85,15 @@ public class WindowsHostJobTests(WindowsHostJobTests.WinServer server) : IClassF
     {
         var client = await server.ClientAsync();
         using var host = WindowsHost.Start();
+        using var proxy = WindowsHost.Start(webApplicationProxy: true);
         var (certId, thumbprint) = await SavePublicCertificateAsync("fs.corp.test");
         var adfs = await CreateTargetAsync(client, "Adfs", host.Config(new { adfsName = "fs.corp.test" }), certId);
         var sql = await CreateTargetAsync(client, "SqlServer", host.Config(new { instanceName = "MSSQLSERVER", forceEncryption = true }), certId);
         var rd = await CreateTargetAsync(client, "RdSessionHost", host.Config(new { requireTls = true }), certId);
-        foreach (var (id, type) in new[] { (adfs, ""), (sql, ""), (rd, ""), (rd, "RdGateway"), (rd, "RdWebAccess"), (rd, "RdConnectionBroker") })
+        foreach (var (id, type) in new[] { (adfs, ""), (sql, ""), (rd, ""), (rd, "RdGateway"), (rd, "RdWebAccess"), (rd, "RdConnectionBroker"), (rd, "AdfsWebProxy") })
         {
-            // The other RD roles of the same host, the broker's deployment among them.
-            if (type != "") await Json(await client.PutAsJsonAsync($"/bff/deployment-targets/{id}", new { type, configJson = host.Config(new { connectionBroker = "winhost" }) }));
+            // The other RD roles of the same host, the broker's deployment among them; then a Web Application Proxy host.
+            if (type != "") await Json(await client.PutAsJsonAsync($"/bff/deployment-targets/{id}", new { type, configJson = (type == "AdfsWebProxy" ? proxy : host).Config(new { connectionBroker = "winhost" }) }));
             var run = await DeployAsync(client, id, seconds: 60);
             Assert.Equal(thumbprint, run.GetProperty("certificateThumbprint").GetString());
             var verify = await VerifyAsync(id);
@@ -104,6 +105,9 @@ public class WindowsHostJobTests(WindowsHostJobTests.WinServer server) : IClassF
         Assert.Contains("instance 'SQLEXPRESS' not found", (await DeployAsync(client, sql, succeeds: false, seconds: 60)).GetProperty("results")[0].GetProperty("errorMessage").GetString());
         await Json(await client.PutAsJsonAsync($"/bff/deployment-targets/{adfs}", new { configJson = host.Config(new { adfsName = "fs.corp.test" }, "wrong") }));
         Assert.Contains("WinRM HTTP 401", (await DeployAsync(client, adfs, succeeds: false, seconds: 60)).GetProperty("results")[0].GetProperty("errorMessage").GetString());
+        // The AD FS host is no proxy: the proxy deployment fails there.
+        await Json(await client.PutAsJsonAsync($"/bff/deployment-targets/{rd}", new { configJson = host.Config() }));
+        Assert.Contains("'WebApplicationProxy' was not loaded", (await DeployAsync(client, rd, succeeds: false, seconds: 60)).GetProperty("results")[0].GetProperty("errorMessage").GetString());
         await RemoveTargetsAsync(adfs, rd, sql);
     }
 
@@ -190,11 +194,12 @@ public class WindowsHostJobTests(WindowsHostJobTests.WinServer server) : IClassF
 
         WindowsHost(StandIn standIn) => _standIn = standIn;
 
-        public static WindowsHost Start(string bind = "127.0.0.1", int? port = null)
+        public static WindowsHost Start(string bind = "127.0.0.1", int? port = null, bool webApplicationProxy = false)
         {
             var p = port ?? FreePort();
             return new WindowsHost(StandIn.Run("python3",
-                [StandIn.PathOf("windows-host/server.py"), "--bind", bind, "--port", p.ToString(), "--user", User, "--password", Password], p, bind));
+                [StandIn.PathOf("windows-host/server.py"), "--bind", bind, "--port", p.ToString(), "--user", User, "--password", Password,
+                 .. webApplicationProxy ? ["--web-application-proxy"] : Array.Empty<string>()], p, bind));
         }
 
         /// <summary>A target config for this host over HTTPS; the console protects the password on save.</summary>
