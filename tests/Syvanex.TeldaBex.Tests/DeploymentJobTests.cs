@@ -326,16 +326,17 @@ public class DeploymentJobTests : IClassFixture<DeploymentJobTests.KestrelServer
     public async Task Scheduled_deployment_tick_deploys_a_target_whose_window_is_open()
     {
         var client = await _server.Client;
-        var certId = await SavePublicCertificateAsync("scheduled.corp.test");
+        // A certificate from the server's own CA.
+        var (_, issuedId) = await PrivateCertificateAsync(client, "scheduled.corp.test");
         var port = FreePort();
         var berlin = TimeZoneInfo.ConvertTimeFromUtc(DateTime.UtcNow, TimeZoneInfo.FindSystemTimeZoneById("Europe/Berlin"));
         var created = await Json(await client.PostAsJsonAsync("/bff/deployment-targets", new
         {
             name = "hook", type = "Webhook", configJson = $$"""{"url":"http://127.0.0.1:{{port}}/cert"}""",
-            schedule = new { enabled = true, daysOfWeekMask = 127, timeOfDayMinutes = ((int)berlin.TimeOfDay.TotalMinutes + 1435) % 1440, timeZoneId = "Europe/Berlin", catchUpHours = 2 },
+            schedule = new { enabled = true, daysOfWeekMask = 127, timeOfDayMinutes = ((int)berlin.TimeOfDay.TotalMinutes + 1438) % 1440, timeZoneId = "Europe/Berlin", catchUpHours = 2 },
+            internalCertId = issuedId,
         }));
         var id = created.GetProperty("id").GetGuid();
-        await Json(await client.PutAsJsonAsync($"/bff/deployment-targets/{id}", new { publicCertId = certId.ToString() }));
         using var listener = new HttpListener();
         listener.Prefixes.Add($"http://127.0.0.1:{port}/");
         listener.Start();
@@ -346,6 +347,9 @@ public class DeploymentJobTests : IClassFixture<DeploymentJobTests.KestrelServer
         Assert.Equal("POST", await received.WaitAsync(TimeSpan.FromSeconds(10)));
         var target = await Json(await client.GetAsync($"/bff/deployment-targets/{id}"));
         Assert.Equal("Success", target.GetProperty("lastStatus").GetString());
+        // The target already has the certificate: the next tick leaves it.
+        await TickAsync<ScheduledDeploymentService>();
+        Assert.Single((await Json(await client.GetAsync($"/bff/deployment-runs/by-target/{id}"))).EnumerateArray());
     }
 
     [Fact]

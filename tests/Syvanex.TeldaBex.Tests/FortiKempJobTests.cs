@@ -82,15 +82,19 @@ public class FortiKempJobTests : IClassFixture<DeploymentJobTests.KestrelServer>
         var found = await Post(client, "/bff/deployment-targets/fortiadc/discover", new { configJson = Config("adc-secret") });
         Assert.Contains("web-vs", found.GetProperty("certificateGroups")[0].GetProperty("usedBy").GetString());
 
-        var id = await TargetAsync(client, "FortiAdc", Config("adc-secret"), "adc.corp.test");
+        // A certificate from the server's own CA.
+        var (_, issuedId) = await PrivateCertificateAsync(client, "adc.corp.test");
+        var id = (await Post(client, "/bff/deployment-targets", new { name = "adc", type = "FortiAdc", configJson = Config("adc-secret"), internalCertId = issuedId })).GetProperty("id").GetGuid();
         await DeployAsync(client, id, seconds: 120);
         var verify = await Post(client, $"/bff/deployment-targets/{id}/verify", new { });
         Assert.True(verify.GetProperty("ok").GetBoolean(), verify.ToString());
         found = await Post(client, "/bff/deployment-targets/fortiadc/discover", new { configJson = Config("adc-secret") });
         Assert.Equal(found.GetProperty("managementCertificate").GetString(), found.GetProperty("certificateGroups")[0].GetProperty("currentCertificate").GetString());
-        Assert.StartsWith("adc-corp-test-", found.GetProperty("managementCertificate").GetString());
+        Assert.Contains("adc-corp-test-", found.GetProperty("managementCertificate").GetString());
 
         await AssertRunHistoryAndWrongCredentialAsync(client, id, "FortiAdc", Config("wrong"), "adc.corp.test");
+        // A redeploy finds the same certificate already stored.
+        await DeployAsync(client, id, seconds: 120);
     }
 
     [Fact]

@@ -37,6 +37,21 @@ static class Shared
         return id;
     }
 
+    /// <summary>A private certificate from the server's own CA (a root, and the server's address it needs, are set up if there is none): its id and its issued certificate's id.</summary>
+    public static async Task<(Guid Id, Guid IssuedId)> PrivateCertificateAsync(HttpClient client, string cn)
+    {
+        var cas = await Json(await client.GetAsync("/bff/cas"));
+        if (cas.GetArrayLength() == 0) (await client.PutAsJsonAsync("/bff/settings/", new { serverUrl = "127.0.0.1" })).EnsureSuccessStatusCode();
+        var caId = cas.GetArrayLength() > 0 ? cas[0].GetProperty("id").GetGuid()
+            : (await Json(await client.PostAsJsonAsync("/bff/cas/root", new { commonName = "Deploy Test Root" }))).GetProperty("id").GetGuid();
+        var templateId = (await Json(await client.GetAsync("/api/v2/templates"))).EnumerateArray()
+            .Single(t => t.GetProperty("name").GetString() == "WebServer").GetProperty("id").GetGuid();
+        await Json(await client.PutAsJsonAsync($"/api/v2/templates/{templateId}", new { isActive = true }));
+        var created = await Json(await client.PostAsJsonAsync("/bff/private-certs",
+            new { name = cn, templateId, commonName = cn, subjectAlternativeNames = new[] { cn }, overrideCaId = caId }));
+        return (created.GetProperty("id").GetGuid(), created.GetProperty("issuedCertificateId").GetGuid());
+    }
+
     /// <summary>Deploys a target and returns its run once it succeeded, or failed where <paramref name="succeeds"/> is false.</summary>
     public static async Task<JsonElement> DeployAsync(HttpClient client, Guid targetId, bool succeeds = true, int seconds = 30)
     {

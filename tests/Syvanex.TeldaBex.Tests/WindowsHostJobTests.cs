@@ -5,6 +5,7 @@ using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.DependencyInjection;
 using Syvanex.TeldaBex.Core.Abstractions;
 using Syvanex.TeldaBex.Core.Models;
+using Syvanex.TeldaBex.Core.Services.Deployment;
 
 namespace Syvanex.TeldaBex.Tests;
 
@@ -63,14 +64,28 @@ public class WindowsHostJobTests(WindowsHostJobTests.WinServer server) : IClassF
         Assert.False((await VerifyAsync(ps)).GetProperty("ok").GetBoolean());
 
         var iis = await CreateTargetAsync(client, "Iis", host.Config(new { sites = new[] { new { siteName = "Default Web Site", bindingIp = "*", bindingPort = 8443, sniHostHeader = "www.corp.test" } } }), certId);
-        var store = await CreateTargetAsync(client, "WindowsCertStore", host.Config(new { storeName = "WebHosting", serviceToRestart = "W3SVC" }), certId);
+        // The store target holds a certificate from the server's own CA and replaces it on renewal.
+        var (privateId, issuedId) = await PrivateCertificateAsync(client, "store.corp.test");
+        var store = (await Json(await client.PostAsJsonAsync("/bff/deployment-targets", new { name = "store", type = "WindowsCertStore", removeOldCertFromStore = true,
+            configJson = host.Config(new { storeName = "WebHosting", serviceToRestart = "W3SVC" }), internalCertId = issuedId }))).GetProperty("id").GetGuid();
         Assert.Contains("'Default Web Site' (*:8443, SNI www.corp.test)", (await DeployAsync(client, iis, seconds: 60)).GetProperty("results")[0].GetProperty("notes").GetString());
-        await DeployAsync(client, store, seconds: 60);
+        var replaced = (await DeployAsync(client, store, seconds: 60)).GetProperty("certificateThumbprint").GetString()!;
         // IIS imported it into My and bound the site; the store target put it in WebHosting.
         foreach (var id in new[] { iis, store, ps })
         {
             var verify = await VerifyAsync(id);
             Assert.True(verify.GetProperty("ok").GetBoolean(), verify.ToString());
+        }
+
+        // The renewal is deployed in its place; the replaced certificate is gone from the store.
+        await Json(await client.PostAsync($"/bff/private-certs/{privateId}/renew", null));
+        Assert.NotEqual(replaced, (await DeployAsync(client, store, seconds: 60)).GetProperty("certificateThumbprint").GetString());
+        Assert.True((await VerifyAsync(store)).GetProperty("ok").GetBoolean());
+        using (var scope = server.Services.CreateScope())
+        {
+            var target = (await scope.ServiceProvider.GetRequiredService<IDeploymentTargetRepository>().GetByIdAsync(store))!;
+            var old = await scope.ServiceProvider.GetRequiredService<IDeploymentConnectivityService>().VerifyDeploymentAsync(target.Type, target.ConfigJson, replaced);
+            Assert.False(old.Success, old.Message);
         }
 
         // A wrong password: WinRM answers 401 and the run fails.

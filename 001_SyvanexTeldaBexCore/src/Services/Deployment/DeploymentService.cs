@@ -487,7 +487,7 @@ internal sealed class DeploymentService : IDeploymentService
             // that exception.
             if (issued is null || issued.Status != CertificateStatus.Issued)
                 return (null, DateTime.UtcNow);
-            return (issued.Thumbprint, issued.NotBefore);
+            return (X509Certificate2.CreateFromPem(issued.CertificatePem).Thumbprint, issued.NotBefore);
         }
 
         return (null, DateTime.UtcNow);
@@ -962,7 +962,7 @@ internal sealed class DeploymentService : IDeploymentService
                 KeyPem:       keyPem,
                 PfxBytes:     pfxBytes,
                 PfxPassword:  string.Empty,
-                Thumbprint:   cert.Thumbprint,
+                Thumbprint:   X509Certificate2.CreateFromPem(leafPem).Thumbprint,
                 CommonName:   cert.SubjectDn,
                 NotAfter:     cert.NotAfter);
         }
