@@ -237,6 +237,12 @@ class Handler(BaseHTTPRequestHandler):
             n = int(self.query.get("maxitems", 100))
             return xml("ListHostedZonesResponse", "<HostedZones>%s</HostedZones><IsTruncated>%s</IsTruncated><MaxItems>%d</MaxItems>"
                        % ("".join(hz(*z) for z in zones[:n]), str(len(zones) > n).lower(), n))
+        if p == ["2013-04-01", "hostedzonesbyname"]:  # ListHostedZonesByName: in name order (labels reversed), from dnsname on
+            key = lambda n: n.lower().rstrip(".").split(".")[::-1]
+            after = [z for z in sorted(zones, key=lambda z: key(z[0])) if key(z[0]) >= key(self.query.get("dnsname", ""))]
+            n = int(self.query.get("maxitems", 100))
+            return xml("ListHostedZonesByNameResponse", "<HostedZones>%s</HostedZones><IsTruncated>%s</IsTruncated><MaxItems>%d</MaxItems>"
+                       % ("".join(hz(*z) for z in after[:n]), str(len(after) > n).lower(), n))
         zone = zone_of(p[2]) if len(p) > 2 else None
         if zone is None:
             return self.aws_error(404, "NoSuchHostedZone", "No hosted zone found with ID: %s" % "/".join(p[2:3]))

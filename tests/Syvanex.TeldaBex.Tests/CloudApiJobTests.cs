@@ -64,7 +64,7 @@ public class CloudApiJobTests : IClassFixture<DeploymentJobTests.KestrelServer>
             ["-dns01", $"127.0.0.1:{dns}", "-management", $"127.0.0.1:{management}", "-http01=", "-https01=", "-tlsalpn01="], management);
         using var stub = StartStandIn(new
         {
-            zones = new Dictionary<string, string> { ["corp.test"] = "Z1CORPTEST" },
+            zones = new Dictionary<string, string> { ["corp.test"] = "Z1CORPTEST", ["lab.test"] = "Z2LABTEST" },
             cloudflareToken = "cf-token",
             aws = new { accessKeyId = "AKIATELDABEX", secretAccessKey = "aws-secret" },
             entra = new { tenant = "tenant-1", clientId = "client-1", clientSecret = "entra-secret" },
@@ -97,6 +97,13 @@ public class CloudApiJobTests : IClassFixture<DeploymentJobTests.KestrelServer>
 
             // The order publishes _acme-challenge through the provider, pebble reads it from its resolver.
             var name = type.ToLowerInvariant() + ".corp.test";
+            if (type == "Route53")
+            {
+                // With no zone id set, Route 53 finds the name's zone itself: the account's second one.
+                name = "route53.lab.test";
+                await Json(await client.PutAsJsonAsync($"/bff/apps/connections/dns-providers/{id}",
+                    new { name = "r53", providerType = "Route53", route53AccessKeyId = "AKIATELDABEX", route53SecretAccessKey = "aws-secret" }));
+            }
             var order = await Json(await client.PostAsJsonAsync("/bff/apps/certificates", new
             {
                 commonName = name, additionalDomains = Array.Empty<string>(), acmeAccountId = account.GetProperty("id").GetGuid(),

@@ -332,7 +332,7 @@ public sealed class Route53DnsProvider : IDnsProvider
             // The candidate is escaped before the call, and the signer later decodes and
             // re-encodes it for the canonical query. One item is enough because only the first
             // zone in lexical order can be the exact match.
-            string url = "/2013-04-01/hostedzone?dnsname=" + Uri.EscapeDataString(candidate) + "&maxitems=1";
+            string url = "/2013-04-01/hostedzonesbyname?dnsname=" + Uri.EscapeDataString(candidate) + "&maxitems=1";
             var resp = await SignedGetAsync(url, ct);
             string body = await resp.Content.ReadAsStringAsync(ct);
 
