@@ -10,7 +10,9 @@ out="$root/002_SyvanexTeldaBexWeb/bin/Release/net10.0"
 
 bash "$root/scripts/ensure-postgres.sh"
 command -v curl >/dev/null || { apt-get update && DEBIAN_FRONTEND=noninteractive apt-get install -y curl; }
-dotnet build "$root/002_SyvanexTeldaBexWeb" -c Release -v q -clp:NoSummary
+# The restore reaches the package host directly, not through a proxy meant for the server.
+env -u HTTPS_PROXY -u https_proxy -u HTTP_PROXY -u http_proxy -u ALL_PROXY -u all_proxy \
+    dotnet build "$root/002_SyvanexTeldaBexWeb" -c Release -v q -clp:NoSummary
 
 python3 "$root/stubs/licence-server/server.py" 5099 &
 stub=$!

@@ -30,8 +30,8 @@ internal sealed record AlertRoutingRow(Guid Id, bool? SendEmail, bool? SendWebho
 
 /// <summary>
 /// Only the four secrets (SMTP password, Google client secret and refresh token, Microsoft client
-/// secret) keep their stored value when null or empty; every other field overwrites, even with
-/// null.
+/// secret) keep their stored value when null (an empty string is stored); every other field
+/// overwrites, even with null.
 /// </summary>
 internal sealed record UpdateMailSettingsRequest(
     string Provider,
