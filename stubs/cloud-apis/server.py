@@ -233,16 +233,15 @@ class Handler(BaseHTTPRequestHandler):
         hz = lambda n, i: ("<HostedZone><Id>/hostedzone/%s</Id><Name>%s.</Name><CallerReference>%s</CallerReference>"
                            "<ResourceRecordSetCount>%d</ResourceRecordSetCount></HostedZone>"
                            % (i, n, i, len({r["name"] for r in records if in_zone(r["name"], n)})))
-        if p == ["2013-04-01", "hostedzone"]:  # ListHostedZones
+        if p in (["2013-04-01", "hostedzone"], ["2013-04-01", "hostedzonesbyname"]):
+            # ListHostedZones ignores dnsname; ListHostedZonesByName lists in name order (labels reversed) from dnsname on.
+            by_name = p[1] == "hostedzonesbyname"
+            if by_name:
+                key = lambda n: n.lower().rstrip(".").split(".")[::-1]
+                zones = [z for z in sorted(zones, key=lambda z: key(z[0])) if key(z[0]) >= key(self.query.get("dnsname", ""))]
             n = int(self.query.get("maxitems", 100))
-            return xml("ListHostedZonesResponse", "<HostedZones>%s</HostedZones><IsTruncated>%s</IsTruncated><MaxItems>%d</MaxItems>"
-                       % ("".join(hz(*z) for z in zones[:n]), str(len(zones) > n).lower(), n))
-        if p == ["2013-04-01", "hostedzonesbyname"]:  # ListHostedZonesByName: in name order (labels reversed), from dnsname on
-            key = lambda n: n.lower().rstrip(".").split(".")[::-1]
-            after = [z for z in sorted(zones, key=lambda z: key(z[0])) if key(z[0]) >= key(self.query.get("dnsname", ""))]
-            n = int(self.query.get("maxitems", 100))
-            return xml("ListHostedZonesByNameResponse", "<HostedZones>%s</HostedZones><IsTruncated>%s</IsTruncated><MaxItems>%d</MaxItems>"
-                       % ("".join(hz(*z) for z in after[:n]), str(len(after) > n).lower(), n))
+            return xml("ListHostedZones%sResponse" % ("ByName" if by_name else ""), "<HostedZones>%s</HostedZones><IsTruncated>%s</IsTruncated>"
+                       "<MaxItems>%d</MaxItems>" % ("".join(hz(*z) for z in zones[:n]), str(len(zones) > n).lower(), n))
         zone = zone_of(p[2]) if len(p) > 2 else None
         if zone is None:
             return self.aws_error(404, "NoSuchHostedZone", "No hosted zone found with ID: %s" % "/".join(p[2:3]))
