@@ -38,6 +38,8 @@ public class ServerStartTests : IClassFixture<ServerStartTests.Server>
             {
                 ["ConnectionStrings:PostgreSql"] = new NpgsqlConnectionStringBuilder(admin) { Database = name }.ConnectionString,
             }));
+            // Each server's own key folder: its first keys are made under its own machine secret.
+            builder.UseSetting("TeldaBex:KeyStorage:KeyDirectoryPath", Path.Combine(Path.GetTempPath(), name, "keys"));
             // The Negotiate handler needs the per-connection items Kestrel has and the test server lacks.
             builder.ConfigureServices(s => s.AddSingleton<IStartupFilter, ConnectionItems>());
         }
