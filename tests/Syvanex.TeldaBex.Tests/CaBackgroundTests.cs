@@ -4,6 +4,11 @@ using Microsoft.Extensions.Hosting;
 using Syvanex.TeldaBex.Core.Abstractions;
 using Syvanex.TeldaBex.Core.Models;
 using Syvanex.TeldaBex.Core.Services.Background;
+using Org.BouncyCastle.Asn1;
+using Org.BouncyCastle.Asn1.X509;
+using Org.BouncyCastle.Math;
+using Org.BouncyCastle.X509;
+using Org.BouncyCastle.X509.Extension;
 
 namespace Syvanex.TeldaBex.Tests;
 
@@ -45,6 +50,10 @@ public class CaBackgroundTests : IAsyncLifetime
         await TickAsync(Service<CrlPublisherService>());
         Assert.True(File.Exists(Path.Combine(_ca.CrlDirectory, $"{_ca.RootId}-full.crl")));
         Assert.True(File.Exists(Path.Combine(_ca.CrlDirectory, $"{_ca.RootId}-delta.crl")));
+        // Full and delta lists share one number sequence, so the delta is numbered above its base.
+        BigInteger Number(string kind) => DerInteger.GetInstance(X509ExtensionUtilities.FromExtensionValue(new X509CrlParser()
+            .ReadCrl(File.ReadAllBytes(Path.Combine(_ca.CrlDirectory, $"{_ca.RootId}-{kind}.crl"))).GetExtensionValue(X509Extensions.CrlNumber))).Value;
+        Assert.True(Number("delta").CompareTo(Number("full")) > 0);
         // Fresh lists are not made again on the next tick.
         Task<long> CrlNumber() => In(async sp => (await sp.GetRequiredService<ICaRepository>().GetByIdAsync(_ca.RootId))!.CrlNumber);
         var number = await CrlNumber();

@@ -916,7 +916,7 @@ public sealed class BouncyCastleCaEngine : ICaEngine
     // The counter advances only after BuildCrl has used number + 1, so the stored value always
     // equals the number of the last full CRL issued. With CrlNumber 4 the new list is numbered 5
     // and 5 is stored.
-    ca.CrlNumber++;
+    ca.CrlNumber = Math.Max(ca.CrlNumber, ca.DeltaCrlNumber) + 1;
     ca.LastCrlGeneratedAt = DateTime.UtcNow;
     await _caRepository.UpdateAsync(ca, ct);
 
@@ -933,7 +933,7 @@ public sealed class BouncyCastleCaEngine : ICaEngine
     var crl = BuildCrl(ca, revokedSince, isDelta: true, removedFromCrl);
 
     // Same pattern as the full CRL: the delta number stored equals the last delta issued.
-    ca.DeltaCrlNumber++;
+    ca.DeltaCrlNumber = Math.Max(ca.CrlNumber, ca.DeltaCrlNumber) + 1;
     ca.LastDeltaCrlGeneratedAt = DateTime.UtcNow;
     await _caRepository.UpdateAsync(ca, ct);
 
@@ -960,7 +960,7 @@ public sealed class BouncyCastleCaEngine : ICaEngine
 
     // The caller increments the stored counter afterwards, so the two must stay in this order or
     // numbers repeat.
-    var crlNumber = isDelta ? ca.DeltaCrlNumber + 1 : ca.CrlNumber + 1;
+    var crlNumber = Math.Max(ca.CrlNumber, ca.DeltaCrlNumber) + 1;
 
     var crlGen = new X509V2CrlGenerator();
     crlGen.SetIssuerDN(caCert.SubjectDN);
@@ -972,7 +972,7 @@ public sealed class BouncyCastleCaEngine : ICaEngine
     if (isDelta)
     {
       // Points at the last full CRL: with CrlNumber 5 and DeltaCrlNumber 2, this delta is numbered
-      // 3 and names base CRL 5.
+      // 6 and names base CRL 5.
       crlGen.AddExtension(X509Extensions.DeltaCrlIndicator, true,
           new CrlNumber(BigInteger.ValueOf(ca.CrlNumber)));
     }
@@ -1058,9 +1058,11 @@ public sealed class BouncyCastleCaEngine : ICaEngine
     }
 
     var caCert = ReadCertificate(ca.CertificatePem);
-    // The responder is named by the CA certificate's subject even when a separate OCSP signing
-    // certificate is configured.
-    var responderId = new RespID(caCert.SubjectDN);
+    // The responder is named by the OCSP signing certificate's subject when one is configured,
+    // otherwise by the CA certificate's subject.
+    var responderId = new RespID(ca.OcspSigningCertPem is not null
+        ? ReadCertificate(ca.OcspSigningCertPem).SubjectDN
+        : caCert.SubjectDN);
     var basicRespGen = new BasicOcspRespGenerator(responderId);
 
     foreach (var single in ocspReq.GetRequestList())
@@ -2432,7 +2434,7 @@ public sealed class BouncyCastleCaEngine : ICaEngine
     return key switch
     {
       Org.BouncyCastle.Crypto.Parameters.RsaKeyParameters rsa =>
-          (KeyAlgorithm.Rsa2048, rsa.Modulus.BitLength),
+          (rsa.Modulus.BitLength >= 4096 ? KeyAlgorithm.Rsa4096 : KeyAlgorithm.Rsa2048, rsa.Modulus.BitLength),
       Org.BouncyCastle.Crypto.Parameters.ECPublicKeyParameters ec =>
           ec.Parameters.Curve.FieldSize > 256
               ? (KeyAlgorithm.EcdsaP384, 384)

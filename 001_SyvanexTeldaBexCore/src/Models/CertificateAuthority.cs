@@ -54,7 +54,7 @@ public sealed class CertificateAuthority
     /// each list must increment its own counter.
     /// </summary>
     public long CrlNumber { get; set; } = 1;
-    /// <summary>Monotonically increasing Delta CRL number (RFC 5280 §5.2.3). Separate from the base CRL sequence.</summary>
+    /// <summary>Number of the last delta CRL issued; full and delta CRLs share one sequence (RFC 5280 §5.2.3).</summary>
     public long DeltaCrlNumber { get; set; } = 1;
     /// <summary>
     /// With the defaults, a full list covers 24 hours and a delta 1 hour, so about 24 deltas fit
