@@ -21,6 +21,7 @@ public sealed class DpapiFileKeyStorageProvider : IKeyStorageProvider
     private readonly KeyStorageOptions _options;
     private readonly ILogger<DpapiFileKeyStorageProvider> _logger;
     private readonly SecureRandom _random;
+    private static readonly object MachineKeyLock = new();
 
     public KeyStorageProvider ProviderType => KeyStorageProvider.DpapiFile;
     public bool SupportsExport => true;
@@ -234,23 +235,26 @@ public sealed class DpapiFileKeyStorageProvider : IKeyStorageProvider
 
     private byte[] GetOrCreateMachineKey()
     {
-        var keyFile = Path.Combine(_options.KeyDirectoryPath, ".machine-secret");
-        if (File.Exists(keyFile))
+        lock (MachineKeyLock)
         {
-            var existing = File.ReadAllBytes(keyFile);
-            if (existing.Length == 32)
-                return existing;
-        }
+            var keyFile = Path.Combine(_options.KeyDirectoryPath, ".machine-secret");
+            if (File.Exists(keyFile))
+            {
+                var existing = File.ReadAllBytes(keyFile);
+                if (existing.Length == 32)
+                    return existing;
+            }
 
-        var key = new byte[32];
-        RandomNumberGenerator.Fill(key);
-        File.WriteAllBytes(keyFile, key);
-        if (!RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
-        {
-            try { File.SetUnixFileMode(keyFile, UnixFileMode.UserRead | UnixFileMode.UserWrite); }
-            catch { }
+            var key = new byte[32];
+            RandomNumberGenerator.Fill(key);
+            File.WriteAllBytes(keyFile, key);
+            if (!RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
+            {
+                try { File.SetUnixFileMode(keyFile, UnixFileMode.UserRead | UnixFileMode.UserWrite); }
+                catch { }
+            }
+            return key;
         }
-        return key;
     }
 
     private static AsymmetricKeyParameter ReadPrivateKey(string pem)
