@@ -20,7 +20,7 @@ public class ApplianceJobTests : IClassFixture<DeploymentJobTests.KestrelServer>
         using var ivanti = StartAppliance("ivanti", "admin", "Ivanti-Passw0rd", "Admin Users");
         string Config(string password) => JsonSerializer.Serialize(new
         {
-            host = "127.0.0.1", port = ivanti.Port, username = "admin", encryptedPassword = password, realm = "Admin Users", bindExternalInterface = true,
+            host = "127.0.0.1", port = ivanti.Port, username = "admin", encryptedPassword = password, realm = "Admin Users", bindExternalInterface = true, skipTlsVerification = true,
         });
 
         Assert.False(await TestConnectionAsync(client, "IvantiConnectSecure", Config("wrong")));

@@ -42,7 +42,7 @@ public sealed record IvantiConnectSecureDeploymentConfig
 
     public string? VerifyHost { get; init; }
 
-    public bool SkipTlsVerification { get; init; } = true;
+    public bool SkipTlsVerification { get; init; }
 
     public int TimeoutSeconds { get; init; } = 60;
 
