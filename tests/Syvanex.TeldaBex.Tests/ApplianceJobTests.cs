@@ -43,7 +43,7 @@ public class ApplianceJobTests : IClassFixture<DeploymentJobTests.KestrelServer>
         using var sophos = StartAppliance("sophos", "admin", "Sophos-Passw0rd");
         string Config(string password) => JsonSerializer.Serialize(new
         {
-            host = "127.0.0.1", port = sophos.Port, username = "admin", encryptedPassword = password, certificateName = "teldabex web",
+            host = "127.0.0.1", port = sophos.Port, username = "admin", encryptedPassword = password, certificateName = "teldabex web", skipTlsVerification = true,
         });
 
         Assert.False(await TestConnectionAsync(client, "SophosXg", Config("wrong")));

@@ -18,7 +18,7 @@ public sealed record SophosFirewallDeploymentConfig
 
     public bool UpdateWebAdminCertificate { get; init; } = true;
 
-    public bool SkipTlsVerification { get; init; } = true;
+    public bool SkipTlsVerification { get; init; } = false;
 
     public int TimeoutSeconds { get; init; } = 60;
 }
