@@ -60,7 +60,7 @@ public class ApplianceJobTests : IClassFixture<DeploymentJobTests.KestrelServer>
     {
         var client = await _server.Client;
         using var manager = StartAppliance("autologon-manager", "Admin-Token-1");
-        string Config(string token) => JsonSerializer.Serialize(new { host = "127.0.0.1", port = manager.Port, encryptedAdminToken = token });
+        string Config(string token) => JsonSerializer.Serialize(new { host = "127.0.0.1", port = manager.Port, encryptedAdminToken = token, skipTlsVerification = true });
 
         Assert.True(await TestConnectionAsync(client, "SyvanexAutologonManager", Config("Admin-Token-1")));
         var id = await CreateTargetAsync(client, "SyvanexAutologonManager", Config("wrong"));

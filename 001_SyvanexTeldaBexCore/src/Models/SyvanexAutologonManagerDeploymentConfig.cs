@@ -1,6 +1,6 @@
 /*
- * Holds connection settings for one logon-management server; TLS verification stays skipped unless
- * a caller sets SkipTlsVerification to false.
+ * Holds connection settings for one logon-management server; TLS verification is performed unless
+ * a caller sets SkipTlsVerification to true.
  */
 namespace Syvanex.TeldaBex.Core.Models;
 
@@ -12,7 +12,7 @@ public sealed record SyvanexAutologonManagerDeploymentConfig
 
     public required string EncryptedAdminToken { get; init; }
 
-    public bool SkipTlsVerification { get; init; } = true;
+    public bool SkipTlsVerification { get; init; } = false;
 
     public int TimeoutSeconds { get; init; } = 60;
 }
