@@ -96,9 +96,18 @@ public sealed class ServerCertificateChainFetcher
             issuers.AddRange(ResolveIssuersLocally(leaf));
         }
 
-        return new ServerChainResult(
+        var result = new ServerChainResult(
             Leaf: leaf is null ? null : Describe(leaf),
             Issuers: [.. issuers.Select(Describe)]);
+
+        // Describe copies out everything the result needs, so the certificate instances can be
+        // released now. Disposing an instance twice is harmless.
+        foreach (var cert in presented.Concat(issuers))
+        {
+            cert.Dispose();
+        }
+
+        return result;
     }
 
     private static IEnumerable<X509Certificate2> ResolveIssuersLocally(X509Certificate2 leaf)
