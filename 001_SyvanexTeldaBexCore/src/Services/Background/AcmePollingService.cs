@@ -147,7 +147,19 @@ public sealed class AcmePollingService : PeriodicBackgroundServiceBase<AcmePolli
 
             // A missing certificate or account skips the order without counting it as a failure.
             // The next tick tries it again if it is still returned as active.
-            var cert = await certRepo.GetByIdAsync(order.PublicCertificateId, ct);
+            PublicCertificate? cert;
+            try
+            {
+                cert = await certRepo.GetByIdAsync(order.PublicCertificateId, ct);
+            }
+            catch (Exception ex) when (ex is not OperationCanceledException)
+            {
+                failed++;
+                _logger.LogError(ex,
+                    "AcmePolling: failed to load cert {CertId} for order {OrderId}; will retry next tick.",
+                    order.PublicCertificateId, order.Id);
+                continue;
+            }
             if (cert is null)
             {
                 _logger.LogWarning(
@@ -156,7 +168,19 @@ public sealed class AcmePollingService : PeriodicBackgroundServiceBase<AcmePolli
                 continue;
             }
 
-            var account = await accountRepo.GetByIdAsync(order.AcmeAccountId, ct);
+            AcmeAccount? account;
+            try
+            {
+                account = await accountRepo.GetByIdAsync(order.AcmeAccountId, ct);
+            }
+            catch (Exception ex) when (ex is not OperationCanceledException)
+            {
+                failed++;
+                _logger.LogError(ex,
+                    "AcmePolling: failed to load account {AccountId} for order {OrderId}; will retry next tick.",
+                    order.AcmeAccountId, order.Id);
+                continue;
+            }
             if (account is null)
             {
                 _logger.LogWarning(
