@@ -4,6 +4,7 @@ using Microsoft.Extensions.Hosting;
 using Syvanex.TeldaBex.Core.Abstractions;
 using Syvanex.TeldaBex.Core.Models;
 using Syvanex.TeldaBex.Core.Services.Background;
+using Syvanex.TeldaBex.Core.Templates;
 using Org.BouncyCastle.Asn1;
 using Org.BouncyCastle.Asn1.X509;
 using Org.BouncyCastle.Math;
@@ -99,6 +100,18 @@ public class CaBackgroundTests : IAsyncLifetime
     public async Task RevocationRuleEngine_applies_the_certificate_age_limit()
     {
         var (id, _) = await _ca.IssueAsync("old.test.local");
+        // An agent's own mTLS certificate on a device offline past the 30-day limit is exempt.
+        var (agentCert, _) = await _ca.IssueAsync("away.test.local");
+        await In(async sp =>
+        {
+            var device = new Device { Fqdn = "away.test.local", LastHeartbeatAt = DateTime.UtcNow.AddDays(-31) };
+            await sp.GetRequiredService<IDeviceRepository>().SaveAsync(device);
+            var certs = sp.GetRequiredService<ICertificateRepository>();
+            var cert = (await certs.GetByIdAsync(agentCert))!;
+            (cert.TemplateId, cert.DeviceId) = (BuiltInTemplates.AgentMtlsId, device.Id);
+            await certs.UpdateAsync(cert);
+            return 0;
+        });
         await In(async sp =>
         {
             var repo = sp.GetRequiredService<IRevocationRepository>();
@@ -113,6 +126,7 @@ public class CaBackgroundTests : IAsyncLifetime
         var cert = await In(sp => sp.GetRequiredService<ICertificateRepository>().GetByIdAsync(id));
         Assert.Equal(CertificateStatus.Revoked, cert!.Status);
         Assert.Equal(RevocationReason.Superseded, cert.RevocationReason);
+        Assert.Equal(CertificateStatus.Active, (await In(sp => sp.GetRequiredService<ICertificateRepository>().GetByIdAsync(agentCert)))!.Status);
     }
 
     [Fact]

@@ -352,6 +352,7 @@ public sealed class RevocationRuleEngineService : PeriodicBackgroundServiceBase<
                 // Only Active certificates are acted on. Already revoked or suspended certificates
                 // on the device are left alone, and a later tick does not revoke them again.
                 if (cert.Status != CertificateStatus.Active) continue;
+                if (IsAgentMtls(cert)) continue; // v1.5.216 -- Agent mTLS certs are exempt.
                 // The action is forced to RevokeImmediate whatever rule.Action says. Every
                 // evaluated certificate is therefore revoked, and this rule's evaluated and
                 // revoked counts always match.
