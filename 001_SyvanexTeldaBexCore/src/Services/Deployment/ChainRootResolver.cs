@@ -74,8 +74,8 @@ public static class ChainRootResolver
     }
 
     /// <summary>
-    /// The CA's chain PEM plus, when found, the self-signed root that
-    /// <see cref="TryResolveRoot"/> recovers, joined by newlines.
+    /// The CA's chain PEM plus, when found and not already in the chain PEM, the self-signed root
+    /// that <see cref="TryResolveRoot"/> recovers, joined by newlines.
     /// </summary>
     public static string BuildChainPlusRootPem(CertMaterial material)
     {
@@ -85,11 +85,25 @@ public static class ChainRootResolver
             parts.Add(material.ChainPem.Trim());
 
         using var resolved = TryResolveRoot(material);
-        if (resolved != null)
+        if (resolved != null && !ChainPemContains(material.ChainPem, resolved))
             parts.Add(resolved.ExportCertificatePem());
 
         // With neither a chain PEM nor a root this returns an empty string; with only a root it
         // returns just the root's PEM.
         return string.Join("\n", parts);
+    }
+
+    private static bool ChainPemContains(string? chainPem, X509Certificate2 cert)
+    {
+        if (string.IsNullOrWhiteSpace(chainPem)) return false;
+        var certs = new X509Certificate2Collection();
+        certs.ImportFromPem(chainPem.AsSpan());
+        var found = false;
+        foreach (var c in certs)
+        {
+            found |= c.RawData.SequenceEqual(cert.RawData);
+            c.Dispose();
+        }
+        return found;
     }
 }
