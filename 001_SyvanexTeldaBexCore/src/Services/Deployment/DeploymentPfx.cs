@@ -28,11 +28,11 @@ internal static class DeploymentPfx
             X509KeyStorageFlags.Exportable);
 
         var collection = new X509Certificate2Collection { cert };
+        var chain = new X509Certificate2Collection();
         if (!string.IsNullOrWhiteSpace(material.ChainPem))
         {
             try
             {
-                var chain = new X509Certificate2Collection();
                 chain.ImportFromPem(material.ChainPem.AsSpan());
                 foreach (var ca in chain)
                 {
@@ -52,6 +52,16 @@ internal static class DeploymentPfx
 
         // The "N" format gives 32 hex digits with no dashes.
         password = Guid.NewGuid().ToString("N");
-        return collection.Export(X509ContentType.Pfx, password)!;
+        try
+        {
+            return collection.Export(X509ContentType.Pfx, password)!;
+        }
+        finally
+        {
+            foreach (var ca in chain)
+            {
+                ca.Dispose();
+            }
+        }
     }
 }
