@@ -268,7 +268,13 @@ internal sealed class FortiGateFirewallExecutor : IDeploymentExecutor
             if (importFailure is null)
                 imported.Add(vdom);
             else
+            {
                 importFailures.Add((vdom, importFailure));
+                // Back out of whatever config mode the failed import stopped in.
+                cli.Send("abort");
+                cli.Send("end");
+                cli.Send("end");
+            }
         }
 
         // Every binding below goes through the same runner: a success is
@@ -280,7 +286,13 @@ internal sealed class FortiGateFirewallExecutor : IDeploymentExecutor
             if (bindFailure is null)
                 applied.Add(what);
             else
+            {
                 failures.Add(new BindingFailure(what, bindFailure));
+                // Back out of whatever config mode the failed binding stopped in.
+                cli.Send("abort");
+                cli.Send("end");
+                cli.Send("end");
+            }
         }
 
         // No VDOM holds the certificate, so there is nothing to bind and no VDOM to upload CAs
@@ -424,7 +436,14 @@ internal sealed class FortiGateFirewallExecutor : IDeploymentExecutor
         {
             // If listing the CA table throws, nothing is treated as already present and every name
             // is attempted.
-            existing = FortiGateCli.ParseCaCertificateNames(cli.Send("get vpn certificate ca"))
+            var scoped = !string.IsNullOrWhiteSpace(cfg.Vdom);
+            if (scoped) { cli.Send("config vdom"); cli.Send("edit " + cfg.Vdom); }
+
+            var caList = cli.Send("get vpn certificate ca");
+
+            if (scoped) cli.Send("end");
+
+            existing = FortiGateCli.ParseCaCertificateNames(caList)
                 .ToHashSet(StringComparer.Ordinal);
         }
         catch
@@ -440,7 +459,9 @@ internal sealed class FortiGateFirewallExecutor : IDeploymentExecutor
             index++;
             try
             {
-                var name = SanitizeCaName($"{cfg.CertificateName}-ca-{index}");
+                var suffix = $"-ca-{index}";
+                var stem = SanitizeCaName(cfg.CertificateName);
+                var name = stem.Substring(0, Math.Min(stem.Length, 31 - suffix.Length)) + suffix;
                 // The check is by name only, so an existing entry with that name is left as it is
                 // whatever it contains.
                 if (existing.Contains(name))
