@@ -148,7 +148,7 @@ internal sealed class IisExecutor(
             Import-Module WebAdministration -ErrorAction Stop
 
             # Confirm the imported cert is present in the store before binding.
-            $storeObj = [System.Security.Cryptography.X509Certificates.X509Store]::new($StoreName, [System.Security.Cryptography.X509Certificates.StoreLocation]::LocalMachine)
+            $storeObj = [System.Security.Cryptography.X509Certificates.X509Store]::new($StoreName, $loc)
             $storeObj.Open([System.Security.Cryptography.X509Certificates.OpenFlags]::ReadOnly)
             $found    = $storeObj.Certificates | Where-Object { $_.Thumbprint -eq $thumb }
             $storeObj.Close()
