@@ -697,6 +697,8 @@ internal sealed class IvantiConnectSecureExecutor : IDeploymentExecutor
             // never uploaded twice.
             if (root != null && !certs.Any(c => c.Thumbprint.Equals(root.Thumbprint, StringComparison.OrdinalIgnoreCase)))
                 certs.Add(root);
+            else
+                root?.Dispose();
 
             // Upload from the root downwards.
             certs.Reverse();
