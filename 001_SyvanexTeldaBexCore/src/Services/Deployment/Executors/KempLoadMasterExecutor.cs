@@ -92,10 +92,9 @@ internal sealed class KempLoadMasterExecutor : IDeploymentExecutor
             // ---- Identity check --------------------------------------------
             if (!string.IsNullOrWhiteSpace(cfg.ApplianceSerial))
             {
-                // A mismatch aborts only when the appliance returns a non-blank serial. A blank or
-                // missing reading lets the deployment continue.
+                // A mismatch aborts the deployment, and so does a blank or missing reading.
                 var serial = await kemp.GetParamAsync("serialnumber", ct);
-                if (!string.IsNullOrWhiteSpace(serial) && !serial.Equals(cfg.ApplianceSerial, StringComparison.OrdinalIgnoreCase))
+                if (string.IsNullOrWhiteSpace(serial) || !serial.Equals(cfg.ApplianceSerial, StringComparison.OrdinalIgnoreCase))
                 {
                     return Fail($"Appliance serial mismatch — expected '{cfg.ApplianceSerial}' but {cfg.Host} " +
                                 $"reported '{serial}'. Aborting so the deployment can't target the wrong appliance.");
