@@ -346,10 +346,12 @@ internal abstract class RdsCertificateExecutorBase : IDeploymentExecutor
         }
         catch (Exception ex)
         {
-            _logger.LogError(ex, "{Role} deployment to {Host} failed", RoleLabel, cfg.Host);
+            var errorText = password.Length > 0 ? ex.Message.Replace(password, "<redacted>", StringComparison.Ordinal) : ex.Message;
+            _logger.LogError("{Role} deployment to {Host} failed ({ExceptionType}): {Error}",
+                             RoleLabel, cfg.Host, ex.GetType().Name, errorText);
             // The returned message goes through the same password replacement as the output,
             // because the script text carries the password as a literal.
-            return Fail($"{RoleLabel} deployment failed: {(password.Length > 0 ? ex.Message.Replace(password, "<redacted>", StringComparison.Ordinal) : ex.Message)}");
+            return Fail($"{RoleLabel} deployment failed: {errorText}");
         }
     }
 
