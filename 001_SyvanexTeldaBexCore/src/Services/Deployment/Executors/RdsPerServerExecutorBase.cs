@@ -339,10 +339,10 @@ internal abstract class RdsPerServerExecutorBase : IDeploymentExecutor
             // text is logged or returned. An empty password leaves the text unchanged.
             output = Redact(output, password);
 
-            // This is a case-insensitive substring search over the whole output. A missing
+            // The sentinel counts only as a line that starts with OK:. A missing
             // sentinel means the script stopped early, for example on a throw in the import step
             // or in ApplyLocallyScript.
-            if (!output.Contains("OK:", StringComparison.OrdinalIgnoreCase))
+            if (!output.Split('\n').Any(l => l.Trim().StartsWith("OK:", StringComparison.Ordinal)))
             {
                 // The full output is logged (already redacted) because its tagged lines, such as
                 // CA:, REBOUND: or RDGW_AFTER:, show how far the script got.
