@@ -86,31 +86,31 @@ internal sealed class SplunkServerExecutor : IDeploymentExecutor
 
         try
         {
-            // A new GUID in "N" format (32 hex digits, no hyphens) gives each run its own staging
-            // directory, so two deployments to the same host do not overwrite each other's files.
-            var stagingDir = cfg.Platform == SplunkPlatform.Windows
-                ? $@"C:\Windows\Temp\teldabex-splunk-{Guid.NewGuid():N}"
-                : $"/tmp/teldabex-splunk-{Guid.NewGuid():N}";
-            var bundlePath    = cfg.Platform == SplunkPlatform.Windows ? $@"{stagingDir}\bundle.pem"   : $"{stagingDir}/bundle.pem";
-            var keyPath       = cfg.Platform == SplunkPlatform.Windows ? $@"{stagingDir}\key.pem"      : $"{stagingDir}/key.pem";
-            var combinedPath  = cfg.Platform == SplunkPlatform.Windows ? $@"{stagingDir}\combined.pem" : $"{stagingDir}/combined.pem";
-
-            // Trimming the leaf's trailing whitespace and adding a single newline keeps the leaf
-            // and the chain-plus-root PEM separated by exactly one line break.
-            var chainPem    = material.CertPem.TrimEnd() + "\n" + ChainRootResolver.BuildChainPlusRootPem(material);
-            // The key comes first, followed by the full chain; this text is staged only as
-            // combined.pem.
-            var chainKeyPem = material.KeyPem.TrimEnd() + "\n" + chainPem;
-
-            // Yields "user:password" only when both the username and the encrypted password are
-            // set; a null value later forces a full restart instead of the web-scoped one.
-            var adminCred = !string.IsNullOrWhiteSpace(cfg.SplunkAdminUsername) && !string.IsNullOrWhiteSpace(cfg.EncryptedSplunkAdminPassword)
-                ? cfg.SplunkAdminUsername + ":" + _protector.Unprotect(cfg.EncryptedSplunkAdminPassword) : null;
-
             // Disposing here closes the connection on every exit from the block, including the
             // early failure returns.
             await using (transport)
             {
+                // A new GUID in "N" format (32 hex digits, no hyphens) gives each run its own staging
+                // directory, so two deployments to the same host do not overwrite each other's files.
+                var stagingDir = cfg.Platform == SplunkPlatform.Windows
+                    ? $@"C:\Windows\Temp\teldabex-splunk-{Guid.NewGuid():N}"
+                    : $"/tmp/teldabex-splunk-{Guid.NewGuid():N}";
+                var bundlePath    = cfg.Platform == SplunkPlatform.Windows ? $@"{stagingDir}\bundle.pem"   : $"{stagingDir}/bundle.pem";
+                var keyPath       = cfg.Platform == SplunkPlatform.Windows ? $@"{stagingDir}\key.pem"      : $"{stagingDir}/key.pem";
+                var combinedPath  = cfg.Platform == SplunkPlatform.Windows ? $@"{stagingDir}\combined.pem" : $"{stagingDir}/combined.pem";
+
+                // Trimming the leaf's trailing whitespace and adding a single newline keeps the leaf
+                // and the chain-plus-root PEM separated by exactly one line break.
+                var chainPem    = material.CertPem.TrimEnd() + "\n" + ChainRootResolver.BuildChainPlusRootPem(material);
+                // The key comes first, followed by the full chain; this text is staged only as
+                // combined.pem.
+                var chainKeyPem = material.KeyPem.TrimEnd() + "\n" + chainPem;
+
+                // Yields "user:password" only when both the username and the encrypted password are
+                // set; a null value later forces a full restart instead of the web-scoped one.
+                var adminCred = !string.IsNullOrWhiteSpace(cfg.SplunkAdminUsername) && !string.IsNullOrWhiteSpace(cfg.EncryptedSplunkAdminPassword)
+                    ? cfg.SplunkAdminUsername + ":" + _protector.Unprotect(cfg.EncryptedSplunkAdminPassword) : null;
+
                 SplunkDiscoveryResult? discovery = null;
                 // Runs discovery on first use and caches the result, so the plan builders and the
                 // management checks share one discovery run.
@@ -163,6 +163,10 @@ internal sealed class SplunkServerExecutor : IDeploymentExecutor
                         surfacePlans.Add(BuildMgmtPlan(cfg, Discover));
                         mgmtDeployed = true;
                     }
+                }
+                if (surfacePlans.Count == 0)
+                {
+                    return Fail($"Nothing deployed to {cfg.Host}: {mgmtSkipNote}");
                 }
                 // combined.pem is needed when HEC is selected or the management plan was actually
                 // added. For a Web-only deploy it is not staged, and null is passed as its path.
