@@ -174,6 +174,7 @@ internal sealed class IvantiDiscoveryService : IIvantiDiscoveryService
         {
             var path = $"{baseUrl}/api/v1/configuration/system/network/{node}/{Uri.EscapeDataString(nodeName)}";
             using var resp = await client.GetAsync(path, ct);
+            resp.EnsureSuccessStatusCode();
             if (resp.IsSuccessStatusCode)
             {
                 using var doc = JsonDocument.Parse(await resp.Content.ReadAsStringAsync(ct));
@@ -206,7 +207,8 @@ internal sealed class IvantiDiscoveryService : IIvantiDiscoveryService
         }
         catch (Exception ex)
         {
-            _logger.LogDebug(ex, "Ivanti discovery: could not read {Node}/{NodeName}", node, nodeName);
+            _logger.LogWarning(ex, "Ivanti discovery: could not read {Node}/{NodeName}", node, nodeName);
+            throw;
         }
 
         return new IvantiInterfaceInfo(kind, ip, enabled, vports);
