@@ -119,6 +119,12 @@ public class FortiKempJobTests : IClassFixture<DeploymentJobTests.KestrelServer>
         Assert.True(test.GetProperty("ok").GetBoolean(), test.ToString());
         Assert.Contains("7.2.60", test.GetProperty("message").GetString());
         Assert.False((await Post(client, "/bff/deployment-targets/test-connection", new { type = "KempLoadMaster", configJson = Config("wrong") })).GetProperty("ok").GetBoolean());
+        // A password with a letter outside ASCII signs in too.
+        var utf8Port = FreePort();
+        using var utf8 = StandIn.Start("kemp/loadmaster.py", utf8Port, utf8Port.ToString(), state, "bal", "lm-sécret");
+        var utf8Config = JsonNode.Parse(Config("lm-sécret"))!.AsObject();
+        utf8Config["port"] = utf8Port;
+        Assert.True((await Post(client, "/bff/deployment-targets/test-connection", new { type = "KempLoadMaster", configJson = utf8Config.ToJsonString() })).GetProperty("ok").GetBoolean());
         var found = await Post(client, "/bff/deployment-targets/kemp/discover", new { configJson = Config("lm-secret") });
         Assert.Equal(("LM-1", vsPort), (found.GetProperty("serial").GetString(), found.GetProperty("virtualServices")[0].GetProperty("port").GetInt32()));
 

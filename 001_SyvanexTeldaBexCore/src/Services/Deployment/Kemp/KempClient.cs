@@ -84,7 +84,7 @@ public sealed class KempClient : IDisposable
                 throw new InvalidOperationException("Username and password are required for Basic authentication.");
 
             var password = protector.Unprotect(cfg.EncryptedPassword);
-            var token = Convert.ToBase64String(Encoding.ASCII.GetBytes($"{cfg.Username}:{password}"));
+            var token = Convert.ToBase64String(Encoding.UTF8.GetBytes($"{cfg.Username}:{password}"));
             http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", token);
         }
 
@@ -263,8 +263,8 @@ public sealed class KempClient : IDisposable
         }
         catch
         {
-            // Non-JSON answer: fall back to the HTTP status.
-            return ((int)resp.StatusCode, "non-JSON response", raw);
+            // Non-JSON answer: report no outcome code so the caller falls back to v1.
+            return (0, $"non-JSON response (HTTP {(int)resp.StatusCode})", raw);
         }
     }
 
@@ -287,7 +287,7 @@ public sealed class KempClient : IDisposable
                 .Where(s => s.Length > 0)
                 .ToList();
         }
-        catch (Exception ex)
+        catch (Exception ex) when (ex is not OperationCanceledException and not KempAuthException)
         {
             throw new KempApiException(null, $"listintermediate: APIv2 answered {code} \"{msg}\"; v1 answered \"{ex.Message}\"");
         }
