@@ -81,6 +81,12 @@ internal sealed class SealedWsmanPoster : IWsmanPoster
         var isSealed = response.Content.Headers.TryGetValues("Content-Type", out var types)
             && types.Any(v => v.Contains("multipart/encrypted", StringComparison.OrdinalIgnoreCase));
         var clear = System.Text.Encoding.UTF8.GetString(isSealed ? Unseal(reply) : reply);
+        if (response.StatusCode == HttpStatusCode.Unauthorized)
+        {
+            // The target no longer accepts this context; the next post runs a new handshake.
+            _auth?.Dispose();
+            _auth = null;
+        }
         return new WsmanReply((int)response.StatusCode, response.IsSuccessStatusCode, clear,
                               PlainWsmanPoster.WwwAuthenticateOf(response));
     }
