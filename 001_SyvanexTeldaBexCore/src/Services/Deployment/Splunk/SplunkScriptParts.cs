@@ -546,7 +546,7 @@ echo "{{DiscoveryEndMarker}}"
             foreach (var key in s.KeysToRemove ?? [])
                 sb.AppendLine($"remove_ini_key '{confQ}' '{secQ}' {key}");
             // Report the captured error so a failure is diagnosable from the run log alone.
-            sb.AppendLine($"if [ -f '{certQ}' ]; then echo 'SURFACE_OK:{s.SurfaceName}'; else echo \"SURFACE_FAIL:{s.SurfaceName}:file not present after copy - $(printf '%s' \"${errVar}\" | tr '\\n' ' ')\"; fi");
+            sb.AppendLine($"if [ -f '{certQ}' ] && [ -z \"${errVar}\" ]; then echo 'SURFACE_OK:{s.SurfaceName}'; else echo \"SURFACE_FAIL:{s.SurfaceName}:file not present after copy - $(printf '%s' \"${errVar}\" | tr '\\n' ' ')\"; fi");
         }
 
         // The staged files are removed only after every surface has copied from them, because all
@@ -583,9 +583,8 @@ echo "{{DiscoveryEndMarker}}"
             var confQ = Ps(s.ConfigFile);
             var secQ = Ps(s.Section);
             sb.AppendLine($"# ── {s.SurfaceName} ──");
-            // $certDir is reused by the icacls grant and the ACL check. Only the cert's directory
-            // is created here; for a separate key, Copy-Item is relied on to find the key's
-            // directory.
+            // $certDir is reused by the icacls grant and the ACL check. The cert's directory is
+            // created here; for a separate key, the key's directory is created before its copy.
             sb.AppendLine($"$certDir = Split-Path -Path '{certQ}' -Parent");
             sb.AppendLine("if ($certDir -and -not (Test-Path -LiteralPath $certDir)) { New-Item -ItemType Directory -Path $certDir -Force | Out-Null }");
             sb.AppendLine($"if (Test-Path -LiteralPath '{certQ}') {{ Copy-Item -LiteralPath '{certQ}' -Destination ('{certQ}.teldabex-bak-' + $stamp) -Force }}");
@@ -597,6 +596,8 @@ echo "{{DiscoveryEndMarker}}"
             }
             else
             {
+                sb.AppendLine($"$keyDir = Split-Path -Path '{keyQ}' -Parent");
+                sb.AppendLine("if ($keyDir -and -not (Test-Path -LiteralPath $keyDir)) { New-Item -ItemType Directory -Path $keyDir -Force | Out-Null }");
                 sb.AppendLine($"if (Test-Path -LiteralPath '{keyQ}') {{ Copy-Item -LiteralPath '{keyQ}' -Destination ('{keyQ}.teldabex-bak-' + $stamp) -Force }}");
                 sb.AppendLine($"Copy-Item -LiteralPath '{Ps(stagedBundlePath)}' -Destination '{certQ}' -Force");
                 sb.AppendLine($"Copy-Item -LiteralPath '{Ps(stagedKeyPath)}' -Destination '{keyQ}' -Force");
@@ -866,7 +867,7 @@ function Update-SplunkIni($Path, $Section, $Key, $Value) {
   $dir = Split-Path -Path $Path -Parent
   if ($dir -and -not (Test-Path -LiteralPath $dir)) { New-Item -ItemType Directory -Path $dir -Force | Out-Null }
   $lines = @()
-  if (Test-Path -LiteralPath $Path) { $lines = @(Get-Content -LiteralPath $Path) }
+  if (Test-Path -LiteralPath $Path) { $lines = @(Get-Content -LiteralPath $Path -Encoding UTF8) }
   $out = New-Object System.Collections.Generic.List[string]
   $inSec = $false; $keyDone = $false; $secFound = $false
   foreach ($line in $lines) {
@@ -886,11 +887,11 @@ function Update-SplunkIni($Path, $Section, $Key, $Value) {
   }
   if ($inSec -and -not $keyDone) { $out.Add("$Key = $Value") }
   elseif (-not $secFound) { $out.Add("[$Section]"); $out.Add("$Key = $Value") }
-  Set-Content -LiteralPath $Path -Value $out -Encoding ASCII
+  [System.IO.File]::WriteAllLines($Path, [string[]]$out)
 }
 function Remove-SplunkIniKey($Path, $Section, $Key) {
   if (-not (Test-Path -LiteralPath $Path)) { return }
-  $lines = @(Get-Content -LiteralPath $Path)
+  $lines = @(Get-Content -LiteralPath $Path -Encoding UTF8)
   $out = New-Object System.Collections.Generic.List[string]
   $inSec = $false
   foreach ($line in $lines) {
@@ -898,7 +899,7 @@ function Remove-SplunkIniKey($Path, $Section, $Key) {
     if ($inSec -and $line -match "^\s*$Key\s*=") { continue }
     $out.Add($line)
   }
-  Set-Content -LiteralPath $Path -Value $out -Encoding ASCII
+  [System.IO.File]::WriteAllLines($Path, [string[]]$out)
 }
 """;
 
