@@ -31,8 +31,9 @@ internal sealed class SshSplunkTransport : ISplunkTransport
 
     private SshClient Connected()
     {
-        if (_ssh is null)
+        if (_ssh is null || !_ssh.IsConnected)
         {
+            _ssh?.Dispose();
             _ssh = new SshClient(_connectionInfo);
             _ssh.Connect();
         }
