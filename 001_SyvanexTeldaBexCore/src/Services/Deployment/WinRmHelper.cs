@@ -11,6 +11,7 @@
 using System.Net;
 using System.Net.Http.Headers;
 using System.Net.Security;
+using System.Runtime.CompilerServices;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 
@@ -46,6 +47,11 @@ internal static class WinRmHelper
     /// message addresses the same cmd shell resource.
     /// </summary>
     private const string ShellResource = "http://schemas.microsoft.com/wbem/wsman/1/windows/shell/cmd";
+
+    /// <summary>
+    /// One UTF-8 decoder per output builder, so a character split across stream blocks decodes whole.
+    /// </summary>
+    private static readonly ConditionalWeakTable<StringBuilder, Decoder> StreamDecoders = new();
 
     /// <summary>
     /// Runs a PowerShell script on a remote WinRM host and returns its stdout.
@@ -246,62 +252,63 @@ internal static class WinRmHelper
             </s:Envelope>
             """;
 
-        // The CommandId returned here is what ties the stdin Send and every Receive to this
-        // particular process in the shell.
-        var cmdResp = await SendAsync(poster, baseUrl, cmdEnvelope, username, ct);
-        var commandId = ExtractElement(cmdResp, "CommandId");
-        if (string.IsNullOrEmpty(commandId))
-        {
-            // A missing CommandId aborts the exchange; the shell created above is not deleted on
-            // this path.
-            throw new InvalidOperationException("WinRM Command failed — no CommandId returned. Response: " + Truncate(cmdResp, 500));
-        }
-
-        // 3) Send script input ────────────────────────────────────────
-        var scriptB64 = Convert.ToBase64String(Encoding.UTF8.GetBytes(script + "\n"));
-        var sendId = NewUuid();
-        // The whole script is sent in one stdin Stream marked End="true"; closing stdin is what
-        // lets the bootstrap's ReadToEnd return and the script start running.
-        var sendEnvelope =
-            $$"""
-            <s:Envelope xmlns:s="http://www.w3.org/2003/05/soap-envelope"
-                        xmlns:wsa="http://schemas.xmlsoap.org/ws/2004/08/addressing"
-                        xmlns:wsman="http://schemas.dmtf.org/wbem/wsman/1/wsman.xsd"
-                        xmlns:rsp="http://schemas.microsoft.com/wbem/wsman/1/windows/shell">
-              <s:Header>
-                <wsa:Action s:mustUnderstand="true">http://schemas.microsoft.com/wbem/wsman/1/windows/shell/Send</wsa:Action>
-                <wsa:To>{{baseUrl}}</wsa:To>
-                <wsa:MessageID>uuid:{{sendId}}</wsa:MessageID>
-                <wsa:ReplyTo><wsa:Address s:mustUnderstand="true">http://schemas.xmlsoap.org/ws/2004/08/addressing/role/anonymous</wsa:Address></wsa:ReplyTo>
-                <wsman:ResourceURI s:mustUnderstand="true">{{ShellResource}}</wsman:ResourceURI>
-                <wsman:SelectorSet><wsman:Selector Name="ShellId">{{shellId}}</wsman:Selector></wsman:SelectorSet>
-                <wsman:OperationTimeout>{{timeoutPt}}</wsman:OperationTimeout>
-              </s:Header>
-              <s:Body>
-                <rsp:Send>
-                  <rsp:Stream Name="stdin" CommandId="{{commandId}}" End="true">{{scriptB64}}</rsp:Stream>
-                </rsp:Send>
-              </s:Body>
-            </s:Envelope>
-            """;
-
-        // The Send reply body is not inspected; only a failure, raised as an exception by
-        // SendAsync, matters.
-        await SendAsync(poster, baseUrl, sendEnvelope, username, ct);
-
-        // 4) Receive output (polled until CommandState=Done) ──────────
         var stdout = new StringBuilder();
         var stderr = new StringBuilder();
         // Stays 0 unless a Done response carries an ExitCode that parses as an integer.
         int exitCode = 0;
-        // The deadline starts after Create, Command and Send, so their round trips do not count
-        // against the polling timeout.
-        var deadline = DateTime.UtcNow + effectiveTimeout;
 
-        // The finally block attempts Delete on every exit from polling: normal completion, the
-        // deadline exception, a fault or cancellation.
+        // The finally block attempts Delete on every exit once the shell exists: normal
+        // completion, a failed Command or Send, the deadline exception, a fault or cancellation.
         try
         {
+            // The CommandId returned here is what ties the stdin Send and every Receive to this
+            // particular process in the shell.
+            var cmdResp = await SendAsync(poster, baseUrl, cmdEnvelope, username, ct);
+            var commandId = ExtractElement(cmdResp, "CommandId");
+            if (string.IsNullOrEmpty(commandId))
+            {
+                // A missing CommandId aborts the exchange; the finally block below still deletes the
+                // shell created above.
+                throw new InvalidOperationException("WinRM Command failed — no CommandId returned. Response: " + Truncate(cmdResp, 500));
+            }
+
+            // 3) Send script input ────────────────────────────────────────
+            var scriptB64 = Convert.ToBase64String(Encoding.UTF8.GetBytes(script + "\n"));
+            var sendId = NewUuid();
+            // The whole script is sent in one stdin Stream marked End="true"; closing stdin is what
+            // lets the bootstrap's ReadToEnd return and the script start running.
+            var sendEnvelope =
+                $$"""
+                <s:Envelope xmlns:s="http://www.w3.org/2003/05/soap-envelope"
+                            xmlns:wsa="http://schemas.xmlsoap.org/ws/2004/08/addressing"
+                            xmlns:wsman="http://schemas.dmtf.org/wbem/wsman/1/wsman.xsd"
+                            xmlns:rsp="http://schemas.microsoft.com/wbem/wsman/1/windows/shell">
+                  <s:Header>
+                    <wsa:Action s:mustUnderstand="true">http://schemas.microsoft.com/wbem/wsman/1/windows/shell/Send</wsa:Action>
+                    <wsa:To>{{baseUrl}}</wsa:To>
+                    <wsa:MessageID>uuid:{{sendId}}</wsa:MessageID>
+                    <wsa:ReplyTo><wsa:Address s:mustUnderstand="true">http://schemas.xmlsoap.org/ws/2004/08/addressing/role/anonymous</wsa:Address></wsa:ReplyTo>
+                    <wsman:ResourceURI s:mustUnderstand="true">{{ShellResource}}</wsman:ResourceURI>
+                    <wsman:SelectorSet><wsman:Selector Name="ShellId">{{shellId}}</wsman:Selector></wsman:SelectorSet>
+                    <wsman:OperationTimeout>{{timeoutPt}}</wsman:OperationTimeout>
+                  </s:Header>
+                  <s:Body>
+                    <rsp:Send>
+                      <rsp:Stream Name="stdin" CommandId="{{commandId}}" End="true">{{scriptB64}}</rsp:Stream>
+                    </rsp:Send>
+                  </s:Body>
+                </s:Envelope>
+                """;
+
+            // The Send reply body is not inspected; only a failure, raised as an exception by
+            // SendAsync, matters.
+            await SendAsync(poster, baseUrl, sendEnvelope, username, ct);
+
+            // 4) Receive output (polled until CommandState=Done) ──────────
+            // The deadline starts after Create, Command and Send, so their round trips do not count
+            // against the polling timeout.
+            var deadline = DateTime.UtcNow + effectiveTimeout;
+
             bool done = false;
             while (!done)
             {
@@ -825,8 +832,13 @@ internal static class WinRmHelper
             var b64 = xml[innerStart..closeStart].Trim();
             if (!string.IsNullOrWhiteSpace(b64))
             {
-                // Each block is base64-decoded on its own and read as UTF-8 before being appended.
-                sb.Append(Encoding.UTF8.GetString(Convert.FromBase64String(b64)));
+                // Each block is base64-decoded and fed through this builder's UTF-8 decoder, which
+                // keeps a partial character until the next block completes it.
+                var bytes = Convert.FromBase64String(b64);
+                var decoder = StreamDecoders.GetValue(sb, _ => Encoding.UTF8.GetDecoder());
+                var chars = new char[decoder.GetCharCount(bytes, 0, bytes.Length)];
+                decoder.GetChars(bytes, 0, bytes.Length, chars, 0);
+                sb.Append(chars);
             }
             // Resuming at the close tag works because FindOpenTag skips "</", so the next open tag
             // found lies after it.
