@@ -397,7 +397,7 @@ public sealed class EnrollmentService
         var result = await IssueFromRequestAsync(request, template, metadata, ct);
 
         // Captured before finalisation, which rewrites ServerGeneratedKeyRef (to null for private
-        // certificates, to PEM text or null otherwise), so the audit text still reflects how the
+        // certificates, to PEM text otherwise, unless the export fails), so the audit text still reflects how the
         // key was made.
         var hadServerGeneratedKey = !string.IsNullOrEmpty(request.ServerGeneratedKeyRef);
         // Changes this makes to the request are only persisted by the UpdateAsync below, so
@@ -707,8 +707,8 @@ public sealed class EnrollmentService
         try
         {
             // The export must happen before the delete at the end, because the key is gone
-            // afterwards. A failed export is logged and leaves exportedKeyPem null, which skips
-            // the PFX and, for other protocols, stores null on the request.
+            // afterwards. A failed export is logged and leaves both the stored key and the
+            // reference on the request in place, so the key is not deleted.
             exportedKeyPem = await _keyStorage.ExportPrivateKeyPemAsync(keyRef, ct);
         }
         catch (Exception ex)
@@ -716,6 +716,7 @@ public sealed class EnrollmentService
             _logger.LogError(ex,
                 "Failed to export server-generated private key for request {RequestId}. The key ref was '{KeyRef}'.",
                 request.Id, keyRef);
+            return;
         }
 
         // Private certificates keep the key only inside the protected PFX on the certificate;
