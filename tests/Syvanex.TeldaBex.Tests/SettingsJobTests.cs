@@ -389,7 +389,8 @@ public class AdDomainJobTests : IClassFixture<ServerStartTests.Server>, IClassFi
                 sAMAccountName: OLD02$
                 userAccountControl: 4098
 
-                """);
+                """ + string.Concat(Enumerable.Range(1, 201).Select(i =>
+                $"\ndn: cn=PC{i},ou=Workstations,dc=corp,dc=test\nobjectClass: computer\ncn: PC{i}\nsn: PC{i}\n")));
             Run("/usr/sbin/slapadd", $"-f {conf} -l {data}").WaitForExit();
             _process = Run("/usr/sbin/slapd", $"-d 0 -f {conf} -h ldap://127.0.0.1:{Port}/");
             for (var i = 0; i < 100 && !Listening(); i++) Thread.Sleep(100);
@@ -438,6 +439,8 @@ public class AdDomainJobTests : IClassFixture<ServerStartTests.Server>, IClassFi
         Assert.True(web.GetProperty("enabled").GetBoolean());
         Assert.False(computers.Single(m => m.GetProperty("dnsHostName").ValueKind == JsonValueKind.Null).GetProperty("enabled").GetBoolean());
         Assert.Single((await c.GetFromJsonAsync<JsonElement>($"/bff/ad-domains/{id}/computers?search=web")).EnumerateArray());
+        // An OU with more computers than the listing's cap gives the first 200, not none.
+        Assert.Equal(200, (await c.GetFromJsonAsync<JsonElement>($"/bff/ad-domains/{id}/computers?ou=ou=Workstations,dc=corp,dc=test")).GetArrayLength());
 
         // A wrong bind password is reported, not thrown.
         Assert.Equal(HttpStatusCode.OK, (await c.PutAsJsonAsync($"/bff/ad-domains/{id}", new { bindPassword = "wrong" })).StatusCode);

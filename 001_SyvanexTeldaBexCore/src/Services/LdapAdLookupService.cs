@@ -302,7 +302,17 @@ public sealed class LdapAdLookupService : IAdLookupService
                 // SizeLimit passes the cap to the server, so no more than cappedMax entries are
                 // requested.
                 request.SizeLimit = cappedMax;
-                return (System.DirectoryServices.Protocols.SearchResponse)connection.SendRequest(request);
+                try
+                {
+                    return (System.DirectoryServices.Protocols.SearchResponse)connection.SendRequest(request);
+                }
+                catch (System.DirectoryServices.Protocols.DirectoryOperationException ex)
+                    when (ex.Response is System.DirectoryServices.Protocols.SearchResponse partial
+                          && partial.ResultCode == System.DirectoryServices.Protocols.ResultCode.SizeLimitExceeded)
+                {
+                    // More entries matched than the cap: keep the entries the server did return.
+                    return partial;
+                }
             }, ct);
 
             var computers = new List<AdComputer>();
