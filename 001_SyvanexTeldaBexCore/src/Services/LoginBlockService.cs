@@ -118,16 +118,23 @@ public sealed class LoginBlockService : ILoginBlockService
 
         int count;
         string? lastUsername;
+        bool claimed = false;
         // Count and username are read together under the lock because another request for the same
-        // address may be changing them at the same time.
+        // address may be changing them at the same time. Only one request may store the block.
         lock (w)
         {
             count        = w.Count;
             lastUsername = w.LastUsername;
+            if (count >= threshold && !w.Blocking)
+            {
+                w.Blocking = true;
+                claimed    = true;
+            }
         }
         // A count equal to the threshold already blocks. With a threshold of 5, the fifth failure
         // in the window creates the row.
         if (count < threshold) return null;             // below the line — nothing persisted yet
+        if (!claimed) return null;                      // another request is already storing the block
 
         // Threshold crossed → insert the block, then drop the window entry.
         var duration = Math.Max(0, settings.IpBlockDurationMinutes);
@@ -147,7 +154,16 @@ public sealed class LoginBlockService : ILoginBlockService
 
         using var scope = _scopes.CreateScope();
         var repo = scope.ServiceProvider.GetRequiredService<IBlockedIpRepository>();
-        var saved = await repo.AddAsync(block, ct);
+        BlockedIpAddress saved;
+        try
+        {
+            saved = await repo.AddAsync(block, ct);
+        }
+        catch
+        {
+            lock (w) w.Blocking = false;
+            throw;
+        }
         // The counter is dropped only after AddAsync returns. If the insert throws, the entry
         // stays at or above the threshold, so the next failure tries the insert again.
         _windows.TryRemove(ipAddress, out _);
@@ -178,5 +194,6 @@ public sealed class LoginBlockService : ILoginBlockService
         public int      Count;
         public DateTime StartedUtc;
         public string?  LastUsername;
+        public bool     Blocking;
     }
 }
