@@ -495,61 +495,70 @@ public sealed class NotificationDeliveryService : PeriodicBackgroundServiceBase<
         }
 
         NotificationSendResult result;
-        switch (delivery.Channel)
+        try
         {
-            case NotificationChannel.Email:
-                // A null sender means the factory reported mail as unavailable on this tick. The
-                // failure still goes through the normal attempt count and backoff below, so a
-                // later tick can succeed once mail is configured.
-                if (emailSender is null)
-                {
-                    // Carry the sender factory's unavailability reason through.
-                    result = NotificationSendResult.Failed(
-                        emailUnavailableReason ?? "mail sending is not configured");
-                }
-                else
-                {
-                    // Subject and both bodies are built from the freshly fetched notification, so
-                    // they reflect its current Title, Message and Severity.
-                    var subject = BuildEmailSubject(notification);
-                    var textBody = BuildEmailTextBody(notification);
-                    var htmlBody = BuildEmailHtmlBody(notification);
-                    result = await emailSender.SendAsync(
+            switch (delivery.Channel)
+            {
+                case NotificationChannel.Email:
+                    // A null sender means the factory reported mail as unavailable on this tick. The
+                    // failure still goes through the normal attempt count and backoff below, so a
+                    // later tick can succeed once mail is configured.
+                    if (emailSender is null)
+                    {
+                        // Carry the sender factory's unavailability reason through.
+                        result = NotificationSendResult.Failed(
+                            emailUnavailableReason ?? "mail sending is not configured");
+                    }
+                    else
+                    {
+                        // Subject and both bodies are built from the freshly fetched notification, so
+                        // they reflect its current Title, Message and Severity.
+                        var subject = BuildEmailSubject(notification);
+                        var textBody = BuildEmailTextBody(notification);
+                        var htmlBody = BuildEmailHtmlBody(notification);
+                        result = await emailSender.SendAsync(
+                            delivery.Recipient,
+                            subject,
+                            textBody,
+                            htmlBody,
+                            ct);
+                    }
+                    break;
+
+                case NotificationChannel.Webhook:
+                    // The payload is serialized again on every attempt, so retries send the
+                    // notification's current content.
+                    var payloadJson = BuildWebhookPayloadJson(notification);
+                    // Resolve the per-destination signing secret (decrypted)
+                    // before sending.
+                    var signingSecret = ResolveWebhookSecretFor(
                         delivery.Recipient,
-                        subject,
-                        textBody,
-                        htmlBody,
+                        webhooks,
+                        fieldEncryptor);
+                    // The event type name and the delivery id are passed along with the URL, the
+                    // optional secret and the JSON body. What the sender does with them is up to the
+                    // IWebhookSender implementation.
+                    result = await webhookSender.SendAsync(
+                        delivery.Recipient,
+                        signingSecret,
+                        payloadJson,
+                        notification.EventType.ToString(),
+                        delivery.Id,
                         ct);
-                }
-                break;
+                    break;
 
-            case NotificationChannel.Webhook:
-                // The payload is serialized again on every attempt, so retries send the
-                // notification's current content.
-                var payloadJson = BuildWebhookPayloadJson(notification);
-                // Resolve the per-destination signing secret (decrypted)
-                // before sending.
-                var signingSecret = ResolveWebhookSecretFor(
-                    delivery.Recipient,
-                    webhooks,
-                    fieldEncryptor);
-                // The event type name and the delivery id are passed along with the URL, the
-                // optional secret and the JSON body. What the sender does with them is up to the
-                // IWebhookSender implementation.
-                result = await webhookSender.SendAsync(
-                    delivery.Recipient,
-                    signingSecret,
-                    payloadJson,
-                    notification.EventType.ToString(),
-                    delivery.Id,
-                    ct);
-                break;
-
-            default:
-                // Such a row is retried with backoff like any failure until MaxAttempts is used
-                // up.
-                result = NotificationSendResult.Failed($"unknown channel {delivery.Channel}");
-                break;
+                default:
+                    // Such a row is retried with backoff like any failure until MaxAttempts is used
+                    // up.
+                    result = NotificationSendResult.Failed($"unknown channel {delivery.Channel}");
+                    break;
+            }
+        }
+        catch (Exception ex) when (ex is not OperationCanceledException || !ct.IsCancellationRequested)
+        {
+            // A send that throws counts as a failed attempt, so it gets backoff and the
+            // MaxAttempts cap like any other failure.
+            result = NotificationSendResult.Failed(ex.Message);
         }
 
         // Incremented for every outcome, so Attempts counts real send attempts, including the
@@ -630,7 +639,7 @@ public sealed class NotificationDeliveryService : PeriodicBackgroundServiceBase<
         }
 
         // The stored secret is kept protected and only unprotected here, right before sending. An
-        // exception from Unprotect is caught by the batch loop, and the row is left unchanged.
+        // exception from Unprotect is recorded by the caller as a failed attempt for the row.
         return fieldEncryptor.Unprotect(destination.Secret);
     }
 
