@@ -245,10 +245,19 @@ public sealed class PrivateCertificateService
         // The key label gets a fresh GUID in "N" format, so each create or renew asks for a
         // distinct key name.
         var keyRef = await _keyStorage.GenerateKeyAsync(template.KeyAlgorithm, $"privatecert-{Guid.NewGuid():N}", ct);
-        var sanList = SanValueClassifier.ClassifyAll(sans, template.AllowedSanTypes);
-        // The subject holds only the common name. Every other name travels in the classified SAN
-        // list.
-        var csr = await _ca.BuildCsrAsync(keyRef, "CN=" + commonName, sanList, ct);
+        string csr;
+        try
+        {
+            var sanList = SanValueClassifier.ClassifyAll(sans, template.AllowedSanTypes);
+            // The subject holds only the common name. Every other name travels in the classified SAN
+            // list.
+            csr = await _ca.BuildCsrAsync(keyRef, "CN=" + commonName, sanList, ct);
+        }
+        catch
+        {
+            await TryDeleteKeyAsync(keyRef, ct);
+            throw;
+        }
         return (keyRef, csr);
     }
 
