@@ -496,7 +496,7 @@ public sealed class ScepService : IScepService
             // below.
             if (ep.AllowCertRenewal)
             {
-                var auth = await TryAuthenticateRenewalAsync(outerSigned, ct);
+                var auth = await TryAuthenticateRenewalAsync(outerSigned, ca, template, ct);
                 if (auth is not null)
                 {
                     // Identity is compared between the signing certificate and the new CSR. The
@@ -808,8 +808,17 @@ public sealed class ScepService : IScepService
         // autoIssue is true exactly when OverrideCaId is set, since both follow
         // !EnforceApprovalRules. Without rule enforcement, the request is pinned to whichever CA
         // was resolved, whether that is the endpoint's, the template's or the active one.
-        var outcome = await _enrollmentService.EnrollAsync(
-            submission, autoIssue: !ep.EnforceApprovalRules, ct);
+        EnrollmentOutcome outcome;
+        try
+        {
+            outcome = await _enrollmentService.EnrollAsync(
+                submission, autoIssue: !ep.EnforceApprovalRules, ct);
+        }
+        catch
+        {
+            await RollbackProvisionedObjectAsync(provision, ct);
+            throw;
+        }
 
         // The certificate sits two levels down on the outcome. Either level may be null when the
         // request was not issued.
@@ -934,7 +943,7 @@ public sealed class ScepService : IScepService
     /// unless every condition holds; the caller then falls through to the challenge path.
     /// </summary>
     private async Task<RenewalAuthentication?> TryAuthenticateRenewalAsync(
-        CmsSignedData outerSigned, CancellationToken ct)
+        CmsSignedData outerSigned, CertificateAuthority ca, CertificateTemplate template, CancellationToken ct)
     {
         // Uses the same first-signer rule as the other extractors, so every check concerns the one
         // signer whose attributes the reply echoes.
@@ -957,6 +966,8 @@ public sealed class ScepService : IScepService
         // Only a live issuance is renewable this way; anything else re-enrolls through the normal
         // challenge/approval flow.
         if (cert.Status != CertificateStatus.Active) return null;
+        // Only a certificate this endpoint's CA issued for its template renews here.
+        if (cert.CertificateAuthorityId != ca.Id || cert.TemplateId != template.Id) return null;
         // The presented certificate must be exactly the one on record for that serial, not merely
         // one that carries the same serial number.
         if (!MatchesStoredCertificate(signerCert, cert.CertificatePem)) return null;
