@@ -171,7 +171,7 @@ internal sealed class TcpSyslogTransport :
         // trust anchor.
         pinned.ImportFromPem( settings.TlsCaCertificatePem.AsSpan() );
 
-        return ( _, serverCert, _, errors ) =>
+        return ( _, serverCert, serverChain, errors ) =>
         {
             // An empty pin set rejects every server rather than falling back to default trust.
             if ( serverCert is null || pinned.Count == 0 )
@@ -189,6 +189,14 @@ internal sealed class TcpSyslogTransport :
             // ends at a publicly trusted CA still fails.
             chain.ChainPolicy.TrustMode = X509ChainTrustMode.CustomRootTrust;
             chain.ChainPolicy.CustomTrustStore.AddRange( pinned );
+            // Intermediates sent by the server in the handshake are offered as chain-building
+            // material only; they are not trust anchors.
+            if ( serverChain is not null )
+            {
+                chain.ChainPolicy.ExtraStore.AddRange( serverChain.ChainPolicy.ExtraStore );
+                foreach ( X509ChainElement element in serverChain.ChainElements )
+                    chain.ChainPolicy.ExtraStore.Add( element.Certificate );
+            }
 
             // A new certificate is loaded from the raw bytes so the chain works on an instance
             // this call owns and disposes.
