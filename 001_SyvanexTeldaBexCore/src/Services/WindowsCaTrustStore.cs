@@ -40,6 +40,7 @@ public sealed class WindowsCaTrustStore(ILogger<WindowsCaTrustStore> logger) : I
         // Certification Authorities"). Installing a subordinate into Root would install it as a
         // trust anchor — wrong, and a genuine security mismatch when the CA is not actually a root.
         StoreName storeName = isRoot ? StoreName.Root : StoreName.CertificateAuthority;
+        string subject = cert.Subject;
         try
         {
             using (cert)
@@ -60,7 +61,7 @@ public sealed class WindowsCaTrustStore(ILogger<WindowsCaTrustStore> logger) : I
             logger.LogWarning(ex,
                 "Could not install CA '{Subject}' into LocalMachine\\{Store}. " +
                 "The CA is unaffected; scripts run from this server may not chain to certificates it issues.",
-                cert.Subject, storeName);
+                subject, storeName);
             // Store errors, such as lacking rights to open LocalMachine read-write, land here;
             // they are logged, not rethrown.
             return false;
