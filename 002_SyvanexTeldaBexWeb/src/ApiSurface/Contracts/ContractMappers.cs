@@ -78,7 +78,7 @@ internal static class ContractMappers
     /// added.
     /// </summary>
     public static RevocationReason ParseRevocationReason(string raw)
-        => Enum.TryParse<RevocationReason>(raw, ignoreCase: true, out var r)
+        => Enum.TryParse<RevocationReason>(raw, ignoreCase: true, out var r) && Enum.IsDefined(r)
             ? r
             : throw new ArgumentException($"Unknown revocation reason '{raw}'. Expected one of: {string.Join(", ", Enum.GetNames<RevocationReason>())}");
 
