@@ -178,9 +178,9 @@ public static class EnrollmentEndpoints
         string keyRef;
 
         // The key is created under the name "pending-" followed by 32 hex digits (Guid "N"
-        // format). The reference that storage returns is what gets used and saved. This branch
-        // always answers 202 with the status fixed at "PendingApproval", whatever the outcome
-        // says, and neither exports nor deletes the key.
+        // format). The reference that storage returns is what gets used and saved. A rejected
+        // outcome deletes the key and answers 422. Otherwise this branch answers 202 with the
+        // status fixed at "PendingApproval", and neither exports nor deletes the key.
         if (template.RequiresApproval)
         {
             // Pending-approval branch: the request waits for review; the response carries the
@@ -201,6 +201,12 @@ public static class EnrollmentEndpoints
             };
 
             var pendingOutcome = await enrollment.EnrollAsync(pendingSubmission, autoIssue: false, ct);
+
+            if (pendingOutcome.Status == EnrollmentOutcome.OutcomeStatus.Rejected)
+            {
+                try { await keyStorage.DeleteKeyAsync(keyRef, ct); } catch { /* best effort */ }
+                return Results.UnprocessableEntity(new EnrollmentResponse(pendingOutcome.RequestId, "Rejected", null, pendingOutcome.Reason));
+            }
 
             // Record the generated key reference on the request.
             var pendingRequest = await requests.GetByIdAsync(pendingOutcome.RequestId, ct);
