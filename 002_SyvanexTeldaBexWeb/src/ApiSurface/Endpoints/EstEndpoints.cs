@@ -228,7 +228,7 @@ public static class EstEndpoints
             new PendingResult(),
 
         EstEnrollOutcome.Rejected =>
-            Results.NotFound(new { message = result.ErrorDescription }),
+            Results.Problem(result.ErrorDescription, statusCode: 403),
 
         EstEnrollOutcome.EndpointNotFound =>
             Results.NotFound(new { message = result.ErrorDescription }),
