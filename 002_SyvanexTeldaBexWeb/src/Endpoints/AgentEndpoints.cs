@@ -339,6 +339,11 @@ public static class AgentEndpoints
 
         if (existingDevice is not null)
         {
+            // Only the device's own agent may re-register it.
+            var certs = http.RequestServices.GetRequiredService<ICertificateRepository>();
+            if (!await CallerOwnsDeviceAsync(existingDevice, certs, http, ct))
+                return Results.Problem("Device does not belong to the authenticated agent.", statusCode: 403);
+
             // Device already registered — update mutable fields and return it.
             existingDevice.Fqdn = body.Fqdn;
             existingDevice.Platform = body.Platform ?? existingDevice.Platform;
