@@ -251,8 +251,8 @@ public static class AuthEndpoints
             // the named cookies from the browser.
             await ctx.SignOutAsync(CookieAuthenticationDefaults.AuthenticationScheme);
             options.Cookie.Path = contextOptions.ApplyCookiePath(options.Cookie.Path);
-            ctx.Response.Cookies.Delete(options.Cookie.Name!);
-            ctx.Response.Cookies.Delete(deviceCookieName);
+            ctx.Response.Cookies.Delete(options.Cookie.Name!, new CookieOptions { Path = options.Cookie.Path });
+            ctx.Response.Cookies.Delete(deviceCookieName, new CookieOptions { Path = options.Cookie.Path });
 
             // Without a resolved session there is no user id to build the per-user cookie name, so
             // only the base device-token cookie name is cleared.
