@@ -292,6 +292,7 @@ public class AuthJobTests : IClassFixture<AuthJobTests.AuthServer>
         Assert.Equal(HttpStatusCode.NotFound, (await other.DeleteAsync($"/auth/mfa/passkey/{id}")).StatusCode);
         Assert.Equal(HttpStatusCode.NoContent, (await c.DeleteAsync($"/auth/mfa/passkey/{id}")).StatusCode);
         Assert.Equal(0, (await Json(await c.GetAsync("/auth/mfa/passkey/list"))).GetArrayLength());
+        Assert.False((await Json(await c.GetAsync("/auth/mfa/status"))).GetProperty("enabled").GetBoolean());
     }
 
     async Task<HttpResponseMessage> PasskeyLogin(HttpClient c, string name, Guid id, Authenticator key)

@@ -500,6 +500,17 @@ public static partial class AuthEndpoints
         if (passkey is null) return Results.NotFound();
 
         db.AdminUserPasskeys.Remove(passkey);
+        // Removing the last passkey of an account with no authenticator-app secret leaves no
+        // second factor, so MFA is switched off as DisableMfaAsync would.
+        var owner = await db.AdminUsers.FindAsync([adminId]);
+        if (owner is not null && owner.MfaEnabled && owner.MfaSecretEncrypted is null
+            && !await db.AdminUserPasskeys.AnyAsync(p => p.AdminUserId == adminId && p.Id != id))
+        {
+            owner.MfaEnabled = false;
+            owner.MfaEnabledAt = null;
+            owner.MfaRecoveryCodesJson = null;
+            MfaTrustedBrowser.Revoke(owner);
+        }
         await db.SaveChangesAsync();
         logger.LogInformation("Passkey removed for user id '{UserId}'", adminId);
         return Results.NoContent();
