@@ -204,10 +204,13 @@ public static class BffAgentRolloutEndpoints
                 // Otherwise the job is closed with status Completed rather than a separate
                 // cancelled status. Its cache entry is removed, and for onboarding jobs its stored
                 // payload is removed too.
-                job.Status = AgentRolloutJobStatus.Completed;
-                // Cancelling a job whose hosts have all finished also reaches this branch, and
-                // CompletedAt is set again to the current time.
-                job.CompletedAt = DateTime.UtcNow;
+                // Cancelling a job whose hosts have all finished also reaches this branch, but a
+                // job that already closed keeps its recorded status and CompletedAt.
+                if (job.CompletedAt is null)
+                {
+                    job.Status = AgentRolloutJobStatus.Completed;
+                    job.CompletedAt = DateTime.UtcNow;
+                }
                 cache.Remove(job.Id);
                 if (job.Mode == AgentRolloutJobMode.Onboard)
                     AgentRolloutPayloadStore.Delete(job.Id);
