@@ -47,15 +47,23 @@ public static class BffBackupEndpoints
 
                     // Uses the literal "admin" when the principal has no name.
                     var actor = http.User.Identity?.Name ?? "admin";
-                    await audit.AddAsync(new AuditLogEntry
+                    try
                     {
-                        EventType = "Backup.Created",
-                        ActorIdentity = actor,
-                        ActorIpAddress = http.Connection.RemoteIpAddress?.ToString(),
-                        ResourceType = "Backup",
-                        Description = $"Encrypted backup created ({result.CaKeyCount} CA key(s) exported, " +
-                                      $"{result.SkippedKeyCount} skipped)."
-                    }, ct);
+                        await audit.AddAsync(new AuditLogEntry
+                        {
+                            EventType = "Backup.Created",
+                            ActorIdentity = actor,
+                            ActorIpAddress = http.Connection.RemoteIpAddress?.ToString(),
+                            ResourceType = "Backup",
+                            Description = $"Encrypted backup created ({result.CaKeyCount} CA key(s) exported, " +
+                                          $"{result.SkippedKeyCount} skipped)."
+                        }, ct);
+                    }
+                    catch
+                    {
+                        File.Delete(result.FilePath);
+                        throw;
+                    }
 
                     // DeleteOnClose removes the file when Results.File disposes the stream after
                     // writing it, and FileShare.None keeps other opens out meanwhile.
