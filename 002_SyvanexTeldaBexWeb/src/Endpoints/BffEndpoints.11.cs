@@ -71,7 +71,7 @@ public static partial class BffEndpoints
         // Stored destinations are keyed by Id so that a request entry naming an existing Id can
         // inherit that destination's encrypted secret.
         var current = await repo.GetWebhookSettingsAsync(ct);
-        var existingSecrets = current.Destinations.ToDictionary(d => d.Id);
+        var existingSecrets = current.Destinations.GroupBy(d => d.Id).ToDictionary(g => g.Key, g => g.First());
 
         var destinations = new List<Core.Models.WebhookDestination>();
 
