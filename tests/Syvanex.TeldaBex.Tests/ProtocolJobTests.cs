@@ -321,7 +321,7 @@ public class ProtocolJobTests : IClassFixture<ServerStartTests.Server>
     public async Task J46_ToolsCsrPfxAndConversion()
     {
         var admin = await Admin();
-        var pending = await Json(await admin.PostAsJsonAsync("/bff/tools/csr", new { commonName = "web01", country = "us", sans = "web01.example.test", keySize = 2048 }));
+        var pending = await Json(await admin.PostAsJsonAsync("/bff/tools/csr", new { commonName = "web01", country = "us", organization = "Acme, Inc.", sans = "web01.example.test", keySize = 2048 }));
         var id = pending.GetProperty("id").GetGuid();
 
         // The CA outside signs the CSR; completing returns the kept key with the certificate.
@@ -330,6 +330,7 @@ public class ProtocolJobTests : IClassFixture<ServerStartTests.Server>
         caRequest.CertificateExtensions.Add(new X509BasicConstraintsExtension(true, false, 0, true));
         using var ca = caRequest.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(1));
         var csr = CertificateRequest.LoadSigningRequestPem(pending.GetProperty("csrPem").GetString()!, HashAlgorithmName.SHA256, CertificateRequestLoadOptions.UnsafeLoadCertificateExtensions, RSASignaturePadding.Pkcs1);
+        Assert.Equal("CN=web01, O=\"Acme, Inc.\", C=US", csr.SubjectName.Name);
         using var leaf = csr.Create(ca, DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(30), [1, 2, 3]);
         var done = await Json(await admin.PostAsJsonAsync($"/bff/apps/csrs/{id}/complete", new { certificatePem = leaf.ExportCertificatePem() }));
         Assert.Equal(HttpStatusCode.BadRequest, (await admin.PostAsJsonAsync($"/bff/apps/csrs/{id}/complete", new { certificatePem = leaf.ExportCertificatePem() })).StatusCode);
