@@ -94,6 +94,9 @@ public class CloudApiJobTests : IClassFixture<DeploymentJobTests.KestrelServer>
             var test = await Json(await client.PostAsync($"/bff/apps/connections/dns-providers/{id}/test", null));
             Assert.True(test.GetProperty("success").GetBoolean(), test.ToString());
             Assert.Contains(reached, test.GetProperty("message").GetString());
+            // A blank secret on the edit form keeps the stored one.
+            await Json(await client.PutAsJsonAsync($"/bff/apps/connections/dns-providers/{id}", fields("")));
+            Assert.True((await Json(await client.PostAsync($"/bff/apps/connections/dns-providers/{id}/test", null))).GetProperty("success").GetBoolean(), type);
 
             // The order publishes _acme-challenge through the provider, pebble reads it from its resolver.
             var name = type.ToLowerInvariant() + ".corp.test";

@@ -402,10 +402,10 @@ public static partial class BffEndpoints
             record.AzureSubscriptionId = req.AzureSubscriptionId;
             record.AzureResourceGroup = req.AzureResourceGroup;
             record.AzureZoneName = req.AzureZoneName;
-            // Secrets are left untouched when the request omits them (edit-form "blank means keep current").
-            if (req.CloudflareApiToken is not null) record.CloudflareApiToken = enc.Protect(req.CloudflareApiToken);
-            if (req.Route53SecretAccessKey is not null) record.Route53SecretAccessKey = enc.Protect(req.Route53SecretAccessKey);
-            if (req.AzureClientSecret is not null) record.AzureClientSecret = enc.Protect(req.AzureClientSecret);
+            // Secrets are left untouched when the request omits them or sends them blank (edit-form "blank means keep current").
+            if (!string.IsNullOrWhiteSpace(req.CloudflareApiToken)) record.CloudflareApiToken = enc.Protect(req.CloudflareApiToken);
+            if (!string.IsNullOrWhiteSpace(req.Route53SecretAccessKey)) record.Route53SecretAccessKey = enc.Protect(req.Route53SecretAccessKey);
+            if (!string.IsNullOrWhiteSpace(req.AzureClientSecret)) record.AzureClientSecret = enc.Protect(req.AzureClientSecret);
             // The timestamp is set whether or not any secret changed.
             record.UpdatedAt = DateTime.UtcNow;
 
