@@ -67,7 +67,14 @@ public static partial class BffEndpoints
             var collection = X509CertificateLoader.LoadPkcs12Collection(
                 Convert.FromBase64String(pfxBytes), string.Empty,
                 X509KeyStorageFlags.Exportable | X509KeyStorageFlags.EphemeralKeySet);
-            exported = Pkcs12Protection.Export(collection, body.Password);
+            try
+            {
+                exported = Pkcs12Protection.Export(collection, body.Password);
+            }
+            finally
+            {
+                foreach (var loaded in collection) loaded.Dispose();
+            }
         }
         catch (Exception ex)
         {
