@@ -238,7 +238,8 @@ public static partial class BffEndpoints
         if (ca is null || ca.IsAgentIdentityCa) return Results.NotFound();
         // The stored PEM is parsed into a certificate and exported as raw DER bytes, so this
         // download is binary while the PEM one is text.
-        var der      = X509Certificate2.CreateFromPem(ca.CertificatePem.AsSpan()).Export(X509ContentType.Cert);
+        using var cert = X509Certificate2.CreateFromPem(ca.CertificatePem.AsSpan());
+        var der      = cert.Export(X509ContentType.Cert);
         var fileName = $"ca-{ca.Name.Replace(' ', '-').ToLowerInvariant()}.cer";
         return Results.File(der, "application/pkix-cert", fileName);
     }
@@ -420,7 +421,8 @@ public static partial class BffEndpoints
     {
         var ca = await caRepo.GetActiveAsync(ct);
         if (ca is null) return Results.NotFound();
-        var der = X509Certificate2.CreateFromPem(ca.CertificatePem.AsSpan()).Export(X509ContentType.Cert);
+        using var cert = X509Certificate2.CreateFromPem(ca.CertificatePem.AsSpan());
+        var der = cert.Export(X509ContentType.Cert);
         var fileName = $"ca-{ca.Name.Replace(' ', '-').ToLowerInvariant()}.cer";
         return Results.File(der, "application/pkix-cert", fileName);
     }
