@@ -31,7 +31,7 @@ public static partial class BffEndpoints
     {
         var api = app.MapGroup("/api/v2");
 
-        // The read endpoints below are [AllowAnonymous]: this surface is consumed by portal
+        // The template read endpoints below are [AllowAnonymous]: this surface is consumed by portal
         // users as well as server administrators.
 
         // -- Certificate Templates ---------------------------------------------------------------------------
@@ -272,10 +272,10 @@ public static partial class BffEndpoints
         // -- Approval Rules ----------------------------------------------------------------------------------
         var rules = api.MapGroup("/approval-rules").RequireAuthorization().AllowAnonymousForIapHmac();
 
-        rules.MapGet("/", [AllowAnonymous] async (IEnrollmentApprovalRuleRepository repo, CancellationToken ct) =>
+        rules.MapGet("/", async (IEnrollmentApprovalRuleRepository repo, CancellationToken ct) =>
             Results.Ok((await repo.GetAllAsync(ct)).Select(MapApprovalRule).ToList()));
 
-        rules.MapGet("/{id:guid}", [AllowAnonymous] async (Guid id, IEnrollmentApprovalRuleRepository repo, CancellationToken ct) =>
+        rules.MapGet("/{id:guid}", async (Guid id, IEnrollmentApprovalRuleRepository repo, CancellationToken ct) =>
         {
             var r = await repo.GetByIdAsync(id, ct);
             return r is null ? Results.NotFound() : Results.Ok(MapApprovalRule(r));
