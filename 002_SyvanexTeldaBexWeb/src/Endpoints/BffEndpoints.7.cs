@@ -375,8 +375,8 @@ public static partial class BffEndpoints
             HttpContext http,
             CancellationToken ct) =>
         {
-            // Name is the only mandatory field; all other fields may be omitted and take the
-            // defaults below.
+            // Name is always mandatory; other fields may be omitted and take the defaults below,
+            // except that an enabled macOS profile also needs an SSID.
             if (string.IsNullOrWhiteSpace(body.Name))
                 return Results.Problem("Name is required.", statusCode: 400);
 
@@ -408,6 +408,8 @@ public static partial class BffEndpoints
                 CreatedAt                         = now,
                 UpdatedAt                         = now,
             };
+            if (agentGroup.MacProfileEnabled && string.IsNullOrWhiteSpace(agentGroup.MacProfileSsid))
+                return Results.Problem("A Wi-Fi network name is required when the macOS configuration profile is enabled.", statusCode: 400);
             // The group is saved before auditing because the audit entry and Location header use
             // agentGroup.Id, read after the save.
             await repo.SaveAsync(agentGroup, ct);
