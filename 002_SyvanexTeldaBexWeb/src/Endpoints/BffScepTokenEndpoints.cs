@@ -98,7 +98,7 @@ public static class BffScepTokenEndpoints
                 // list route leaves them out.
                 return Results.Ok(items.Select(m => new
                 {
-                    id = m.Id, token = m.Password, deviceHint = body.DeviceHint, expiresAt = m.ExpiresAt, expectedIdentityField = body.ExpectedIdentityField, expectedIdentityValue = expectedValue,
+                    id = m.Id, token = m.Password, deviceHint = deviceHint, expiresAt = m.ExpiresAt, expectedIdentityField = body.ExpectedIdentityField, expectedIdentityValue = expectedValue,
                 }));
             });
 
