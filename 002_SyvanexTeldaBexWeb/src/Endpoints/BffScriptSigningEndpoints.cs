@@ -43,7 +43,7 @@ public static class BffScriptSigningEndpoints
                 return Results.BadRequest(new { error = "The selected template is not a code-signing template (missing the Code Signing EKU 1.3.6.1.5.5.7.3.3)." });
 
             var signer = string.IsNullOrWhiteSpace(req.SignerName) ? username : req.SignerName.Trim();
-            var subjectDn = $"CN={signer}";
+            var subjectDn = $"CN={EscapeDnValue(signer)}";
 
             var keyRef = await keyStorage.GenerateKeyAsync(template.KeyAlgorithm, $"scriptsign-{Guid.NewGuid():N}", ct);
 
@@ -87,6 +87,9 @@ public static class BffScriptSigningEndpoints
                 await SafeDeleteKey(keyStorage, keyRef, ct);
                 return Results.UnprocessableEntity(new { error = outcome.Reason ?? "The request was rejected by policy." });
             }
+            // A request rejected on submission keeps no key; the status read clears its reference.
+            if (outcome.Status == EnrollmentOutcome.OutcomeStatus.Rejected)
+                await SafeDeleteKey(keyStorage, keyRef, ct);
 
             var er = await enrollRepo.GetByIdAsync(outcome.RequestId, ct);
             if (er != null && er.ServerGeneratedKeyRef == null)
@@ -164,6 +167,11 @@ public static class BffScriptSigningEndpoints
             ssr.Status = ScriptSigningStatus.Rejected;
             ssr.ErrorMessage = er.ReviewComment ?? "The signing request was rejected.";
             await repo.UpdateAsync(ssr, ct);
+            if (er.ServerGeneratedKeyRef != null)
+            {
+                er.ServerGeneratedKeyRef = null;
+                await enrollRepo.UpdateAsync(er, ct);
+            }
             return;
         }
 
@@ -238,6 +246,21 @@ public static class BffScriptSigningEndpoints
         // The throwaway key has been consumed; don't leave it on the enrollment request.
         er.ServerGeneratedKeyRef = null;
         await enrollRepo.UpdateAsync(er, ct);
+    }
+
+    private static string EscapeDnValue(string value)
+    {
+        var sb = new StringBuilder(value.Length);
+        for (var i = 0; i < value.Length; i++)
+        {
+            var c = value[i];
+            if (c is ',' or '+' or '"' or '\\' or '<' or '>' or ';' or '='
+                || (i == 0 && (c == ' ' || c == '#'))
+                || (i == value.Length - 1 && c == ' '))
+                sb.Append('\\');
+            sb.Append(c);
+        }
+        return sb.ToString();
     }
 
     private static async Task SafeDeleteKey(IKeyStorageProvider keyStorage, string keyRef, CancellationToken ct)
