@@ -56,14 +56,22 @@ namespace Syvanex.TeldaBex.Web.Endpoints
                 var actor = http.User.Identity?.Name ?? "admin";
                 // Writes the audit entry before the file is opened, so the entry exists even if
                 // the download then fails.
-                await audit.AddAsync(new Syvanex.TeldaBex.Core.Models.AuditLogEntry
+                try
                 {
-                    EventType = "Support.BundleCreated",
-                    ActorIdentity = actor,
-                    ActorIpAddress = http.Connection.RemoteIpAddress?.ToString(),
-                    ResourceType = "Support",
-                    Description = $"Diagnostic support bundle created ({result.LogFileCount} log file(s)).",
-                }, ct);
+                    await audit.AddAsync(new Syvanex.TeldaBex.Core.Models.AuditLogEntry
+                    {
+                        EventType = "Support.BundleCreated",
+                        ActorIdentity = actor,
+                        ActorIpAddress = http.Connection.RemoteIpAddress?.ToString(),
+                        ResourceType = "Support",
+                        Description = $"Diagnostic support bundle created ({result.LogFileCount} log file(s)).",
+                    }, ct);
+                }
+                catch
+                {
+                    System.IO.File.Delete(result.FilePath);
+                    throw;
+                }
 
                 // DeleteOnClose removes the bundle when the stream is disposed, and FileShare.None
                 // stops anything else opening it while it is read; the buffer is 1048576 bytes,
