@@ -332,9 +332,14 @@ public sealed class WmiSmbAgentPushTransport : IAgentPushTransport
 
     private static (PushPreflightStatus Status, string? Detail) Diagnose(Exception ex)
     {
-        // Only a COMException supplies an HRESULT. Other exceptions, such as the Win32Exception
-        // from SmbSession, are matched by their message text alone.
-        int hr = ex is COMException c ? c.HResult : 0;
+        // A COMException supplies an HRESULT and a ManagementException its WMI status code. Other
+        // exceptions, such as the Win32Exception from SmbSession, are matched by their message text alone.
+        int hr = ex switch
+        {
+            COMException c => c.HResult,
+            ManagementException m => (int)m.ErrorCode,
+            _ => 0,
+        };
         string message = ex.Message;
 
         // The checks run in order and the first match wins. The fallback at the end returns Failed
