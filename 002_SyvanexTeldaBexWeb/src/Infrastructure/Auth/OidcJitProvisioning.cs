@@ -51,7 +51,7 @@ public static class OidcJitProvisioning
         var role = ResolveRole(claims.Groups, provider);
         if (role is null) return null; // denied
 
-        var existing = await db.AdminUsers.FirstOrDefaultAsync(u => u.ExternalId == claims.Sub, ct);
+        var existing = await db.AdminUsers.FirstOrDefaultAsync(u => u.ExternalId == claims.Sub && (u.SsoProviderId == provider.Id || u.SsoProviderId == null), ct);
         if (existing is not null)
         {
             existing.DisplayName = claims.Name ?? existing.DisplayName;
