@@ -33,6 +33,8 @@ public sealed class SsoProviderSchemeRegistry {
     /// </summary>
     private volatile Dictionary<string, SsoProviderRuntimeConfig> _byScheme = [];
 
+    private readonly object _writeLock = new();
+
     /// <summary>
     /// Uses the Guid's default format, so a provider id of 3f2504e0-4f89-11d3-9a0c-0305e82c3301
     /// gives the scheme "oidc:3f2504e0-4f89-11d3-9a0c-0305e82c3301".
@@ -46,8 +48,10 @@ public sealed class SsoProviderSchemeRegistry {
     public void Set(SsoProviderRuntimeConfig config) {
         // Copies the current snapshot and adds or overwrites the entry for this provider. Calling
         // Set again for the same ProviderId replaces its config instead of adding a duplicate.
-        var updated = new Dictionary<string, SsoProviderRuntimeConfig>(_byScheme) {[SchemeName(config.ProviderId)] = config};
-        _byScheme = updated;
+        lock (_writeLock) {
+            var updated = new Dictionary<string, SsoProviderRuntimeConfig>(_byScheme) {[SchemeName(config.ProviderId)] = config};
+            _byScheme = updated;
+        }
     }
 
     public void Remove(Guid providerId) {
@@ -57,8 +61,10 @@ public sealed class SsoProviderSchemeRegistry {
         if (!_byScheme.ContainsKey(scheme)) {
             return;
         }
-        var updated = new Dictionary<string, SsoProviderRuntimeConfig>(_byScheme);
-        updated.Remove(scheme);
-        _byScheme = updated;
+        lock (_writeLock) {
+            var updated = new Dictionary<string, SsoProviderRuntimeConfig>(_byScheme);
+            updated.Remove(scheme);
+            _byScheme = updated;
+        }
     }
 }
