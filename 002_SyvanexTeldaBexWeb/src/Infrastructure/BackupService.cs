@@ -436,7 +436,16 @@ public sealed class BackupService : IBackupService
         // stdout is drained and thrown away so that a full pipe buffer cannot stall the child
         // process.
         _ = proc.StandardOutput.ReadToEndAsync(ct);
-        await proc.WaitForExitAsync(ct);
+        try
+        {
+            await proc.WaitForExitAsync(ct);
+        }
+        catch (OperationCanceledException)
+        {
+            try { proc.Kill(entireProcessTree: true); }
+            catch (Exception killEx) { _logger.LogWarning(killEx, "Could not stop {Tool} after cancellation.", Path.GetFileName(toolPath)); }
+            throw;
+        }
         if (proc.ExitCode != 0 && !allowNonZeroExit)
         {
             throw new InvalidOperationException($"{Path.GetFileName(toolPath)} exited with code {proc.ExitCode}: {stderr}");
