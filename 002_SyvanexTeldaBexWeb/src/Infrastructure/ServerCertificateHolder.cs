@@ -33,10 +33,10 @@ public sealed class ServerCertificateHolder
     /// </summary>
     public void SetFromPfx(byte[] pfxBytes, string? password)
     {
-        // On Windows the key goes into the persisted machine key set; elsewhere the key is
-        // ephemeral and held only in memory.
+        // On Windows the key goes into the machine key set and is removed again when the
+        // certificate is released; elsewhere the key is ephemeral and held only in memory.
         var flags = OperatingSystem.IsWindows()
-            ? X509KeyStorageFlags.MachineKeySet | X509KeyStorageFlags.PersistKeySet | X509KeyStorageFlags.Exportable
+            ? X509KeyStorageFlags.MachineKeySet | X509KeyStorageFlags.Exportable
             : X509KeyStorageFlags.EphemeralKeySet | X509KeyStorageFlags.Exportable;
         var all = X509CertificateLoader.LoadPkcs12Collection(pfxBytes, password, flags).OfType<X509Certificate2>().ToList();
         // The first certificate in collection order with a private key wins; when none has one
@@ -49,6 +49,8 @@ public sealed class ServerCertificateHolder
             if (!cert.Thumbprint.Equals(leaf.Thumbprint, StringComparison.OrdinalIgnoreCase) && !cert.Subject.Equals(cert.Issuer, StringComparison.OrdinalIgnoreCase)) chain.Add(cert);
 
         var ctx = SslStreamCertificateContext.Create(leaf, chain, offline: true); // offline: don't download a chain in the handshake path
+        foreach (var cert in all)
+            if (!ReferenceEquals(cert, leaf) && !chain.Contains(cert)) cert.Dispose();
         _context = ctx; // single reference swap - new connections see the new cert immediately
         _leaf    = leaf;
     }
