@@ -67,12 +67,18 @@ public sealed class ServerTlsCertificateService : IServerTlsCertificateService
                 // A generated (TlsCertSource.Generated) cert must always name the CURRENT server
                 // name as its subject CN / SAN, so renaming renames the listener cert on the next start.
                 // Imported certs are left untouched — the operator supplied them and chose the name.
-                var settingsForName = await _settings.GetAsync(ct);
-                // A blank ServerUrl falls back to fallbackFqdn for the name check.
-                var forNamePromote = string.IsNullOrWhiteSpace(settingsForName.ServerUrl) ? fallbackFqdn : settingsForName.ServerUrl;
-                // An exception here also lands in the catch below, so a failed name check leads to
-                // re-provisioning even though the stored certificate loaded.
-                await EnsureSelfSignedMatchesAsync(forNamePromote, "system:tls-init", ct);
+                try
+                {
+                    var settingsForName = await _settings.GetAsync(ct);
+                    // A blank ServerUrl falls back to fallbackFqdn for the name check.
+                    var forNamePromote = string.IsNullOrWhiteSpace(settingsForName.ServerUrl) ? fallbackFqdn : settingsForName.ServerUrl;
+                    // An exception here is logged and the loaded stored certificate is kept.
+                    await EnsureSelfSignedMatchesAsync(forNamePromote, "system:tls-init", ct);
+                }
+                catch (Exception nameEx)
+                {
+                    _logger.LogError(nameEx, "Failed to check the server TLS certificate name; keeping the loaded certificate.");
+                }
                 return true;
             }
             catch (Exception ex)
