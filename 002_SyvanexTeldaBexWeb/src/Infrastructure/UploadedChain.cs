@@ -22,7 +22,7 @@ public static class UploadedChain
     /// </summary>
     public static List<string> Order(string leafPem, IEnumerable<string> uploadedPems)
     {
-        var leaf = TryParse(leafPem);
+        using var leaf = TryParse(leafPem);
         // A leaf that cannot be parsed is returned as it came, untrimmed and with no chain.
         if (leaf is null) return [leafPem];
 
@@ -33,7 +33,7 @@ public static class UploadedChain
         foreach (var pem in uploadedPems)
         {
             var cert = TryParse(pem);
-            if (cert is null || !seenThumbprints.Add(cert.Thumbprint)) continue;
+            if (cert is null || !seenThumbprints.Add(cert.Thumbprint)) { cert?.Dispose(); continue; }
             pool.Add((pem.Trim(), cert));
         }
 
@@ -59,7 +59,10 @@ public static class UploadedChain
 
         // Pieces that could not be linked but are clearly CAs go on the end; anything else is dropped.
         foreach (var piece in pool)
+        {
             if (!linked.Contains(piece.Cert.Thumbprint) && IsCa(piece.Cert)) ordered.Add(piece.Pem);
+            piece.Cert.Dispose();
+        }
 
         return ordered;
     }
