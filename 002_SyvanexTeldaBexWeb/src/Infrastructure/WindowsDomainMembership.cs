@@ -28,7 +28,8 @@ public sealed class WindowsDomainMembership : IDomainMembership
                 "SELECT PartOfDomain, Domain FROM Win32_ComputerSystem");
             // The loop returns on its first row, so the fallback after it runs only when WMI
             // returns no rows.
-            foreach (ManagementObject row in searcher.Get())
+            using var results = searcher.Get();
+            foreach (ManagementObject row in results)
             {
                 using (row)
                 {
