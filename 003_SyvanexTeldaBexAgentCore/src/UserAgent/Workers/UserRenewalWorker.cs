@@ -180,7 +180,7 @@ public sealed class UserRenewalWorker : BackgroundService
                 {
                     _logger.LogWarning(
                         "Renewing state has no RequestId; rolling back to Issued for re-evaluation next tick.");
-                    var keyPath = UserAgentPaths.Resolve(_enrollOptions.KeyFilePath);
+                    var keyPath = state.KeyFilePath ?? UserAgentPaths.Resolve(_enrollOptions.KeyFilePath);
                     TryDeleteFile(keyPath + ".new");
                     await _stateStore.WriteAsync(
                         state with { Lifecycle = UserEnrollmentLifecycle.Issued, RenewalAttemptedAt = null, RequestId = null },
