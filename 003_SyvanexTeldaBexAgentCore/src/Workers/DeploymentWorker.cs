@@ -530,6 +530,10 @@ public sealed class DeploymentWorker : BackgroundService
         catch (Exception ex)
         {
             _logger.LogWarning(ex, "Failed to parse chain PEM from {Path}; skipping chain install.", enroll.ChainPemPath);
+            foreach (var parsed in certs)
+            {
+                parsed.Dispose();
+            }
             return;
         }
 
