@@ -382,16 +382,26 @@ public sealed class RenewalWorker : BackgroundService
         IssuedCertificateInfo cert,
         CancellationToken ct)
     {
-        // The current key and cert are moved out of the way before anything new is written, so the
-        // active paths are free for the promoted files.
+        // The current cert, and the current key when a ".new" key is there to replace it, are moved
+        // out of the way before anything new is written, so the active paths are free for the
+        // promoted files.
+        bool newKeyPresent = File.Exists(newKeyPath);
         if (this._localRenewalOptions.ArchiveOldFiles)
         {
-            ArchiveIfExists(activeKeyPath);
+            if (newKeyPresent)
+            {
+                ArchiveIfExists(activeKeyPath);
+            }
+
             ArchiveIfExists(activeCertPath);
         }
         else
         {
-            WorkerArtifacts.TryDeleteFile(activeKeyPath);
+            if (newKeyPresent)
+            {
+                WorkerArtifacts.TryDeleteFile(activeKeyPath);
+            }
+
             WorkerArtifacts.TryDeleteFile(activeCertPath);
         }
 
@@ -406,7 +416,7 @@ public sealed class RenewalWorker : BackgroundService
         else
         {
             this._logger.LogError(
-                ".new key file missing at {Path} during renewal promotion; new cert will be written but the matching key is not on disk.",
+                ".new key file missing at {Path} during renewal promotion; new cert will be written and the active key is left in place.",
                 newKeyPath);
         }
 
