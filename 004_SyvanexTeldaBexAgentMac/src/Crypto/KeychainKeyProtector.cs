@@ -109,10 +109,15 @@ public sealed class KeychainKeyProtector : IKeyProtector
                     return Convert.FromBase64String(encoded);
                 }
             }
+            else if (result.ExitCode != 44) // 44: no master key stored yet
+            {
+                throw new CryptographicException("security find-generic-password failed (exit " + result.ExitCode + "): " + result.StdErr.Trim());
+            }
         }
         catch (Exception ex)
         {
-            _logger.LogDebug(ex, "Could not read existing key-protector master key; will create a new one.");
+            _logger.LogDebug(ex, "Could not read existing key-protector master key.");
+            throw new CryptographicException("Could not read existing key-protector master key from the System keychain.", ex);
         }
 
         return null;
