@@ -171,10 +171,16 @@ public sealed partial class KeychainCertificateStore : ICertificateStore
                     hashes.Add(Normalize(match.Groups[1].Value));
                 }
             }
+            else if (result.ExitCode != 44) // 44: the keychain holds no certificate
+            {
+                throw new InvalidOperationException(
+                    $"security find-certificate failed (exit {result.ExitCode}): {result.StdErr.Trim()}");
+            }
         }
         catch (Exception ex)
         {
             _logger.LogWarning(ex, "Failed to enumerate System keychain certificates.");
+            throw;
         }
 
         return hashes;
