@@ -409,10 +409,15 @@ public static class Program
         Microsoft.Extensions.Logging.ILogger logger)
     {
         var caCerts = TryLoadPinnedCaCerts(opts, logger);
-        if (caCerts is null || caCerts.Count == 0)
+        if (caCerts is null)
         {
             logger.LogDebug("Agent Identity CA not yet pinned; accepting server cert for bootstrap (TOFU).");
             return true;
+        }
+        if (caCerts.Count == 0)
+        {
+            logger.LogWarning("Pinned Agent Identity CA file could not be used; rejecting server cert.");
+            return false;
         }
 
         if (serverCert is null)
@@ -491,8 +496,8 @@ public static class Program
         }
         catch (Exception ex)
         {
-            logger.LogWarning(ex, "Failed to load Agent Identity CA cert; falling back to accept-any.");
-            return null;
+            logger.LogWarning(ex, "Failed to load Agent Identity CA cert; server certs will be rejected.");
+            return new X509Certificate2Collection();
         }
     }
 }
