@@ -233,10 +233,11 @@ public sealed class WindowsPrivateKeyAclManager : IPrivateKeyAclManager
 
     private static bool HasReadRule(FileSecurity security, NTAccount identity)
     {
-        // The rules are returned with account-name identities so they can be compared as text with
-        // the requested account.
+        // The rules are returned with SID identities so they can be compared with the SID of the
+        // requested account.
+        IdentityReference identitySid = identity.Translate(typeof(SecurityIdentifier));
         foreach (FileSystemAccessRule rule in security.GetAccessRules(
-                     includeExplicit: true, includeInherited: true, typeof(NTAccount)))
+                     includeExplicit: true, includeInherited: true, typeof(SecurityIdentifier)))
         {
             // Deny rules are ignored, so an account with a deny entry can still count as granted.
             if (rule.AccessControlType != AccessControlType.Allow)
@@ -245,7 +246,7 @@ public sealed class WindowsPrivateKeyAclManager : IPrivateKeyAclManager
             }
             // Only a rule naming this exact account counts; read access that comes only from a
             // group rule is not seen here.
-            if (!rule.IdentityReference.Value.Equals(identity.Value, StringComparison.OrdinalIgnoreCase))
+            if (!rule.IdentityReference.Equals(identitySid))
             {
                 continue;
             }
