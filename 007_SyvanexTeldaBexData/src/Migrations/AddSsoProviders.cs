@@ -3,8 +3,8 @@
  * per provider. Each row holds its own OIDC client settings, group-to-role mappings and user
  * lifecycle thresholds. AdminUsers gains a nullable SsoProviderId that links a user to a provider.
  * Up creates the table and its slug index, then the link column, and only then drops
- * OidcSettingsJson and UserLifecycleSettingsJson. Down re-adds those two columns and drops the
- * table.
+ * OidcSettingsJson and UserLifecycleSettingsJson. Down re-adds those two columns, drops the link
+ * column and then the table.
  */
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Migrations;
@@ -105,8 +105,8 @@ END $$;
 
         protected override void Down(MigrationBuilder migrationBuilder)
         {
-            // The two JSON columns come back with NULL in every row. CASCADE on the table drop
-            // also removes the FK_AdminUsers_SsoProviders constraint, which depends on the table.
+            // The two JSON columns come back with NULL in every row. Dropping the link column also
+            // drops the FK_AdminUsers_SsoProviders constraint.
             migrationBuilder.Sql(@"
 DO $$
 BEGIN
@@ -123,6 +123,7 @@ BEGIN
         ALTER TABLE ""SystemSettings"" ADD COLUMN ""UserLifecycleSettingsJson"" jsonb;
     END IF;
 END $$;
+ALTER TABLE ""AdminUsers"" DROP COLUMN IF EXISTS ""SsoProviderId"";
 DROP TABLE IF EXISTS ""SsoProviders"" CASCADE;
 ");
         }
