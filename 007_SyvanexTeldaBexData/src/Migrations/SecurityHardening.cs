@@ -86,8 +86,9 @@ $$;
     /// </summary>
     protected override void Down(MigrationBuilder migrationBuilder)
     {
-        // Each row gets Token set to 'INVALIDATED-' followed by its hash. The values are therefore
-        // non-null and as distinct as the hashes, which lets NOT NULL and the unique index on
+        // Each row gets Token set to 'INVALIDATED-' followed by the first 52 characters of its
+        // hash, so the value fits varchar(64). The values are therefore non-null and, in practice,
+        // as distinct as the hashes, which lets NOT NULL and the unique index on
         // Token be restored. TokenHash is dropped only after the index on it is gone.
         migrationBuilder.Sql(@"
 DO $$
@@ -104,7 +105,7 @@ BEGIN
 
     -- Populate with a placeholder so the NOT NULL constraint can be re-added.
     UPDATE ""ScepChallenges""
-    SET    ""Token"" = 'INVALIDATED-' || ""TokenHash""
+    SET    ""Token"" = 'INVALIDATED-' || left(""TokenHash"", 52)
     WHERE  ""Token"" IS NULL;
 
     ALTER TABLE ""ScepChallenges"" ALTER COLUMN ""Token"" SET NOT NULL;
