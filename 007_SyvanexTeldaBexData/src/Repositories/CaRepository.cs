@@ -5,6 +5,7 @@
  * the flagged default first, because true sorts after false. Add, update and delete save at once,
  * while setting the default runs bulk updates that bypass tracked entities.
  */
+using System.Data;
 using Microsoft.EntityFrameworkCore;
 using Syvanex.TeldaBex.Core.Abstractions;
 using Syvanex.TeldaBex.Core.Models;
@@ -123,12 +124,19 @@ public sealed class CaRepository : ICaRepository
     {
         // Unset the current default(s) first, then promote the requested CA,
         // so two IsSystemDefault=true rows never exist at once.
-        await _db.CertificateAuthorities
-            .Where(ca => ca.IsSystemDefault)
-            .ExecuteUpdateAsync(s => s.SetProperty(ca => ca.IsSystemDefault, false), ct);
+        // The retrying execution strategy runs the transaction as one unit and runs it again when
+        // a concurrent call makes it fail to serialize.
+        await _db.Database.CreateExecutionStrategy().ExecuteAsync(async () =>
+        {
+            await using var tx = await _db.Database.BeginTransactionAsync(IsolationLevel.Serializable, ct);
+            await _db.CertificateAuthorities
+                .Where(ca => ca.IsSystemDefault)
+                .ExecuteUpdateAsync(s => s.SetProperty(ca => ca.IsSystemDefault, false), ct);
 
-        await _db.CertificateAuthorities
-            .Where(ca => ca.Id == caId)
-            .ExecuteUpdateAsync(s => s.SetProperty(ca => ca.IsSystemDefault, true), ct);
+            await _db.CertificateAuthorities
+                .Where(ca => ca.Id == caId)
+                .ExecuteUpdateAsync(s => s.SetProperty(ca => ca.IsSystemDefault, true), ct);
+            await tx.CommitAsync(ct);
+        });
     }
 }
