@@ -310,6 +310,16 @@ public class CaJobTests : IClassFixture<CaServer>
         var delta = new X509CrlParser().ReadCrl(await _ca.App.CreateClient().GetByteArrayAsync($"/crl/{_ca.RootId}/delta.crl"));
         Assert.Equal(CrlReason.RemoveFromCrl, Reason(delta, heldSerial));
         Assert.Null(await Ocsp(heldSerial));
+
+        // Held, lifted and revoked within one CRL period: the delta lists it once.
+        var (again, againSerial) = await _ca.IssueAsync("held-again.test.local");
+        await Admin.PostAsJsonAsync($"/bff/certificates/{again}/suspend", new { suspend = true });
+        await _ca.FullCrlAsync();
+        await Admin.PostAsync($"/bff/certificates/{again}/unsuspend", null);
+        await Admin.PostAsJsonAsync($"/bff/certificates/{again}/revoke", new { reason = "KeyCompromise" });
+        await _ca.FullCrlAsync();
+        delta = new X509CrlParser().ReadCrl(await _ca.App.CreateClient().GetByteArrayAsync($"/crl/{_ca.RootId}/delta.crl"));
+        Assert.Single(delta.GetRevokedCertificates(), e => e.SerialNumber.Equals(new BigInteger(againSerial, 16)));
     }
 
     static int? Reason(X509Crl crl, string serialHex)

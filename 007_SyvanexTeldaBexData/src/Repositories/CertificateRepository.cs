@@ -125,7 +125,10 @@ public sealed class CertificateRepository : ICertificateRepository
                         r.HoldLiftedAt <= now &&
                         r.IssuedCertificate != null &&
                         r.IssuedCertificate.CertificateAuthorityId == caId &&
-                        r.IssuedCertificate.NotAfter > since)
+                        r.IssuedCertificate.NotAfter > since &&
+                        !((r.IssuedCertificate.Status == CertificateStatus.Revoked ||
+                           r.IssuedCertificate.Status == CertificateStatus.Suspended) &&
+                          r.IssuedCertificate.NotAfter > now))
             .Select(r => r.IssuedCertificate!)
             .ToListAsync(ct);
 
