@@ -91,7 +91,6 @@ public sealed class SystemSettingsRepository(TeldaBexDbContext db) : ISystemSett
             existing.DeviceCleanupInactiveDays = settings.DeviceCleanupInactiveDays;
             existing.EnforceHostHeaderPinning = settings.EnforceHostHeaderPinning;
             existing.LogLevel = settings.LogLevel;
-            existing.AgentDefaultsJson = settings.AgentDefaultsJson;
             existing.UpdatedAt = settings.UpdatedAt;
             existing.UpdatedBy = settings.UpdatedBy;
         }
