@@ -146,8 +146,8 @@ public sealed class LoginKeychainKeyProtector : IKeyProtector
     }
 
     /// <summary>
-    /// Returns null when the command fails, prints nothing, or anything throws, including invalid
-    /// base64; the caller then creates a new key.
+    /// Returns null when no key is stored (exit 44) or the command prints nothing; the caller then
+    /// creates a new key. Any other failure throws, so an existing key is never replaced.
     /// </summary>
     private byte[]? TryReadMasterKey()
     {
@@ -169,10 +169,15 @@ public sealed class LoginKeychainKeyProtector : IKeyProtector
                     return Convert.FromBase64String(b64);
                 }
             }
+            else if (result.ExitCode != 44) // 44: no master key stored yet
+            {
+                throw new CryptographicException("security find-generic-password failed (exit " + result.ExitCode + "): " + result.StdErr.Trim());
+            }
         }
         catch (Exception ex)
         {
-            this._logger.LogDebug(ex, "Could not read the existing user key-protector master key; will create a new one.");
+            this._logger.LogDebug(ex, "Could not read the existing user key-protector master key.");
+            throw new CryptographicException("Could not read the existing user key-protector master key from the login keychain.", ex);
         }
 
         return null;
