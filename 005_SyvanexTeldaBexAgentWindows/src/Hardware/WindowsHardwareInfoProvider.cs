@@ -69,7 +69,8 @@ public sealed class WindowsHardwareInfoProvider : IHardwareInfoProvider
         try
         {
             using var searcher = new ManagementObjectSearcher(wql);
-            return searcher.Get().Cast<ManagementBaseObject>().FirstOrDefault();
+            using var results = searcher.Get();
+            return results.Cast<ManagementBaseObject>().FirstOrDefault();
         }
         catch (Exception ex)
         {

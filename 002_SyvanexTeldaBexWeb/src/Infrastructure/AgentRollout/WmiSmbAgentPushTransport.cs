@@ -200,7 +200,8 @@ public sealed class WmiSmbAgentPushTransport : IAgentPushTransport
     private static ManagementBaseObject? QueryFirst(ManagementScope scope, string wql)
     {
         using var results = new ManagementObjectSearcher(scope, new ObjectQuery(wql));
-        foreach (ManagementBaseObject row in results.Get())
+        using var rows = results.Get();
+        foreach (ManagementBaseObject row in rows)
         {
             return row;
         }
