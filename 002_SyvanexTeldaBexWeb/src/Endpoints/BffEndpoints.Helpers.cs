@@ -17,12 +17,14 @@ public static partial class BffEndpoints
 {
     /// <summary>
     /// Parses an enum name case-insensitively. Blank input gives the enum's lowest value; unknown
-    /// text throws ArgumentException, which the exception handler answers with 400.
+    /// text, or digits that name no member of an enum that isn't a set of flags, throw
+    /// ArgumentException, which the exception handler answers with 400.
     /// </summary>
     private static TEnum ParseEnum<TEnum>(string? value) where TEnum : struct, Enum
     {
         if (string.IsNullOrWhiteSpace(value)) return Enum.GetValues<TEnum>()[0];
         return Enum.TryParse<TEnum>(value.Trim(), ignoreCase: true, out var parsed)
+            && (Enum.IsDefined(parsed) || typeof(TEnum).IsDefined(typeof(FlagsAttribute), false))
             ? parsed
             : throw new ArgumentException($"Unknown {typeof(TEnum).Name} '{value}'. Expected one of: {string.Join(", ", Enum.GetNames<TEnum>())}");
     }

@@ -64,12 +64,11 @@ internal static class ContractMappers
         r.RequestedBy, r.RequestorIpAddress, r.Protocol.ToString(), r.RequestedAt);
 
     /// <summary>
-    /// Any casing of a member name parses. Enum.TryParse also accepts numeric text, so a string of
-    /// digits succeeds even if no member has that value. Null, empty or unknown text throws
-    /// ArgumentException.
+    /// Any casing of a member name parses, and a string of digits only where a member has that
+    /// value. Null, empty or unknown text throws ArgumentException.
     /// </summary>
     public static SanType ParseSanType(string raw)
-        => Enum.TryParse<SanType>(raw, ignoreCase: true, out var t)
+        => Enum.TryParse<SanType>(raw, ignoreCase: true, out var t) && Enum.IsDefined(t)
             ? t
             : throw new ArgumentException($"Unknown SAN type '{raw}'.");
 
