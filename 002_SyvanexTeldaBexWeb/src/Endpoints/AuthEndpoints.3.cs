@@ -541,7 +541,7 @@ public static class AuthEndpoints
             }
             // Also removes the legacy device cookie whose name is derived from the session cookie,
             // matching what logout deletes.
-            ctx.Response.Cookies.Delete($"{options.Cookie.Name}-MfaDevice");
+            ctx.Response.Cookies.Delete($"{options.Cookie.Name}-MfaDevice", new CookieOptions { Path = contextOptions.ApplyCookiePath(options.Cookie.Path) });
 
             // The message describes revocations done inside DisableOwnMfaAsync; this handler
             // itself only clears the cache and cookies.
