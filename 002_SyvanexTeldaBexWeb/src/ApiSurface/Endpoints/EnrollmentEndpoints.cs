@@ -187,7 +187,9 @@ public static class EnrollmentEndpoints
             // request id and the caller polls the status endpoint.
             var pendingKeyRef = $"pending-{Guid.NewGuid():N}";
             keyRef = await keyStorage.GenerateKeyAsync(keyAlgorithm, pendingKeyRef, ct);
-            var pendingCsrPem = await engine.BuildCsrAsync(keyRef, body.SubjectDn, sans, ct);
+            string pendingCsrPem;
+            try { pendingCsrPem = await engine.BuildCsrAsync(keyRef, body.SubjectDn, sans, ct); }
+            catch { try { await keyStorage.DeleteKeyAsync(keyRef, ct); } catch { /* best effort */ } throw; }
 
             var pendingSubmission = new EnrollmentSubmission
             {
@@ -229,7 +231,9 @@ public static class EnrollmentEndpoints
         // The key is named the same way as in the approval branch.
         var generatedKeyRef = $"pending-{Guid.NewGuid():N}";
         keyRef = await keyStorage.GenerateKeyAsync(keyAlgorithm, generatedKeyRef, ct);
-        var csrPem = await engine.BuildCsrAsync(keyRef, body.SubjectDn, sans, ct);
+        string csrPem;
+        try { csrPem = await engine.BuildCsrAsync(keyRef, body.SubjectDn, sans, ct); }
+        catch { try { await keyStorage.DeleteKeyAsync(keyRef, ct); } catch { /* best effort */ } throw; }
 
         var submission = new EnrollmentSubmission
         {
