@@ -267,20 +267,10 @@ public static class EnrollmentEndpoints
             await requests.UpdateAsync(request, ct);
         }
 
-        // If export fails, the key is deleted and the original exception is rethrown with
-        // `throw;`, which keeps its stack trace. On success the key is deleted as well, so the
+        // If export fails, the key stays in storage under the reference saved on the request,
+        // since the certificate may already be issued. On success the key is deleted, so the
         // exported PEM is held only in memory for this response.
-        string privateKeyPem;
-        try
-        {
-            privateKeyPem = await keyStorage.ExportPrivateKeyPemAsync(keyRef, ct);
-        }
-        catch
-        {
-            // Best-effort cleanup before surfacing the error.
-            try { await keyStorage.DeleteKeyAsync(keyRef, ct); } catch { /* best effort */ }
-            throw;
-        }
+        string privateKeyPem = await keyStorage.ExportPrivateKeyPemAsync(keyRef, ct);
 
         // Clean up the key after export.
         try { await keyStorage.DeleteKeyAsync(keyRef, ct); } catch { /* best effort */ }
