@@ -427,15 +427,23 @@ public sealed class UserRenewalWorker : BackgroundService
         CancellationToken ct)
     {
         // With archiving, the key and certificate become .old copies, each overwriting any earlier
-        // .old file, so only one previous generation is kept.
+        // .old file, so only one previous generation is kept. The key is moved only when a .new
+        // key is there to replace it.
+        var newKeyPresent = File.Exists(newKeyPath);
         if (_renewalOptions.ArchiveOldFiles)
         {
-            ArchiveIfExists(activeKeyPath);
+            if (newKeyPresent)
+            {
+                ArchiveIfExists(activeKeyPath);
+            }
             ArchiveIfExists(activeCertPath);
         }
         else
         {
-            TryDeleteFile(activeKeyPath);
+            if (newKeyPresent)
+            {
+                TryDeleteFile(activeKeyPath);
+            }
             TryDeleteFile(activeCertPath);
         }
 
@@ -446,7 +454,7 @@ public sealed class UserRenewalWorker : BackgroundService
         else
         {
             _logger.LogError(
-                ".new key file missing at {Path} during user cert renewal promotion; new cert will be written but the matching key is not on disk.",
+                ".new key file missing at {Path} during user cert renewal promotion; new cert will be written and the active key is left in place.",
                 newKeyPath);
         }
 
