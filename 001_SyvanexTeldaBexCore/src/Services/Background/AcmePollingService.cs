@@ -463,8 +463,18 @@ public sealed class AcmePollingService : PeriodicBackgroundServiceBase<AcmePolli
                 continue;
             }
 
-            var account = await accountRepo.GetByIdAsync(
-                cert.AcmeAccountId.Value, ct);
+            AcmeAccount? account;
+            try
+            {
+                account = await accountRepo.GetByIdAsync(cert.AcmeAccountId.Value, ct);
+            }
+            catch (Exception ex) when (ex is not OperationCanceledException)
+            {
+                _logger.LogError(ex,
+                    "AcmePolling: failed to load account {AccountId} for cert {Id}; will retry next tick.",
+                    cert.AcmeAccountId, cert.Id);
+                continue;
+            }
             if (account is null)
             {
                 _logger.LogWarning(
