@@ -25,6 +25,7 @@ public static class ChainRootResolver
     {
         // A wrong PFX password, a malformed chain PEM or any chain error all end in the catch
         // below and give null.
+        var extra = new X509Certificate2Collection();
         try
         {
             // Ephemeral: this method only reads.
@@ -49,7 +50,6 @@ public static class ChainRootResolver
             // The chain PEM is offered as extra candidates for the chain build.
             if (!string.IsNullOrWhiteSpace(material.ChainPem))
             {
-                var extra = new X509Certificate2Collection();
                 extra.ImportFromPem(material.ChainPem.AsSpan());
                 chain.ChainPolicy.ExtraStore.AddRange(extra);
             }
@@ -70,6 +70,10 @@ public static class ChainRootResolver
         catch (Exception)
         {
             return null;
+        }
+        finally
+        {
+            foreach (var c in extra) c.Dispose();
         }
     }
 
