@@ -133,7 +133,8 @@ public static partial class BffEndpoints
         var serialPrefix = cert.SerialNumber.Substring(0, Math.Min(12, cert.SerialNumber.Length));
         // Parses the stored PEM into a certificate and exports its binary DER form for the .cer
         // download.
-        var der = X509Certificate2.CreateFromPem(cert.CertificatePem).Export(X509ContentType.Cert);
+        using var x509 = X509Certificate2.CreateFromPem(cert.CertificatePem);
+        var der = x509.Export(X509ContentType.Cert);
         return Results.File(der, "application/pkix-cert", "cert-" + serialPrefix + ".cer");
     }
 
