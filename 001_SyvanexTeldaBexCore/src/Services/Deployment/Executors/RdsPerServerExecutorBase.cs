@@ -360,7 +360,8 @@ internal abstract class RdsPerServerExecutorBase : IDeploymentExecutor
         }
         catch (Exception ex)
         {
-            _logger.LogError(ex, "{Role} deployment to {Host} failed", RoleLabel, cfg.Host);
+            _logger.LogError("{Role} deployment to {Host} failed ({ExceptionType}): {Error}",
+                             RoleLabel, cfg.Host, ex.GetType().Name, Redact(ex.Message, password));
             // Exception text can quote the script and therefore the password, so it is redacted
             // the same way as normal output.
             return Fail($"{RoleLabel} deployment failed: {Redact(ex.Message, password)}");
