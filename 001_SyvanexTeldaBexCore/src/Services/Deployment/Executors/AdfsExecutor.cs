@@ -540,9 +540,9 @@ Write-Output ""OK:$thumb""
 
             // OK: is printed only after the bindings are verified, the Service-Communications
             // certificate reads back equal (whitespace removed, case ignored), and adfssrv has
-            // restarted. Each failure path throws before it, so the case-insensitive search for it
-            // stands in for success.
-            if (!stdout.Contains("OK:", StringComparison.OrdinalIgnoreCase))
+            // restarted. Each failure path throws before it, so a line that starts with it stands
+            // in for success.
+            if (!stdout.Split('\n').Any(l => l.Trim().StartsWith("OK:", StringComparison.Ordinal)))
             {
                 // The full output is logged so that the CA, KEYACL, BINDINGS, SSLBIND and DIAG
                 // lines show how far the script got.

@@ -394,8 +394,8 @@ internal sealed class AdfsWebProxyExecutor(
                 TimeSpan.FromSeconds(180),
                 ct);
             // A script that throws before the last WapScript line never writes "OK:<thumbprint>",
-            // so output without the sentinel is treated as failure. The match ignores case.
-            if (!output.Contains("OK:", StringComparison.OrdinalIgnoreCase))
+            // so output without a line that starts with the sentinel is treated as failure.
+            if (!output.Split('\n').Any(l => l.Trim().StartsWith("OK:", StringComparison.Ordinal)))
             {
                 _logger.LogError("ADFS Web Proxy deployment to {Host} did not return success sentinel. Output: {Output}",
                     cfg.Host, output.Trim());
