@@ -377,7 +377,7 @@ public sealed class KempClient : IDisposable
         {
             throw; // still "already installed" — let the caller treat it as a success
         }
-        catch (Exception ex)
+        catch (Exception ex) when (ex is not OperationCanceledException and not KempAuthException)
         {
             throw new KempApiException(code.ToString(), $"addintermediate: APIv2 answered {code} \"{msg}\" ({Truncate(raw, 200)}); v1 answered \"{ex.Message}\"");
         }
