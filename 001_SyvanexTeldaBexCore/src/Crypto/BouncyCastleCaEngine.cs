@@ -450,7 +450,7 @@ public sealed class BouncyCastleCaEngine : ICaEngine
     return ca;
   }
 
-  // ─── SCEP RA-certificate rotation (TELDABEX-26) ──────────────────────────
+  // ─── SCEP RA-certificate rotation ────────────────────────────────────────
 
   /// <inheritdoc/>
   public async Task<CertificateAuthority> RotateScepRaCertAsync(
@@ -2232,7 +2232,7 @@ public sealed class BouncyCastleCaEngine : ICaEngine
   /// Rejects any requester-asserted Active-Directory SID mapping — a SAN URI using the
   /// automatic-user-mapping scheme (<c>tag:microsoft.com,...:sid:</c>).
   ///
-  /// TELDABEX-12: a SID may only be embedded on the strength of an authoritative directory
+  /// A SID may only be embedded on the strength of an authoritative directory
   /// lookup, never because a requester asked for it. Only the SID scheme is refused; ordinary
   /// URI SANs are unaffected. Runs on SANs from both the CSR and the request so the mapping
   /// cannot be smuggled through either.
@@ -2548,7 +2548,7 @@ public sealed class BouncyCastleCaEngine : ICaEngine
       return $"CN={Esc(req.AdUserPrincipalName!)}";
     }
 
-    // Directory-provisioned mode (TELDABEX-12): the subject is the directory-resolved
+    // Directory-provisioned mode: the subject is the directory-resolved
     // DNS host name rather than whatever the CSR asserts.
     if (req.NamesFromDirectory && !string.IsNullOrWhiteSpace(req.DirectoryDnsHostName))
     {

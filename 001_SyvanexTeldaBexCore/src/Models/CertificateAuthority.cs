@@ -76,7 +76,7 @@ public sealed class CertificateAuthority
     /// </summary>
     public bool IsSystemDefault { get; set; }
     /// <summary>
-    /// Marks an issuing CA as the platform-managed agent identity signer (ADR-0004).
+    /// Marks an issuing CA as the platform-managed agent identity signer.
     /// At most one non-retired CA has this flag at a time; retiring the current holder
     /// <b>sets</b> <see cref="AgentIdentityCaRetiredAt"/> and moves this flag to a successor
     /// so in-flight enrollments are not interrupted.
@@ -86,7 +86,7 @@ public sealed class CertificateAuthority
     /// End of issuance eligibility for this CA as an agent-identity signer. Once set, the CA
     /// can no longer be selected as the enrollment target; already-issued agent certs signed
     /// by this CA stay trusted until their own expiry (clients keep the old CA in their trust
-    /// set during the overlap window). Null while the CA is in scope. ADR-0004 §3.
+    /// set during the overlap window). Null while the CA is in scope.
     /// </summary>
     public DateTime? AgentIdentityCaRetiredAt { get; set; }
     public ICollection<IssuedCertificate> IssuedCertificates { get; init; } = [];

@@ -51,7 +51,7 @@ public sealed class CertificateTemplate
     public int RenewalThresholdDays { get; set; } = 30;
     public bool AutoEnrollEnabled { get; set; }
     public bool RequiresApproval { get; set; }
-    /// <summary>Days before a certificate's NotAfter date at which a lifecycle advisory alert is fired (Stage 28 F8). 0 = disabled.</summary>
+    /// <summary>Days before a certificate's NotAfter date at which a lifecycle advisory alert is fired. 0 = disabled.</summary>
     public int ValidityWarningThresholdDays { get; set; }
     public List<CustomExtension> CustomExtensions { get; set; } = [];
     public bool IsActive { get; set; } = true;
@@ -93,8 +93,8 @@ public sealed class CertificateTemplate
     public bool AvailableSelfService { get; set; }
 
     /// <summary>
-    /// How service handles the Subject of a public browser self-service request (ADR-0010).
-    /// Unset fails closed: only the authenticating account's R_D5 FQDN is signed for.
+    /// How service handles the Subject of a public browser self-service request.
+    /// Unset fails closed: only the authenticating account's FQDN is signed for.
     /// </summary>
     public SelfServiceSubjectMode SelfServiceSubjectMode { get; set; }
 }

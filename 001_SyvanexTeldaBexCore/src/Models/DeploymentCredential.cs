@@ -28,7 +28,7 @@ public sealed class DeploymentCredential
     /// for a cloud API-token store, <c>{"username":"administrator","password":"...","domain":"CORP"}</c>
     /// for a Windows certificate store) have <c>{{ARG:...}}</c> env-ref-sealed secrets; <b>Audit
     /// <c>RedactionScopes.Secret</c></b>. Do not parse in an audit-adjacent buffered path without
-    /// the disk-spill rule (ADR-0005 / Phase 2), same as <see cref="DeploymentTarget.ConfigJson"/>.
+    /// the disk-spill rule, same as <see cref="DeploymentTarget.ConfigJson"/>.
     /// Merged over <see cref="DeploymentTarget.ConfigJson"/> by <see cref="DeploymentCredentialService.MergeConfigWithCredentialAsync"/>.
     /// </summary>
     public required string ConfigJson { get; set; }

@@ -101,7 +101,7 @@ public sealed class DeploymentTarget
     /// (Windows `certStoreLocation`) or file path (Linux/macOS/firewall) before installing the new
     /// one. Defaults off so first-time installs and rolling rollovers are unaffected; opt in per-target
     /// when the store would otherwise retain stale certs that confuse downstream identity mapping
-    /// (ADR-0001) or grow unboundedly on long-lived AD Encryption scopes.
+    /// or grow unboundedly on long-lived AD Encryption scopes.
     /// </summary>
     public bool RemoveOldCertFromStore { get; set; }
     /// <summary>

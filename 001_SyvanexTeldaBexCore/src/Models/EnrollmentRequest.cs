@@ -97,7 +97,7 @@ public sealed class EnrollmentRequest
     /// AD userPrincipalName in <c>user@domain</c> form, populated alongside
     /// <see cref="AdSecurityIdentifier"/> for SID-bearing requests so co-existing crt.sh prior-
     /// identity drift hits (which run on UPN) feed the operator-facing cross-identity-location
-    /// view. Paired on the data model after Stage 16 week-2 lab verification surfaced that the
+    /// view. Paired on the data model because the
     /// cert's UPN isn't in the request DB anywhere; only AD knows it. Null when no AD attestation
     /// was captured for this request.
     /// </summary>
@@ -106,10 +106,10 @@ public sealed class EnrollmentRequest
     /// <summary>
     /// When true, the AD docking pipeline binds to the AD principal reached through
     /// <see cref="ValidationAdDomain.DockingClaimTypes"/> rather than overwriting the requester-supplied
-    /// CN / SAN identity claims with the AD-derived values (ADR-0003). Default false preserves the
+    /// CN / SAN identity claims with the AD-derived values. Default false preserves the
     /// overwrite behaviour for platform-agnostic templates (web-server, VPN-client, ...) where the
-    /// requester legitimately picks the identity. Stage 24 Phase 3 enables this flag per-template for
-    /// AD-docked templates (UC1 = AD user certificates) to close SCOPE-FINDING-005 cleanly without
+    /// requester legitimately picks the identity. This flag is enabled per-template for
+    /// AD-docked templates (AD user certificates) without
     /// breaking other template flows.
     /// </summary>
     public bool PreserveRequestedSubject { get; set; }
@@ -119,8 +119,8 @@ public sealed class EnrollmentRequest
     /// bearer Windows AD NTLM/Negotiate token, or mTLS client certificate (in that order).
     /// Pulled directly from the authenticated principal at enrolment time and stamped onto
     /// the request as an override — wins precedence above the webhook hook, the post-commit
-    /// crt.sh-priors walk, and the mTLS reissue walk. Closes SCOPE-FINDING-005 within the
-    /// confidential profile by making SID assertion impossible to invent at enrolment time:
+    /// crt.sh-priors walk, and the mTLS reissue walk. Within the
+    /// confidential profile this makes SID assertion impossible to invent at enrolment time:
     /// the only path to a non-null value is cryptographic platform authentication.
     /// </summary>
     public string? AuthenticatedUserSid { get; set; }

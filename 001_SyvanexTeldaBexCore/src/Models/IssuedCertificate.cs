@@ -52,14 +52,14 @@ public sealed class IssuedCertificate
     public string? MachineFqdn { get; set; }
     /// <summary>
     /// DN of the AD object (computer or user) provisioned to carry this certificate after
-    /// enrollment (Stage 26). Null until the AD score-write step has run for this row; the
+    /// enrollment. Null until the AD score-write step has run for this row; the
     /// nightly revocation reconciler sets <see cref="AdProvisionedObjectDisabled"/> when the
     /// object goes away.
     /// </summary>
     public string? AdProvisionedObjectDn { get; set; }
     /// <summary>
     /// Identity of the <see cref="ValidationAdDomain"/> the object was provisioned in.
-    /// Null when the row was issued before Stage 26 or when the configured domain is a stub.
+    /// Null when the row was issued before this field existed or when the configured domain is a stub.
     /// </summary>
     public Guid? AdProvisionedDomainId { get; set; }
     /// <summary>
@@ -92,7 +92,7 @@ public sealed class IssuedCertificate
     public string? RenewedFromSerial { get; set; }
     /// <summary>
     /// Server-generated PKCS#12 bundle for an SCEP-style enrollment where the device
-    /// did not generate its own key (Stage 29 F9.1). DPAPI-encrypted at rest via
+    /// did not generate its own key. DPAPI-encrypted at rest via
     /// <see cref="Syvanex.TeldaBex.Core.Services.ICredentialProtector"/>. The plaintext
     /// private key is held here only until the requester fetches it via the download
     /// endpoint, after which a sweep clears the row.

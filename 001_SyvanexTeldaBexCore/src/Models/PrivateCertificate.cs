@@ -8,7 +8,7 @@ namespace Syvanex.TeldaBex.Core.Models;
 
 /// <summary>
 /// An internal certificate definition: a named, server-enrolled certificate from a
-/// <see cref="CertificateTemplate"/> (ADR-0011). The <see cref="IssuedCertificateId"/> is the
+/// <see cref="CertificateTemplate"/>. The <see cref="IssuedCertificateId"/> is the
 /// CURRENT minted row; renewal mints a new row and re-points it, while
 /// <see cref="LatestEnrollmentRequestId"/> is the carrier the renewal/deploy pipeline replays.
 /// </summary>
@@ -22,7 +22,7 @@ public sealed class PrivateCertificate
     /// <summary>
     /// The complete issuance definition — algorithm, key size, validity, KU/EKU/SANs,
     /// subject-mapping mode, issuing CA, adProvisioning. The template constructor is the
-    /// only constructor over this (ADR-0011 §E).
+    /// only constructor over this.
     /// </summary>
     public Guid TemplateId { get; set; }
     /// <summary>
@@ -55,7 +55,7 @@ public sealed class PrivateCertificate
     /// <summary>
     /// The current issued certificate. Updated after each successful enrollment. Inventory
     /// display/cross-link only — never the per-run deployment contract (that is the frozen
-    /// <see cref="DeploymentRun.CertificateThumbprint"/>, ADR-0011 T11).
+    /// <see cref="DeploymentRun.CertificateThumbprint"/>).
     /// </summary>
     public Guid? IssuedCertificateId { get; set; }
     public IssuedCertificate? IssuedCertificate { get; set; }

@@ -49,8 +49,8 @@ public sealed class PublicCertificate
     /// JSON config blob whose shape varies by <see cref="RenewalProvider"/>.
     /// For Manual: <c>{"notes":"..."}</c>.
     /// For WebHook: <c>{"url":"...","method":"POST","headers":{...},"approvalPending":true,"externalReferenceId":"..."}</c>
-    /// where <c>url</c> and <c>headers</c> are {{ARG:...}}-sealed before persistence (AES-256-GCM,
-    /// ADR-0005) and the reissue endpoint authenticates with the built-in REST-protocol API key
+    /// where <c>url</c> and <c>headers</c> are {{ARG:...}}-sealed before persistence (AES-256-GCM)
+    /// and the reissue endpoint authenticates with the built-in REST-protocol API key
     /// presented as <c>Authorization: api-key &lt;key&gt;</c>.
     /// For Acme: <c>{"directoryUrl":"https://acme-v02.api.letsencrypt.org/directory","challengeType":"Http01"}</c>.
     /// </summary>

@@ -8,7 +8,7 @@ namespace Syvanex.TeldaBex.Core.Models;
 
 /// <summary>
 /// Deployment config for pushing a PEM certificate to a Splunk Enterprise server and
-/// updating the corresponding <c>web.conf</c>/<c>server.conf</c> stanzas (RSE-20).
+/// updating the corresponding <c>web.conf</c>/<c>server.conf</c> stanzas.
 /// Supports the three Splunk surfaces with independent config/cert/key paths:
 /// Splunk Web (port 8000), HEC (port 8088), and the management listener (port 8089).
 /// </summary>

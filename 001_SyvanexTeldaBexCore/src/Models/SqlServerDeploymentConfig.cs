@@ -2,7 +2,7 @@ namespace Syvanex.TeldaBex.Core.Models;
 
 /// <summary>
 /// Deployment config for pushing a PEM certificate into the Windows machine store on a
-/// host running Microsoft SQL Server (RSE-20). Authenticates over WinRM over HTTPS with
+/// host running Microsoft SQL Server. Authenticates over WinRM over HTTPS with
 /// Negotiate credentials; the remote script imports the cert via <c>Import-PfxCertificate</c>
 /// into the configured store/location. SQL Server is then granted SERVICE access to the
 /// private key via ACL on the SQL engine service account (<c>NT SERVICE\MSSQL$&lt;Instance&gt;</c>),

@@ -17,7 +17,7 @@ using Syvanex.TeldaBex.Core.Models;
 namespace Syvanex.TeldaBex.Core.Services.Apple;
 
 /// <summary>
-/// Builds the macOS configuration profile for an agent group (#792).
+/// Builds the macOS configuration profile for an agent group.
 ///
 /// What the profile delivers is the TRUST, not the 802.1X identity: the
 /// certificate itself is installed by the agent and is not part of the profile.
@@ -56,7 +56,7 @@ public sealed class AgentGroupProfileService
         {
             ProfileName = group.Name + " Wi-Fi",
             // Stable per group: re-delivering an edited profile replaces the
-            // installed one instead of leaving a second copy behind (#791).
+            // installed one instead of leaving a second copy behind.
             PayloadIdentifier = $"app.syvanex.teldabex.group.{group.Id}",
             Organization = organization,
             Description = "Trusts the issuing certificate authority and configures the '" + group.MacProfileSsid +
@@ -86,7 +86,7 @@ public sealed class AgentGroupProfileService
 
     /// <summary>
     /// Parse the per-line / comma-separated expected-server-name list into a
-    /// clean trimmed list (#796). Blank entries and duplicates are dropped; an
+    /// clean trimmed list. Blank entries and duplicates are dropped; an
     /// empty or blank input yields an empty list (no strict pinning).
     /// </summary>
     internal static IReadOnlyList<string> ParseTrustedServerNames(string? raw)

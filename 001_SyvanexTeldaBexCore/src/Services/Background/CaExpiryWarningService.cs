@@ -21,7 +21,7 @@ namespace Syvanex.TeldaBex.Core.Services.Background;
 /// <summary>
 /// Hosted service that proactively surfaces CA and RA expiry before agents stop
 /// trusting certificates issued from a soon-to-expire CA. A cold-standby signing CA
-/// (#104) gives you a same-key renewal *path*; THIS service gives that path an early
+/// gives you a same-key renewal *path*; THIS service gives that path an early
 /// tripwire by raising a <see cref="AlertEventType.CaExpiryWarning"/> notification
 /// when any in-scope CA or its paired SCEP Registration Authority crosses the
 /// configured threshold.

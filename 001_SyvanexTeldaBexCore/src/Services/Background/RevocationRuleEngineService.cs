@@ -37,7 +37,7 @@ namespace Syvanex.TeldaBex.Core.Services.Background;
 /// </remarks>
 public sealed class RevocationRuleEngineService : PeriodicBackgroundServiceBase<RevocationRuleEngineOptions>
 {
-    // ── v1.5.221 — Fix 2: hard-baked offline-lock rule ───────────────────────
+    // ── v1.5.221 — hard-baked offline-lock rule ──────────────────────────────
     //
     // THE PROBLEM (shipped v1.5.219): the `DeviceHeartbeatExpired` check was
     // data-driven -- it read `Rule.ConfigJson.maxOfflineDays` and skipped the
@@ -148,7 +148,7 @@ public sealed class RevocationRuleEngineService : PeriodicBackgroundServiceBase<
             // started-but-never-dispatched row for the next rule.
             ct.ThrowIfCancellationRequested();
 
-            // v1.5.221 (Fix 2): SKIP-BYPASS for the hard-baked device-offline
+            // v1.5.221: SKIP-BYPASS for the hard-baked device-offline
             // lock. The DeviceHeartbeatExpired check is always-on regardless
             // of what IsEnabled says -- see the comment block above
             // HardBakedDeviceHeartbeatRuleType. A fresh install or a
@@ -902,7 +902,7 @@ public sealed class RevocationRuleEngineService : PeriodicBackgroundServiceBase<
                 {
                     IssuedCertificateId = cert.Id,
                     Reason = reason,
-                    Comment = explanation, // §10.5.3 — operator/system-readable explanation; surfaced in WoL register + audit UI.
+                    Comment = explanation, // Operator/system-readable explanation; surfaced in WoL register + audit UI.
                     TriggeredBy = rule.RuleType,
                     ActorIdentity = "system",
                     RevokedAt = now,
@@ -937,7 +937,7 @@ public sealed class RevocationRuleEngineService : PeriodicBackgroundServiceBase<
                 {
                     IssuedCertificateId = cert.Id,
                     Reason = RevocationReason.CertificateHold,
-                    Comment = explanation, // §10.5.3 — operator/system-readable explanation; suspension history + UI.
+                    Comment = explanation, // Operator/system-readable explanation; suspension history + UI.
                     TriggeredBy = rule.RuleType,
                     ActorIdentity = "system",
                     RevokedAt = now,
