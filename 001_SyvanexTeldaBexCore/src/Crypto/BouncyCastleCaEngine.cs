@@ -1054,7 +1054,7 @@ public sealed class BouncyCastleCaEngine : ICaEngine
     {
       // Return malformed request response
       return new OCSPRespGenerator().Generate(
-          (int)OcspResponseStatus.MalformedRequest, null).GetEncoded();
+          OcspResponseStatus.MalformedRequest, null).GetEncoded();
     }
 
     var caCert = ReadCertificate(ca.CertificatePem);
@@ -1106,7 +1106,7 @@ public sealed class BouncyCastleCaEngine : ICaEngine
     var basicResp = SignOcspResponseSync(basicRespGen, sigKeyRef, GetSignatureAlgorithmName(ca.KeyAlgorithm), chain);
 
     return new OCSPRespGenerator().Generate(
-        (int)OcspResponseStatus.Successful, basicResp).GetEncoded();
+        OcspResponseStatus.Successful, basicResp).GetEncoded();
   }
 
   /// <inheritdoc/>

@@ -45,7 +45,7 @@ public static class CertificateIdentityReader
 
                 foreach (var gn in generalNames.GetNames())
                 {
-                    if (gn.TagNo == (int)GeneralName.OtherName)
+                    if (gn.TagNo == GeneralName.OtherName)
                     {
                         // OtherName: SEQUENCE { type-id OID, [0] EXPLICIT value }
                         var seq = (Asn1Sequence)gn.Name;
@@ -59,7 +59,7 @@ public static class CertificateIdentityReader
                             upns.Add(str.GetString());
                         }
                     }
-                    else if (gn.TagNo == (int)GeneralName.UniformResourceIdentifier)
+                    else if (gn.TagNo == GeneralName.UniformResourceIdentifier)
                     {
                         // AD SID often appears as URI.
                         // Example: tag:microsoft.com,2022-09-14:sid:S-1-...
