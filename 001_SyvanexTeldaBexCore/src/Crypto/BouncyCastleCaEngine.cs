@@ -1503,9 +1503,8 @@ public sealed class BouncyCastleCaEngine : ICaEngine
     }
     generator.AddCertificates(CollectionUtilities.CreateStore(caChainCerts));
 
-    var signedContent2 = signedContent ?? Array.Empty<byte>();
     // Encapsulate the (possibly empty) payload as id-data.
-    var content = new CmsProcessableByteArray(signedContent2);
+    var content = new CmsProcessableByteArray(signedContent ?? Array.Empty<byte>());
     // The payload, empty for pending replies, is carried inside the signed data rather than
     // detached.
     var cms = generator.Generate(content, encapsulate: true);
