@@ -18,7 +18,6 @@ using Syvanex.TeldaBex.Core.Models;
 using Syvanex.TeldaBex.Core.Services.Ad;
 using Syvanex.TeldaBex.Core.Services.Deployment;
 using Syvanex.TeldaBex.Core.Services.Scep;
-using SkyrCoreSvc = Syvanex.TeldaBex.Core.Services;
 
 namespace Syvanex.TeldaBex.Core.Services;
 
@@ -46,7 +45,7 @@ public sealed class EnrollmentService
     /// <summary>
     /// Null skips post-approval deployment entirely; see TriggerDeploymentAsync.
     /// </summary>
-    private readonly SkyrCoreSvc.Deployment.IDeploymentService? _deployment;
+    private readonly IDeploymentService? _deployment;
     /// <summary>
     /// Null makes both the rejection clean-up and the post-issuance key finalisation do nothing,
     /// leaving ServerGeneratedKeyRef as it was.
@@ -71,7 +70,7 @@ public sealed class EnrollmentService
         _dp?.CreateProtector("Syvanex.TeldaBex.PrivateCerts.Pfx");
 
     /// <summary>
-    /// <see cref="SkyrCoreSvc.Deployment.IDeploymentService"/> is optional on this constructor (so
+    /// <see cref="IDeploymentService"/> is optional on this constructor (so
     /// the many existing callers/tests that don't have it compile unchanged). In the real DI-wired
     /// host it is registered and therefore always injected — making it optional is purely so the
     /// existing <c>new EnrollmentService(...)</c> unit tests don't break.
@@ -89,7 +88,7 @@ public sealed class EnrollmentService
         ILicenseUsageService licenseUsage,
         IEnrollmentApprovalRuleRepository approvalRules,
         AdLinkedIdentityResolver? adIdentity = null,
-        SkyrCoreSvc.Deployment.IDeploymentService? deployment = null,
+        IDeploymentService? deployment = null,
         IKeyStorageProvider? keyStorage = null,
         IDataProtectionProvider? dp = null,
         ScepAdProvisioningService? adProvisioning = null)
@@ -1091,7 +1090,7 @@ public sealed class EnrollmentService
             // with failures only gives a warning and a thrown exception is only logged, so
             // approval never fails here.
             var run = await _deployment.DeployAllForCertAsync(
-                issuedCertId, SkyrCoreSvc.Deployment.CertSource.IssuedCertificate,
+                issuedCertId, CertSource.IssuedCertificate,
                 DeploymentTrigger.PostIssuance, ct);
             if (!run.Succeeded)
                 _logger.LogWarning("Deployment run {RunId} had failures after issuance of cert {CertId}.", run.Id, issuedCertId);
