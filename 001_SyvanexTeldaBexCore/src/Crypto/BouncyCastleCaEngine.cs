@@ -1698,7 +1698,7 @@ public sealed class BouncyCastleCaEngine : ICaEngine
       privateKey = pemObj switch
       {
         AsymmetricCipherKeyPair kp => kp.Private,
-        AsymmetricKeyParameter kp2 => kp2,
+        AsymmetricKeyParameter key => key,
         _ => throw new CaOperationException("Could not parse private key PEM.")
       };
     }
