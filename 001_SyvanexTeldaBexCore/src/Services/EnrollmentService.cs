@@ -927,7 +927,7 @@ public sealed class EnrollmentService
         // By contrast, selfService=true locks it only when the template's own mode is
         // LockedToUser, and leaves it unlocked on any other template.
         var subjectIsLocked =
-            (metadata.TryGetValue("selfServiceSubjectMode", out var metadataSubjectMode)
+            (metadata.TryGetValue(SelfServiceSubjectLock.MetadataModeKey, out var metadataSubjectMode)
              && metadataSubjectMode == nameof(SelfServiceSubjectMode.LockedToUser))
             || (metadataSaysSelfService && template.SelfServiceSubjectMode == SelfServiceSubjectMode.LockedToUser);
 
@@ -941,7 +941,7 @@ public sealed class EnrollmentService
                 SelfServiceSubjectLock.Validate(
                     _ca.ParseCsr(request.CsrPem),
                     request.RequestedBy ?? string.Empty,
-                    metadata.GetValueOrDefault("lockedEmail"));
+                    metadata.GetValueOrDefault(SelfServiceSubjectLock.MetadataEmailKey));
             }
             catch (EnrollmentValidationException ex)
             {

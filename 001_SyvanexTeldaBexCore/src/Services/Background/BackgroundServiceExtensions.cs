@@ -24,76 +24,76 @@ public static class BackgroundServiceExtensions
         // Each job's options are bound to its section, so its IOptions reads those values. If a
         // section is missing, the options keep their property defaults.
         services.Configure<HeartbeatMonitorOptions>(
-            configuration.GetSection("TeldaBex:Background:HeartbeatMonitor"));
+            configuration.GetSection(HeartbeatMonitorOptions.SectionName));
         services.AddHostedService<HeartbeatMonitorService>();
 
         services.Configure<HeartbeatRetentionOptions>(
-            configuration.GetSection("TeldaBex:Background:HeartbeatRetention"));
+            configuration.GetSection(HeartbeatRetentionOptions.SectionName));
         services.AddHostedService<HeartbeatRetentionService>();
 
         services.Configure<PortalCsrExpiryOptions>(
-            configuration.GetSection("TeldaBex:Background:PortalCsrExpiry"));
+            configuration.GetSection(PortalCsrExpiryOptions.SectionName));
         services.AddHostedService<PortalCsrExpiryService>();
 
         services.Configure<ExpiredCredentialPurgeOptions>(
-            configuration.GetSection("TeldaBex:Background:ExpiredCredentialPurge"));
+            configuration.GetSection(ExpiredCredentialPurgeOptions.SectionName));
         services.AddHostedService<ExpiredCredentialPurgeService>();
 
         services.Configure<DeviceCleanupOptions>(
-            configuration.GetSection("TeldaBex:Background:DeviceCleanup"));
+            configuration.GetSection(DeviceCleanupOptions.SectionName));
         services.AddHostedService<DeviceCleanupService>();
 
         services.Configure<UserLifecycleOptions>(
-            configuration.GetSection("TeldaBex:Background:UserLifecycle"));
+            configuration.GetSection(UserLifecycleOptions.SectionName));
         services.AddHostedService<UserLifecycleService>();
 
         // Agent revocation cache refresh.
         services.Configure<AgentRevocationCacheRefreshOptions>(
-            configuration.GetSection("TeldaBex:Background:AgentRevocationCacheRefresh"));
+            configuration.GetSection(AgentRevocationCacheRefreshOptions.SectionName));
         services.AddHostedService<AgentRevocationCacheRefreshService>();
 
         services.Configure<DeploymentJobRunnerOptions>(
-            configuration.GetSection("TeldaBex:Background:DeploymentJobRunner"));
+            configuration.GetSection(DeploymentJobRunnerOptions.SectionName));
         services.AddHostedService<DeploymentJobRunnerService>();
 
         services.Configure<ScheduledDeploymentOptions>(
-            configuration.GetSection("TeldaBex:Background:ScheduledDeployment"));
+            configuration.GetSection(ScheduledDeploymentOptions.SectionName));
         services.AddHostedService<ScheduledDeploymentService>();
 
         services.Configure<ScepProvisionedObjectReaperOptions>(
-            configuration.GetSection("TeldaBex:Background:ScepProvisionedObjectReaper"));
+            configuration.GetSection(ScepProvisionedObjectReaperOptions.SectionName));
         services.AddHostedService<ScepProvisionedObjectReaperService>();
 
         services.Configure<LicenseExpiryWarningOptions>(
-            configuration.GetSection("TeldaBex:Background:LicenseExpiryWarning"));
+            configuration.GetSection(LicenseExpiryWarningOptions.SectionName));
         services.AddHostedService<LicenseExpiryWarningService>();
 
         services.Configure<RenewalCheckOptions>(
-            configuration.GetSection("TeldaBex:Background:RenewalCheck"));
+            configuration.GetSection(RenewalCheckOptions.SectionName));
         services.AddHostedService<RenewalCheckService>();
 
         // Private cert renewal trigger
         services.Configure<PrivateCertRenewalOptions>(
-            configuration.GetSection("TeldaBex:Background:PrivateCertRenewal"));
+            configuration.GetSection(PrivateCertRenewalOptions.SectionName));
         services.AddHostedService<PrivateCertRenewalService>();
 
         services.Configure<CaExpiryWarningOptions>(
-            configuration.GetSection("TeldaBex:Background:CaExpiryWarning"));
+            configuration.GetSection(CaExpiryWarningOptions.SectionName));
         services.AddHostedService<CaExpiryWarningService>();
 
         // Section names do not always follow the class names: the revocation and approval rule
         // engines read RuleEngine and ApprovalRuleEngine.
         services.Configure<RevocationRuleEngineOptions>(
-            configuration.GetSection("TeldaBex:Background:RuleEngine"));
+            configuration.GetSection(RevocationRuleEngineOptions.SectionName));
         services.AddHostedService<RevocationRuleEngineService>();
 
         services.Configure<EnrollmentApprovalRuleEngineOptions>(
-            configuration.GetSection("TeldaBex:Background:ApprovalRuleEngine"));
+            configuration.GetSection(EnrollmentApprovalRuleEngineOptions.SectionName));
         services.AddHostedService<EnrollmentApprovalRuleEngineService>();
 
         // Notification delivery pipeline
         services.Configure<NotificationDeliveryOptions>(
-            configuration.GetSection("TeldaBex:Notifications:Delivery"));
+            configuration.GetSection(NotificationDeliveryOptions.SectionName));
         // The sender factory is scoped; the webhook sender uses a typed HttpClient.
         services.AddScoped<IEmailSenderFactory, MailSenderFactory>();
         // Registers HttpWebhookSender as IWebhookSender, with an HttpClient supplied by the client
