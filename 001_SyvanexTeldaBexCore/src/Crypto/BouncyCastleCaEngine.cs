@@ -1926,12 +1926,11 @@ public sealed class BouncyCastleCaEngine : ICaEngine
       throw new InvalidOperationException("Not a DER SEQUENCE.");
     }
 
-    // Skips the outer tag and length. For 30 82 01 2A 30 82 00 F0 ..., pos is 4; the inner length
+    // Skips the outer tag and length. For 30 82 01 2A 30 82 00 F0 ..., valueStart is 4; the inner length
     // read gives content start 8 and length 240, so the range is offset 4 with length 8 - 4 + 240
     // = 244.
-    var pos = ReadDerLength(der, 1, out _);
-    var valueStart = pos;
-    var tbsContentStart = ReadDerLength(der, pos + 1, out var tbsLength);
+    var valueStart = ReadDerLength(der, 1, out _);
+    var tbsContentStart = ReadDerLength(der, valueStart + 1, out var tbsLength);
     var valueLength = tbsContentStart - valueStart + tbsLength;
     return (valueStart, valueLength);
   }

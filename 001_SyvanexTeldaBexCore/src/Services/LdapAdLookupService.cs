@@ -659,15 +659,14 @@ public sealed class LdapAdLookupService : IAdLookupService
             }
 
             string? groupAddError = null;
-            var groupDn = addToGroupDn;
-            if (!string.IsNullOrWhiteSpace(groupDn))
+            if (!string.IsNullOrWhiteSpace(addToGroupDn))
             {
                 try
                 {
                     // Add on member appends dn to the group's existing members without touching
                     // the others.
                     connection.SendRequest(new System.DirectoryServices.Protocols.ModifyRequest(
-                        groupDn!,
+                        addToGroupDn!,
                         System.DirectoryServices.Protocols.DirectoryAttributeOperation.Add,
                         "member",
                         [dn]));
@@ -677,7 +676,7 @@ public sealed class LdapAdLookupService : IAdLookupService
                     _logger.LogWarning(ex,
                         "AD computer object '{Dn}' created but could not be added to group '{GroupDn}' " +
                         "(the bind account lacks write rights on the group, or the member is already " +
-                        "there) — the group is granted in one of the next steps.", dn, groupDn);
+                        "there) — the group is granted in one of the next steps.", dn, addToGroupDn);
                     groupAddError = ex.Message;
                 }
             }
