@@ -294,14 +294,14 @@ internal sealed class IisExecutor(
         // Literal variable assignments prepended to the script, each value written
         // as a single-quoted PowerShell string.
         string scriptParams =
-            $"$PfxB64        = '{psl(pfxB64)}'\n" +
-            $"$ChainPemB64   = '{psl(chainB64)}'\n" +
-            $"$PfxPwd        = '{psl(material.PfxPassword)}'\n" +
-            $"$StoreName     = '{psl(cfg.StoreName)}'\n" +
-            $"$StoreLocation = '{psl(cfg.StoreLocation)}'\n" +
-            $"$SitesJson     = '{psl(sitesJson)}'\n" +
-            $"$Thumbprint    = '{psl(material.Thumbprint ?? string.Empty)}'\n" +
-            $"$OldThumbprint = '{psl(oldThumb)}'\n" +
+            $"$PfxB64        = '{EscapePsLiteral(pfxB64)}'\n" +
+            $"$ChainPemB64   = '{EscapePsLiteral(chainB64)}'\n" +
+            $"$PfxPwd        = '{EscapePsLiteral(material.PfxPassword)}'\n" +
+            $"$StoreName     = '{EscapePsLiteral(cfg.StoreName)}'\n" +
+            $"$StoreLocation = '{EscapePsLiteral(cfg.StoreLocation)}'\n" +
+            $"$SitesJson     = '{EscapePsLiteral(sitesJson)}'\n" +
+            $"$Thumbprint    = '{EscapePsLiteral(material.Thumbprint ?? string.Empty)}'\n" +
+            $"$OldThumbprint = '{EscapePsLiteral(oldThumb)}'\n" +
             $"$RemoveOldCert = ${(removeOld ? "true" : "false")}";
 
         // Gateway helpers are defined before the main script so the per-site loop can
@@ -539,5 +539,5 @@ internal sealed class IisExecutor(
     // Internal so the unit tests can verify PowerShell string escaping directly — any value
     // that reaches this helper is interpolated into a single-quoted PS string literal on a
     // remote machine, so a missed quote here is a remote-code-execution vector.
-    internal static string psl(string s) => s.Replace("'", "''");
+    internal static string EscapePsLiteral(string s) => s.Replace("'", "''");
 }
