@@ -211,10 +211,10 @@ internal sealed class SealedWsmanPoster : IWsmanPoster
         var sealed_ = writer.WrittenSpan;
         // With encryption the ciphertext is as long as the clear text, so the extra bytes are the
         // signature. For example, 100 clear bytes wrapped into 116 leave a signature of 16.
-        var signature = sealed_.Length - plain.Length;
-        if (signature != NtlmSignatureLength)
+        var signatureLength = sealed_.Length - plain.Length;
+        if (signatureLength != NtlmSignatureLength)
             throw new InvalidOperationException(
-                $"Unexpected WinRM message signature length {signature} (expected {NtlmSignatureLength} for NTLM).");
+                $"Unexpected WinRM message signature length {signatureLength} (expected {NtlmSignatureLength} for NTLM).");
 
         using var body = new MemoryStream(sealed_.Length + 256);
 
@@ -230,7 +230,7 @@ internal sealed class SealedWsmanPoster : IWsmanPoster
         Ascii("\t" + OctetStreamMarker);
         Span<byte> length = stackalloc byte[4];
         // With a 16-byte signature, the four bytes written are 10 00 00 00.
-        BinaryPrimitives.WriteInt32LittleEndian(length, signature);
+        BinaryPrimitives.WriteInt32LittleEndian(length, signatureLength);
         body.Write(length);
         body.Write(sealed_);
         Ascii("--" + Boundary + "--\r\n");
@@ -269,11 +269,11 @@ internal sealed class SealedWsmanPoster : IWsmanPoster
             var content = part + OctetStreamMarker.Length;
             // The four bytes after the marker give the signature length in little-endian order.
             // With 16 and Length=100, sealedLength is 116.
-            var signature = BinaryPrimitives.ReadInt32LittleEndian(response.AsSpan(content, 4));
-            var sealedLength = signature + messageLength;
+            var signatureLength = BinaryPrimitives.ReadInt32LittleEndian(response.AsSpan(content, 4));
+            var sealedLength = signatureLength + messageLength;
             // The signature and the encrypted message together must fit inside the bytes actually
             // received.
-            if (signature < 0 || content + 4 + sealedLength > response.Length)
+            if (signatureLength < 0 || content + 4 + sealedLength > response.Length)
                 throw new InvalidOperationException("The encrypted WinRM response is truncated.");
 
             var output = new ArrayBufferWriter<byte>(messageLength + NtlmSignatureLength);
