@@ -129,7 +129,7 @@ internal sealed class KempLoadMasterExecutor : IDeploymentExecutor
             }
 
             // ---- What the management interface is bound to before we touch it -
-            var managementSkipped = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            var pruneCandidates = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             // Binding plans are keyed by the service's slot index, so the read-back check can
             // compare each service with the list it was meant to receive.
             var plans = new Dictionary<int, KempDeploymentHelpers.BindingPlan>();
@@ -139,7 +139,7 @@ internal sealed class KempLoadMasterExecutor : IDeploymentExecutor
                 // The admin binding is read before anything changes, so the success note can name
                 // the previous value and that certificate becomes a prune candidate.
                 priorAdmin = await kemp.GetAdminCertificateAsync(ct);
-                if (priorAdmin is not null) managementSkipped.Add(priorAdmin);
+                if (priorAdmin is not null) pruneCandidates.Add(priorAdmin);
             }
 
             // ---- Build the PKCS#12 presented to the appliance --------------
@@ -186,7 +186,7 @@ internal sealed class KempLoadMasterExecutor : IDeploymentExecutor
             if (cfg.Strategy != KempDeploymentStrategy.InPlace && cfg.ApplyToVirtualServices)
             {
                 var failed = new List<string>();
-                var failedNotes = new List<string>();
+                var planNotes = new List<string>();
                 foreach (var (sel, vs) in bindable)
                 {
                     var ids = vs.CertFile.Split(' ', StringSplitOptions.RemoveEmptyEntries);
@@ -195,17 +195,17 @@ internal sealed class KempLoadMasterExecutor : IDeploymentExecutor
                     // use it whenever the run gets that far.
                     plans[vs.Index] = plan;
                     // Plan notes are reported whether or not the bind call succeeds.
-                    if (plan.Note is not null) failedNotes.Add($"{sel.NickName ?? sel.Address}:{sel.Port} {plan.Note}");
+                    if (plan.Note is not null) planNotes.Add($"{sel.NickName ?? sel.Address}:{sel.Port} {plan.Note}");
                     try
                     {
                         await kemp.BindCertificateAsync(vs.Index, string.Join(' ', plan.NewList), ct);
                         // Displaced identifiers become prune candidates only after their service
                         // has been rebound successfully.
-                        foreach (var r in plan.Replaced) managementSkipped.Add(r);
+                        foreach (var r in plan.Replaced) pruneCandidates.Add(r);
                     }
                     catch (Exception ex) { failed.Add($"{sel.NickName ?? sel.Address}:{sel.Port} ({ex.Message})"); }
                 }
-                if (failedNotes.Count > 0) notes.Append($"Note: {string.Join("; ", failedNotes)}. ");
+                if (planNotes.Count > 0) notes.Append($"Note: {string.Join("; ", planNotes)}. ");
                 // Any bind failure stops the run here, before the chain, management and prune
                 // steps, so no certificate is deleted after a partial rebind.
                 if (failed.Count > 0)
@@ -322,7 +322,7 @@ internal sealed class KempLoadMasterExecutor : IDeploymentExecutor
                     {
                         if (!id.Equals(deployedId, StringComparison.OrdinalIgnoreCase)
                             && KempDeploymentHelpers.Family(id) == family)
-                            managementSkipped.Add(id);
+                            pruneCandidates.Add(id);
                     }
                 }
                 catch { /* can't enumerate → can't know what's safe to prune; leave everything */ }
@@ -332,7 +332,7 @@ internal sealed class KempLoadMasterExecutor : IDeploymentExecutor
                 var notDeleted = new List<string>();
                 // The new identifier is excluded here, so this loop never deletes the certificate
                 // that was just deployed.
-                foreach (var id in managementSkipped.Where(i => !i.Equals(deployedId, StringComparison.OrdinalIgnoreCase)))
+                foreach (var id in pruneCandidates.Where(i => !i.Equals(deployedId, StringComparison.OrdinalIgnoreCase)))
                 {
                     try
                     {
