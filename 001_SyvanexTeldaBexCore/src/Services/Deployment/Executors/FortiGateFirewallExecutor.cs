@@ -279,7 +279,7 @@ internal sealed class FortiGateFirewallExecutor : IDeploymentExecutor
 
         // Every binding below goes through the same runner: a success is
         // recorded as applied, a rejection as a failure, and the run goes on.
-        void Bind(string what, IEnumerable<(string Command, string ExpectEcho)> commands)
+        void Bind(string what, IEnumerable<(string Command, string Logged)> commands)
         {
             var bindFailure = cli.SendAll(commands);
 
