@@ -101,10 +101,10 @@ internal sealed class SplunkServerExecutor : IDeploymentExecutor
 
                 // Trimming the leaf's trailing whitespace and adding a single newline keeps the leaf
                 // and the chain-plus-root PEM separated by exactly one line break.
-                var chainPem    = material.CertPem.TrimEnd() + "\n" + ChainRootResolver.BuildChainPlusRootPem(material);
+                var bundlePem   = material.CertPem.TrimEnd() + "\n" + ChainRootResolver.BuildChainPlusRootPem(material);
                 // The key comes first, followed by the full chain; this text is staged only as
                 // combined.pem.
-                var chainKeyPem = material.KeyPem.TrimEnd() + "\n" + chainPem;
+                var combinedPem = material.KeyPem.TrimEnd() + "\n" + bundlePem;
 
                 // Yields "user:password" only when both the username and the encrypted password are
                 // set; a null value later forces a full restart instead of the web-scoped one.
@@ -170,20 +170,20 @@ internal sealed class SplunkServerExecutor : IDeploymentExecutor
                 }
                 // combined.pem is needed when HEC is selected or the management plan was actually
                 // added. For a Web-only deploy it is not staged, and null is passed as its path.
-                var stageHec = cfg.DeployHec || mgmtDeployed;
+                var stageCombined = cfg.DeployHec || mgmtDeployed;
 
                 var stageFiles = new List<(string Path, string Content)>
                 {
-                    (bundlePath,   chainPem),
+                    (bundlePath,   bundlePem),
                     (keyPath,      material.KeyPem),
                 };
-                if (stageHec) stageFiles.Add((combinedPath, chainKeyPem));
+                if (stageCombined) stageFiles.Add((combinedPath, combinedPem));
 
                 // The files must exist on the host before the deploy script that reads them runs.
                 await transport.StageFilesAsync(stagingDir, stageFiles, ct);
 
                 var deployScript = BuildDeployScript(
-                    cfg.Platform, bundlePath, keyPath, stageHec ? combinedPath : null, surfacePlans,
+                    cfg.Platform, bundlePath, keyPath, stageCombined ? combinedPath : null, surfacePlans,
                     cfg.WindowsServiceAccount);
                 var deployOutput = await transport.RunAsync(deployScript, TimeSpan.FromSeconds(90), ct, isPrivileged: true);
 
