@@ -272,7 +272,7 @@ internal sealed class SplunkServerExecutor : IDeploymentExecutor
     /// Uses the configured conf file, or the default for this home and platform. It passes the
     /// configured paths, the discovered web settings and the default file names to
     /// ResolveSurfacePaths. This is the only plan with a separate key path and with
-    /// UsePassphraseEntry off.
+    /// CombinedFile off.
     /// </summary>
     private static SurfaceDeployPlan BuildWebPlan(SplunkServerDeploymentConfig cfg, Func<SplunkDiscoveryResult> discover)
     {
@@ -287,7 +287,7 @@ internal sealed class SplunkServerExecutor : IDeploymentExecutor
     }
 
     /// <summary>
-    /// The HEC plan has no separate key path, turns passphrase entry on and is the only plan that
+    /// The HEC plan has no separate key path, sets CombinedFile and is the only plan that
     /// passes a final key list, here privKeyPath.
     /// </summary>
     private static SurfaceDeployPlan BuildHecPlan(SplunkServerDeploymentConfig cfg, Func<SplunkDiscoveryResult> discover)
