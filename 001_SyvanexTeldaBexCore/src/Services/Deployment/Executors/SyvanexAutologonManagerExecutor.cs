@@ -51,7 +51,7 @@ internal sealed class SyvanexAutologonManagerExecutor : IDeploymentExecutor
         try   { keyPem = ExtractKeyPem(material); }
         catch (Exception ex) { return Fail(ex.Message); }
 
-        string statusUrl = $"https://{cfg.Host}:{cfg.Port}/api/admin/console-certificate";
+        string certificateUrl = $"https://{cfg.Host}:{cfg.Port}/api/admin/console-certificate";
         string body = JsonSerializer.Serialize(new
         {
             certPem  = material.CertPem,
@@ -63,7 +63,7 @@ internal sealed class SyvanexAutologonManagerExecutor : IDeploymentExecutor
         // it stays on for a target that has been given a real certificate.
         var handler = new HttpClientHandler();
         if (cfg.SkipTlsVerification)
-            handler.ServerCertificateCustomValidationCallback = (_, __, ___, ____) => true;
+            handler.ServerCertificateCustomValidationCallback = (_, _, _, _) => true;
 
         try
         {
@@ -72,7 +72,7 @@ internal sealed class SyvanexAutologonManagerExecutor : IDeploymentExecutor
                 Timeout = TimeSpan.FromSeconds(cfg.TimeoutSeconds),
             };
 
-            using var req = new HttpRequestMessage(HttpMethod.Put, statusUrl)
+            using var req = new HttpRequestMessage(HttpMethod.Put, certificateUrl)
             {
                 Content = new StringContent(body, Encoding.UTF8, "application/json"),
             };
