@@ -158,7 +158,7 @@ internal sealed class SyvanexAutologonManagerExecutor : IDeploymentExecutor
         AsymmetricAlgorithm? key = null;
         try
         {
-            key = loaded.GetRSAPrivateKey() ?? (AsymmetricAlgorithm?)loaded.GetECDsaPrivateKey()
+            key = loaded.GetRSAPrivateKey() ?? loaded.GetECDsaPrivateKey()
                 ?? (AsymmetricAlgorithm?)loaded.GetECDiffieHellmanPrivateKey();
             if (key is null)
                 throw new InvalidOperationException("PFX has no exportable RSA/EC private key.");
