@@ -322,11 +322,11 @@ internal static class WindowsCertImportScript
         }
 
         // Always include the underlying error.
-        var colon = diag.FirstOrDefault(d => d.StartsWith("failed:", StringComparison.Ordinal));
+        var failedLine = diag.FirstOrDefault(d => d.StartsWith("failed:", StringComparison.Ordinal));
         // If a DIAG:failed: line is present, its trimmed text after the prefix is used as the
         // error; otherwise Summarise condenses the raw message. For example, 'DIAG:failed: Access
         // is denied.' appends ' Error: Access is denied.'.
-        sb.Append(" Error: ").Append(colon is not null ? colon["failed:".Length..].Trim() : Summarise(raw));
+        sb.Append(" Error: ").Append(failedLine is not null ? failedLine["failed:".Length..].Trim() : Summarise(raw));
 
         // The failed: line is left out here because its text was already used as the error. Every
         // other DIAG line is listed, including the ones that chose the reason.
