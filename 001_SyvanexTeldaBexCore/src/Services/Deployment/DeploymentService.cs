@@ -867,8 +867,8 @@ internal sealed class DeploymentService : IDeploymentService
                 // Unprotect returns Base64 text, which is then decoded into PFX bytes. A failure
                 // in either step is rethrown as InvalidOperationException with the original as
                 // inner exception.
-                var encryptedBase64 = _acmePfxProtector.Unprotect(cert.EncryptedPfxBase64);
-                pfxBytes = Convert.FromBase64String(encryptedBase64);
+                var pfxBase64 = _acmePfxProtector.Unprotect(cert.EncryptedPfxBase64);
+                pfxBytes = Convert.FromBase64String(pfxBase64);
             }
             catch (Exception ex)
             {
@@ -933,8 +933,8 @@ internal sealed class DeploymentService : IDeploymentService
             {
                 // Uses the Private Cert protector; a payload protected under another purpose fails
                 // here and is rethrown below.
-                var encryptedBase64 = _privateCertPfxProtector.Unprotect(cert.EncryptedPfxBase64);
-                pfxBytes = Convert.FromBase64String(encryptedBase64);
+                var pfxBase64 = _privateCertPfxProtector.Unprotect(cert.EncryptedPfxBase64);
+                pfxBytes = Convert.FromBase64String(pfxBase64);
             }
             catch (Exception ex)
             {
