@@ -886,10 +886,9 @@ internal sealed class DeploymentService : IDeploymentService
                     "cannot deploy.");
 
             // PFX without password
-            var passwordlessPfx = pfxPassword;
             // The PFX is opened with an empty password, and that same empty password is returned
             // in CertMaterial.
-            keyPem = ExtractKeyPem(pfxBytes, passwordlessPfx, cert.Id, cert.CommonName);
+            keyPem = ExtractKeyPem(pfxBytes, pfxPassword, cert.Id, cert.CommonName);
 
             // The thumbprint comes from the stored row, not from the decrypted PFX. A missing
             // NotAfter becomes DateTime.MinValue.
