@@ -141,7 +141,7 @@ internal sealed class DeploymentService : IDeploymentService
         DeploymentTrigger trigger = DeploymentTrigger.PostIssuance,
         CancellationToken ct = default)
     {
-        // Any source other than PublicCert queries issued-certificate targets. Disabled targets
+        // Any source other than PublicCertificate queries issued-certificate targets. Disabled targets
         // are dropped before the deferral check, so they count neither as deferred nor as enabled.
         var enabled = (source == CertSource.PublicCertificate
                 ? await _targets.GetByPublicCertAsync(certId, ct)

@@ -14,15 +14,15 @@ namespace Syvanex.TeldaBex.Core.Services.Deployment.Fortinet;
 /// <summary>
 /// Pure FortiOS CLI command construction and output parsing for the FortiGate
 /// ("vpn certificate local", management GUI, SSL-VPN) deployment target. No I/O —
-/// the <see cref="FortiGateCertificateDeployer"/> logs these commands (credentials
-/// redacted), runs them over the target's <see cref="Core.Ssh.ISshSession"/>, and
+/// the <see cref="Executors.FortiGateFirewallExecutor"/> logs these commands (credentials
+/// redacted), runs them over the target's <see cref="FortiOsCliSession"/>, and
 /// parses the replies through these helpers.
 /// </summary>
 /// <remarks>
 /// The certificate is installed as a local certificate object via
 /// <c> config vpn certificate local / edit "&lt;name&gt;" / set private-key … /
 /// set certificate …</c> and then attached to the management GUI, SSL-VPN
-/// portal(s), and/or firewall VIPs per the chosen <see cref="FortiGateBindingMode"/>.
+/// portal(s), and/or firewall VIPs per the target's <see cref="Models.FortiGateFirewallDeploymentConfig"/>.
 ///
 /// On multi-VDOM FortiGates the certificate import and VIP configuration must run
 /// inside the target VDOM — see <see cref="DetectMultiVdom"/> and
