@@ -59,23 +59,23 @@ public static partial class CertificateIdentifierTemplate
 
         // The whole name is sanitized again, so literal template characters such as spaces also
         // become '-'.
-        string basenameSafe = Sanitize(suffixed.Replace("{basename}", basename));
+        string identifier = Sanitize(suffixed.Replace("{basename}", basename));
 
         // Only ever trim the base, so the expiry suffix is never mangled and the name stays unique
         // per expiry even when the alias is long.
-        while (basenameSafe.Length > maxLength && basename.Length > 1)
+        while (identifier.Length > maxLength && basename.Length > 1)
         {
             // Default template, base "wc-example-com" (14) and maxLength 20: the name is 14+1+8=23
             // characters, 3 too long, so the base is cut to 11 characters and the name becomes
             // exactly 20.
-            basename = basename[..Math.Max(1, basename.Length - (basenameSafe.Length - maxLength))];
-            basenameSafe = Sanitize(suffixed.Replace("{basename}", basename));
+            basename = basename[..Math.Max(1, basename.Length - (identifier.Length - maxLength))];
+            identifier = Sanitize(suffixed.Replace("{basename}", basename));
         }
 
-        if (basenameSafe.Length == 0) return fallback;
+        if (identifier.Length == 0) return fallback;
         // The hard cut covers the case where the base is already one character and the rest of the
         // template alone exceeds maxLength.
-        return basenameSafe.Length > maxLength ? basenameSafe[..maxLength] : basenameSafe;
+        return identifier.Length > maxLength ? identifier[..maxLength] : identifier;
     }
 
     /// <summary>
