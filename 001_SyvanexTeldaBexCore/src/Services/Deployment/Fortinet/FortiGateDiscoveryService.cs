@@ -61,13 +61,13 @@ internal sealed class FortiGateDiscoveryService(
         var info = FortiOsCliSession.BuildConnectionInfo(
             cfg.Host, cfg.SshPort, cfg.Username, cfg.CredentialType,
             cfg.EncryptedPassword, cfg.EncryptedPrivateKey, _protector);
-        using var s = FortiOsCliSession.Connect(info, cfg.TimeoutSeconds);
+        using var session = FortiOsCliSession.Connect(info, cfg.TimeoutSeconds);
 
-        s.Send("config system console");
-        s.Send("set output standard");
-        s.Send("end");
+        session.Send("config system console");
+        session.Send("set output standard");
+        session.Send("end");
 
-        var status = s.Send("get system status");
+        var status = session.Send("get system status");
         var (version, hostname) = ParseStatus(status);
         var multi = FortiGateCli.DetectMultiVdom(status);
 
@@ -76,12 +76,12 @@ internal sealed class FortiGateDiscoveryService(
         // On a multi-VDOM device, system global sits under config global, so it must be entered
         // before the show and left with end after the VDOM list is read. A single-VDOM device
         // reads it from the top level.
-        if (multi) { s.Send("config global"); }
-        managementCert = FortiGateCli.ParseSetValue(s.Send("show full-configuration system global"), "admin-server-cert");
+        if (multi) { session.Send("config global"); }
+        managementCert = FortiGateCli.ParseSetValue(session.Send("show full-configuration system global"), "admin-server-cert");
         if (multi)
         {
-            vdoms = FortiGateCli.ParseVdomNames(s.Send("diagnose sys vd list")).ToList();
-            s.Send("end");
+            vdoms = FortiGateCli.ParseVdomNames(session.Send("diagnose sys vd list")).ToList();
+            session.Send("end");
         }
 
         var effective = FortiGateCli.ResolveEffectiveVdom(cfg.Vdom, multi);
@@ -99,10 +99,10 @@ internal sealed class FortiGateDiscoveryService(
             // A blank VDOM name means commands run in the current context, so neither config vdom
             // nor the closing end is sent.
             var inVdom = !string.IsNullOrWhiteSpace(vdom);
-            if (inVdom) { s.Send("config vdom"); s.Send($"edit {vdom}"); }
+            if (inVdom) { session.Send("config vdom"); session.Send($"edit {vdom}"); }
 
             // SSL-VPN settings (servercert + configured) per VDOM
-            var ssl = s.Send("show full-configuration vpn ssl settings");
+            var ssl = session.Send("show full-configuration vpn ssl settings");
             var cert = FortiGateCli.ParseSetValue(ssl, "servercert");
             // SSL-VPN counts as configured only when status is enable, in any case, and a
             // source-interface is set. Enabled with no interface reports false.
@@ -111,17 +111,17 @@ internal sealed class FortiGateDiscoveryService(
             sslVpns.Add(new FortiGateVdomSslVpn(vdom, string.IsNullOrEmpty(cert) ? null : cert, configured));
 
             // existující VIP mapování
-            var vs = FortiGateCli.ParseVips(s.Send("show firewall vip"));
+            var vs = FortiGateCli.ParseVips(session.Send("show firewall vip"));
             vips.AddRange(vs.Select(v => new FortiGateDiscoveredVip(v.Name, v.ExtIp, v.ExtPort, v.Certificate, vdom)));
 
             // certifikáty v úložišti (jen jednou)
             if (!certsRead)
             {
                 // certsRead limits this to the first VDOM visited.
-                certNames = FortiGateCli.ParseCertificateNames(s.Send("get vpn certificate local")).ToList();
+                certNames = FortiGateCli.ParseCertificateNames(session.Send("get vpn certificate local")).ToList();
                 certsRead = true;
             }
-            if (inVdom) s.Send("end");
+            if (inVdom) session.Send("end");
         }
 
         // Prefers the root VDOM's entry, matched case-insensitively, and otherwise takes the first
