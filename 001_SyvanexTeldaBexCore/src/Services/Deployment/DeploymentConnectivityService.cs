@@ -335,10 +335,9 @@ internal sealed class DeploymentConnectivityService : IDeploymentConnectivitySer
     {
         var cfg = DeploymentConfigSerializer.Deserialize<SplunkServerDeploymentConfig>(configJson);
         var script = Services.Deployment.Splunk.SplunkScriptParts.BuildDiscoveryScript(cfg.Platform, cfg.SplunkHome);
-        var transport = BuildSplunkTransport(cfg);
-        // The discard-named using disposes the transport on every exit path, including a throw
+        // The using declaration disposes the transport on every exit path, including a throw
         // from RunAsync.
-        await using var _ = transport;
+        await using var transport = BuildSplunkTransport(cfg);
         // The 30-second limit covers the whole discovery script.
         var output = await transport.RunAsync(script, TimeSpan.FromSeconds(30), ct, false);
         var result = Services.Deployment.Splunk.SplunkScriptParts.ParseDiscoveryOutput(output);
@@ -419,8 +418,7 @@ internal sealed class DeploymentConnectivityService : IDeploymentConnectivitySer
         {
             // Creating the transport inside the try means a missing Windows password or missing
             // SSH credential is reported as a reach failure with the transport name.
-            var transport = BuildSplunkTransport(cfg);
-            await using var _ = transport;
+            await using var transport = BuildSplunkTransport(cfg);
             // A plain echo — proves the connection + credentials are valid
             // without depending on where SPLUNK_HOME is.
             var probe = cfg.Platform == SplunkPlatform.Windows
