@@ -220,8 +220,8 @@ internal sealed class FortinetExecutor : IDeploymentExecutor
         // ── Re-upload the upstream CA chain so the whole chain is on the appliance. ─────────────
         // Pinning the leaf does NOT make FortiOS learn the intermediates: vpn certificate local
         // entries hold exactly ONE certificate. The intermediates and root each need their own entry
-        // in the CA store. Best-effort — a failure is REPORTED, never rolled back (outcome B:
-        // the leaf imported and pinned is a complete success; the chain is additive on top).
+        // in the CA store. Best-effort — a failure is REPORTED, never rolled back (the
+        // leaf imported and pinned is a complete success; the chain is additive on top).
         var (caUploaded, caFailures) = UploadCaCertificates(shell, cfg, material, platform, timeout, keyPem, hasVdom);
 
         // Reached only when the import and any requested pin raised no marker. Every earlier
