@@ -92,7 +92,7 @@ public static class Program
         // Used by the mTLS handlers below.
         builder.Services.AddSingleton<MtlsCertificateProvider>();
 
-        // ── Re-key signal (FR-CLIENT-27) ──────────────────────────────────────
+        // ── Re-key signal ─────────────────────────────────────────────────────
         builder.Services.AddSingleton<MtlsRekeySignal>();
 
         // ── State stores ──────────────────────────────────────────────────────
@@ -225,10 +225,10 @@ public static class Program
         // ── TeldaBex client ────────────────────────────────────────────────────
         builder.Services.AddSingleton<ITeldaBexClient, TeldaBexClient>();
 
-        // ── Machine Kerberos ticket (FR-CLIENT-40) ────────────────────────────
+        // ── Machine Kerberos ticket ───────────────────────────────────────────
         builder.Services.AddSingleton<IMachineKerberos, MacMachineKerberos>();
 
-        // ── User-agent relay (FR-CLIENT-40) ───────────────────────────────────
+        // ── User-agent relay ──────────────────────────────────────────────────
         // TeldaBex:Relay:Enabled=false leaves the relay unregistered.
         var relayEnabled = builder.Configuration.GetValue<bool?>("TeldaBex:Relay:Enabled") ?? true;
         if (relayEnabled)
@@ -280,7 +280,7 @@ public static class Program
         }
     }
 
-    // --- Relay user-agent client wiring (FR-CLIENT-40) ---
+    // --- Relay user-agent client wiring ---
     internal static IUserAgentClient CreateRelayUserAgentClient(IServiceProvider sp)
     {
         var httpClient = sp.GetRequiredService<IHttpClientFactory>().CreateClient("AgentUserRelay");
@@ -451,7 +451,7 @@ public static class Program
                 return false;
             }
 
-            // FR-CLIENT-35: bind the leaf to the configured server FQDN (skipped when unset).
+            // Bind the leaf to the configured server FQDN (skipped when unset).
             if (!string.IsNullOrWhiteSpace(opts.ExpectedServerFqdn))
             {
                 using var x509 = X509CertificateLoader.LoadCertificate(serverCert.Export(X509ContentType.Cert));

@@ -156,7 +156,7 @@ public sealed class EnrollmentWorker : BackgroundService
         // One settings snapshot is used for the whole warning check, so both flags come from the
         // same server update.
         var settings = _settings.Current;
-        // RF-7: the server blocks enrollment on a device whose AD-linked template it recorded as Claimed (no
+        // The server blocks enrollment on a device whose AD-linked template it recorded as Claimed (no
         // Kerberos to the DC) — but the agent just keeps retrying indefinitely, looking like a broken agent.
         // Pull-based (no push path to the agent) and quiet: one time, on the next enrolment tick after the
         // heartbeat reports it, actionable enough to fix without staring at the CA audit log.
@@ -322,7 +322,7 @@ public sealed class EnrollmentWorker : BackgroundService
         // The chain sits beside the certificate; for example, a certificate path of
         // certs/machine.pem gives certs/machine.pem.chain.pem.
         var chainPath = certPath + ".chain.pem";
-        // RF-9: clear ANY existing key file before persisting a new one — with a path change between retries the
+        // Clear ANY existing key file before persisting a new one — with a path change between retries the
         // previous key would otherwise be orphaned (unreferenced, undeleted key material, wherever that path was).
         WorkerArtifacts.TryDeleteFile(keyPath + ".tmp");
         // The leftover temporary file and the old key are both removed first, so a failed persist

@@ -15,7 +15,7 @@ using Microsoft.EntityFrameworkCore.Migrations;
 namespace Syvanex.TeldaBex.Data.Migrations
 {
     /// <summary>
-    /// Additive columns for AD-outage certificate-validity tolerance (issue #226). All three are
+    /// Additive columns for AD-outage certificate-validity tolerance. All three are
     /// nullable or defaulted so existing rows back-fill without data loss and the Down() path is
     /// a clean drop.
     /// </summary>

@@ -11,7 +11,7 @@ using Microsoft.EntityFrameworkCore.Migrations;
 namespace Syvanex.TeldaBex.Data.Migrations
 {
     /// <summary>
-    /// MAC PLAN-MacPresence #197 follow-up: adds MacProfileAuthMode (default 'MachineAndLoginWindow')
+    /// Adds MacProfileAuthMode (default 'MachineAndLoginWindow')
     /// and MacProfileDisableMacRandomization (default TRUE) to AgentGroups. Two NOT NULL columns
     /// with defaults back-fill cleanly from pre-production data; no downtime required.
     /// </summary>

@@ -11,7 +11,7 @@ using Microsoft.EntityFrameworkCore.Migrations;
 namespace Syvanex.TeldaBex.Data.Migrations
 {
     /// <summary>
-    /// Adds the AD user principal name column to enrollment requests (issue #238). Nullable,
+    /// Adds the AD user principal name column to enrollment requests. Nullable,
     /// reversible, additive — no data migration, tables are empty pre-production.
     /// </summary>
     [DbContext(typeof(TeldaBexDbContext))]

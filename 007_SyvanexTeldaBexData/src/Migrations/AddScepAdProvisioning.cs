@@ -15,7 +15,7 @@ using Microsoft.EntityFrameworkCore.Migrations;
 namespace Syvanex.TeldaBex.Data.Migrations
 {
     /// <summary>
-    /// The SCEP side of AD computer provisioning (ADR-0035). Pre-production, no data migration:
+    /// The SCEP side of AD computer provisioning. Pre-production, no data migration:
     /// six additive endpoint columns (nullable or non-null with a default) and two nullable
     /// certificate columns, all fully reversible in Down.
     /// </summary>

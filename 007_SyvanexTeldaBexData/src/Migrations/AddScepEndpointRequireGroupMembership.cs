@@ -11,7 +11,7 @@ using Microsoft.EntityFrameworkCore.Migrations;
 namespace Syvanex.TeldaBex.Data.Migrations
 {
     /// <summary>
-    /// Adds the endpoint-scoped AD-group membership gate (issue #238 phase 5). Additive,
+    /// Adds the endpoint-scoped AD-group membership gate. Additive,
     /// non-null with a false default so conforming endpoints behave exactly as before until
     /// the admin opts the endpoint in.
     /// </summary>

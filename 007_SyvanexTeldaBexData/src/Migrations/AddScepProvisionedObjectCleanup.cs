@@ -16,12 +16,11 @@ namespace Syvanex.TeldaBex.Data.Migrations
 {
     /// <summary>
     /// Endpoint-level cleanup flag plus a denormalised SCEP-endpoint link and a
-    /// "disabled-only" marker on issued certificates (see
-    /// ADR-teldabex-ad-identity-auth.md section 10.7). Additive: non-null for the flag (default
+    /// "disabled-only" marker on issued certificates. Additive: non-null for the flag (default
     /// true), nullable for the endpoint link and non-null with a false default for the marker,
     /// so existing rows back-fill cleanly. The partial index exists so the reconciler's per-tick
     /// "find every certificate out of step with its object" query stays index-driven as the
-    /// table grows (Postgres, sanctioned partial index per working-rules section 4.2).
+    /// table grows (Postgres partial index).
     /// </summary>
     [DbContext(typeof(TeldaBexDbContext))]
     [Migration("20260913010000_AddScepProvisionedObjectCleanup")]

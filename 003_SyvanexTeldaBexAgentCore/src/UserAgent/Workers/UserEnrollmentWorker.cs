@@ -110,7 +110,7 @@ public sealed class UserEnrollmentWorker : BackgroundService
     }
 
     /// <summary>
-    /// Doc 32A-002 — resolves the negotiate target and fetches a Kerberos token for it. Returns
+    /// Resolves the negotiate target and fetches a Kerberos token for it. Returns
     /// <see langword="null"/> when no target can be resolved, in which case the submission carries no token.
     /// </summary>
     public static async Task<string?> AcquireUserTokenAsync(
@@ -407,7 +407,7 @@ public sealed class UserEnrollmentWorker : BackgroundService
         // ending in user.pem gives user.pem.chain.pem.
         var chainPath = certPath + ".chain.pem";
 
-        // T1.4 required-order: delete any prior-attempt .key.tmp + .key BEFORE persisting the new key,
+        // Required order: delete any prior-attempt .key.tmp + .key BEFORE persisting the new key,
         // so a stale keypair can't pair with the new CSR.
         TryDeleteFile(keyPath + ".tmp");
         TryDeleteFile(keyPath);
