@@ -51,37 +51,37 @@ public sealed class UserEnrollmentWorker : BackgroundService
     private readonly UserEnrollmentOptions _options;
     private readonly ILogger<UserEnrollmentWorker> _logger;
 
-    /// <summary>Cadence at which a not-yet-issued worker re-attempts enrollment (32B-003).</summary>
+    /// <summary>Cadence at which a not-yet-issued worker re-attempts enrollment.</summary>
     private static readonly TimeSpan AwaitTemplateRetryInterval = TimeSpan.FromSeconds(5);
 
     /// <summary>
-    /// Logs the "rejected" diagnostic once per rejection cycle so subsequent ticks don't repeat it (32B-004).
+    /// Logs the "rejected" diagnostic once per rejection cycle so subsequent ticks don't repeat it.
     /// </summary>
     private bool _rejectedWarnedOnce;
 
     /// <summary>
     /// Warns once per process when the device's assigned user template is AD-linked and therefore unusable
-    /// by a local (non-domain) account (32C-008).
+    /// by a local (non-domain) account.
     /// </summary>
     private bool _warnedAdLinkedClaimed;
 
-    /// <summary>Emits the "re-attempting" operator breadcrumb once per rejected transition (32B-004).</summary>
+    /// <summary>Emits the "re-attempting" operator breadcrumb once per rejected transition.</summary>
     private bool _reattemptAnnounced;
 
     /// <summary>
-    /// Set once a rejected enrollment has been re-attempted this process lifetime (32B-004 backstop).
+    /// Set once a rejected enrollment has been re-attempted this process lifetime (a backstop).
     /// </summary>
     private bool _rejectedRetriedThisProcess;
 
     /// <summary>
     /// Gates the "no user template assigned" log line — flips false once a template resolves so the
-    /// two states (waiting-for-template vs. template received) log distinctly (32B-003).
+    /// two states (waiting-for-template vs. template received) log distinctly.
     /// </summary>
     private volatile bool _awaitingTemplateAssignment;
 
     /// <summary>
     /// Creates the worker with every collaborator DI-injected; only the one option snapshot is captured
-    /// eagerly, so the interval-dependent settings are read fresh each tick (32B-002).
+    /// eagerly, so the interval-dependent settings are read fresh each tick.
     /// </summary>
     public UserEnrollmentWorker(
         CoreIUserAgentClient client,
@@ -138,7 +138,7 @@ public sealed class UserEnrollmentWorker : BackgroundService
             return;
         }
 
-        // 32B-001: an optional startup stagger — skew first polls on a large org so they don't land in lockstep.
+        // An optional startup stagger — skew first polls on a large org so they don't land in lockstep.
         var delay = TimeSpan.FromSeconds(Math.Max(0, _options.InitialDelaySeconds));
         _logger.LogInformation(
             "UserEnrollmentWorker starting: upn={Upn}, initialDelay={Delay}s.",
@@ -173,14 +173,14 @@ public sealed class UserEnrollmentWorker : BackgroundService
                 }
                 catch (Exception ex)
                 {
-                    // 32B-002: re-read the interval per failure tick so a settings change takes effect live.
+                    // Re-read the interval per failure tick so a settings change takes effect live.
                     var errRetry = TimeSpan.FromSeconds(Math.Max(30, _settings.Current.EnrollmentPollIntervalSeconds));
                     // The logged delay uses the same 30-second floor as the normal pacing: a
                     // configured 10 becomes 30, and 120 stays 120.
                     _logger.LogError(ex, "User enrollment tick failed; will retry in {Interval}s.", errRetry.TotalSeconds);
                 }
 
-                // 32B-003: a worker waiting for a template re-attempts on the fast AwaitTemplateRetryInterval
+                // A worker waiting for a template re-attempts on the fast AwaitTemplateRetryInterval
                 // cadence; steady-state pacing stays the configured interval.
                 var interval = _awaitingTemplateAssignment
                     ? AwaitTemplateRetryInterval
@@ -207,7 +207,7 @@ public sealed class UserEnrollmentWorker : BackgroundService
     /// </summary>
     internal async Task RunOnceAsync(CancellationToken ct)
     {
-        // 32C-008: warn once when the assigned user template is AD-linked.
+        // Warn once when the assigned user template is AD-linked.
         if (!_warnedAdLinkedClaimed && _settings.Current.UserTemplateAdLinked)
         {
             // The flag is set right after the warning and never reset, so the check runs on every
@@ -236,7 +236,7 @@ public sealed class UserEnrollmentWorker : BackgroundService
                 return;
 
             case UserEnrollmentLifecycle.Rejected:
-                // 32B-004: once the rejected-retry backoff has elapsed since submission, start a fresh
+                // Once the rejected-retry backoff has elapsed since submission, start a fresh
                 // enrollment. A successful re-attempt re-arms the warning and announcement for the fresh outcome.
                 var retryInterval = TimeSpan.FromSeconds(Math.Max(
                     60,
@@ -347,7 +347,7 @@ public sealed class UserEnrollmentWorker : BackgroundService
         var snap = _settings.Current;
         var upn = _upnProvider.GetUpn();
 
-        // 32B-003: a user cert needs an assigned user template, which may not have landed on this device's
+        // A user cert needs an assigned user template, which may not have landed on this device's
         // first tick. Idle quietly until the template arrives; the caller re-attempts within
         // AwaitTemplateRetryInterval.
         if (snap.UserTemplateId is not { } templateId)
@@ -382,7 +382,7 @@ public sealed class UserEnrollmentWorker : BackgroundService
         // the rest of this submission throws.
         _awaitingTemplateAssignment = false;
 
-        // 32B-001: re-resolve the DeviceId every submit.
+        // Re-resolve the DeviceId every submit.
         var deviceId = await _deviceIdLookup.GetDeviceIdAsync(ct);
 
         // Placeholder replacement ignores case, so {UPN} and {upn} both become the UPN; a template
@@ -424,7 +424,7 @@ public sealed class UserEnrollmentWorker : BackgroundService
         var authToken = await AcquireUserTokenAsync(_targetSource, _userKerberos, ct);
         var submission = new UserEnrollmentSubmission(keyAndCsr.CsrPem, upn, templateId, deviceId, authToken);
 
-        // 32B-004: capture the RequestId as the authoritative reference for the entire lifecycle.
+        // Capture the RequestId as the authoritative reference for the entire lifecycle.
         var result = await _client.EnrollUserAsync(submission, ct);
 
         switch (result.Outcome)
