@@ -20,8 +20,6 @@ using Syvanex.TeldaBex.Agent.Core.UserAgent.Http;
 using Syvanex.TeldaBex.Agent.Core.UserAgent.Kerberos;
 using Syvanex.TeldaBex.Agent.Core.UserAgent.State;
 
-using CoreIUserAgentClient = Syvanex.TeldaBex.Agent.Core.UserAgent.Http.IUserAgentClient;
-
 namespace Syvanex.TeldaBex.Agent.Core.UserAgent.Workers;
 
 /// <summary>
@@ -31,7 +29,7 @@ namespace Syvanex.TeldaBex.Agent.Core.UserAgent.Workers;
 /// </summary>
 public sealed class UserEnrollmentWorker : BackgroundService
 {
-    private readonly CoreIUserAgentClient _client;
+    private readonly IUserAgentClient _client;
     private readonly IUserEnrollmentStateStore _stateStore;
     private readonly IKeyGenerator _keyGen;
     private readonly IKeyProtector _protector;
@@ -84,7 +82,7 @@ public sealed class UserEnrollmentWorker : BackgroundService
     /// eagerly, so the interval-dependent settings are read fresh each tick.
     /// </summary>
     public UserEnrollmentWorker(
-        CoreIUserAgentClient client,
+        IUserAgentClient client,
         IUserEnrollmentStateStore stateStore,
         IKeyGenerator keyGen,
         IKeyProtector protector,
