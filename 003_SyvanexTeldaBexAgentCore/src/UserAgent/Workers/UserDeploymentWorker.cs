@@ -252,7 +252,7 @@ public sealed class UserDeploymentWorker : BackgroundService
         }
 
         var certs = new List<X509Certificate2>();
-        const string separator = "-----END CERTIFICATE-----";
+        const string endMarker = "-----END CERTIFICATE-----";
         try
         {
             // Scans for each BEGIN marker, then the first END marker after it, and cuts the block
@@ -266,13 +266,13 @@ public sealed class UserDeploymentWorker : BackgroundService
             {
                 var begin = span.Slice(offset).IndexOf("-----BEGIN CERTIFICATE-----".AsSpan(), StringComparison.Ordinal);
                 if (begin < 0) break;
-                var endIdx = span.Slice(offset + begin).IndexOf(separator.AsSpan(), StringComparison.Ordinal);
+                var endIdx = span.Slice(offset + begin).IndexOf(endMarker.AsSpan(), StringComparison.Ordinal);
                 if (endIdx < 0) break;
-                var block = span.Slice(offset + begin, endIdx + separator.Length).ToString();
+                var block = span.Slice(offset + begin, endIdx + endMarker.Length).ToString();
                 // One malformed block aborts the whole chain install: the certs parsed so far are
                 // disposed in the catch and none are installed.
                 certs.Add(X509Certificate2.CreateFromPem(block));
-                offset += begin + endIdx + separator.Length;
+                offset += begin + endIdx + endMarker.Length;
             }
         }
         catch (Exception ex)

@@ -118,11 +118,11 @@ public sealed class UserEnrollmentWorker : BackgroundService
     {
         // The resolved target name is what gets passed to the Kerberos provider as the principal
         // to get a token for.
-        var owner = await target.GetNegotiateTargetAsync(ct);
-        if (string.IsNullOrWhiteSpace(owner)) return null;
+        var spn = await target.GetNegotiateTargetAsync(ct);
+        if (string.IsNullOrWhiteSpace(spn)) return null;
 
         // Whatever the provider returns, including null, goes unchanged into the submission.
-        return await kerberos.GetTokenAsync(owner, ct);
+        return await kerberos.GetTokenAsync(spn, ct);
     }
 
     /// <inheritdoc />

@@ -279,14 +279,14 @@ public sealed class UserRenewalWorker : BackgroundService
 
         // If token acquisition throws, the .new file remains and the state stays Issued; the next
         // tick overwrites that file with a fresh key.
-        var jwtToken = await UserEnrollmentWorker.AcquireUserTokenAsync(_targetSource, _userKerberos, ct);
+        var authToken = await UserEnrollmentWorker.AcquireUserTokenAsync(_targetSource, _userKerberos, ct);
 
         var submission = new UserEnrollmentSubmission(
             keyAndCsr.CsrPem,
             upn,
             templateId.Value,
             deviceId,
-            jwtToken);
+            authToken);
 
         var result = await _client.EnrollUserAsync(submission, ct);
 
