@@ -8,7 +8,6 @@
 using System.Runtime.Versioning;
 using Microsoft.Extensions.Logging;
 using Syvanex.TeldaBex.Agent.Core.Platform;
-using UnixFileMode = System.IO.UnixFileMode;
 
 namespace Syvanex.TeldaBex.Agent.Mac.Platform;
 

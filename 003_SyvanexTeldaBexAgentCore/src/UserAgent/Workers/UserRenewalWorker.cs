@@ -17,7 +17,6 @@ using Syvanex.TeldaBex.Agent.Core.UserAgent.Configuration;
 using Syvanex.TeldaBex.Agent.Core.UserAgent.Http;
 using Syvanex.TeldaBex.Agent.Core.UserAgent.Kerberos;
 using Syvanex.TeldaBex.Agent.Core.UserAgent.State;
-using CoreHttp = Syvanex.TeldaBex.Agent.Core.Http;
 
 namespace Syvanex.TeldaBex.Agent.Core.UserAgent.Workers;
 
@@ -29,8 +28,8 @@ namespace Syvanex.TeldaBex.Agent.Core.UserAgent.Workers;
 ///   <item>Renewal threshold and interval are read from <see cref="IUserAgentSettingsProvider"/> on
 ///     every tick.</item>
 ///   <item>The renewal flow: new keypair under <c>.new</c>, submit the CSR, then promote/replace on
-///     <see cref="CoreHttp.EnrollmentOutcome.Issued"/>;
-///     <see cref="CoreHttp.EnrollmentOutcome.PendingApproval"/> transitions to
+///     <see cref="EnrollmentOutcome.Issued"/>;
+///     <see cref="EnrollmentOutcome.PendingApproval"/> transitions to
 ///     <see cref="UserEnrollmentLifecycle.Renewing"/> for later polling; submission failure discards
 ///     <c>.new</c>.</item>
 /// </list>
@@ -294,7 +293,7 @@ public sealed class UserRenewalWorker : BackgroundService
         {
             // Issued only counts when a certificate is attached. An Issued outcome without one
             // falls to default and is handled like a failed submission.
-            case CoreHttp.EnrollmentOutcome.Issued when result.Certificate is { } cert:
+            case EnrollmentOutcome.Issued when result.Certificate is { } cert:
                 await PromoteRenewalAsync(state, activeKeyPath, activeCertPath, newKeyPath, cert, ct);
                 _logger.LogInformation(
                     "User cert renewal auto-issued (oldSerial={OldSerial}, newSerial={NewSerial}, notAfter={NotAfter:o}).",
@@ -305,7 +304,7 @@ public sealed class UserRenewalWorker : BackgroundService
 
             // Pending keeps both the .new key and the old certificate in use. The request id lets
             // RunOnceAsync route later ticks to PollRenewalAsync.
-            case CoreHttp.EnrollmentOutcome.PendingApproval:
+            case EnrollmentOutcome.PendingApproval:
                 await _stateStore.WriteAsync(state with
                 {
                     Lifecycle = UserEnrollmentLifecycle.Renewing,
@@ -319,7 +318,7 @@ public sealed class UserRenewalWorker : BackgroundService
 
             // Rejected ends renewal for this worker: RunOnceAsync skips that lifecycle, so no
             // further attempt is made until the state changes.
-            case CoreHttp.EnrollmentOutcome.Rejected:
+            case EnrollmentOutcome.Rejected:
                 TryDeleteFile(newKeyPath);
                 await _stateStore.WriteAsync(state with
                 {
@@ -365,7 +364,7 @@ public sealed class UserRenewalWorker : BackgroundService
 
         switch (result.Outcome)
         {
-            case CoreHttp.EnrollmentOutcome.Issued when result.Certificate is { } cert:
+            case EnrollmentOutcome.Issued when result.Certificate is { } cert:
                 await PromoteRenewalAsync(state, activeKeyPath, activeCertPath, newKeyPath, cert, ct);
                 _logger.LogInformation(
                     "User cert renewal request {RequestId} approved (newSerial={Serial}, notAfter={NotAfter:o}).",
@@ -376,7 +375,7 @@ public sealed class UserRenewalWorker : BackgroundService
 
             // Rejection keeps RequestId and RenewalAttemptedAt from the Renewing state and changes
             // only Lifecycle.
-            case CoreHttp.EnrollmentOutcome.Rejected:
+            case EnrollmentOutcome.Rejected:
                 TryDeleteFile(newKeyPath);
                 await _stateStore.WriteAsync(state with
                 {
@@ -390,7 +389,7 @@ public sealed class UserRenewalWorker : BackgroundService
 
             // NotFound clears the request and reverts to Issued, so the next tick re-evaluates the
             // window and generates a fresh key instead of reusing the discarded one.
-            case CoreHttp.EnrollmentOutcome.NotFound:
+            case EnrollmentOutcome.NotFound:
                 TryDeleteFile(newKeyPath);
                 await _stateStore.WriteAsync(state with
                 {
@@ -405,7 +404,7 @@ public sealed class UserRenewalWorker : BackgroundService
 
             // While still pending, the state and the .new key are left unchanged, and the same
             // request is polled again on the next tick.
-            case CoreHttp.EnrollmentOutcome.PendingApproval:
+            case EnrollmentOutcome.PendingApproval:
                 _logger.LogDebug(
                     "User cert renewal request {RequestId} still pending approval.",
                     requestId);
