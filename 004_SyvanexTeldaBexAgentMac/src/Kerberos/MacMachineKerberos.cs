@@ -56,14 +56,14 @@ public sealed class MacMachineKerberos : IMachineKerberos
         _logger.LogDebug("kinit from {Keytab} did not yield a ticket for {Principal} ({Err}); trying the System keychain.",
             SystemKeytabPath, principal, fromKeytab);
 
-        (bool gotCache, bool givenUpCache, string fromKeychain) = await TryKinitAsync(principal, ["--keychain", principal], ct);
-        if (gotCache)
+        (bool gotFromKeychain, bool givenUpOnKeychain, string fromKeychain) = await TryKinitAsync(principal, ["--keychain", principal], ct);
+        if (gotFromKeychain)
         {
             _logger.LogInformation("Obtained a Kerberos machine ticket as {Principal}.", principal);
             return true;
         }
 
-        if (givenUpCache)
+        if (givenUpOnKeychain)
         {
             return false;
         }
