@@ -101,10 +101,10 @@ public sealed class WindowsPrivateKeyAclManager : IPrivateKeyAclManager
             // that account alone, and the loop moves on to the rest.
             try
             {
-                NTAccount sid = new(account.Trim());
+                NTAccount ntAccount = new(account.Trim());
                 // Skipping accounts that already have a rule keeps repeat runs from adding
                 // duplicate rules.
-                if (HasReadRule(security, sid))
+                if (HasReadRule(security, ntAccount))
                 {
                     _logger.LogDebug(
                         "Read access on {Path} already granted to {Account}; skipping.",
@@ -113,7 +113,7 @@ public sealed class WindowsPrivateKeyAclManager : IPrivateKeyAclManager
                 }
 
                 var rule = new FileSystemAccessRule(
-                    sid,
+                    ntAccount,
                     FileSystemRights.Read | FileSystemRights.Synchronize,
                     AccessControlType.Allow);
                 security.AddAccessRule(rule);
@@ -199,14 +199,14 @@ public sealed class WindowsPrivateKeyAclManager : IPrivateKeyAclManager
             return null;
         }
 
-        var machineKeyDir = Path.Combine(
+        var machineKeyFile = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
             "Microsoft", "Crypto", "Keys", uniqueName);
         // Only the machine folder is probed, so keys stored in a user profile always resolve to
         // null.
-        if (File.Exists(machineKeyDir))
+        if (File.Exists(machineKeyFile))
         {
-            return machineKeyDir;
+            return machineKeyFile;
         }
 
         return null;
