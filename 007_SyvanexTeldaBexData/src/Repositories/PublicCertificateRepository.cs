@@ -172,13 +172,13 @@ public sealed class PublicCertificateRepository(TeldaBexDbContext db) : IPublicC
 
             foreach (KeyValuePair<string, JsonElement> entry in challenges)
             {
-                string? tkn = entry.Value.TryGetProperty("token", out JsonElement t) ? t.GetString() : null;
-                string? ka = entry.Value.TryGetProperty("keyAuthorization", out JsonElement k) ? k.GetString() : null;
+                string? entryToken = entry.Value.TryGetProperty("token", out JsonElement t) ? t.GetString() : null;
+                string? keyAuthorization = entry.Value.TryGetProperty("keyAuthorization", out JsonElement k) ? k.GetString() : null;
                 // The comparison is ordinal and case-sensitive. The first match wins, and the
                 // order in which orders are scanned is not fixed because the query has no sort.
-                if (tkn == token && ka is not null)
+                if (entryToken == token && keyAuthorization is not null)
                 {
-                    return (ka, order.Id);
+                    return (keyAuthorization, order.Id);
                 }
             }
         }
