@@ -45,7 +45,7 @@ public sealed class BootstrapWorker : BackgroundService
     /// DecryptEnrolmentToken; changing it changes the key, so existing encrypted tokens would no
     /// longer decrypt.
     /// </summary>
-    private const string TokenAadSuffix = "teldabex-agent-config-v1";
+    private const string TokenKeySuffix = "teldabex-agent-config-v1";
     private readonly ITeldaBexClient _client;
     private readonly IHardwareInfoProvider _hardware;
     private readonly IDeviceIdStore _deviceStore;
@@ -411,7 +411,7 @@ public sealed class BootstrapWorker : BackgroundService
         // Guid.ToByteArray gives 16 bytes in .NET's mixed-endian layout, and the suffix gives 23
         // UTF-8 bytes, so SHA-256 hashes 39 bytes into a 32-byte AES-256 key.
         var siteIdBytes  = siteId.ToByteArray();
-        var suffixBytes  = Encoding.UTF8.GetBytes(TokenAadSuffix);
+        var suffixBytes  = Encoding.UTF8.GetBytes(TokenKeySuffix);
         var combined     = new byte[siteIdBytes.Length + suffixBytes.Length];
         siteIdBytes.CopyTo(combined, 0);
         suffixBytes.CopyTo(combined, siteIdBytes.Length);
