@@ -55,14 +55,14 @@ public sealed class JsonConfigEnrolmentTokenScrubber : IEnrolmentTokenScrubber
             {
                 // Same parse options as host config binding: the files carry
                 // banner comments and trailing commas.
-                var doc = new JsonDocumentOptions
+                var parseOptions = new JsonDocumentOptions
                 {
                     CommentHandling = JsonCommentHandling.Skip,
                     AllowTrailingCommas = true
                 };
                 // A literal null document parses to a null root; the lookups below then find
                 // nothing, and Scrub returns false.
-                root = JsonNode.Parse(File.ReadAllText(_configPath), null, doc);
+                root = JsonNode.Parse(File.ReadAllText(_configPath), null, parseOptions);
             }
             catch (JsonException)
             {
