@@ -427,7 +427,7 @@ public sealed class RenewalWorker : BackgroundService
         // keeps its earlier ChainPemPath.
         if (!string.IsNullOrWhiteSpace(cert.ChainPem))
         {
-            await File.WriteAllTextAsync(chainPath, cert.ChainPem!, ct);
+            await File.WriteAllTextAsync(chainPath, cert.ChainPem, ct);
         }
 
         // Written last, so state names the new serial and dates only after the key and cert files

@@ -465,7 +465,7 @@ public sealed class UserRenewalWorker : BackgroundService
         var chainPath = activeCertPath + ".chain.pem";
         if (!string.IsNullOrWhiteSpace(cert.ChainPem))
         {
-            await File.WriteAllTextAsync(chainPath, cert.ChainPem!, ct);
+            await File.WriteAllTextAsync(chainPath, cert.ChainPem, ct);
         }
 
         // Clearing RequestId and RenewalAttemptedAt returns the state to the plain Issued form
