@@ -1,9 +1,9 @@
 /*
- * The second dashboard handler of BffEndpoints.4.cs, left out of the build: it is written against
+ * The second dashboard handler of BffEndpoints.CertificatesAndEnrollments.cs, left out of the build: it is written against
  * members that exist nowhere (SettingKeys, DeploymentTargetSummary.Compute, TeldaBexDbContext
  * AuditEvents, CertificateAuthority Type/Certificate/CertificateId, IssuedCertificate Subject and
  * IsEffectivelyDiscoveryExpired, AgentStatus Active/Stale/Unmanaged). The dashboard job is
- * served by GetDashboardAsync (BffEndpoints.16.cs). See README, "Left out of the build".
+ * served by GetDashboardAsync (BffEndpoints.Dashboard.cs). See README, "Left out of the build".
  */
 using Syvanex.TeldaBex.Core.Abstractions;
 using Syvanex.TeldaBex.Core.Services;
