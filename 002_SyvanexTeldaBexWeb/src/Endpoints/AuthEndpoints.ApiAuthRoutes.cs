@@ -29,7 +29,7 @@ namespace Syvanex.TeldaBex.Web.Endpoints;
 /// </summary>
 public static class AuthEndpoints
 {
-    // Rate-limit window before the CA alert fires (FE-009).
+    // Rate-limit window before the CA alert fires.
     private static readonly TimeSpan BruteForceAlertCooldown = TimeSpan.FromHours(24);
 
     /// <summary>
@@ -60,7 +60,7 @@ public static class AuthEndpoints
         // app below spell out the prefix themselves and do not get the tag.
         var group = app.MapGroup("/api/auth").WithTags("Auth");
 
-        // FE-009: lock an account after 5 failed attempts within 15 minutes.
+        // Lock an account after 5 failed attempts within 15 minutes.
         group.MapPost("/login", async (LoginRequest req, WebContextOptions contextOptions, AuthService auth, AdminAccountAlertService alerts, HttpContext ctx, ILogger<AdminAccountAlerts> logger) =>
         {
             // Client address and user agent are captured up front so that the lockout log line and
@@ -79,7 +79,7 @@ public static class AuthEndpoints
                 // SECURITY: never reveal MFA state (IsMfaChallenge) for wrong credentials.
                 if (result.IsLocked)
                 {
-                    // AUD-5505 (CWE-778): a brute-force lockout must be auditable.
+                    // A brute-force lockout must be auditable.
                     logger.LogWarning(
                         "Account {Username} locked until {LockedUntilUtc} after repeated failed logins from {ClientIp} ({UserAgent}).",
                         req.Username, result.LockedUntilUtc, ip, userAgent);
@@ -183,7 +183,7 @@ public static class AuthEndpoints
                 return Results.Json(new
                 {
                     mfaRequired = true,
-                    isPasskeyAllowed = true, // MVP: one in-browser path; no Magic Link fallback offered.
+                    isPasskeyAllowed = true, // One in-browser path; no Magic Link fallback offered.
                     ceremonyId = ceremony.CeremonyId,
                     options = ceremony.OptionsJson,
                 });
@@ -192,7 +192,7 @@ public static class AuthEndpoints
             // Pre-MFA certificate-grade auth — this branch is the entire 2FA bypass.
             // Keep it unreachable: the !result.IsMfaChallenge guard above is load-bearing.
             // Do not remove or weaken it while multi-device MFA is fail-closed: doing either
-            // re-opens the AUD-5521 bypass (2FA-capable account logging in on password alone).
+            // re-opens the bypass (2FA-capable account logging in on password alone).
             await WebAdminLoginResponse.SignInAndPersistAsync(
                 result.UserId, result.Username, result.DisplayName, result.Role,
                 req.RememberMe, isMfaVerified: false, mfaProof: null,
@@ -240,7 +240,7 @@ public static class AuthEndpoints
             if (!string.IsNullOrWhiteSpace(cookieValue) && userIdClaim is not null && int.TryParse(userIdClaim.Value, out var sessionUserId))
                 sessionProof = await SessionCookieValidator.ResolveSessionProofAsync(cookieValue, sessionUserId, ctx);
 
-            // AUD-5520 (CWE-778): record the logout against the authenticated principal.
+            // Record the logout against the authenticated principal.
             var username = ctx.User.Identity?.IsAuthenticated == true ? ctx.User.Identity!.Name : null;
             // Only authenticated principals with a name are logged, so the audit line always has a
             // username to attribute.
@@ -262,7 +262,7 @@ public static class AuthEndpoints
             }
             else
             {
-                // §4.2a: the cookie name carries the bound user's id; another account's value is rejected.
+                // The cookie name carries the bound user's id; another account's value is rejected.
                 var deviceTokenValue = ctx.Request.Cookies[MfaDeviceTokenCookie.NameFor(sessionProof.UserId)];
                 // Trust is withdrawn only if the browser sent a device-token cookie under this
                 // user's own name; an empty or absent value leaves server-side trust untouched.
@@ -321,7 +321,7 @@ public static class AuthEndpoints
                 return Results.BadRequest(new { error = $"Invalid admin role '{role}'. Must be '{SecurityRole.PlatformAdmin}', '{SecurityRole.Admin}' or '{SecurityRole.Mssp}'." });
             }
 
-            // AUD-5503 (CWE-269): only Platform Admins may create Platform Admin accounts and
+            // Only Platform Admins may create Platform Admin accounts and
             // bootstrap the org-unscoped control plane; Admin and MSSP can create only their
             // own tier. Anonymous callers can never reach this handler (RequireAuthorization).
             if (string.Equals(role, SecurityRole.PlatformAdmin, StringComparison.OrdinalIgnoreCase)
@@ -348,7 +348,7 @@ public static class AuthEndpoints
             // stay in this order.
             var userId = await adminService.CreateAdminUserAsync(req.Username, pwd, req.DisplayName, role, email: req.Email);
 
-            // Enroll one or more passkeys for the new user (MVP §6.5). Identity is
+            // Enroll one or more passkeys for the new user. Identity is
             // re-read from the database inside EnrollUserPasskeyAsync; the shared signed
             // link carries no authoritative router and grants nothing without the password.
             var enrollment = await adminService.EnrollUserPasskeyAsync(userId);
@@ -452,7 +452,7 @@ public static class AuthEndpoints
         .RequireRateLimiting(WebRateLimits.ForgotPassword)
         .AllowAnonymous();
 
-        // FE-009: a successful reset unlocks the account via ResetPasswordAsync; the rate
+        // A successful reset unlocks the account via ResetPasswordAsync; the rate
         // limiter bounds brute-forcing the token and the new password.
         group.MapPost("/reset-password", async (ResetPasswordRequest req, IAdminAccountService adminService) =>
         {
@@ -474,7 +474,7 @@ public static class AuthEndpoints
         }).RequireAuthorization("ManageAdminUsers")
           .RequireRateLimiting(WebRateLimits.AdminAction);
 
-        // MFA (Phase 0.5)
+        // MFA
         group.MapPost("/mfa/confirm", async (MfaConfirmRequest req, AuthService auth, HttpContext ctx) =>
         {
             // The user whose code is checked comes from MfaEnrolmentRequest.TargetUserId; an
@@ -532,7 +532,7 @@ public static class AuthEndpoints
             var options = new CookieAuthenticationOptions();
             contextOptions.ApplyTo(options);
 
-            // Sweep every per-user trust cookie the browser holds (§4.2a); unreadable
+            // Sweep every per-user trust cookie the browser holds; unreadable
             // leftovers expire with their browser session, so path-only cleanup suffices.
             foreach (var name in ctx.Request.Cookies.Keys.Where(
                 n => n.StartsWith(MfaDeviceTokenCookie.NameStem, StringComparison.Ordinal)))

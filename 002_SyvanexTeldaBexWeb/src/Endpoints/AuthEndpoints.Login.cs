@@ -38,7 +38,7 @@ public static partial class AuthEndpoints
     {
         group.MapPost("/login", LoginAsync);
 
-        // Sign out by clearing the session cookie (CA6 §7.3.1).
+        // Sign out by clearing the session cookie.
         group.MapPost("/logout", async (HttpContext ctx) =>
         {
             // Sign-out only clears the cookie for this scheme; no database state is changed here.
@@ -46,7 +46,7 @@ public static partial class AuthEndpoints
             return Results.Ok();
         }).RequireAuthorization();
 
-        // List the authenticated caller's own passkeys (CA6 §7.5.A). No raw key
+        // List the authenticated caller's own passkeys. No raw key
         // material is exposed — only id, label, and timestamps.
         group.MapGet("/me/passkeys", ListPasskeysAsync).RequireAuthorization();
     }
@@ -72,7 +72,7 @@ public static partial class AuthEndpoints
         var ip = ctx.Connection.RemoteIpAddress?.ToString();
         var ua = ctx.Request.Headers.UserAgent.ToString();
 
-        // Reject blocked addresses before any credential work (CA6 SA-6 lockout).
+        // Reject blocked addresses before any credential work.
         // This runs first so a blocked client never reaches the password check.
         var block = await loginBlocks.GetActiveBlockAsync(ip, ct);
         if (block is not null)

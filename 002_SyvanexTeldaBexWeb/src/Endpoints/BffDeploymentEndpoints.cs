@@ -44,7 +44,7 @@ public static class BffDeploymentEndpoints
           "encryptedClientCertPfx", "encryptedClientCertPassword", "encryptedAdminToken" };
 
     // A target config may fall back to a credential, so these fields are
-    // optional there (issue #119).
+    // optional there.
     private static readonly string[] CredentialSuppliedFields =
         { "username", "encryptedPassword", "encryptedPrivateKey", "encryptedBearerToken",
           "encryptedClientCertPfx", "encryptedClientCertPassword", "encryptedAdminToken" };
@@ -278,7 +278,7 @@ public static class BffDeploymentEndpoints
             if (target.Type == DeploymentTargetType.Iis && req.RemoveOldCertFromStore.HasValue)
                 target.RemoveOldCertFromStore = req.RemoveOldCertFromStore.Value;
 
-            // A credential always wins over the credential fields (#119).
+            // A credential always wins over the credential fields.
             ApplyCredentialUpdate(target, req);
 
             // Replaced only when sent. There is no way to clear it through this endpoint, because
@@ -333,7 +333,7 @@ public static class BffDeploymentEndpoints
             return Results.NoContent();
         });
 
-        // ── Credentials (centrally managed deployment connections, #119) ───
+        // ── Credentials (centrally managed deployment connections) ───
 
         group.MapGet("/credentials", async (IDeploymentCredentialRepository repo, CancellationToken ct) =>
         {
@@ -575,7 +575,7 @@ public static class BffDeploymentEndpoints
             }
         });
 
-        // Splunk discovery (#119) — reports each TLS surface (web, HEC, management)
+        // Splunk discovery — reports each TLS surface (web, HEC, management)
         // so the form can be auto-filled.
         group.MapPost("/deployment-targets/splunk/discover", async (
             SplunkDiscoverRequest req,
@@ -708,7 +708,7 @@ public static class BffDeploymentEndpoints
             }
         });
 
-        // Remote Desktop Services discovery (#119) — reports the deployment broker,
+        // Remote Desktop Services discovery — reports the deployment broker,
         // the local roles and the certificate bound to each role.
         group.MapPost("/deployment-targets/rds/discover", async (
             WindowsDiscoverRequest req,
@@ -1425,7 +1425,7 @@ public static class BffDeploymentEndpoints
     // Adds an empty credential-supplied key only where the request omitted the key
     // entirely, so EncryptConfigCredentials' required-field checks tell "the user
     // cleared this" (empty value present) apart from "a credential supplies it"
-    // (key absent). Never overwrites a key the user filled in (#119).
+    // (key absent). Never overwrites a key the user filled in.
     private static string EnsureCredentialKeys(string configJson)
     {
         // Malformed JSON or a non-object root returns the input untouched. The typed deserializer
@@ -1971,7 +1971,7 @@ if ($hosts -notcontains 'WINRM_HOST') {
     }
 
     // Applies the per-target deployment-window settings onto an entity (create and
-    // update). A null request leaves the target untouched (#129).
+    // update). A null request leaves the target untouched.
     private static void ApplySchedule(DeploymentTarget target, DeploymentScheduleRequest? sch)
     {
         // Every field is overwritten when a schedule is sent, so clients must send the full

@@ -67,7 +67,7 @@ public static partial class BffEndpoints
             var adLinkRefusal = RefuseAdLinkageOnNonJoinedServer(body.ValidationAdDomainId, membership);
             if (adLinkRefusal is not null) return adLinkRefusal;
 
-            // Mutual exclusion (issue-as-subject plan, M9 item 3): an AD-linked template
+            // Mutual exclusion (issue-as-subject): an AD-linked template
             // cannot also be available for self-service.
             if (body.ValidationAdDomainId is { } newDomainId
                 && newDomainId != Guid.Empty
@@ -131,7 +131,7 @@ public static partial class BffEndpoints
             var adLinkRefusal = RefuseAdLinkageOnNonJoinedServer(body.ValidationAdDomainId, membership, t.ValidationAdDomainId);
             if (adLinkRefusal is not null) return adLinkRefusal;
 
-            // Mutual exclusion (issue-as-subject plan, M9 item 3): an AD-linked template
+            // Mutual exclusion (issue-as-subject): an AD-linked template
             // cannot also be available for self-service. A template's linkage may come
             // from the body (this save) or already exist on the stored template -- check both.
             bool bodyOrStoredLinked =
