@@ -138,7 +138,7 @@ public static partial class AuthEndpoints
                 // The challenge reply tells the client whether a passkey exists and advertises
                 // a 30-day trust period only when browser trust is enabled, otherwise 0.
                 var hasPasskey = await db.AdminUserPasskeys.AnyAsync(p => p.AdminUserId == user.Id, ct);
-                return Results.Ok(new { mfaRequired = true, hasPasskey, trustBrowserDays = settings.MfaTrustBrowserEnabled ? 30 : 0 });
+                return Results.Ok(new { mfaRequired = true, hasPasskey, trustBrowserDays = settings.MfaTrustBrowserEnabled ? MfaTrustedBrowser.Days : 0 });
             }
             // When no secret comes back, mfaOk stays false, and every code, recovery codes
             // included, is counted as a failure.
@@ -183,7 +183,7 @@ public static partial class AuthEndpoints
             {
                 MfaTrustedBrowser.Grant(ctx, user);
                 logger.LogInformation("Browser trusted for {Days} days by '{Username}'",
-                    30, username);
+                    MfaTrustedBrowser.Days, username);
             }
         }
         else if (settings.MfaRequired && mfaEligible && !user.MfaEnabled)

@@ -38,12 +38,12 @@ public static class BffAgentInstallerEndpoints
         {
             // Both bounds are inclusive: 1 and 90 pass, while 0 or 91 is rejected before any token
             // or file exists.
-            if (body.ValidityDays < 1 || body.ValidityDays > 90)
+            if (body.ValidityDays < 1 || body.ValidityDays > PersonalisedInstallerService.MaxValidityDays)
                 return Microsoft.AspNetCore.Http.Results.BadRequest(new
                 {
                     error = "validityDays must be between 1 and 90.",
                 });
-            if (body.MaxUses < 1 || body.MaxUses > 500)
+            if (body.MaxUses < 1 || body.MaxUses > PersonalisedInstallerService.MaxUsesCeiling)
                 return Microsoft.AspNetCore.Http.Results.BadRequest(new
                 {
                     error = "maxUses must be between 1 and 500.",
