@@ -763,8 +763,8 @@ public static partial class AuthEndpoints
             if (user.Username == "admin")
                 return Results.BadRequest(new { error = "The built-in 'admin' account cannot be deleted." });
 
-            var callerIdClaim2 = ctx.User.FindFirstValue(ClaimTypes.NameIdentifier);
-            if (callerIdClaim2 is not null && Guid.TryParse(callerIdClaim2, out var callerId2) && callerId2 == id)
+            var callerIdClaim = ctx.User.FindFirstValue(ClaimTypes.NameIdentifier);
+            if (callerIdClaim is not null && Guid.TryParse(callerIdClaim, out var callerId) && callerId == id)
                 return Results.BadRequest(new { error = "You cannot delete your own account." });
 
             // The row is removed without any Revoke call. The group filter then invalidates cached

@@ -119,8 +119,8 @@ public static partial class BffEndpoints
             return Results.Problem("CommonName is required.", statusCode: 400);
 
         // Same FQDN gate and request defaults as InitCreateHandler.
-        var sys2 = await settingsRepo.GetAsync(ct);
-        if (string.IsNullOrWhiteSpace(ServerUrlBuilder.NormalizeFqdn(sys2.ServerUrl)))
+        var sys = await settingsRepo.GetAsync(ct);
+        if (string.IsNullOrWhiteSpace(ServerUrlBuilder.NormalizeFqdn(sys.ServerUrl)))
             return Results.Problem("Server FQDN is not configured. Set it in Settings → Server before creating a CA.", statusCode: 400);
         var request = new CaInitRequest
         {
@@ -133,7 +133,7 @@ public static partial class BffEndpoints
             KeyAlgorithm        = ParseEnum<KeyAlgorithm>(body.KeyAlgorithm ?? "Rsa4096"),
             KeyStorageProvider  = ParseEnum<KeyStorageProvider>(body.KeyStorageProvider ?? "DpapiFile"),
             ValidityYears       = body.ValidityYears ?? 10,
-            BaseUrl             = ServerUrlBuilder.BuildHttpBase(sys2.ServerUrl, sys2.ServerSettings),
+            BaseUrl             = ServerUrlBuilder.BuildHttpBase(sys.ServerUrl, sys.ServerSettings),
             KeyStoragePath      = body.KeyStoragePath,
         };
 
@@ -181,8 +181,8 @@ public static partial class BffEndpoints
                 title: "Intermediate CA limit reached",
                 type: "https://product.example/errors/feature-not-licensed");
 
-        var sys3 = await settingsRepo.GetAsync(ct);
-        if (string.IsNullOrWhiteSpace(ServerUrlBuilder.NormalizeFqdn(sys3.ServerUrl)))
+        var sys = await settingsRepo.GetAsync(ct);
+        if (string.IsNullOrWhiteSpace(ServerUrlBuilder.NormalizeFqdn(sys.ServerUrl)))
             return Results.Problem("Server FQDN is not configured. Set it in Settings → Server before creating a CA.", statusCode: 400);
         var request = new CaInitRequest
         {
@@ -195,7 +195,7 @@ public static partial class BffEndpoints
             KeyAlgorithm       = ParseEnum<KeyAlgorithm>(body.KeyAlgorithm       ?? "Rsa4096"),
             KeyStorageProvider = ParseEnum<KeyStorageProvider>(body.KeyStorageProvider ?? "DpapiFile"),
             ValidityYears      = body.ValidityYears ?? 10,
-            BaseUrl            = ServerUrlBuilder.BuildHttpBase(sys3.ServerUrl, sys3.ServerSettings),
+            BaseUrl            = ServerUrlBuilder.BuildHttpBase(sys.ServerUrl, sys.ServerSettings),
             KeyStoragePath     = body.KeyStoragePath,
         };
 

@@ -111,8 +111,8 @@ public static partial class BffEndpoints
 
         // An unknown challenge type falls back to Dns01 and an unknown key algorithm to EcdsaP256. A
         // missing renewal window becomes 30 days.
-        cert.ChallengeType = Enum.TryParse<AcmeChallengeType>(req.ChallengeType, true, out var ct2) ? ct2 : AcmeChallengeType.Dns01;
-        cert.CertKeyAlgorithm = Enum.TryParse<KeyAlgorithm>(req.KeyAlgorithm, true, out var ka) ? ka : KeyAlgorithm.EcdsaP256;
+        cert.ChallengeType = Enum.TryParse<AcmeChallengeType>(req.ChallengeType, true, out var challengeType) ? challengeType : AcmeChallengeType.Dns01;
+        cert.CertKeyAlgorithm = Enum.TryParse<KeyAlgorithm>(req.KeyAlgorithm, true, out var keyAlgorithm) ? keyAlgorithm : KeyAlgorithm.EcdsaP256;
         cert.RenewalTriggerDays = req.RenewalTriggerDays ?? 30;
 
         // The certificate is saved as Pending before the CA is contacted, so a record exists even

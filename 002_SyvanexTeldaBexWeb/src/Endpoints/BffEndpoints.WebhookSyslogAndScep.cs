@@ -414,16 +414,16 @@ public static partial class BffEndpoints
 
         // Validate the secrets before they are encrypted below, so a weak value is
         // reported with a message naming the field it came from.
-        var settings0 = security.Current;
+        var securitySettings = security.Current;
 
         // ValidateScepSecret returns an error message or null, judged against a single snapshot of
         // the current security settings. The label names the offending field in the message.
-        var psk = ValidateScepSecret(body.StaticPassword, "Static challenge password", settings0);
+        var psk = ValidateScepSecret(body.StaticPassword, "Static challenge password", securitySettings);
         if (psk is not null)
             return Results.Problem(detail: psk, statusCode: 400);
 
         var dynamicChallenge = ValidateScepSecret(
-            body.DynamicChallengePassword, "Challenge URL password", settings0);
+            body.DynamicChallengePassword, "Challenge URL password", securitySettings);
         if (dynamicChallenge is not null)
             return Results.Problem(detail: dynamicChallenge, statusCode: 400);
 

@@ -1742,13 +1742,13 @@ public static partial class BffEndpoints
             // The endpoint is read again to decide what is frozen. While templates reference it,
             // its name and linked template list keep their stored values, and any change the
             // request makes to them is ignored. The other fields still update.
-            var current2 = await repo.GetAsync(id, ct);
-            if (current2 is null) return Results.NotFound();
+            var stored = await repo.GetAsync(id, ct);
+            if (stored is null) return Results.NotFound();
             var referenced = await repo.AreTemplatesReferencedAsync(id, ct);
             var updateRequest = request with
             {
-                Name = referenced ? current2.Name : request.Name,
-                LinkedTemplateIds = referenced ? current2.LinkedTemplateIds : request.LinkedTemplateIds ?? [],
+                Name = referenced ? stored.Name : request.Name,
+                LinkedTemplateIds = referenced ? stored.LinkedTemplateIds : request.LinkedTemplateIds ?? [],
                 CaId = request.CaId ?? existingCaId,
             };
 

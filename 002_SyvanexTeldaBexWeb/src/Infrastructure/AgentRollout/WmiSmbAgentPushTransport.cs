@@ -137,10 +137,10 @@ public sealed class WmiSmbAgentPushTransport : IAgentPushTransport
                 WaitForExit(scope, pid, TimeSpan.FromMinutes(10), ct);
 
                 // ---------------------------------------------------------------- outcome
-                string remoteLog2 = Path.Combine(stageDir, logName);
+                string localLog = Path.Combine(stageDir, logName);
                 // Null when the log is missing or has no status line, and the message then says
                 // "no status".
-                int? exitCode = ReadMsiExitCode(remoteLog2);
+                int? exitCode = ReadMsiExitCode(localLog);
                 string? installedVersion = ReadInstalledVersion(share.Root);
                 // The config is deleted whatever the outcome. The log is always left in place.
                 TryDelete(localConfig);
@@ -157,7 +157,7 @@ public sealed class WmiSmbAgentPushTransport : IAgentPushTransport
 
                 // The last five log lines are appended to the message, since they usually name the
                 // failing action.
-                string tail = ReadLogTail(remoteLog2);
+                string tail = ReadLogTail(localLog);
                 return new AgentPushResult(false, exitCode,
                     "The installer exited with " + (exitCode?.ToString() ?? "no status") + ". " + tail,
                     DiagnoseMsi(exitCode), installedVersion);
