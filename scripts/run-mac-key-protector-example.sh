@@ -13,7 +13,7 @@ set -euo pipefail
 
 REPO=$(cd "$(dirname "$0")/.." && pwd)
 STATE=${TELDABEX_MAC_STATE:-/var/lib/teldabex-mac-agent}/key-protector-example
-EXAMPLE=$REPO/006_SyvanexTeldaBexUserAgentMacCrypt/example
+EXAMPLE=$REPO/Syvanex.TeldaBex.UserAgent.Mac.Crypt/example
 
 if [ "${1:-}" != "--in-namespace" ]; then
   [ "$(id -u)" = 0 ] || { echo "run as root (mount namespace, bind mounts)" >&2; exit 1; }

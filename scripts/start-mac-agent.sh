@@ -1,5 +1,5 @@
 #!/usr/bin/env bash
-# Starts the macOS machine agent (004) on this Linux machine, against the server at 127.0.0.1.
+# Starts the macOS machine agent (Syvanex.TeldaBex.Agent.Mac) on this Linux machine, against the server at 127.0.0.1.
 #
 #   scripts/start-mac-agent.sh [agent config .json]        (as root; Ctrl-C stops the agent)
 #
@@ -34,7 +34,7 @@ DATADIR="/Library/Application Support/Syvanex/TeldaBex/Agent"
 
 if [ "${1:-}" != "--in-namespace" ]; then
   [ "$(id -u)" = 0 ] || { echo "run as root (mount namespace, bind mounts)" >&2; exit 1; }
-  dotnet build "$REPO/004_SyvanexTeldaBexAgentMac" -v q -clp:NoSummary
+  dotnet build "$REPO/Syvanex.TeldaBex.Agent.Mac" -v q -clp:NoSummary
   mkdir -p "$STATE$APPDIR" "$STATE/Library/Keychains" "$STATE/db/ConfigurationProfiles/Store" \
            "$STATE/db/dslocal/nodes/Default/users"
   chmod 1777 "$STATE/db/ConfigurationProfiles/Store"   # the open stand-in installs as the console user
@@ -108,6 +108,6 @@ if [ -n "$CONSOLE_USER" ]; then
 fi
 
 echo "Mac agent: config $APPDIR/appsettings.Production.json, state $DATADIR, logs /Library/Logs/Syvanex/TeldaBex/Agent (host: $STATE/Library)"
-DLL=$REPO/004_SyvanexTeldaBexAgentMac/bin/Debug/net10.0/Syvanex.TeldaBex.Agent.Mac.dll
+DLL=$REPO/Syvanex.TeldaBex.Agent.Mac/bin/Debug/net10.0/Syvanex.TeldaBex.Agent.Mac.dll
 exec chroot "$R" /bin/bash -c 'echo $$ > /var/run/'"$LABEL"'.pid; cd "$0"; exec dotnet "$1" --contentRoot "$0"' \
   "$APPDIR" "$DLL"

@@ -6,13 +6,13 @@
 # the server answers; Ctrl+C stops both processes.
 set -euo pipefail
 root="$(cd "$(dirname "$0")/.." && pwd)"
-out="$root/002_SyvanexTeldaBexWeb/bin/Release/net10.0"
+out="$root/Syvanex.TeldaBex.Web/bin/Release/net10.0"
 
 bash "$root/scripts/ensure-postgres.sh"
 command -v curl >/dev/null || { apt-get update && DEBIAN_FRONTEND=noninteractive apt-get install -y curl; }
 # The restore reaches the package host directly, not through a proxy meant for the server.
 env -u HTTPS_PROXY -u https_proxy -u HTTP_PROXY -u http_proxy -u ALL_PROXY -u all_proxy \
-    dotnet build "$root/002_SyvanexTeldaBexWeb" -c Release -v q -clp:NoSummary
+    dotnet build "$root/Syvanex.TeldaBex.Web" -c Release -v q -clp:NoSummary
 
 python3 "$root/stubs/licence-server/server.py" 5099 &
 stub=$!
