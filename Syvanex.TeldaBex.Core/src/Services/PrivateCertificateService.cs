@@ -250,8 +250,8 @@ public sealed class PrivateCertificateService
         {
             var sanList = SanValueClassifier.ClassifyAll(sans, template.AllowedSanTypes);
             // The subject holds only the common name. Every other name travels in the classified SAN
-            // list. A comma or plus in the name is escaped so that it stays inside the CN value.
-            csr = await _ca.BuildCsrAsync(keyRef, "CN=" + commonName.Replace("\\", "\\\\").Replace(",", "\\,").Replace("+", "\\+"), sanList, ct);
+            // list. The name is escaped so that a comma or plus stays inside the CN value.
+            csr = await _ca.BuildCsrAsync(keyRef, "CN=" + LdapAdLookupService.EscapeDnValue(commonName), sanList, ct);
         }
         catch
         {

@@ -424,13 +424,13 @@ public static partial class BffEndpoints
         var dnParts = new List<string>();
         // Country is upper-cased and every value trimmed; for CommonName "web01", Country "us" and
         // Organization "Example" the DN becomes "C=US,O=Example,CN=web01".
-        if (!string.IsNullOrWhiteSpace(req.Country))           dnParts.Add($"C={EscapeCsrDnValue(req.Country.Trim().ToUpperInvariant())}");
-        if (!string.IsNullOrWhiteSpace(req.State))             dnParts.Add($"ST={EscapeCsrDnValue(req.State.Trim())}");
-        if (!string.IsNullOrWhiteSpace(req.Locality))          dnParts.Add($"L={EscapeCsrDnValue(req.Locality.Trim())}");
-        if (!string.IsNullOrWhiteSpace(req.Organization))      dnParts.Add($"O={EscapeCsrDnValue(req.Organization.Trim())}");
-        if (!string.IsNullOrWhiteSpace(req.OrganizationalUnit))dnParts.Add($"OU={EscapeCsrDnValue(req.OrganizationalUnit.Trim())}");
-        dnParts.Add($"CN={EscapeCsrDnValue(req.CommonName.Trim())}");
-        if (!string.IsNullOrWhiteSpace(req.Email))             dnParts.Add($"emailAddress={EscapeCsrDnValue(req.Email.Trim())}");
+        if (!string.IsNullOrWhiteSpace(req.Country))           dnParts.Add($"C={LdapAdLookupService.EscapeDnValue(req.Country.Trim().ToUpperInvariant())}");
+        if (!string.IsNullOrWhiteSpace(req.State))             dnParts.Add($"ST={LdapAdLookupService.EscapeDnValue(req.State.Trim())}");
+        if (!string.IsNullOrWhiteSpace(req.Locality))          dnParts.Add($"L={LdapAdLookupService.EscapeDnValue(req.Locality.Trim())}");
+        if (!string.IsNullOrWhiteSpace(req.Organization))      dnParts.Add($"O={LdapAdLookupService.EscapeDnValue(req.Organization.Trim())}");
+        if (!string.IsNullOrWhiteSpace(req.OrganizationalUnit))dnParts.Add($"OU={LdapAdLookupService.EscapeDnValue(req.OrganizationalUnit.Trim())}");
+        dnParts.Add($"CN={LdapAdLookupService.EscapeDnValue(req.CommonName.Trim())}");
+        if (!string.IsNullOrWhiteSpace(req.Email))             dnParts.Add($"emailAddress={LdapAdLookupService.EscapeDnValue(req.Email.Trim())}");
         var subjectDn = string.Join(",", dnParts);
 
         // Only 4096 is honoured as requested; any other value, such as 3072 or 0, produces a
@@ -547,17 +547,5 @@ public static partial class BffEndpoints
         csrRequest.DiscardPrivateKey();
         await repo.UpdateAsync(csrRequest, ct);
         return Results.NoContent();
-    }
-
-    // Backslash-escapes characters that would otherwise split or end an RDN value in a DN string.
-    private static string EscapeCsrDnValue(string value)
-    {
-        var sb = new System.Text.StringBuilder(value.Length);
-        foreach (var c in value)
-        {
-            if (c is '\\' or ',' or '+' or '"' or '<' or '>' or ';') sb.Append('\\');
-            sb.Append(c);
-        }
-        return sb.ToString();
     }
 }

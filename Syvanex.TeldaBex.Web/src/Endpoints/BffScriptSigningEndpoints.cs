@@ -43,7 +43,7 @@ public static class BffScriptSigningEndpoints
                 return Results.BadRequest(new { error = "The selected template is not a code-signing template (missing the Code Signing EKU 1.3.6.1.5.5.7.3.3)." });
 
             var signer = string.IsNullOrWhiteSpace(req.SignerName) ? username : req.SignerName.Trim();
-            var subjectDn = $"CN={EscapeDnValue(signer)}";
+            var subjectDn = $"CN={LdapAdLookupService.EscapeDnValue(signer)}";
 
             var keyRef = await keyStorage.GenerateKeyAsync(template.KeyAlgorithm, $"scriptsign-{Guid.NewGuid():N}", ct);
 
@@ -246,21 +246,6 @@ public static class BffScriptSigningEndpoints
         // The throwaway key has been consumed; don't leave it on the enrollment request.
         er.ServerGeneratedKeyRef = null;
         await enrollRepo.UpdateAsync(er, ct);
-    }
-
-    private static string EscapeDnValue(string value)
-    {
-        var sb = new StringBuilder(value.Length);
-        for (var i = 0; i < value.Length; i++)
-        {
-            var c = value[i];
-            if (c is ',' or '+' or '"' or '\\' or '<' or '>' or ';' or '='
-                || (i == 0 && (c == ' ' || c == '#'))
-                || (i == value.Length - 1 && c == ' '))
-                sb.Append('\\');
-            sb.Append(c);
-        }
-        return sb.ToString();
     }
 
     private static async Task SafeDeleteKey(IKeyStorageProvider keyStorage, string keyRef, CancellationToken ct)

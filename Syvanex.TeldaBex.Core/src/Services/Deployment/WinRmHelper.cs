@@ -906,6 +906,13 @@ internal static class WinRmHelper
     /// </summary>
     private static string NewUuid() => Guid.NewGuid().ToString("D").ToUpperInvariant();
 
+    /// <summary>
+    /// True when a line of the script output starts with the "OK:" success sentinel; an "OK:"
+    /// inside another line (ROLE_OK:, an account name ending in "ok") does not count.
+    /// </summary>
+    internal static bool HasOkLine(string output) =>
+        output.Split('\n').Any(l => l.Trim().StartsWith("OK:", StringComparison.Ordinal));
+
     private static string Truncate(string s, int max)
     {
         // Input at or below max is returned unchanged; longer input, e.g. 600 characters with max

@@ -542,7 +542,7 @@ Write-Output ""OK:$thumb""
             // certificate reads back equal (whitespace removed, case ignored), and adfssrv has
             // restarted. Each failure path throws before it, so a line that starts with it stands
             // in for success.
-            if (!stdout.Split('\n').Any(l => l.Trim().StartsWith("OK:", StringComparison.Ordinal)))
+            if (!WinRmHelper.HasOkLine(stdout))
             {
                 // The full output is logged so that the CA, KEYACL, BINDINGS, SSLBIND and DIAG
                 // lines show how far the script got.

@@ -395,7 +395,7 @@ internal sealed class AdfsWebProxyExecutor(
                 ct);
             // A script that throws before the last WapScript line never writes "OK:<thumbprint>",
             // so output without a line that starts with the sentinel is treated as failure.
-            if (!output.Split('\n').Any(l => l.Trim().StartsWith("OK:", StringComparison.Ordinal)))
+            if (!WinRmHelper.HasOkLine(output))
             {
                 _logger.LogError("ADFS Web Proxy deployment to {Host} did not return success sentinel. Output: {Output}",
                     cfg.Host, output.Trim());

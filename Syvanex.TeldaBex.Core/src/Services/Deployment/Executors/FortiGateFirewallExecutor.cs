@@ -459,9 +459,7 @@ internal sealed class FortiGateFirewallExecutor : IDeploymentExecutor
             index++;
             try
             {
-                var suffix = $"-ca-{index}";
-                var stem = SanitizeCaName(cfg.CertificateName);
-                var name = stem.Substring(0, Math.Min(stem.Length, 31 - suffix.Length)) + suffix;
+                var name = CaCertificateName(cfg.CertificateName, index);
                 // The check is by name only, so an existing entry with that name is left as it is
                 // whatever it contains.
                 if (existing.Contains(name))
@@ -526,6 +524,17 @@ internal sealed class FortiGateFirewallExecutor : IDeploymentExecutor
         }
 
         return certs;
+    }
+
+    /// <summary>
+    /// "{certificate name}-ca-{position}", sanitized; a long certificate name is cut before the
+    /// suffix, so each CA keeps its position in the 31-character name.
+    /// </summary>
+    internal static string CaCertificateName(string certificateName, int position)
+    {
+        var suffix = $"-ca-{position}";
+        var stem = SanitizeCaName(certificateName);
+        return stem.Substring(0, Math.Min(stem.Length, 31 - suffix.Length)) + suffix;
     }
 
     /// <summary> Letters, digits, '-', '.' and '_' kept, anything else becomes '-'; capped at 31 chars. </summary>

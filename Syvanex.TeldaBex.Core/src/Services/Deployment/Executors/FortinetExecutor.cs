@@ -266,9 +266,7 @@ internal sealed class FortinetExecutor : IDeploymentExecutor
                 // "web-ca-1", "web-ca-2" and so on; a long leaf name is cut before the suffix, so the
                 // position stays. A re-run therefore produces the same names, and the numbering also
                 // counts entries that failed.
-                var suffix = $"-ca-{ordinal}";
-                var stem = FortiGateFirewallExecutor.SanitizeCaName(cfg.CertificateName);
-                var name = stem.Substring(0, Math.Min(stem.Length, 31 - suffix.Length)) + suffix;
+                var name = FortiGateFirewallExecutor.CaCertificateName(cfg.CertificateName, ordinal);
                 const string field = "set ca";   // CLI keyword
 
                 var ops = new List<(string cmd, string safe)>();

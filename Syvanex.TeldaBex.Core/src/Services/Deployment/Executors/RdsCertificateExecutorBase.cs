@@ -328,7 +328,7 @@ internal abstract class RdsCertificateExecutorBase : IDeploymentExecutor
                 output = output.Replace(password, "<redacted>", StringComparison.Ordinal);
 
             // The OK sentinel is the only proof that Set-RDCertificate actually bound the cert.
-            if (!output.Split('\n').Any(l => l.Trim().StartsWith("OK:", StringComparison.Ordinal)))
+            if (!WinRmHelper.HasOkLine(output))
             {
                 // A throw anywhere in the script stops it before the final OK line is written.
                 // This check therefore rejects partial runs even when WinRmHelper returns

@@ -342,7 +342,7 @@ internal abstract class RdsPerServerExecutorBase : IDeploymentExecutor
             // The sentinel counts only as a line that starts with OK:. A missing
             // sentinel means the script stopped early, for example on a throw in the import step
             // or in ApplyLocallyScript.
-            if (!output.Split('\n').Any(l => l.Trim().StartsWith("OK:", StringComparison.Ordinal)))
+            if (!WinRmHelper.HasOkLine(output))
             {
                 // The full output is logged (already redacted) because its tagged lines, such as
                 // CA:, REBOUND: or RDGW_AFTER:, show how far the script got.

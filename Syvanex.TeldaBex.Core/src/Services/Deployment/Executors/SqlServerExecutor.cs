@@ -298,7 +298,7 @@ if ($RemoveOldCert -and $OldThumbprint -and $OldThumbprint -ne $thumb) {
                 cfg.Host, cfg.WinRmPort, cfg.IgnoreCertErrors,
                 cfg.Username, password, script, TimeSpan.FromSeconds(180), ct);
 
-            if (!output.Split('\n').Any(l => l.Trim().StartsWith("OK:", StringComparison.Ordinal)))
+            if (!WinRmHelper.HasOkLine(output))
             {
                 _logger.LogError(
                     "SQL Server deployment to {Host} did not return success sentinel. Output: {Output}",
