@@ -34,6 +34,12 @@ public static partial class AuthEndpoints
     /// </summary>
     private sealed record LoginRequest(string Username, string Password, string? Code, bool RememberMe = false, bool TrustBrowser = false);
 
+    /// <summary>
+    /// Verified against when no active account has the name, at the same work factor as stored
+    /// hashes.
+    /// </summary>
+    private static readonly string DummyPasswordHash = BCrypt.Net.BCrypt.HashPassword("dummy", 12);
+
     public static void Map(RouteGroupBuilder group)
     {
         group.MapPost("/login", LoginAsync);
@@ -91,9 +97,9 @@ public static partial class AuthEndpoints
         var user = await db.AdminUsers
             .FirstOrDefaultAsync(u => u.Username == username && u.IsActive, ct);
 
-        // Always hash, either against the real user's hash or against a dummy hash,
+        // Always verify, either against the real user's hash or against a dummy hash made once,
         // so the time budget of a failed login doesn't reveal whether the username exists.
-        var hash = user?.PasswordHash ?? BCrypt.Net.BCrypt.HashPassword("dummy", 12);
+        var hash = user?.PasswordHash ?? DummyPasswordHash;
         var ok = BCrypt.Net.BCrypt.Verify(req.Password, hash);
         // An unknown name, an inactive account and a wrong password all land here and get the
         // same 401, so the response does not say which check failed.
