@@ -3,7 +3,7 @@
  * script, the PFX, an optional PEM chain and a generated helper script go into a fresh temp
  * directory. The helper adds chain certificates to the machine Root or CA stores, imports the PFX
  * into the My store, signs the file in place with SHA-256, deletes the imported certificate and
- * prints SIGN_OK or SIGN_FAIL. The caller judges success by that marker, reads the rewritten file
+ * the chain certificates it added, and prints SIGN_OK or SIGN_FAIL. The caller judges success by that marker, reads the rewritten file
  * back and always deletes the directory.
  */
 using System.Diagnostics;
@@ -51,10 +51,12 @@ public static class PowerShellScriptSigner
             // process) instead of being embedded in the script or on the command line:
             // a script in the local temp dir is readable by any local account while it
             // runs, and a command line appears in process-creation auditing.
-            // If a CA chain is supplied, its certificates are added to the LocalMachine Root/CA stores first.
+            // If a CA chain is supplied, its certificates are added to the LocalMachine Root/CA stores
+            // first, and those it added are removed again once signing is done.
             var psScript = @"param([string]$ScriptPath,[string]$PfxPath,[string]$ChainPath)
 $ErrorActionPreference = 'Stop'
 $pw = $env:TELDABEX_PFX_PW
+$added = @()
 if ($ChainPath -and (Test-Path $ChainPath)) {
     $chainText = Get-Content $ChainPath -Raw
     foreach ($m in [regex]::Matches($chainText, '(?s)-----BEGIN CERTIFICATE-----.*?-----END CERTIFICATE-----')) {
@@ -63,7 +65,7 @@ if ($ChainPath -and (Test-Path $ChainPath)) {
             $sn = if ($c.Subject -eq $c.Issuer) { 'Root' } else { 'CA' }
             $st = [System.Security.Cryptography.X509Certificates.X509Store]::new($sn, [System.Security.Cryptography.X509Certificates.StoreLocation]::LocalMachine)
             $st.Open('ReadWrite')
-            if (-not ($st.Certificates | Where-Object { $_.Thumbprint -eq $c.Thumbprint })) { $st.Add($c) }
+            if (-not ($st.Certificates | Where-Object { $_.Thumbprint -eq $c.Thumbprint })) { $st.Add($c); $added += ,@($sn, $c) }
             $st.Close()
         } catch { }
     }
@@ -97,6 +99,12 @@ try {
     } catch { }
     try { & certutil -f -delstore My $thumb | Out-Null } catch { }
     try { & certutil -f -user -delstore My $thumb | Out-Null } catch { }
+    foreach ($a in $added) {
+        try {
+            $st = [System.Security.Cryptography.X509Certificates.X509Store]::new($a[0], [System.Security.Cryptography.X509Certificates.StoreLocation]::LocalMachine)
+            $st.Open('ReadWrite'); $st.Remove($a[1]); $st.Close()
+        } catch { }
+    }
 }
 Write-Output $result
 if ($result -ne 'SIGN_OK') { exit 3 }";
