@@ -113,10 +113,12 @@ public sealed class AgentIdentityCaService(
                 // Run even when the CA already exists, so a template that was seeded after the CA
                 // or points at another CA is corrected on startup.
                 await EnsureTemplateIssuingCaAsync(templateRepo, existing, ct);
-                _cachedCa = existing;
                 _cachedBcCert = ParseBcCert(existing.CertificatePem);
                 await RefreshTrustCacheAsync(caRepo, ct);
                 await RefreshRevokedSerialsAsync(ct);
+                // Set last: the unlocked fast path returns as soon as it is set, so the trust
+                // caches must be filled first, and a refresh that throws leaves it unset for a retry.
+                _cachedCa = existing;
                 return existing;
             }
 
@@ -156,10 +158,10 @@ public sealed class AgentIdentityCaService(
 
             await EnsureTemplateIssuingCaAsync(templateRepo, ca, ct);
 
-            _cachedCa = ca;
             _cachedBcCert = ParseBcCert(ca.CertificatePem);
             await RefreshTrustCacheAsync(caRepo, ct);
             await RefreshRevokedSerialsAsync(ct);
+            _cachedCa = ca;
             logger.LogInformation(
                 "Agent Identity CA provisioned: Id={Id}, Thumbprint={Thumbprint}, NotAfter={NotAfter:o}",
                 ca.Id, ca.Thumbprint, ca.NotAfter);
