@@ -6,7 +6,7 @@
 #        api/system_certificate_local_cert_group, ..._child_group_member?pkey=G,
 #        api/load_balance_client_ssl_profile, api/load_balance_virtual_server -> {"payload": ...}
 #   POST api/upload/certificate_local, api/upload/certificate_ca (multipart) -> stored; -15 if the
-#        name is taken
+#        name is taken; -1 for a local certificate whose issuer is not in the CA store
 #   PUT  api/system_global, ..._child_group_member?pkey=G&mkey=M -> stored; -1 for an unknown cert
 # Everything lives in STATE (JSON: "global", "local", "ca", "groups" {group: {member: cert}},
 # "profiles" [...], "vservers" [...]); an upload's subject, expiry and fingerprint come from the
@@ -124,6 +124,11 @@ class Api(BaseHTTPRequestHandler):
                         f.write(row["pem"] + "\n" + parts["key"].decode())
                         f.flush()
                         ssl.SSLContext(ssl.PROTOCOL_TLS_SERVER).load_cert_chain(f.name)
+                    # The chain is built at upload: the issuer must be the certificate itself or in the CA store.
+                    issuer = subprocess.run(["openssl", "x509", "-noout", "-issuer"], input=row["pem"].encode(),
+                                            capture_output=True, check=True).stdout.decode().split("=", 1)[1].strip()
+                    if issuer not in {row["subject"]} | {c["subject"] for c in s["ca"]}:
+                        return self.reply(200, {"payload": -1, "error": "Issuer Not found"})
             except (ValueError, KeyError, ssl.SSLError, subprocess.CalledProcessError):
                 return self.reply(200, {"payload": -1})
             s[kind].append(row)

@@ -71,6 +71,15 @@ internal sealed class FortiAdcExecutor : IDeploymentExecutor
             var existing = (await client.ListCertificatesAsync(ct))
                 .FirstOrDefault(c => string.Equals(c.Name, name, StringComparison.Ordinal));
 
+            // Upload the leaf's issuing chain and the leaf's own root to FortiADC's CA-certificate store
+            // before the leaf. FortiADC does the chain build verification at cert upload time and rejects the cert with
+            // "Issuer Not found" if the CA store doesn't include the issuing intermediates — unlike the
+            // FortiGate path, the FortiADC virtual-server bind is metadata-only and never re-checks the
+            // chain, so this is the only place where chains can actually be installed usefully on FortiADC.
+            // Best-effort: if the POST fails (endpoint not yet matched against a live appliance), the leaf
+            // upload below is still tried, and the failure is reported back as a non-fatal note.
+            var (caUploaded, caUploadFailures) = await UploadCaCertificatesAsync(client, cfg, material, ct);
+
             if (existing is null)
             {
                 // Only reached when no entry has exactly this name (ordinal, case-sensitive), so
@@ -137,15 +146,6 @@ internal sealed class FortiAdcExecutor : IDeploymentExecutor
                     failures.Add($"the management GUI certificate: {ex.Message}");
                 }
             }
-
-            // Upload the leaf's issuing chain and the leaf's own root to FortiADC's CA-certificate store.
-            // FortiADC does the chain build verification at cert upload time and rejects the cert with
-            // "Issuer Not found" if the CA store doesn't include the issuing intermediates — unlike the
-            // FortiGate path, the FortiADC virtual-server bind is metadata-only and never re-checks the
-            // chain, so this is the only place where chains can actually be installed usefully on FortiADC.
-            // Best-effort: if the POST fails (endpoint not yet matched against a live appliance), the leaf
-            // upload above still succeeds, and the failure is reported back as a non-fatal note.
-            var (caUploaded, caUploadFailures) = await UploadCaCertificatesAsync(client, cfg, material, ct);
 
             // The upload already happened, so the message says so. In this path drift notes and
             // CA-store results are not reported.
