@@ -91,10 +91,10 @@ class Handler(BaseHTTPRequestHandler):
         if entity.tag == "AdminSettings" and (web := entity.find("WebAdminSettings")) is not None:
             cert = CERTS.get(web.findtext("Certificate"), (None, None))
             if cert[1] is None:
-                return status("WebAdminSettings", 500, "The certificate does not exist or has no private key.")
+                return status("AdminSettings", 500, "The certificate does not exist or has no private key.")
             self.server.context = tls_context(*cert)
             WEBADMIN.update({child.tag: child.text for child in web})
-            return status("WebAdminSettings", 200, "Configuration applied successfully.")
+            return status("AdminSettings", 200, "Configuration applied successfully.")
         return status(entity.tag, 500, "Operation not supported.")
 
     def reply(self, code, xml):

@@ -248,9 +248,9 @@ public sealed class SophosApiClient : IDisposable
             $"<VPNPortalHTTPSPort>{vpnPortalHttpsPort}</VPNPortalHTTPSPort>" +
             "</WebAdminSettings></AdminSettings></Set>";
         var root = await PostAsync(innerXml, null, ct);
-        // The status is read from a WebAdminSettings element directly under the response root; if
-        // it is absent, the call throws with code 0.
-        var status = EntityStatus(root!, "WebAdminSettings") ?? throw new SophosApiException(0, "No status in the appliance's response to the WebAdminSettings update.");
+        // The status is read from the AdminSettings element, the entity that was set, directly
+        // under the response root; if it is absent, the call throws with code 0.
+        var status = EntityStatus(root!, "AdminSettings") ?? throw new SophosApiException(0, "No status in the appliance's response to the WebAdminSettings update.");
         if (status.Code != 200) throw new SophosApiException(status.Code, status.Text);
     }
 
