@@ -69,11 +69,11 @@ public class ProtocolJobTests : IClassFixture<ServerStartTests.Server>
         return (await Json(await admin.PostAsJsonAsync("/bff/cas/root", new { commonName = "Protocol Root CA", keyAlgorithm = "Rsa2048", validityYears = 5 }))).GetProperty("id").GetGuid();
     }
 
-    async Task<ScepEndpoint> SeedScepEndpointAsync(string slug, Guid? caId = null)
+    async Task<ScepEndpoint> SeedScepEndpointAsync(string slug, Guid? caId = null, int maxTokenUses = 1)
     {
         // An endpoint left from a Pro period: the free tier can't create one (J23), but its tokens stay manageable.
         using var scope = _server.Services.CreateScope();
-        var ep = new ScepEndpoint { Slug = slug, Name = slug, TemplateId = BuiltInTemplates.DeviceMachineId, IssuingCaId = caId, ChallengeMode = ScepChallengeMode.Otp };
+        var ep = new ScepEndpoint { Slug = slug, Name = slug, TemplateId = BuiltInTemplates.DeviceMachineId, IssuingCaId = caId, ChallengeMode = ScepChallengeMode.Otp, MaxTokenUses = maxTokenUses };
         await scope.ServiceProvider.GetRequiredService<IScepEndpointRepository>().SaveAsync(ep);
         return ep;
     }
@@ -146,6 +146,13 @@ public class ProtocolJobTests : IClassFixture<ServerStartTests.Server>
         Assert.Equal("0", signer.SignedAttributes[new DerObjectIdentifier("2.16.840.1.113733.1.9.3")].AttrValues[0].ToString());
         Assert.Equal(ScepEnrollOutcome.UsedChallenge, (await scep.ProcessEnrollAsync("scep-enrol", PkcsReq(caCert, token.Password, "router-2"), "127.0.0.1")).Outcome);
         Assert.Equal(ScepEnrollOutcome.BadChallenge, (await scep.ProcessEnrollAsync("scep-enrol", PkcsReq(caCert, "guessed", "router-3"), "127.0.0.1")).Outcome);
+
+        // A token of an endpoint allowing two uses enrols a second device for its own certificate.
+        var shared = await SeedScepEndpointAsync("scep-shared", ep.IssuingCaId, maxTokenUses: 2);
+        var sharedToken = await scope.ServiceProvider.GetRequiredService<IScepChallengeRepository>().CreateOneTimeAsync(shared, null, DateTime.UtcNow.AddHours(1), null, null);
+        Assert.Equal(ScepEnrollOutcome.Issued, (await scep.ProcessEnrollAsync("scep-shared", PkcsReq(caCert, sharedToken.Password, "router-a"), null)).Outcome);
+        Assert.Equal(ScepEnrollOutcome.Issued, (await scep.ProcessEnrollAsync("scep-shared", PkcsReq(caCert, sharedToken.Password, "router-b"), null)).Outcome);
+        Assert.True(await scope.ServiceProvider.GetRequiredService<TeldaBexDbContext>().IssuedCertificates.AnyAsync(c => c.SubjectDn.Contains("CN=router-b")));
     }
 
     // Beneath the gate: the NDES-style challenge URL mints only for the endpoint's credential (DOMAIN\user and

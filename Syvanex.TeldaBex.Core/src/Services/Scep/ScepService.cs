@@ -621,9 +621,10 @@ public sealed class ScepService : IScepService
             if (challenge?.EnrollmentRequestId is { } existingRequestId)
             {
                 var existing = await _requestRepo.GetByIdAsync(existingRequestId, ct);
-                // If the bound request no longer exists, a new one is submitted. Step 3 keeps the
-                // old binding, because EnrollmentRequestId is already set.
-                if (existing is not null)
+                // If the bound request no longer exists, or a token with more than one use comes
+                // with another CSR (another device), a new one is submitted. Step 3 keeps the old
+                // binding, because EnrollmentRequestId is already set.
+                if (existing is not null && (ep.MaxTokenUses <= 1 || existing.CsrPem == pemCsr))
                 {
                     requestId = existing.Id;
                     switch (existing.Status)
