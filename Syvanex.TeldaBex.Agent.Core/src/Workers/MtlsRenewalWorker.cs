@@ -233,11 +233,13 @@ public sealed class MtlsRenewalWorker : BackgroundService
 
         try
         {
-            await File.WriteAllTextAsync(certPath, issued.CertificatePem, ct);
             // The private key is written to disk only in protected form. The plain PEM is still
             // used in memory to build the live certificate below.
             var encKey = _protector.Protect(System.Text.Encoding.UTF8.GetBytes(keyAndCsr.PrivateKeyPem));
             await File.WriteAllBytesAsync(keyPath, encKey, ct);
+            // The certificate is written after its key, so a failure above leaves the old
+            // certificate on disk and the next tick renews again.
+            await File.WriteAllTextAsync(certPath, issued.CertificatePem, ct);
 
             // Publishing to the provider is the last step, so it happens only after both files
             // have been written without an exception.
