@@ -155,6 +155,29 @@ public class OpsJobTests : IClassFixture<OpsJobTests.Server>
         await dump.ReadExactlyAsync(magic);
         Assert.Equal("PGDMP", Encoding.ASCII.GetString(magic));
         Assert.NotNull(archive.GetEntry("manifest.json"));
+
+        // A restore whose dump pg_restore cannot read stops there, before any key is touched.
+        var damaged = Path.GetTempFileName();
+        using (var zipOut = new MemoryStream())
+        {
+            using (var parts = new ZipArchive(zipOut, ZipArchiveMode.Create, leaveOpen: true))
+            {
+                using (var manifest = parts.CreateEntry("manifest.json").Open())
+                    await archive.GetEntry("manifest.json")!.Open().CopyToAsync(manifest);
+                await using (var garbage = parts.CreateEntry("database.dump").Open())
+                    await garbage.WriteAsync(Encoding.ASCII.GetBytes("not a dump"));
+            }
+            zipOut.Position = 0;
+            await using var file = File.Create(damaged);
+            await BackupArchiveCipher.EncryptAsync(zipOut, file, "Backup-Passphrase-1");
+        }
+        using (var scope = _server.Services.CreateScope())
+            await Assert.ThrowsAsync<InvalidOperationException>(() =>
+                scope.ServiceProvider.GetRequiredService<IBackupService>().RestoreFromFileAsync(damaged, "Backup-Passphrase-1"));
+
+        // The newest PostgreSQL client tools are chosen, by version number.
+        Assert.Equal("/usr/lib/postgresql/16/bin/pg_dump",
+            PgToolPathSelector.SelectPreferred(["/usr/lib/postgresql/9.6/bin/pg_dump", "/usr/lib/postgresql/16/bin/pg_dump"]));
     }
 
     [Fact]

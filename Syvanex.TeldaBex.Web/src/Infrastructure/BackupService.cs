@@ -234,8 +234,9 @@ public sealed class BackupService : IBackupService
             {
                 throw new InvalidOperationException("Archive is missing database.dump.");
             }
-            // With allowNonZeroExit, any non-zero pg_restore exit is logged with its stderr and
-            // the restore carries on to key import.
+            // With allowNonZeroExit, a non-zero pg_restore exit after which it reports errors
+            // ignored on restore is logged with its stderr and the restore carries on to key
+            // import; any other non-zero exit (it could not connect or read the dump) throws.
             await RunPgToolAsync(FindPgTool("pg_restore"), conn, new[]
             {
                 "--clean", "--if-exists", "--no-owner", "--no-privileges",
@@ -394,7 +395,7 @@ public sealed class BackupService : IBackupService
     /// <summary>
     /// Adds host, port and user from the connection string ahead of the caller's arguments, runs
     /// the tool, and throws with the captured stderr on a non-zero exit unless allowNonZeroExit is
-    /// set.
+    /// set and the tool went on past the errors (pg_restore's "errors ignored on restore").
     /// </summary>
     private async Task RunPgToolAsync(string toolPath, NpgsqlConnectionStringBuilder conn,
         IEnumerable<string> extraArgs, CancellationToken ct, bool allowNonZeroExit = false)
@@ -446,7 +447,7 @@ public sealed class BackupService : IBackupService
             catch (Exception killEx) { _logger.LogWarning(killEx, "Could not stop {Tool} after cancellation.", Path.GetFileName(toolPath)); }
             throw;
         }
-        if (proc.ExitCode != 0 && !allowNonZeroExit)
+        if (proc.ExitCode != 0 && (!allowNonZeroExit || !stderr.ToString().Contains("errors ignored on restore")))
         {
             throw new InvalidOperationException($"{Path.GetFileName(toolPath)} exited with code {proc.ExitCode}: {stderr}");
         }

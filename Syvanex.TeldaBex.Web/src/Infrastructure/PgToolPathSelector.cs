@@ -1,6 +1,6 @@
 /*
- * Filters and ranks PostgreSQL tool directories with a case-insensitive regex and an ordinal sort,
- * enumerating the candidates once.
+ * Filters and ranks PostgreSQL tool directories with a case-insensitive regex and an ordinal sort
+ * in which runs of digits compare by number, enumerating the candidates once.
  */
 using System.Text.RegularExpressions;
 
@@ -12,8 +12,8 @@ namespace Syvanex.TeldaBex.Web.Infrastructure;
 /// Directories inside a pgAdmin installation are excluded: a pgAdmin-bundled pg_dump can stop at
 /// "server version mismatch" when it meets a newer PostgreSQL server.
 ///
-/// Among the remaining candidates the greatest path under byte-wise Ordinal comparison wins.
-/// This is not a version-aware compare and must not be described as one.
+/// Among the remaining candidates the greatest path wins, comparing runs of digits by their number
+/// and the rest ordinally, so the newest version directory is chosen.
 /// </summary>
 public static class PgToolPathSelector
 {
@@ -31,11 +31,11 @@ public static class PgToolPathSelector
     /// </summary>
     public static string? SelectPreferred(IEnumerable<string> candidates)
     {
-        // Ordinal order compares character by character: ...\PostgreSQL\9\bin beats
-        // ...\PostgreSQL\16\bin because '9' sorts after '1'.
+        // Digit runs are zero-padded before the ordinal compare, so ...\PostgreSQL\16\bin beats
+        // ...\PostgreSQL\9\bin.
         return candidates
             .Where(d => !PgAdminPathSegment.IsMatch(d))
-            .OrderByDescending(d => d, StringComparer.Ordinal)
+            .OrderByDescending(d => Regex.Replace(d, @"\d+", m => m.Value.PadLeft(10, '0')), StringComparer.Ordinal)
             .FirstOrDefault();
     }
 }
