@@ -116,6 +116,8 @@ public class CaJobTests : IClassFixture<CaServer>
             new { commonName = "Test Issuing", keyAlgorithm = "EcdsaP256" }))).GetProperty("id").GetGuid();
         var subCert = X509Certificate2.CreateFromPem(await Admin.GetStringAsync($"/bff/cas/{sub}/pem"));
         Assert.Equal(root.Subject, subCert.Issuer);
+        // The id-less delete runs the same dependency checks: the active root still has a subordinate.
+        Assert.Equal(HttpStatusCode.Conflict, (await Admin.DeleteAsync("/bff/ca")).StatusCode);
         Assert.Equal(HttpStatusCode.PaymentRequired,
             (await Admin.PostAsJsonAsync($"/bff/cas/{_ca.RootId}/intermediate", new { commonName = "Third" })).StatusCode);
 

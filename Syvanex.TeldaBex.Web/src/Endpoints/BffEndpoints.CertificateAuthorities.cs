@@ -428,29 +428,19 @@ public static partial class BffEndpoints
     }
 
     /// <summary>
-    /// Deletes whatever CA GetActiveAsync returns. Unlike DeleteCaHandler, it runs no dependency
-    /// checks, certificate sweep or trust-store removal before deleting; it writes the audit entry
-    /// first and then calls the repository delete.
+    /// Deletes whatever CA GetActiveAsync returns, through DeleteCaHandler, so the same dependency
+    /// checks, certificate sweep, audit entry and trust-store removal apply.
     /// </summary>
     private static async Task<IResult> DeleteHandler(
-        ICaRepository caRepo, IAuditRepository audit,
+        ICaRepository caRepo, ICertificateRepository certRepo,
+        IEnrollmentApprovalRuleRepository approvalRuleRepo, ITemplateRepository templateRepo,
+        ICaTrustStore trustStore, IAuditRepository audit,
         HttpContext http, CancellationToken ct)
     {
         var ca = await caRepo.GetActiveAsync(ct);
         if (ca is null) return Results.Problem("No active CA to delete.", statusCode: 404);
 
-        var actor = http.User.Identity?.Name ?? "admin";
-        await audit.AddAsync(new AuditLogEntry
-        {
-            EventType = "Ca.Deleted", ActorIdentity = actor,
-            ActorIpAddress = http.Connection.RemoteIpAddress?.ToString(),
-            ResourceId = ca.Id, ResourceType = "CertificateAuthority",
-            Description = $"Root CA '{ca.Name}' deleted by '{actor}'.",
-        }, ct);
-
-        await caRepo.DeleteAsync(ca, ct);
-
-        return Results.NoContent();
+        return await DeleteCaHandler(ca.Id, caRepo, certRepo, approvalRuleRepo, templateRepo, trustStore, audit, http, ct);
     }
 
     private static async Task<IResult> GetAuditHandler(
