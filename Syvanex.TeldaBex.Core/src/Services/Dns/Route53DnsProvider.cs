@@ -8,6 +8,7 @@
  * from settings on each call. Responses are read as raw XML with regexes, and DescribeAwsFailure
  * turns AWS error codes into admin-facing text.
  */
+using System.Globalization;
 using System.Net;
 using System.Net.Http.Headers;
 using System.Security.Cryptography;
@@ -474,8 +475,8 @@ public sealed class Route53DnsProvider : IDnsProvider
         var now = DateTime.UtcNow;
         // Both stamps come from one UtcNow reading, so the date in the credential scope always
         // matches the x-amz-date header.
-        string dateStamp = now.ToString("yyyyMMdd");
-        string amzDate = now.ToString("yyyyMMddTHHmmssZ");
+        string dateStamp = now.ToString("yyyyMMdd", CultureInfo.InvariantCulture);
+        string amzDate = now.ToString("yyyyMMddTHHmmssZ", CultureInfo.InvariantCulture);
 
         string bodyHash = Sha256Hex(body);
         string url = $"https://route53.amazonaws.com{path}";
