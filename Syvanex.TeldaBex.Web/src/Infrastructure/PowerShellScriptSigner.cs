@@ -3,8 +3,8 @@
  * script, the PFX, an optional PEM chain and a generated helper script go into a fresh temp
  * directory. The helper adds chain certificates to the machine Root or CA stores, imports the PFX
  * into the My store, signs the file in place with SHA-256, deletes the imported certificate and
- * the chain certificates it added, and prints SIGN_OK or SIGN_FAIL. The caller judges success by that marker, reads the rewritten file
- * back and always deletes the directory.
+ * the chain certificates it added, and prints SIGN_OK or SIGN_FAIL. The caller judges success by
+ * that marker, reads the rewritten file back and always deletes the directory.
  */
 using System.Diagnostics;
 using System.Text;

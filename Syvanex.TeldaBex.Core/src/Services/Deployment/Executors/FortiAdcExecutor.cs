@@ -72,12 +72,13 @@ internal sealed class FortiAdcExecutor : IDeploymentExecutor
                 .FirstOrDefault(c => string.Equals(c.Name, name, StringComparison.Ordinal));
 
             // Upload the leaf's issuing chain and the leaf's own root to FortiADC's CA-certificate store
-            // before the leaf. FortiADC does the chain build verification at cert upload time and rejects the cert with
-            // "Issuer Not found" if the CA store doesn't include the issuing intermediates — unlike the
-            // FortiGate path, the FortiADC virtual-server bind is metadata-only and never re-checks the
-            // chain, so this is the only place where chains can actually be installed usefully on FortiADC.
-            // Best-effort: if the POST fails (endpoint not yet matched against a live appliance), the leaf
-            // upload below is still tried, and the failure is reported back as a non-fatal note.
+            // before the leaf. FortiADC does the chain build verification at cert upload time and
+            // rejects the cert with "Issuer Not found" if the CA store doesn't include the issuing
+            // intermediates — unlike the FortiGate path, the FortiADC virtual-server bind is
+            // metadata-only and never re-checks the chain, so this is the only place where chains can
+            // actually be installed usefully on FortiADC. Best-effort: if the POST fails (endpoint not
+            // yet matched against a live appliance), the leaf upload below is still tried, and the
+            // failure is reported back as a non-fatal note.
             var (caUploaded, caUploadFailures) = await UploadCaCertificatesAsync(client, cfg, material, ct);
 
             if (existing is null)
